@@ -1,0 +1,73 @@
+using System.Collections.Generic;
+using UnityEngine;
+
+[CreateAssetMenu(fileName = "MarkTheTarget", menuName = "RID/Abilities/Commander/MarkTheTarget")]
+public class AbMarkTarget : AbAttack
+{
+  [Header("Custom")]
+  [SerializeField]
+  private Ability abilityToApply;
+
+  protected override Ability.Stat[] RequiredStats
+  {
+    get
+    {
+      return new Ability.Stat[8]
+      {
+        Ability.Stat.ApCost,
+        Ability.Stat.ActionType,
+        Ability.Stat.AbilityRange,
+        Ability.Stat.AnimClip,
+        Ability.Stat.TargettingAnim,
+        Ability.Stat.AoERadius,
+        Ability.Stat.AoERadiusMode,
+        Ability.Stat.StatusChance
+      };
+    }
+  }
+
+  public Ability AbilityToApply => this.abilityToApply;
+
+  public override ActionData GetAction(Vector3Int sourceCoord, Vector3Int targetCoord)
+  {
+    ActionData action = new ActionData(sourceCoord, targetCoord, this.Owner);
+    if (this.TryGetStat(Ability.Stat.AoERadius, out int _))
+      action.areaOfEffect = this.GetAreaOfEffect(sourceCoord, targetCoord);
+    else
+      Debug.LogError((object) "Failed to find area of effect for AbMarkTarget");
+    action.LogString = this.LogString();
+    ActionStep initialStep;
+    if (this.AddInitialAttackStep(action, out initialStep, (Actor) null, false, true) == AbOverlapAttack.AddAttackStepResult.Success)
+    {
+      this.Owner.Avatar.SetAimTarget(targetCoord);
+      foreach (KeyValuePair<Vector3Int, CoordTargetInfo> keyValuePair in action.areaOfEffect)
+      {
+        foreach (Actor actor in GM.Inst.Grid.GetActorsAtCoord(this.State.Calc, keyValuePair.Key))
+        {
+          if ((UnityEngine.Object) actor != (UnityEngine.Object) this.Owner && actor.IsTargetable(this.State.Calc))
+          {
+            ActionStep actionStep = ActionStep.CreateAbility(actor, AbilityStep.AddAnInstanceToActor, this.abilityToApply, (Actor) null);
+            // Buffs chain after the mark only when the mark step was accepted.
+            if (action.TryAddNextStep(initialStep, actionStep) == AbOverlapAttack.AddAttackStepResult.Success)
+              this.ApplyBuffs(action, actionStep, actor, (ActionStep) null);
+          }
+        }
+      }
+    }
+    return action;
+  }
+
+  /// <summary>
+  /// An actor already carrying the mark ability cannot be targeted again; apLimit is ignored.
+  /// </summary>
+  public override bool CanTargetActor(Actor target, State state, int apLimit = 3)
+  {
+    ActorAbilityData result;
+    return GM.Inst.TryGetActorAbilityData(target, state, out result) && !Util.HasAbilityInList(result.allAbilities[state], this.abilityToApply.AbilityIdentifier);
+  }
+
+  protected override void OnSetupCustomDescription(DisplayString displayString)
+  {
+    this.abilityToApply?.SetupCustomDescription(displayString);
+  }
+}

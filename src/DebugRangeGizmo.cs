@@ -1,0 +1,9 @@
+using UnityEngine;
+#if UNITY_EDITOR
+using UnityEditor;
+#endif
+
+public class DebugRangeGizmo
+{
+
+}

@@ -1,0 +1,28 @@
+using UnityEngine;
+using System.Collections.Generic;
+using NaughtyAttributes;
+using RoboRyanTron.SearchableEnum;
+using System;
+
+
+/// <summary>
+/// Pool actor type paired with the difficulties it appears on.
+/// </summary>
+[System.Serializable]
+public struct DifficultyActor
+{
+    [SearchableEnum]
+    public PoolableActorType actor;
+    public List<Difficulty> difficulties;
+
+    public DifficultyActor(PoolableActorType a)
+    {
+        actor = a;
+        difficulties = new List<Difficulty>();
+        // The default constructor includes every difficulty below MaxPlayable, starting at 0.
+        for (int i = 0; i < (int)Difficulty.MaxPlayable; ++i)
+        {
+            difficulties.Add((Difficulty)i);
+        }
+    }
+}

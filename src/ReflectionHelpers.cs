@@ -1,0 +1,29 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Linq;
+
+public static class ReflectionHelpers
+{
+    /// <summary>
+    /// Returns every type in the loaded assemblies that derives from aType, including indirect
+    /// subclasses but excluding aType itself.
+    /// </summary>
+    public static Type[] GetAllDerivedTypes(this AppDomain aAppDomain, Type aType)
+    {
+        List<Type> result = new List<Type>();
+        Assembly[] assemblies = aAppDomain.GetAssemblies();
+        foreach (Assembly assembly in assemblies)
+        {
+            // GetTypes throws ReflectionTypeLoadException when an assembly contains types that
+            // fail to load.
+            Type[] types = assembly.GetTypes();
+            foreach (Type type in types)
+            {
+                if (type.IsSubclassOf(aType))
+                    result.Add(type);
+            }
+        }
+        return result.ToArray();
+    }
+}

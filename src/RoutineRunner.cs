@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// Empty component that acts as a host object for coroutines.
+/// </summary>
+public class RoutineRunner : MonoBehaviour
+{
+}

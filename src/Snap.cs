@@ -1,0 +1,7 @@
+using UnityEngine;
+using NaughtyAttributes;
+
+[ExecuteInEditMode]
+public class Snap : MonoBehaviour
+{
+}
