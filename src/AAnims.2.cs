@@ -500,7 +500,7 @@ public partial class AAnims : MonoBehaviour {
         // time, each awaited in turn, before the resurrect animation.
         step.Apply(State.Active);
         foreach (ActionStep nextStep in step.nextSteps) {
-            if (nextStep.startTrigger.triggerType == ActionChainTrigger.Type.SameTime) {
+            if (nextStep.startTrigger.triggerType == ActionTrigger.TriggerType.SameTime) {
                 yield return nextStep.PlayAnim(false);
             }
         }

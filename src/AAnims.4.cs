@@ -28,7 +28,7 @@ public partial class AAnims : MonoBehaviour
             // itself after running, and each tile adds it back below.
             attackCallback = eventType =>
             {
-                if (eventType == AnimationEventType.ActionAnim) {
+                if (eventType == AnimationEventType.AttackFrame) {
                     foreach (var actionStep in step.nextSteps) {
                         if (actionStep.startTrigger.IsTriggered()) {
                             waitWhiles.Add(actionStep.PlayAnim());
@@ -154,7 +154,7 @@ public partial class AAnims : MonoBehaviour
             // before anything is applied.
             if (step.animArgs.boolArg0) {
                 if (CamM.TryGetCamera(CamM.CamMode.Game, out GameCam gameCam)) {
-                    CamM.Inst.SetCamMode(CamM.CamMode.Game, resetCamToMe: true, resetTrackTarget: true);
+                    CamM.Inst.SetCamMode(CamM.CamMode.Game);
                     gameCam.SetTrackingMode(GameCam.Tracking.LookAtNodeFar, step.animArgs.vector3Arg0);
                     if (gameCam.IsPanningCamera) {
                         yield return gameCam.WhilePanningCamera;
@@ -225,7 +225,7 @@ public partial class AAnims : MonoBehaviour
             var waitWhiles = new List<WaitWhile>(8);
             Action<AnimationEventType> attackCallback = eventType =>
             {
-                if (eventType == AnimationEventType.ActionAnim) {
+                if (eventType == AnimationEventType.AttackFrame) {
                     step.animArgs.sfxEventArg1.TryPlay(float.NegativeInfinity, step.actorValue.gameObject);
 
                     foreach (var actionStep in step.nextSteps) {
@@ -322,7 +322,7 @@ public partial class AAnims : MonoBehaviour
             tAvatar.RemoveCallbackFromCurrentController(attackCallback);
             tAvatar.RemoveCallbackFromCurrentController(pfx0Callback);
             
-            UIM.Inst.ShowAllOverheadUI(activeActorsOnly: false);
+            UIM.Inst.ShowAllOverheadUI(true);
             
             step.Apply();
 
@@ -355,7 +355,7 @@ public partial class AAnims : MonoBehaviour
             var transformOutClips = new TransformerAvatar.TransformData(AnimClip.Transform_DropDownAttack_Part1, AnimClip.Transform_DropDownAttack_Part1, transitionNodeIndex, false);
             Action<AnimationEventType> eventCallback = eventType =>
             {
-                if (eventType == AnimationEventType.ActionAnim) {
+                if (eventType == AnimationEventType.AttackFrame) {
                     foreach (var actionStep in step.nextSteps) {
                         if (actionStep.startTrigger.triggerType == ActionTrigger.TriggerType.AttackFired) {
                             waitWhiles.Add(actionStep.PlayAnim());
@@ -414,7 +414,7 @@ public partial class AAnims : MonoBehaviour
                 var tAvatar = step.actorValue.Avatar as TransformerAvatar;
                 if (tAvatar != null) {
                     yield return tAvatar.TransformToJet(step.v3iValue[1]);
-                    tAvatar.TryAnimateToForm(TransformerAvatar.Form.Vehicle, TransformerAvatar.Form.Bot, out _, out var animWaitTime,transformOutClips.botClip, transformOutClips.vehClip, allowLoopingVehicle: false);
+                    tAvatar.TryAnimateToForm(TransformerAvatar.Form.Vehicle, TransformerAvatar.Form.Bot, out _, out var animWaitTime,transformOutClips.botClip, transformOutClips.vehClip);
                     yield return new WaitForSeconds(animWaitTime);
                 }
             }
@@ -490,7 +490,7 @@ public partial class AAnims : MonoBehaviour
 
             Action<AnimationEventType> eventsCallback = eventType =>
             {
-                if (eventType == AnimationEventType.ActionAnim) {
+                if (eventType == AnimationEventType.AttackFrame) {
                     foreach (var actionStep in step.nextSteps) {
                         if (actionStep.startTrigger.triggerType == ActionTrigger.TriggerType.AttackFired) {
                             waitWhiles.Add(actionStep.PlayAnim());
@@ -514,7 +514,7 @@ public partial class AAnims : MonoBehaviour
                 var tAvatar = step.actorValue.Avatar as TransformerAvatar;
                 if (tAvatar != null) {
                     yield return tAvatar.TransformToJet(step.v3iValue[step.v3iValue.Count - 1]);
-                    tAvatar.TryAnimateToForm(TransformerAvatar.Form.Vehicle, TransformerAvatar.Form.Bot, out _, out var animWaitTime,transformOutClips.botClip, transformOutClips.vehClip, allowLoopingVehicle: false);
+                    tAvatar.TryAnimateToForm(TransformerAvatar.Form.Vehicle, TransformerAvatar.Form.Bot, out _, out var animWaitTime,transformOutClips.botClip, transformOutClips.vehClip);
                     yield return new WaitForSeconds(animWaitTime);
                 }
             }
@@ -592,7 +592,7 @@ public partial class AAnims : MonoBehaviour
             if (!skipAnimation) {
                 var pos = spawnAsGroup ? step.animArgs.vector3Arg0 : actor.transform.position;
                 if (CamM.TryGetCamera(CamM.CamMode.Game, out GameCam gameCam)) {
-                    CamM.Inst.SetCamMode(CamM.CamMode.Game, resetCamToMe: true, resetTrackTarget: true);
+                    CamM.Inst.SetCamMode(CamM.CamMode.Game);
                     gameCam.SetTrackingMode(GameCam.Tracking.LookAtNodeFar, pos);
                     if (gameCam.IsPanningCamera) {
                         yield return gameCam.WhilePanningCamera;
@@ -624,7 +624,7 @@ public partial class AAnims : MonoBehaviour
                     }
                 }
 
-                if (eventType == AnimationEventType.ActionAnim) {
+                if (eventType == AnimationEventType.AttackFrame) {
                     CamM.Inst.SetShakeTrauma(cameraShakeStrength);
                 }
             };

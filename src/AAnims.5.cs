@@ -371,7 +371,7 @@ public partial class AAnims : MonoBehaviour
                 yield return null;
             }
 
-            if (step.animArgs.cameraShakeArg0 != CameraShakeType.None)
+            if (step.animArgs.cameraShakeArg0 != CameraShakeStrength.None)
             {
                 CamM.Inst.SetShakeTrauma(step.animArgs.cameraShakeArg0);
             }

@@ -1,8 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using Syvebex.Common;
-using Syvebex.Common.Audio;
-using Syvebex.Common.Extensions;
 using UnityEngine;
 using Debug = UnityEngine.Debug;
 
@@ -112,8 +110,8 @@ public partial class AAnims : MonoBehaviour {
                     if(!hitActors[i].Avatar.TryGetAnchorPoint(Avatar.AnchorPoint.Chest, out targetXform)) {
                         Util.ConditionalDebugLog($"No chest anchor found on target {hitActors[i]}", targetXform);
                     }
-                    leftBezier = GetTurbineCurve(leftStartXform, targetXform, leftTangentFullOffset);
-                    rightBezier = GetTurbineCurve(rightStartXform, targetXform, rightTangentFullOffset);
+                    leftBezier = MakeArcCurve(leftStartXform, targetXform, leftTangentFullOffset);
+                    rightBezier = MakeArcCurve(rightStartXform, targetXform, rightTangentFullOffset);
 
                     time = 0;
                     splineDist += leftBezier.CalculateApproximateDistance();
@@ -181,12 +179,12 @@ public partial class AAnims : MonoBehaviour {
                                 rightBezier.points[3] += Vector3.up * 0.25f;
                             }
                             else if(angle < 0) {
-                                leftBezier = GetOffsetTurbineCurve(leftStartXform, targetXform, Vector3.zero, rightTangentHalfOffset, leftCPOffset);
-                                rightBezier = GetOffsetTurbineCurve(rightStartXform, targetXform, Vector3.zero, rightTangentFullOffset, rightCPOffset);
+                                leftBezier = MakeOffsetArcCurve(leftStartXform, targetXform, Vector3.zero, rightTangentHalfOffset, leftCPOffset);
+                                rightBezier = MakeOffsetArcCurve(rightStartXform, targetXform, Vector3.zero, rightTangentFullOffset, rightCPOffset);
                             }
                             else {
-                                leftBezier = GetOffsetTurbineCurve(leftStartXform, targetXform, Vector3.zero, leftTangentFullOffset, leftCPOffset);
-                                rightBezier = GetOffsetTurbineCurve(rightStartXform, targetXform, Vector3.zero, leftTangentHalfOffset, rightCPOffset);
+                                leftBezier = MakeOffsetArcCurve(leftStartXform, targetXform, Vector3.zero, leftTangentFullOffset, leftCPOffset);
+                                rightBezier = MakeOffsetArcCurve(rightStartXform, targetXform, Vector3.zero, leftTangentHalfOffset, rightCPOffset);
                             }
                         }
                         else if(i == hitActors.Count - 1) {
@@ -196,12 +194,12 @@ public partial class AAnims : MonoBehaviour {
                                 rightBezier.points[0] += Vector3.up * 0.25f;
                             }
                             else if(angle < 0) {
-                                leftBezier = GetOffsetTurbineCurve(leftStartXform, targetXform, leftCPOffset, rightTangentHalfOffset, Vector3.zero);
-                                rightBezier = GetOffsetTurbineCurve(rightStartXform, targetXform, rightCPOffset, rightTangentFullOffset, Vector3.zero);
+                                leftBezier = MakeOffsetArcCurve(leftStartXform, targetXform, leftCPOffset, rightTangentHalfOffset, Vector3.zero);
+                                rightBezier = MakeOffsetArcCurve(rightStartXform, targetXform, rightCPOffset, rightTangentFullOffset, Vector3.zero);
                             }
                             else {
-                                leftBezier = GetOffsetTurbineCurve(leftStartXform, targetXform, leftCPOffset, leftTangentFullOffset, Vector3.zero);
-                                rightBezier = GetOffsetTurbineCurve(rightStartXform, targetXform, rightCPOffset, leftTangentHalfOffset, Vector3.zero);
+                                leftBezier = MakeOffsetArcCurve(leftStartXform, targetXform, leftCPOffset, leftTangentFullOffset, Vector3.zero);
+                                rightBezier = MakeOffsetArcCurve(rightStartXform, targetXform, rightCPOffset, leftTangentHalfOffset, Vector3.zero);
                             }
                         }
                         else {
@@ -212,12 +210,12 @@ public partial class AAnims : MonoBehaviour {
                                 rightBezier.points[3] += Vector3.up * 0.25f;
                             }
                             else if(angle < 0) {
-                                leftBezier = GetOffsetTurbineCurve(leftStartXform, targetXform, leftCPOffset, rightTangentHalfOffset, leftCPOffset);
-                                rightBezier = GetOffsetTurbineCurve(rightStartXform, targetXform, rightCPOffset, rightTangentFullOffset, rightCPOffset);
+                                leftBezier = MakeOffsetArcCurve(leftStartXform, targetXform, leftCPOffset, rightTangentHalfOffset, leftCPOffset);
+                                rightBezier = MakeOffsetArcCurve(rightStartXform, targetXform, rightCPOffset, rightTangentFullOffset, rightCPOffset);
                             }
                             else {
-                                leftBezier = GetOffsetTurbineCurve(leftStartXform, targetXform, leftCPOffset, leftTangentFullOffset, leftCPOffset);
-                                rightBezier = GetOffsetTurbineCurve(rightStartXform, targetXform, rightCPOffset, leftTangentHalfOffset, rightCPOffset);
+                                leftBezier = MakeOffsetArcCurve(leftStartXform, targetXform, leftCPOffset, leftTangentFullOffset, leftCPOffset);
+                                rightBezier = MakeOffsetArcCurve(rightStartXform, targetXform, rightCPOffset, leftTangentHalfOffset, rightCPOffset);
                             }
                         }
                     }
@@ -306,7 +304,7 @@ public partial class AAnims : MonoBehaviour {
         [ActionAnim]
     public static IEnumerator CubeStartFade(ActionStep step) {
         step.AnimInstance.timeout = CommonBase<CommonMission>.Inst.CubeFadeTime;
-        UIM.Inst.UICameraFade.ShowLoading(overlayLoading: false, cubeLoading: true);
+        UIM.Inst.UICameraFade.ShowLoading(false);
         // The timeout matches the cube fade time, and the half-time display is shown only after
         // the fade to the loading screen has finished.
         UIM.Inst.UICameraFade.FadeToLoadingScreen();
@@ -326,8 +324,8 @@ public partial class AAnims : MonoBehaviour {
             startStep.ResetBotPositions();
         }
         GM.Inst.RefreshTeam(Team.Transformers);
-        UIM.Inst.UIInspectionPanel.Show(active: false, inspect: true);
-        UIM.Inst.UICameraFade.ShowCubeHalfTime(fadein: false);
+        UIM.Inst.UIInspectionPanel.Show(false);
+        UIM.Inst.UICameraFade.ShowCubeHalfTime(false);
         UIM.Inst.UICameraFade.FadeFromLoadingScreen();
         while(UIM.Inst.UICameraFade.IsFading) {
             yield return null;
@@ -548,7 +546,7 @@ public partial class AAnims : MonoBehaviour {
             // animation ends.
             yield return new WaitForSeconds(swappedInto.GetClipLength() * 0.9f);
             if(swappedActor.actor.TryGetOverheadUI<UIActorOverheadPanel>(out var panel)) {
-                panel.Show(active: true, reveal: false);
+                panel.Show(true);
             }
         }
 

@@ -80,7 +80,7 @@ public partial class AAnims : MonoBehaviour
     }
 
     [ActionAnim]
-    public static IEnumerator MatrixShield(ActionStep step)
+    public static IEnumerator MatrixOfLeadershipSetup(ActionStep step)
     {
         step.AnimInstance.timeout = 10f;
 
@@ -118,6 +118,27 @@ public partial class AAnims : MonoBehaviour
                 sfxInstance.setParameterByName(EventParameter.MatrixOfLeadershipBarriers.ToString(), 1.6f);
             }
             shieldPFX.StopParticles(-1f, true, aArgs.pfxData0.fadeOutTime, false);
+        }
+
+        step.Apply(State.Active);
+    }
+
+    /// <summary>
+    /// The shield absorbs a hit and breaks: hit effect, break effect, then back to the active idle
+    /// (the shield loop's exit clip plays on the way). The removal step that follows ends the sound.
+    /// </summary>
+    [ActionAnim]
+    public static IEnumerator MatrixOfLeadershipEnd(ActionStep step)
+    {
+        step.AnimInstance.timeout = 5f;
+
+        var tAvatar = step.actorValue.Avatar as TransformerAvatar;
+        if (tAvatar)
+        {
+            step.animArgs.pfxData0.TryPlay(step.actorValue, out _);
+            yield return new WaitForSeconds(step.animArgs.pfxData0.loopDuration);
+            step.animArgs.pfxData1.TryPlay(step.actorValue, out _);
+            tAvatar.TrySetIdle(AnimClip.ActiveIdle_Loop);
         }
 
         step.Apply(State.Active);

@@ -10,7 +10,7 @@ using System;
 public partial class AAnims : MonoBehaviour
 {
     [ActionAnim]
-    public static IEnumerator Move(ActionStep step)
+    public static IEnumerator GrenadeWake(ActionStep step)
     {
         if (step.v3iValue == null)
         {
@@ -168,7 +168,7 @@ public partial class AAnims : MonoBehaviour
                     bounceStart = bounceDest;
                 }
 
-                grenadePFX.StopParticles(force: true);
+                grenadePFX.StopParticles(clear: true);
                 var pfxType = isDamage ? ParticleType.AAbility_Caltropdamage : ParticleType.AAbility_Caltropdebuff;
                 PSM.Inst.PlayAt(pfxType, grenadePFX.transform.position);
                 var sfxEvent = isDamage ? step.animArgs.sfxEventArg2 : step.animArgs.sfxEventArg3;
@@ -221,7 +221,7 @@ public partial class AAnims : MonoBehaviour
     }
 
     [ActionAnim]
-    public static IEnumerator MoveAttack(ActionStep step)
+    public static IEnumerator Burnout(ActionStep step)
     {
         if (step.v3iValue == null)
         {

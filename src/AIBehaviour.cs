@@ -246,7 +246,7 @@ public class AIBehaviour : ScriptableObject
 
     int cachedTurnSpeed = int.MaxValue;
 
-    public int CalculateTurnOrder(bool useCached)
+    public int CalculateTurnOrder(bool useCached = true)
     {
         // int.MaxValue is the "not computed" sentinel. UpdateGameState resets it each turn, so a
         // cached value is only reused within the same turn.

@@ -65,11 +65,11 @@ public class AICameraBehaviour : CameraBehaviour
             transform.position = Vector3.MoveTowards(transform.position, targetPos, 5 * Time.deltaTime);
             zoomLevel = Mathf.MoveTowards(zoomLevel, newZoomLevel, 0.5f * Time.deltaTime);
 
-            var rotateDir = IM.Inst.GetAxis2D(InputType.camera_rotate_left, InputType.camera_rotate_right);
+            var rotateDir = IM.Inst.GetAxis2D(RewiredConsts.Action.CameraAxisX, RewiredConsts.Action.CameraAxisY);
             if (rotateDir.sqrMagnitude > 0)
             {
                 // Mouse rotation only applies while confirm is held; a joypad rotates freely.
-                if (usingJoypad || (!usingJoypad && IM.Inst.IsInput(InputType.confirm, InputState.Held)))
+                if (usingJoypad || (!usingJoypad && IM.Inst.IsInput(RewiredConsts.Action.EnableMouseRotate, InputState.Held)))
                 {
                     // The factor 60 scales the speed to per-frame values at 60 frames per second;
                     // the clamp caps any single frame's turn.

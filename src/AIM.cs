@@ -29,9 +29,9 @@ public class AIM
 
 	private List<Vector3Int> escapePath = new List<Vector3Int>();
 
-	private Routine selectAction = new Routine(autostart: false);
+	private Routine selectAction = new Routine();
 
-	private Routine evaluateUltimateRoutine = new Routine(autostart: false);
+	private Routine evaluateUltimateRoutine = new Routine();
 
 	private Dictionary<Vector3Int, CoordTargetInfo> moveNodes = new Dictionary<Vector3Int, CoordTargetInfo>(Util.V3ICOMPARER);
 
@@ -71,7 +71,7 @@ public class AIM
 	public void OnLevelStart()
 	{
 		unkillableActors.Clear();
-		CommonBase<CommonAI>.Inst.SetAlwaysTakeKillShot(value: false);
+		CommonBase<CommonAI>.Inst.SetAlwaysTakeKillShot(takeTheShot: false);
 	}
 
 	public bool TryAddUnkillableActor(Actor actor)
@@ -341,7 +341,7 @@ public class AIM
 						// The idle or malfunction clip plays only if the actor did nothing at all
 						// this turn. For the malfunction clip, NoActionClip is passed as the
 						// fallback.
-						if (aiAction == null && chosenActorActionCount == 0 && chosenActor.Avatar.TryPlay(anim, out AnimationHandle handle, (anim == AnimClip.Ability_Malfunction) ? behaviour.NoActionClip : AnimClip.Invalid))
+						if (aiAction == null && chosenActorActionCount == 0 && chosenActor.Avatar.TryPlay(anim, out AnimationHandle handle, (anim == AnimClip.Ability_Malfunction) ? behaviour.NoActionClip : AnimClip.None))
 						{
 							if (anim == AnimClip.Ability_Malfunction)
 							{
@@ -681,11 +681,11 @@ public class AIM
 		// cleared state.
 		if (selectAction.IsRunning)
 		{
-			selectAction.Stop(killRoutine: true);
+			selectAction.Stop(true);
 		}
 		if (evaluateUltimateRoutine.IsRunning)
 		{
-			evaluateUltimateRoutine.Stop(killRoutine: true);
+			evaluateUltimateRoutine.Stop(true);
 		}
 		orderedActors.Clear();
 		ultimatePriorityActors.Clear();

@@ -127,7 +127,7 @@ public class AM : MonoBehaviour
 		bool doHotDogStands = missionIndex > -1 &&  missionIndex < 4 && !this.IsAchievementUnlocked("HotDogStands");
 		bool doHealWheelArcee = missionIndex == 4 && (!this.IsAchievementUnlocked("ArceeHealWheeljack") || !this.IsAchievementUnlocked("WheeljackHealArcee"));
 		bool doDamageMeds = missionIndex == 7 && !this.IsAchievementUnlocked("MegatronDamageM8");
-		bool doShoveIntoStorm = LM.Inst.Mission.StormPattern != StormPattern.None && !this.IsAchievementUnlocked("ShovedIntoStorm");
+		bool doShoveIntoStorm = LM.Inst.Mission.StormPattern != EnergonStormPattern.None && !this.IsAchievementUnlocked("ShovedIntoStorm");
 		bool doExplodeAutoDeceptUnit = !this.IsAchievementUnlocked("ExplodeAutobotAndDecepticon");
 		bool doHeal1HPAlly = !this.IsAchievementUnlocked("Heal1HPAlly");
 

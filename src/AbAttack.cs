@@ -85,7 +85,7 @@ public class AbAttack : Ability
             nodesInAOERange.Clear();
 
             // The AOE is centred on targetCoord, and unitCoord is not used.
-            nodesInAOERange = GM.Inst.Grid.GetNodesInRange(targetCoord, nodesInAOERange, abilityRange, float.MaxValue, State.Active, OccupySpace.Nothing, V3IStep.VoluntaryMovement, mode, 1, null, true);
+            nodesInAOERange = GM.Inst.Grid.GetNodesInRange(targetCoord, nodesInAOERange, abilityRange, float.MaxValue, State.Active, OccupySpace.None, V3IStep.VoluntaryMovement, mode, 1, null, true);
         }
         else
         {
@@ -107,9 +107,9 @@ public class AbAttack : Ability
         {
             var r = CommonBase<CommonAbility>.Inst.GetRangeData(abilityRange);
             
-            cachedFrameRange = GM.Inst.Grid.GetNodesInRange(sourceCoord, cachedFrameRange, r.distance, float.MaxValue, State.Active, OccupySpace.Nothing, V3IStep.VoluntaryMovement, r.mode, 1, Owner, false);
+            cachedFrameRange = GM.Inst.Grid.GetNodesInRange(sourceCoord, cachedFrameRange, r.distance, float.MaxValue, State.Active, OccupySpace.None, V3IStep.VoluntaryMovement, r.mode, 1, Owner, false);
             //Also raycast if the abilityRange stat isn't the melee range
-            if (abilityRange != (int)CA_Range.Melee && abilityRange != (int)CA_Range.MeleeMoveAllowed)
+            if (abilityRange != (int)AbilityRange.Melee && abilityRange != (int)AbilityRange.MeleeMoveAllowed)
             {
                 cachedFrameRange = GM.Inst.Grid.RaycastBlockersInRange(sourceCoord, cachedFrameRange, Owner.ActiveState.occupyingSpace, Owner.Team, State.Active);
             }
@@ -117,7 +117,7 @@ public class AbAttack : Ability
             {
                 // MeleeMoveAllowed removes any tile that holds an AbDust actor. Removal waits for
                 // a second pass because the dictionary can't change while it is being enumerated.
-                if (abilityRange == (int)CA_Range.MeleeMoveAllowed)
+                if (abilityRange == (int)AbilityRange.MeleeMoveAllowed)
                 {
                     var toRemove = new List<Vector3Int>();
                     foreach (var rangeCoord in cachedFrameRange)
@@ -153,7 +153,7 @@ public class AbAttack : Ability
     public override ActionData GetAction(Vector3Int sourceCoord, Vector3Int targetCoord)
     {
         ActionData action = new ActionData(sourceCoord, targetCoord, Owner);
-        CalcState state = Owner.CalcState;
+        ActorState state = Owner.CalcState;
         action.abilitySource = this;
         action.LogString = LogString();
 
@@ -385,7 +385,7 @@ public class AbAttack : Ability
             var diff = action.sourceCoord - action.targetCoord;
 
             //Using an epsilon here, not sure why breakpointing and logging show the direction but not the difference to be diagonal
-            if (Mathf.Abs(diff.sqrMagnitude - 2) < 0.01 && abilityRange == (int)CA_Range.MeleeMoveAllowed)
+            if (Mathf.Abs(diff.sqrMagnitude - 2) < 0.01 && abilityRange == (int)AbilityRange.MeleeMoveAllowed)
             {
                 var newClip = (AnimClip)altAnimClipInt;
                 if (newClip != AnimClip.None)
@@ -434,7 +434,7 @@ public class AbAttack : Ability
             SetupSFXData(ref animArgs);
         }
 
-        initialAnimStep = new ActionStep(Owner, ActionTrigger.Create(ActionTrigger.TriggerType.Time), attackType,
+        initialAnimStep = new ActionStep(Owner, ActionTrigger.Create(ActionTrigger.TriggerType.InLine), attackType,
             animArgs, this, TargetType.Caster);
 
         if (BM.Inst.TryGetBarkData(Owner, out var barks))
@@ -451,8 +451,8 @@ public class AbAttack : Ability
                 // default Range bark based on charge cost
                 // if buff/debuff, override with buff/debuff
                 barkType = buffOrDebuff
-                    ? (buffOrDebuff.IsBuff ? AttackBarkType.RangedBuff : AttackBarkType.Ranged)
-                    : (APCost > 1 ? AttackBarkType.RangedBuff : AttackBarkType.Ranged);
+                    ? (buffOrDebuff.IsBuff ? AttackBarkType.Ranged_High : AttackBarkType.Ranged_Low)
+                    : (APCost > 1 ? AttackBarkType.Ranged_High : AttackBarkType.Ranged_Low);
 
                 initialAnimStep.onAnimStartBarkKey = barks.RequestBark(BarkType.Attack, (int)barkType);
             }
@@ -461,8 +461,8 @@ public class AbAttack : Ability
                 // default Melee bark based on charge cost
                 // if buff/debuff, override with buff/debuff
                 barkType = buffOrDebuff
-                    ? (buffOrDebuff.IsBuff ? AttackBarkType.MeleeStrongGeneric : AttackBarkType.MeleeGeneric)
-                    : (APCost > 1 ? AttackBarkType.MeleeStrongGeneric : AttackBarkType.MeleeGeneric);
+                    ? (buffOrDebuff.IsBuff ? AttackBarkType.Melee_High : AttackBarkType.Melee_Low)
+                    : (APCost > 1 ? AttackBarkType.Melee_High : AttackBarkType.Melee_Low);
 
                 initialAnimStep.onApplyBarkKey = barks.RequestBark(BarkType.Attack, (int)barkType);
             }
@@ -516,7 +516,7 @@ public class AbAttack : Ability
 
         if (result == StepAddResult.Success && spendAttack && IsAttack())
         {
-            var spendPoint = ActionStep.CreateActor(Owner, ActorStep.ExhaustPoint, null, AAnim.None, default, this, TargetType.Caster);
+            var spendPoint = ActionStep.CreateActor(Owner, ActorStep.SpendAttack, null, AAnim.None, default, this, TargetType.Caster);
             result = action.TryAddNextStep(lastStepToInitialTeleport, spendPoint);
             lastStepToInitialTeleport = spendPoint;
         }
@@ -527,7 +527,7 @@ public class AbAttack : Ability
         {
             var spendUltimate = ActionStep.CreateActor(Owner, ActorStep.SpendUltimate, null, AAnim.None, default, this, TargetType.Caster);
             result = action.TryAddNextStep(lastStepToInitialTeleport, spendUltimate);
-            var resetUltimate = ActionStep.CreateActor(Owner, ActorStep.ResetUltimateCharge, null, AAnim.None, default, this, TargetType.Caster);
+            var resetUltimate = ActionStep.CreateActor(Owner, ActorStep.RemoveUltimate, null, AAnim.None, default, this, TargetType.Caster);
             result = action.TryAddNextStep(spendUltimate, resetUltimate);
             lastStepToInitialTeleport = resetUltimate;
         }
@@ -556,7 +556,7 @@ public class AbAttack : Ability
         if(autoTutorialOnAIUse != AutoTutorials.Tutorial.MAX && Owner.TryGetAttribute<AtTeam>(out var team) && GM.Inst.aiTeams.Contains(team.team))
         {
             var autoTutStep = ActionStep.CreateVisualShowAutoTutorialStep(Owner, autoTutorialOnAIUse);
-            action.TryAddNextStep(lastStepToInitialTeleport, autoTutStep, specialVisualStep: true);
+            action.TryAddNextStep(lastStepToInitialTeleport, autoTutStep);
             lastStepToInitialTeleport = autoTutStep;
         }
         return result;
@@ -581,7 +581,7 @@ public class AbAttack : Ability
         endPathCoord = sourceCoord;
 
         // Only MeleeMoveAllowed may path. Every other ability attacks from where it stands.
-        if (!TryGetStat(Stat.AbilityRange, out var abilityRange) || abilityRange != (int)CA_Range.MeleeMoveAllowed)
+        if (!TryGetStat(Stat.AbilityRange, out var abilityRange) || abilityRange != (int)AbilityRange.MeleeMoveAllowed)
             return true;
 
         //Unit is already within normal melee range OR they can't move and are too far away to hit normally
@@ -605,7 +605,7 @@ public class AbAttack : Ability
         surroundingNodes.Clear();
         // Finds tiles within 1.5 of the target (orthogonal and diagonal neighbours) with no step
         // limit.
-        surroundingNodes = GM.Inst.Grid.GetNodesInRange(targetCoord, surroundingNodes, int.MaxValue, 1.5f, State.Active, OccupySpace.Nothing, V3IStep.VoluntaryMovement, RangeMode.Free, 1, null, false);
+        surroundingNodes = GM.Inst.Grid.GetNodesInRange(targetCoord, surroundingNodes, int.MaxValue, 1.5f, State.Active, OccupySpace.None, V3IStep.VoluntaryMovement, RangeMode.Free, 1, null, false);
 
         int bestDistance = int.MaxValue;
         Vector3Int bestAttackingCoord = Util.NULL_V3I;
@@ -737,7 +737,7 @@ public class AbAttack : Ability
             shoveStep.animArgs.pfxData0 = pfx;
         }
 
-        if (result == StepAddResult.Success && BM.Inst.TryGetBarkForActor(hitActor, BarkType.Defend, (int)DefendBarkType.Pushed, out int barkKey))
+        if (result == StepAddResult.Success && BM.Inst.TryGetBarkForActor(hitActor, BarkType.Defend, (int)DefendBarkType.Shoved, out int barkKey))
         {
             shoveStep.onAnimStartBarkKey = barkKey;
         }

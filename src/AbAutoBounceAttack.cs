@@ -89,7 +89,7 @@ public class AbAutoBounceAttack : AbAttack
 
         // Steps added below hang off currentStep, so nothing is queued if the initial attack step
         // fails.
-        if (AddInitialAttackStep(actionData, out ActionStep currentStep, initialAnimStep) != GenError.NONE) return actionData;
+        if (AddInitialAttackStep(actionData, out ActionStep currentStep, initialAnimStep) != StepAddResult.Success) return actionData;
 
         Owner.Avatar.SetAimTarget(targetCoord);
 
@@ -113,7 +113,7 @@ public class AbAutoBounceAttack : AbAttack
                     damageStep.animArgs.pfxData1 = new PFXData();
                 }
 
-                if (actionData.TryAddNextStep(currentStep, damageStep) == GenError.NONE)
+                if (actionData.TryAddNextStep(currentStep, damageStep) == StepAddResult.Success)
                 {
                     ApplyBuffs(actionData, damageStep, actor);
                     lastActor = actor;
@@ -220,7 +220,7 @@ public class AbAutoBounceAttack : AbAttack
 
                     // The trigger order starts at 2 and rises with the coordinate index, so
                     // bounces fire after the main attack and in sorted order.
-                    ActionTrigger ricochetTrigger = ActionTrigger.Create(ActionTrigger.TriggerType.AttackFired, order: 2 + ricochetIndex);
+                    ActionTrigger ricochetTrigger = ActionTrigger.Create(ActionTrigger.TriggerType.AttackFired, triggerIdx: 2 + ricochetIndex);
 
                     // Bounce damage comes from the serialized bounceDamage, not from the Damage
                     // stat.
@@ -229,13 +229,13 @@ public class AbAutoBounceAttack : AbAttack
                         IntStep.ModifyHP,
                         -bounceDamage,
                         ricochetTrigger,
-                        playBuffAnim ? AAnim.Bash : AAnim.Taunt,
+                        playBuffAnim ? AAnim.BounceDamage : AAnim.BounceDamage,
                         ricochetArgs,
                         DamageSource.Attack,
                         this,
                         global::TargetType.Victim);
 
-                    if (actionData.TryAddNextStep(currentStep, ricochetStep) == GenError.NONE)
+                    if (actionData.TryAddNextStep(currentStep, ricochetStep) == StepAddResult.Success)
                     {
                         ApplyBuffs(actionData, ricochetStep, actor);
                     }

@@ -36,7 +36,7 @@ using UnityEngine;
 
             // All effect steps chain off currentStep, so nothing in the area is hit if the initial
             // step fails.
-            if (AddInitialAttackStep(abilityActionData, out ActionStep currentStep, initialAnimStep) != GenError.NONE) return abilityActionData;
+            if (AddInitialAttackStep(abilityActionData, out ActionStep currentStep, initialAnimStep) != StepAddResult.Success) return abilityActionData;
 
             //Attack Actors in AoE
             foreach (var coordEntry in abilityActionData.areaOfEffect)
@@ -51,7 +51,7 @@ using UnityEngine;
                     {
                         ActionStep damageStep = CalculateDamageStep(actor);
 
-                        if (abilityActionData.TryAddNextStep(currentStep, damageStep) == GenError.NONE)
+                        if (abilityActionData.TryAddNextStep(currentStep, damageStep) == StepAddResult.Success)
                         {
                             // The EP drain and heal are only added when the damage step succeeds,
                             // so the owner heals healAmount once per actor hit; hitting 3 actors

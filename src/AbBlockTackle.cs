@@ -26,7 +26,7 @@ public class AbBlockTackle : TemporaryAbility
             ActionStep removeBlockEffectStep = ActionStep.CreateAbility(Owner, AbilityStep.RemoveAnInstanceFromActor, this);
             // Inserted before the action's first step so the buff instance is removed ahead of the
             // rest of the action.
-            action.TryAddNextStep(firstStep, removeBlockEffectStep, true, preserveCamera: true);
+            action.TryAddNextStep(firstStep, removeBlockEffectStep, true, insert: true);
 
 
 
@@ -37,7 +37,7 @@ public class AbBlockTackle : TemporaryAbility
             action.TryAddNextStep(null, showFriendAni);
 
             ActionTrigger tigger = ActionTrigger.Create(ActionTrigger.TriggerType.AttackFired, null, Vector3Int.zero, 1);
-            ActionStep playFriendBlockAni = ActionStep.CreateVisualStep(Owner, VisualStep.PlayPFXTriggered, Owner.CalcState.coord, Icon.BlockAttack, CommonGraphic.Default, UIGridIcons.LifeSpan.Infinite, 1, tigger, AAnim.ShieldDamage, animSource: this);
+            ActionStep playFriendBlockAni = ActionStep.CreateVisualStep(Owner, VisualStep.PlayPFXTriggered, Owner.CalcState.coord, Icon.Shield, CommonGraphic.Default, UIGridIcons.LifeSpan.Infinite, 1, tigger, AAnim.ShieldDamage, animSource: this);
             playFriendBlockAni.animArgs.pfxData0 = manualPFXData.TryGetValue(VFXType.Hit2, out pfxData) ? pfxData : new PFXData();
             playFriendBlockAni.animArgs.sfxEventArg0 = (abilityAAnimSFX.TryGetValue(AnimationEventType.Hit2, out var fmod)) ? fmod : new FMODSoundAsset();
             action.TryAddNextStep(firstStep, playFriendBlockAni);

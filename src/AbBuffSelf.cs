@@ -29,7 +29,7 @@ using UnityEngine;
 
             // The final argument marks the initial step as self-targeted, so the buffs below
             // attach to the caster.
-            if (AddInitialAttackStep(abilityActionData, out ActionStep firstStep, null, true) != GenError.NONE) return abilityActionData;
+            if (AddInitialAttackStep(abilityActionData, out ActionStep firstStep, null, true) != StepAddResult.Success) return abilityActionData;
 
             //Attack Actors in AoE
             foreach (TemporaryAbility buffToApply in buffsToApply)

@@ -36,7 +36,7 @@ public class AbCallToActionCharge : AbCharging
 
             spawnCoords[i] = node.Coord;
 
-            Icon icon = turnCounter > 1 ? Icon.WarningTwo : Icon.WarningOne;
+            Icon icon = turnCounter > 1 ? Icon.CountTwo : Icon.CountOne;
             UIM.Inst.UIGridIcons.DrawIcon(node.Coord, icon, 2, false, default, CommonGraphic.Danger, 1f, 0.15f, UIGridIcons.LifeSpan.UntilSpawn);
 
         }

@@ -183,7 +183,7 @@ public class AbCapturePoint : Ability
                         // point.
                         if ((step.GetLastV3I() - Owner.ActiveState.coord).sqrMagnitude == 1)
                         {
-                            if (BM.Inst.TryGetBarkForActor(step.actorValue, BarkType.Objective, (int)ObjectiveBarkType.PlayerCapturingBonusPoint, out int voID))
+                            if (BM.Inst.TryGetBarkForActor(step.actorValue, BarkType.Objective, (int)ObjectiveBarkType.Capture_Start, out int voID))
                             {
                                 CommonBase<CommonVO>.Inst.TryPlayBark(voID, step.actorValue, false);
                                 break;
@@ -198,7 +198,7 @@ public class AbCapturePoint : Ability
                 {
                     bool hasPlayedVO = false;
                     ObjectiveBarkType objectiveBarkType = Util.Is(capturingTeam, Team.Player) ?
-                        ObjectiveBarkType.PlayerContestingBonusPoint : ObjectiveBarkType.PlayerBonusPointLost;
+                        ObjectiveBarkType.Capture_Enemy_Near : ObjectiveBarkType.Capture_Missed;
 
                     foreach (Node neighbour in node.Neighbours)
                     {
@@ -228,7 +228,7 @@ public class AbCapturePoint : Ability
                         {
                             if ((step.GetLastV3I() - Owner.ActiveState.coord).sqrMagnitude == 1)
                             {
-                                if (BM.Inst.TryGetBarkForActor(step.actorValue, BarkType.Objective, (int)ObjectiveBarkType.PlayerBonusPointLost, out int voID))
+                                if (BM.Inst.TryGetBarkForActor(step.actorValue, BarkType.Objective, (int)ObjectiveBarkType.Capture_Missed, out int voID))
                                 {
                                     CommonBase<CommonVO>.Inst.TryPlayBark(voID, step.actorValue, false);
                                     break;
@@ -496,7 +496,7 @@ public class AbCapturePoint : Ability
             if (action.TryAddNextStep(null, step) != StepAddResult.StoppedPreAdd)
             {
                 delayingIconRefresh = true;
-                GM.Inst.InjectAction(action, insertAtFront: true);
+                GM.Inst.InjectAction(action);
             }
             else
             {
@@ -534,7 +534,7 @@ public class AbCapturePoint : Ability
                     // the new owner.
                     AddRemoveDebuffs(actor, false, null, null);
 
-                    if (!hasPlayedVO && BM.Inst.TryGetBarkForActor(actor, BarkType.Objective, (int)ObjectiveBarkType.PlayerBonusPointContested, out int voID))
+                    if (!hasPlayedVO && BM.Inst.TryGetBarkForActor(actor, BarkType.Objective, (int)ObjectiveBarkType.Capture_Enemy_Near, out int voID))
                     {
                         CommonBase<CommonVO>.Inst.TryPlayBark(voID, actor, false);
                         hasPlayedVO = true;
@@ -580,7 +580,7 @@ public class AbCapturePoint : Ability
                 iconAnim = UIGridIcons.IconAnim.FadePulse,
                 billboard = UIGridIcons.Billboard.Vertical,
             };
-            pointerIcon = UIM.Inst.UIGridIcons.DrawOverheadIcon(Owner.ActiveState.coord, Icon.CapturePointOverview,
+            pointerIcon = UIM.Inst.UIGridIcons.DrawOverheadIcon(Owner.ActiveState.coord, Icon.HighlightPointUp,
             null, CAPTURE_POINT_HEIGHT, 0.5f, 0f, 20, false, null, color, 1f, 0.15f, UIGridIcons.LifeSpan.Infinite, pointerAnim);
             // The pointer is stretched vertically to cover the gap between the point top and the
             // overhead icon, 2.5 minus 1.1 giving 1.4.
@@ -654,7 +654,7 @@ public class AbCapturePoint : Ability
             {
                 ActionData newAction = ActionData.Create(Owner, Vector3Int.zero, Vector3Int.zero);
                 newAction.TryAddNextStep(null, debuffStep);
-                GM.Inst.InjectAction(newAction, insertAtFront: true);
+                GM.Inst.InjectAction(newAction);
             }
         }
     }
@@ -681,7 +681,7 @@ public class AbCapturePoint : Ability
 
             newAction.TryAddNextStep(removeAbilityStep, addAbilityStep);
 
-            GM.Inst.InjectAction(newAction, insertAtFront: true);
+            GM.Inst.InjectAction(newAction);
         }
     }
 

@@ -26,7 +26,7 @@ public class AbChangeModelOnDamage : Ability
                 floatArg0 = delayBeforeModelDamage
             };
 
-            ActionStep newStep = new ActionStep(owner, actionTrigger, AAnim.ChangeModelOnDamage, animArgs);
+            ActionStep newStep = new ActionStep(owner, actionTrigger, AAnim.DamageModel, animArgs);
             // The model change step is chained right after the damage step so it plays in order
             // with the hit.
             action.TryAddNextStep(step, newStep);

@@ -61,7 +61,7 @@ public class AbCube : Ability
                                 // The cube is only removed from the grid after the holding step
                                 // has been accepted. If that add fails, the cube stays on the map
                                 // and no one holds it.
-                                if (action.TryAddNextStep(step, addHoldingCubeStep) == Result.Success)
+                                if (action.TryAddNextStep(step, addHoldingCubeStep) == StepAddResult.Success)
                                 {
                                     ActionStep removeFromGridStep = ActionStep.CreateActor(Owner,
                                                                                         ActorStep.RemoveFromGrid,

@@ -33,7 +33,7 @@ public class AbDaggerTornado : AbAttack
     {
         ActionData actionData = ActionData.Create(Owner, sourceCoord, targetCoord);
 
-        if (AddInitialAttackStep(actionData, out ActionStep firstStep) != GenError.NONE) 
+        if (AddInitialAttackStep(actionData, out ActionStep firstStep) != StepAddResult.Success) 
             return actionData;
 
         // Interrupts are disabled for the spin and move, and re-enabled only after the last move
@@ -63,7 +63,7 @@ public class AbDaggerTornado : AbAttack
                 ActionStep damageStep = CalculateDamageStep(targetActor);
 
                 //Add step onto target
-                if (actionData.TryAddNextStep(previousStep, damageStep) == GenError.NONE)
+                if (actionData.TryAddNextStep(previousStep, damageStep) == StepAddResult.Success)
                 {
                     ApplyBuffs(actionData, damageStep, targetActor);
 
@@ -108,7 +108,7 @@ public class AbDaggerTornado : AbAttack
             V3IStep.Vehicle,
             AAnim.Move, 
             this,
-            global::TargetType.Caster) == GenError.NONE)
+            global::TargetType.Caster) == StepAddResult.Success)
         {
             previousStep = lastMove;
         }

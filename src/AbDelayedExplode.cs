@@ -166,12 +166,12 @@ public class AbDelayedExplode : AbRemoveFromGridOnDeath
                 {
                     delayStep = explodeStep;
                 }
-                ActionStep explodeIconStep = ActionStep.CreateVisualStep(Owner, VisualStep.DrawActiveIcon, Owner.CalcState.coord, Icon.DangerX, CommonGraphic.Default, UIGridIcons.LifeSpan.ActiveDuration, 1f);
+                ActionStep explodeIconStep = ActionStep.CreateVisualStep(Owner, VisualStep.DrawActiveIcon, Owner.CalcState.coord, Icon.Bomb, CommonGraphic.Default, UIGridIcons.LifeSpan.EndOfTurn, 1f);
                 if (action.TryAddNextStep(delayStep, explodeIconStep) == StepAddResult.Success)
                 {
                     delayStep = explodeIconStep;
                 }
-                ActionStep stapleBlowStep = ActionStep.CreateAbility(Owner, AbilityStep.ActorStapleBlownOff, this, null);
+                ActionStep stapleBlowStep = ActionStep.CreateAbility(Owner, AbilityStep.None, this, null);
                 if (action.TryAddNextStep(delayStep, stapleBlowStep) == StepAddResult.Success)
                 {
                     delayStep = stapleBlowStep;

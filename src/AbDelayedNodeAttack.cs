@@ -44,9 +44,9 @@ using RoboRyanTron.SearchableEnum;
 
                 // Failures from here on return an empty, ownerless action rather than a partial
                 // one.
-                if (SetupInitialAnimStep(abilityActionData, out ActionStep idleAnimStep, currentStep) != GenError.NONE) return ActionData.Create(null, default, default);
+                if (SetupInitialAnimStep(abilityActionData, out ActionStep idleAnimStep, currentStep) != StepAddResult.Success) return ActionData.Create(null, default, default);
 
-                if (AddInitialAttackStep(abilityActionData, out ActionStep shootStep, idleAnimStep, true) != GenError.NONE) return ActionData.Create(null, default, default);
+                if (AddInitialAttackStep(abilityActionData, out ActionStep shootStep, idleAnimStep, true) != StepAddResult.Success) return ActionData.Create(null, default, default);
 
                 // The override replaces the idle step's animation, not the shooting step's.
                 if (overrideAAnim != AAnim.None)
@@ -69,7 +69,7 @@ using RoboRyanTron.SearchableEnum;
                 },
                 spawnMissileTrigger);
 
-                if (abilityActionData.TryAddNextStep(currentStep, spawnMissileStep) != GenError.NONE)
+                if (abilityActionData.TryAddNextStep(currentStep, spawnMissileStep) != StepAddResult.Success)
                 {
                     return ActionData.Create(null, default, default);
                 }

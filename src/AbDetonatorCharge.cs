@@ -34,7 +34,7 @@ public class AbDetonatorCharge : AbCharging
         ActionStep detonatorLevelStep = ActionStep.CreateLevelStep( Owner, LevelStep.DecepticonDetonated, null, AAnim.Detonator, detonatorAnimArgs );
 
         // bark for when detonated
-        BM.Inst.TryGetBarkForActor(Owner, BarkType.Attack, (int)AttackBarkType.BombComboStart, out detonatorLevelStep.onAnimStartBarkKey);
+        BM.Inst.TryGetBarkForActor(Owner, BarkType.Attack, (int)AttackBarkType.Detonator_Exp, out detonatorLevelStep.onAnimStartBarkKey);
 
         var transfer = detonatorAction.TryAddNextStep(null, detonatorLevelStep);
         if(transfer != StepAddResult.StoppedPreAdd)

@@ -39,7 +39,7 @@ public class AbDifficultyModifier : Ability
     {
         base.OnOwnerAddedToGrid(state);
 
-        if (state == State.Active && GM.Inst.currentDifficulty == Difficulty.Normal && Util.Is(Owner.Team, Team.Player))
+        if (state == State.Active && GM.Inst.currentDifficulty == Difficulty.Medium && Util.Is(Owner.Team, Team.Player))
         {
             if (GM.Inst.AIM.TryAddUnkillableActor(Owner))
             {
@@ -96,11 +96,11 @@ public class AbDifficultyModifier : Ability
                     };
                     // This is a two-coord jump path, from the current tile to the free tile,
                     // played as a teleport.
-                    ActionStep moveStep = ActionStep.CreateV3I(Owner, V3IStep.Jump, steps, animation: AAnim.Teleport);
+                    ActionStep moveStep = ActionStep.CreateV3I(Owner, V3IStep.Jump, steps, animId: AAnim.Teleport);
                     moveStep.onAnimStartBarkKey = 0;
 
                     action = ActionData.Create(Owner);
-                    if (action.TryAddNextStep(null, moveStep) == Result.Success)
+                    if (action.TryAddNextStep(null, moveStep) == StepAddResult.Success)
                     {
                         last = moveStep;
                     }
@@ -112,11 +112,11 @@ public class AbDifficultyModifier : Ability
 
                 // The value rounds up. For example, maxHp 7 at 50% gives ceil(3.5) = 4 HP.
                 int healBackUpto = Mathf.CeilToInt(atHP.maxHp * (reviveHPPercent / 100f));
-                ActionStep healStep = ActionStep.CreateInt(Owner, IntStep.ModifyHP, healBackUpto, animation: AAnim.Resurrect);
+                ActionStep healStep = ActionStep.CreateInt(Owner, IntStep.ModifyHP, healBackUpto, animId: AAnim.Resurrect);
                 healStep.animArgs.pfxData0 = CommonBase<CommonGraphics>.Inst.instantHealPFX;
                 // reviving is cleared only when the heal step is accepted. If the add fails, the
                 // revive is tried again next turn.
-                if (action.TryAddNextStep(last, healStep) == Result.Success)
+                if (action.TryAddNextStep(last, healStep) == StepAddResult.Success)
                 {
                     last = healStep;
                     // Each grant step chains after the last accepted step. A failed add leaves the
@@ -125,25 +125,25 @@ public class AbDifficultyModifier : Ability
                 }
 
                 ActionStep gainAPStep = ActionStep.CreateInt(Owner, IntStep.ModifyAP, 3);
-                if (action.TryAddNextStep(last, gainAPStep) == Result.Success)
+                if (action.TryAddNextStep(last, gainAPStep) == StepAddResult.Success)
                 {
                     last = gainAPStep;
                 }
                 
                 ActionStep attackStep = ActionStep.CreateActor(Owner, ActorStep.GrantAttack);
-                if (action.TryAddNextStep(last, attackStep) == Result.Success)
+                if (action.TryAddNextStep(last, attackStep) == StepAddResult.Success)
                 {
                     last = attackStep;
                 }
 
                 ActionStep ultimateStep = ActionStep.CreateActor(Owner, ActorStep.GrantUltimate);
-                if (action.TryAddNextStep(last, ultimateStep) == Result.Success)
+                if (action.TryAddNextStep(last, ultimateStep) == StepAddResult.Success)
                 {
                     last = ultimateStep;
                 }
 
                 ActionStep refreshStep = ActionStep.CreateActor(Owner, ActorStep.RefreshAbilitiesList);
-                if (action.TryAddNextStep(last, refreshStep) == Result.Success)
+                if (action.TryAddNextStep(last, refreshStep) == StepAddResult.Success)
                 {
                     last = refreshStep;
                 }
@@ -159,12 +159,12 @@ public class AbDifficultyModifier : Ability
 
     public override void OnActionEnd(ActionData action)
     {
-        if (GM.Inst.currentDifficulty == Difficulty.Normal)
+        if (GM.Inst.currentDifficulty == Difficulty.Medium)
         {
             // if unit is not un/dead this action wasn't meant to kill actors or bring them back
             if (!Owner.IsAlive(State.Active))
             {
-                if (GM.Inst.CurrentMission.gameMode == GameMode.Normal)
+                if (GM.Inst.CurrentMission.gameMode == GameMode.Campaign)
                 {
                     // if current team we are watching is dead then ignore turn func (as we need to wait for turn to procc first) and roll over sequence
                     if (reviving && GM.Inst.TryGetTeamData(Owner.Team, out TeamData tData) && !tData.IsAlive(State.Active))

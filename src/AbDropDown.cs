@@ -45,7 +45,7 @@ public class AbDropDown : AbAttack
         triggerData.LogString = LogString();
 
         // If the destination coord is occupied, return the action without any steps
-        bool occupied = GM.Inst.Grid.IsCoordBlocking(targetCoord, OccupySpace.Ground, ActorState.State.Calc, V3IStep.VoluntaryMovement, Owner) ;
+        bool occupied = GM.Inst.Grid.IsCoordBlocking(targetCoord, OccupySpace.Ground, State.Calc, V3IStep.VoluntaryMovement, Owner) ;
         // An occupied landing tile yields an action with no steps rather than null, so callers can
         // still inspect it.
         if (occupied)
@@ -74,7 +74,7 @@ public class AbDropDown : AbAttack
                 }
             }
 
-            GM.Inst.Grid.CalculatePath(sourceCoord, targetCoord, path, int.MaxValue, float.MaxValue, Owner.GetMoveSpace(ActorState.State.Calc), ActorState.State.Calc, V3IStep.VoluntaryMovement, null, null);
+            GM.Inst.Grid.CalculatePath(sourceCoord, targetCoord, path, int.MaxValue, float.MaxValue, Owner.GetMoveSpace(State.Calc), State.Calc, V3IStep.VoluntaryMovement, null, null);
             
             ActionStep moveActionStep = null;
             StepAddResult moveAddResult = StepAddResult.StoppedPreAdd;
@@ -135,12 +135,12 @@ public class AbDropDown : AbAttack
                     {
 						actionStep = moveActionStep;
 						Vector3Int coord = kp.Key;
-                        List<Actor> actors = GM.Inst.Grid.GetActorsAtCoord(ActorState.State.Calc, coord);
+                        List<Actor> actors = GM.Inst.Grid.GetActorsAtCoord(State.Calc, coord);
 
                         for (int i = 0; i < actors.Count; i++)
                         {
                             Actor target = actors[i];
-                            if (target != Owner && target.Team  != team.team && target.IsTargetable(ActorState.State.Calc))
+                            if (target != Owner && target.Team  != team.team && target.IsTargetable(State.Calc))
                             {
                                 bool isShove = false;
                                 // Add the Shove step if we should
@@ -215,14 +215,14 @@ public class AbDropDown : AbAttack
 			return false;
 		}
 
-		if (GM.Inst.Grid.GetActorsInRange(nodesInAttackRange, ActorState.State.Calc, targets, isEnemy))
+		if (GM.Inst.Grid.GetActorsInRange(nodesInAttackRange, State.Calc, targets, isEnemy))
 		{
 			foreach (Actor target in targets)
 			{
 				ActionData.Create(behaviour.Owner);
 				// Only targets whose current HP is at most the raw damage are considered before
 				// the full action is simulated.
-				if (target.TryGetAttribute(out AtHP hp, ActorState.State.Calc) && hp.HP - dmg <= 0)
+				if (target.TryGetAttribute(out AtHP hp, State.Calc) && hp.HP - dmg <= 0)
 				{
 					// Check to see if the actor is capable of hitting the target
 					if (!GM.Inst.Grid.TryFindNearestValidSurroundingNode(target.CalcState.coord, out targetCoord, V3IStep.VoluntaryMovement, OccupySpace.Ground, nodesInAttackRange, 1.5f))
@@ -256,7 +256,7 @@ public class AbDropDown : AbAttack
 		Dictionary<Vector3Int, CoordTargetInfo> nodesInAttackRange = GetRange(behaviour.Owner.CalcState.coord);
 
 		if (TryGetStat(Stat.AbilityRange, out int jumpRange) && TryGetStat(Stat.AoERadius, out int attackRange))
-			maxRange = grid.GetNodesInRange(behaviour.Owner.CalcState.coord, maxRange, jumpRange + attackRange, float.MaxValue, ActorState.State.Calc, default(OccupySpace), V3IStep.VoluntaryMovement, RangeMode.Free);
+			maxRange = grid.GetNodesInRange(behaviour.Owner.CalcState.coord, maxRange, jumpRange + attackRange, float.MaxValue, State.Calc, default(OccupySpace), V3IStep.VoluntaryMovement, RangeMode.Free);
 		else
 		{
 			return false;
@@ -274,7 +274,7 @@ public class AbDropDown : AbAttack
 
 		List<Actor> aoeActors = new List<Actor>();
 		int highestMultiCount = 0;
-		if (grid.GetActorsInRange(maxRange, ActorState.State.Calc, opposingActors, isOpposingActor))
+		if (grid.GetActorsInRange(maxRange, State.Calc, opposingActors, isOpposingActor))
 		{
 			// Each pair of candidates is visited once; pairs farther apart than twice the radius
 			// cannot share one blast.
@@ -294,10 +294,10 @@ public class AbDropDown : AbAttack
                         for (; aoe > 0; aoe--)
 						{
                             posTarget += Util.ToNormalDirection(direction);
-							if (nodesInAttackRange.ContainsKey(posTarget) && !grid.IsCoordBlocking(posTarget, OccupySpace.Ground, ActorState.State.Calc, V3IStep.VoluntaryMovement, null, behaviour.Owner))
+							if (nodesInAttackRange.ContainsKey(posTarget) && !grid.IsCoordBlocking(posTarget, OccupySpace.Ground, State.Calc, V3IStep.VoluntaryMovement, null, behaviour.Owner))
 							{
 								Dictionary < Vector3Int, CoordTargetInfo > aoeCoords = GetAreaOfEffect(behaviour.Owner.CalcState.coord, posTarget);
-								if (grid.GetActorsInRange(aoeCoords, ActorState.State.Calc, aoeActors, isOpposingActor) && aoeActors.Count >= 2 && aoeActors.Count > highestMultiCount)
+								if (grid.GetActorsInRange(aoeCoords, State.Calc, aoeActors, isOpposingActor) && aoeActors.Count >= 2 && aoeActors.Count > highestMultiCount)
 								{
 									targetCoord = posTarget;
 									highestMultiCount = aoeActors.Count;

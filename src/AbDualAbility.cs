@@ -67,7 +67,7 @@
 
             actionData.LogString = LogString();
             
-            if (AddInitialAttackStep(actionData, out ActionStep currentStep, moveAndMeleeStep, false) != GenError.NONE) return actionData;
+            if (AddInitialAttackStep(actionData, out ActionStep currentStep, moveAndMeleeStep, false) != StepAddResult.Success) return actionData;
 
             Owner.Avatar.SetAimTarget(targetCoord);
 
@@ -107,7 +107,7 @@
                                             out ActionStep shoveStep,
                                             targetActor,
                                             hitDir,
-                                            shoveStength) == GenError.NONE)
+                                            shoveStength) == StepAddResult.Success)
                                     {
                                         moveAndMeleeStep = shoveStep;
                                         hasShoveStep = true;
@@ -127,14 +127,14 @@
                             //Alt Animation Clip.
 
                             if (TryGetStat(Stat.AltAnimClip, out int animClipInt)
-                                && animClipInt != (int)AnimClip.none)
+                                && animClipInt != (int)AnimClip.None)
                             {
                                 if (onSameTeam)
                                 {
                                     currentStep.animArgs.animClipArg0 = (AnimClip)animClipInt;
                                 }
                                 else if ((int)currentStep.animArgs.animClipArg0 == animClipInt
-                                    && TryGetStat(Stat.AnimClip, out int nonAltAnimClip) && nonAltAnimClip != (int)AnimClip.none)
+                                    && TryGetStat(Stat.AnimClip, out int nonAltAnimClip) && nonAltAnimClip != (int)AnimClip.None)
                                 {
                                     currentStep.animArgs.animClipArg0 = (AnimClip)nonAltAnimClip;
                                 }
@@ -149,7 +149,7 @@
 
                             if (TryCalculateAltStep(onSameTeam, out ActionStep altStep))
                             {
-                                if (actionData.TryAddNextStep(moveAndMeleeStep, altStep) == GenError.NONE)
+                                if (actionData.TryAddNextStep(moveAndMeleeStep, altStep) == StepAddResult.Success)
                                 {
                                     moveAndMeleeStep = altStep;
                                 }
@@ -160,7 +160,7 @@
                                 ? CalculateDamageStep(targetActor, onSameTeam)
                                 : base.CalculateDamageStep(targetActor, hasShoveStep));
 
-                            if (actionData.TryAddNextStep(moveAndMeleeStep, buffAttackStep) == GenError.NONE)
+                            if (actionData.TryAddNextStep(moveAndMeleeStep, buffAttackStep) == StepAddResult.Success)
                             {
                                 ApplyBuffs(actionData, buffAttackStep, targetActor);
                             }
@@ -175,10 +175,10 @@
                                     Util.HasAbilityInList(targetActorAbilityData.nonGlobalAbilities[State.Calc], coverMediumHash))
                                 {
                                     if (TryGetStat(Stat.AltAnimClip, out int nonTransformerAltClip) &&
-                                        nonTransformerAltClip != (int)AnimClip.none &&
+                                        nonTransformerAltClip != (int)AnimClip.None &&
                                         (int)currentStep.animArgs.animClipArg0 == nonTransformerAltClip &&
                                         TryGetStat(Stat.AnimClip, out int nonAltAnimClip) &&
-                                        nonAltAnimClip != (int)AnimClip.none)
+                                        nonAltAnimClip != (int)AnimClip.None)
                                     {
                                         currentStep.animArgs.animClipArg0 = (AnimClip)nonAltAnimClip;
                                     }
@@ -192,7 +192,7 @@
                                                 out ActionStep shoveStep,
                                                 targetActor,
                                                 hitDir,
-                                                shoveStength) == GenError.NONE)
+                                                shoveStength) == StepAddResult.Success)
                                         {
                                             moveAndMeleeStep = shoveStep;
                                         }
@@ -200,7 +200,7 @@
 
                                     if (TryCalculateAltStep(false, out ActionStep altStep))
                                     {
-                                        if (actionData.TryAddNextStep(moveAndMeleeStep, altStep) == GenError.NONE)
+                                        if (actionData.TryAddNextStep(moveAndMeleeStep, altStep) == StepAddResult.Success)
                                         {
                                             moveAndMeleeStep = altStep;
                                         }
@@ -259,7 +259,7 @@
                 step.intValue = onSameTeam ? abilityDamage : -abilityDamage;
             }
 
-            step.SetAAnim(onSameTeam ? AAnim.None : AAnim.Bash);
+            step.SetAAnim(onSameTeam ? AAnim.None : AAnim.Damaged);
 
             animArgs = new AAnims.AArgs()
             {

@@ -1,4 +1,3 @@
-using static GlobalConstants;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -274,8 +273,8 @@ public class AbEnergonStormDirector : Ability
             ActionData action = ActionData.Create(Owner, default, default);
 
             UIGridIcons.LifeSpan lifeSpan = mission.StormPattern == EnergonStormPattern.Moving
-                ? UIGridIcons.LifeSpan.ActiveDuration
-                : UIGridIcons.LifeSpan.ActiveDurationFast;
+                ? UIGridIcons.LifeSpan.EndOfTurn
+                : UIGridIcons.LifeSpan.EndOfTurn;
 
             ActionStep clearCurrStormStep = ActionStep.CreateVisualStep(Owner, VisualStep.ClearActiveIcon, currCoordsList,
                 drawableIcon, CommonGraphic.Default, lifeSpan, 1f);

@@ -59,8 +59,8 @@ public class AbEnergonTutorial : Ability
 
                     // display UI
                     UIM.Inst.hideTutorialPanel = false;
-                    UIM.Inst.UITutorialPanel.SetTutorial(heading: heading, prompt: prompt);
-                    UIM.Inst.UITutorialPanel.Show(true, callback: false);
+                    UIM.Inst.UITutorialPanel.SetTutorial(title: heading, prompt: prompt);
+                    UIM.Inst.UITutorialPanel.Show(true);
 
                     // play VO if requested
                     if (!playAudio)
@@ -79,7 +79,7 @@ public class AbEnergonTutorial : Ability
                 {
                     // close window
                     UIM.Inst.hideTutorialPanel = true;
-                    UIM.Inst.UITutorialPanel.Show(false, callback: false);
+                    UIM.Inst.UITutorialPanel.Show(false);
 
                     hasDisplayedTutorial = false;
 

@@ -50,20 +50,20 @@ public class AbFusionMegaShot : AbOverlapAttack
     else
       Debug.LogError((object) "Failed to find area of effect for AbFusionMegaShot");
     ActionStep actionStep1;
-    if (this.AddInitialAttackStep(action, out actionStep1, (Actor) null, true, true) == AbOverlapAttack.AddAttackStepResult.Success)
+    if (this.AddInitialAttackStep(action, out actionStep1, (Actor) null, true, true) == StepAddResult.Success)
     {
       actionStep1.SetAAnim(AAnim.FusionMegaShotSetup);
       actionStep1.animArgs.vector3Arg0 = (Vector3) targetCoord;
       BM.Inst.TryGetBarkForActor(this.Owner, BarkType.Attack, 72, out actionStep1.onAnimStartBarkKey);
       // AddToGlobalList is the marker OnActionEnd looks for to switch into charging.
       ActionStep actionStep2 = ActionStep.CreateAbility(this.Owner, AbilityStep.AddToGlobalList, (Ability) this, (Actor) null, AAnim.None, new AAnims.AArgs(), (Ability) null, global::TargetType.All);
-      if (action.TryAddNextStep(actionStep1, actionStep2) == AbOverlapAttack.AddAttackStepResult.Success)
+      if (action.TryAddNextStep(actionStep1, actionStep2) == StepAddResult.Success)
       {
-        ActionStep actionStep3 = ActionStep.CreateActor(this.Owner, ActorStep.BlockMovement, (ActorAbility) null, AAnim.None, new AAnims.AArgs(), (Ability) null, global::TargetType.All);
-        if (action.TryAddNextStep(actionStep2, actionStep3) == AbOverlapAttack.AddAttackStepResult.Success)
+        ActionStep actionStep3 = ActionStep.CreateActor(this.Owner, ActorStep.BlockMovement, (ActionTrigger) null, AAnim.None, new AAnims.AArgs(), (Ability) null, global::TargetType.All);
+        if (action.TryAddNextStep(actionStep2, actionStep3) == StepAddResult.Success)
         {
           ActionStep actionStep4 = ActionStep.CreateAbility(this.Owner, AbilityStep.AddAnInstanceToActor, (Ability) this.invulnerable, (Actor) null, AAnim.None, new AAnims.AArgs(), (Ability) null, global::TargetType.All);
-          if (action.TryAddNextStep(actionStep3, actionStep4) == AbOverlapAttack.AddAttackStepResult.Success)
+          if (action.TryAddNextStep(actionStep3, actionStep4) == StepAddResult.Success)
           {
             // Refilled only after every setup step was added, so a failed chain leaves the
             // previous tiles untouched.
@@ -95,7 +95,7 @@ public class AbFusionMegaShot : AbOverlapAttack
     // action cam on 26 of 101 rolls.
     if (this.TryGetStat(Ability.Stat.ActionCamPercent, out outVal) && (double) UnityEngine.Random.Range(0, 101) <= (double) outVal)
       actionStep1.animArgs.boolArg0 = true;
-    if (attackAction.TryAddNextStep((ActionStep) null, actionStep1) == AbOverlapAttack.AddAttackStepResult.Success)
+    if (attackAction.TryAddNextStep((ActionStep) null, actionStep1) == StepAddResult.Success)
     {
       BM.Inst.TryGetBarkForActor(this.Owner, BarkType.Attack, 73, out actionStep1.onAnimStartBarkKey);
       ActionStep nextStep = ActionStep.CreateVisualStep(this.Owner, VisualStep.ClearActiveIcon, this.aoeList, global::Icon.AccessibleArea, CommonGraphic.Danger, UIGridIcons.LifeSpan.Infinite, 1f, (ActionTrigger) null, AAnim.None, new AAnims.AArgs(), (Ability) null, global::TargetType.All, IconEffect.None);
@@ -106,20 +106,20 @@ public class AbFusionMegaShot : AbOverlapAttack
         while (enumerator.MoveNext())
         {
           Vector3Int current = enumerator.Current;
-          List<Actor> actorsAtCoord = GM.Inst.Grid.GetActorsAtCoord(this.State.Calc, current);
+          List<Actor> actorsAtCoord = GM.Inst.Grid.GetActorsAtCoord(State.Calc, current);
           // Walked backwards, from the last actor at the tile down to the first.
           for (int index = actorsAtCoord.Count - 1; index >= 0; --index)
           {
             Actor actor = actorsAtCoord[index];
-            if ((UnityEngine.Object) actor != (UnityEngine.Object) this.Owner && actor.IsTargetable(this.State.Calc))
+            if ((UnityEngine.Object) actor != (UnityEngine.Object) this.Owner && actor.IsTargetable(State.Calc))
             {
               // Buffs chain after the damage step when one was added, otherwise straight after the
               // shot; allies get buffs with no damage.
               ActionStep lastBuffStep = actionStep1;
               if (this.Owner.Team != actor.Team)
               {
-                ActionStep step = this.CalculateDamageStep(actor, screenshake: true);
-                if (attackAction.TryAddNextStep(lastBuffStep, step) == AbOverlapAttack.AddAttackStepResult.Success)
+                ActionStep step = this.CalculateDamageStep(actor);
+                if (attackAction.TryAddNextStep(lastBuffStep, step) == StepAddResult.Success)
                   lastBuffStep = step;
               }
               this.ApplyBuffs(attackAction, lastBuffStep, actor, (ActionStep) null);
@@ -131,9 +131,9 @@ public class AbFusionMegaShot : AbOverlapAttack
       // crosshairs and the tile list.
       ActionStep prevStep = actionStep1;
       ActionStep nextStep1 = ActionStep.CreateAbility(this.Owner, AbilityStep.RemoveFromGlobal, (Ability) this, (Actor) null, AAnim.None, new AAnims.AArgs(), (Ability) null, global::TargetType.All);
-      if (attackAction.TryAddNextStep(prevStep, nextStep1) == AbOverlapAttack.AddAttackStepResult.Success)
+      if (attackAction.TryAddNextStep(prevStep, nextStep1) == StepAddResult.Success)
         prevStep = nextStep1;
-      ActionStep nextStep2 = ActionStep.CreateActor(this.Owner, ActorStep.SpendAttack, (ActorAbility) null, AAnim.None, new AAnims.AArgs(), (Ability) null, global::TargetType.All);
+      ActionStep nextStep2 = ActionStep.CreateActor(this.Owner, ActorStep.SpendAttack, (ActionTrigger) null, AAnim.None, new AAnims.AArgs(), (Ability) null, global::TargetType.All);
       attackAction.TryAddNextStep(prevStep, nextStep2);
     }
     return attackAction;
@@ -175,11 +175,11 @@ public class AbFusionMegaShot : AbOverlapAttack
   {
     foreach (Vector3Int key in this.aoeList)
     {
-      List<Actor> actorsAtCoord = GM.Inst.Grid.GetActorsAtCoord(this.State.Active, key);
+      List<Actor> actorsAtCoord = GM.Inst.Grid.GetActorsAtCoord(State.Active, key);
       for (int index = actorsAtCoord.Count - 1; index >= 0; --index)
       {
         Actor actor = actorsAtCoord[index];
-        if ((UnityEngine.Object) actor != (UnityEngine.Object) this.Owner && actor.IsTargetable(this.State.Active) && actor.Team != this.Owner.Team)
+        if ((UnityEngine.Object) actor != (UnityEngine.Object) this.Owner && actor.IsTargetable(State.Active) && actor.Team != this.Owner.Team)
           this.nowInAoE.Add(actor);
       }
     }

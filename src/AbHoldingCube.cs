@@ -74,7 +74,7 @@ public class AbHoldingCube : Ability
             if (Util.HasAbilityInList(dataAbilities.attackAbilities[State.Active], out AbTackle abTackle))
             {
                 ActionStep removeTackleStep = ActionStep.CreateAbility(Owner, (isHolding) ? AbilityStep.RemoveAnInstanceFromActor : AbilityStep.AddAnInstanceToActor, abTackle);
-                if (removeAbilities.TryAddNextStep(removeAbilityStep, removeTackleStep) == Result.Success)
+                if (removeAbilities.TryAddNextStep(removeAbilityStep, removeTackleStep) == StepAddResult.Success)
                 {
                     removeAbilityStep = removeTackleStep;
                 }
@@ -84,7 +84,7 @@ public class AbHoldingCube : Ability
             if (Util.HasAbilityInList(dataAbilities.attackAbilities[State.Active], out AbDualAbility abDualAbility))
             {
                 ActionStep removeDualAbilityStep = ActionStep.CreateAbility(Owner, (isHolding) ? AbilityStep.RemoveAnInstanceFromActor : AbilityStep.AddAnInstanceToActor, abDualAbility);
-                if (removeAbilities.TryAddNextStep(removeAbilityStep, removeDualAbilityStep) == Result.Success)
+                if (removeAbilities.TryAddNextStep(removeAbilityStep, removeDualAbilityStep) == StepAddResult.Success)
                 {
                     removeAbilityStep = removeDualAbilityStep;
                 }
@@ -94,7 +94,7 @@ public class AbHoldingCube : Ability
             if (Util.HasAbilityInList(dataAbilities.attackAbilities[State.Active], out AbPass abPass))
             {
                 ActionStep removePassStep = ActionStep.CreateAbility(Owner, (isHolding) ? AbilityStep.AddAnInstanceToActor : AbilityStep.RemoveAnInstanceFromActor, abPass);
-                if (removeAbilities.TryAddNextStep(removeAbilityStep, removePassStep) == Result.Success)
+                if (removeAbilities.TryAddNextStep(removeAbilityStep, removePassStep) == StepAddResult.Success)
                 {
                     removeAbilityStep = removePassStep;
                 }
@@ -108,7 +108,7 @@ public class AbHoldingCube : Ability
                 canHolderAttack = Owner.CanAttack;
 
                 ActionStep undoAttackStep = ActionStep.CreateActor(Owner, ActorStep.GrantAttack);
-                if (removeAbilities.TryAddNextStep(removeAbilityStep, undoAttackStep) == Result.Success)
+                if (removeAbilities.TryAddNextStep(removeAbilityStep, undoAttackStep) == StepAddResult.Success)
                 {
                     removeAbilityStep = undoAttackStep;
                 }
@@ -116,7 +116,7 @@ public class AbHoldingCube : Ability
             else if (!canHolderAttack)
             {
                 ActionStep undoAttackStep = ActionStep.CreateActor(Owner, ActorStep.RemoveAttack);
-                if (removeAbilities.TryAddNextStep(removeAbilityStep, undoAttackStep) == Result.Success)
+                if (removeAbilities.TryAddNextStep(removeAbilityStep, undoAttackStep) == StepAddResult.Success)
                 {
                     removeAbilityStep = undoAttackStep;
                 }

@@ -83,7 +83,7 @@ public class AbHoldingFlag : Ability
                 actionData.TryAddNextStep(step, addBuffStep);
             }
         }
-        if (actionData.TryAddNextStep(step, removeActionsStep) == Result.Success)
+        if (actionData.TryAddNextStep(step, removeActionsStep) == StepAddResult.Success)
         {
             actionData.TryAddNextStep(removeActionsStep, removeUltStep);
         }
@@ -105,10 +105,10 @@ public class AbHoldingFlag : Ability
         // The flag spawns slightly above the tile.
         spawnFlagStep.animArgs.vector3Arg0 = (Vector3.up * 0.1f);
 
-        if (action.TryAddNextStep(step, spawnFlagStep) == Result.Success)
+        if (action.TryAddNextStep(step, spawnFlagStep) == StepAddResult.Success)
         {
             ActionStep addAttackStep = ActionStep.CreateActor(Owner, ActorStep.GrantAttack);
-            if (action.TryAddNextStep(spawnFlagStep, addAttackStep) == Result.Success)
+            if (action.TryAddNextStep(spawnFlagStep, addAttackStep) == StepAddResult.Success)
             {
                 ActionStep addUltStep = ActionStep.CreateActor(Owner, ActorStep.GrantUltimate);
                 action.TryAddNextStep(addAttackStep, addUltStep);
@@ -117,7 +117,7 @@ public class AbHoldingFlag : Ability
             // Ability removal and the re-grant of attack and ultimate both branch from the spawn
             // step, so they only happen after the flag is placed.
             ActionStep removeAbilityStep = ActionStep.CreateAbility(Owner, AbilityStep.RemoveAnInstanceFromActor, this);
-            if (action.TryAddNextStep(spawnFlagStep, removeAbilityStep) == Result.Success)
+            if (action.TryAddNextStep(spawnFlagStep, removeAbilityStep) == StepAddResult.Success)
             {
                 // Buffs are removed only when the removal of this ability is accepted.
                 for (int j = buffsToApply.Length - 1; j >= 0; j--)
@@ -136,7 +136,7 @@ public class AbHoldingFlag : Ability
 
         if (Owner.TryGetOverheadUI(out UIActorOverheadPanel uiActorOverhead))
         {
-            uiActorOverhead.PlayPFX((FlagTeam == Team.Player) ? ParticleType.VFXHandler_OverheadFlag_Blue : ParticleType.VFXHandler_OverheadFlag_Red);
+            uiActorOverhead.PlayPFX((FlagTeam == Team.Player) ? ParticleType.VFXHandler_OverheadFlag_Autobot : ParticleType.VFXHandler_OverheadFlag_Decepticon);
         }
 
         // play pick up sfx

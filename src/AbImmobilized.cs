@@ -49,7 +49,7 @@ public class AbImmobilized : TemporaryAbility
             // The bark is only tied to the block step, so the voice line plays when movement is
             // actually blocked.
             if (s.actorStep == ActorStep.BlockMovement && BM.Inst.TryGetBarkData(Owner, out var barkData))
-                s.onApplyBarkKey = barkData.RequestBark(BarkType.Buff, (int)BuffBarkType.Immobilized);
+                s.onApplyBarkKey = barkData.RequestBark(BarkType.Buff, (int)BuffBarkType.Anchored_Start);
         }
     }
 

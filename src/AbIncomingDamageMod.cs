@@ -39,7 +39,7 @@ public class AbIncomingDamageMod : TemporaryAbility
             HasAffectedDamage = true;
             step.debugStr += $"Modified damage - Old: {oldValue} New: {step.intValue}";
 
-            if (damageMod == int.MaxValue && BM.Inst.TryGetBarkForActor(Owner, BarkType.Buff, (int)BuffBarkType.FutureProofToSingleHit, out int barkData))
+            if (damageMod == int.MaxValue && BM.Inst.TryGetBarkForActor(Owner, BarkType.Buff, (int)BuffBarkType.Invincible_Hit, out int barkData))
                 step.onApplyBarkKey = barkData;
         }
 
@@ -79,13 +79,13 @@ public class AbIncomingDamageMod : TemporaryAbility
             int barkKey = -1;
             if (IsDebuff)
             {
-                barkKey = barkData.RequestBark(BarkType.Buff, (int)BuffBarkType.ReceivingMoreDamage);
+                barkKey = barkData.RequestBark(BarkType.Buff, (int)BuffBarkType.Defense_Drop_Start);
             }
             else
             {
                 // Positive mods above 1 play the mission-damage bark, and a mod of 0 or 1 plays
                 // the single-hit bark.
-                BuffBarkType buffBarkType = damageMod > 1 ? BuffBarkType.ImmuneToMissionDamage : BuffBarkType.FutureProofFromSingleHit;
+                BuffBarkType buffBarkType = damageMod > 1 ? BuffBarkType.ImmuneToMissionDamage : BuffBarkType.Invincible;
                 barkKey = barkData.RequestBark(BarkType.Buff, (int)buffBarkType);
             }
             CommonBase<CommonVO>.Inst.TryPlayBark(barkKey, Owner);

@@ -44,7 +44,7 @@ public class AbInvulnerable : TemporaryAbility
 
         //Damageblock effect
         ActionTrigger trigger = ActionTrigger.Create(ActionTrigger.TriggerType.AttackFired);
-        var visualStep = ActionStep.CreateVisualStep(Owner, VisualStep.PlayPFX, Owner.CalcState.coord, Icon.Shield, CommonGraphic.Default, UIGridIcons.LifeSpan.Default, 1f, trigger, AAnim.None, default, this);
+        var visualStep = ActionStep.CreateVisualStep(Owner, VisualStep.PlayPFX, Owner.CalcState.coord, Icon.Shield, CommonGraphic.Default, UIGridIcons.LifeSpan.PreSelectionPhase, 1f, trigger, AAnim.None, default, this);
         visualStep.animArgs.pfxData0 = manualPFXData.GetValueOrDefault(VFXType.Hit2, new Ability.PFXData());
 
         action.TryAddNextStep(preStep, visualStep);

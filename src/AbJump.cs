@@ -40,7 +40,7 @@ public class AbJump : Ability
     {
       Ability.RangeData rangeData = CommonBase<CommonAbility>.Inst.GetRangeData(outVal);
       this.nodesInRange.Clear();
-      this.nodesInRange = GM.Inst.Grid.GetNodesInRange(sourceCoord, this.nodesInRange, rangeData.distance, float.MaxValue, this.State.Active, default(OccupySpace), V3IStep.VoluntaryMovement, rangeData.mode, 1, this.Owner);
+      this.nodesInRange = GM.Inst.Grid.GetNodesInRange(sourceCoord, this.nodesInRange, rangeData.distance, float.MaxValue, State.Active, default(OccupySpace), V3IStep.VoluntaryMovement, rangeData.mode, 1, this.Owner);
       return this.nodesInRange;
     }
     Debug.LogError((object) "Failed to find ability range in AbAttack");
@@ -52,7 +52,7 @@ public class AbJump : Ability
     ActionData actionData = ActionData.Create(this.Owner, sourceCoord, targetCoord);
     // The target must be a valid grid node not blocked for ground movement; otherwise the action
     // is returned with no steps.
-    if (this.Owner.CanMove && GM.Inst.Grid.IsCoordValidNode(targetCoord) && !GM.Inst.Grid.IsCoordBlocking(targetCoord, OccupySpace.Ground, this.State.Active, V3IStep.VoluntaryMovement))
+    if (this.Owner.CanMove && GM.Inst.Grid.IsCoordValidNode(targetCoord) && !GM.Inst.Grid.IsCoordBlocking(targetCoord, OccupySpace.Ground, State.Active, V3IStep.VoluntaryMovement))
     {
       // Each step chains after the last one that was added, so a failed add does not break the
       // order of the rest.
@@ -61,12 +61,12 @@ public class AbJump : Ability
       if (this.TryGetStat(Ability.Stat.ApCost, out outVal))
       {
         // AP is charged as a negative SetAP delta, e.g. a cost of 2 is sent as -2.
-        ActionStep actionStep = ActionStep.CreateInt(this.Owner, IntStep.SetAP, -outVal, (ActorAbility) null, AAnim.None, new AAnims.AArgs(), DamageSource.None, (Ability) null, global::TargetType.All);
-        if (actionData.TryAddNextStep((ActionStep) null, actionStep) == AbOverlapAttack.AddAttackStepResult.Success)
+        ActionStep actionStep = ActionStep.CreateInt(this.Owner, IntStep.ModifyAP, -outVal, (ActionTrigger) null, AAnim.None, new AAnims.AArgs(), DamageSource.None, (Ability) null, global::TargetType.All);
+        if (actionData.TryAddNextStep((ActionStep) null, actionStep) == StepAddResult.Success)
           nextStep = actionStep;
       }
-      ActionStep actionStep1 = ActionStep.CreateActor(this.Owner, ActorStep.InUse, (ActorAbility) null, AAnim.None, new AAnims.AArgs(), (Ability) null, global::TargetType.All);
-      if (actionData.TryAddNextStep(nextStep, actionStep1) == AbOverlapAttack.AddAttackStepResult.Success)
+      ActionStep actionStep1 = ActionStep.CreateActor(this.Owner, ActorStep.BlockMovement, (ActionTrigger) null, AAnim.None, new AAnims.AArgs(), (Ability) null, global::TargetType.All);
+      if (actionData.TryAddNextStep(nextStep, actionStep1) == StepAddResult.Success)
         nextStep = actionStep1;
       // Jump path is exactly two points, start and landing tile.
       List<Vector3Int> vector3IntList = new List<Vector3Int>(2);
@@ -79,11 +79,11 @@ public class AbJump : Ability
       Ability.PFXData pfxData;
       args.pfxData0 = this.manualPFXData.TryGetValue(VFXType.Start1, out pfxData) ? pfxData : new Ability.PFXData();
       args.pfxData1 = this.manualPFXData.TryGetValue(VFXType.End, out pfxData) ? pfxData : new Ability.PFXData();
-      ActionStep actionStep2 = ActionStep.CreateV3I(this.Owner, V3IStep.Jump, vector3IntList, (ActorAbility) null, AAnim.Jump, args, (Ability) this, global::TargetType.Caster);
-      if (actionData.TryAddNextStep(nextStep, actionStep2) == AbOverlapAttack.AddAttackStepResult.Success)
+      ActionStep actionStep2 = ActionStep.CreateV3I(this.Owner, V3IStep.Jump, vector3IntList, (ActionTrigger) null, AAnim.Jump, args, (Ability) this, global::TargetType.Caster);
+      if (actionData.TryAddNextStep(nextStep, actionStep2) == StepAddResult.Success)
         nextStep = actionStep2;
       // Ends with BecomeMobile, following the InUse step queued before the jump.
-      ActionStep actionStep3 = ActionStep.CreateActor(this.Owner, ActorStep.BecomeMobile, (ActorAbility) null, AAnim.None, new AAnims.AArgs(), (Ability) null, global::TargetType.All);
+      ActionStep actionStep3 = ActionStep.CreateActor(this.Owner, ActorStep.UnblockMovement, (ActionTrigger) null, AAnim.None, new AAnims.AArgs(), (Ability) null, global::TargetType.All);
       actionData.TryAddNextStep(nextStep, actionStep3);
     }
     return actionData;

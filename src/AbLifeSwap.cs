@@ -33,7 +33,7 @@ public class AbLifeSwap : AbDualAbility
 
   protected override bool TryCalculateAltStep(bool onSameTeam, out ActionStep altStep)
   {
-    altStep = ActionStep.CreateInt(this.Owner, IntStep.ModifyHP, 0, (ActorAbility) null, AAnim.None, new AAnims.AArgs(), DamageSource.None, (Ability) null, global::TargetType.All);
+    altStep = ActionStep.CreateInt(this.Owner, IntStep.ModifyHP, 0, (ActionTrigger) null, AAnim.None, new AAnims.AArgs(), DamageSource.None, (Ability) null, global::TargetType.All);
     int outVal;
     // For a teammate the AltHeal value is negated, so 5 becomes -5; otherwise the Heal value is
     // used as is. With neither stat the HP change stays 0.

@@ -39,11 +39,11 @@ public class AbMagnetDash : AbAttack
                 Ability.RangeData rangeData = CommonAbility.Inst.GetRangeData(mdRange);
                 // Falls back to the null coordinate if AbilityRange is missing, which then gives
                 // an invalid path.
-                jumpCoord = grid.GetFurthestValidCoordInDirection(sourceCoord, targetDir, Owner, V3IStep.Vehicle, ActorState.State.Calc, rangeData.distance, nodesInAbilityRange);
+                jumpCoord = grid.GetFurthestValidCoordInDirection(sourceCoord, targetDir, Owner, V3IStep.Vehicle, State.Calc, rangeData.distance, nodesInAbilityRange);
             }
 
             path.Clear();
-            bool validPath = GM.Inst.Grid.CalculatePath(sourceCoord, jumpCoord, path, int.MaxValue, float.MaxValue, Owner.GetMoveSpace(ActorState.State.Calc), ActorState.State.Calc, V3IStep.VoluntaryMovement, null, Owner);
+            bool validPath = GM.Inst.Grid.CalculatePath(sourceCoord, jumpCoord, path, int.MaxValue, float.MaxValue, Owner.GetMoveSpace(State.Calc), State.Calc, V3IStep.VoluntaryMovement, null, Owner);
             
 
             ActionStep moveActionStep = null;
@@ -105,7 +105,7 @@ public class AbMagnetDash : AbAttack
                     foreach(PullData pullData in orderedAOE)
                     {
                         Vector3Int pullCoord = pullData.pullCoord;
-                        List<Actor> actors = grid.GetActorsAtCoord(ActorState.State.Calc, pullCoord);
+                        List<Actor> actors = grid.GetActorsAtCoord(State.Calc, pullCoord);
 
                         // Actors are walked from the end so the list order of the coordinate does
                         // not favour the first one.
@@ -114,7 +114,7 @@ public class AbMagnetDash : AbAttack
                             actionStep = moveActionStep;
                             Actor target = actors[i];
                             bool hasTeam = target.TryGetAttribute(out AtTeam team);
-                            if (target != Owner && target.IsTargetable(ActorState.State.Calc))
+                            if (target != Owner && target.IsTargetable(State.Calc))
                             {
                                 // Effects start when the owner enters the path tile beside the
                                 // target, so pulls happen as the dash passes.
@@ -189,7 +189,7 @@ public class AbMagnetDash : AbAttack
         {
             Ability.RangeData rangeData = CommonAbility.Inst.GetRangeData(mdRange);
             // Occupancy is read from the active state while move space comes from the calc state.
-            nodesInRange = GM.Inst.Grid.GetNodesInRange(sourceCoord, nodesInRange, rangeData.distance, float.MaxValue, ActorState.State.Active, Owner.GetMoveSpace(ActorState.State.Calc), V3IStep.VoluntaryMovement, RangeMode.Cardinal);
+            nodesInRange = GM.Inst.Grid.GetNodesInRange(sourceCoord, nodesInRange, rangeData.distance, float.MaxValue, State.Active, Owner.GetMoveSpace(State.Calc), V3IStep.VoluntaryMovement, RangeMode.Cardinal);
         }
         else
             Debug.LogError("Failed to find ability range in AbMagnetDash");

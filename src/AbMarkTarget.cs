@@ -37,18 +37,18 @@ public class AbMarkTarget : AbAttack
       Debug.LogError((object) "Failed to find area of effect for AbMarkTarget");
     action.LogString = this.LogString();
     ActionStep initialStep;
-    if (this.AddInitialAttackStep(action, out initialStep, (Actor) null, false, true) == AbOverlapAttack.AddAttackStepResult.Success)
+    if (this.AddInitialAttackStep(action, out initialStep, (Actor) null, false, true) == StepAddResult.Success)
     {
       this.Owner.Avatar.SetAimTarget(targetCoord);
       foreach (KeyValuePair<Vector3Int, CoordTargetInfo> keyValuePair in action.areaOfEffect)
       {
-        foreach (Actor actor in GM.Inst.Grid.GetActorsAtCoord(this.State.Calc, keyValuePair.Key))
+        foreach (Actor actor in GM.Inst.Grid.GetActorsAtCoord(State.Calc, keyValuePair.Key))
         {
-          if ((UnityEngine.Object) actor != (UnityEngine.Object) this.Owner && actor.IsTargetable(this.State.Calc))
+          if ((UnityEngine.Object) actor != (UnityEngine.Object) this.Owner && actor.IsTargetable(State.Calc))
           {
             ActionStep actionStep = ActionStep.CreateAbility(actor, AbilityStep.AddAnInstanceToActor, this.abilityToApply, (Actor) null);
             // Buffs chain after the mark only when the mark step was accepted.
-            if (action.TryAddNextStep(initialStep, actionStep) == AbOverlapAttack.AddAttackStepResult.Success)
+            if (action.TryAddNextStep(initialStep, actionStep) == StepAddResult.Success)
               this.ApplyBuffs(action, actionStep, actor, (ActionStep) null);
           }
         }

@@ -46,17 +46,17 @@ public class AbMatrixOfLeadership : AbAttack
     actionStep1.animArgs.pfxData1 = this.manualPFXData.TryGetValue(VFXType.Mid, out pfxData) ? pfxData : new Ability.PFXData();
     actionStep1.animArgs.sfxEventArg0 = this.abilityAAnimSFX.TryGetValue(AnimationEventType.None, out soundAsset) ? soundAsset : default(FMODSoundAsset);
     AtTeam outVal;
-    if (this.Owner.TryGetAttribute<AtTeam>(out outVal, this.State.Active))
+    if (this.Owner.TryGetAttribute<AtTeam>(out outVal, State.Active))
     {
       // Aims the setup animation at the first living non-friendly actor found; if none, the aim
       // vector stays at its default.
-      using (List<Actor>.Enumerator enumerator = GM.Inst.Grid.GetActors(this.State.Active).GetEnumerator())
+      using (List<Actor>.Enumerator enumerator = GM.Inst.Grid.GetActors(State.Active).GetEnumerator())
       {
         while (enumerator.MoveNext())
         {
           Actor current = enumerator.Current;
           AtTeam atTeam;
-          if (current.TryGetAttribute<AtTeam>(out atTeam, this.State.Active) && !Util.IsFriend(outVal.team, atTeam.team) && current.IsAlive(this.State.Active))
+          if (current.TryGetAttribute<AtTeam>(out atTeam, State.Active) && !Util.IsFriend(outVal.team, atTeam.team) && current.IsAlive(State.Active))
           {
             actionStep1.animArgs.vector3Arg0 = (Vector3) current.ActiveState.coord;
             break;
@@ -153,7 +153,7 @@ public class AbMatrixOfLeadership : AbAttack
       nextStep.animArgs.pfxData0 = this.manualPFXData.TryGetValue(VFXType.Hit1, out pfxData) ? pfxData : new Ability.PFXData();
       nextStep.animArgs.pfxData1 = this.manualPFXData.TryGetValue(VFXType.End, out pfxData) ? pfxData : new Ability.PFXData();
       nextStep.animArgs.sfxEventArg0 = this.abilityAAnimSFX.TryGetValue(AnimationEventType.None, out soundAsset) ? soundAsset : default(FMODSoundAsset);
-      if (action.TryAddNextStep(actionStep, nextStep) == AbOverlapAttack.AddAttackStepResult.Success)
+      if (action.TryAddNextStep(actionStep, nextStep) == StepAddResult.Success)
       {
         ActionStep removeStep = ActionStep.CreateAbility(this.Owner, AbilityStep.RemoveFromGlobal, (Ability) this, (Actor) null);
         action.TryAddNextStep(nextStep, removeStep);

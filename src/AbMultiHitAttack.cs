@@ -165,21 +165,21 @@ public class AbMultiHitAttack : AbAttack
         if (result == StepAddResult.Success && (int)EPCost != 0)
         {
             ActionStep epCostStep =
-                ActionStep.CreateInt(Owner, IntStep.ModifyEnergy, -(int)EPCost, null, AAnim.None, default, DamageSource.None, null);
+                ActionStep.CreateInt(Owner, IntStep.ModifyEP, -(int)EPCost, null, AAnim.None, default, DamageSource.None, null);
             result = action.TryAddNextStep(initialAttackStep, epCostStep);
         }
 
         if (result == StepAddResult.Success && IsAttack())
         {
             ActionStep attackIDBoostStep =
-                ActionStep.CreateActor(Owner, ActorStep.IncrementMissionAttackID, null, AAnim.None, default, null);
+                ActionStep.CreateActor(Owner, ActorStep.SpendAttack, null, AAnim.None, default, null);
 
             result = action.TryAddNextStep(initialAttackStep, attackIDBoostStep);
         }
         if (result == StepAddResult.Success && IsUltimate())
         {
             ActionStep ultimateIDBoostStep =
-                ActionStep.CreateActor(Owner, ActorStep.IncrementMissionUltimateID, null, AAnim.None, default, null);
+                ActionStep.CreateActor(Owner, ActorStep.SpendUltimate, null, AAnim.None, default, null);
 
             result = action.TryAddNextStep(initialAttackStep, ultimateIDBoostStep);
         }

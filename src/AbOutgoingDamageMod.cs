@@ -46,7 +46,7 @@ public class AbOutgoingDamageMod : TemporaryAbility
 
         if (Owner.Team == team && BM.Inst.TryGetBarkData(Owner, out var barkData))
         {
-            var bark = IsBuff ? BuffBarkType.Boosted : BuffBarkType.DebuffAttackIssued;
+            var bark = IsBuff ? BuffBarkType.Attack_Surge_Start : BuffBarkType.Attack_Drop_Start;
             int barkKey = barkData.RequestBark(BarkType.Buff, (int)bark);
             CommonBase<CommonVO>.Inst.TryPlayBark(barkKey, Owner);
 

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using BaseVariables;
-using DxR;
 
 /// <summary>
 /// Ability asset that puts its owner on guard; while active it attacks the first hostile unit that
@@ -86,13 +84,13 @@ public class AbOverwatch : AbAttack
     public override ActionData GetAction(Vector3Int sourceCoord, Vector3Int targetCoord)
     {
         ActionData action = new ActionData(sourceCoord, targetCoord, Owner);
-        AbilityState state = Owner.CalcState;
+        ActorState state = Owner.CalcState;
 
         action.LogString = LogString();
 
         // Both barks are blocked here because deploying overwatch plays its own awareness sound on
         // the next step instead.
-        AddInitialAttackStep(action, out ActionStep lastStep, blockPassBark: true, blockUseBark: true);
+        AddInitialAttackStep(action, out ActionStep lastStep);
         ActionStep step;
         // This step is what OnActionEnd looks for to flip isActive; without it the ability never
         // arms.
@@ -166,7 +164,7 @@ public class AbOverwatch : AbAttack
 
         if(BM.Inst.TryGetBarkData(Owner, out BarkData barkData))
         {
-            AttackBarkType barkType = onAnimStartBarkOverride == AttackBarkType.None ? AttackBarkType.GenericAbility : onAnimStartBarkOverride;
+            AttackBarkType barkType = onAnimStartBarkOverride == AttackBarkType.None ? AttackBarkType.Overwatch_End : onAnimStartBarkOverride;
 
             retVal.step.onAnimStartBarkKey = barkData.RequestBark(BarkType.Attack, (int)barkType);
         }

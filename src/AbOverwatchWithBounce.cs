@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using BaseVariables;
-using DxR;
 
 /// <summary>
 /// Overwatch variant whose hit also damages up to bounceCount nearby allies of the hit target,
@@ -100,7 +98,7 @@ public class AbOverwatchWithBounce : AbOverwatch
                 // the second 3.
                 ActionTrigger trigger = ActionTrigger.Create(ActionTrigger.TriggerType.AttackFired, null, default, i + 2);
                 // Bounce damage comes off ShieldPoint at a flat bounceDamage, not the Damage stat.
-                ActionStep intStep = ActionStep.CreateInt(a, IntStep.ShieldPoint, -bounceDamage, trigger, anim, aArgs, DamageSource.Attack, this);
+                ActionStep intStep = ActionStep.CreateInt(a, IntStep.ModifyHP, -bounceDamage, trigger, anim, aArgs, DamageSource.Attack, this);
                 if (action.TryAddNextStep(currentStep, intStep) == StepAddResult.Success)
                 {
                     ApplyBuffs(action, intStep, a);

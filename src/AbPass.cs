@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using BaseVariables;
-using DxR;
 
 /// <summary>
 /// Hands the carried cube to a friendly unit at the target coord and plays a pass voice line.
@@ -58,11 +56,11 @@ public class AbPass : AbAttack
     {
         ActionData action = new ActionData(sourceCoord, targetCoord, Owner);
 
-        AbilityState state = Owner.CalcState;
+        ActorState state = Owner.CalcState;
 
         action.LogString = LogString();
         ActionStep lastStep;
-        if (AddInitialAttackStep(action, out lastStep, blockPassBark: false, blockUseBark: false) == StepAddResult.Success)
+        if (AddInitialAttackStep(action, out lastStep) == StepAddResult.Success)
         {
             // A key of -1 clears the bark on apply; the pass bark is set on animation start below
             // instead.

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
-using CSPlatform.AssetManager;
 using RoboRyanTron.SearchableEnum;
 using UnityEngine;
-using CSCore.AssetManager;
 
 [CreateAssetMenu(fileName = "PathAttack", menuName = "RID/Abilities/Ultimates/PathAttack", order = 2)]
 public class AbPathAttack : AbAttack
@@ -86,7 +84,7 @@ public class AbPathAttack : AbAttack
 		{
 			var disableInterruptStep = ActionStep.CreateActor(Owner, ActorStep.DisableInterrupt, null, AAnim.None, default, this, global::TargetType.Caster);
 			var error = actionData.TryAddNextStep(moveStep, disableInterruptStep);
-			if(error != ActionError.OK)
+			if(error != StepAddResult.Success)
 			{
 				// Returns null rather than the partial action; callers must handle a null result.
 				return null;
@@ -207,7 +205,7 @@ public class AbPathAttack : AbAttack
 									// add leaves previousStep unchanged, so the next step hangs
 									// off the last one that succeeded.
 									var error = actionData.TryAddNextStep(previousStep, damageTriggerStep);
-									if (error == ActionError.OK)
+									if (error == StepAddResult.Success)
 									{
 										previousStep = damageTriggerStep;
 									}
@@ -220,7 +218,7 @@ public class AbPathAttack : AbAttack
 										// Example: actor at (3,0,1) beside path coord (2,0,1)
 										// gives (1,0,0), a push directly away from the path.
 										var testCoordDiff = actor.CalcState.coord - pathCoord;
-										if (CalculateShoveStep(actionData, previousStep, out var shoveStep, actor, testCoordDiff, shoveStrength) == ActionError.OK)
+										if (CalculateShoveStep(actionData, previousStep, out var shoveStep, actor, testCoordDiff, shoveStrength) == StepAddResult.Success)
 										{
 											previousStep = shoveStep;
 											requireShoveNullification = true;
@@ -230,7 +228,7 @@ public class AbPathAttack : AbAttack
 									var damageStep = CalculateDamageStep(actor, requireShoveNullification, true);
 
 									error = actionData.TryAddNextStep(previousStep, damageStep);
-									if (error == ActionError.OK)
+									if (error == StepAddResult.Success)
 									{
 										previousStep = damageStep;
 									}
@@ -240,7 +238,7 @@ public class AbPathAttack : AbAttack
 									var healStep = CalculateHealStep(actor);
 									healStep.startTrigger = damageTrigger;
 									var error = actionData.TryAddNextStep(previousStep, healStep);
-									if (error == ActionError.OK)
+									if (error == StepAddResult.Success)
 									{
 										previousStep = healStep;
 									}
@@ -266,7 +264,7 @@ public class AbPathAttack : AbAttack
 	{
 		if (TryGetStat(Ability.Stat.Heal, out int healAmount))
 		{
-			var healStep = ActionStep.CreateInt(hitActor, IntStep.Heal, healAmount, null, AAnim.None, default, DamageSource.None);
+			var healStep = ActionStep.CreateInt(hitActor, IntStep.ModifyHP, healAmount, null, AAnim.None, default, DamageSource.None);
 			healStep.animArgs = new AAnims.AArgs()
 			{
 				pfxData0 = CommonBase<CommonGraphics>.Inst.instantHealPFX
@@ -274,7 +272,7 @@ public class AbPathAttack : AbAttack
 			return healStep;
 		}
 
-		return new ActionStep(Owner as IActionTarget, null, AAnim.None);
+		return new ActionStep(Owner, null, AAnim.None);
 	}
 
 	public override void CalculateNavigationRange(Vector3Int sourceCoord)

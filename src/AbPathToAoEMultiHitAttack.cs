@@ -1,4 +1,3 @@
-using SimpleFMODAudio;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -28,7 +27,7 @@ public class AbPathToAoEMultiHitAttack : AbAttack
         ActionStep currentTargetStep;
         // If the initial step can't be added, the action is returned without the enable-input step
         // that ends every other exit.
-        if (AddInitialAttackStep(action, out currentTargetStep) != FailReason.None) return action;
+        if (AddInitialAttackStep(action, out currentTargetStep) != StepAddResult.Success) return action;
         TryAddOverrideBark(currentTargetStep);
 
 
@@ -110,7 +109,7 @@ public class AbPathToAoEMultiHitAttack : AbAttack
 
             //add movement steps
             ActionStep impactMovePathStep = null;
-            FailReason movementFailReason = ActionGenerator.TryAddMovePathToAction(Owner, path, action, currentTargetStep, ref impactMovePathStep,
+            StepAddResult movementFailReason = ActionGenerator.TryAddMovePathToAction(Owner, path, action, currentTargetStep, ref impactMovePathStep,
                 anim: anim, caster: this, targer: TargetType.Caster);
             // impactMovePathStep is used without a null check, so TryAddMovePathToAction must set
             // it even when it reports a failure.
@@ -131,7 +130,7 @@ public class AbPathToAoEMultiHitAttack : AbAttack
             impactMovePathStep.animArgs.pfxData0 = manualPFXData.TryGetValue(VFXType.Start1, out var pfx0) ? pfx0 : default;
             impactMovePathStep.animArgs.pfxData1 = manualPFXData.TryGetValue(VFXType.Start2, out var pfx1) ? pfx1 : default;
 
-            if (movementFailReason == FailReason.None)
+            if (movementFailReason == StepAddResult.Success)
             {
                 //set the last move step to this
                 lastMoveStep = impactMovePathStep;
@@ -169,7 +168,7 @@ public class AbPathToAoEMultiHitAttack : AbAttack
                                 {
                                     var hitTriggerStep = new ActionStep(Owner, startTrigger, AAnim.None, new AAnims.AArgs(), null, TargetType.All);
 
-                                    if (action.TryAddNextStep(stepAddedToAction, hitTriggerStep) == FailReason.None)
+                                    if (action.TryAddNextStep(stepAddedToAction, hitTriggerStep) == StepAddResult.Success)
                                     {
                                         stepAddedToAction = hitTriggerStep;
                                     }
@@ -184,7 +183,7 @@ public class AbPathToAoEMultiHitAttack : AbAttack
                                         dmgStep.intValue = -pathDamage;
                                     }
 
-                                    if (action.TryAddNextStep(stepAddedToAction, dmgStep) == FailReason.None)
+                                    if (action.TryAddNextStep(stepAddedToAction, dmgStep) == StepAddResult.Success)
                                     {
                                         stepAddedToAction = dmgStep;
                                     }
@@ -241,7 +240,7 @@ public class AbPathToAoEMultiHitAttack : AbAttack
 
                     AAnims.AArgs args = new AAnims.AArgs() { pfxData0 = pfxData, vector3Arg0 = vector3 };
                     var pfxTrigger = ActionTrigger.Create(ActionTrigger.TriggerType.AttackFired, null, default, coord.Key);
-                    var pfxStep = ActionStep.CreateVisualStep(Owner, VisualStep.SpawnPFXOnBuzzZone, coord.Value[0], manualIcon, default, UIGridIcons.LifeSpan.Short,
+                    var pfxStep = ActionStep.CreateVisualStep(Owner, VisualStep.SpawnPFXOnBuzzZone, coord.Value[0], manualIcon, default, UIGridIcons.LifeSpan.PreSelectionPhase,
                     1f, pfxTrigger, AAnim.PFXOnCoord, args, this, TargetType.All);
                     action.TryAddNextStep(impactMovePathStep, pfxStep);
                 }
@@ -257,7 +256,7 @@ public class AbPathToAoEMultiHitAttack : AbAttack
                     {
                         AAnims.AArgs args = new AAnims.AArgs() { pfxData0 = pfxData, vector3Arg0 = coord.Key };
                         var pfxTrigger = ActionTrigger.Create(ActionTrigger.TriggerType.AttackFired, null, default, GetTriggerIndex(coord.Key, dir));
-                        var pfxStep = ActionStep.CreateVisualStep(Owner, VisualStep.SpawnPFXOnBuzzZone, coord.Key, manualIcon, default, UIGridIcons.LifeSpan.Short,
+                        var pfxStep = ActionStep.CreateVisualStep(Owner, VisualStep.SpawnPFXOnBuzzZone, coord.Key, manualIcon, default, UIGridIcons.LifeSpan.PreSelectionPhase,
                         1f, pfxTrigger, AAnim.PFXOnCoord, args, this, TargetType.All);
                         action.TryAddNextStep(impactMovePathStep, pfxStep);
                     }
@@ -286,7 +285,7 @@ public class AbPathToAoEMultiHitAttack : AbAttack
                         // stage instead of all at once.
                         var shoveStep = CalculateMultihitDamageStep(hitActor, dir);
 
-                        if (action.TryAddNextStep(stepAddedToAction, shoveStep) == FailReason.None)
+                        if (action.TryAddNextStep(stepAddedToAction, shoveStep) == StepAddResult.Success)
                         {
                             stepAddedToAction = shoveStep;
                         }
@@ -509,6 +508,7 @@ public class AbPathToAoEMultiHitAttack : AbAttack
     private Dictionary<Vector3Int, CoordTargetInfo> damageNodesOnPath = new Dictionary<Vector3Int, CoordTargetInfo>(Util.V3ICOMPARER);
 
     [SerializeField] private bool impactZoneCentreOnly;
+    [SerializeField] private Icon manualIcon = Icon.AccessibleArea;
     /// <summary>
     /// [0-23]
     /// </summary>

@@ -43,7 +43,7 @@ public class AbPullAttack : AbAttack
 		}
 
 		// Can't attack if target is occupied
-		if (GM.Inst.Grid.GetActorsAtCoord(ActorState.State.Calc, targetCoord).Count > 0)
+		if (GM.Inst.Grid.GetActorsAtCoord(State.Calc, targetCoord).Count > 0)
 		{
 			return action;
 		}
@@ -74,12 +74,12 @@ public class AbPullAttack : AbAttack
 
                 // Get all the actors fromt the target list that are in range
                 int distFromTarget = Mathf.FloorToInt(Vector3Int.Distance(areaCoord, targetCoord));
-                List<Actor> targettableActors = GM.Inst.Grid.GetActorsAtCoord(ActorState.State.Calc, areaCoord);
+                List<Actor> targettableActors = GM.Inst.Grid.GetActorsAtCoord(State.Calc, areaCoord);
                 for (int i = 0; i < targettableActors.Count; ++i)
                 {
                     Actor targetActor = targettableActors[i];
                     if (targetActor == Owner ||
-                        !targetActor.IsTargetable(ActorState.State.Calc))
+                        !targetActor.IsTargetable(State.Calc))
                     {
                         continue;
                     }

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using Utility = SimpleFMODAudio.Utility;
 
 /// <summary>
 /// Ability asset that runs a loop through enemies in range, shoving and damaging each, and ends
@@ -63,7 +62,7 @@ public class AbRageCircuit : AbAttack
 
         //generate an initial step for the last position the actor was in - the enable input step is generated at the end of this as a common interrupt
         ActionStep currentTargetStep;
-        if (AddInitialAttackStep(action, out currentTargetStep) != FailReason.None) return action;
+        if (AddInitialAttackStep(action, out currentTargetStep) != StepAddResult.Success) return action;
         TryAddOverrideBark(currentTargetStep);
 
         ActionGenerator.FindNearestTarget(closestTargetToOwnerRange, targetTeam, out var candidateCoord, State.Calc);
@@ -175,9 +174,9 @@ public class AbRageCircuit : AbAttack
 
         //add movement steps
         ActionStep movePathStep = null;
-        FailReason movementFailReason = ActionGenerator.TryAddMovePathToAction(Owner, pathToTarget, action, currentTargetStep, ref movePathStep,
+        StepAddResult movementFailReason = ActionGenerator.TryAddMovePathToAction(Owner, pathToTarget, action, currentTargetStep, ref movePathStep,
             anim: AAnim.RageCircuit, caster: this, targer: TargetType.All);
-        if (movementFailReason == FailReason.None)
+        if (movementFailReason == StepAddResult.Success)
         {
             SetupPFXData(ref movePathStep.animArgs);
 
@@ -191,7 +190,7 @@ public class AbRageCircuit : AbAttack
 
                 bool hitEnemy = false;
                 if (TryGetStat(Stat.ShoveStrength, out var strength) && strength > 0
-                    && CalculateShoveStep(action, movePathStep, out var shoveActorStep, actor, actor.CalcState.coord - sourceCoord, strength, true) == FailReason.None)
+                    && CalculateShoveStep(action, movePathStep, out var shoveActorStep, actor, actor.CalcState.coord - sourceCoord, strength, true) == StepAddResult.Success)
                 {
                     damageStepAddedToAction = shoveActorStep;
                     // Shove and damage both wait until the caster enters the target's tile.

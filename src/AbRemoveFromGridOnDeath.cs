@@ -20,6 +20,6 @@ public class AbRemoveFromGridOnDeath : AbOnDeath
 
         action.TryAddNextStep(null, unlinkStep, false, false);
         // Forces the trigger so the removal runs even though it comes out of another action's end.
-        GM.Inst.InjectAction(action, forceTrigger:true);
+        GM.Inst.InjectAction(action);
     }
 }

@@ -81,7 +81,7 @@ public class AbShieldsUp : AbAttack
 				buffNodes,
 				buffRange,
 				float.MaxValue,
-				ActorState.State.Active,
+				State.Active,
 				0,
 				V3IStep.VoluntaryMovement,
 				buffRangeMode);
@@ -89,7 +89,7 @@ public class AbShieldsUp : AbAttack
 			// Apply buffs to the ally
 			foreach (Vector3Int blastNode in buffNodes.Keys)
 			{
-				foreach (Actor actor in GM.Inst.Grid.GetActorsAtCoord(ActorState.State.Calc, blastNode))
+				foreach (Actor actor in GM.Inst.Grid.GetActorsAtCoord(State.Calc, blastNode))
 				{
 					AtTeam actorTeam;
 					if (!actor.CalcState.TryGetAttribute(out actorTeam) ||
@@ -112,7 +112,7 @@ public class AbShieldsUp : AbAttack
 			range,
 			rangeData.distance,
 			float.MaxValue,
-			ActorState.State.Active,
+			State.Active,
 			0,
 			V3IStep.VoluntaryMovement,
 			RangeMode.Free,
@@ -124,7 +124,7 @@ public class AbShieldsUp : AbAttack
 			range,
 			Owner.ActiveState.occupyingSpace,
 			team2.team,
-			ActorState.State.Calc
+			State.Calc
 			);
 		attackStep.abilityValue = this;
 		attackStep.abilityStep = AbilityStep.AddToGlobalList;
@@ -213,7 +213,7 @@ public class AbShieldsUp : AbAttack
 		// reacts to.
 		if (!isActive || // Wants to do something
 			!GM.Inst.TryGetCurrentTeam(out turnTeam) || // There's a turn team
-			!Owner.TryGetAttribute(out AtTeam ownerTeam, ActorState.State.Active) || // We have a team attribute
+			!Owner.TryGetAttribute(out AtTeam ownerTeam, State.Active) || // We have a team attribute
 			Util.IsFriend(ownerTeam.team, turnTeam.team)) // can only trigger on opponent team
 		{
 			return true;
@@ -222,7 +222,7 @@ public class AbShieldsUp : AbAttack
 		AtHP ownerHP;
 		// A dead owner removes the overwatch instead of firing, using calc HP so deaths within
 		// this action count.
-		if (Owner.TryGetAttribute(out ownerHP, ActorState.State.Calc) && ownerHP.HP == 0)
+		if (Owner.TryGetAttribute(out ownerHP, State.Calc) && ownerHP.HP == 0)
 		{
 			// We're dead remove from action list if we are
 			ActionStep removeBuffStep = ActionStep.CreateAbility(Owner, AbilityStep.RemoveFromGlobal, this);
@@ -251,7 +251,7 @@ public class AbShieldsUp : AbAttack
 				postActionRange,
 				rangeData.distance,
 				float.MaxValue,
-				ActorState.State.Active,
+				State.Active,
 				0,
 				V3IStep.VoluntaryMovement,
 				RangeMode.Free,
@@ -262,7 +262,7 @@ public class AbShieldsUp : AbAttack
 				postActionRange,
 				Owner.ActiveState.occupyingSpace,
 				movementTeam.team,
-				ActorState.State.Calc
+				State.Calc
 				);
 			// The mover's last coord is the one tested against range, so only an actor that ends
 			// inside range is struck.

@@ -22,17 +22,17 @@ public class AbSonicShock : AbAttack
 		ActionStep attackStep;
 		if(AddInitialAttackStep(action, out attackStep) == StepAddResult.SuccessfulAdd)
 		{
-			List<Actor> actorsAtTarget = GM.Inst.Grid.GetActorsAtCoord(ActorState.State.Calc, targetCoord);
+			List<Actor> actorsAtTarget = GM.Inst.Grid.GetActorsAtCoord(State.Calc, targetCoord);
 			// Only the first actor at the target coord is considered.
 			Actor targetActor = actorsAtTarget.Count > 0 ? actorsAtTarget[0] : null;
 
-			if (targetActor != null && targetActor.IsTargetable(ActorState.State.Calc))
+			if (targetActor != null && targetActor.IsTargetable(State.Calc))
 			{
 				// Add damage step
 				ActionStep damageStep = CalculateDamageStep(targetActor);
 				if (action.TryAddNextStep(attackStep, damageStep) == StepAddResult.SuccessfulAdd)
 				{
-					if (targetActor.TryGetAttribute(out AtMoveRange targetRange, ActorState.State.Active))
+					if (targetActor.TryGetAttribute(out AtMoveRange targetRange, State.Active))
 					{
 						actionRange.Clear();
 						actionRange = GM.Inst.Grid.GetNodesInRange(
@@ -40,7 +40,7 @@ public class AbSonicShock : AbAttack
 							actionRange,
 							targetRange.GetRangeForAp(2),
 							float.MaxValue,
-							ActorState.State.Calc,
+							State.Calc,
 							OccupySpace.Ground,
 							V3IStep.Run
 							);
@@ -72,7 +72,7 @@ public class AbSonicShock : AbAttack
 									int.MaxValue,
 									float.MaxValue,
 									OccupySpace.Ground,
-									ActorState.State.Active,
+									State.Active,
 									V3IStep.VoluntaryMovement,
 									null,
 									targetActor))
@@ -90,7 +90,7 @@ public class AbSonicShock : AbAttack
 									AAnim.Move,
 									this,
 									TargetType.Victim
-									) != ActionGenerator.StepAddResult.StoppedPreAdd)
+									) != StepAddResult.StoppedPreAdd)
 								{
 									// Hides the visual for the last move step; it is skipped when
 									// the move was stopped before any step was added.

@@ -65,7 +65,7 @@ public class AbSwapActorBelowXHealth : Ability
                 }
                 if (action.TryAddNextStep(spawnDataStep, spawnADStep, false, false) == StepAddResult.Success)
                 {
-                    GM.Inst.InjectAction(action, forceTrigger: true);
+                    GM.Inst.InjectAction(action);
                 }
             }
         }

@@ -40,17 +40,17 @@ public class AbTackle : AbAttack
 		ActionStep attackStep;
 		// Tackle hits cubes with plain damage, and enemies with a shove, a cube drop and buffs;
 		// allies are skipped.
-		if (AddInitialAttackStep(action, out attackStep, step: move) == StepAddResult.SuccessfulAdd)
+		if (AddInitialAttackStep(action, out attackStep, currentStep: move) == StepAddResult.SuccessfulAdd)
 		{
             // Add the damage step to each actor being hit (can be enemies and allays)
-            List<Actor> targets = GM.Inst.Grid.GetActorsAtCoord(ActorState.State.Calc, targetCoord);
+            List<Actor> targets = GM.Inst.Grid.GetActorsAtCoord(State.Calc, targetCoord);
             for (int i = 0; i < targets.Count; ++i)
             {
                 ActionStep currentStep = attackStep;
                 Actor targetActor = targets[i];
                 if (targetActor == Owner ||
-                    !targetActor.IsTargetable(ActorState.State.Calc) ||
-                    !targetActor.TryGetAttribute(out AtTeam targetTeam, ActorState.State.Active) ||
+                    !targetActor.IsTargetable(State.Calc) ||
+                    !targetActor.TryGetAttribute(out AtTeam targetTeam, State.Active) ||
                     !Owner.TryGetAttribute(out AtTeam team))
                 {
                     continue;
@@ -81,15 +81,15 @@ public class AbTackle : AbAttack
                     }
 
                     // If we hit a cube holder, then break the cube into a pooled actor
-                    if (targetActor.TryGetAbilityOfType(out AbHoldingCube cubeHolder, ActorState.State.Active) &&
-                        !targetActor.TryGetAbilityOfType<AbBlockTackle>(out AbBlockTackle blockTackle, ActorState.State.Active))
+                    if (targetActor.TryGetAbilityOfType(out AbHoldingCube cubeHolder, State.Active) &&
+                        !targetActor.TryGetAbilityOfType<AbBlockTackle>(out AbBlockTackle blockTackle, State.Active))
                     {
                         // Generate a trigger
                         ActionTrigger trigger = ActionTrigger.Create(ActionTrigger.TriggerType.AttackFired);
 
                         // Remove the cube from the cube holder
                         ActionStep removeCubeFromHolder = ActionStep.CreateAbility(
-                            Owner: targetActor,
+                            actor: targetActor,
                             AbilityStep.RemoveAnInstanceFromActor,
                             value: cubeHolder,
                             trigger: trigger);
@@ -101,7 +101,7 @@ public class AbTackle : AbAttack
 
                             // Find a location closest to the current location that is valid
                             Node spawnNode;
-                            FindCubeSpawnCoord(cubeSpawnCoord, out spawnNode , targetActor, ActorState.State.Calc);
+                            FindCubeSpawnCoord(cubeSpawnCoord, out spawnNode , targetActor, State.Calc);
 
                             PooledActorData pooledActorData = new PooledActorData
                             {
@@ -109,9 +109,9 @@ public class AbTackle : AbAttack
                                 coord = spawnNode ? spawnNode.Coord : cubeSpawnCoord
                             };
                             ActionStep poolCube = ActionStep.CreatePooledActor(
-                                Owner: targetActor,
+                                actor: targetActor,
                                 PooledActorStep.AddToGrid,
-                                value: pooledActorData);
+                                data: pooledActorData);
                             action.TryAddNextStep(removeCubeFromHolder, poolCube);
                         }
                     }
@@ -129,7 +129,7 @@ public class AbTackle : AbAttack
     /// Searches outward, up to 5 rings, for an empty node that can be reached by air from the spawn
     /// coord. Returns false when there is no node at the coord or nothing within range.
     /// </summary>
-    bool FindCubeSpawnCoord(Vector3Int spawnCoord, out Node spawnNode, Actor ignoreActor, ActorState.State state)
+    bool FindCubeSpawnCoord(Vector3Int spawnCoord, out Node spawnNode, Actor ignoreActor, State state)
     {
         Grid grid = GM.Inst.Grid;
         int maxSearch = 5;
@@ -144,7 +144,7 @@ public class AbTackle : AbAttack
             accessibleArea, 
             maxSearchSteps: maxSearch, 
             OccupySpace.Air,
-            ActorState.State.Active, 
+            State.Active, 
             ignoreActor: ignoreActor);
 
         // The spawn coord itself is used when it is empty, even if it is not in the accessible

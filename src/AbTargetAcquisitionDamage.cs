@@ -104,7 +104,7 @@ public class AbTargetAcquisitionDamage : Ability
 		ActionStep chargeupStep = 
 			ActionStep.CreateAbility(
 				Owner: Owner, 
-                AbilityStep.AddForMotherShipStrike, 
+                AbilityStep.None, 
 				this);
 		startAction.TryAddNextStep(null, chargeupStep);
 		ActionStep prevStep = chargeupStep;
@@ -112,7 +112,7 @@ public class AbTargetAcquisitionDamage : Ability
         // Add a barrage of damage steps 1 step after
         if (TryGetStat(Stat.Damage, out int damage))
 		{
-			ActionStep beamStep = new ActionStep(Owner, ActionTrigger.Create(ActionTrigger.TriggerType.InLine), AAnim.VariableFXCast, new AAnims.AArgs
+			ActionStep beamStep = new ActionStep(Owner, ActionTrigger.Create(ActionTrigger.TriggerType.InLine), AAnim.TargetAcquisition, new AAnims.AArgs
 			{
 				particleArg0 = this.beamParticle,
 				particleArg1 = this.impactParticle,
@@ -124,7 +124,7 @@ public class AbTargetAcquisitionDamage : Ability
 				sfxEventArg2 = this.impactSound
 			});
 			Actor localKing;
-			if (GM.Inst.Grid.TryFindPooledActor(BaseActorType.Slipstream, ActorState.State.Active, out localKing))
+			if (GM.Inst.Grid.TryFindPooledActor(BaseActorType.Slipstream, State.Active, out localKing))
 			{
 				BM.Inst.TryGetBarkForActor(localKing, BarkType.Attack, 89, out beamStep.onAnimStartBarkKey);
 			}
@@ -138,10 +138,10 @@ public class AbTargetAcquisitionDamage : Ability
             // Add the damage after some VFX
             ActionStep damageStep = ActionStep.CreateInt(
 				Owner,
-				IntStep.Health_Internal,
+				IntStep.ModifyHP,
 				-damage,
 				null,
-				AAnim.Hit,
+				AAnim.Damaged,
 				default(AAnims.AArgs),
 				DamageSource.Attack,
 				this,
@@ -155,7 +155,7 @@ public class AbTargetAcquisitionDamage : Ability
                     for (int i = buffsToApply.Length - 1; i >= 0; --i)
                     {
                         TemporaryAbility buff = buffsToApply[i];
-                        ActionStep buffStep = ActionStep.CreateAbility(Owner, AbilityStep.AddTempAbility, buff);
+                        ActionStep buffStep = ActionStep.CreateAbility(Owner, AbilityStep.AddAnInstanceToActor, buff);
 
                         startAction.TryAddNextStep(damageStep, buffStep);
                     }

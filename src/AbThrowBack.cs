@@ -37,7 +37,7 @@ public class AbThrowBack : AbAttack
 
         ActionStep spawningActionStep;
         ActionStep currentActionStep;
-        StepAddResult addInitialStepResult = AddInitialAttackStep(result, out spawningActionStep, null, attackFiredOnFirstMoveStep: true, ignoreLOS: true);
+        StepAddResult addInitialStepResult = AddInitialAttackStep(result, out spawningActionStep, null);
         if (addInitialStepResult == StepAddResult.Success)
         {
             TryAddOverrideBark(spawningActionStep);

@@ -91,7 +91,7 @@ public abstract class Ability : ScriptableObject
     public virtual bool ShowOnTextStack => false;
 
     [SerializeField] [ShowAssetPreview(64, 64)] private Sprite icon;
-    public  Sprite Icon => icon;
+    public  Sprite AbilityIcon => icon;
     public void _SetIcon(Sprite sprite) => this.icon = sprite;
 
     [SerializeField] [ShowAssetPreview(64, 64)] private Sprite statusIcon;
@@ -107,7 +107,7 @@ public abstract class Ability : ScriptableObject
     /// <summary>
     /// A missing TargettingMode stat falls back to Free targeting.
     /// </summary>
-    public  TargetMode    TargetType    => TryGetStat(Stat.TargettingMode, out int type) ? (TargetMode) type : TargetMode.Free;
+    public  TargetMode    TargetMode    => TryGetStat(Stat.TargettingMode, out int type) ? (TargetMode) type : TargetMode.Free;
 
     /// <summary>
     /// Subclasses extend this array to declare which stats they need.

@@ -9,7 +9,11 @@ public enum AbilityRange {
 	Ultimate_Long = 7,
 	Ultimate_Mega = 8,
 	/// <summary>
-	/// MAX takes the value 9, one past Ultimate_Mega, and counts the ranges.
+	/// Melee that may path to the target first (AbAttack). Added after the shipped values.
+	/// </summary>
+	MeleeMoveAllowed = 9,
+	/// <summary>
+	/// MAX takes the value 10, one past MeleeMoveAllowed, and counts the ranges.
 	/// </summary>
 	MAX
 }

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using NaughtyAttributes;
-using SLM;
 
 /// <summary>
 /// A bundle of abilities bought and unlocked together.
@@ -28,7 +27,7 @@ public class AbilityWrapper : ScriptableObject
     {
         // Uses the first ability's icon and falls back to the hidden icon field only when the list
         // is empty.
-        get { return abilities.Count > 0 ? abilities[0].Icon : icon; }
+        get { return abilities.Count > 0 ? abilities[0].AbilityIcon : icon; }
     }
 
     public int Cost
@@ -41,12 +40,12 @@ public class AbilityWrapper : ScriptableObject
     /// <summary>
     /// Is this ability purchasable currently
     /// </summary>
-    public bool IsPurchasable => SaveDataGame.IsPurchasable(this);
+    public bool IsPurchasable => SLM.SaveDataGame.IsPurchasable(this);
 
     /// <summary>
     /// Unlock state is looked up separately for arcade and non-arcade saves.
     /// </summary>
-    public bool IsUnlocked(bool arcade) => SaveDataGame.IsAbilityUnlocked(this, arcade);
+    public bool IsUnlocked(bool arcade) => SLM.SaveDataGame.IsAbilityUnlocked(this, arcade);
 
     public int WrapperIdentifier => wrapperIdentifier;
 

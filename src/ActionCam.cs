@@ -517,7 +517,7 @@ public class ActionCam : CameraBehaviour {
 					}
 					i += 1;
 				}
-			} else if(IsPatternComingUp(dirs, i - 1, int.MaxValue, Dir.Forward)) {
+			} else if(IsPatternComingUp(dirs, i - 1, int.MaxValue, Dir.Up)) {
 				if(lastShotType == AltModeCamShot.MAX) {
 					lastShotType = AltModeCamShot.Straight;
 				} else if(lastShotType != AltModeCamShot.Straight) {

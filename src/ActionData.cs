@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Unity.Collections;
 using UnityEngine;
 
 public class ActionData
@@ -67,7 +66,7 @@ public class ActionData
         }
     }
 
-    public static ActionData Create(Actor caster, Vector3Int sourceCoord = default, Vector3Int targetCoord = default)
+    public static ActionData Create(Actor caster = null, Vector3Int sourceCoord = default, Vector3Int targetCoord = default)
     {
         return new ActionData(sourceCoord, targetCoord, caster);
     }

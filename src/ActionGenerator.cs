@@ -30,7 +30,7 @@ public static class ActionGenerator {
         ActionData calculatedAction = null;
 
         // Unit cannot move
-        if (!actor.CanMove & spendsActorMovement || !GM.Inst.CurrentStep.CanUseAbility()) {
+        if (!actor.CanMove & spendsActorMovement || !GM.Inst.CurrentStep.CanUseAbility(null)) {
             return calculatedAction;
         }
 
@@ -654,7 +654,7 @@ public static class ActionGenerator {
                 Actor impactActor = impactActors[actorIdx];
                 if (impactActor != shovedActor) {
                     if (shovedActor.TryGetAttribute(out AtImpactDamage dmg, State.Active) && impactActor.TryGetAttribute(out AtHP impactHp, State.Active)) {
-                        AAnim anim = Util.Is(impactActor.Team, Team.Transformers) && impactActor.CalcState.canBeInterrupted ? AAnim.PigpenImpact : AAnim.None;
+                        AAnim anim = Util.Is(impactActor.Team, Team.Transformers) && impactActor.CalcState.canBeInterrupted ? AAnim.Impact : AAnim.None;
                         // The shoved actor deals its impact damage to whatever it hits, and below
                         // takes the blocker's impact damage back.
                         ActionStep otherImpactStep = ActionStep.CreateInt(impactActor, IntStep.ModifyHP, -dmg.Damage, impactTrigger, anim, damageSource: DamageSource.Impact);
@@ -732,7 +732,7 @@ public static class ActionGenerator {
                     }
 
                     if (result == StepAddResult.Success && damageStep != null && postDamageStep != null) {
-                        if (ability.TryGetStat(Ability.Stat.TargettingAnim, out int tAnim) && tAnim == (int)AAnim.BallHit) {
+                        if (ability.TryGetStat(Ability.Stat.TargettingAnim, out int tAnim) && tAnim == (int)TargettingAnim.Turbine) {
                             // BallHit anims chain post damage from the firing animation instead of
                             // the damage step.
                             result = postDamageStep(action, animStepData.step, targetActor).result;

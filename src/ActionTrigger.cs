@@ -41,6 +41,7 @@ public class ActionTrigger
         AttackFired,
         AnimComplete,
         AttackStarted,
+        SameTime,
     }
 
     /// <summary>

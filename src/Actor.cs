@@ -12,7 +12,7 @@ public class Actor : MonoBehaviour
     StateWrapper<ActorState> actorStates = new StateWrapper<ActorState>();
     public ActorState CalcState => actorStates[State.Calc];
     public ActorState ActiveState => actorStates[State.Active];
-    public ActorState GetState(State stateContext) => actorStates[stateContext];
+    public ActorState GetState(State stateContext = State.Active) => actorStates[stateContext];
     #endregion
 
     #region Sub-Properties
@@ -454,7 +454,7 @@ public class Actor : MonoBehaviour
     public void UpdateAccessibleAreasDictionaries(bool forceMaxAP = false)
     {
         // Movement range here comes from the Active state only.
-        int maxRange = ActiveState.GetMovementRange(forceMaxAP:forceMaxAP);
+        int maxRange = ActiveState.GetMovementRange(forceToMaxAP:forceMaxAP);
         if (maxRange > 0)
         {
             Dictionary<Vector3Int, CoordTargetInfo> accessibleArea =

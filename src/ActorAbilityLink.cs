@@ -55,7 +55,7 @@ public class ActorAbilityLink : ScriptableObject
     /// The order is: reset to the starting snapshot, apply saved selections (a later wrapper of a
     /// type wins), fill any gaps with unlocked defaults, then persist the result.
     /// </summary>
-    public void LoadOrDefaultCurrentAbilities(bool arcade)
+    public void LoadOrDefaultCurrentAbilities(bool arcade = false)
     {
         int NumNullForReal = 0;
         SaveDataGame data = SLM.SaveDataGame;
@@ -95,7 +95,7 @@ public class ActorAbilityLink : ScriptableObject
         }
     }
 
-    public void SetCurrentAbility(AbilityDisplayType type, AbilityWrapper wrapper, bool arcade)
+    public void SetCurrentAbility(AbilityDisplayType type, AbilityWrapper wrapper, bool arcade = false)
     {
         currentAbilities[(int)type] = wrapper;
         SaveCurrentAbilities(arcade);

@@ -9,7 +9,7 @@ public struct ActorSearchData
     [SearchableEnum]
     public SpawnTag spawnTag;
 
-    public bool TryGetActor(out Actor actor, State state)
+    public bool TryGetActor(out Actor actor, State state = State.Active)
     {
         // A search can fail, so the result must be checked before the actor is used.
         return GM.Inst.Grid.TryFindPooledActor(actorType, state, out actor, spawnTag);

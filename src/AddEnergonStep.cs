@@ -35,8 +35,8 @@ public class AddEnergonStep : MissionStep
 			// through the normal action pipeline and not as a direct edit.
 			ActionData actionData = ActionData.Create(null, Vector3Int.zero, Vector3Int.zero);
 			ActionStep actionStep = ActionStep.CreateInt(teamActors[0], IntStep.ModifyEP, energonToAdd);
-			actionData.TryAddNextStep(null, actionStep, addToFirstNode: true, cookTimeVisuals: false);
-			GM.Inst.InjectAction(actionData, inject: true);
+			actionData.TryAddNextStep(null, actionStep);
+			GM.Inst.InjectAction(actionData);
 		}
 		else { Debug.LogError($"Cannot add EP to Team with no actors"); }
 	}

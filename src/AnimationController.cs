@@ -350,7 +350,7 @@ public class AnimationController
 
             public void Play()
             {
-                if( pfxData.particleType != ParticlePrefabData.ParticleType.none )
+                if( pfxData.particleType != ParticleType.None )
                 {
                     pfxData.TryPlay( actor, out _, false );
                 }
@@ -372,7 +372,7 @@ public class AnimationController
                     }
                 }
 
-                if( barkType != BarkType.NONE )
+                if( barkType != BarkType.None )
                 {
                     CommonBase<CommonVO>.Inst.TryPlayBark( barkDialogueKey, actor, false );
                 }
@@ -382,7 +382,7 @@ public class AnimationController
             {
                 string toString = "MixerSFXPFXData";
 
-                if( pfxData.particleType != ParticlePrefabData.ParticleType.none )
+                if( pfxData.particleType != ParticleType.None )
                 {
                     toString += $" PFX {pfxData.particleType}";
                 }

@@ -45,5 +45,10 @@ public enum AnimationEventType
 	Hit1,
 	Hit2,
 	DisableFromForm,
+	/// <summary>
+	/// Placed on a clip where a vehicle would transform; AAnims starts the attacks of a drive that
+	/// skips its own transforms on it.
+	/// </summary>
+	TransformTrigger,
 	MAX
 }

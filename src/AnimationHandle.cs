@@ -97,7 +97,7 @@ public struct AnimationHandle
     /// True once animationEvent has fired at least count times since the last reset; a count of 0
     /// or less is false when no events were recorded.
     /// </summary>
-    public bool IsEventFired(AnimationEventType animationEvent, int count)
+    public bool IsEventFired(AnimationEventType animationEvent, int count = 1)
     {
         int countFound = 0;
         for (int i = 0; i < firedEvents.Count; i++)

@@ -25,7 +25,7 @@ public class ArcadeIntroTutorialStep : MissionStep
 			// Reserving the panel and hiding the cursor last until HideTutorialPanel runs, on the
 			// last page or on skip.
 			UIM.Inst.UITutorialPanel.IsReserved = true;
-			UIM.Inst.UITutorialPanel.Show();
+			UIM.Inst.UITutorialPanel.Show(true);
 			UIM.Inst.UITutorialPanel.ShouldShow = true;
 			UIM.Inst.UITutorialPanel.SetIntroCallbacks(Previous, Next);
 			UIM.Inst.ShowCursor(false);
@@ -33,7 +33,7 @@ public class ArcadeIntroTutorialStep : MissionStep
 
 			// Resets the game camera to the mission start point with no spin and default zoom, so
 			// the prompts show a stable view.
-			CamM.Inst.SetCamMode(CamM.CamMode.Game, forceReset: false, animatedTransition: false, animatedReset: false);
+			CamM.Inst.SetCamMode(CamM.CamMode.Game);
 
 			if (CamM.TryGetCamera<GameCam>(CamM.CamMode.Game, out var gameCam))
 			{
@@ -53,14 +53,14 @@ public class ArcadeIntroTutorialStep : MissionStep
 		{
 			// Tab input is ignored while paused. Mouse users page through the panel callbacks
 			// instead.
-			if      (IM.Inst.IsInput(Controls.Meta.RightTab, InputState.Down)) { Next(); }
-			else if (IM.Inst.IsInput(Controls.Meta.LeftTab,  InputState.Down)) { Previous(); }
+			if      (IM.Inst.IsInput(RewiredConsts.Action.UITabRight, InputState.Down)) { Next(); }
+			else if (IM.Inst.IsInput(RewiredConsts.Action.UITabLeft,  InputState.Down)) { Previous(); }
 		}
 	}
 
 	private void Next()
 	{
-		if (IM.CurrentConfig != InputManager.Configuration.Mouse) { CommonSounds.Inst.endTurnSelect.TryPlay(); }
+		if (IM.CurrentConfig != InputConfiguration.KBM) { CommonSounds.Inst.endTurnSelect.TryPlay(); }
 
 		if (currentIdx == tutorialPrompts.Count - 1) { HideTutorialPanel(); OnComplete(); }
 		else
@@ -72,7 +72,7 @@ public class ArcadeIntroTutorialStep : MissionStep
 
 	private void Previous()
 	{
-		if (this.currentIdx > 0 && IM.CurrentConfig != InputManager.Configuration.Mouse) { CommonSounds.Inst.endTurnSelect.TryPlay(); }
+		if (this.currentIdx > 0 && IM.CurrentConfig != InputConfiguration.KBM) { CommonSounds.Inst.endTurnSelect.TryPlay(); }
 
 		// Clamped so Previous on the first page stays on page 0.
 		this.currentIdx = Mathf.Max(this.currentIdx - 1, 0);
@@ -82,7 +82,7 @@ public class ArcadeIntroTutorialStep : MissionStep
 	private void SetTutorial()
 	{
 		UIM.Inst.UITutorialPanel.SetTutorial(noneHeader, this.tutorialPrompts[this.currentIdx],
-			startsLeft: false, buttonsVisible: true, showLeft: this.currentIdx == 0, showRight: this.currentIdx + 1 == this.tutorialPrompts.Count);
+			introTutorial: true, firstIntroTutorial: this.currentIdx == 0, lastIntroTutorial: this.currentIdx + 1 == this.tutorialPrompts.Count);
 	}
 
 	protected override void SkipInternal() { HideTutorialPanel(); }

@@ -6,6 +6,7 @@ using UnityEngine;
 /// </summary>
 public enum AttackBarkType
 {
+	Invalid = -1, // not a bark of this kind (BarkData.Bark)
 	None,
 	/// <summary>
 	/// The "/" in each InspectorName makes Unity's Inspector show a nested menu. For example,
@@ -130,5 +131,6 @@ public enum AttackBarkType
 	/// Declared last but grouped under "Starscream" in the Inspector, next to WingSlice.
 	/// </summary>
 	[InspectorName("Starscream/Detonator_Exp")] Detonator_Exp,
+	[InspectorName("Generic/Miss")] Miss,
 	MAX
 }

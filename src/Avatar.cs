@@ -186,7 +186,7 @@ public class Avatar : MonoBehaviour {
     /// </summary>
     public void MakeInvisible() {
         if (Owner.TryGetOverheadUI(out UIOverheadPanel overheadUI)) {
-            overheadUI.Show(false, forceHide: true);
+            overheadUI.Show(false, true);
         }
 
         invisible = true;
@@ -351,7 +351,7 @@ public class Avatar : MonoBehaviour {
         // in for both forms.
         if (transformData.vehClip == AnimClip.None
             && transformData.botClip == AnimClip.None) {
-            int animClip = (int)AnimClip.RunForward;
+            int animClip = (int)AnimClip.Navigation_Run_Loop;
             AnimClip botClip = (AnimClip)animClip;
             transformData.botClip = (AnimClip)animClip;
             transformData.vehClip = botClip;
@@ -409,16 +409,16 @@ public class Avatar : MonoBehaviour {
     #region Animations ==========================
     public virtual void RefreshIdle(float normalizedOffset = 0f, Ability selectedAbility = null, bool updateCover = false, bool skipTransition = false) { }
 
-    public bool TrySetIdle(AnimClip animClip, AnimClip backup = AnimClip.None, bool forceToIdle = false, float normalizedStartTime = 0f, int layer = 0, float speed = 1.0f, EventParameter parameter = EventParameter.None, float paramValue = 0f, ParticleType particleType = ParticleType.None, bool stopRefresh = false) {
+    public bool TrySetIdle(AnimClip overrideIdleAnim, AnimClip overrideOutroAnim = AnimClip.None, bool forceToIdle = false, float normalizedStartTime = 0f, int layer = 0, float speed = 1.0f, EventParameter parameter = EventParameter.None, float paramValue = 0f, ParticleType particleType = ParticleType.None, bool stopRefresh = false) {
         if (CurrentAnimationSet == null)
             return false;
             
 
         AnimationInfo info;
         // If our prefered idle is unavailable, try running the backup instead!
-        bool foundOriginal = CurrentAnimationSet.TryGetAnimationInfo(animClip, out info);
-        if (foundOriginal || CurrentAnimationSet.TryGetAnimationInfo(backup, out info)) {
-            lastPlayedIdle = foundOriginal ? animClip : backup;
+        bool foundOriginal = CurrentAnimationSet.TryGetAnimationInfo(overrideIdleAnim, out info);
+        if (foundOriginal || CurrentAnimationSet.TryGetAnimationInfo(overrideOutroAnim, out info)) {
+            lastPlayedIdle = foundOriginal ? overrideIdleAnim : overrideOutroAnim;
             lastPlayedAnimInfo = info;
             // The normalized start is turned into seconds using clip length. Example: 0.5 on a 2 s
             // clip starts at 1 s.

@@ -49,7 +49,7 @@ public class BM : MonoBehaviour
 
             // Bark data without a gender belongs to a single named actor type. Gendered data is
             // registered once per variant and once per biome.
-            if (barkData.Gender == Gender.None)
+            if (barkData.Gender == Gender.Default)
             {
                 // Dictionary.Add throws on a duplicate key, so each actor type and each (type,
                 // biome, gender) combination may appear only once across rawBarkDatas.
@@ -114,7 +114,7 @@ public class BM : MonoBehaviour
                 }
             }
         }
-        else if (barkDatas.TryGetValue(baseType, out BarkData data) && data.Gender != Gender.None && !actorGenders.ContainsKey(actor))
+        else if (barkDatas.TryGetValue(baseType, out BarkData data) && data.Gender != Gender.Default && !actorGenders.ContainsKey(actor))
         {
             // Grunt character that has yet to have its gender differentiated in the new actor grid
             actorGenders.Add(actor, data.Gender);
@@ -227,7 +227,7 @@ public class BM : MonoBehaviour
                                 // teamData.IsAlive is read in the calculated state, after this
                                 // damage. If the whole team is down, the last-friend line is used
                                 // instead.
-                                DefendBarkType defendBarkType = teamData.IsAlive(State.Calc) ? DefendBarkType.FriendlyKilledLoud : DefendBarkType.LastFriendKilledLoud;
+                                DefendBarkType defendBarkType = teamData.IsAlive(State.Calc) ? DefendBarkType.Killed : DefendBarkType.Killed_Last;
                                 step.onApplyBarkKey = barkData.RequestBark(BarkType.Defend, (int)defendBarkType);
                             }
                         }
@@ -235,7 +235,7 @@ public class BM : MonoBehaviour
                         {
                             // Damage over time always uses the lightest damage line, whatever the
                             // amount.
-                            step.onApplyBarkKey = barkData.RequestBark(BarkType.Defend, (int)DefendBarkType.DamagedScratch);
+                            step.onApplyBarkKey = barkData.RequestBark(BarkType.Defend, (int)DefendBarkType.Hit_Minor);
                         }
                         else if (step.damageSource != DamageSource.Debug && step.damageSource != DamageSource.Explosion)
                         {
@@ -243,21 +243,21 @@ public class BM : MonoBehaviour
                             // If an action has an abIncomingDamageMod, add barks based on the modifier, since its value is numerical
                             if (step.actorValue.TryGetAbilityOfType(out AbIncomingDamageMod abIncomingDamageMod))
                             {
-                                DefendBarkType defendBarkType = abIncomingDamageMod.IsBuff ? DefendBarkType.DamagedScratch : DefendBarkType.DamagedOuch2;
+                                DefendBarkType defendBarkType = abIncomingDamageMod.IsBuff ? DefendBarkType.Hit_Minor : DefendBarkType.Hit_Major;
                                 step.onApplyBarkKey = barkData.RequestBark(BarkType.Defend, (int)defendBarkType);
                             }
                             else if (step.intValue == -1 || step.damageSource == DamageSource.Impact)
                             {
                                 // Melee, chip damage, and impact damage barks don't have numerical settings modifiers on their action steps
-                                step.onApplyBarkKey = barkData.RequestBark(BarkType.Defend, (int)DefendBarkType.DamagedScratch);
+                                step.onApplyBarkKey = barkData.RequestBark(BarkType.Defend, (int)DefendBarkType.Hit_Minor);
                             }
                             else if (step.intValue == -2)
                             {
-                                step.onApplyBarkKey = barkData.RequestBark(BarkType.Defend, (int)DefendBarkType.DamagedOuch1);
+                                step.onApplyBarkKey = barkData.RequestBark(BarkType.Defend, (int)DefendBarkType.Hit);
                             }
                             else
                             {
-                                step.onApplyBarkKey = barkData.RequestBark(BarkType.Defend, (int)DefendBarkType.DamagedOuch2);
+                                step.onApplyBarkKey = barkData.RequestBark(BarkType.Defend, (int)DefendBarkType.Hit_Major);
                             }
                         }
                     }
@@ -265,14 +265,14 @@ public class BM : MonoBehaviour
                     {
                         // If the actor is alive in the active state, the heal completes them.
                         // Otherwise the heal brings them back up.
-                        BuffBarkType buffBarkType = step.actorValue.IsAlive(State.Active) ? BuffBarkType.HealAllyComplete : BuffBarkType.HealAllyUp;
+                        BuffBarkType buffBarkType = step.actorValue.IsAlive(State.Active) ? BuffBarkType.Healed : BuffBarkType.Revived;
                         step.onApplyBarkKey = barkData.RequestBark(BarkType.Buff, (int)buffBarkType);
                     }
                 }
                 else if (step.v3iStep.Is(V3IStep.VoluntaryMovement) && !action.GetUsesUltimateAction(step.actorValue) && !action.GetUsesAttackAction(step.actorValue))
                 {
                     // Catch action movement regardless of number of steps
-                    step.onAnimStartBarkKey = barkData.RequestBark(BarkType.Move, (int)MoveBarkType.MoveUp, CommonBase<CommonSounds>.Inst.moveStartBarkChance);
+                    step.onAnimStartBarkKey = barkData.RequestBark(BarkType.Move, (int)MoveBarkType.Move_Start, CommonBase<CommonSounds>.Inst.moveStartBarkChance);
 
                     if (step.actorValue.InAnyCover(State.Calc))
                     {
@@ -297,7 +297,7 @@ public class BM : MonoBehaviour
                                     if (coverActor.TryGetAbilityOfType(out AbExplodeOnDeath explodeOnDeath) || coverActor.TryGetAbilityOfType(out AbLinkedExplodeOnDeath linkedExplodeOnDeath))
                                     {
                                         // Like covercaches but also explosive
-                                        MoveBarkType barkType = actorHp.HP > 1 ? MoveBarkType.HeadIntoSturdyDestructibleCover : MoveBarkType.HeadIntoExplosiveCover;
+                                        MoveBarkType barkType = actorHp.HP > 1 ? MoveBarkType.Cover_Exp_2HP : MoveBarkType.Cover_Exp_1HP;
                                         // Explosive cover with 1 HP always barks (chance 100),
                                         // because the next hit sets it off. Sturdier explosive
                                         // cover uses the sturdy-cover chance.
@@ -306,7 +306,7 @@ public class BM : MonoBehaviour
                                     }
                                     else
                                     {
-                                        MoveBarkType barkType = actorHp.HP > 1 ? MoveBarkType.HeadIntoSturdyCover : MoveBarkType.HeadIntoWeakDestructibleCover;
+                                        MoveBarkType barkType = actorHp.HP > 1 ? MoveBarkType.Cover_Sturdy : MoveBarkType.Cover_Des_1HP;
                                         // The bark chances of taking sturdy cover and weak destructible cover are each altered individually to account for occasional RTL imbalance
                                         int barkChance = actorHp.HP > 1 ? CommonBase<CommonSounds>.Inst.sturdyCoverBarkChance : CommonBase<CommonSounds>.Inst.weakDestCoverBarkChance;
                                         barkKey = barkData.RequestBark(BarkType.Move, (int)barkType, barkChance);
@@ -314,7 +314,7 @@ public class BM : MonoBehaviour
                                 }
                                 else
                                 {
-                                    barkKey = barkData.RequestBark(BarkType.Move, (int)MoveBarkType.HeadIntoSturdyCover, CommonBase<CommonSounds>.Inst.sturdyCoverBarkChance);
+                                    barkKey = barkData.RequestBark(BarkType.Move, (int)MoveBarkType.Cover_Sturdy, CommonBase<CommonSounds>.Inst.sturdyCoverBarkChance);
                                 }
                             }
                         }
@@ -329,7 +329,7 @@ public class BM : MonoBehaviour
                     // Only overwatch additions to the global list bark.
                     if (step.abilityValue is AbOverwatch)
                     {
-                        step.onApplyBarkKey = barkData.RequestBark(BarkType.Attack, (int)AttackBarkType.UseOverwatch);
+                        step.onApplyBarkKey = barkData.RequestBark(BarkType.Attack, (int)AttackBarkType.Overwatch_Start);
                     }
                 }
                 else if (step.abilityStep == AbilityStep.AddAnInstanceToActor && !step.actorValue.TryGetAbilityOfType(out AbHoldingFlag _) && step.actorValue.IsAlive(State.Calc))
@@ -343,29 +343,29 @@ public class BM : MonoBehaviour
                             if (abIncomingDamageMod.IsDebuff)
                             {
                                 // An incoming-damage debuff is voiced as being stunned.
-                                step.onApplyBarkKey = barkData.RequestBark(BarkType.Buff, (int)BuffBarkType.Stunned);
+                                step.onApplyBarkKey = barkData.RequestBark(BarkType.Buff, (int)BuffBarkType.Defense_Drop_Start);
                             }
                             else
                             {
                                 // A damage multiplier above 1 on a buff is treated as the stealth
                                 // line, and anything else as armor.
-                                buffBarkType = abIncomingDamageMod.DamageMod > 1 ? BuffBarkType.SelfTakeStealthAdd : BuffBarkType.SelfTakeArmorAdd;
+                                buffBarkType = abIncomingDamageMod.DamageMod > 1 ? BuffBarkType.SelfTakeStealthAdd : BuffBarkType.Defense_Surge_Start;
                                 step.onApplyBarkKey = barkData.RequestBark(BarkType.Buff, (int)buffBarkType);
                             }
                             break;
                         case AbOutgoingDamageMod abOutgoingDamageMod:
                             // A non-buff outgoing modifier is voiced as slowness.
-                            buffBarkType = abOutgoingDamageMod.IsBuff ? BuffBarkType.SelfTakeDamageAdd : BuffBarkType.SlownessSelf;
+                            buffBarkType = abOutgoingDamageMod.IsBuff ? BuffBarkType.Attack_Surge_Start : BuffBarkType.Attack_Drop_Start;
                             step.onApplyBarkKey = barkData.RequestBark(BarkType.Buff, (int)buffBarkType);
                             break;
                         case AbDoT _:
                             step.onApplyBarkKey = barkData.RequestBark(BarkType.Buff, (int)BuffBarkType.Ignited);
                             break;
                         case AbDisarmed _:
-                            step.onApplyBarkKey = barkData.RequestBark(BarkType.Buff, (int)BuffBarkType.Disarmed);
+                            step.onApplyBarkKey = barkData.RequestBark(BarkType.Buff, (int)BuffBarkType.Disarmed_Start);
                             break;
                         case AbImmobilized _:
-                            step.onApplyBarkKey = barkData.RequestBark(BarkType.Buff, (int)BuffBarkType.Immobilized);
+                            step.onApplyBarkKey = barkData.RequestBark(BarkType.Buff, (int)BuffBarkType.Anchored_Start);
                             break;
                         case AbHoldingCube _:
                             step.onApplyBarkKey = barkData.RequestBark(BarkType.Objective, (int)ObjectiveBarkType.EnemyTakeCube);
@@ -408,19 +408,19 @@ public class BM : MonoBehaviour
                     switch (step.abilityValue)
                     {
                         case AbIncomingDamageMod abIncomingDamageMod when abIncomingDamageMod.IsDebuff:
-                            step.onApplyBarkKey = barkData.RequestBark(BarkType.Buff, (int)BuffBarkType.SelfTakeArmorRem);
+                            step.onApplyBarkKey = barkData.RequestBark(BarkType.Buff, (int)BuffBarkType.Defense_Drop_End);
                             break;
                         case AbOutgoingDamageMod abOutgoingDamageMod when abOutgoingDamageMod.IsDebuff:
-                            step.onApplyBarkKey = barkData.RequestBark(BarkType.Buff, (int)BuffBarkType.SlownessSelfRem);
+                            step.onApplyBarkKey = barkData.RequestBark(BarkType.Buff, (int)BuffBarkType.Attack_Drop_End);
                             break;
                         case AbDoT _:
                             step.onApplyBarkKey = barkData.RequestBark(BarkType.Buff, (int)BuffBarkType.IgnitedRem);
                             break;
                         case AbDisarmed _:
-                            step.onApplyBarkKey = barkData.RequestBark(BarkType.Buff, (int)BuffBarkType.DisarmedRem);
+                            step.onApplyBarkKey = barkData.RequestBark(BarkType.Buff, (int)BuffBarkType.Disarmed_End);
                             break;
                         case AbImmobilized _:
-                            step.onApplyBarkKey = barkData.RequestBark(BarkType.Buff, (int)BuffBarkType.ImmobilizedRem);
+                            step.onApplyBarkKey = barkData.RequestBark(BarkType.Buff, (int)BuffBarkType.Anchored_End);
                             break;
                     }
                 }
@@ -441,13 +441,13 @@ public class BM : MonoBehaviour
                             {
                                 // In the calculated state, HP 0 means this hit destroyed the
                                 // cover. Anything above 0 means the cover was only damaged.
-                                DefendBarkType defendBarkType = cachedHp.HP == 0 ? DefendBarkType.TheyCutTheirCover : DefendBarkType.TheyIgnoreOurCover;
+                                DefendBarkType defendBarkType = cachedHp.HP == 0 ? DefendBarkType.Cover_Destroyed : DefendBarkType.Cover_Hit1HP;
                                 if (TryGetBarkForActor(neighbourActor, BarkType.Defend, (int)defendBarkType, out int key))
                                 {
                                     step.onApplyBarkKey = key;
                                 }
                             }
-                            else if (cachedHp.HP == 1 && TryGetBarkForActor(neighbourActor, BarkType.Defend, (int)DefendBarkType.TheyCutTheirExplosiveCover, out int key2))
+                            else if (cachedHp.HP == 1 && TryGetBarkForActor(neighbourActor, BarkType.Defend, (int)DefendBarkType.Cover_Hit1HP_Exp, out int key2))
                             {
                                 // Explosive cover, but only if one health more
                                 step.onApplyBarkKey = key2;
@@ -704,9 +704,9 @@ public class BM : MonoBehaviour
                         default:
                             // Commanders use their class line. Grunts need a stored gender,
                             // otherwise the request uses None.
-                            if (actorGenders.TryGetValue(step.actorValue, out Gender gruntGender) && gruntGender != Gender.None)
+                            if (actorGenders.TryGetValue(step.actorValue, out Gender gruntGender) && gruntGender != Gender.Default)
                             {
-                                attackBarkType = gruntGender == Gender.Male ? AttackBarkType.Killed_MaleGrunt : AttackBarkType.Killed_FemaleGrunt;
+                                attackBarkType = gruntGender == Gender.Male ? AttackBarkType.Killed_Male : AttackBarkType.Killed_Female;
                             }
                             break;
                     }
@@ -725,7 +725,7 @@ public class BM : MonoBehaviour
                     teamData.TryGetEp(out int epActive, State.Active) && GM.Inst.SM.CheckEnergonMilestoneHit(step.actorValue.Team))
                 {
                     // 100 active EP is treated as full energon.
-                    BuffBarkType buffBarkType = epActive == 100 ? BuffBarkType.EnergonMax : BuffBarkType.EnergonBoost;
+                    BuffBarkType buffBarkType = epActive == 100 ? BuffBarkType.Energon_Full : BuffBarkType.Energon_Gain;
 
                     if (TryGetBarkForActor(step.actorValue, BarkType.Buff, (int)buffBarkType, out int key))
                     {
@@ -740,7 +740,7 @@ public class BM : MonoBehaviour
                 // Play vo when healthy (greater than 50%) or injured (less than 50% health)
                 if (actorHP.HP >= actorHP.maxHp * 0.5 && !defendBarksTriggered[0])
                 {
-                    if (TryGetBarkForActor(step.actorValue, BarkType.Objective, (int)ObjectiveBarkType.DefendInjuredNotifyOccurrence, out int key))
+                    if (TryGetBarkForActor(step.actorValue, BarkType.Objective, (int)ObjectiveBarkType.Protect_Damaged, out int key))
                     {
                         CommonBase<CommonVO>.Inst.TryPlayBark(key, step.actorValue);
                         defendBarksTriggered[0] = true;
@@ -750,19 +750,19 @@ public class BM : MonoBehaviour
                         // When the protected unit has no bark of its own, a random living Player_1
                         // actor announces it instead. The flag is only set if someone actually
                         // played it, so a later step in the same action can try again.
-                        defendBarksTriggered[0] = TryPlayBarkFromRandomActor(explicitPlayerData.Actors, BarkType.Objective, (int)ObjectiveBarkType.DefendInjuredNotifyOccurrence);
+                        defendBarksTriggered[0] = TryPlayBarkFromRandomActor(explicitPlayerData.Actors, BarkType.Objective, (int)ObjectiveBarkType.Protect_Damaged);
                     }
                 }
                 else if (actorHP.HP < actorHP.maxHp * 0.5 && !defendBarksTriggered[1])
                 {
-                    if (TryGetBarkForActor(step.actorValue, BarkType.Objective, (int)ObjectiveBarkType.DefendSecondInjuredNotifyOccurrence, out int key))
+                    if (TryGetBarkForActor(step.actorValue, BarkType.Objective, (int)ObjectiveBarkType.Protect_Damaged_Critical, out int key))
                     {
                         CommonBase<CommonVO>.Inst.TryPlayBark(key, step.actorValue);
                         defendBarksTriggered[1] = true;
                     }
                     else
                     {
-                        defendBarksTriggered[1] = TryPlayBarkFromRandomActor(explicitPlayerData.Actors, BarkType.Objective, (int)ObjectiveBarkType.DefendSecondInjuredNotifyOccurrence);
+                        defendBarksTriggered[1] = TryPlayBarkFromRandomActor(explicitPlayerData.Actors, BarkType.Objective, (int)ObjectiveBarkType.Protect_Damaged_Critical);
                     }
                 }
             }

@@ -4,6 +4,7 @@
 /// </summary>
 public enum BuffBarkType
 {
+	Invalid = -1, // not a bark of this kind (BarkData.Bark)
 	None,
 	Healed,
 	Revived,
@@ -27,5 +28,9 @@ public enum BuffBarkType
 	Defense_Drop_End,
 	Attack_Drop_End,
 	Confused_End,
+	Ignited,
+	IgnitedRem,
+	SelfTakeStealthAdd,
+	ImmuneToMissionDamage,
 	MAX
 }

@@ -55,7 +55,7 @@ public class Bush : EnvironmentReaction
                 0, 
                 CommonBase<CommonEnvironment>.Inst.bushOnEnterDissolveTime, 
                 AnimValue<float>.Curve.EaseInOut, 
-                onComplete: onDissolveEnd
+                onFinish: onDissolveEnd
             );
         }
 
@@ -77,7 +77,7 @@ public class Bush : EnvironmentReaction
             0,
             CommonBase<CommonEnvironment>.Inst.bushOnHitDissolveTime,
             AnimValue<float>.Curve.EaseInOut,
-            onComplete: onDissolveEnd
+            onFinish: onDissolveEnd
         );
         maxReaction = 0;
 

@@ -262,7 +262,7 @@ public class CM : MonoBehaviour
 		{
 			UIM.Inst?.PushToStack(UIMenu.HUD, pushHistory: false);
 			UIM.Inst?.SetUIFlags(UIM.WorldUI.All, true, true);
-			UIM.Inst?.ShowAllOverheadUI(true, immediate: true);
+			UIM.Inst?.ShowAllOverheadUI(true);
 		}
 
 		// A cutscene that suppresses the mode change keeps its camera after reset.
@@ -278,14 +278,14 @@ public class CM : MonoBehaviour
 			actor.Avatar.SetSoundVolume(1f);
 		}
 
-		UIM.Inst?.UIGridIcons.PauseAllIcons(false, immed: false);
+		UIM.Inst?.UIGridIcons.PauseAllIcons(false, immediate: false);
 		UIM.Inst.UIGridIcons.ClearAllIcons();
 		UIM.Inst.ResetSelectedActorIcon();
 		Shader.SetGlobalFloat(ShaderPID._SilhouetteEnabled, 1.0f);
 		GM.Inst.EM.FadeInLevelEdge();
 
 		// Restore visibility of storms after a cutscene completes if they were hidden to start
-		if (GM.Inst.CurrentMission.StormPattern != EEnergonPlacementPattern.None &&
+		if (GM.Inst.CurrentMission.StormPattern != EnergonStormPattern.None &&
 			GM.Inst.TryGetCurrentTeam(out TeamData currentTeam) && Util.Is(CommonBase<CommonMission>.Inst.StormShowBeforeTeam, currentTeam.team) &&
 			GM.Inst.Grid.TryFindPooledActor(PoolableActorType.EnergonStormDirector, State.Active, out Actor stormDirector) &&
 			stormDirector.TryGetAbilityOfType(out AbEnergonStormDirector stormDirectorAbility, State.Active))

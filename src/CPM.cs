@@ -24,7 +24,7 @@ public partial class CPM : MonoBehaviour
    [SerializeField]
    private ScriptableAchievementLinker _achieveLinker;
    [SerializeField]
-   private AchievementInformation _achieveInfo;
+   private CS.Platform.Systems.Progression.AchievementInformation _achieveInfo;
    [SerializeField]
    private StatisticInformation _statisticInfo;
    [SerializeField]

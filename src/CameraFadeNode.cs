@@ -1,6 +1,5 @@
 using System.Collections;
 using UnityEngine;
-using Syvebex.Rendering.UI;
 
 /// <summary>
 /// A fadeColor alpha of exactly 1 fades out to the color; any other alpha fades back to clear.

@@ -37,7 +37,7 @@ public class CinematicAnimateNode : CutsceneNode
             {
                 // noTransition gives a 0 transition duration; otherwise float.MaxValue is passed
                 // as the transition duration.
-                if (chosenActor.Avatar.TryPlay(animClips[0], out AnimationHandle handle, transitionDuration: noTransition ? 0 : float.MaxValue))
+                if (chosenActor.Avatar.TryPlay(animClips[0], out AnimationHandle handle, transitionTime: noTransition ? 0 : float.MaxValue))
                 {
                     for (int i = 1; i < animClips.Count; i++)
                     {

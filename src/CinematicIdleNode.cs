@@ -33,7 +33,7 @@ public class CinematicIdleNode : CutsceneNode
         {
             if (!chosenActor.Avatar.Invisible)
             {
-                if (chosenActor.Avatar.TrySetIdle(idleClip, lockIdle: lockIdle))
+                if (chosenActor.Avatar.TrySetIdle(idleClip, stopRefresh: lockIdle))
                 {
                     // Waits for the clip's duration once through, even if the idle loops.
                     float time = chosenActor.Avatar.GetAnimDuration(idleClip);
@@ -62,7 +62,7 @@ public class CinematicIdleNode : CutsceneNode
             {
                 // Forcing the animation makes the idle apply even where a plain run would fail to
                 // set it.
-                chosenActor.Avatar.TrySetIdle(idleClip, forceAnimation: true, lockIdle: lockIdle);
+                chosenActor.Avatar.TrySetIdle(idleClip, forceToIdle: true, stopRefresh: lockIdle);
             }
             else
             {

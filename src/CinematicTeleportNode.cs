@@ -63,7 +63,7 @@ public class CinematicTeleportNode : CutsceneNode
         if (GM.Inst.Grid.TryFindPooledActor(actorType, State.Active, out chosenActor, spawnTag) && GM.Inst.Grid.TryGetNodeAtCoord(coord, out node))
         {
             // Only land occupancy is checked, whatever space the actor actually uses.
-            if(!GM.Inst.Grid.IsCoordBlocking(coord, OccupySpace.Land, State.Active, V3IStep.VoluntaryMovement, null, null))
+            if(!GM.Inst.Grid.IsCoordBlocking(coord, OccupySpace.Ground, State.Active, V3IStep.VoluntaryMovement, null, null))
             {
                 return true;
             }

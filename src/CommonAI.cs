@@ -1,4 +1,3 @@
-using Actors;
 using UnityEngine;
 
 [CreateAssetMenu(fileName = "CommonAI", menuName = "RID/Tools/Common AI", order = 1)]

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using NaughtyAttributes;
-using RLD;
 using UnityEngine;
 
 [CreateAssetMenu(fileName = "CommonAchievement", menuName = "RID/Tools/Common Achievement", order = 1)]

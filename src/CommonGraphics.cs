@@ -1,4 +1,3 @@
-using DG.Tweening;
 using NaughtyAttributes;
 using RoboRyanTron.SearchableEnum;
 using System.Collections.Generic;

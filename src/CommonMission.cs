@@ -5,6 +5,16 @@ using UnityEngine;
 [CreateAssetMenu(fileName = "CommonMission", menuName = "RID/Tools/Common Mission", order = 1)]
 public class CommonMission : CommonBase<CommonMission>
 {
+    /// <summary>
+    /// Localisation keys of the cube mode texts, passed as ints to the mission panel.
+    /// </summary>
+    public enum MissionLoc
+    {
+        CubeMissionHeader,
+        CubeMissionDescription,
+        CubeWidgetText
+    }
+
     [System.Serializable]
     public class PointsData
     {
@@ -137,6 +147,9 @@ public class CommonMission : CommonBase<CommonMission>
 
     [Header("Cube")]
     [SerializeField]
+    [Tooltip("Teams whose units start on spawners and are respawned there each set")]
+    private Team teamsForCubeSteal = Team.Transformers;
+    [SerializeField]
     private int roundsPerSet;
     [SerializeField]
     private int setsPerGame;
@@ -242,6 +255,14 @@ public class CommonMission : CommonBase<CommonMission>
         get
         {
             return timedRoundEndTeam;
+        }
+    }
+
+    public Team TeamsForCubeSteal
+    {
+        get
+        {
+            return teamsForCubeSteal;
         }
     }
 

@@ -162,7 +162,7 @@ public class CommonProgressionData : CommonBase<CommonProgressionData>
     /// </summary>
     public int GetMissionIndex(MissionData mission)
     {
-        if (mission.gameMode == GameMode.CAMPAIGN)
+        if (mission.gameMode == GameMode.Campaign)
         {
             for (int i = 0; i < missions.Count; i++)
             {

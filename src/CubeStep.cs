@@ -368,7 +368,7 @@ public class CubeStep : MissionStep
                     foreach (Actor cube in cubeActors)
                     {
                         ActionStep remove_Cube = ActionStep.CreateActor(cube, ActorStep.RemoveFromGrid);
-                        if (resetData.TryAddNextStep(appliedStep, remove_Cube) == ActionMessage.Success)
+                        if (resetData.TryAddNextStep(appliedStep, remove_Cube) == StepAddResult.Success)
                         {
                             appliedStep = remove_Cube;
                         }
@@ -384,7 +384,7 @@ public class CubeStep : MissionStep
                             Util.HasAbilityInList(actorAbilityData.nonGlobalAbilities[State.Active], out holdingCubeAbility))
                         {
                             ActionStep remove_Cube = ActionStep.CreateAbility(holder, AbilityStep.RemoveAnInstanceFromActor, holdingCubeAbility);
-                            if (resetData.TryAddNextStep(appliedStep, remove_Cube) == ActionMessage.Success)
+                            if (resetData.TryAddNextStep(appliedStep, remove_Cube) == StepAddResult.Success)
                             {
                                 appliedStep = remove_Cube;
                             }
@@ -406,7 +406,7 @@ public class CubeStep : MissionStep
                             };
 
                             ActionStep add_Cube = ActionStep.CreatePooledActor(null, PooledActorStep.AddToGrid, pooledActorData);
-                            if (resetData.TryAddNextStep(appliedStep, add_Cube) == ActionMessage.Success)
+                            if (resetData.TryAddNextStep(appliedStep, add_Cube) == StepAddResult.Success)
                             {
                                 appliedStep = add_Cube;
                             }

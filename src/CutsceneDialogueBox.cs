@@ -39,7 +39,7 @@ public class CutsceneDialogueBox : MonoBehaviour
     /// </summary>
     public WaitWhile DisplayDialogue(CutscenePosition pos, int nameKey, int dialogueKey)
     {
-        if(pos == CutscenePosition.A)
+        if(pos == CutscenePosition.Left)
         {
             namePanelLeft.Show(true, false, 0.0f);
             nameTextLeft.DisplayString.ChangeKey(nameKey);

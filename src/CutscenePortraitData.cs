@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Video;
 using RoboRyanTron.SearchableEnum;
-using SLM;
-using CSETUPInput;
 using NaughtyAttributes;
 
 /// <summary>

@@ -81,7 +81,7 @@ public class CutsceneStep : MissionStep
         }
 
         CommonVO.Inst.SkipCurrentVO();
-        GM.Inst.ForceSelectedAction(Selector.SelectionMode.Movement);
+        GM.Inst.ForceSelectedAction(Selector.SelectionMode.Movement, 0);
         UIM.Inst?.ShowAllOverheadUI(true);
         
         if (useDefaultMusicEndParameter)

@@ -1,5 +1,4 @@
 using NaughtyAttributes;
-using RedBlueGames.Tools.TextTyper;
 using Rewired;
 using System;
 using System.Collections;
@@ -822,12 +821,12 @@ public class DM : MonoBehaviour
         foreach (var data in unlockDatas)
         {
             stringBuilder.AppendLine("NAME:");
-            foreach (var ctg in Enum.GetValues(typeof(LocCategory)).Cast<LocCategory>())
+            foreach (var ctg in Enumerable.Range(0, LocalisationConsts.Language.NEXT_ID))
             {
                 stringBuilder.AppendLine(LCM.Inst.GetLocalisedTextInLanguage(data.nameKey, ctg));
             }
             stringBuilder.AppendLine("DESCRIPTION:");
-            foreach (var ctg in Enum.GetValues(typeof(LocCategory)).Cast<LocCategory>())
+            foreach (var ctg in Enumerable.Range(0, LocalisationConsts.Language.NEXT_ID))
             {
                 stringBuilder.AppendLine(LCM.Inst.GetLocalisedTextInLanguage(data.descKey, ctg));
             }
@@ -993,7 +992,7 @@ public class DM : MonoBehaviour
                 if (actor.TryGetAttribute<AtHP>(out var hp))
                 {
                     var isDead = hp.HP <= 0;
-                    ActionStep healStep = ActionStep.CreateInt(actor, IntStep.ModifyHP, hp.maxHp, ActionTrigger.Create(ActionTrigger.TriggerType.InLine, null, new Vector3Int(), 1), isDead ? AAnim.Revive : AAnim.None);
+                    ActionStep healStep = ActionStep.CreateInt(actor, IntStep.ModifyHP, hp.maxHp, ActionTrigger.Create(ActionTrigger.TriggerType.InLine, null, new Vector3Int(), 1), isDead ? AAnim.Resurrect : AAnim.None);
                     set.TryAddNextStep(prevStep, healStep, false);
                     prevStep = healStep;
                 }
@@ -1250,7 +1249,7 @@ public class DM : MonoBehaviour
 
     void TriggerStormTurnStart()
     {
-        if (GM.Inst.CurrentMission.StormPattern != StormPattern.None && GM.Inst.TryGetCurrentTeam(out TeamData team) && Util.Is(CommonBase<CommonMission>.Inst.StormShowBeforeTeam, team.team))
+        if (GM.Inst.CurrentMission.StormPattern != EnergonStormPattern.None && GM.Inst.TryGetCurrentTeam(out TeamData team) && Util.Is(CommonBase<CommonMission>.Inst.StormShowBeforeTeam, team.team))
         {
             if (GM.Inst.Grid.TryFindPooledActor(PoolableActorType.EnergonStormDirector, State.Active, out Actor directorActor) && directorActor.TryGetAbilityOfType<AbEnergonStormDirector>(out var storm))
             {

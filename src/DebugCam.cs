@@ -30,7 +30,7 @@ public class DebugCam : CameraBehaviour
 
         /// @HACK: Silently disable mouse control mode if enabled
         /// Keeping this here means that we can't ever have gamepad control mode, hopefully this should only be affecting debug cam only, but it's bad practice.
-        if (IM.CurrentControllerType != InputControllerType.Keyboard)
+        if (IM.CurrentControllerType != InputControllerType.KBM)
         {
             // Debug controls are read as keyboard input, so any other controller type is switched
             // over first.
@@ -137,7 +137,7 @@ public class DebugCam : CameraBehaviour
         // Camera movement
         Vector3 translation = Vector3.zero;
 
-        Vector2 moveAmount = IM.Inst.GetAxis2D(InputType.camera_left, InputType.camera_right);
+        Vector2 moveAmount = IM.Inst.GetAxis2D(RewiredConsts.Action.SelectAxisX, RewiredConsts.Action.SelectAxisY);
         Vector2 movementAmountFB = IM.Inst.GetAxis2D(InputType.camera_backward, InputType.camera_forward);
         // Unscaled time keeps free flight at the same pace when the time scale is zero.
         float deltaTime = Time.unscaledDeltaTime;
@@ -167,7 +167,7 @@ public class DebugCam : CameraBehaviour
         CameraPosition += translation;
 
         // Camera rotation
-        var rotationAmount = IM.Inst.GetAxis2D(InputType.camera_rotate_left, InputType.camera_rotate_right);
+        var rotationAmount = IM.Inst.GetAxis2D(RewiredConsts.Action.CameraAxisX, RewiredConsts.Action.CameraAxisY);
 
         // Yaw
         rotOffset.x += rotationAmount.x * rotationSpeed * deltaTime;

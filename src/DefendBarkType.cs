@@ -5,6 +5,7 @@ using UnityEngine;
 /// </summary>
 public enum DefendBarkType
 {
+    Invalid = -1, // not a bark of this kind (BarkData.Bark)
     /// <summary>
     /// Hit through Exploded take the implicit values 1 to 8, so 9 is unused before the explicit
     /// block at 10.

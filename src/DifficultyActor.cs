@@ -20,7 +20,7 @@ public struct DifficultyActor
         actor = a;
         difficulties = new List<Difficulty>();
         // The default constructor includes every difficulty below MaxPlayable, starting at 0.
-        for (int i = 0; i < (int)Difficulty.MaxPlayable; ++i)
+        for (int i = 0; i < (int)Difficulty.MAX; ++i)
         {
             difficulties.Add((Difficulty)i);
         }

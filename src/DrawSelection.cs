@@ -77,7 +77,7 @@ public class DrawSelection {
             // fill. If it has no such stat, the range is filled.
             bool drawRange = !(selectionResult.ability.TryGetStat(Ability.Stat.AbilityRange, out rangeStat) && rangeStat == 1);
 
-            DrawAreaOfEffect(selectionResult.threatRange, abilityUsableByOwner ? CommonGraphic.Default : CommonGraphic.Inactive, 1f, DrawSelection.renderOrder - 1, drawRange, IconEffect.None);
+            DrawAreaOfEffect(selectionResult.threatRange, abilityUsableByOwner ? CommonGraphic.Default : CommonGraphic.Disabled, 1f, DrawSelection.renderOrder - 1, drawRange, IconEffect.None);
 
             if (selectionResult.action != null && selectionResult.action.steps.Count > 0) {
                 if (selectionResult.action.areaOfEffect != null) {
@@ -100,7 +100,7 @@ public class DrawSelection {
                 UIM.Inst.Cursor.SetCursorType(UIWorldCursor.CursorType.Crosshair);
                 break;
                 default:
-                UIM.Inst.Cursor.SetNodeSelectionState(selectionResult.action != null && selectionResult.action.steps.Count > 0 ? UIWorldCursor.NodeSelectionState.Selected : UIWorldCursor.NodeSelectionState.Movable);
+                UIM.Inst.Cursor.SetNodeSelectionState(selectionResult.action != null && selectionResult.action.steps.Count > 0 ? UIWorldCursor.NodeSelectionState.Accessible : UIWorldCursor.NodeSelectionState.Inaccessible);
                 UIM.Inst.Cursor.SetCursorType(UIWorldCursor.CursorType.Standard);
                 // Passing null asks whether the current step allows any ability; movement areas
                 // are drawn only in that case.
@@ -163,7 +163,7 @@ public class DrawSelection {
                 // checked against that team.
                 if (GM.Inst.Grid.TryGetNodeAtCoord(targetCoordinate, out var node) && actor.TryGetAttribute(out AtTeam team, State.Active) && node.CanProvideCover(State.Active, team.team, actor)) {
                     var normalizedDir = inaccessableDirs[i].ToVector3();
-                    UIM.Inst.UIGridIcons.DrawUprightIcon(targetCoord, Icon.Shield, normalizedDir, iconSize: 0.3f, renderOrder: 10, CommonGraphic.Default, UIGridIcons.LifeSpan.SelectionPhase);
+                    UIM.Inst.UIGridIcons.DrawUprightIcon(targetCoord, Icon.Shield, normalizedDir, distance: 0.3f, renderOrder: 10, CommonGraphic.Default, UIGridIcons.LifeSpan.SelectionPhase);
                 }
             }
         }
@@ -272,7 +272,7 @@ public class DrawSelection {
                     // otherwise on the actor's position at that step.
                     var modifierCoordA = step.v3iValue != null && step.v3iValue.Count > 0 ? step.v3iValue[0] : step.Action.GetActorCoordAtStep(step.actorValue, step);
                     if (step.damageSource == DamageSource.Impact) {
-                        iconRendererA = UIM.Inst.UIGridIcons.DrawIcon(modifierCoordA, Icon.Attack, renderOrder: -1, lifeSpan: UIGridIcons.LifeSpan.SelectionPhase, iconColor: CommonGraphic.Danger);
+                        iconRendererA = UIM.Inst.UIGridIcons.DrawIcon(modifierCoordA, Icon.Attack, renderOrder: -1, lifeSpan: UIGridIcons.LifeSpan.SelectionPhase, color: CommonGraphic.Danger);
                     }
 
                     // Only an Impact hit creates an icon to animate. Other HP changes are shown
@@ -294,12 +294,12 @@ public class DrawSelection {
                     }
                 }
                 else if (step.visualStep == VisualStep.DrawCalcAoE && step.v3iValue?.Count > 0) {
-                    UIDrawPerimeter.DrawPerimeter(step.v3iValue, CommonGraphic.Danger, 1f, DrawSelection.renderOrder + 1, true, lifeSpan : UIGridIcons.LifeSpan.PreSelectionPhase);
+                    UIDrawPerimeter.DrawPerimeter(step.v3iValue, CommonGraphic.Danger, 1f, DrawSelection.renderOrder + 1, true, lifespan : UIGridIcons.LifeSpan.PreSelectionPhase);
                 }
                 else if (step.visualStep == VisualStep.DrawCalcIcon && step.v3iValue?.Count > 0) {
                     for (int i = 0; i < step.v3iValue.Count; i++) {
                         var coord = step.v3iValue[i];
-                        UIM.Inst.UIGridIcons.DrawIcon(coord, step.iconValue, 0, false, iconSize: step.floatValue, lifeSpan: step.iconLifespanValue, iconColor: step.colorValue);
+                        UIM.Inst.UIGridIcons.DrawIcon(coord, step.iconValue, 0, false, alpha: step.floatValue, lifeSpan: step.iconLifespanValue, color: step.colorValue);
                     }
                 }
             }

@@ -78,12 +78,12 @@ public class EnableActorAbilitiesStep : MissionStep
             ActionData enableDisableAction = ActionData.Create(null, default, default);
 
             ActionStep appliedStep = null;
-            AbilityStep abilityStep = enableAbilities ? AbilityStep.ModifyAddPreviewer : AbilityStep.ModifyRemovePreviewer;
+            AbilityStep abilityStep = enableAbilities ? AbilityStep.EnableAbility : AbilityStep.DisableAbility;
             // Failed steps are skipped; the next step chains to the last one that succeeded.
             for (int i = 0; i < abilities.Length; i++)
 			{
                 ActionStep addPreviewer = ActionStep.CreateAbility(targetActor, abilityStep, abilities[i]);
-                if (enableDisableAction.TryAddNextStep(appliedStep, addPreviewer) == ActionMessage.Success)
+                if (enableDisableAction.TryAddNextStep(appliedStep, addPreviewer) == StepAddResult.Success)
                 {
                     appliedStep = addPreviewer;
                 }

@@ -15,7 +15,7 @@ public class EnergonStormStep : MissionStep
 
     protected override void StartInternal()
     {
-        bool shouldInjectStormActions = missionData.StormPattern != StormPattern.NoStorm;
+        bool shouldInjectStormActions = missionData.StormPattern != EnergonStormPattern.None;
         if (shouldInjectStormActions)
         {
             ActionData addStormDirectorAction = ActionData.Create(null, default, default);
@@ -34,7 +34,7 @@ public class EnergonStormStep : MissionStep
                     // Spawns into the calc state as well, so it is present for calculations made
                     // before the action resolves.
                     createStormDirector.spawnActorInCalcState = true;
-                    if (addStormDirectorAction.TryAddNextStep(null, createStormDirector) == ActionMessage.Success)
+                    if (addStormDirectorAction.TryAddNextStep(null, createStormDirector) == StepAddResult.Success)
                     {
                         break;
                     }
@@ -47,7 +47,7 @@ public class EnergonStormStep : MissionStep
                 if (GM.Inst.Grid.TryFindPooledActor(PoolableActorType.EnergonStormDirector, State.Active, out energonStormDirector))
                 {
                     ActionStep removeStormDirector = ActionStep.CreateActor(energonStormDirector, ActorStep.RemoveFromGrid);
-                    if (addStormDirectorAction.TryAddNextStep(null, removeStormDirector) != ActionMessage.Success)
+                    if (addStormDirectorAction.TryAddNextStep(null, removeStormDirector) != StepAddResult.Success)
                     {
                         UnityEngine.Debug.LogError("Something went wrong trying to remove EnergonStormDirector!");
                     }

@@ -1,5 +1,4 @@
 using UnityEngine;
-using TileTypes;
 
 public enum EventParameter
 {

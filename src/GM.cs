@@ -1,7 +1,6 @@
 using Syvebex.Common;
 using FMOD.Studio;
 using Rewired;
-using Rewired.Utils.Libraries.TinyJson;
 using Steamworks;
 using System;
 using System.Collections;
@@ -121,12 +120,12 @@ public class GM : MonoBehaviour
     public bool IsPlayingLevel => gameLogicRoutine.IsRunning;
     private static Dictionary<int, int> hotkeyLookup = new Dictionary<int, int>()
     {
-        { InputID.Hotkey1, 0 },
-        { InputID.Hotkey2, 1 },
-        { InputID.Hotkey3, 2 },
-        { InputID.Hotkey4, 3 },
-        { InputID.Hotkey5, 4 },
-        { InputID.Hotkey6, 5 }
+        { RewiredConsts.Action.AbilitySelect1, 0 },
+        { RewiredConsts.Action.AbilitySelect2, 1 },
+        { RewiredConsts.Action.AbilitySelect3, 2 },
+        { RewiredConsts.Action.AbilitySelect4, 3 },
+        { RewiredConsts.Action.AbilitySelect5, 4 },
+        { RewiredConsts.Action.AbilitySelect6, 5 }
     };
 
     private Stack<UIMenu> previousStack;
@@ -505,7 +504,7 @@ public class GM : MonoBehaviour
 
         // Pause is ignored while the camera fade runs or the loading background is visible, so the
         // pause menu cannot appear over a loading screen.
-        if (IM.Inst.IsInput(InputID.Pause, InputState.Down) && !UIM.Inst.UICameraFade.IsFading && !UIM.Inst.UICameraFade.isBackgroundVisible)
+        if (IM.Inst.IsInput(RewiredConsts.Action.Pause, InputState.Down) && !UIM.Inst.UICameraFade.IsFading && !UIM.Inst.UICameraFade.isBackgroundVisible)
         {
             TogglePaused();
         }
@@ -1097,8 +1096,8 @@ public class GM : MonoBehaviour
                         UIM.Inst.RefreshTeamUI(actor);
                     }
 
-                    var mouseDelta = IM.Inst.GetAxis2D(RewiredConsts.Action.CameraMouseX,
-                        RewiredConsts.Action.CameraMouseY);
+                    var mouseDelta = IM.Inst.GetAxis2D(RewiredConsts.Action.CameraAxisMouseX,
+                        RewiredConsts.Action.CameraAxisMouseY);
                     // Selection and idles are recomputed only while the camera mouse is nearly
                     // still (below 0.05 on both axes). Otherwise only the cheaper preselection is
                     // drawn.
@@ -1234,7 +1233,7 @@ public class GM : MonoBehaviour
 
                                 switch (turnInterruptInputs.LastInputID)
                                 {
-                                    case InputID.SelectAction:
+                                    case RewiredConsts.Action.Undo:
                                     {
                                         // With keyboard and mouse, clicking exactly on a
                                         // Transformers unit enters inspection instead of leaving
@@ -1257,7 +1256,7 @@ public class GM : MonoBehaviour
                                         {
                                             if (inspectionMode)
                                             {
-                                                if (selectionModeIndex.mode == Selector.SelectionMode.Move)
+                                                if (selectionModeIndex.mode == Selector.SelectionMode.Movement)
                                                 {
                                                     EndInspection();
                                                 }
@@ -1269,7 +1268,7 @@ public class GM : MonoBehaviour
 
                                             // Dropping out of any non-Move mode counts as learning
                                             // the Return to Movement Mode tutorial.
-                                            if (selectionModeIndex.mode != Selector.SelectionMode.Move)
+                                            if (selectionModeIndex.mode != Selector.SelectionMode.Movement)
                                             {
                                                 AutoTutorial.TryDismissTutorial(AutoTutorials.Tutorial.ReturnToMovementMode);
                                                 AutoTutorial.IncrementTutorialLockCount(AutoTutorials.Tutorial
@@ -1281,13 +1280,13 @@ public class GM : MonoBehaviour
                                     }
                                         break;
 
-                                    case InputID.NextBot:
-                                    case InputID.PrevBot:
+                                    case RewiredConsts.Action.NextActor:
+                                    case RewiredConsts.Action.PreviousActor:
                                         AutoTutorial.IncrementTutorialLockCount(AutoTutorials.Tutorial.ChangeBot);
-                                        CycleCurrentActor(turnInterruptInputs.LastInputID == InputID.NextBot);
+                                        CycleCurrentActor(turnInterruptInputs.LastInputID == RewiredConsts.Action.NextActor);
                                         break;
 
-                                    case InputID.EndTurn:
+                                    case RewiredConsts.Action.EndTurn:
                                     {
                                         if (UIM.Inst.EndTurnDisabled)
                                         {
@@ -1302,8 +1301,8 @@ public class GM : MonoBehaviour
                                     }
                                         break;
 
-                                    case InputID.CalculateMovementCycle:
-                                    case InputID.CalculateAttackCycle:
+                                    case RewiredConsts.Action.PreviousAction:
+                                    case RewiredConsts.Action.NextAction:
                                     {
                                         if (!TryGetCurrentActor(out actor))
                                         {
@@ -1312,7 +1311,7 @@ public class GM : MonoBehaviour
 
                                         selectionModeIndex = Selector.GetNextValidSelectedAction(actor,
                                             selectionModeIndex,
-                                            turnInterruptInputs.LastInputID == InputID.CalculateAttackCycle);
+                                            turnInterruptInputs.LastInputID == RewiredConsts.Action.NextAction);
                                         if (!actor.TryGetSelectionAbility(selectionModeIndex, out var zeroAbility))
                                         {
                                             break;
@@ -1323,12 +1322,12 @@ public class GM : MonoBehaviour
                                     }
                                         break;
 
-                                    case InputID.Hotkey1:
-                                    case InputID.Hotkey2:
-                                    case InputID.Hotkey3:
-                                    case InputID.Hotkey4:
-                                    case InputID.Hotkey5:
-                                    case InputID.Hotkey6:
+                                    case RewiredConsts.Action.AbilitySelect1:
+                                    case RewiredConsts.Action.AbilitySelect2:
+                                    case RewiredConsts.Action.AbilitySelect3:
+                                    case RewiredConsts.Action.AbilitySelect4:
+                                    case RewiredConsts.Action.AbilitySelect5:
+                                    case RewiredConsts.Action.AbilitySelect6:
                                     {
                                         if (!TryGetCurrentActor(out actor))
                                         {
@@ -1347,7 +1346,7 @@ public class GM : MonoBehaviour
                                     }
                                         break;
 
-                                    case InputID.Action:
+                                    case RewiredConsts.Action.SelectWorld:
                                     // Input 35 is treated like Action but bypasses the
                                     // keyboard-and-mouse block on no-target abilities below.
                                     case 35:
@@ -1406,7 +1405,7 @@ public class GM : MonoBehaviour
                                             selectionResult.action.HasV3IStep(V3IStep.VoluntaryMovement, actor) &&
                                             SLM.SaveDataSettings.IsAutoTutorialAllowed(AutoTutorials.Tutorial.MovementRange))
                                         {
-                                            if (selectionResult.context == Selector.SelectionMode.Move && actor != null)
+                                            if (selectionResult.context == Selector.CoordContext.Default && actor != null)
                                             {
                                                 int moveCost = selectionResult.action.GetAPMod(actor, true);
                                                 // Move costs are negative AP deltas: -1 registers a
@@ -1455,7 +1454,7 @@ public class GM : MonoBehaviour
                                     }
                                         break;
                                     
-                                    case InputID.Transformers:
+                                    case RewiredConsts.Action.Info:
                                     {
                                         if (!selectionResult.selectedActor ||
                                             !Util.IsFriend(selectionResult.selectedActor.Team, Team.Transformers) ||
@@ -1624,7 +1623,7 @@ public class GM : MonoBehaviour
         UIM.Inst.UIGridIcons.ClearAllIcons(UIGridIcons.LifeSpan.PreSelectionPhase);
         if (TryGetCurrentActor(out Actor currentActor))
         {
-            if (selectionModeIndex.mode == Selector.SelectionMode.Move)
+            if (selectionModeIndex.mode == Selector.SelectionMode.Movement)
             {
                 // Defaults to 1 when the cursor is outside the accessible area. Accessible areas
                 // are redrawn only when the AP cost tier changes, so the redraw is not repeated
@@ -1693,8 +1692,8 @@ public class GM : MonoBehaviour
                         bool isMelee = ability.TryGetStat(Ability.Stat.AbilityRange, out int range) && range == 1;
                         UIM.Inst.DrawSelection.DrawAreaOfEffect(cacheRange,
                             activeAbility
-                                ? CommonGraphic.AOE_AOEPreviewActive
-                                : CommonGraphic.AOE_AOEPreviewInactive, 1, require3DLoS: !isMelee);
+                                ? CommonGraphic.Default
+                                : CommonGraphic.Disabled, 1, require3DLoS: !isMelee);
                     }
                 }
             }
@@ -1781,7 +1780,7 @@ public class GM : MonoBehaviour
         
         UIM.Inst.DrawSelection.Clear();
         UIM.Inst.UIContextSensitiveInput.Show(false, false, 0f);
-        UIM.Inst.UpdateSelectedActorIcon(true);
+        UIM.Inst.UpdateSelectedActorIcon(true, Util.NULL_V3I);
         UIM.Inst.UIGridIcons.ClearAllIcons(UIGridIcons.LifeSpan.PreAction);
         UIM.Inst.UITutorialPanel.HidePreAction();
         Inst.Grid.ResetGridState();
@@ -2311,7 +2310,7 @@ public class GM : MonoBehaviour
         var stepSetCurrent = ActionStep.CreateActor(actor, ActorStep.SetAsCurrentActor);
         stepSetCurrent.animArgs.boolArg0 = forceCamera;
         
-        if (action.TryAddNextStep(null, stepSetCurrent) == ActionData.AddStepResult.Success)
+        if (action.TryAddNextStep(null, stepSetCurrent) == StepAddResult.Success)
         {
             InjectAction(action);
         }
@@ -2443,7 +2442,7 @@ public class GM : MonoBehaviour
             }
             else
             {
-                UIM.Inst.UpdateSelectedActorIcon(true);
+                UIM.Inst.UpdateSelectedActorIcon(true, Util.NULL_V3I);
             }
             
             currentActor.UpdateAccessibleAreasDictionaries();
@@ -2479,7 +2478,7 @@ public class GM : MonoBehaviour
         }
         else
         {
-            UIM.Inst.UIInspectionPanel.Show();
+            UIM.Inst.UIInspectionPanel.Show(true);
         }
 
         inspectedActor = actor;
@@ -2495,7 +2494,7 @@ public class GM : MonoBehaviour
         UIM.Inst.UIPortraitsPanel.SetActor(inspectedActor);
         UIM.Inst.UIMissionPanel.Show(false);
         UIM.Inst.UIActorInspectionPanel.UpdateStatusEffects(actor);
-        UIM.Inst.UIActorInspectionPanel.Show();
+        UIM.Inst.UIActorInspectionPanel.Show(true);
 
         AutoTutorial.TryShowTutorial(AutoTutorials.Tutorial.InspectMode);
         
@@ -2521,7 +2520,7 @@ public class GM : MonoBehaviour
         }
         UIM.Inst.UIInspectionPanel.Show(false, showTeam);
         OnSetNewCurrentActor();
-        UIM.Inst.UIMissionPanel.Show();
+        UIM.Inst.UIMissionPanel.Show(true);
     }
     #endregion
 
@@ -2894,7 +2893,7 @@ public class GM : MonoBehaviour
                     {
                         var reviveStep = ActionStep.CreateInt(actor, IntStep.ModifyHP, Mathf.CeilToInt(atHP.maxHp * (refreshData.reviveRestoreAmount / 100f)));
                         reviveStep.animArgs.pfxData0 = CommonBase<CommonGraphics>.Inst.instantHealPFX;
-                        if (action.TryAddNextStep(curStep, reviveStep) == ActionData.AddStepResult.Success)
+                        if (action.TryAddNextStep(curStep, reviveStep) == StepAddResult.Success)
                         {
                             curStep = reviveStep;
                         }
@@ -2904,7 +2903,7 @@ public class GM : MonoBehaviour
                         var delta = targetHp - atHP.HP;
                         var hpStep = ActionStep.CreateInt(actor, IntStep.ModifyHP, delta);
                         hpStep.animArgs.pfxData0 = CommonBase<CommonGraphics>.Inst.instantHealPFX;
-                        if (action.TryAddNextStep(curStep, hpStep) == ActionData.AddStepResult.Success)
+                        if (action.TryAddNextStep(curStep, hpStep) == StepAddResult.Success)
                         {
                             curStep = hpStep;
                         }
@@ -2914,25 +2913,25 @@ public class GM : MonoBehaviour
                 // Every refreshed actor gets a flat +3 AP. Steps are chained into one action in
                 // actor order.
                 var apStep = ActionStep.CreateInt(actor, IntStep.ModifyAP, 3);
-                if (action.TryAddNextStep(curStep, apStep) == ActionData.AddStepResult.Success)
+                if (action.TryAddNextStep(curStep, apStep) == StepAddResult.Success)
                 {
                     curStep = apStep;
                 }
 
                 var attackStep = ActionStep.CreateActor(actor, ActorStep.GrantAttack);
-                if (action.TryAddNextStep(curStep, attackStep) == ActionData.AddStepResult.Success)
+                if (action.TryAddNextStep(curStep, attackStep) == StepAddResult.Success)
                 {
                     curStep = attackStep;
                 }
 
                 var ultStep = ActionStep.CreateActor(actor, ActorStep.GrantUltimate);
-                if (action.TryAddNextStep(curStep, ultStep) == ActionData.AddStepResult.Success)
+                if (action.TryAddNextStep(curStep, ultStep) == StepAddResult.Success)
                 {
                     curStep = ultStep;
                 }
 
-                var abiStep = ActionStep.CreateActor(actor, fullAbilityRefresh ? ActorStep.RefreshAbilities : ActorStep.RefreshActiveAbility);
-                if (action.TryAddNextStep(curStep, abiStep) == ActionData.AddStepResult.Success)
+                var abiStep = ActionStep.CreateActor(actor, fullAbilityRefresh ? ActorStep.ClearDebuffs : ActorStep.RefreshAbilitiesList);
+                if (action.TryAddNextStep(curStep, abiStep) == StepAddResult.Success)
                 {
                     curStep = abiStep;
                 }

@@ -1,10 +1,7 @@
 using System.Collections;
 using Syvebex.Common;
-using Syvebex.Common.Input;
 using FMODUnity;
-using Persistence;
 using UnityEngine;
-using Util = Syvebex.Common.Util;
 
 /// <summary>
 /// Orbit camera for normal play: this transform is the look-at pivot, and the rendered camera sits
@@ -25,10 +22,10 @@ public class GameCam : CameraBehaviour
     public bool AllowUserCameraRotation { get; set; } = true;
     public bool AllowUserCameraZoom { get; set; } = true;
 
-    private Routine resetRoutine = new Routine(editorMode: false); // required until we do not poll during editor mode update
+    private Routine resetRoutine = new Routine(); // required until we do not poll during editor mode update
     public bool IsPanningCamera => panRoutine.IsRunning;
-    private Routine panRoutine = new Routine(editorMode: false); // required until we do not poll during editor mode update
-    private Routine rotationRoutine = new Routine(editorMode: false); // required until we do not poll during editor mode update
+    private Routine panRoutine = new Routine(); // required until we do not poll during editor mode update
+    private Routine rotationRoutine = new Routine(); // required until we do not poll during editor mode update
     public WaitWhile WhilePanningCamera { get; private set; }
 
     private float zoom = DEFAULT_ZOOM;
@@ -157,7 +154,7 @@ public class GameCam : CameraBehaviour
                 ApplyPlayerActionTargetLookAtPos();
             }
 
-            if (IM.Inst.IsInput(IM.Inp.camReset, InputState.Down)) {
+            if (IM.Inst.IsInput(RewiredConsts.Action.ResetCam, InputState.Down)) {
                 resetRoutine.Start(ResetAnim());
             }
         }
@@ -420,7 +417,7 @@ public class GameCam : CameraBehaviour
             return;
         }
 
-        Vector2 xzInput = IM.Inst.GetAxis2D(IM.Inp.startCamScrollRight, IM.Inp.startCamScrollLeft);
+        Vector2 xzInput = IM.Inst.GetAxis2D(RewiredConsts.Action.SelectAxisX, RewiredConsts.Action.SelectAxisY);
         var xzScroll = Vector3.zero;
         if (xzInput.sqrMagnitude > 0)
         {
@@ -461,9 +458,9 @@ public class GameCam : CameraBehaviour
 
     private void ApplyInputToTargetAngularVelocity()
     {
-        float inputY = IM.Inst.IsInput(IM.Inp.camResetRotationButton, InputState.Held)
-                               ? IM.Inst.GetAxis(IM.Inp.camResetRotation)
-                               : IM.Inst.GetAxis(IM.Inp.camRotation) * 3;
+        float inputY = IM.Inst.IsInput(RewiredConsts.Action.EnableMouseRotate, InputState.Held)
+                               ? IM.Inst.GetAxis(RewiredConsts.Action.CameraAxisMouseX)
+                               : IM.Inst.GetAxis(RewiredConsts.Action.CameraAxisX) * 3;
 
         // Scaling by unscaledDeltaTime * 60 keeps the speed the same at any frame rate; the clamp
         // limits it to 10 degrees per frame.
@@ -476,11 +473,11 @@ public class GameCam : CameraBehaviour
     private void ApplyInputToTargetZoom()
     {
         float targetZoomValue = TargetZoom;
-        float zoomInput = IM.Inst.GetAxis(IM.Inp.camZoom);
+        float zoomInput = IM.Inst.GetAxis(RewiredConsts.Action.CameraAxisY);
         // Keyboard zoom applies only when the main zoom axis reads zero; a non-zero main axis is
         // cut to a fifth of its value.
         if (zoomInput == 0 && IM.CurrentControllerType == InputControllerType.KBM) {
-            zoomInput = IM.Inst.GetAxis(IM.Inp.camZoomKB);
+            zoomInput = IM.Inst.GetAxis(RewiredConsts.Action.CameraAxisMouseY);
         }
         else {
             zoomInput *= .2f;

@@ -531,7 +531,7 @@ public class Grid
 				spawnInvisible = spawnInvisible
 			};
 			ActionStep actionStep = ActionStep.CreatePooledActor(null, PooledActorStep.AddToGrid, pooledActorData, trigger);
-			StepAddResult result = action.TryAddNextStep(lastStep, actionStep, connectConnectorSteps: true);
+			StepAddResult result = action.TryAddNextStep(lastStep, actionStep);
 			currentNumSpawns++;
 			// Going over the limit is only logged. The spawn is still counted and added.
 			if (currentNumSpawns >= SPAWN_LIMIT)

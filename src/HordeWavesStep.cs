@@ -100,7 +100,7 @@ public class HordeWavesStep : MissionStep
 
         if (GM.Inst.TryGetTeamData(p1OrP2, out TeamData teamData))
         {
-            BM.Inst.TryPlayBarkFromRandomActor(teamData.Actors, BarkType.Objective);
+            BM.Inst.TryPlayBarkFromRandomActor(teamData.Actors, BarkType.Objective, (int)ObjectiveBarkType.Combat_Start);
         }
     }
 

@@ -63,13 +63,13 @@ public partial class IM : MonoBehaviour
 		}
 
 		if (UIM.Inst != null && !UIM.Inst.UIControllerDisconnectPanel.IsShown)
-			UIM.Inst.UIControllerDisconnectPanel.Show();
+			UIM.Inst.UIControllerDisconnectPanel.Show(true);
 		Util.ConditionalDebugLog("Controller " + controllerChangedArgs.name + " disconnected");
 		LogPlayerControllerAssignments();
 	}
 	#endregion
 	#region fields / properties
-	[SerializeField] List<ButtonPromptData> promptDatas = new List<ButtonPromptData>();
+	[SerializeField] List<global::ButtonPromptData> promptDatas = new List<global::ButtonPromptData>();
 
 	static InputConfiguration currentConfig;
 	static InputConfiguration platformJoypadConfig;
@@ -127,12 +127,12 @@ public partial class IM : MonoBehaviour
 		Rewired.ReInput.ControllerConnectedEvent += OnControllerAttached;
 		Rewired.ReInput.ControllerDisconnectedEvent += OnControllerDetached;
 
-		foreach (ButtonPromptData item in promptDatas)
+		foreach (global::ButtonPromptData item in promptDatas)
 		{
 			if (!promptSprites.ContainsKey(item.inputConfig))
 				promptSprites.Add(item.inputConfig, new Dictionary<int, Sprite>());
 
-			foreach (ButtonPromptData.ActionSpritePair pair in item.prompts)
+			foreach (global::ButtonPromptData.ActionSpritePair pair in item.prompts)
 			{
 				foreach (int actionID in pair.actionIDs)
 				{

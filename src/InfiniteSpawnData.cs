@@ -146,12 +146,12 @@ public class InfiniteSpawnData
                     args.floatArg0 = 1.0f;
                     args.sfxEventArg0 = CommonSounds.Inst.defaultHologramSFX;
 
-                    ActionStep step = ActionStep.CreateActor(actor, ActorStep.DEACTIVATE, null, AAnim.ActorDeath, args);
+                    ActionStep step = ActionStep.CreateActor(actor, ActorStep.RemoveFromGrid, null, AAnim.HologramActorOut, args);
                     actionData.TryAddNextStep(lastStep, step);
                 }
             }
             // Forced so the despawn runs even if another action is in progress.
-            GM.Inst.InjectAction(actionData, force: true);
+            GM.Inst.InjectAction(actionData);
         }
     }
 

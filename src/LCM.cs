@@ -1,6 +1,5 @@
 using UnityEngine;
 using System.Collections.Generic;
-using CS.Platform.Utils;
 using NaughtyAttributes;
 using System;
 

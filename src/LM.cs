@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using CS;
 using FMODUnity;
-using Video;
 using CS.Platform;
 using UnityEngine.SceneManagement;
 
@@ -613,7 +612,7 @@ public class LM : MonoBehaviour
 
         // Controllers are taken from the player first so no input reaches menus or a mission while
         // the logout proceeds.
-        IM.Inst.ClearPlayerOfControllers();
+        IM.Inst.ClearPlayerOfControllers(0);
 
         // A transition or unload that is already running must finish before logout decides whether
         // a level has to be unloaded.
@@ -731,7 +730,7 @@ public class LM : MonoBehaviour
     IEnumerator UnloadGameSceneRoutine()
     {
         UIM.Inst.UICameraFade.ShowLoading();
-        GM.Inst.SM.SilenceAllSounds(permanent: true, excludeAnnouncer: true, excludeVoiceBark: true);
+        GM.Inst.SM.SilenceAllSounds(vo: false);
 
         UIM.Inst.UICameraFade.FadeToLoadingScreen(CAMERA_FADE_TIME);
         yield return unloadGameSceneRoutine.WaitForSeconds(CAMERA_FADE_TIME);
@@ -807,7 +806,7 @@ public class LM : MonoBehaviour
             yield break;
         }
         GM.Inst.SM.PauseMusic(true);
-        GM.Inst.SM.SilenceAllSounds(permanent: true, excludeAnnouncer: true, excludeVoiceBark: true);
+        GM.Inst.SM.SilenceAllSounds(vo: false);
 
         UIM.Inst.UICameraFade.ShowLoading();
         UIM.Inst.UICameraFade.FadeToLoadingScreen(CAMERA_FADE_TIME);

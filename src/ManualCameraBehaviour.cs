@@ -13,8 +13,8 @@ public class ManualCameraBehaviour : CameraBehaviour
 
     private Transform targetTransform;
     private Transform defaultTransform;
-    private Routine   rotateRoutine = new Routine(editorMode: false);
-    private Routine targetRoutine = new Routine(editorMode: false);
+    private Routine   rotateRoutine = new Routine();
+    private Routine targetRoutine = new Routine();
 
     private float lerpTime;
 

@@ -32,5 +32,7 @@ public enum MissionReward
     Grudge_RoundEnd,
     Horde_StartMilestoneWave,
     Timed_Kill,
+    CubeComputerCarryingEndRound,
+    CubeComputerCarryingEndSet,
     MAX
 };

@@ -5,6 +5,7 @@ using UnityEngine;
 /// </summary>
 public enum MoveBarkType
 {
+    Invalid = -1, // not a bark of this kind (BarkData.Bark)
     /// <summary>
     /// Values skip 2 and 4; MAX follows Cover_Exp_1HP and is 8.
     /// </summary>

@@ -82,7 +82,7 @@ public class MoveToNodeGoal : Goal
 
             var act = ActionData.Create(actor, actor.CalcState.coord, coord);
             ActionStep step = null;
-            if (ActionGenerator.TryAddMovePathToAction(actor, path, act, null, ref step, null, null, V3IStep.Run, AAnim.Move, null, TargetType.All) == AddStepResult.Success)
+            if (ActionGenerator.TryAddMovePathToAction(actor, path, act, null, ref step, null, null, V3IStep.Run, AAnim.Move, null, TargetType.All) == StepAddResult.Success)
             {
                 // Completion is only set when the move step was added and the trimmed path still
                 // ends on the target.

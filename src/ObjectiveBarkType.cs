@@ -5,6 +5,7 @@ using UnityEngine;
 /// </summary>
 public enum ObjectiveBarkType
 {
+    Invalid = -1, // not a bark of this kind (BarkData.Bark)
     /// <summary>
     /// Values from ATOB_Start onward are implicit, so inserting a member shifts every later bark.
     /// </summary>
@@ -108,6 +109,13 @@ public enum ObjectiveBarkType
     Cube_Pass_To_ShadowStriker,
 
 
+    Survive_OneTurnToGo,
+    Wipe_Start,
+    Wipe_Success,
+    AllyDefendTargetKilled,
+    EnemyTakeCube,
+    AllyTakeFlag,
+    ForeignTakeFlag,
     /// <summary>
     /// MAX counts the objective barks, so new barks go before it.
     /// </summary>

@@ -8,7 +8,7 @@ using System;
 public enum OccupySpace
 {
     /// <summary>
-    /// Flags allow Ground | Air (3) to mean both spaces; there is no 0 member for none.
+    /// Flags allow Ground | Air (3) to mean both spaces (Full); None (0) is no space.
     /// </summary>
-    Ground = 1, Air = 2
+    None = 0, Ground = 1, Air = 2, Full = Ground | Air
 }

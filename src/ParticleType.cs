@@ -437,4 +437,18 @@ public enum ParticleType
     /// explicitly.
     /// </summary>
     VFXHandler_EnergonAOESmallCross = 592401639,
+    /// <summary>
+    /// Effects the code names that had no code yet; 1 to 10 are free and far from the codes
+    /// above.
+    /// </summary>
+    AAbility_Caltropdamage = 1,
+    AAbility_Caltropdebuff = 2,
+    Abil_EnergonDep_AOEBlue = 3,
+    Abil_EnergonDep_AOERed = 4,
+    Abil_EnergonDep_GainRing = 5,
+    Abil_EnergonDep_GainRingRed = 6,
+    Abil_EnergonDep_MarkerBlueDamaged = 7,
+    Abil_EnergonDep_MarkerBlueIdle = 8,
+    Abil_EnergonDep_MarkerRedDamaged = 9,
+    Abil_EnergonDep_MarkerRedIdle = 10,
 }

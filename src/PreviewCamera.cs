@@ -52,11 +52,11 @@ public class PreviewCamera : MonoBehaviour
     {
         // Controller turning only runs in play mode and only while the current controller is a
         // gamepad.
-        if (Application.isPlaying && IM.CurrentControllerType == ControllerType.Gamepad)
+        if (Application.isPlaying && IM.CurrentControllerType == InputControllerType.Joypad)
         {
             if (allowControllerInput)
             {
-                if (IM.Inst.GetAxis((int)PLAYERACTIONS.TURNCAMERA) is float axisVal && axisVal != 0)
+                if (IM.Inst.GetAxis(RewiredConsts.Action.CameraAxisX) is float axisVal && axisVal != 0)
                 {
                     // The factor of 60 scales the turn rate to per-frame steps at 60 frames per
                     // second, independent of the actual frame rate.

@@ -194,7 +194,7 @@ public class RetreatGoal : Goal
     [GOAPAction("RetreatToCover")]
     public ActionData RetreatToCover(Actor actor, AIGameState gameState)
     {
-        PathGrid grid = GM.Inst.Grid;
+        Grid grid = GM.Inst.Grid;
 
         CoverGoal.CoverData bestCover = default;
 

@@ -1,5 +1,5 @@
 using Syvebex.Common;
-using Syvebex.Common.Serializer;
+using static Syvebex.Common.Serializer;
 using CS.Platform;
 using CS.Platform.Systems.Storage;
 using System;

@@ -183,7 +183,7 @@ public static class Selector {
                         }
                         // Cardinal targeting limits the cursor to the tiles beside the actor that
                         // are in range.
-                        result.limitedCoordTargets = SetTargetMode(result.ability.TargetType, result.threatRange);
+                        result.limitedCoordTargets = SetTargetMode(result.ability.TargetMode, result.threatRange);
                         if(GM.Inst.CurrentStep.CanUseAbility(result.ability) && result.ability.IsUsable && result.threatRange.ContainsKey(selectedCoord)) {
                             result.action = ActionGenerator.GetAttackAction(actorSource, selectedCoord, ref result.ability);
                             // Costs are negated so that "current + cost < 0" reads as "cannot

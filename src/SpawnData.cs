@@ -191,10 +191,10 @@ public class SpawnData
                 2,
                 true,
                 null,
-                CommonGraphic.NonteamColor,
+                CommonGraphic.Default,
                 1,
                 0.15f,
-                UIGridIcons.LifeSpan.Seconds1,
+                UIGridIcons.LifeSpan.EndOfTurn,
                 new UIGridIcons.IconAnimData(),
                 IconEffect.None);
 
@@ -209,7 +209,7 @@ public class SpawnData
                     iconAnim = UIGridIcons.IconAnim.Bounce,
                     billboard = UIGridIcons.Billboard.ToCamera
                 };
-                CommonGraphic graphic = teamIcon == Icon.Decepticon ? CommonGraphic.ComputerRed : CommonGraphic.PlayerGreen;
+                CommonGraphic graphic = teamIcon == Icon.Decepticon ? CommonGraphic.Decepticon : CommonGraphic.Autobot;
                 UIM.Inst.UIGridIcons.DrawOverheadIcon(coord, teamIcon, null, 1.5f, 0.5f, 90, 100, false, null, graphic, 1, 0.15f, UIGridIcons.LifeSpan.UntilSpawn, animData);
             }
         }

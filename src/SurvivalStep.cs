@@ -156,13 +156,13 @@ public class SurvivalStep : MissionStep
 				switch (subObjective.max - subObjective.count)
 				{
 					case 3:
-						BM.Inst.TryPlayBarkFromRandomActor(td.Actors, BarkType.Objective, (int)ObjectiveBarkType.Survive_MoreTurnsToGo);
+						BM.Inst.TryPlayBarkFromRandomActor(td.Actors, BarkType.Objective, (int)ObjectiveBarkType.Survive_3T_Left);
 						break;
 					case 1:
 						BM.Inst.TryPlayBarkFromRandomActor(td.Actors, BarkType.Objective, (int)ObjectiveBarkType.Survive_OneTurnToGo);
 						break;
 					case 0:
-						BM.Inst.TryPlayBarkFromRandomActor(td.Actors, BarkType.Objective, (int)ObjectiveBarkType.Survive_LastTurn);
+						BM.Inst.TryPlayBarkFromRandomActor(td.Actors, BarkType.Objective, (int)ObjectiveBarkType.Survive_Last_Turn);
 						break;
 				}
 			}

@@ -13,8 +13,8 @@ public class TeamData {
     public List<Actor> Actors {
         get {
             List<Actor> actors = new List<Actor>();
-            var actorsInGame = GM.Inst.Grid.GetActors(State.Active);
-            for(int i = 0;i < actorsInGame.Length;i++) {
+            var actorsInGame = new List<Actor>(GM.Inst.Grid.GetActors(State.Active));
+            for(int i = 0;i < actorsInGame.Count;i++) {
                 if(actorsInGame[i].Team == team) {
                     actors.Add(actorsInGame[i]);
                 }
@@ -69,7 +69,7 @@ public class TeamData {
         this.currentEp[State.Calc].value = this.currentEp[State.Active].value;
     } 
 
-    public bool TryGetEp(out int ep, State state) {
+    public bool TryGetEp(out int ep, State state = State.Active) {
         // While energy gain is off, the team always reads 0 and changes are ignored.
         if(!LM.Inst.EnergonGainAllowed) {
             ep = 0;
@@ -81,7 +81,7 @@ public class TeamData {
         return true;
     }
 
-    public void ModifyEp(int epMod, State state) {
+    public void ModifyEp(int epMod, State state = State.Active) {
         if(!LM.Inst.EnergonGainAllowed) {
             return;
         }

@@ -174,7 +174,7 @@ public class TeamWipeStep : MissionStep
             return;
         }
 
-        ActionData actionData = new ActionData();
+        ActionData actionData = ActionData.Create(null, default, default);
         ActionStep lastStep = null;
 
         foreach(Actor a in td.Actors)

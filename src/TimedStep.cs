@@ -110,7 +110,7 @@ public class TimedStep : MissionStep
 
         if (GM.Inst.TryGetTeamData(team, out var teamData))
         {
-            BM.Inst.TryPlayBarkFromRandomActor(teamData.Actors, BarkType.Objective);
+            BM.Inst.TryPlayBarkFromRandomActor(teamData.Actors, BarkType.Objective, (int)ObjectiveBarkType.Combat_Start);
         }
 
         playerActorsInStorm.Clear();
@@ -295,7 +295,7 @@ public class TimedStep : MissionStep
                         moveStep.onAnimStartBarkKey = 0;
                         // The steps are chained so the teleports play one after another within a
                         // single injected action.
-                        if (moveAction.TryAddNextStep(lastStep, moveStep) == ActionStep.ActionStepStatus.Success)
+                        if (moveAction.TryAddNextStep(lastStep, moveStep) == StepAddResult.Success)
                         {
                             lastStep = moveStep;
                         }

@@ -49,9 +49,9 @@ public class TransformNode : CutsceneNode
 
             // Assumes there are only two forms, so the source form is whichever one is not the
             // target.
-            TransformerAvatar.Form sourceForm = targetForm == TransformerAvatar.Form.Small
-                ? TransformerAvatar.Form.Big
-                : TransformerAvatar.Form.Small;
+            TransformerAvatar.Form sourceForm = targetForm == TransformerAvatar.Form.Vehicle
+                ? TransformerAvatar.Form.Bot
+                : TransformerAvatar.Form.Vehicle;
             if (immediate)
             {
                 avatar.SetForm(targetForm);

@@ -668,7 +668,7 @@ public class TransformerAvatar : Avatar
         }
         AnimClip prevIdle = lastPlayedIdle;
 
-        TrySetIdle(toPlay, overrideOutroAnim: AnimClip.PassiveIdle_Loop, startTime: normalizedOffset); //Passive idle as fail safe in case active idle doesn't exist
+        TrySetIdle(toPlay, overrideOutroAnim: AnimClip.PassiveIdle_Loop, normalizedStartTime: normalizedOffset); //Passive idle as fail safe in case active idle doesn't exist
         AnimClip currentIdle = lastPlayedIdle;
         if(!skipTransition && prevIdle != currentIdle && transitionAnims.TryGetValue(new TransitionKey(prevIdle, currentIdle), out AnimClip currentToTransition))
         {
@@ -1735,7 +1735,7 @@ public class TransformerAvatar : Avatar
                 Node currentNode = GM.Inst.Grid.GetNearestNode(path[i]);
                 // After a queued clip that ended on the right foot, the loop starts at its half
                 // point so the footfall continues in step.
-                if(TrySetIdle(movementData.animClip0, AnimClip.None, playedFromQueue:true,startTime: previousAnimWasQueued && IsRightFootPlanted ? 0.5f : 0, animSpeed: data.animSpeed, param: EventParameter.Surface, sfxParam: CommonBase<CommonSurface>.Inst.GetSFXValue(currentNode.SurfaceParam), pfxParam: CommonBase<CommonSurface>.Inst.GetPFXValue(currentNode.SurfaceParam)))
+                if(TrySetIdle(movementData.animClip0, AnimClip.None, normalizedStartTime: previousAnimWasQueued && IsRightFootPlanted ? 0.5f : 0, speed: data.animSpeed, parameter: EventParameter.Surface, paramValue: CommonBase<CommonSurface>.Inst.GetSFXValue(currentNode.SurfaceParam), particleType: CommonBase<CommonSurface>.Inst.GetPFXValue(currentNode.SurfaceParam)))
                 {
                     nodesPerAnimClip = movementData.int0;
                     if(previousAnimWasQueued)
@@ -1843,7 +1843,7 @@ public class TransformerAvatar : Avatar
             }
         }
 
-        TrySetIdle(AnimClip.Transform_Drive_Loop, AnimClip.None, playedFromQueue: true);
+        TrySetIdle(AnimClip.Transform_Drive_Loop, AnimClip.None);
 
         bool easedIn = false;
         Vector3 newPosition = Owner.transform.position;
@@ -1869,7 +1869,7 @@ public class TransformerAvatar : Avatar
 
             //Transform out on the trigger node and run straight to the end of the path
             bool startedTransformOut = false;
-            if (!transformData.skipTransform && i == transformOutIdx && form != Form.Bot)
+            if (!transformData.skipTransform && !transformData.forceNoEndXformTrigger && i == transformOutIdx && form != Form.Bot)
             {
                 // Root-motion transforms use a zero transition so the clip's motion starts at
                 // once.
@@ -2247,7 +2247,7 @@ public class TransformerAvatar : Avatar
         isMoving = false;
         UIM.Inst.ShowAllOverheadUI(true);
 
-        if (form != Form.Bot && !transformData.skipTransform)
+        if (form != Form.Bot && !transformData.skipTransform && !transformData.forceNoEndXformTrigger)
         {
             TryAnimateToForm(form, Form.Bot, out AnimationHandle vehicleToBotHandle, out float vehicleToBotTime);
         }
@@ -2522,7 +2522,7 @@ public class TransformerAvatar : Avatar
                     // When the node reaching this index is entered, the transform back to bot
                     // starts mid-flight.
                     int transformOutIdx = Mathf.Max(0, path.Count - 1 - transformData.triggerXNodesBeforeEnd);
-                    if (nodeData.coord == path[transformOutIdx] && !transformData.skipTransform)
+                    if (nodeData.coord == path[transformOutIdx] && !transformData.skipTransform && !transformData.forceNoEndXformTrigger)
                     {
                         TryAnimateToForm(form, Form.Bot, out var hand, out var time, transformData.vehClip, transformData.botClip);
 
@@ -2583,7 +2583,7 @@ public class TransformerAvatar : Avatar
         isMoving = false;
         UIM.Inst.ShowAllOverheadUI(true);
 
-        if (form != Form.Bot && !transformData.skipTransform)
+        if (form != Form.Bot && !transformData.skipTransform && !transformData.forceNoEndXformTrigger)
         {
             TryAnimateToForm(form, Form.Bot, out var vehicleToBotHandle, out var vehicleToBotTime);
         }
@@ -2894,6 +2894,10 @@ public class TransformerAvatar : Avatar
         public bool rootMotion;
         public Quaternion rotationWS;
         public bool skipTransform;
+        /// <summary>
+        /// Stay a vehicle at the path end: no transform back to bot (the caller does it later).
+        /// </summary>
+        public bool forceNoEndXformTrigger;
 
         /// <summary>
         /// By default the transform back to bot starts two nodes before the path end.
@@ -3183,7 +3187,7 @@ public class TransformerAvatar : Avatar
 
         if (coverAnimData.inCover && requireAnim)
         {
-            AnimClip endCoverClip = coverAnimData.inSmallCover ? AnimClip.WalkRun_SmallCover_InOutOf : AnimClip.None;
+            AnimClip endCoverClip = coverAnimData.inSmallCover ? AnimClip.WalkRun_SmallCover_IntoOutOf : AnimClip.None;
             //Animating out of cover, reset cover values now
             coverAnimData.ResetCoverData();
 

@@ -46,7 +46,7 @@ public class UIAbilityDescriptionPanel : UIPanel
 
         Show(true, false);
 
-        bool isSetTargeting = ability.TryGetStat(Ability.Stat.TargettingMode, out int tMode) && (Ability.TargetingMode)tMode == Ability.TargetingMode.SetTargeting;
+        bool isSetTargeting = ability.TryGetStat(Ability.Stat.TargettingMode, out int tMode) && (TargetMode)tMode == TargetMode.None;
         bool canUse = ability.CanOwnerUseAbility;
 
         defaultBackground.gameObject.SetActive(!isSetTargeting & canUse);
@@ -87,7 +87,7 @@ public class UIAbilityDescriptionPanel : UIPanel
             lockedText.DisplayString.ChangeKey(stringId);
         }
 
-        icon.sprite = ability.Icon;
+        icon.sprite = ability.AbilityIcon;
         header.ChangeKeys(new int[] { ability.displayName.LocalisationKey, ability.displayNameSuffix.LocalisationKey });
 
         cost.gameObject.SetActive(true);

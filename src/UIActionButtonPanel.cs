@@ -88,7 +88,7 @@ public class UIActionButtonPanel : UIPanel
     public void SetDisplayedAbility(Ability displayedAbility)
     {
         DisplayedAbility = displayedAbility;
-        icon.sprite = displayedAbility.CanOwnerUseAbility ? displayedAbility.Icon : padlock;
+        icon.sprite = displayedAbility.CanOwnerUseAbility ? displayedAbility.AbilityIcon : padlock;
         apCostCounter.SetMaxValue(displayedAbility.APCost, displayedAbility.APCost);
     }
 
@@ -108,7 +108,7 @@ public class UIActionButtonPanel : UIPanel
             icon.color = icon.color.RepA(0.5f);
             background.sprite = unusable;
         }
-        if (DisplayedAbility && DisplayedAbility.CanOwnerUseAbility) { icon.sprite = DisplayedAbility.Icon; }
+        if (DisplayedAbility && DisplayedAbility.CanOwnerUseAbility) { icon.sprite = DisplayedAbility.AbilityIcon; }
         else { icon.sprite = padlock; }
     }
 

@@ -28,7 +28,7 @@ public class UIAuxInputOptionsPanel : UIPanel
 		Selector.SelectionMode mode = selectedAction.mode;
 		// While inspecting with no action chosen, the back prompt shows key 204; otherwise it
 		// shows 56, changed only when it differs, so the key is not reset every update.
-		if (GM.Inst.IsInspecting && mode == Selector.SelectionMode.None)
+		if (GM.Inst.IsInspecting && mode == Selector.SelectionMode.Movement)
 		{
 			this.backPromptText.DisplayString.ChangeKey(204);
 		}
@@ -36,10 +36,10 @@ public class UIAuxInputOptionsPanel : UIPanel
 		{
 			this.backPromptText.DisplayString.ChangeKey(56);
 		}
-		this.backPromptToggle.gameObject.SetActive(mode != Selector.SelectionMode.None || GM.Inst.IsInspecting);
+		this.backPromptToggle.gameObject.SetActive(mode != Selector.SelectionMode.Movement || GM.Inst.IsInspecting);
 		// The ability-info hint is only offered with no action chosen; returning here skips the
 		// actor checks below.
-		if (mode != Selector.SelectionMode.None)
+		if (mode != Selector.SelectionMode.Movement)
 		{
 			this.abilityInfoToggle.gameObject.SetActive(false);
 			return;

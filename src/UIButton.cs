@@ -84,7 +84,7 @@ public class UIButton : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
         get => button;
     }
 
-    public Navigation Navigation
+    public UnityEngine.UI.Navigation Navigation
     {
         get
         {

@@ -36,7 +36,7 @@ public class UIButtonPrompt : MonoBehaviour
         var sprite = IM.Inst.GetPromptSprite(action);
         // Hidden when no action is set, when gamepad-only and the current controller is not a
         // joystick, or when no sprite exists for the action.
-        if (action == -1 || (gamepadOnly && IM.CurrentControllerType != ControllerType.Joystick)
+        if (action == -1 || (gamepadOnly && IM.CurrentControllerType != InputControllerType.Joypad)
             || sprite == null)
         {
             gameObject.SetActive(false);

@@ -112,7 +112,7 @@ public class UICameraFade : MonoBehaviour
 		FadeToLoadingScreen(0.5f);
 	}
 
-	public void FadeToLoadingScreen(float time)
+	public void FadeToLoadingScreen(float time = LM.CAMERA_FADE_TIME)
 	{
 		clearing = false;
 		RestoreBackgroundColor();
@@ -127,13 +127,13 @@ public class UICameraFade : MonoBehaviour
 		FadeFromLoadingScreen(0.5f);
 	}
 
-	public void FadeFromLoadingScreen(float time)
+	public void FadeFromLoadingScreen(float time = LM.CAMERA_FADE_TIME)
 	{
 		clearing = true;
 		loadingScreenFade.Play(background.color.a, 0f, time);
 	}
 
-	public void FadeToColor(float time)
+	public void FadeToColor(float time = LM.CAMERA_FADE_TIME)
 	{
 		clearing = false;
 		alphafade.Play(background.color.a, 1f, time);
@@ -194,14 +194,14 @@ public class UICameraFade : MonoBehaviour
 		cubeDecepticonScore.DisplayString.Value0 = decepticonScore.ToString();
 	}
 
-	public void ShowCubeHalfTime(bool show)
+	public void ShowCubeHalfTime(bool show = true)
 	{
 		cubeObject.SetActive(show);
 		hintBox.gameObject.SetActive(false);
 		loadingGraphic.gameObject.SetActive(false);
 	}
 
-	public void ShowLoading(bool show, bool showHints = true)
+	public void ShowLoading(bool show = true, bool showHints = true)
 	{
 		hintBox.gameObject.SetActive(show & showHints);
 		loadingGraphic.gameObject.SetActive(show);

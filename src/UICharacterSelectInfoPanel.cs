@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Syvebex.Common;
-using Syvebex.Common.RectUtils;
 using NaughtyAttributes;
 using UnityEngine;
 using UnityEngine.Events;

@@ -30,7 +30,7 @@ public class UICharacterSelectMenuPanel : UIPanel
 
   public bool IsMissionArcade()
   {
-    return selectedMission.gameMode != GameMode.Story;
+    return selectedMission.gameMode != GameMode.Campaign;
   }
   public bool IsSecondPlayerActive { get; private set; } = false;
   private MissionData selectedMission;
@@ -79,7 +79,7 @@ public class UICharacterSelectMenuPanel : UIPanel
         CM.Inst.AssignCutsceneDialogueRoles(playerOneTeam, selectedMission);
         // Story missions rewrite the checkpoint team with player one's current team. Arcade
         // missions leave the checkpoint data alone.
-        if (selectedMission.gameMode == GameMode.Story)
+        if (selectedMission.gameMode == GameMode.Campaign)
         { 
           SaveDataGame dataGame = SLM.SaveDataGame;
           if (dataGame != null)

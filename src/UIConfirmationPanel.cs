@@ -43,7 +43,7 @@ public class UIConfirmationPanel : UIPanel
     private Image background;
 
     private bool waitingForInput = true;
-    private IM.InputListener confirmTurnEndInputs = new IM.InputListener(InputState.Down, IM.CommonInput.Cancel, IM.CommonInput.Confirm);
+    private IM.InputListener confirmTurnEndInputs = new IM.InputListener(InputState.Down, RewiredConsts.Action.UIBack, RewiredConsts.Action.UISelect);
     private Routine confirmationDialogRoutine = new Routine();
 
     public bool ConfirmationResult { get; private set; }
@@ -102,13 +102,13 @@ public class UIConfirmationPanel : UIPanel
 
             // Only gamepad input answers through the listener. With other controllers the
             // on-screen buttons decide.
-            if (IM.CurrentControllerType == ControllerType.Gamepad)
+            if (IM.CurrentControllerType == InputControllerType.Joypad)
             {
-                if (confirmTurnEndInputs.LastInputID == IM.CommonInput.Confirm)
+                if (confirmTurnEndInputs.LastInputID == RewiredConsts.Action.UISelect)
                 {
                     Confirm();
                 }
-                else if (showCancel && confirmTurnEndInputs.LastInputID == IM.CommonInput.Cancel)
+                else if (showCancel && confirmTurnEndInputs.LastInputID == RewiredConsts.Action.UIBack)
                 {
                     Cancel();
                 }

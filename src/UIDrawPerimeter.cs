@@ -1,4 +1,3 @@
-using Common;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -81,12 +80,12 @@ public static class UIDrawPerimeter
                         // opposite, giving a straight corridor cell.
                         if (firstDir.ToVector3Int() == Util.Negative(secondDir.ToVector3Int()))
                         {
-                            icon = fill ? Icon.PerimeterLineFill : Icon.PerimeterLine;
+                            icon = fill ? Icon.PerimeterTwoSideFill : Icon.PerimeterTwoSide;
                             rot = Util.GetClockwise(firstDir).ToVector3Int();
                         }
                         else
                         {
-                            icon = fill ? Icon.PerimeterVCornerFill : Icon.PerimeterVCorner;
+                            icon = fill ? Icon.PerimeterCornerFill : Icon.PerimeterCorner;
                             var dirToStart = Util.GetAntiClockwise(firstDir);
                             if (secondDir == dirToStart)
                             {
@@ -100,7 +99,7 @@ public static class UIDrawPerimeter
                         }
                         break;
                     case 3:
-                        icon = fill ? Icon.PerimeterTCornerFill : Icon.PerimeterTCorner;
+                        icon = fill ? Icon.PerimeterThreeSideFill : Icon.PerimeterThreeSide;
                         // Rotates toward the one open side.
                         foreach (var v in Util.ALL_DIRS)
                         {
@@ -112,7 +111,7 @@ public static class UIDrawPerimeter
                         }
                         break;
                     case 4:
-                        icon = fill ? Icon.PerimeterQuadFill : Icon.PerimeterQuad;
+                        icon = fill ? Icon.PerimeterEnclosedFill : Icon.PerimeterEnclosed;
                         rot = Dir.Up.ToVector3Int();
                         break;
                 }
@@ -233,7 +232,7 @@ public static class UIDrawPerimeter
                 bool canDraw = true;
                 for (var i = 0; i < actors.Count; ++i)
                 {
-                    if (actors[i].ActiveState.occupyingSpace != OccupyingSpace.Free)
+                    if (actors[i].ActiveState.occupyingSpace != OccupySpace.None)
                     {
                         canDraw = false;
                         break;

@@ -198,8 +198,8 @@ public class UIImageSelectorPanel : UISelectorPanel
         if (imageBtns.Count > 0)
         {
             UIAnimatedTransformButton currBtn = imageBtns[selectedOptionIdx];
-            Navigation navigation = currBtn.Navigation;
-            navigation.mode = Navigation.Mode.Explicit;
+            UnityEngine.UI.Navigation navigation = currBtn.Navigation;
+            navigation.mode = UnityEngine.UI.Navigation.Mode.Explicit;
             // Explicit up/down links wrap at the ends, mirroring the arrow buttons.
             navigation.selectOnUp = imageBtns[selectedOptionIdx == 0 ? imageBtns.Count - 1 : selectedOptionIdx - 1].Selectable;
             navigation.selectOnDown = imageBtns[selectedOptionIdx == imageBtns.Count - 1 ? 0 : selectedOptionIdx + 1].Selectable;

@@ -1,4 +1,3 @@
-using Common;
 using Syvebex.Common;
 using System.Collections;
 using UnityEngine;

@@ -1,5 +1,4 @@
 using Syvebex.Common;
-using LocalisationManagement;
 using RTLTMPro;
 using System.Collections.Generic;
 using TMPro;
@@ -154,11 +153,11 @@ public class UILocalisedTMPMultiTextBox : MonoBehaviour
 
         text.alignment = defaultTextAlignment;
         text.lineSpacing = defaultLineSpacing;
-        text.isRightToLeftText = LCM.Inst.CurrentLanguageConst == LanguageConst.Arabic;
+        text.isRightToLeftText = LCM.Inst.CurrentLanguageConst == LocalisationConsts.Language.Arabic;
 
         // RTL shaping runs on the joined text, after concatenation, so word order is reversed
         // across the whole line rather than within each string.
-        if (LCM.Inst.CurrentLanguageConst == LanguageConst.Arabic)
+        if (LCM.Inst.CurrentLanguageConst == LocalisationConsts.Language.Arabic)
         {
             rtlStringBuilder.Clear();
             RTLSupport.FixRTL(text.text, rtlStringBuilder);
@@ -172,7 +171,7 @@ public class UILocalisedTMPMultiTextBox : MonoBehaviour
 
             text.lineSpacing = arabicLineSpacing;
         }
-        else if (LCM.Inst.CurrentLanguageConst == LanguageConst.Chinese_SIMPLIFIED)
+        else if (LCM.Inst.CurrentLanguageConst == LocalisationConsts.Language.Chinese)
         {
             text.text = CommonLanguage.Inst.GroupPunctuationInSimplifiedChinese(text.text);
         }

@@ -1,5 +1,4 @@
 using Syvebex.Common;
-using LocalisationManagement;
 using RTLTMPro;
 using TMPro;
 using UnityEngine;
@@ -108,9 +107,9 @@ public class UILocalisedTMPTextBox : MonoBehaviour
     {
         text.alignment = defaultTextAlignment;
         text.lineSpacing = defaultLineSpacing;
-        text.isRightToLeftText = LCM.Inst.CurrentLanguageConst == LanguageConst.Arabic;
+        text.isRightToLeftText = LCM.Inst.CurrentLanguageConst == LocalisationConsts.Language.Arabic;
 
-        if (LCM.Inst.CurrentLanguageConst == LanguageConst.Arabic)
+        if (LCM.Inst.CurrentLanguageConst == LocalisationConsts.Language.Arabic)
         {
             rtlStringBuilder.Clear();
             RTLSupport.FixRTL(DisplayString.ToString(), rtlStringBuilder);
@@ -124,7 +123,7 @@ public class UILocalisedTMPTextBox : MonoBehaviour
 
             text.lineSpacing = arabicLineSpacing;
         }
-        else if (LCM.Inst.CurrentLanguageConst == LanguageConst.Chinese_SIMPLIFIED)
+        else if (LCM.Inst.CurrentLanguageConst == LocalisationConsts.Language.Chinese)
         {
             text.text = CommonLanguage.Inst.GroupPunctuationInSimplifiedChinese(DisplayString.ToString());
         }

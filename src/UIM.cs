@@ -22,7 +22,9 @@ public class UIM : MonoBehaviour {
         OverheadUI = 1, //i.e. DDM and action preview
         GridIcons = 2, //i.e. both movement and targeting icons
         WorldCursor = 4,
-        All = OverheadUI | GridIcons | WorldCursor
+        CharacterNameLabel = 8,
+        ActorOnPathTeleporter = 16,
+        All = OverheadUI | GridIcons | WorldCursor | CharacterNameLabel | ActorOnPathTeleporter
     }
 
     [Flags]
@@ -39,6 +41,7 @@ public class UIM : MonoBehaviour {
 
     [Flags]
     public enum ScaleElement {
+        None = 0,
         EnergonBar = 1 << 0,
         ActionBar = 1 << 1,
         ClassAttack = 1 << 2,
@@ -179,7 +182,7 @@ public class UIM : MonoBehaviour {
         
         EventSystem.current.SetSelectedGameObject(value?.gameObject);
         
-        if (IM.CurrentControllerType == InputControllerType.Gamepad) {
+        if (IM.CurrentControllerType == InputControllerType.Joypad) {
             if (value != null && _selectedButton != value) {
                 value.OnHighlighted(playSelectSFX);
             }
@@ -260,7 +263,7 @@ public class UIM : MonoBehaviour {
                 return;
             }
             
-            pointerParticle.StopParticles(simTimeInSec: -1, isCleared: true);
+            pointerParticle.StopParticles(delay: -1, clear: true);
             pointerParticle = null;
         }
 
@@ -424,7 +427,7 @@ public class UIM : MonoBehaviour {
                 SetSelectedButton(null);
             }
 
-            if (IM.CurrentControllerType == InputControllerType.Gamepad) {
+            if (IM.CurrentControllerType == InputControllerType.Joypad) {
                 SetSelectedButton(
                     TryGetTopOfStack(out UIMenu topOfStack)
                     && TryGetMenuPanel(topOfStack, out UIPanel panel)
@@ -461,8 +464,8 @@ public class UIM : MonoBehaviour {
         hideHudValues = 0;
         SetUIFlags(WorldUI.All, immediate: true);
         
-        UIPortraitsPanel.SetEnergonBarScaling(updateChildsUI: false);
-        UIActorOverviewPanel.SetAPBarScaling(updateChildrenUI: false);
+        UIPortraitsPanel.SetEnergonBarScaling(scale: false);
+        UIActorOverviewPanel.SetAPBarScaling(scale: false);
         UIActionBar.SetScaling(0);
     }
 
@@ -499,7 +502,7 @@ public class UIM : MonoBehaviour {
     }
 
     public void UpdateSelectedActorIcon(bool hide, Vector3Int coord) {
-        selectedActorIcon.HideAndKeepInstance(hide, delay: 0.15f);
+        selectedActorIcon.HideAndKeepInstance(hide, fadeTime: 0.15f);
         
         // NULL_V3I means "keep the current coordinate", so the icon can be shown or hidden without
         // moving it.
@@ -509,7 +512,7 @@ public class UIM : MonoBehaviour {
     }
 
     public void OnLevelEnd(Team winningTeam) {
-        selectedActorIcon.Hide(delay: 0.15f, disableInUpdate: false);
+        selectedActorIcon.Hide(fadeTime: 0.15f);
         Cursor.OnLevelEnd();
         UIActiveAbility.Show(show: false, immediate: false);
     }
@@ -836,8 +839,8 @@ public class UIM : MonoBehaviour {
             //also who cares if it's not ActorsOnly
             if (defaultAttack.TryGetStat(Ability.Stat.TargettingMode, out TargetMode targetMode)
                 && targetMode == TargetMode.ActorsOnly
-                && selectionModeIndex.mode == Selector.SelectionMode.Ability
-                && selectionResult.context == Selector.TargetContext.Ability
+                && selectionModeIndex.mode == Selector.SelectionMode.Movement
+                && selectionResult.context == Selector.CoordContext.TargetableByAttackActor
 
                 //if it's class going to overwatch who cares
                 && selectionResult.action != null
@@ -950,8 +953,8 @@ public class UIM : MonoBehaviour {
         ClearDrawPaths();
 
         UIAuxInputOptions.ShowEndTurn((hideHudValues & HideHUD.EndTurn) == 0);
-        UIAuxInputOptions.ShowTeamUI(isShown: showTeamUI, 
-            hideInputPrompts: (hideHudValues & HideHUD.InputPrompts) != 0);
+        UIAuxInputOptions.ShowTeamUI(isPlayable: showTeamUI, 
+            hideAll: (hideHudValues & HideHUD.InputPrompts) != 0);
         UIActionBar.Show(show: showTeamUI && (hideHudValues & HideHUD.ActionBar) == 0);
         UIActorOverviewPanel.Show(show: showTeamUI && (hideHudValues & HideHUD.ActorOverview) == 0);
         UIPortraitsPanel.Show(    show: showTeamUI && (hideHudValues & HideHUD.Portraits) == 0);
@@ -968,7 +971,7 @@ public class UIM : MonoBehaviour {
         bool inTurnSwitch = TryGetTopOfStack(out UIMenu topOfStack) && topOfStack == UIMenu.TurnSwitch;
         // The inspection panel is hidden during the turn switch menu and shown only in OrbitGrid
         // camera mode.
-        UIInspectionPanel.Show(!inTurnSwitch && (CamM.Inst.CameraMode == CamM.CameraMode.OrbitGrid ? 
+        UIInspectionPanel.Show(!inTurnSwitch && (CamM.Inst.CameraMode == CamM.CamMode.Game ? 
                                                      (LM.Inst.Mission.SupportingTwoPlayers && 
                                                         team.Is(Team.PlayerControlled))
                                                      || team.Is(Team.NonPlayer)
@@ -1080,7 +1083,7 @@ public class UIM : MonoBehaviour {
         
         // With a gamepad, the event system selection is used; with a mouse, the topmost raycast
         // hit under the pointer is used and cached until LateUpdate marks it dirty.
-        if (IM.CurrentControllerType == InputControllerType.Gamepad) {
+        if (IM.CurrentControllerType == InputControllerType.Joypad) {
             lastHighlightedUI = EventSystem.current.currentSelectedGameObject;
         } else if (highlightedUIDirty) {
             PointerEventData eventData = new UnityEngine.EventSystems.PointerEventData(EventSystem.current) {

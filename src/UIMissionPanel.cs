@@ -210,7 +210,7 @@ public class UIMissionPanel : UIPanel
 	public void OnLevelStart(MissionData missionData)
 	{
 		// Every game mode except Story counts as arcade.
-		isArcade = missionData.gameMode != GameMode.Story;
+		isArcade = missionData.gameMode != GameMode.Campaign;
 		cubeRoundCounter.gameObject.SetActive(false);
 		cubeBack.gameObject.SetActive(false);
 		clearAreaArcade.Show(false, true, 0f);
@@ -635,7 +635,7 @@ public class UIMissionPanel : UIPanel
 	    if (useAbility != null)
 	    {
 		    abilityInstuction.DisplayString.Value0 = LCM.Inst.GetLocalisedText(useAbility.displayName.LocalisationKey);
-		    abilityIcon.sprite = useAbility.Icon;
+		    abilityIcon.sprite = useAbility.AbilityIcon;
 	    }
     }
 	
@@ -707,7 +707,7 @@ public class UIMissionPanel : UIPanel
 	/// Updates the A-B - TexTXTTY objective.
 	/// </summary>
 	/// <param name="actor">Actor that has reached its destination.</param>
-	public void UpdateAToBStep(Actor actor, bool onDestination, float alpha = 1f)
+	public void UpdateAToBStep(Actor actor, bool onDestination = false, float alpha = 1f)
 	{
 		// Loop through each active portrait and check for a portrait and actor match
 		foreach (UIActorPortraitPanel portrait in destinationPortraits)

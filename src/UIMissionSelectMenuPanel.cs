@@ -22,7 +22,7 @@ public class UIMissionSelectMenuPanel : UIPanel
     [SerializeField]
     private bool showRawMissions = false;
 
-    private Act currentAct = Act.I;
+    private Act currentAct = Act.Act_One;
     private List<MissionData> availableMissions = new List<MissionData>(20);
     private MissionData selectedMission;
 

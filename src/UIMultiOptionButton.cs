@@ -27,7 +27,7 @@ public class UIMultiOptionButton : UIButton
     [SerializeField]
     private Color highlightArrowColor;
 
-    private IM.AxisCooldownListener uiXAxis = new IM.AxisCooldownListener(IM.Axis.UIX, 0.5f, 0.5f);
+    private IM.AxisCooldownListener uiXAxis = new IM.AxisCooldownListener(RewiredConsts.Action.UISelectAxisX, 0.5f, 0.5f);
 
     private List<UISelectorPanel.Option> options = new List<UISelectorPanel.Option>();
     private Routine flashArrowRoutine = new Routine();

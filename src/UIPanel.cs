@@ -133,7 +133,7 @@ public class UIPanel : MonoBehaviour
 
         // Unscaled time lets fades keep running while the game is paused.
         AnimValue<float>.Update(actualAlpha, Time.unscaledDeltaTime);
-        if (IM.Inst.IsInput(IM.CommonInput.Cancel))
+        if (IM.Inst.IsInput(RewiredConsts.Action.UIBack))
         {
             OnBackPressed();
         }

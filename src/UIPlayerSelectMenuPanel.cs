@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Events;
-using CSPlatform;
 
 // Panel representing the menu where the player can set up multiple player configurations. 
 // i.e floating "Press X to join" text with boxes that can be moved up and down for the 2nd player join display

@@ -1,5 +1,4 @@
 using Syvebex.Common;
-using I2.Loc;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

@@ -506,7 +506,7 @@ public class UIResultsScreenPanel : UIPanel {
                 float sfxTickTimer = 0.2f;
 
 
-                for (int i = 0; i < (int)MissionReward.NumRewards; i++) {
+                for (int i = 0; i < (int)MissionReward.MAX; i++) {
                     MissionReward reward = (MissionReward)i;
                     int points = GM.Inst.GetMissionPoints(reward);
                     // Rewards with no points are skipped entirely, so they never appear in the

@@ -1,4 +1,3 @@
-using Sparkfire.UtilityStructures.Lists;
 using System;
 using System.Collections;
 using UnityEngine;

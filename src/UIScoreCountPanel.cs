@@ -53,7 +53,7 @@ public class UIScoreCountPanel : UIPanel
 		iconRight.transform.SetAsLastSibling();
 	}
 
-	public void SetValues(int valueL, int valueR)
+	public void SetValues(int valueL, int valueR = 0)
 	{
 		// Unchanged values clear the pulse list, so re-applying the same score never pulses.
 		bool different = valueL != valLeft || valueR != valRight;
@@ -94,7 +94,7 @@ public class UIScoreCountPanel : UIPanel
 		}
 	}
 
-	public void ShowIcons(bool left, bool right)
+	public void ShowIcons(bool left, bool right = false)
 	{
 		iconLeft.gameObject.SetActive(left);
 		iconRight.gameObject.SetActive(right);

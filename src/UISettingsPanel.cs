@@ -505,15 +505,15 @@ public class UISettingsPanel : UIPanel
 			for (int c = 1; c < category.Count - 1; c++)
 			{
 				UnityEngine.UI.Navigation nav = category[c].button.Navigation;
-				nav.mode = Navigation.Mode.Explicit;
+				nav.mode = UnityEngine.UI.Navigation.Mode.Explicit;
 				nav.selectOnUp = category[c - 1].button.Selectable;
 				nav.selectOnDown = category[c + 1].button.Selectable;
 				category[c].button.Navigation = nav;
 			}
 
-			Navigation firstNav = category[0].button.Navigation;
-			Navigation lastNav = category[category.Count - 1].button.Navigation;
-			firstNav.mode = lastNav.mode = Navigation.Mode.Explicit;
+			UnityEngine.UI.Navigation firstNav = category[0].button.Navigation;
+			UnityEngine.UI.Navigation lastNav = category[category.Count - 1].button.Navigation;
+			firstNav.mode = lastNav.mode = UnityEngine.UI.Navigation.Mode.Explicit;
 			firstNav.selectOnUp = category[category.Count - 1].button.Selectable;
 			firstNav.selectOnDown = category[1].button.Selectable;
 			lastNav.selectOnUp = category[category.Count - 2].button.Selectable;

@@ -29,7 +29,7 @@ public class UISlider : UIButton
 
     public UnityAction onValueChanged;
 
-    private IM.AxisCooldownListener uiXAxis = new IM.AxisCooldownListener(IM.Axis.UIX, 0.25f, 0.5f);
+    private IM.AxisCooldownListener uiXAxis = new IM.AxisCooldownListener(RewiredConsts.Action.UISelectAxisX, 0.25f, 0.5f);
 
     private Routine moveSliderRoutine = new Routine();
 

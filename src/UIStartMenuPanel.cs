@@ -4,7 +4,6 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
-using CSPlatform;
 
 /// <summary>
 /// Main menu panel. Shows a "press any button" prompt until input arrives, then builds a button

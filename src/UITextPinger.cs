@@ -46,7 +46,7 @@ public class UITextPinger : MonoBehaviour {
 		/// A pooled ping is reused only when it is inactive and its routine has stopped, so both
 		/// must be false before it is handed out again.
 		/// </summary>
-		public Routine routine = new Routine(autoTickOverride: true);
+		public Routine routine = new Routine();
 
 		/// <summary>
 		/// Resets local position and rotation because Fall leaves the text offset and rotated from

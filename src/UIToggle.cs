@@ -23,7 +23,7 @@ public class UIToggle : UIButton
 
     private float pipXAS;
     private bool toggle = true;
-    private IM.AxisCooldownListener uiXAxis = new IM.AxisCooldownListener(IM.Axis.UIX, 0.5f, 0.5f);
+    private IM.AxisCooldownListener uiXAxis = new IM.AxisCooldownListener(RewiredConsts.Action.UISelectAxisX, 0.5f, 0.5f);
 
     private Routine toggleRoutine = new Routine();
 

@@ -1,5 +1,4 @@
 using Syvebex.Common;
-using Syvebex.Common.Save;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -89,7 +89,7 @@ public class UIVerticalSelectorPanel : UISelectorPanel
     {
         base.LateUpdate();
 
-        if (IM.CurrentControllerType == IM.InputType.Gamepad)
+        if (IM.CurrentControllerType == InputControllerType.Joypad)
         {
             float minY = float.MaxValue;
             float maxY = float.MinValue;

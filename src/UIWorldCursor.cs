@@ -275,12 +275,12 @@ public class UIWorldCursor : MonoBehaviour {
 					CurrentNodeSelection = newNode;
 					if(oldNode != CurrentNodeSelection) {
 						if(CurrentNodeSelection != null) {
-							Node node = CurrentNodeSelection.GetComponentInAscendant<Node>(includeInactive: true);
+							Node node = CurrentNodeSelection.GetComponentInAscendant<Node>();
 							if(node != null) {
 								CurrentCoordSelection = node.Coord;
 							}
 							else {
-								Actor actor = CurrentNodeSelection.GetComponentInAscendant<Actor>(includeInactive: true);
+								Actor actor = CurrentNodeSelection.GetComponentInAscendant<Actor>();
 								if(actor != null) {
 									CurrentCoordSelection = actor.ActiveState.coord;
 								}

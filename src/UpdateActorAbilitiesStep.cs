@@ -64,7 +64,7 @@ public class UpdateActorAbilitiesStep : MissionStep
 
     private void UpdateAbilities()
     {
-        foreach (var actor in GM.Inst.Grid.GetActors())
+        foreach (var actor in GM.Inst.Grid.GetActors(State.Active))
         {
             if(actor.TryGetPoolableActorPrefab(out var prefab) && prefab.pooledActorType == targetActorType)
             {
@@ -85,7 +85,7 @@ public class UpdateActorAbilitiesStep : MissionStep
                 foreach (var ab in abilityData.attackAbilities[State.Active])
                 {
                     var newAb = ActionStep.CreateAbility(targetActor, AbilityStep.RemoveAnInstanceFromActor, ab);
-                    if (injectAction.TryAddNextStep(lastStep, newAb) == ActionStep.ActionStepStatus.Success)
+                    if (injectAction.TryAddNextStep(lastStep, newAb) == StepAddResult.Success)
                     {
                         lastStep = newAb;
                     }
@@ -94,7 +94,7 @@ public class UpdateActorAbilitiesStep : MissionStep
                 foreach (var ab in abilityData.ultimateAbilities[State.Active])
                 {
                     var newAb = ActionStep.CreateAbility(targetActor, AbilityStep.RemoveAnInstanceFromActor, ab);
-                    if (injectAction.TryAddNextStep(lastStep, newAb) == ActionStep.ActionStepStatus.Success)
+                    if (injectAction.TryAddNextStep(lastStep, newAb) == StepAddResult.Success)
                     {
                         lastStep = newAb;
                     }
@@ -107,7 +107,7 @@ public class UpdateActorAbilitiesStep : MissionStep
             for (int i = 0; i < abilities.Length; ++i)
             {
                 var newAb = ActionStep.CreateAbility(targetActor, step, abilities[i]);
-                if (injectAction.TryAddNextStep(lastStep, newAb) == ActionStep.ActionStepStatus.Success)
+                if (injectAction.TryAddNextStep(lastStep, newAb) == StepAddResult.Success)
                 {
                     lastStep = newAb;
                 }

@@ -358,8 +358,8 @@ public static class Util
 	{
 		void AssignUpAndDown(UIButton toButton, UIButton up, UIButton down)
 		{
-			var nav = Navigation.defaultNavigation;
-			nav.mode = Navigation.Mode.Explicit;
+			var nav = UnityEngine.UI.Navigation.defaultNavigation;
+			nav.mode = UnityEngine.UI.Navigation.Mode.Explicit;
 			nav.selectOnUp = up.Selectable;
 			nav.selectOnDown = down.Selectable;
 			toButton.Navigation = nav;
@@ -420,7 +420,7 @@ public static class Util
 				continue;
 
 			var nav = buttons[i].Navigation;
-			nav.mode = Navigation.Mode.Explicit;
+			nav.mode = UnityEngine.UI.Navigation.Mode.Explicit;
 
 			var upIdx = i - columnCount;
 			if (upIdx < 0 || buttons[upIdx] == null)

@@ -85,7 +85,7 @@ struct ZoneBase
                     availableSpawns.Add(data.spawnIdx);
                     respawnDatas.RemoveAt(i);
                 }
-                UIM.Inst.UIGridIcons.DrawIcon(data.coord, Icon.MechSpawn, 2, true, null, data.team.Is(Team.Player) ? CommonGraphic.PlayerGreen : CommonGraphic.ComputerRed, 1f, 0.15f, UIGridIcons.LifeSpan.Seconds1, new UIGridIcons.IconAnimData(), IconEffect.None);
+                UIM.Inst.UIGridIcons.DrawIcon(data.coord, Icon.CountZero, 2, true, null, data.team.Is(Team.Player) ? CommonGraphic.Autobot : CommonGraphic.Decepticon, 1f, 0.15f, UIGridIcons.LifeSpan.EndOfTurn, new UIGridIcons.IconAnimData(), IconEffect.None);
                 continue;
             }
 
@@ -107,7 +107,7 @@ struct ZoneBase
                 default: Debug.LogError(string.Format("Counter not set up for {0}", data.roundsRemaining)); break;
             }
 
-            UIM.Inst.UIGridIcons.DrawIcon(data.coord, spawnCountIcon, 2, true, null, data.team.Is(Team.Player) ? CommonGraphic.PlayerGreen : CommonGraphic.ComputerRed, 1f, 0.15f, UIGridIcons.LifeSpan.Seconds1, new UIGridIcons.IconAnimData(), IconEffect.None);
+            UIM.Inst.UIGridIcons.DrawIcon(data.coord, spawnCountIcon, 2, true, null, data.team.Is(Team.Player) ? CommonGraphic.Autobot : CommonGraphic.Decepticon, 1f, 0.15f, UIGridIcons.LifeSpan.EndOfTurn, new UIGridIcons.IconAnimData(), IconEffect.None);
 
             UIGridIcons.IconAnimData animData = new UIGridIcons.IconAnimData()
             {
@@ -118,7 +118,7 @@ struct ZoneBase
                 iconAnim = UIGridIcons.IconAnim.Bounce,
                 billboard = UIGridIcons.Billboard.ToCamera
             };
-            CommonGraphic graphic = teamIcon == Icon.Decepticon ? CommonGraphic.ComputerRed : CommonGraphic.PlayerGreen;
+            CommonGraphic graphic = teamIcon == Icon.Decepticon ? CommonGraphic.Decepticon : CommonGraphic.Autobot;
             UIM.Inst.UIGridIcons.DrawOverheadIcon(data.coord, teamIcon, null, 1.5f, 0.5f, 90, 100, false, null, graphic, 1, 0.15f, UIGridIcons.LifeSpan.UntilSpawn, animData);
 
             // Writes back the decremented countdown, since the struct was taken by value.

@@ -84,7 +84,7 @@ namespace CS.Platform.Steam
                         CSteamID pSteamIDRemote;
                         if (SteamNetworking.ReadP2PPacket(_rawArray, pSize, out bytesRead, out pSteamIDRemote, _channelID))
                         {
-                            UserInfo userInfo = new UserInfo(PlatformID.STEAM, (OnlineID)pSteamIDRemote.m_SteamID);
+                            UserInfo userInfo = new UserInfo(PlatformID.Steam, (OnlineID)pSteamIDRemote.m_SteamID);
 
                             if (bytesRead != pSize)
                             {
@@ -242,7 +242,7 @@ namespace CS.Platform.Steam
 
         public void GetConnection(UserInfo user, string code, TaskResult<UserInfo, string, EndPoint> taskResult)
         {
-            if (!user.IsValid() || user.PlatformID != PlatformID.STEAM)
+            if (!user.IsValid() || user.PlatformID != PlatformID.Steam)
             {
                 Debug.LogErro("[STEAM:CONNECTIONS] GetConnection: Invalid user | User: {0} | Code: {1}", user, code);
                 taskResult.Fail(4294967291u);

@@ -1,0 +1,7 @@
+namespace CS.Platform.Systems.Online
+{
+    public enum ConnectionStatus
+    {
+        Unknown,
+    }
+}

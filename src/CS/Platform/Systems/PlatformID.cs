@@ -1,0 +1,8 @@
+namespace CS.Platform.Systems
+{
+    public enum PlatformID
+    {
+        None,
+        Steam,
+    }
+}

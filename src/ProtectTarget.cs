@@ -1,0 +1,8 @@
+/// <summary>
+/// What a ProtectGoal guards.
+/// </summary>
+public enum ProtectTarget
+{
+    AIFlag,
+    PlayerFlagHolder
+}

@@ -1,0 +1,12 @@
+// Stand-in for FMOD for Unity (FMODUnity): thrown when a bus path is unknown (never, here).
+using System;
+
+namespace FMODUnity
+{
+    public class BusNotFoundException : Exception
+    {
+        public BusNotFoundException(string path) : base("FMOD Studio bus not found '" + path + "'")
+        {
+        }
+    }
+}

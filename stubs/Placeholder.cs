@@ -1,1 +1,0 @@
-// Stand-in assembly for the engine and outside libraries (filled per library folder).

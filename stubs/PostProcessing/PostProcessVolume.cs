@@ -1,0 +1,19 @@
+// Stand-in for Unity's Post Processing Stack v2 (UnityEngine.Rendering.PostProcessing): a volume holding its profile.
+namespace UnityEngine.Rendering.PostProcessing
+{
+    public sealed class PostProcessVolume : MonoBehaviour
+    {
+        public PostProcessProfile sharedProfile;
+        public bool isGlobal;
+        public float weight = 1f;
+        public float priority;
+
+        private PostProcessProfile m_InternalProfile;
+
+        public PostProcessProfile profile
+        {
+            get => m_InternalProfile != null ? m_InternalProfile : sharedProfile;
+            set => m_InternalProfile = value;
+        }
+    }
+}

@@ -1,0 +1,21 @@
+// Stand-in for Rewired (input): arguments of the controller connect/disconnect events.
+using System;
+
+namespace Rewired
+{
+    public class ControllerStatusChangedEventArgs : EventArgs
+    {
+        public ControllerStatusChangedEventArgs(Controller controller)
+        {
+            this.controller = controller;
+        }
+
+        public Controller controller { get; }
+
+        public string name { get { return controller.name; } }
+
+        public int controllerId { get { return controller.id; } }
+
+        public ControllerType controllerType { get { return controller.type; } }
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Rewired (input): a controller template.
+namespace Rewired
+{
+    public interface IControllerTemplate
+    {
+    }
+}

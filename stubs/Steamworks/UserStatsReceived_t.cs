@@ -1,0 +1,10 @@
+// Stand-in for Steamworks.NET (Steamworks): callback: the user's stats and achievements arrived.
+namespace Steamworks
+{
+    public struct UserStatsReceived_t
+    {
+        public ulong m_nGameID;
+        public EResult m_eResult;
+        public CSteamID m_steamIDUser;
+    }
+}

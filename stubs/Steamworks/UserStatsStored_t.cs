@@ -1,0 +1,9 @@
+// Stand-in for Steamworks.NET (Steamworks): callback: the user's stats were stored.
+namespace Steamworks
+{
+    public struct UserStatsStored_t
+    {
+        public ulong m_nGameID;
+        public EResult m_eResult;
+    }
+}

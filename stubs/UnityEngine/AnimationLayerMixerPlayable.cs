@@ -1,0 +1,46 @@
+// Stand-in for the Unity engine (UnityEngine.Animations): AnimationLayerMixerPlayable, layers with additive flags and masks.
+using UnityEngine.Playables;
+
+namespace UnityEngine.Animations
+{
+    public struct AnimationLayerMixerPlayable : IPlayable
+    {
+        private PlayableHandle m_Handle;
+
+        internal AnimationLayerMixerPlayable(PlayableHandle handle)
+        {
+            m_Handle = handle;
+        }
+
+        public static AnimationLayerMixerPlayable Create(PlayableGraph graph, int inputCount = 0)
+        {
+            return new AnimationLayerMixerPlayable(new PlayableHandle(PlayableNode.Create(graph, inputCount)));
+        }
+
+        public PlayableHandle GetHandle() => m_Handle;
+
+        public bool IsLayerAdditive(uint layerIndex)
+        {
+            return m_Handle.IsValid() && m_Handle.node.layerAdditive.TryGetValue(layerIndex, out bool additive) && additive;
+        }
+
+        public void SetLayerAdditive(uint layerIndex, bool value)
+        {
+            if (m_Handle.IsValid())
+            {
+                m_Handle.node.layerAdditive[layerIndex] = value;
+            }
+        }
+
+        public void SetLayerMaskFromAvatarMask(uint layerIndex, AvatarMask mask)
+        {
+            if (m_Handle.IsValid())
+            {
+                m_Handle.node.layerMasks[layerIndex] = mask;
+            }
+        }
+
+        public static implicit operator Playable(AnimationLayerMixerPlayable playable) => new Playable(playable.m_Handle);
+        public static explicit operator AnimationLayerMixerPlayable(Playable playable) => new AnimationLayerMixerPlayable(playable.GetHandle());
+    }
+}

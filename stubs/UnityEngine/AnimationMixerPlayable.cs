@@ -1,0 +1,25 @@
+// Stand-in for the Unity engine (UnityEngine.Animations): AnimationMixerPlayable, weights its inputs.
+using UnityEngine.Playables;
+
+namespace UnityEngine.Animations
+{
+    public struct AnimationMixerPlayable : IPlayable
+    {
+        private PlayableHandle m_Handle;
+
+        internal AnimationMixerPlayable(PlayableHandle handle)
+        {
+            m_Handle = handle;
+        }
+
+        public static AnimationMixerPlayable Create(PlayableGraph graph, int inputCount = 0, bool normalizeWeights = false)
+        {
+            return new AnimationMixerPlayable(new PlayableHandle(PlayableNode.Create(graph, inputCount)));
+        }
+
+        public PlayableHandle GetHandle() => m_Handle;
+
+        public static implicit operator Playable(AnimationMixerPlayable playable) => new Playable(playable.m_Handle);
+        public static explicit operator AnimationMixerPlayable(Playable playable) => new AnimationMixerPlayable(playable.GetHandle());
+    }
+}

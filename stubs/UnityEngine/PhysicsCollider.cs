@@ -1,0 +1,8 @@
+// Stand-in for the Unity engine (UnityEngine): Collider; inert.
+namespace UnityEngine
+{
+    public class Collider : Component
+    {
+        public bool enabled { get; set; } = true;
+    }
+}

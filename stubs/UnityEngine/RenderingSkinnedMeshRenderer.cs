@@ -1,0 +1,8 @@
+// Stand-in for the Unity engine (UnityEngine): SkinnedMeshRenderer; inert holder of its mesh.
+namespace UnityEngine
+{
+    public class SkinnedMeshRenderer : Renderer
+    {
+        public Mesh sharedMesh { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+// Stand-in for the Unity engine (UnityEngine): TextMesh (3D text); holds its text.
+namespace UnityEngine
+{
+    public sealed class TextMesh : Component
+    {
+        public string text { get; set; }
+        public Color color { get; set; } = Color.white;
+    }
+}
