@@ -456,7 +456,7 @@ public partial class AAnims : MonoBehaviour
             // No per-node callback here, so next steps are only started by the attack event or
             // after Apply.
             yield return step.actorValue.Avatar.MoveOverGrid(path2, V3IStep.None, null, default, true,
-                movementTimeScale: dropMovementDuration);
+                overrideMovementTime: dropMovementDuration);
             
             step.actorValue.Avatar.RemoveCallbackFromCurrentController(eventCallback);
 

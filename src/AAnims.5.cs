@@ -225,7 +225,7 @@ public partial class AAnims : MonoBehaviour
             step.AnimInstance.timeout = animTime + 3f;
 
             Vector3 targetPos = endPos;
-            args.sfxEventArg1.TryPlay(projectile: projectilePfx.gameObject);
+            args.sfxEventArg1.TryPlay(attachedGO: projectilePfx.gameObject);
             
             while (t < animTime)
             {
@@ -376,7 +376,7 @@ public partial class AAnims : MonoBehaviour
                 CamM.Inst.SetShakeTrauma(step.animArgs.cameraShakeArg0);
             }
             
-            GM.Inst.EM.TriggerEnvironmentReaction(step.animArgs.vector3Arg0.ToVector3Int());
+            GM.Inst.EM.TriggerEnvironmentReaction(step.animArgs.vector3Arg0.ToVector3Int(), EM.ReactionType.NodeHit);
 
             while (!step.actorValue.Avatar.IsLayerPlayingIdle())
             {

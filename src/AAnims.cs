@@ -116,8 +116,8 @@ public partial class AAnims : MonoBehaviour
 		var args = step.animArgs;
 		var actorRef = step.actorValue != null ? step.actorValue.gameObject : null;
 
-		args.sfxEventArg0.TryPlay(actorRef: actorRef);
-		args.sfxEventArg1.TryPlay(actorRef: actorRef);
+		args.sfxEventArg0.TryPlay(attachedGO: actorRef);
+		args.sfxEventArg1.TryPlay(attachedGO: actorRef);
 
 		if (args.particleArg0 != ParticleType.None && step.actorValue != null)
 		{
@@ -141,7 +141,7 @@ public partial class AAnims : MonoBehaviour
 				playFriendlyOverride = true;
 			}
 
-			args.pfxData0.TryPlay(step.actorValue, out _, worldPos, playFriendlyOverride: playFriendlyOverride);
+			args.pfxData0.TryPlay(step.actorValue, out _, worldPos, useAlt: playFriendlyOverride);
 		}
 
 		if (args.pfxData1.particleType != ParticleType.None)
@@ -153,7 +153,7 @@ public partial class AAnims : MonoBehaviour
 				playFriendlyOverride = true;
 			}
 
-			args.pfxData1.TryPlay(step.actorValue, out _, worldPos, playFriendlyOverride: playFriendlyOverride);
+			args.pfxData1.TryPlay(step.actorValue, out _, worldPos, useAlt: playFriendlyOverride);
 		}
 
 		yield return Routine.WaitNone;
@@ -182,7 +182,7 @@ public partial class AAnims : MonoBehaviour
 				if(eventType == AnimationEventType.VFXTrigger)
 				{
 					var pfx = CommonBase<CommonGraphics>.Inst.knockdownPFX;
-					PSM.Inst.PlayAt(pfx.particleType, step.actorValue.ActiveState.coord, postEventDelay: pfx.postEventDelay);
+					PSM.Inst.PlayAt(pfx.particleType, step.actorValue.ActiveState.coord, delay: pfx.postEventDelay);
 				}
 			};
 
@@ -204,7 +204,7 @@ public partial class AAnims : MonoBehaviour
 						var offset = CommonBase<CommonGraphics>.Inst.knockdownImpactOffset;
 						offset.z = hitInBack ? -offset.z : offset.z;
 						offset = spawnPoint.transform.rotation * offset;
-						PSM.Inst.PlayAt(pfx.particleType, spawnPoint.position + offset, postEventDelay: pfx.postEventDelay);
+						PSM.Inst.PlayAt(pfx.particleType, spawnPoint.position + offset, delay: pfx.postEventDelay);
 
 						// At the impact frame, next steps not yet applied or started begin here,
 						// so the struck actor reacts on contact and does not wait for the move to
@@ -663,7 +663,7 @@ public partial class AAnims : MonoBehaviour
             // targetting anim is not AimGun.
             if (GM.Inst.IsAITurn && step.actorValue.TryGetAttribute<AtAIBehaviour>(out var ai, State.Active) && step.animArgs.abilityArg0 != null)
             {
-				yield return transformerAvatar.TurnToFaceCoordWait(args.actorArg0.transform.position, AnimClip.ActiveIdle_Loop, 0, duration : 5f);
+				yield return transformerAvatar.TurnToFaceCoordWait(args.actorArg0.transform.position, AnimClip.ActiveIdle_Loop, 0, timeOverride : 5f);
 				step.actorValue.Avatar.RefreshIdle(0f, step.animArgs.abilityArg0, false, false);
 				yield return new WaitForSeconds(CommonBase<CommonAI>.Inst.postAimDelay);
 
@@ -675,7 +675,7 @@ public partial class AAnims : MonoBehaviour
 				{
 					turnIdleClip = AnimClip.ActiveIdle_Loop;
 				}
-				yield return transformerAvatar.TurnToFaceCoordWait(args.actorArg0.transform.position, turnIdleClip, 1, duration : 10f);
+				yield return transformerAvatar.TurnToFaceCoordWait(args.actorArg0.transform.position, turnIdleClip, 1, timeOverride : 10f);
 			}
 			while(CamM.Inst.IsCameraRequestingPause)
             {

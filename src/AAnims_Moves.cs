@@ -163,7 +163,7 @@ public partial class AAnims : MonoBehaviour
                     }
                     // play the bounce SFX
                     if (step.animArgs.sfxEventArg1.IsValid)
-                        step.animArgs.sfxEventArg1.TryPlay(gameObject: grenadePFX.gameObject);
+                        step.animArgs.sfxEventArg1.TryPlay(attachedGO: grenadePFX.gameObject);
 
                     bounceStart = bounceDest;
                 }
@@ -262,7 +262,7 @@ public partial class AAnims : MonoBehaviour
             if (tAvatar.TryPlay(AnimClip.Transform_Burnout, out var wheelieHandle))
             {
                 rotDur = wheelieHandle.GetClipLength();
-                aArgs.sfxEventArg0.TryPlay(gameObject: tAvatar.gameObject);
+                aArgs.sfxEventArg0.TryPlay(attachedGO: tAvatar.gameObject);
             }
             tAvatar.Rotate(-rotAng, rotDur);
 
@@ -303,7 +303,7 @@ public partial class AAnims : MonoBehaviour
                     if (tAvatar.TryPlay(AnimClip.Transform_Burnout, out attackDonutHandle))
                     {
                         attackDonutLength = attackDonutHandle.GetClipLength();
-                        aArgs.sfxEventArg0.TryPlay(gameObject: tAvatar.gameObject);
+                        aArgs.sfxEventArg0.TryPlay(attachedGO: tAvatar.gameObject);
                     }
                     aArgs.pfxData2.TryPlay(step.GetLastV3I(), out var attackDonutPFX);
                 }

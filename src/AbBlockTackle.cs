@@ -30,14 +30,14 @@ public class AbBlockTackle : TemporaryAbility
 
 
 
-            ActionStep showFriendAni = ActionStep.CreateVisualStep(Owner, VisualStep.PlayPFX, Owner.CalcState.coord, Icon.AccessibleArea, CommonGraphic.Default, UIGridIcons.LifeSpan.PreSelectionPhase, 1, null, AAnim.TurnAndShield, animSource: this);
+            ActionStep showFriendAni = ActionStep.CreateVisualStep(Owner, VisualStep.PlayPFX, Owner.CalcState.coord, Icon.AccessibleArea, CommonGraphic.Default, UIGridIcons.LifeSpan.PreSelectionPhase, 1, null, AAnim.TurnAndShield, source: this);
             showFriendAni.animArgs.vector3IntArg0 = action.sourceCoord;
             showFriendAni.animArgs.boolArg0 = true;
             showFriendAni.animArgs.pfxData0 = manualPFXData.TryGetValue(VFXType.Hit1, out var pfxData) ? pfxData : new PFXData();
             action.TryAddNextStep(null, showFriendAni);
 
             ActionTrigger tigger = ActionTrigger.Create(ActionTrigger.TriggerType.AttackFired, null, Vector3Int.zero, 1);
-            ActionStep playFriendBlockAni = ActionStep.CreateVisualStep(Owner, VisualStep.PlayPFXTriggered, Owner.CalcState.coord, Icon.Shield, CommonGraphic.Default, UIGridIcons.LifeSpan.Infinite, 1, tigger, AAnim.ShieldDamage, animSource: this);
+            ActionStep playFriendBlockAni = ActionStep.CreateVisualStep(Owner, VisualStep.PlayPFXTriggered, Owner.CalcState.coord, Icon.Shield, CommonGraphic.Default, UIGridIcons.LifeSpan.Infinite, 1, tigger, AAnim.ShieldDamage, source: this);
             playFriendBlockAni.animArgs.pfxData0 = manualPFXData.TryGetValue(VFXType.Hit2, out pfxData) ? pfxData : new PFXData();
             playFriendBlockAni.animArgs.sfxEventArg0 = (abilityAAnimSFX.TryGetValue(AnimationEventType.Hit2, out var fmod)) ? fmod : new FMODSoundAsset();
             action.TryAddNextStep(firstStep, playFriendBlockAni);

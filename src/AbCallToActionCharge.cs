@@ -28,7 +28,7 @@ public class AbCallToActionCharge : AbCharging
         int attempts = 0;   
         for (int i = 0; i < numberToSpawn; ++i)
         {
-            if (!GM.Inst.Grid.TryFindValidSpawnCoord(Owner.ActiveState.coord, out var node, fromState: State.Active, false, 3, invalidCoordinates))
+            if (!GM.Inst.Grid.TryFindValidSpawnCoord(Owner.ActiveState.coord, out var node, state: State.Active, false, 3, invalidCoordinates))
                 break;
 
             attempts++;

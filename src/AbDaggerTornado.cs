@@ -85,9 +85,9 @@ public class AbDaggerTornado : AbAttack
                 sourceCoord,
                 targetCoord,
                 path,
-                occupySpace: Owner.GetMoveSpace(State.Calc),
-                state: State.Calc,
-                v3IStep: V3IStep.Vehicle,
+                occupyingSpace: Owner.GetMoveSpace(State.Calc),
+                stateContext: State.Calc,
+                moveContext: V3IStep.Vehicle,
                 ignoreActor: Owner))
         {
             // With no path, an empty action with a null owner is returned, discarding the steps

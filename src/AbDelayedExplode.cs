@@ -209,7 +209,7 @@ public class AbDelayedExplode : AbRemoveFromGridOnDeath
                             // Shove pushes away from the charge along the offset from its tile; a
                             // unit on the charge's own tile gives a zero offset.
                             Vector3Int shoveDir = node.Key - Owner.CalcState.coord;
-                            if (ActionGenerator.TryAddShoveToAction(actor, shoveDir.ToNormalDirection(), shoveStrength, action, delayStep, out var shoveStep, occupySpace:actor.CalcState.occupyingSpace) == StepAddResult.Success)
+                            if (ActionGenerator.TryAddShoveToAction(actor, shoveDir.ToNormalDirection(), shoveStrength, action, delayStep, out var shoveStep, occupyingSpace:actor.CalcState.occupyingSpace) == StepAddResult.Success)
                             {
                                 delayStep = shoveStep;
                                 shoved = true;
@@ -354,7 +354,7 @@ public class AbDelayedExplode : AbRemoveFromGridOnDeath
 
         iconRenderer = UIM.Inst.UIGridIcons.DrawOverheadIcon(Owner.ActiveState.coord,
         icon,
-        transform: Owner.transform, offsetScale: 0.5f, localYPos: 0.5f, angleYOffset: 90f, useLocalOffset: false,
+        actorXform: Owner.transform, scaleOffset: 0.5f, heightOffset: 0.5f, angle: 90f,
         lifeSpan: UIGridIcons.LifeSpan.Infinite, animData: animData);
     }
 }

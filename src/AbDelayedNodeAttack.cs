@@ -103,10 +103,10 @@ using RoboRyanTron.SearchableEnum;
                 int.MaxValue,
                 1.5f,
                 state,
-                occupySpace: OccupySpace.Ground,
-                v3IStep: V3IStep.VoluntaryMovement,
+                occupyingSpace: OccupySpace.Ground,
+                moveContext: V3IStep.VoluntaryMovement,
                 rangeMode: RangeMode.Free,
-                skipper: null
+                ignoreActor: null
                 );
 
             foreach (var nodeCoord in surroundingNodes)

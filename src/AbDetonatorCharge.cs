@@ -101,6 +101,6 @@ public class AbDetonatorCharge : AbCharging
         }
         if(icon != Icon.MAX)
             iconRenderer = UIM.Inst.UIGridIcons.DrawOverheadIcon( Owner.ActiveState.coord, icon, 
-            Owner.transform, 2.1f, 0.5f, 90, 0, false, default, CommonGraphic.Danger, iconAnim: animData);
+            Owner.transform, 2.1f, 0.5f, 90, 0, false, default, CommonGraphic.Danger, animData: animData);
     }
 }

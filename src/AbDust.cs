@@ -102,7 +102,7 @@ public class AbDust : TemporaryAbility
 
         turnCounter = initialTurnCount;
 
-        dust = PSM.Inst.PlayAt(ParticleType.VFXHandler_Dustcloudloop, Owner.GetState(state).coord, isLooping: true);
+        dust = PSM.Inst.PlayAt(ParticleType.VFXHandler_Dustcloudloop, Owner.GetState(state).coord);
 
         if (GM.Inst.TryGetCurrentTeam(out var team))
         {

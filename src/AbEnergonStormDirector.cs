@@ -145,8 +145,8 @@ public class AbEnergonStormDirector : Ability
     {
         ActionData action = ActionData.Create(Owner, Vector3Int.zero, Vector3Int.zero);
         ActionStep drawStormStep = ActionStep.CreateVisualStep(Owner, VisualStep.DrawActiveIcon, nextCoordsList,
-            drawableIcon, CommonGraphic.Danger, UIGridIcons.LifeSpan.EndOfTurn, activeDisplayDuration: 0.15f,
-            iconEffectOverride: IconEffect.ScrollStripes);
+            drawableIcon, CommonGraphic.Danger, UIGridIcons.LifeSpan.EndOfTurn,
+            iconEffect: IconEffect.ScrollStripes);
 
         if (action.TryAddNextStep(null, drawStormStep) == StepAddResult.Success)
         {

@@ -50,19 +50,19 @@ public class AbFusionMegaShot : AbOverlapAttack
     else
       Debug.LogError((object) "Failed to find area of effect for AbFusionMegaShot");
     ActionStep actionStep1;
-    if (this.AddInitialAttackStep(action, out actionStep1, (Actor) null, true, true) == StepAddResult.Success)
+    if (this.AddInitialAttackStep(action, out actionStep1, (ActionStep) null, true, true) == StepAddResult.Success)
     {
       actionStep1.SetAAnim(AAnim.FusionMegaShotSetup);
       actionStep1.animArgs.vector3Arg0 = (Vector3) targetCoord;
       BM.Inst.TryGetBarkForActor(this.Owner, BarkType.Attack, 72, out actionStep1.onAnimStartBarkKey);
       // AddToGlobalList is the marker OnActionEnd looks for to switch into charging.
-      ActionStep actionStep2 = ActionStep.CreateAbility(this.Owner, AbilityStep.AddToGlobalList, (Ability) this, (Actor) null, AAnim.None, new AAnims.AArgs(), (Ability) null, global::TargetType.All);
+      ActionStep actionStep2 = ActionStep.CreateAbility(this.Owner, AbilityStep.AddToGlobalList, (Ability) this, (ActionTrigger) null, AAnim.None, new AAnims.AArgs(), (Ability) null, global::TargetType.All);
       if (action.TryAddNextStep(actionStep1, actionStep2) == StepAddResult.Success)
       {
         ActionStep actionStep3 = ActionStep.CreateActor(this.Owner, ActorStep.BlockMovement, (ActionTrigger) null, AAnim.None, new AAnims.AArgs(), (Ability) null, global::TargetType.All);
         if (action.TryAddNextStep(actionStep2, actionStep3) == StepAddResult.Success)
         {
-          ActionStep actionStep4 = ActionStep.CreateAbility(this.Owner, AbilityStep.AddAnInstanceToActor, (Ability) this.invulnerable, (Actor) null, AAnim.None, new AAnims.AArgs(), (Ability) null, global::TargetType.All);
+          ActionStep actionStep4 = ActionStep.CreateAbility(this.Owner, AbilityStep.AddAnInstanceToActor, (Ability) this.invulnerable, (ActionTrigger) null, AAnim.None, new AAnims.AArgs(), (Ability) null, global::TargetType.All);
           if (action.TryAddNextStep(actionStep3, actionStep4) == StepAddResult.Success)
           {
             // Refilled only after every setup step was added, so a failed chain leaves the
@@ -122,7 +122,7 @@ public class AbFusionMegaShot : AbOverlapAttack
                 if (attackAction.TryAddNextStep(lastBuffStep, step) == StepAddResult.Success)
                   lastBuffStep = step;
               }
-              this.ApplyBuffs(attackAction, lastBuffStep, actor, (ActionStep) null);
+              this.ApplyBuffs(attackAction, lastBuffStep, actor, (ActionTrigger) null);
             }
           }
         }
@@ -130,7 +130,7 @@ public class AbFusionMegaShot : AbOverlapAttack
       // RemoveFromGlobal triggers OnRemovedFromGlobal, which ends charging and clears the
       // crosshairs and the tile list.
       ActionStep prevStep = actionStep1;
-      ActionStep nextStep1 = ActionStep.CreateAbility(this.Owner, AbilityStep.RemoveFromGlobal, (Ability) this, (Actor) null, AAnim.None, new AAnims.AArgs(), (Ability) null, global::TargetType.All);
+      ActionStep nextStep1 = ActionStep.CreateAbility(this.Owner, AbilityStep.RemoveFromGlobal, (Ability) this, (ActionTrigger) null, AAnim.None, new AAnims.AArgs(), (Ability) null, global::TargetType.All);
       if (attackAction.TryAddNextStep(prevStep, nextStep1) == StepAddResult.Success)
         prevStep = nextStep1;
       ActionStep nextStep2 = ActionStep.CreateActor(this.Owner, ActorStep.SpendAttack, (ActionTrigger) null, AAnim.None, new AAnims.AArgs(), (Ability) null, global::TargetType.All);

@@ -37,7 +37,7 @@ public class AbMarkTarget : AbAttack
       Debug.LogError((object) "Failed to find area of effect for AbMarkTarget");
     action.LogString = this.LogString();
     ActionStep initialStep;
-    if (this.AddInitialAttackStep(action, out initialStep, (Actor) null, false, true) == StepAddResult.Success)
+    if (this.AddInitialAttackStep(action, out initialStep, (ActionStep) null, false, true) == StepAddResult.Success)
     {
       this.Owner.Avatar.SetAimTarget(targetCoord);
       foreach (KeyValuePair<Vector3Int, CoordTargetInfo> keyValuePair in action.areaOfEffect)
@@ -46,10 +46,10 @@ public class AbMarkTarget : AbAttack
         {
           if ((UnityEngine.Object) actor != (UnityEngine.Object) this.Owner && actor.IsTargetable(State.Calc))
           {
-            ActionStep actionStep = ActionStep.CreateAbility(actor, AbilityStep.AddAnInstanceToActor, this.abilityToApply, (Actor) null);
+            ActionStep actionStep = ActionStep.CreateAbility(actor, AbilityStep.AddAnInstanceToActor, this.abilityToApply, (ActionTrigger) null);
             // Buffs chain after the mark only when the mark step was accepted.
             if (action.TryAddNextStep(initialStep, actionStep) == StepAddResult.Success)
-              this.ApplyBuffs(action, actionStep, actor, (ActionStep) null);
+              this.ApplyBuffs(action, actionStep, actor, (ActionTrigger) null);
           }
         }
       }

@@ -30,7 +30,7 @@ public class AbMarked : TemporaryAbility
         };
 
         // draw marked icon
-        activeIcon = UIM.Inst.UIGridIcons.DrawOverheadIcon(Owner.ActiveState.coord, markedIcon, Owner.Avatar.transform, 2.1f, 0.5f, 90f, 10, false, null, CommonGraphic.Danger, 1f, 0.15f, addAnimData: flashPulseData);
+        activeIcon = UIM.Inst.UIGridIcons.DrawOverheadIcon(Owner.ActiveState.coord, markedIcon, Owner.Avatar.transform, 2.1f, 0.5f, 90f, 10, false, null, CommonGraphic.Danger, 1f, 0.15f, animData: flashPulseData);
 
         MarkedActor = Owner;
     }

@@ -38,7 +38,7 @@ public class AbMatrixOfLeadership : AbAttack
     action.LogString = this.LogString();
     ActionStep actionStep1;
     // The result is not checked, so actionStep1 is used even if the initial step was not added.
-    this.AddInitialAttackStep(action, out actionStep1, (Actor) null, true, true);
+    this.AddInitialAttackStep(action, out actionStep1, (ActionStep) null, true, true);
     actionStep1.SetAAnim(AAnim.MatrixOfLeadershipSetup);
     Ability.PFXData pfxData;
     FMODSoundAsset soundAsset;
@@ -50,7 +50,7 @@ public class AbMatrixOfLeadership : AbAttack
     {
       // Aims the setup animation at the first living non-friendly actor found; if none, the aim
       // vector stays at its default.
-      using (List<Actor>.Enumerator enumerator = GM.Inst.Grid.GetActors(State.Active).GetEnumerator())
+      using (HashSet<Actor>.Enumerator enumerator = GM.Inst.Grid.GetActors(State.Active).GetEnumerator())
       {
         while (enumerator.MoveNext())
         {
@@ -64,7 +64,7 @@ public class AbMatrixOfLeadership : AbAttack
         }
       }
     }
-    ActionStep actionStep2 = ActionStep.CreateAbility(this.Owner, AbilityStep.AddToGlobalList, (Ability) this, (Actor) null);
+    ActionStep actionStep2 = ActionStep.CreateAbility(this.Owner, AbilityStep.AddToGlobalList, (Ability) this, (ActionTrigger) null);
     action.TryAddNextStep(actionStep1, actionStep2);
     return action;
   }
@@ -82,7 +82,7 @@ public class AbMatrixOfLeadership : AbAttack
     if (!this.isActive || !(this.Owner.Team == team))
       return;
     ActionData action = ActionData.Create(this.Owner, new Vector3Int(), new Vector3Int());
-    ActionStep actionStep = ActionStep.CreateAbility(this.Owner, AbilityStep.RemoveFromGlobal, (Ability) this, (Actor) null);
+    ActionStep actionStep = ActionStep.CreateAbility(this.Owner, AbilityStep.RemoveFromGlobal, (Ability) this, (ActionTrigger) null);
     action.TryAddNextStep((ActionStep) null, actionStep);
     GM.Inst.InjectAction(action);
   }
@@ -155,7 +155,7 @@ public class AbMatrixOfLeadership : AbAttack
       nextStep.animArgs.sfxEventArg0 = this.abilityAAnimSFX.TryGetValue(AnimationEventType.None, out soundAsset) ? soundAsset : default(FMODSoundAsset);
       if (action.TryAddNextStep(actionStep, nextStep) == StepAddResult.Success)
       {
-        ActionStep removeStep = ActionStep.CreateAbility(this.Owner, AbilityStep.RemoveFromGlobal, (Ability) this, (Actor) null);
+        ActionStep removeStep = ActionStep.CreateAbility(this.Owner, AbilityStep.RemoveFromGlobal, (Ability) this, (ActionTrigger) null);
         action.TryAddNextStep(nextStep, removeStep);
       }
     }

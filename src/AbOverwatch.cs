@@ -70,8 +70,8 @@ public class AbOverwatch : AbAttack
             RangeData data = CommonAbility.Inst.GetRangeData(overwatchRange);
             nodesInOverwatchRange.Clear();
 
-            nodesInOverwatchRange = GM.Inst.Grid.GetNodesInRange(sourceCoord, nodesInOverwatchRange, distance: data.distance,
-                state: State.Active, v3Type: V3IStep.VoluntaryMovement, mode: data.mode, occupyType: OccupySpace.Full, aSpeed: 1, owner: Owner);
+            nodesInOverwatchRange = GM.Inst.Grid.GetNodesInRange(sourceCoord, nodesInOverwatchRange, manhattanDistance: data.distance,
+                stateContext: State.Active, moveContext: V3IStep.VoluntaryMovement, rangeMode: data.mode, occupyingSpace: OccupySpace.Full, forceWeight: 1, ignoreActor: Owner);
             return nodesInOverwatchRange;
         }
 
@@ -343,9 +343,8 @@ public class AbOverwatch : AbAttack
             RangeData owRange = CommonAbility.Inst.GetRangeData(OverwatchRange);
 
             range.Clear();
-            range = GM.Inst.Grid.GetNodesInRange(Owner.CalcState.coord, range, distance: owRange.distance, v3Type: V3IStep.VoluntaryMovement,
-                occupyType: OccupySpace.Full, mode: RangeMode.Free, owner: Owner, aSpeed: 1,
-                ignoreOccupied: false, ignoreImpassable: false);
+            range = GM.Inst.Grid.GetNodesInRange(Owner.CalcState.coord, range, manhattanDistance: owRange.distance, moveContext: V3IStep.VoluntaryMovement,
+                occupyingSpace: OccupySpace.Full, rangeMode: RangeMode.Free, ignoreActor: Owner, forceWeight: 1);
 
             range = GM.Inst.Grid.RaycastBlockersInRange(Owner.CalcState.coord, range, Owner.ActiveState.occupyingSpace, owTeam.team);
 
@@ -407,9 +406,9 @@ public class AbOverwatch : AbAttack
                 //Make sure we have not been buffed into not being able to attack our target
                 //With ability range
                 postActionRange.Clear();
-                postActionRange = GM.Inst.Grid.GetNodesInRange(Owner.CalcState.coord, postActionRange, distance: owRange.distance,
-                    v3Type: V3IStep.VoluntaryMovement, occupyType: OccupySpace.Full, mode: RangeMode.Free,
-                    owner: Owner, aSpeed: 1, ignoreOccupied: false, ignoreImpassable: false);
+                postActionRange = GM.Inst.Grid.GetNodesInRange(Owner.CalcState.coord, postActionRange, manhattanDistance: owRange.distance,
+                    moveContext: V3IStep.VoluntaryMovement, occupyingSpace: OccupySpace.Full, rangeMode: RangeMode.Free,
+                    ignoreActor: Owner, forceWeight: 1);
 
                 postActionRange = GM.Inst.Grid.RaycastBlockersInRange(Owner.CalcState.coord, postActionRange, Owner.ActiveState.occupyingSpace, Owner.Team);
 
@@ -450,11 +449,11 @@ public class AbOverwatch : AbAttack
 
                         //Do an indicator showing the threatened range + which coord is under attack
                         ActionStep indicatorStep = ActionStep.CreateVisualStep(Owner, VisualStep.DrawCalcAoE, new List<Vector3Int>(postActionRange.Keys),
-                            Icon.Overwatch, CommonGraphic.Default, lifespanMode: UIGridIcons.LifeSpan.SelectionPhase);
+                            Icon.Overwatch, CommonGraphic.Default, lifespan: UIGridIcons.LifeSpan.SelectionPhase);
                         action.TryAddNextStep(step, indicatorStep);
 
                         indicatorStep = ActionStep.CreateVisualStep(Owner, VisualStep.DrawCalcIcon, attackCoord, Icon.Attack, CommonGraphic.Danger,
-                            lifespanMode: UIGridIcons.LifeSpan.PreSelectionPhase);
+                            lifespan: UIGridIcons.LifeSpan.PreSelectionPhase);
                         action.TryAddNextStep(step, indicatorStep);
                     }
                 }

@@ -125,8 +125,8 @@ public class AbOverwatchWithBounce : AbOverwatch
         nodesInRange.Clear();
         if(TryGetStat(Stat.AoERadiusMode, out int mode) && TryGetStat(Stat.AoERadius, out int radius))
         {
-            nodesInRange = GM.Inst.Grid.GetNodesInRange(targetCoord, nodesInRange, distance: radius,
-                v3Type: V3IStep.VoluntaryMovement, mode: (RangeMode)mode, owner: null);
+            nodesInRange = GM.Inst.Grid.GetNodesInRange(targetCoord, nodesInRange, manhattanDistance: radius,
+                moveContext: V3IStep.VoluntaryMovement, rangeMode: (RangeMode)mode, ignoreActor: null);
         }
         else
         {

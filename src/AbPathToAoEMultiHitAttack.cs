@@ -110,7 +110,7 @@ public class AbPathToAoEMultiHitAttack : AbAttack
             //add movement steps
             ActionStep impactMovePathStep = null;
             StepAddResult movementFailReason = ActionGenerator.TryAddMovePathToAction(Owner, path, action, currentTargetStep, ref impactMovePathStep,
-                anim: anim, caster: this, targer: TargetType.Caster);
+                anim: anim, source: this, actorType: TargetType.Caster);
             // impactMovePathStep is used without a null check, so TryAddMovePathToAction must set
             // it even when it reports a failure.
             impactMovePathStep.animArgs.abilityArg0 = this;

@@ -133,7 +133,7 @@ public class AbRageCircuit : AbAttack
             // Each leg starts at the current end of the combined path; limits are maximum because
             // the circuit may run beyond the ability range.
             if (!GM.Inst.Grid.CalculatePath(pathToTarget[pathToTarget.Count - 1], candidateCoord,
-                localPath, int.MaxValue, float.MaxValue, Owner.GetMoveSpace(State.Calc), State.Calc, V3IStep.VoluntaryMovement, targetActor, ignore: Owner))
+                localPath, int.MaxValue, float.MaxValue, Owner.GetMoveSpace(State.Calc), State.Calc, V3IStep.VoluntaryMovement, targetActor, pathActor: Owner))
             {
                 break;
             }
@@ -175,7 +175,7 @@ public class AbRageCircuit : AbAttack
         //add movement steps
         ActionStep movePathStep = null;
         StepAddResult movementFailReason = ActionGenerator.TryAddMovePathToAction(Owner, pathToTarget, action, currentTargetStep, ref movePathStep,
-            anim: AAnim.RageCircuit, caster: this, targer: TargetType.All);
+            anim: AAnim.RageCircuit, source: this, actorType: TargetType.All);
         if (movementFailReason == StepAddResult.Success)
         {
             SetupPFXData(ref movePathStep.animArgs);

@@ -43,7 +43,7 @@ public class AbSwapActorBelowXHealth : Ability
                 actorType = actorToSwitchTo,
                 coord = coord,
                 spawnWithLookAt = true,
-                lookAtOnSpawn = coord + Owner.Avatar.Forward.normalized,
+                lookAtOnSpawn = Vector3Int.RoundToInt(coord + Owner.Avatar.Forward.normalized),
                 team = Owner.Team,
                 startHP = hp.HP,
                 spawnInvisible = aanimToUse != AAnim.None,

@@ -142,7 +142,7 @@ public class AbTackle : AbAttack
         Navigation.CalculateNavigationArea(
             spawnCoord, 
             accessibleArea, 
-            maxSearchSteps: maxSearch, 
+            manhattanDistance: maxSearch, 
             OccupySpace.Air,
             State.Active, 
             ignoreActor: ignoreActor);

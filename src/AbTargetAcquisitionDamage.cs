@@ -103,7 +103,7 @@ public class AbTargetAcquisitionDamage : Ability
     {
 		ActionStep chargeupStep = 
 			ActionStep.CreateAbility(
-				Owner: Owner, 
+				actor: Owner, 
                 AbilityStep.None, 
 				this);
 		startAction.TryAddNextStep(null, chargeupStep);

@@ -108,7 +108,7 @@ public class AbTargetLock : AbAttack
     public override ActionData GetAction(Vector3Int sourceCoord, Vector3Int targetCoord)
     {
         ActionData defendAction = new ActionData(sourceCoord, targetCoord, Owner);
-        State state = Owner.CalcState;
+        ActorState state = Owner.CalcState;
         defendAction.LogString = LogString();
         ActionStep initialAttackStep;
         if (AddInitialAttackStep(defendAction, out initialAttackStep, null, true, true) == StepAddResult.Success)

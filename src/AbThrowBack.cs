@@ -171,7 +171,7 @@ public class AbThrowBack : AbAttack
                                 
                                 // Each splash hit fires when the shoved actor enters its collision
                                 // coord, timing damage with the impact.
-                                ActionTrigger aoeDamageTrigger = ActionTrigger.Create(ActionTrigger.TriggerType.ActorEnterCoord, forActor: affectedActor, coord: shoveActorCollisionCoord);
+                                ActionTrigger aoeDamageTrigger = ActionTrigger.Create(ActionTrigger.TriggerType.ActorEnterCoord, actor: affectedActor, coord: shoveActorCollisionCoord);
                                 ActionStep aoeDamage = ActionStep.CreateInt(affectedActor, IntStep.ModifyHP, -this.aoeDamage, aoeDamageTrigger);
                                 // When multiple actors are damaged shove should always be atached to the first actor in case the ultimate target is damaged by a subsequent AOE hit so that lingering stamps are removed.
                                 bool addResult = result.TryAddNextStep(shoveActionStep, aoeDamage) == StepAddResult.Success;

@@ -25,7 +25,7 @@ public class AbUnderHerWing : AbAttack
     /// </summary>
     public override ActionData GetAction(Vector3Int sourceCoord, Vector3Int targetCoord)
     {
-        State state = Owner.CalcState;
+        ActorState state = Owner.CalcState;
         ActionData defendAction = new ActionData(sourceCoord, targetCoord, Owner);
         int areaOfEffect;
         // The radius value itself is not used; the lookup only checks that the stat exists before

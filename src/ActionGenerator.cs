@@ -784,7 +784,7 @@ public static class ActionGenerator {
                         actorInRange.TryGetAttribute(out AtTeam team, State.Calc) &&
                         (team.team & targetTeam) != 0) {
                         // but they must also be a valid target
-                        if (ability?.CanTargetActor(actorInRange, State.Calc, (int)TargettingMode.Attack) ?? true) {
+                        if (ability?.CanTargetActor(actorInRange, State.Calc) ?? true) {
                             hasBestTarget = true;
                             bestTarget = info.Key;
                             break;

@@ -166,7 +166,7 @@ public class ActionStep
 		return result;
 	}
 	
-	public static ActionStep CreateSpawnAnimStep(PoolableActorType actorType, Vector3Int coord, float preSpawnDelay, float postSpawnDelay, ActionTrigger trigger = null, SpawnData spawnData = null)
+	public static ActionStep CreateSpawnAnimStep(PoolableActorType actorType, Vector3Int coord, float preSpawnDelay = 0f, float postSpawnDelay = 0f, ActionTrigger trigger = null, SpawnData spawnData = null)
 	{
 		ActionStep step = CreateActor(null, ActorStep.None, trigger ?? ActionTrigger.Create(), AAnim.Spawn);
 		step.animArgs.vector3IntArg0 = coord;

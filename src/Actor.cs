@@ -830,7 +830,7 @@ public class Actor : MonoBehaviour
         // Reassigned from the return value, because GetNodesInRange may return a different
         // dictionary than the one passed in.
         maxDamageRange = GM.Inst.Grid.GetNodesInRange(CalcState.coord, maxDamageRange, maxRange, 
-            mode: maxAbilityRangeData.mode, aoeSize: 1);
+            rangeMode: maxAbilityRangeData.mode, forceWeight: 1);
 
         return maxDamageRange;
     }

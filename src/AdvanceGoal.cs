@@ -182,7 +182,7 @@ public class AdvanceGoal : Goal
 		Vector3Int point = Util.NULL_V3I;
 		
 		//If there's a node in the actors position, we find a node adjacent to it..
-		if(GM.Inst.Grid.TryGetNodeAtCoord(actor.ActiveState.coord, out var node) && GM.Inst.Grid.TryFindNearestValidSurroundingNode(behaviour.Owner.ActiveState.coord, actor.ActiveState.coord, out point) )
+		if(GM.Inst.Grid.TryGetNodeAtCoord(actor.ActiveState.coord, out var node) && GM.Inst.Grid.TryFindNearestValidSurroundingNode(behaviour.Owner.ActiveState.coord, actor.ActiveState.coord, out point, V3IStep.VoluntaryMovement, OccupySpace.Ground, State.Active) )
 		{
 			distPath.Clear();
 			//...then we check if the node can calculate a path between it and the node we are going towards...

@@ -128,6 +128,9 @@ public class AnimValue<T>
 		return this.Play(valueCurrent, endValue, duration, curve, onUpdate, onFinish, delay);
 	}
 
+	// Two-argument form (end value, duration): with T = float it would otherwise match both overloads above.
+	public WaitWhile Play(T endValue, float duration) => this.Play(endValue, duration, Curve.EaseInOut);
+
 	/// <summary>
 	/// Stops the animation of the value.
 	/// </summary>

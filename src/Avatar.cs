@@ -712,7 +712,7 @@ public class Avatar : MonoBehaviour {
             if (!(activeBuffVFX?.isPlaying ?? false)) {
                 // Dequeue runs only while the current effect is not playing; after the first pass
                 // the queue is checked before looping back.
-                activeBuffVFX = PSM.Inst.PlayAt(selectedVFXQueue.Dequeue(), xform.position, attatchToActor: true);
+                activeBuffVFX = PSM.Inst.Play(selectedVFXQueue.Dequeue(), xform);
             }
             yield return null;
 

@@ -260,7 +260,7 @@ public class CM : MonoBehaviour
 		skipPanel.Show(false, false, 0f);
 		if (GM.Inst.IsPlayingLevel)
 		{
-			UIM.Inst?.PushToStack(UIMenu.HUD, pushHistory: false);
+			UIM.Inst?.PushToStack(UIMenu.HUD);
 			UIM.Inst?.SetUIFlags(UIM.WorldUI.All, true, true);
 			UIM.Inst?.ShowAllOverheadUI(true);
 		}
@@ -354,12 +354,12 @@ public class CM : MonoBehaviour
 		startIdx = startIndex;
 		if (hideHud)
 		{
-			UIM.Inst?.RemoveFromStack(UIMenu.HUD, pushHistory: false);
+			UIM.Inst?.RemoveFromStack(UIMenu.HUD);
 		}
 		else
 		{
-			UIM.Inst?.PushToStack(UIMenu.HUD, pushHistory: false);
-			UIM.Inst?.RefreshUIForTeam(Team.Player, forceVisual: false);
+			UIM.Inst?.PushToStack(UIMenu.HUD);
+			UIM.Inst?.RefreshUIForTeam(Team.Player, forceUpdate: false);
 		}
 		// Overhead UI, name labels and path teleporter markers are off by default; overhead UI
 		// comes back when hideOverhead is false.

@@ -73,7 +73,7 @@ public class CameraShake : MonoBehaviour
                 SetTrauma(0.25f);
                 break;
             case CameraShakeStrength.None:
-                SetTrauma(0);
+                SetTrauma(0f);
                 break;
         }
     }

@@ -114,7 +114,7 @@ public class DebugCam : CameraBehaviour
     public override void UpdateBehaviour()
     {
         // Camera speed
-        if (IM.Inst.IsInput(InputType.camera_speed_down, InputState.Down))
+        if (IM.Inst.IsInput(RewiredConsts.Action.CameraSpeedDown, InputState.Down))
         {
             // Stepping down from the first speed wraps round to the last one.
             camSpeedIdx--;
@@ -123,7 +123,7 @@ public class DebugCam : CameraBehaviour
                 camSpeedIdx = cameraSpeeds.Length - 1;
             }
         }
-        else if (IM.Inst.IsInput(InputType.camera_speed_up, InputState.Down))
+        else if (IM.Inst.IsInput(RewiredConsts.Action.CameraSpeedUp, InputState.Down))
         {
             camSpeedIdx++;
             if (camSpeedIdx >= cameraSpeeds.Length)
@@ -138,7 +138,7 @@ public class DebugCam : CameraBehaviour
         Vector3 translation = Vector3.zero;
 
         Vector2 moveAmount = IM.Inst.GetAxis2D(RewiredConsts.Action.SelectAxisX, RewiredConsts.Action.SelectAxisY);
-        Vector2 movementAmountFB = IM.Inst.GetAxis2D(InputType.camera_backward, InputType.camera_forward);
+        Vector2 movementAmountFB = IM.Inst.GetAxis2D(RewiredConsts.Action.CameraBackward, RewiredConsts.Action.CameraForward);
         // Unscaled time keeps free flight at the same pace when the time scale is zero.
         float deltaTime = Time.unscaledDeltaTime;
 

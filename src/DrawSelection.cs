@@ -149,7 +149,7 @@ public class DrawSelection {
             return;
         }
 
-        UIDrawPerimeter.DrawPerimeterOfAccessibleArea(targetCoord, actor, color: CommonGraphic.Default, filled: actor == GM.Inst.InspectedActor, renderOrder: DrawSelection.renderOrder, showPathArrows: false);
+        UIDrawPerimeter.DrawPerimeterOfAccessibleArea(targetCoord, actor, color: CommonGraphic.Default, fill: actor == GM.Inst.InspectedActor, renderOrder: DrawSelection.renderOrder);
 
         if (targetAccessible) {
             inaccessableDirs.Clear();

@@ -30,7 +30,7 @@ public class GM : MonoBehaviour
     public bool AIEnabled { get; set; }
 
     [SerializeField] public List<Team> aiTeams;
-    private List<TeamData> teams;
+    private List<TeamData> teams = new List<TeamData>();
 
     public List<TeamData> ReadOnlyTeams => teams;
     /// <summary>
@@ -49,7 +49,7 @@ public class GM : MonoBehaviour
 
     private int currentTeamIndex;
     private int currentActorIndex;
-    private Team[] teamOrder;
+    private Team[] teamOrder = { Team.Player_1, Team.Player_2, Team.Computer_1, Team.Computer_2, Team.Cube };
 
     private bool earlyMissionEnd;
     
@@ -62,7 +62,7 @@ public class GM : MonoBehaviour
     private Actor inspectedActor;
     public Actor InspectedActor => inspectedActor;
 
-    private Queue<ActionData> injectedActions;
+    private Queue<ActionData> injectedActions = new Queue<ActionData>();
 
     /// <summary>
     /// Counts as processing while anything is queued or the drain routine is still running. The
@@ -99,7 +99,7 @@ public class GM : MonoBehaviour
     private MissionStep currentStep;
     public bool IsLevelComplete { get; private set; }
 
-    private int[] missionRewards;
+    private int[] missionRewards = new int[(int)MissionReward.MAX];
 
     public Difficulty currentDifficulty;
     public GameObject PooledActorPrefabParent {get; private set;}
@@ -112,7 +112,7 @@ public class GM : MonoBehaviour
     private float inactionTimer;
     private float changeBotTimer;
 
-    private Dictionary<PoolableActorType, ActorAbilityLink> actorAbilityLinks;
+    private Dictionary<PoolableActorType, ActorAbilityLink> actorAbilityLinks = new Dictionary<PoolableActorType, ActorAbilityLink>();
     private JumpPoints jumpPoints;
     private DestinationArea[] destinationAreas;
     public JumpPoints JumpPoints => jumpPoints;
@@ -128,9 +128,9 @@ public class GM : MonoBehaviour
         { RewiredConsts.Action.AbilitySelect6, 5 }
     };
 
-    private Stack<UIMenu> previousStack;
+    private Stack<UIMenu> previousStack = new Stack<UIMenu>();
 
-    private Routine gameLogicRoutine;
+    private Routine gameLogicRoutine = new Routine();
 
     private int cacheMoveCost;
     private Vector3Int cacheStartCoord;
@@ -140,21 +140,25 @@ public class GM : MonoBehaviour
     
     private int missionHash;
 
-    private StateWrapper<Dictionary<Actor, ActorAbilityData>> actorAbilityData;
+    private StateWrapper<Dictionary<Actor, ActorAbilityData>> actorAbilityData = new StateWrapper<Dictionary<Actor, ActorAbilityData>>();
 
-    private Routine runInjectedActionsRoutine;
-    private List<Actor> actionEndCheckedActors;
-    private Routine runActionRoutine;
-    private Routine checkMissionStepsRoutine;
-    private HashSet<Actor> cleanupHashSet;
+    private Routine runInjectedActionsRoutine = new Routine();
+    private List<Actor> actionEndCheckedActors = new List<Actor>();
+    private Routine runActionRoutine = new Routine();
+    private Routine checkMissionStepsRoutine = new Routine();
+    private HashSet<Actor> cleanupHashSet = new HashSet<Actor>();
 
-    private StateWrapper<HashSet<Ability>> isBlockingCoordGlobalAbilities;
+    private StateWrapper<HashSet<Ability>> isBlockingCoordGlobalAbilities = new StateWrapper<HashSet<Ability>>();
 
-    private IM.InputListener turnInterruptInputs;
+    private IM.InputListener turnInterruptInputs = new IM.InputListener(InputState.Down,
+        RewiredConsts.Action.Undo, RewiredConsts.Action.NextActor, RewiredConsts.Action.PreviousActor, RewiredConsts.Action.EndTurn,
+        RewiredConsts.Action.PreviousAction, RewiredConsts.Action.NextAction, RewiredConsts.Action.AbilitySelect1, RewiredConsts.Action.AbilitySelect2,
+        RewiredConsts.Action.AbilitySelect3, RewiredConsts.Action.AbilitySelect4, RewiredConsts.Action.AbilitySelect5, RewiredConsts.Action.AbilitySelect6,
+        RewiredConsts.Action.SelectWorld, RewiredConsts.Action.SelectExternal, RewiredConsts.Action.Info);
     private IM.InputListener gameInterruptInputs;
     private bool beginEndOfTurn;
     
-    private List<Actor> refreshActors;
+    private List<Actor> refreshActors = new List<Actor>();
     
 
     #region Scene Logic
@@ -315,6 +319,7 @@ public class GM : MonoBehaviour
     {
         // Inst is set first so any code reached from the setup below can already use GM.Inst.
         Inst = this;
+        AutoTutorial = new AutoTutorials();
 
         PooledActorPrefabParent = new GameObject("PAP_Parent");
         PooledActorPrefabParent.transform.SetParent(transform);
@@ -483,7 +488,7 @@ public class GM : MonoBehaviour
 
         if (CanFastForward)
         {
-            if (IM.Inst.IsInput(InputID.FastForward, InputState.Held))
+            if (IM.Inst.IsInput(RewiredConsts.Action.FastForward, InputState.Held))
             {
                 // The 2x time scale is set once, on the first held frame, and cleared once when
                 // the input is released.
@@ -1693,7 +1698,7 @@ public class GM : MonoBehaviour
                         UIM.Inst.DrawSelection.DrawAreaOfEffect(cacheRange,
                             activeAbility
                                 ? CommonGraphic.Default
-                                : CommonGraphic.Disabled, 1, require3DLoS: !isMelee);
+                                : CommonGraphic.Disabled, 1);
                     }
                 }
             }

@@ -220,7 +220,7 @@ public class Grid
 			{
 				actor.Initialise();
 				actor.OnActorAddedToGrid(State.Active);
-				actor.SetNode(State.Active, actorNode, updateAttributes: false);
+				actor.SetNode(State.Active, actorNode, triggerEnvironmentReaction: false);
 				actors[State.Active].Add(actor);
 			}
 		}
@@ -396,7 +396,7 @@ public class Grid
 		return num == step.BlockerIdxs.Length;
 	}
 
-	public bool TryFindPooledActor(PoolableActorType actorType, State state, out Actor outActor, SpawnTag tag)
+	public bool TryFindPooledActor(PoolableActorType actorType, State state, out Actor outActor, SpawnTag tag = SpawnTag.Untagged)
 	{
 		outActor = null;
 		if (Util.IsMultiplayerTeamMember(actorType))
@@ -439,7 +439,7 @@ public class Grid
 		return outActor != null;
 	}
 
-	public bool TryFindPooledActor(BaseActorType baseActorType, State state, out Actor outActor, SpawnTag tag)
+	public bool TryFindPooledActor(BaseActorType baseActorType, State state, out Actor outActor, SpawnTag tag = SpawnTag.Untagged)
 	{
 		outActor = null;
 		PoolableActorPrefab actorPrefab = null;
@@ -687,7 +687,7 @@ public class Grid
 				// CalcState is reset to ActiveState before placement so a reused pooled actor
 				// carries no leftover simulated state.
 				pooledActor.actor.CalcState.ResetToState(pooledActor.actor.ActiveState);
-				pooledActor.actor.SetNode(state, node, updateAttributes: false);
+				pooledActor.actor.SetNode(state, node, triggerEnvironmentReaction: false);
 				actors[state].Add(pooledActor.actor);
 				pooledActor.actor.OnActorAddedToGrid(state);
 				// AI setup, override team and two-player team assignment are exclusive branches.
@@ -712,7 +712,7 @@ public class Grid
 				pooledActor.spawnTag = actorData.tag;
 				if (actorData.spawnWithLookAt)
 				{
-					pooledActor.actor?.Avatar.LookAt(actorData.lookAtOnSpawn, 0f, useMechRotation: false);
+					pooledActor.actor?.Avatar.LookAt(actorData.lookAtOnSpawn, 0f);
 				}
 				if (actorData.startHP > 0 && pooledActor.actor.TryGetAttribute<AtHP>(out var attribute4, State.Active))
 				{
@@ -1273,7 +1273,7 @@ public class Grid
 		return value;
 	}
 
-	public Dictionary<Vector3Int, CoordTargetInfo> RaycastBlockersInRange(Vector3Int startCoord, Dictionary<Vector3Int, CoordTargetInfo> range, OccupySpace occupyingSpace, Team sourceTeam, State stateContext)
+	public Dictionary<Vector3Int, CoordTargetInfo> RaycastBlockersInRange(Vector3Int startCoord, Dictionary<Vector3Int, CoordTargetInfo> range, OccupySpace occupyingSpace, Team sourceTeam, State stateContext = State.Active)
 	{
 		if (sourceTeam != prevSourceTeam || stateContext != prevStateContext)
 		{

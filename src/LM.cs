@@ -783,8 +783,8 @@ public class LM : MonoBehaviour
 
 
 
-        UIM.Inst.PushToStack(UIMenu.StartMenu, immediately: true);
-        if (missionWasArcade) UIM.Inst.PushToStack(UIMenu.ArcadeSelectMenu, immediately: true);
+        UIM.Inst.PushToStack(UIMenu.StartMenu, immediate: true);
+        if (missionWasArcade) UIM.Inst.PushToStack(UIMenu.ArcadeSelectMenu, immediate: true);
 
         GM.Inst.SM.RestoreAllSounds();
         UIM.Inst.UICameraFade.FadeFromLoadingScreen(CAMERA_FADE_TIME);

@@ -49,7 +49,7 @@ public class MoveThroughPortalStep : MissionStep
                             float time = Mathf.Max(CommonGraphics.Inst.portalHologramOutTime, Mathf.Epsilon);
                             avatar.HologramOut(time, hologramStartDelay);
                         }
-                        CommonSounds.Inst.portalTraverseSFX.TryPlay(game_object: avatar.gameObject);
+                        CommonSounds.Inst.portalTraverseSFX.TryPlay(attachedGO: avatar.gameObject);
                     }));
                     moveRoutines.Add(r);
                 }

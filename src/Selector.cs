@@ -139,7 +139,7 @@ public static class Selector {
                                         if (nodeEntry.Value.isPerimeter || nodeEntry.Value.weight == maxRange)
                                         {
                                             surroundingNodes.Clear();
-                                            surroundingNodes = GM.Inst.Grid.GetNodesInRange(nodeEntry.Key, surroundingNodes, int.MaxValue, 1.5f, state: State.Active, ignoreMaximumMoveCost: true);
+                                            surroundingNodes = GM.Inst.Grid.GetNodesInRange(nodeEntry.Key, surroundingNodes, int.MaxValue, 1.5f, stateContext: State.Active);
                                             foreach (var groundNode in surroundingNodes)
                                             {
                                                 List<Actor> actorss = GM.Inst.Grid.GetActorsAtCoord(State.Active, groundNode.Key);

@@ -150,10 +150,10 @@ public class SpawnData
             out lastAddedStep,
             trigger,
             previousStep,
-            injectAction: true,
+            requiresSpawner: true,
             forceClearCoord,
-            returnActorsToPool: true,
-            allowUnderFog: true,
+            forceAddStep: true,
+            animateIn: true,
             spawnInfo.spawnTag,
             spawnInvisible);
 

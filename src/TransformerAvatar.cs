@@ -1725,7 +1725,7 @@ public class TransformerAvatar : Avatar
                 Node currentNode = GM.Inst.Grid.GetNearestNode(Owner.ActiveState.coord);
                 float sfxValue = CommonBase<CommonSurface>.Inst.GetSFXValue(currentNode.SurfaceParam);
                 ParticleType pfxValue = CommonBase<CommonSurface>.Inst.GetPFXValue(currentNode.SurfaceParam);
-                TryQueue(queuedEndClip, float.MaxValue, 0, 1, EventParameter.Surface, sfxValue, pfxValue);
+                TryQueue(queuedEndClip, float.MaxValue, 0, 1, 0, EventParameter.Surface, sfxValue, pfxValue);
             }
 
 
@@ -2802,8 +2802,8 @@ public class TransformerAvatar : Avatar
             timeScale = GetAnimDuration(turnClip) / timeOverride;
         }
 
-        if (TryPlay(turnClip, out AnimationHandle animHandle, AnimClip.None, range: float.MaxValue, animSpeed: timeScale, layer: layer
-            ,param: EventParameter.Surface, sfxParam: CommonBase<CommonSurface>.Inst.GetSFXValue(GM.Inst.Grid.GetNearestNode(Owner.ActiveState.coord).SurfaceParam)))
+        if (TryPlay(turnClip, out AnimationHandle animHandle, AnimClip.None, transitionTime: float.MaxValue, speed: timeScale, layer: layer
+            ,parameter: EventParameter.Surface, paramValue: CommonBase<CommonSurface>.Inst.GetSFXValue(GM.Inst.Grid.GetNearestNode(Owner.ActiveState.coord).SurfaceParam)))
         {
             LookAt(coord, animHandle.GetClipLength() / timeScale);
             yield return null; //Play it lazy just in case, animHandle could'be been bad even if TryPlay succeeded

@@ -147,7 +147,7 @@ public class UICharacterSelectInfoPanel : UIPanel
 		{
 			UIM.Inst.SetSelectedButton(button);
 		}
-		else if (UIM.Inst.TryGetTopOfStack(out var menu) && UIM.Inst.TryGetMenuPanel<UIPanel>(menu, out var panel) && panel.TryGetDefaultButton(out var defaultButton))
+		else if (UIM.Inst.TryGetTopOfStack(out UIMenu menu) && UIM.Inst.TryGetMenuPanel<UIPanel>(menu, out var panel) && panel.TryGetDefaultButton(out var defaultButton))
 		{
 			UIM.Inst.SetSelectedButton(defaultButton);
 		}

@@ -116,14 +116,14 @@ public static class UIDrawPerimeter
                         break;
                 }
 
-                gridIcons.DrawIcon(coord, icon, renderOrder, false, rot, color, alpha, lifespan: lifespan, effect: iconEffect);
+                gridIcons.DrawIcon(coord, icon, renderOrder, false, rot, color, alpha, lifeSpan: lifespan, iconEffect: iconEffect);
             }
             else if (fill)
             {
                 icon = Icon.PerimeterFill;
                 rot = Dir.Up.ToVector3Int();
 
-                gridIcons.DrawIcon(coord, icon, renderOrder, false, rot, color, alpha, lifespan: lifespan, effect: iconEffect);
+                gridIcons.DrawIcon(coord, icon, renderOrder, false, rot, color, alpha, lifeSpan: lifespan, iconEffect: iconEffect);
             }           
 
             // Inner-corner icons are drawn where both orthogonal neighbours exist but the diagonal
@@ -137,25 +137,25 @@ public static class UIDrawPerimeter
                 if (!inaccessableDirs.Contains(Dir.Up) && !inaccessableDirs.Contains(Dir.Left) &&
                     !area.Contains(coord + new Vector3Int(-1, 0, 1)))
                 {
-                    gridIcons.DrawIcon(coord, icon, renderOrder, rot: Dir.Left.ToVector3Int(), color: color, alpha: alpha, lifespan: lifespan, effect: iconEffect);
+                    gridIcons.DrawIcon(coord, icon, renderOrder, upDir: Dir.Left.ToVector3Int(), color: color, alpha: alpha, lifeSpan: lifespan, iconEffect: iconEffect);
                 }
 
                 if (!inaccessableDirs.Contains(Dir.Right) && !inaccessableDirs.Contains(Dir.Up) &&
                     !area.Contains(coord + new Vector3Int(1, 0, 1)))
                 {
-                    gridIcons.DrawIcon(coord, icon, renderOrder, rot: Dir.Up.ToVector3Int(), color: color, alpha: alpha, lifespan: lifespan, effect: iconEffect);
+                    gridIcons.DrawIcon(coord, icon, renderOrder, upDir: Dir.Up.ToVector3Int(), color: color, alpha: alpha, lifeSpan: lifespan, iconEffect: iconEffect);
                 }
 
                 if (!inaccessableDirs.Contains(Dir.Down) && !inaccessableDirs.Contains(Dir.Right) &&
                     !area.Contains(coord + new Vector3Int(1, 0, -1)))
                 {
-                    gridIcons.DrawIcon(coord, icon, renderOrder, rot: Dir.Right.ToVector3Int(), color: color, alpha: alpha, lifespan: lifespan, effect: iconEffect);
+                    gridIcons.DrawIcon(coord, icon, renderOrder, upDir: Dir.Right.ToVector3Int(), color: color, alpha: alpha, lifeSpan: lifespan, iconEffect: iconEffect);
                 }
 
                 if (!inaccessableDirs.Contains(Dir.Left) && !inaccessableDirs.Contains(Dir.Down) &&
                     !area.Contains(coord + new Vector3Int(-1, 0, -1)))
                 {
-                    gridIcons.DrawIcon(coord, icon, renderOrder, rot: Dir.Down.ToVector3Int(), color: color, alpha: alpha, lifespan: lifespan, effect: iconEffect);
+                    gridIcons.DrawIcon(coord, icon, renderOrder, upDir: Dir.Down.ToVector3Int(), color: color, alpha: alpha, lifeSpan: lifespan, iconEffect: iconEffect);
                 }
             }
         }
@@ -164,7 +164,7 @@ public static class UIDrawPerimeter
     /// <summary>
     /// This overload never passes a lifespan, so it always uses SelectionPhase.
     /// </summary>
-    public static void DrawPerimeter(Dictionary<Vector3Int, CoordTargetInfo> drawArea, CommonGraphic color, float alpha, int renderOrder = DEFAULT_RENDER_ORDER, bool fill = false, IconEffect iconEffect = IconEffect.None)
+    public static void DrawPerimeter(Dictionary<Vector3Int, CoordTargetInfo> drawArea, CommonGraphic color, float alpha = 1f, int renderOrder = DEFAULT_RENDER_ORDER, bool fill = false, IconEffect iconEffect = IconEffect.None)
     {
         area.Clear();
         area.UnionWith(drawArea.Keys);

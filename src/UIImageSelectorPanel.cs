@@ -42,8 +42,8 @@ public class UIImageSelectorPanel : UISelectorPanel
     {
         imageBtnTemplate = GetComponentInChildren<UIAnimatedTransformButton>();
         Util.PopulateListWithButtons(imageBtnPool, imageBtnTemplate, imageBtnTemplate.transform.parent, 8, 
-            listStartsWithTemplate: true, 
-            adjustPreviouslyPopulatedTransforms: true);
+            includeTemplate: true, 
+            clearList: true);
         upButton.OnLMAwake();
         downButton.OnLMAwake();
         // Up and down wrap at both ends, so with 5 options up from index 0 goes to index 4.
@@ -136,8 +136,8 @@ public class UIImageSelectorPanel : UISelectorPanel
         {
             Util.PopulateListWithButtons(imageBtnPool, imageBtnTemplate, imageBtnTemplate.transform.parent, 
                 options.Count - imageBtnPool.Count, 
-                listStartsWithTemplate: false, 
-                adjustPreviouslyPopulatedTransforms: false);
+                includeTemplate: false, 
+                clearList: false);
         }
 
         for (int i = 0; i < options.Count; i++)

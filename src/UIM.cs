@@ -487,12 +487,12 @@ public class UIM : MonoBehaviour {
         selectedActorIcon = Inst.UIGridIcons.DrawIcon(
             coord:      GM.Inst.Grid.GetNearestNode(Vector3.zero).Coord, 
             icon:       Icon.SelectedActor, 
-            ss:         30,
-            animate:    true,
-            baseScale:  CommonGraphic.Default,
-            opacity:    1f,
-            life:       0.15f,
-            iconAnim:   new UIGridIcons.IconAnimData {
+            renderOrder: 30,
+            immediate:  false,
+            color:      CommonGraphic.Default,
+            alpha:      1f,
+            fadeTime:   0.15f,
+            animData:   new UIGridIcons.IconAnimData {
                 iconAnim    = UIGridIcons.IconAnim.FadeInOut,
                 floatArg0   = 1f,
                 floatArg1   = 1f, 
@@ -726,7 +726,7 @@ public class UIM : MonoBehaviour {
     }
 
 
-    public void UpdateOverheadActorUI(Vector3Int selectedCoord, Actor actor, bool retainCurrentOpacity, Actor currentActor = null, bool forceExpand = false) {
+    public void UpdateOverheadActorUI(Vector3Int selectedCoord, Actor actor, bool retainCurrentOpacity = false, Actor currentActor = null, bool forceExpand = false) {
 
         if (!ShouldUpdateOverheadUI || !actor.TryGetOverheadUI(out UIOverheadPanel overheadPanel )) {
             return;
@@ -850,7 +850,7 @@ public class UIM : MonoBehaviour {
                 // not from its current position.
                 Vector3Int selectionCoord = currentActor.ActiveState.coord;
                 selectionResult.action.GetActorCoordAfterAction(currentActor, 
-                    ref selectionCoord, abilityOverride: null);
+                    ref selectionCoord, currStep: null);
                 Dictionary<Vector3Int, CoordTargetInfo> fakeSelectionRange 
                     = defaultAttack.GetRange(selectionCoord);
 

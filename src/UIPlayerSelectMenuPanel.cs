@@ -153,7 +153,7 @@ public class UIPlayerSelectMenuPanel : UIPanel
 				continue;
 			
 			//Remove joined players.
-			if (IM.Inst.IsInput (Input.Back, InputState.Down, playerIdx))
+			if (IM.Inst.IsInput (RewiredConsts.Action.UIBack, InputState.Down, playerIdx))
 			{
 				RemovePlayer (playerIdx);
 			}

@@ -127,6 +127,21 @@ namespace RewiredConsts
 
 		[Rewired.Dev.ActionIdFieldInfo(categoryName = "UI and Menu Navigation Actions", friendlyName = "Change User")]
 		public const int UIChangeUser = 38;
+
+		[Rewired.Dev.ActionIdFieldInfo(categoryName = "Game Input Actions", friendlyName = "Fast Forward")]
+		public const int FastForward = 39;
+
+		[Rewired.Dev.ActionIdFieldInfo(categoryName = "Debug Camera Actions", friendlyName = "Camera Speed Down")]
+		public const int CameraSpeedDown = 40;
+
+		[Rewired.Dev.ActionIdFieldInfo(categoryName = "Debug Camera Actions", friendlyName = "Camera Speed Up")]
+		public const int CameraSpeedUp = 41;
+
+		[Rewired.Dev.ActionIdFieldInfo(categoryName = "Debug Camera Actions", friendlyName = "Camera Backward")]
+		public const int CameraBackward = 42;
+
+		[Rewired.Dev.ActionIdFieldInfo(categoryName = "Debug Camera Actions", friendlyName = "Camera Forward")]
+		public const int CameraForward = 43;
 	}
 
 	/// <summary>

@@ -5,6 +5,26 @@ namespace Syvebex.Common
     public static class TransformX
     {
         /// <summary>
+        /// Depth-first search of every descendant for the first one with this name; null if none.
+        /// </summary>
+        public static Transform FindDeepChild(this Transform parent, string name)
+        {
+            foreach (Transform child in parent)
+            {
+                if (child.name == name)
+                {
+                    return child;
+                }
+                var found = child.FindDeepChild(name);
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
         /// The TRS matrix uses unit scale, so this transform's scale and its parents' scale are
         /// ignored and only position and rotation apply.
         /// </summary>
