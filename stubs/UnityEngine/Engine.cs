@@ -767,8 +767,8 @@ namespace UnityEngine
                         Step(child);
                         if (child.done)
                         {
+                            // A nested routine that ends at once still costs its parent a frame.
                             co.waitingOn = null;
-                            continue;
                         }
                         return;
                     }

@@ -1,0 +1,151 @@
+using System.Collections.Generic;
+using TMPro;
+using UnityEngine;
+
+// The game's data assets in their plainest working form (art blank): the common assets LM loads,
+// the localisation sheet, and the one font every text uses.
+public static class Data
+{
+    public const int English = 0;
+
+    // Text keys the host's menus show, with the English text; the keys below 10000 are the ones
+    // the game's code names itself.
+    public static readonly Dictionary<int, string> EnglishText = new Dictionary<int, string>
+    {
+        { 2547, "Press any button" },
+        { 7028, "Windowed [0] x [1]" },
+        { 7029, "Fullscreen" },
+        { 7030, "Borderless" },
+        { 6800, "The save data is corrupt. Retry?" },
+        { 6801, "Loading failed. Retry?" },
+        { 6802, "Continue without loading" },
+        { 6803, "Saving failed. Retry?" },
+        { 6804, "Cancel" },
+        { 6805, "The save data is corrupt. Delete it and retry?" },
+        { Keys.Version, "Version {0}.{1}" },
+        { Keys.New, "New Game" },
+        { Keys.Load, "Load Game" },
+        { Keys.Continue, "Continue" },
+        { Keys.Demo, "Demo" },
+        { Keys.Mission, "Mission Select" },
+        { Keys.Arcade, "Arcade" },
+        { Keys.AbilityShop, "Ability Shop" },
+        { Keys.Options, "Options" },
+        { Keys.Back, "Back" },
+        { Keys.Exit, "Exit" },
+        { Keys.Store, "Store" },
+        { Keys.Achievements, "Achievements" },
+        { Keys.LoggedInUser, "Signed in as [0]" },
+        { Keys.Confirm, "Confirm" },
+        { Keys.Cancel, "Cancel" },
+    };
+
+    // Keys for texts that only the menus' data names (prefab labels).
+    public static class Keys
+    {
+        public const int Version = 10000;
+        public const int New = 10001;
+        public const int Load = 10002;
+        public const int Continue = 10003;
+        public const int Demo = 10004;
+        public const int Mission = 10005;
+        public const int Arcade = 10006;
+        public const int AbilityShop = 10007;
+        public const int Options = 10008;
+        public const int Back = 10009;
+        public const int Exit = 10010;
+        public const int Store = 10011;
+        public const int Achievements = 10012;
+        public const int LoggedInUser = 10013;
+        public const int Confirm = 10014;
+        public const int Cancel = 10015;
+    }
+
+    public static TMP_FontAsset Font;
+
+    // Called once per boot, before the scenes are built.
+    public static void Make()
+    {
+        Font = Build.Asset<TMP_FontAsset>("Font");
+        Build.Font = Font;
+        Resources.Register("Localisation", Localisation());
+        Resources.Register("P_DrawPath", Engine.BuildPrefab(() =>
+        {
+            UIDrawPath path = Build.Add<UIDrawPath>(Build.Go("P_DrawPath", null, false));
+            Build.Child<LineRenderer>(path.transform, "Line");
+            return path.gameObject;
+        }));
+    }
+
+    // Button prompt icons (blank) for every action, for keyboard and mouse and the two pad families.
+    public static List<ButtonPromptData> Prompts()
+    {
+        List<ButtonPromptData> prompts = new List<ButtonPromptData>();
+        foreach (InputConfiguration config in new[] { InputConfiguration.KBM, InputConfiguration.Xbox, InputConfiguration.PS4 })
+        {
+            ButtonPromptData data = Build.Asset<ButtonPromptData>(config + "Prompts", "inputConfig", config);
+            foreach (System.Reflection.FieldInfo action in typeof(RewiredConsts.Action).GetFields())
+            {
+                Sprite sprite = new Sprite();
+                sprite.name = config + " " + action.Name;
+                Build.Item(data, "prompts", "_editorName", sprite.name, "actionIDs", new List<int> { (int)action.GetRawConstantValue() }, "actionImage", sprite);
+            }
+            prompts.Add(data);
+        }
+        return prompts;
+    }
+
+    public static LocalisationData Localisation()
+    {
+        LocalisationData data = Build.Asset<LocalisationData>("Localisation");
+        data.languageIDs.Add(English);
+        data.languageConstNames.Add("English");
+        foreach (KeyValuePair<int, string> entry in EnglishText)
+        {
+            Build.Item(data, "localisationObjects", "key", entry.Key, "keyStr", entry.Key.ToString(), "languageStrings", new List<string> { entry.Value });
+        }
+        return data;
+    }
+
+    // One asset of each type LM.allCommonAssets must hold (LM.SetupRoutine, CamM.OnLMAwake).
+    public static List<ScriptableObject> CommonAssets()
+    {
+        CommonLanguage language = Build.Asset<CommonLanguage>();
+        Build.Get<List<TMP_FontAsset>>(language, "defaultFontAssets").Add(Font);
+        Build.Item(language, "replacementFonts", "_editorName", "English", "languageKey", English, "replacementFonts", new List<TMP_FontAsset> { Font }, "defaultBackupFont", Font);
+        Build.Item(language, "fontScales", "_editorName", "English", "languageKey", English, "scale", 1f);
+        Build.Item(language, "voLanguages", "_editorName", "English", "languageKey", English, "voLanguageKey", English);
+        Build.Item(language, "voBanks", "voLanguageKey", English, "bankName", "VO_English");
+
+        CommonGraphics graphics = Build.Asset<CommonGraphics>();
+        for (int i = 0; i < (int)CommonGraphic.MAX; i++)
+        {
+            Build.Item(graphics, "rawDatas", "name", ((CommonGraphic)i).ToString(), "baseColor", Color.white);
+        }
+
+        CommonUI ui = Build.Asset<CommonUI>(null, "majorVersionNumber", 1);
+
+        CameraShakeSettings shake = Build.Asset<CameraShakeSettings>();
+        shake.noiseTexture = new Texture2D(4, 4);
+
+        return new List<ScriptableObject>
+        {
+            Build.Asset<CommonDLC>(),
+            language,
+            Build.Asset<CommonActor>(),
+            Build.Asset<CommonSurface>(),
+            graphics,
+            ui,
+            Build.Asset<CommonSounds>(),
+            Build.Asset<CommonAI>(),
+            Build.Asset<CommonMission>(),
+            Build.Asset<CommonAbility>(),
+            Build.Asset<CommonEnvironment>(),
+            Build.Asset<CommonProgressionData>(),
+            Build.Asset<CommonVO>(),
+            Build.Asset<CommonAchievement>(),
+            Build.Asset<CommonAssetBundle>(),
+            shake,
+        };
+    }
+}
