@@ -33,6 +33,8 @@ public class HostRunner
         InputTable.EndFrame();
         InputTable.EndFrame();
         Application.DataPathRoot = DataFolder;
+        // The platform's cloud copy of the saves sits beside them, so one data folder is one player's disk.
+        Steamworks.SteamRemoteStorage.Folder = Path.Combine(Path.GetDirectoryName(DataFolder), "SteamCloud");
         Scenes.Register();
         SceneManager.LoadScene(Scenes.Boot);
     }
