@@ -20,6 +20,7 @@ public static partial class Scenes
         SceneManager.RegisterBuilder(LM.GLOBAL_SCENE_NAME, BuildGlobal);
         SceneManager.RegisterBuilder(LM.CUTSCENE_SCENE_NAME, BuildCutscene);
         SceneManager.RegisterBuilder(LM.HUB_SCENE_NAME, BuildHub);
+        Missions.Register();
         // Mission scenes (MissionData.SceneName) are registered here, one builder each.
     }
 
@@ -68,6 +69,7 @@ public static partial class Scenes
         Build.Add<DebugCam>(rig);
 
         Build.Add<EventSystem>(Build.Go("EventSystem", null, false));
+        Missions.Fill(managers);
     }
 
     // SC_Cutscene: CM with its canvas, dialogue box, video panel, skip panel and stage positions.

@@ -69,7 +69,7 @@ public static class Selector {
                     default:
                         // While inspecting, the move target is the actor's own coord, so the click
                         // never moves the actor.
-                        result.action = ActionGenerator.GetMovementAction(actorSource, GM.Inst.IsInspecting ? actorSource.ActiveState.coord : selectedCoord);
+                        result.action = ActionGenerator.GetMovementAction(actorSource, GM.Inst.IsInspecting ? actorSource.ActiveState.coord : selectedCoord, true, true);
                         break;
                 }
                 break;

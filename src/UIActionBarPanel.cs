@@ -33,7 +33,7 @@ public class UIActionBarPanel : UIPanel
     #region LMBehaviour
     public override void OnLMAwake()
     {
-        allAttackButtons = GetComponentsInChildren<UIActionButtonPanel>();
+        allAttackButtons = GetComponentsInChildren<UIActionButtonPanel>(true);
         foreach (var abp in allAttackButtons)
         {
             abp.OnLMAwake();

@@ -1,0 +1,152 @@
+using System.Collections.Generic;
+using UnityEngine;
+
+// The actors of the host's mission in their plainest working form (art blank): a pooled prefab per
+// actor type (Actor, its attributes, a default attack, a TransformerAvatar with the parts the code
+// dereferences), the abilities, and each type's ActorAbilityLink with one class ability.
+public static class Actors
+{
+    // One playable unit or enemy: its type, team, class, stats and the two abilities it uses.
+    public class Unit
+    {
+        public PoolableActorType type;
+        public Team team;
+        public ActorClass actorClass;
+        public int nameKey;
+        public int hp;
+        public int ap;
+        public int[] moveRange;
+        public Ability attack;
+        public AbilityWrapper classAbility;
+    }
+
+    // The one clip the attacks play: half a second, with its attack frame (the hit) at 0.2 s.
+    public const AnimClip AttackClip = AnimClip.MeleeAttack_Basic01;
+
+    public static readonly List<Unit> Units = new List<Unit>();
+    public static readonly List<AbilityWrapper> ClassAbilities = new List<AbilityWrapper>();
+
+    // Text keys of the names the host's data shows (Missions.Text adds them to the localisation sheet).
+    public static readonly Dictionary<int, string> Text = new Dictionary<int, string>
+    {
+        { 20001, "Bumblebee" },
+        { 20002, "Windblade" },
+        { 20003, "Megatron" },
+        { 20004, "Grimlock" },
+        { 20010, "Blaster" },
+        { 20011, "Heavy Shot" },
+        { 20012, "Wide Blast" },
+        { 20020, "Scout" },
+        { 20021, "Brawler" },
+        { 20022, "Commander" },
+    };
+
+    // The player's units (Player_1) and the enemies (Computer_1, AI driven).
+    public static void Make()
+    {
+        Units.Clear();
+        ClassAbilities.Clear();
+        Ability blaster = Attack("Blaster", 1, 20010, 1, 2, AbilityRange.Middle, 0);
+        AbilityWrapper heavyShot = Wrapper("HeavyShot", 101, 20011, Attack("HeavyShot", 2, 20011, 2, 3, AbilityRange.Long, 0));
+        AbilityWrapper wideBlast = Wrapper("WideBlast", 102, 20012, Attack("WideBlast", 3, 20012, 2, 2, AbilityRange.Middle, 1));
+        Units.Add(new Unit { type = PoolableActorType.Bumblebee, team = Team.Player_1, actorClass = ActorClass.Scout, nameKey = 20001, hp = 6, ap = 3, moveRange = new[] { 3, 2 }, attack = blaster, classAbility = heavyShot });
+        Units.Add(new Unit { type = PoolableActorType.Windblade, team = Team.Player_1, actorClass = ActorClass.Brawler, nameKey = 20002, hp = 7, ap = 3, moveRange = new[] { 2, 2 }, attack = blaster, classAbility = wideBlast });
+        Units.Add(new Unit { type = PoolableActorType.Megatron1, team = Team.Computer_1, actorClass = ActorClass.Commander, nameKey = 20003, hp = 6, ap = 2, moveRange = new[] { 2 }, attack = blaster, classAbility = heavyShot });
+        Units.Add(new Unit { type = PoolableActorType.Grimlock, team = Team.Computer_1, actorClass = ActorClass.Brawler, nameKey = 20004, hp = 5, ap = 2, moveRange = new[] { 2 }, attack = blaster, classAbility = wideBlast });
+        ClassAbilities.Add(heavyShot);
+        ClassAbilities.Add(wideBlast);
+    }
+
+    // A plain attack: AP cost, damage, range (CommonAbility's range table) and area radius.
+    public static AbAttack Attack(string name, int id, int nameKey, int apCost, int damage, AbilityRange range, int aoeRadius)
+    {
+        AbAttack ability = Build.Asset<AbAttack>(name, "abilityName", name, "abilityIdentifier", id);
+        ability.displayName = new DisplayString(nameKey);
+        Stat(ability, Ability.Stat.ApCost, apCost);
+        Stat(ability, Ability.Stat.EpCost, (int)EnergonCost.None);
+        Stat(ability, Ability.Stat.ActionType, (int)SelectionType.Attack);
+        Stat(ability, Ability.Stat.TargettingMode, (int)TargetMode.Free);
+        Stat(ability, Ability.Stat.Damage, damage);
+        Stat(ability, Ability.Stat.AoERadius, aoeRadius);
+        Stat(ability, Ability.Stat.AoERadiusMode, (int)RangeMode.Free);
+        Stat(ability, Ability.Stat.AbilityRange, (int)range);
+        Stat(ability, Ability.Stat.AnimClip, (int)AttackClip);
+        return ability;
+    }
+
+    private static void Stat(Ability ability, Ability.Stat stat, int value)
+    {
+        Build.Item(ability, "statDatas", "stat", stat, "data", value);
+    }
+
+    private static AbilityWrapper Wrapper(string name, int id, int nameKey, Ability ability)
+    {
+        AbilityWrapper wrapper = Build.Asset<AbilityWrapper>(name, "wrapperIdentifier", id);
+        wrapper.abilityType = AbilityDisplayType.ClassAttack;
+        wrapper.displayName = new DisplayString(nameKey);
+        wrapper.abilities.Add(ability);
+        return wrapper;
+    }
+
+    // The pooled prefab "P_<type>" (PoolableActorPrefab.GetTypeFromName reads the type back from it).
+    public static PoolableActorPrefab Prefab(Unit unit)
+    {
+        return Engine.BuildPrefab(() =>
+        {
+            GameObject go = Build.Go("P_" + unit.type, null, false);
+            AtHP hp = Build.Asset<AtHP>("AtHP", "maxHp", unit.hp);
+            AtAP ap = Build.Asset<AtAP>("AtAP", "maxAp", unit.ap);
+            AtTeam team = Build.Asset<AtTeam>("AtTeam", "team", unit.team, "displayTeam", unit.team == Team.Player_1 ? DisplayTeam.Autobot : DisplayTeam.Decepticon);
+            AtMoveRange move = Build.Asset<AtMoveRange>("AtMoveRange", "moveRange", unit.moveRange);
+            AtDefaultAttack defaultAttack = Build.Asset<AtDefaultAttack>("AtDefaultAttack", "defaultAttack", unit.attack);
+            List<ActorAttribute> attributes = new List<ActorAttribute> { hp, ap, team, move, defaultAttack };
+            if (unit.team == Team.Player_1)
+            {
+                // Energy (EP) the team gains for 1, 2 or 3 AP left at the end of its turn.
+                attributes.Add(Build.Asset<AtEPModifers>("AtEPModifers", "epGainOnAPSaved", new[] { 10, 20, 30 }));
+            }
+            else
+            {
+                attributes.Add(Build.Asset<AtAIBehaviour>("AtAIBehaviour", "behaviour", Build.Asset<AIBehaviour>("AIBehaviour")));
+            }
+            MakeAvatar(go.transform);
+            Actor actor = Build.Add<Actor>(go, "actorClass", unit.actorClass, "overheadUi", null, "attributes", attributes.ToArray(),
+                "_abilities", new List<Ability> { unit.attack });
+            actor.displayName = new DisplayString(unit.nameKey);
+            return Build.Add<PoolableActorPrefab>(go, "pooledActorType", unit.type, "intialNum", 0, "maxNum", 4,
+                "actor", null, "sourceActor", null);
+        });
+    }
+
+    // The avatar: a bot form and a vehicle form (each with an Animator) and the feet anchors.
+    private static TransformerAvatar MakeAvatar(Transform parent)
+    {
+        GameObject go = Build.Go("Avatar", parent, false);
+        GameObject bot = Build.Go("Bot", go.transform, false);
+        GameObject alt = Build.Go("Vehicle", go.transform, false);
+        Build.Add<Animator>(bot);
+        Build.Add<Animator>(alt);
+        AnimationSet botAnimations = Build.Asset<AnimationSet>("BotAnimations");
+        AnimationClip clip = new AnimationClip { name = AttackClip.ToString(), length = 0.5f };
+        Build.Item(botAnimations, "rawAnimSet", "animId", AttackClip, "info", new AnimationInfo
+        {
+            clip = clip,
+            animationEvents = new[] { new AnimationEvent { eventType = AnimationEventType.AttackFrame, eventFrame = 6, eventTime = 0.2f } },
+        });
+        TransformerAvatar avatar = Build.Add<TransformerAvatar>(go, "botForm", bot, "altForm", alt, "botAnimationSet", botAnimations);
+        avatar._anchorPoints = new[]
+        {
+            new Avatar.AnchorPointData { anchorPoint = Avatar.AnchorPoint.LeftFoot, data = Build.Go("LeftFoot", bot.transform, false).transform },
+            new Avatar.AnchorPointData { anchorPoint = Avatar.AnchorPoint.RightFoot, data = Build.Go("RightFoot", bot.transform, false).transform },
+        };
+        return avatar;
+    }
+
+    // The unit's link: its class ability in the Class slot; the Tiered and Ultimate slots empty.
+    public static ActorAbilityLink Link(Unit unit)
+    {
+        return Build.Asset<ActorAbilityLink>("Link_" + unit.type, "actorType", unit.type,
+            "possibleAbilities", new List<AbilityWrapper> { unit.classAbility },
+            "currentAbilities", new List<AbilityWrapper> { unit.classAbility, null, null });
+    }
+}

@@ -1,0 +1,106 @@
+using System.Collections.Generic;
+using UnityEngine;
+
+// The two menus between the start menu and the mission: mission select (act and mission carousels,
+// the mission's details with its difficulty and Start button) and character select (a team slot
+// template the panel copies, the mission's details with Start). Fill puts them in UIM's cached menus.
+public static partial class Missions
+{
+    public const int StartKey = 20200;
+    public const int MoveKey = 20202;
+    public const int EnergonKey = 20203;
+
+    private static readonly Dictionary<int, string> MenuText = new Dictionary<int, string>
+    {
+        { StartKey, "Start" },
+        { MoveKey, "Move" },
+        { EnergonKey, "Unused AP becomes energon." },
+        { 56, "Cancel" },
+        { 651, "End the turn?" },
+        { 1411, "Some units still have AP. End the turn?" },
+        { 1892, "Autobots" },
+        { 1893, "Decepticons" },
+        { 204, "Back" },
+        { 2701, "Act [0]" },
+        { 2550, "I" },
+        { 666, "Easy" },
+        { 667, "Medium" },
+        { 668, "Hard" },
+        { 2582, "Defeat all enemies" },
+    };
+
+    // Replaces the placeholder prefabs of the two menus in UIM's cached menus (UIM maps P_<UIMenu>).
+    private static void FillMenus(CachedMenus menus)
+    {
+        Replace(menus, Engine.BuildPrefab(MissionSelectMenu));
+        Replace(menus, Engine.BuildPrefab(CharacterSelectMenu));
+        // The HUD's prompt at the cursor names the move it would make ("Move") with its AP cost.
+        UIPanel hud = menus.menuPrefabs.Find(p => p != null && p.name == "P_" + UIMenu.HUD);
+        Build.Set(hud.GetComponentInChildren<UIContextSensitiveInputPanel>(true), "movementKey", MoveKey);
+        // The end-turn question's buttons and its note on energon.
+        UIPanel endTurn = menus.menuPrefabs.Find(p => p != null && p.name == "P_" + UIMenu.EndTurn);
+        Label(Build.Get<UIButton>(endTurn, "uiAcceptButton").transform, Data.Keys.Confirm);
+        Label(Build.Get<UIButton>(endTurn, "uiCancelButton").transform, Data.Keys.Cancel);
+        Build.Get<UILocalisedTMPTextBox>(endTurn, "uiMessageEnergon").DisplayString._ChangeKeyEditor(EnergonKey);
+    }
+
+    private static void Replace(CachedMenus menus, UIPanel menu)
+    {
+        menus.menuPrefabs.RemoveAll(p => p != null && p.name == menu.name);
+        menus.menuPrefabs.Add(menu);
+    }
+
+    private static UIPanel MissionSelectMenu()
+    {
+        GameObject go = Build.Go("P_" + UIMenu.MissionSelectMenu);
+        UIImageSelectorPanel acts = Carousel(go.transform, "ActSelector");
+        UIImageSelectorPanel missions = Carousel(go.transform, "MissionSelector");
+        UIMissionSelectPanel info = Build.Child<UIMissionSelectPanel>(go.transform, "MissionInfo", "startBtn", Button(go.transform, "Start", StartKey));
+        return Build.Add<UIMissionSelectMenuPanel>(go, "actSelector", acts, "missionSelector", missions, "missionInfoPanel", info,
+            "backBtn", Button(go.transform, "Back", Data.Keys.Back), "showOnAwake", false);
+    }
+
+    private static UIPanel CharacterSelectMenu()
+    {
+        GameObject go = Build.Go("P_" + UIMenu.CharacterSelectMenu);
+        // The slot template: the panel finds it as its first UICharacterSelectInfoPanel child.
+        GameObject slot = Build.Go("TeamSlot", go.transform);
+        Build.Add<UICharacterSelectInfoPanel>(slot, "nameButton", Button(slot.transform, "Name", -1),
+            "equippedAbilitiesPanel", List<UIVerticalSelectorPanel>(slot.transform, "Abilities"),
+            "infoSelectorPanel", List<UIInfoSelectorPanel>(slot.transform, "InfoSelector"));
+        UIMissionInfoPanel info = Build.Child<UIMissionInfoPanel>(go.transform, "MissionInfo", "startBtn", Button(go.transform, "Start", StartKey));
+        return Build.Add<UICharacterSelectMenuPanel>(go, "missionInfoPanel", info, "backBtn", Button(go.transform, "Back", Data.Keys.Back),
+            "topThreeCharactersparent", Build.Go("TopRow", go.transform).transform, "bottomThreeCharactersParent", Build.Go("BottomRow", go.transform).transform,
+            "showOnAwake", false);
+    }
+
+    // A vertical list of option buttons: its button template comes first among its children.
+    private static T List<T>(Transform parent, string name) where T : UIVerticalSelectorPanel
+    {
+        GameObject go = Build.Go(name, parent);
+        Button(go.transform, "Option", -1);
+        GameObject header = Build.Go("Header", go.transform);
+        Label(header.transform, -1);
+        return Build.Add<T>(go, "headerTemplateGo", header, "leftButton", null, "rightButton", null);
+    }
+
+    // A picture carousel: its option button template comes first among its children.
+    private static UIImageSelectorPanel Carousel(Transform parent, string name)
+    {
+        GameObject go = Build.Go(name, parent);
+        Label(Build.Child<UIAnimatedTransformButton>(go.transform, "Option").transform, -1);
+        return Build.Add<UIImageSelectorPanel>(go);
+    }
+
+    private static UIButton Button(Transform parent, string name, int key)
+    {
+        UIButton button = Build.Child<UIButton>(parent, name);
+        Label(button.transform, key);
+        return button;
+    }
+
+    private static void Label(Transform parent, int key)
+    {
+        Build.Child<UILocalisedTMPTextBox>(parent, "Label").DisplayString._ChangeKeyEditor(key);
+    }
+}

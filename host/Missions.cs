@@ -1,0 +1,172 @@
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+// The host's campaign mission in its plainest working form: the mission data (a spawn step for the
+// player's team and the enemies, then "defeat the enemy team"), its scene (an 8x8 floor of nodes,
+// the "Actors" object and "Grid/Spawners"), and the common assets it fills (actors, abilities,
+// progression). Scenes.Register calls Register; Scenes.BuildGlobal ends with Fill.
+public static partial class Missions
+{
+    public const string SceneName = "SC_Mission01";
+    public const int Size = 8;
+
+    // The spawners in child order: a SpawnInfo's coordIdx indexes this list (SpawnData.SetUpSpawnerCoords).
+    public static readonly Vector3Int[] Spawners =
+    {
+        new Vector3Int(1, 0, 1), new Vector3Int(3, 0, 1), new Vector3Int(2, 0, 4), new Vector3Int(5, 0, 6),
+    };
+
+    private static readonly Dictionary<int, string> Text = new Dictionary<int, string>
+    {
+        { 20100, "Mission 1" },
+        { 20101, "Defeat the Decepticons." },
+    };
+
+    public static MissionData Mission { get; private set; }
+
+    public static void Register()
+    {
+        SceneManager.RegisterBuilder(SceneName, BuildScene);
+        LocalisationData localisation = Resources.Load<LocalisationData>("Localisation");
+        foreach (Dictionary<int, string> texts in new[] { Text, MenuText, Actors.Text })
+        {
+            foreach (KeyValuePair<int, string> entry in texts)
+            {
+                Build.Item(localisation, "localisationObjects", "key", entry.Key, "keyStr", entry.Key.ToString(), "languageStrings", new List<string> { entry.Value });
+            }
+        }
+    }
+
+    // Fills SC_Global's data with the mission and its actors: LM's common assets, GM's cached actors,
+    // UIM's menus and cursor, PSM's effects. managers is the object holding LM, GM and PSM; call it
+    // once they are all added.
+    public static void Fill(GameObject managers)
+    {
+        List<ScriptableObject> commonAssets = Build.Get<List<ScriptableObject>>(managers.GetComponent<LM>(), "allCommonAssets");
+        GM gm = managers.GetComponent<GM>();
+        Actors.Make();
+        Mission = MakeMission();
+        UIM uim = Object.FindObjectOfType<UIM>();
+        FillMenus(Build.Get<CachedMenus>(uim, "cachedMenus"));
+        FillCursor(Build.Get<UIWorldCursor>(uim, "cursor"));
+        FillParticles(Build.Get<CachedParticle>(managers.GetComponent<PSM>(), "cachedParticles"));
+
+        CachedActors cached = Build.Get<CachedActors>(gm, "cachedActors");
+        foreach (Actors.Unit unit in Actors.Units)
+        {
+            cached.pooledActorPrefabs.Add(Actors.Prefab(unit));
+            cached.rawActorAbilityLinks.Add(Actors.Link(unit));
+        }
+
+        foreach (ScriptableObject asset in commonAssets)
+        {
+            if (asset is CommonProgressionData progression)
+            {
+                Build.Get<List<MissionData>>(progression, "missions").Add(Mission);
+                foreach (Actors.Unit unit in Actors.Units)
+                {
+                    if (unit.team == Team.Player_1)
+                    {
+                        progression.allAutobots.Add(unit.type);
+                        progression.initialActorUnlocks.Add(unit.type);
+                    }
+                }
+                progression.initialAbilityUnlocks.AddRange(Actors.ClassAbilities);
+            }
+            else if (asset is CommonActor commonActor)
+            {
+                Build.Item(commonActor, "classDatas", "actorClass", ActorClass.Scout, "col", Color.white, "displayName", new DisplayString(20020));
+                Build.Item(commonActor, "classDatas", "actorClass", ActorClass.Brawler, "col", Color.white, "displayName", new DisplayString(20021));
+                Build.Item(commonActor, "classDatas", "actorClass", ActorClass.Commander, "col", Color.white, "displayName", new DisplayString(20022));
+            }
+            else if (asset is CommonAbility commonAbility)
+            {
+                // Distance and shape per AbilityRange (Self, Melee, Close, Middle, Long, Very_Long,
+                // the three ultimate ranges, MeleeMoveAllowed); one entry for the unused tables.
+                int[] distances = { 0, 1, 2, 4, 6, 8, 4, 6, 8, 1 };
+                commonAbility.rangeData = new Ability.RangeData[distances.Length];
+                for (int i = 0; i < distances.Length; i++)
+                {
+                    commonAbility.rangeData[i] = new Ability.RangeData { distance = distances[i], mode = i == 1 || i == 9 ? RangeMode.Melee : i == 0 ? RangeMode.Self : RangeMode.Free };
+                }
+                commonAbility.shoveStrength = new[] { 0 };
+                commonAbility.statusChance = new[] { 0 };
+            }
+        }
+    }
+
+    // The world cursor moves itself (cursorObject) and shows the selected node with a sprite under nodeSelection.
+    private static void FillCursor(UIWorldCursor cursor)
+    {
+        Build.Set(cursor, "cursorObject", cursor.gameObject);
+        Transform nodeSelection = Build.Get<Transform>(cursor, "nodeSelection");
+        if (nodeSelection.GetComponentInChildren<SpriteRenderer>(true) == null)
+        {
+            Build.Add<SpriteRenderer>(nodeSelection.gameObject);
+        }
+    }
+
+    // A blank effect for every particle type the game plays (PSM has one pool per type; none made ahead).
+    private static void FillParticles(CachedParticle particles)
+    {
+        HashSet<ParticleType> types = new HashSet<ParticleType>((ParticleType[])System.Enum.GetValues(typeof(ParticleType)));
+        types.Remove(ParticleType.None);
+        foreach (ParticlePrefab prefab in particles.particlePrefabs)
+        {
+            types.Remove(prefab.particleType);
+        }
+        foreach (ParticleType type in types)
+        {
+            particles.particlePrefabs.Add(Engine.BuildPrefab(() =>
+                Build.Add<ParticlePrefab>(Build.Go("PP_" + type, null, false), "particleType", type, "intialNum", 0, "maxNum", 2)));
+        }
+    }
+
+    private static MissionData MakeMission()
+    {
+        MissionData mission = Build.Asset<MissionData>("Mission01", "sceneName", SceneName, "teamSize", 2,
+            "displayName", new DisplayString(20100), "displayDescription", new DisplayString(20101), "displayObjective", new DisplayString(20101),
+            "act", Act.Act_One, "biome", Biome.Suburbs, "cameraStartCoord", new Vector3Int(Size / 2, 0, Size / 2));
+        mission.gameMode = GameMode.Campaign;
+
+        // The first two spawns are the player's team from character select; the others the enemies.
+        SpawnStep spawn = Build.Asset<SpawnStep>("SpawnTeams");
+        spawn.getActorsFromCharacterSelect = true;
+        spawn.numSelectableActors = 2;
+        for (int i = 0; i < Actors.Units.Count; i++)
+        {
+            Build.Item(spawn.SpawnData, "spawnInfos", "actorType", Actors.Units[i].type, "coordIdx", i,
+                "enabledDifficulties", new List<Difficulty> { Difficulty.Easy, Difficulty.Medium, Difficulty.Hard });
+        }
+        TeamWipeStep wipe = Build.Asset<TeamWipeStep>("DefeatEnemies", "team", Team.Computer_1);
+
+        mission.AllMissionSteps.Add(spawn);
+        mission.AllMissionSteps.Add(wipe);
+        return mission;
+    }
+
+    // The mission scene: nodes on integer cells (x, 0, z), 4-connected by Grid; "Actors"; "Grid/Spawners".
+    private static void BuildScene()
+    {
+        GameObject grid = Build.Go("Grid", null, false);
+        for (int x = 0; x < Size; x++)
+        {
+            for (int z = 0; z < Size; z++)
+            {
+                GameObject node = Build.Go("Node_" + x + "_" + z, grid.transform, false);
+                node.transform.position = new Vector3(x, 0, z);
+                Build.Add<Snap>(node);
+                Build.Add<Node>(node, "debugRenderer", null);
+            }
+        }
+        GameObject spawners = Build.Go("Spawners", grid.transform, false);
+        for (int i = 0; i < Spawners.Length; i++)
+        {
+            GameObject spawner = Build.Go("Spawner" + i, spawners.transform, false);
+            spawner.transform.position = Spawners[i];
+            Build.Add<ActorSpawner>(spawner);
+        }
+        Build.Go("Actors", null, false);
+    }
+}
