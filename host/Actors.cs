@@ -3,10 +3,11 @@ using UnityEngine;
 
 // The actors of the host's mission in their plainest working form (art blank): a pooled prefab per
 // actor type (Actor, its attributes, a default attack, a TransformerAvatar with the parts the code
-// dereferences), the abilities, and each type's ActorAbilityLink with one class ability.
+// dereferences), the abilities, and each type's ActorAbilityLink with one class ability (Bumblebee
+// also an ultimate).
 public static class Actors
 {
-    // One playable unit or enemy: its type, team, class, stats and the two abilities it uses.
+    // One playable unit or enemy: its type, team, class, stats and the abilities it uses.
     public class Unit
     {
         public PoolableActorType type;
@@ -18,13 +19,15 @@ public static class Actors
         public int[] moveRange;
         public Ability attack;
         public AbilityWrapper classAbility;
+        public AbilityWrapper ultimate;
     }
 
     // The one clip the attacks play: half a second, with its attack frame (the hit) at 0.2 s.
     public const AnimClip AttackClip = AnimClip.MeleeAttack_Basic01;
 
     public static readonly List<Unit> Units = new List<Unit>();
-    public static readonly List<AbilityWrapper> ClassAbilities = new List<AbilityWrapper>();
+    // Every ability wrapper of the units; all are unlocked from the start.
+    public static readonly List<AbilityWrapper> Wrappers = new List<AbilityWrapper>();
 
     // Text keys of the names the host's data shows (Missions.Text adds them to the localisation sheet).
     public static readonly Dictionary<int, string> Text = new Dictionary<int, string>
@@ -36,6 +39,11 @@ public static class Actors
         { 20010, "Blaster" },
         { 20011, "Heavy Shot" },
         { 20012, "Wide Blast" },
+        { 20013, "Energon Barrage" },
+        { 20040, "A quick shot." },
+        { 20041, "A slow, heavy shot." },
+        { 20042, "Hits the target cell and the cells around it." },
+        { 20043, "Spends half the energon bar on one heavy hit." },
         { 20020, "Scout" },
         { 20021, "Brawler" },
         { 20022, "Commander" },
@@ -45,26 +53,33 @@ public static class Actors
     public static void Make()
     {
         Units.Clear();
-        ClassAbilities.Clear();
+        Wrappers.Clear();
         Ability blaster = Attack("Blaster", 1, 20010, 1, 2, AbilityRange.Middle, 0);
         AbilityWrapper heavyShot = Wrapper("HeavyShot", 101, 20011, Attack("HeavyShot", 2, 20011, 2, 3, AbilityRange.Long, 0));
         AbilityWrapper wideBlast = Wrapper("WideBlast", 102, 20012, Attack("WideBlast", 3, 20012, 2, 2, AbilityRange.Middle, 1));
-        Units.Add(new Unit { type = PoolableActorType.Bumblebee, team = Team.Player_1, actorClass = ActorClass.Scout, nameKey = 20001, hp = 6, ap = 3, moveRange = new[] { 3, 2 }, attack = blaster, classAbility = heavyShot });
+        // The ultimate: half the team's energon (50 EP) and 1 AP.
+        AbilityWrapper barrage = Wrapper("EnergonBarrage", 103, 20013,
+            Attack("EnergonBarrage", 4, 20013, 1, 4, AbilityRange.Ultimate_Long, 0, SelectionType.Ultimate, EnergonCost.Half), AbilityDisplayType.Ultimate);
+        Units.Add(new Unit { type = PoolableActorType.Bumblebee, team = Team.Player_1, actorClass = ActorClass.Scout, nameKey = 20001, hp = 6, ap = 3, moveRange = new[] { 3, 2 }, attack = blaster, classAbility = heavyShot, ultimate = barrage });
         Units.Add(new Unit { type = PoolableActorType.Windblade, team = Team.Player_1, actorClass = ActorClass.Brawler, nameKey = 20002, hp = 7, ap = 3, moveRange = new[] { 2, 2 }, attack = blaster, classAbility = wideBlast });
         Units.Add(new Unit { type = PoolableActorType.Megatron1, team = Team.Computer_1, actorClass = ActorClass.Commander, nameKey = 20003, hp = 6, ap = 2, moveRange = new[] { 2 }, attack = blaster, classAbility = heavyShot });
         Units.Add(new Unit { type = PoolableActorType.Grimlock, team = Team.Computer_1, actorClass = ActorClass.Brawler, nameKey = 20004, hp = 5, ap = 2, moveRange = new[] { 2 }, attack = blaster, classAbility = wideBlast });
-        ClassAbilities.Add(heavyShot);
-        ClassAbilities.Add(wideBlast);
+        Wrappers.Add(heavyShot);
+        Wrappers.Add(wideBlast);
+        Wrappers.Add(barrage);
     }
 
-    // A plain attack: AP cost, damage, range (CommonAbility's range table) and area radius.
-    public static AbAttack Attack(string name, int id, int nameKey, int apCost, int damage, AbilityRange range, int aoeRadius)
+    // A plain attack (or ultimate): AP cost, damage, range (CommonAbility's range table), area radius
+    // and energon cost.
+    public static AbAttack Attack(string name, int id, int nameKey, int apCost, int damage, AbilityRange range, int aoeRadius,
+        SelectionType type = SelectionType.Attack, EnergonCost epCost = EnergonCost.None)
     {
         AbAttack ability = Build.Asset<AbAttack>(name, "abilityName", name, "abilityIdentifier", id);
         ability.displayName = new DisplayString(nameKey);
+        ability.displayDescription = new DisplayString(nameKey + 30);
         Stat(ability, Ability.Stat.ApCost, apCost);
-        Stat(ability, Ability.Stat.EpCost, (int)EnergonCost.None);
-        Stat(ability, Ability.Stat.ActionType, (int)SelectionType.Attack);
+        Stat(ability, Ability.Stat.EpCost, (int)epCost);
+        Stat(ability, Ability.Stat.ActionType, (int)type);
         Stat(ability, Ability.Stat.TargettingMode, (int)TargetMode.Free);
         Stat(ability, Ability.Stat.Damage, damage);
         Stat(ability, Ability.Stat.AoERadius, aoeRadius);
@@ -79,10 +94,10 @@ public static class Actors
         Build.Item(ability, "statDatas", "stat", stat, "data", value);
     }
 
-    private static AbilityWrapper Wrapper(string name, int id, int nameKey, Ability ability)
+    private static AbilityWrapper Wrapper(string name, int id, int nameKey, Ability ability, AbilityDisplayType type = AbilityDisplayType.ClassAttack)
     {
         AbilityWrapper wrapper = Build.Asset<AbilityWrapper>(name, "wrapperIdentifier", id);
-        wrapper.abilityType = AbilityDisplayType.ClassAttack;
+        wrapper.abilityType = type;
         wrapper.displayName = new DisplayString(nameKey);
         wrapper.abilities.Add(ability);
         return wrapper;
@@ -107,7 +122,7 @@ public static class Actors
             }
             else
             {
-                attributes.Add(Build.Asset<AtAIBehaviour>("AtAIBehaviour", "behaviour", Build.Asset<AIBehaviour>("AIBehaviour")));
+                attributes.Add(AI.Attribute(unit));
             }
             MakeAvatar(go.transform);
             Actor actor = Build.Add<Actor>(go, "actorClass", unit.actorClass, "overheadUi", null, "attributes", attributes.ToArray(),
@@ -142,11 +157,17 @@ public static class Actors
         return avatar;
     }
 
-    // The unit's link: its class ability in the Class slot; the Tiered and Ultimate slots empty.
+    // The unit's link: its class ability in the Class slot, its ultimate (if any) in the Ultimate
+    // slot; the Tiered slot empty.
     public static ActorAbilityLink Link(Unit unit)
     {
+        List<AbilityWrapper> possible = new List<AbilityWrapper> { unit.classAbility };
+        if (unit.ultimate != null)
+        {
+            possible.Add(unit.ultimate);
+        }
         return Build.Asset<ActorAbilityLink>("Link_" + unit.type, "actorType", unit.type,
-            "possibleAbilities", new List<AbilityWrapper> { unit.classAbility },
-            "currentAbilities", new List<AbilityWrapper> { unit.classAbility, null, null });
+            "possibleAbilities", possible,
+            "currentAbilities", new List<AbilityWrapper> { unit.classAbility, null, unit.ultimate });
     }
 }

@@ -107,6 +107,61 @@ public static class Data
         return data;
     }
 
+    // The store's app id of each DLC (host-made ids; the Steam stand-in owns none of them).
+    public static uint DlcAppId(string dlcID)
+    {
+        return DlcAppIdBase + (uint)System.Array.IndexOf(System.Enum.GetNames(typeof(DLCID)), dlcID);
+    }
+
+    private const uint DlcAppIdBase = 900000;
+
+    // CommonDLC: every DLCID but None, by name, with its Steam app id.
+    public static CommonDLC Dlc()
+    {
+        CommonDLC dlc = Build.Asset<CommonDLC>();
+        foreach (string id in System.Enum.GetNames(typeof(DLCID)))
+        {
+            if (id != DLCID.None.ToString())
+            {
+                Build.Item(dlc, "dlcInfos", "dlcID", id, "steamID", DlcAppId(id));
+            }
+        }
+        return dlc;
+    }
+
+    // CPM's progression data (name/value pairs for its fields): each achievement and statistic code
+    // under a Steam name, and the achievements that statistics unlock.
+    public static object[] Platform()
+    {
+        CS.Platform.Systems.Progression.AchievementInformation achievements = Build.Asset<CS.Platform.Systems.Progression.AchievementInformation>();
+        foreach (System.Reflection.FieldInfo field in typeof(AchievementInformation).GetFields())
+        {
+            Build.Item(achievements, "_entries", "code", field.GetRawConstantValue(), "steamName", field.Name);
+        }
+        CS.Platform.Systems.Progression.StatisticInformation statistics = Build.Asset<CS.Platform.Systems.Progression.StatisticInformation>();
+        foreach (string code in new[] { Statistics.CompletedMission, Statistics.BlackHole, Statistics.Ultimates, Statistics.HotDogStands })
+        {
+            Build.Item(statistics, "_entries", "code", code, "steamName", code.ToUpperInvariant());
+        }
+        CS.Platform.Systems.Progression.ScriptableAchievementLinker linker = Build.Asset<CS.Platform.Systems.Progression.ScriptableAchievementLinker>();
+        // The host's campaign is one act of one mission: completing mission index 0 completes it.
+        Build.Item(linker, "_links", "statistic", Statistics.CompletedMission, "achievement", AchievementInformation.COMPLETEACT1, "target", 0);
+        Build.Item(linker, "_links", "statistic", Statistics.BlackHole, "achievement", AchievementInformation.ARCEEBLACKHOLE, "target", 1);
+        Build.Item(linker, "_links", "statistic", Statistics.Ultimates, "achievement", AchievementInformation.ULTIMATES50, "target", 50);
+        // One bit per mission index 0..3 (AM.OnActionEnd).
+        Build.Item(linker, "_links", "statistic", Statistics.HotDogStands, "achievement", AchievementInformation.HOTDOGSTANDS, "target", 15, "mask", true);
+        return new object[] { "_achieveLinker", linker, "_achieveInfo", achievements, "_statisticInfo", statistics };
+    }
+
+    // The statistic codes the game sends (AM, SLM.OnMissionComplete).
+    public static class Statistics
+    {
+        public const string CompletedMission = "CompletedMissionIdx";
+        public const string BlackHole = "BlackHoleEquipped";
+        public const string Ultimates = "Ultimates";
+        public const string HotDogStands = "HotDogStands";
+    }
+
     // One asset of each type LM.allCommonAssets must hold (LM.SetupRoutine, CamM.OnLMAwake).
     public static List<ScriptableObject> CommonAssets()
     {
@@ -130,7 +185,7 @@ public static class Data
 
         return new List<ScriptableObject>
         {
-            Build.Asset<CommonDLC>(),
+            Dlc(),
             language,
             Build.Asset<CommonActor>(),
             Build.Asset<CommonSurface>(),

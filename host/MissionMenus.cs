@@ -3,18 +3,31 @@ using UnityEngine;
 
 // The two menus between the start menu and the mission: mission select (act and mission carousels,
 // the mission's details with its difficulty and Start button) and character select (a team slot
-// template the panel copies, the mission's details with Start). Fill puts them in UIM's cached menus.
+// template the panel copies, the mission's details with Start); and the mission's pause menu. Fill
+// puts them in UIM's cached menus.
 public static partial class Missions
 {
     public const int StartKey = 20200;
     public const int MoveKey = 20202;
     public const int EnergonKey = 20203;
+    public const int ResumeKey = 20204;
+    public const int RestartKey = 20205;
+    public const int ControlsKey = 20206;
+    public const int QuitKey = 20207;
 
     private static readonly Dictionary<int, string> MenuText = new Dictionary<int, string>
     {
         { StartKey, "Start" },
         { MoveKey, "Move" },
         { EnergonKey, "Unused AP becomes energon." },
+        { ResumeKey, "Resume" },
+        { RestartKey, "Restart" },
+        { ControlsKey, "Controls" },
+        { QuitKey, "Quit" },
+        { 628, "[0] AP" },
+        { 629, "[0] EP" },
+        { 566, "Inspecting" },
+        { 2572, "This attack will hit a friendly unit." },
         { 56, "Cancel" },
         { 651, "End the turn?" },
         { 1411, "Some units still have AP. End the turn?" },
@@ -34,6 +47,7 @@ public static partial class Missions
     {
         Replace(menus, Engine.BuildPrefab(MissionSelectMenu));
         Replace(menus, Engine.BuildPrefab(CharacterSelectMenu));
+        Replace(menus, Engine.BuildPrefab(PauseMenu));
         // The HUD's prompt at the cursor names the move it would make ("Move") with its AP cost.
         UIPanel hud = menus.menuPrefabs.Find(p => p != null && p.name == "P_" + UIMenu.HUD);
         Build.Set(hud.GetComponentInChildren<UIContextSensitiveInputPanel>(true), "movementKey", MoveKey);
@@ -72,6 +86,35 @@ public static partial class Missions
         return Build.Add<UICharacterSelectMenuPanel>(go, "missionInfoPanel", info, "backBtn", Button(go.transform, "Back", Data.Keys.Back),
             "topThreeCharactersparent", Build.Go("TopRow", go.transform).transform, "bottomThreeCharactersParent", Build.Go("BottomRow", go.transform).transform,
             "showOnAwake", false);
+    }
+
+    // The pause menu: its five buttons top to bottom (down and up move along them and wrap; the
+    // engine finds these neighbours from the layout, here the prefab names them).
+    private static UIPanel PauseMenu()
+    {
+        GameObject go = Build.Go("P_" + UIMenu.PauseMenu);
+        string[] names = { "resumeButton", "restartButton", "optionsButton", "controlsButton", "quitButton" };
+        int[] keys = { ResumeKey, RestartKey, Data.Keys.Options, ControlsKey, QuitKey };
+        object[] fields = new object[names.Length * 2 + 2];
+        UnityEngine.UI.Button[] column = new UnityEngine.UI.Button[names.Length];
+        for (int i = 0; i < names.Length; i++)
+        {
+            UIButton button = Button(go.transform, names[i], keys[i]);
+            column[i] = button.GetComponent<UnityEngine.UI.Button>();
+            fields[i * 2] = names[i];
+            fields[i * 2 + 1] = button;
+        }
+        for (int i = 0; i < column.Length; i++)
+        {
+            UnityEngine.UI.Navigation navigation = new UnityEngine.UI.Navigation();
+            navigation.mode = UnityEngine.UI.Navigation.Mode.Explicit;
+            navigation.selectOnUp = column[(i + column.Length - 1) % column.Length];
+            navigation.selectOnDown = column[(i + 1) % column.Length];
+            column[i].navigation = navigation;
+        }
+        fields[names.Length * 2] = "showOnAwake";
+        fields[names.Length * 2 + 1] = false;
+        return Build.Add<UIPausePanel>(go, fields);
     }
 
     // A vertical list of option buttons: its button template comes first among its children.

@@ -36,11 +36,14 @@ public static partial class Missions
                 Build.Item(localisation, "localisationObjects", "key", entry.Key, "keyStr", entry.Key.ToString(), "languageStrings", new List<string> { entry.Value });
             }
         }
+        Steps.Register();
+        AIMissions.Register();
+        CutsceneMissions.Register();
     }
 
     // Fills SC_Global's data with the mission and its actors: LM's common assets, GM's cached actors,
-    // UIM's menus and cursor, PSM's effects. managers is the object holding LM, GM and PSM; call it
-    // once they are all added.
+    // UIM's menus and cursor, the game camera's zoom points, PSM's effects. managers is the object
+    // holding LM, GM and PSM; call it once they are all added.
     public static void Fill(GameObject managers)
     {
         List<ScriptableObject> commonAssets = Build.Get<List<ScriptableObject>>(managers.GetComponent<LM>(), "allCommonAssets");
@@ -50,6 +53,7 @@ public static partial class Missions
         UIM uim = Object.FindObjectOfType<UIM>();
         FillMenus(Build.Get<CachedMenus>(uim, "cachedMenus"));
         FillCursor(Build.Get<UIWorldCursor>(uim, "cursor"));
+        FillCamera(Object.FindObjectOfType<GameCam>());
         FillParticles(Build.Get<CachedParticle>(managers.GetComponent<PSM>(), "cachedParticles"));
 
         CachedActors cached = Build.Get<CachedActors>(gm, "cachedActors");
@@ -72,7 +76,7 @@ public static partial class Missions
                         progression.initialActorUnlocks.Add(unit.type);
                     }
                 }
-                progression.initialAbilityUnlocks.AddRange(Actors.ClassAbilities);
+                progression.initialAbilityUnlocks.AddRange(Actors.Wrappers);
             }
             else if (asset is CommonActor commonActor)
             {
@@ -94,6 +98,9 @@ public static partial class Missions
                 commonAbility.statusChance = new[] { 0 };
             }
         }
+        Steps.Fill(managers);
+        AIMissions.Fill(managers);
+        CutsceneMissions.Fill(managers);
     }
 
     // The world cursor moves itself (cursorObject) and shows the selected node with a sprite under nodeSelection.
@@ -105,6 +112,14 @@ public static partial class Missions
         {
             Build.Add<SpriteRenderer>(nodeSelection.gameObject);
         }
+    }
+
+    // The game camera sits between its near and far points (zoom 0 to 1), behind and above the pivot
+    // it looks at.
+    private static void FillCamera(GameCam camera)
+    {
+        Build.Get<Transform>(camera, "near").localPosition = new Vector3(0, 3, -3);
+        Build.Get<Transform>(camera, "far").localPosition = new Vector3(0, 9, -9);
     }
 
     // A blank effect for every particle type the game plays (PSM has one pool per type; none made ahead).
@@ -147,7 +162,7 @@ public static partial class Missions
     }
 
     // The mission scene: nodes on integer cells (x, 0, z), 4-connected by Grid; "Actors"; "Grid/Spawners".
-    private static void BuildScene()
+    internal static void BuildScene()
     {
         GameObject grid = Build.Go("Grid", null, false);
         for (int x = 0; x < Size; x++)

@@ -27,7 +27,7 @@ public static partial class Scenes
     // Boot: the platform manager and the splash that starts it and loads SC_Global.
     private static void BuildBoot()
     {
-        CPM cpm = Build.Add<CPM>(Build.Go("CPM", null, false));
+        CPM cpm = Build.Add<CPM>(Build.Go("CPM", null, false), Data.Platform());
         GameObject canvas = Build.Go("IntroCanvas");
         Build.Add<Canvas>(canvas);
         Build.Add<UIIntroScrawl>(canvas, "corePlatformManager", cpm);
@@ -78,14 +78,38 @@ public static partial class Scenes
         UIActorPortraitPanel portrait = Engine.BuildPrefab(() => Build.Add<UIActorPortraitPanel>(Build.Go("P_CutscenePortrait")));
         GameObject cutscene = Build.Go("CM");
         Build.Add<Canvas>(cutscene);
-        CutsceneDialogueBox dialogue = Build.Child<CutsceneDialogueBox>(cutscene.transform, "DialogueBox");
-        Build.Child<UIButtonPrompt>(dialogue.transform, "ContinuePrompt");
+        // The dialogue box: its one position's (Left's) name panel shows with every line, and holds
+        // the speaker's name and the line.
+        GameObject dialogue = Build.Go("DialogueBox", cutscene.transform);
+        UIPanel speaker = Build.Child<UIPanel>(dialogue.transform, "Speaker");
+        Build.Add<CutsceneDialogueBox>(dialogue, "namePanelLeft", speaker, "nameTextLeft", Build.Child<UILocalisedTMPTextBox>(speaker.transform, "Name"),
+            "dialogueText", Build.Child<UILocalisedTMPTextBox>(speaker.transform, "Line"));
+        Prompt(dialogue.transform, "ContinuePrompt");
         UIVideoPanel video = Build.Child<UIVideoPanel>(cutscene.transform, "VideoPanel");
         Build.Add<Image>(video.gameObject);
-        Build.Child<VideoPlayer>(video.transform, "VideoPlayer");
-        Build.Child<UIButtonPrompt>(video.transform, "SkipPrompt");
+        Build.Child<VideoPlayer>(video.transform, "VideoPlayer").targetTexture = new RenderTexture(1920, 1080, 0);
+        Prompt(video.transform, "SkipPrompt");
         Build.Child<CutscenePositionData>(cutscene.transform, "Left", "cutscenePosition", CutscenePosition.Left);
-        Build.Add<CM>(cutscene, "templateCutscenePortrait", portrait);
+        // A portrait (a blank sprite per emotion) for each of the host's units.
+        List<CutscenePortraitData> portraits = new List<CutscenePortraitData>();
+        foreach (Actors.Unit unit in Actors.Units)
+        {
+            List<Sprite> sprites = new List<Sprite>();
+            for (CutsceneEmotion emotion = 0; emotion < CutsceneEmotion.MAX; emotion++)
+            {
+                sprites.Add(new Sprite { name = unit.type + " " + emotion });
+            }
+            portraits.Add(Build.Asset<CutscenePortraitData>(unit.type + "Portrait", "actor", unit.type, "sprites", sprites));
+        }
+        Build.Add<CM>(cutscene, "templateCutscenePortrait", portrait, "cutscenePortaitDatas", portraits);
+    }
+
+    // A button prompt: the icon of the action that continues or skips (SelectWorld) on its image.
+    private static void Prompt(Transform parent, string name)
+    {
+        UIButtonPrompt prompt = Build.Child<UIButtonPrompt>(parent, name);
+        prompt.action = RewiredConsts.Action.SelectWorld;
+        Build.Add<Image>(prompt.gameObject);
     }
 
     // SC_Hub: loaded when a mission is unloaded; the game looks nothing up in it.

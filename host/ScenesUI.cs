@@ -15,7 +15,6 @@ public static partial class Scenes
         { UIMenu.ControlsMenu, typeof(UIControlsPanel) },
         { UIMenu.AchievementMenu, typeof(UIAchievementMenuPanel) },
         { UIMenu.Credits, typeof(UICreditsPanel) },
-        { UIMenu.ArcadePlayersMenu, typeof(UIPlayerSelectMenuPanel) },
         { UIMenu.PauseMenu, typeof(UIPausePanel) },
         { UIMenu.EndTurn, typeof(UIEndTurnPanel) },
         { UIMenu.TurnSwitch, typeof(UITurnSwitchPanel) },
@@ -24,6 +23,7 @@ public static partial class Scenes
 
     private static void BuildUI(out UIConfirmationPanel globalConfirm)
     {
+        AddMenuText();
         GameObject ui = Build.Go("UIM");
         Build.Add<Canvas>(ui);
         Build.Go("MenuStack", ui.transform);
@@ -34,7 +34,7 @@ public static partial class Scenes
         Build.Child<UIAchievementPopupPanel>(ui.transform).gameObject.SetActive(false);
         // The fade covers the screen with its own image.
         Build.Add<Image>(Build.Child<UICameraFade>(ui.transform).gameObject);
-        Build.Child<UIControllerDisconnectPanel>(ui.transform, null, "showOnAwake", false);
+        Disconnect(ui.transform);
         Build.Child<UICountdown>(ui.transform);
         Build.Child<UIGridIcons>(ui.transform);
         globalConfirm = Confirm(Build.Go("GlobalConfirmation", ui.transform));
@@ -47,6 +47,7 @@ public static partial class Scenes
         }
         UIM uim = Build.Add<UIM>(ui, "cachedMenus", menus);
         Build.Item(uim, "resolutions", "screenMode", FullScreenMode.Windowed, "resolution", new Vector2Int(1920, 1080));
+        Build.Item(uim, "resolutions", "screenMode", FullScreenMode.ExclusiveFullScreen, "resolution", new Vector2Int(1920, 1080));
     }
 
     // What some UI parts' code expects under them beyond their fields (templates found by child
@@ -108,6 +109,14 @@ public static partial class Scenes
                 return LanguageMenu(go);
             case UIMenu.Confirm:
                 return Confirm(go);
+            case UIMenu.SettingsMenu:
+                return SettingsMenu(go);
+            case UIMenu.ArcadePlayersMenu:
+                return ArcadePlayersMenu(go);
+            case UIMenu.ArcadeSelectMenu:
+                return ArcadeSelectMenu(go);
+            case UIMenu.AbilityShop:
+                return AbilityShop(go);
         }
         Type type;
         return (UIPanel)Build.Add(go, MenuTypes.TryGetValue(menu, out type) ? type : typeof(UIPanel));
@@ -145,13 +154,7 @@ public static partial class Scenes
         Build.Get<DisplayString>(panel, "storeText")._ChangeKeyEditor(Data.Keys.Store);
         Build.Get<UILocalisedTMPTextBox>(panel, "versionNumber").DisplayString._ChangeKeyEditor(Data.Keys.Version);
         Build.Get<UILocalisedTMPTextBox>(panel, "loggedInUser").DisplayString._ChangeKeyEditor(Data.Keys.LoggedInUser);
-        UISaveSlotSelectionPanel slots = Build.Get<UISaveSlotSelectionPanel>(panel, "saveSlotSelectionPanel");
-        UISaveSlot[] slotUis = new UISaveSlot[SLM.NUM_SAVE_SLOTS];
-        for (int i = 0; i < slotUis.Length; i++)
-        {
-            slotUis[i] = Build.Child<UISaveSlot>(slots.transform, "SaveSlot" + i);
-        }
-        Build.Set(slots, "saveSlotUis", slotUis);
+        SaveSlots(Build.Get<UISaveSlotSelectionPanel>(panel, "saveSlotSelectionPanel"));
         return panel;
     }
 
@@ -166,8 +169,10 @@ public static partial class Scenes
 
     private static UIConfirmationPanel Confirm(GameObject go)
     {
+        // Up to three option lines under the message (e.g. the characters an ability is equipped on).
+        UILocalisedTMPTextBox[] options = { Label(go.transform, -1), Label(go.transform, -1), Label(go.transform, -1) };
         UIConfirmationPanel panel = Build.Add<UIConfirmationPanel>(go, "uiAcceptButton", Button(go.transform, "Accept", Data.Keys.Confirm),
-            "uiCancelButton", Button(go.transform, "Cancel", Data.Keys.Cancel));
+            "uiCancelButton", Button(go.transform, "Cancel", Data.Keys.Cancel), "uiOptions", options);
         return panel;
     }
 }

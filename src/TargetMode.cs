@@ -1,11 +1,12 @@
 /// <summary>
 /// How an ability is aimed (stat TargettingMode): any node, only legal actor targets, or a
-/// straight line. None is an ability used without picking a target.
+/// straight line (Ability's stat text lists them in this order, and ActionGenerator reads 1 as
+/// actors only). None is an ability used without picking a target.
 /// </summary>
 public enum TargetMode
 {
-    None = 0,
-    Free,
-    ActorsOnly,
-    Cardinal
+    Free = 0,
+    ActorsOnly = 1,
+    Cardinal = 2,
+    None = 3
 }

@@ -159,8 +159,8 @@ public class UIVerticalSelectorPanel : UISelectorPanel
     protected UIButton InstantiateButtonToPool()
     {
         UIButton newButton = Instantiate(buttonTemplate, buttonTemplate.transform.parent);
-        newButton.gameObject.SetActive(false);
         newButton.OnLMAwake();
+        newButton.gameObject.SetActive(false);
 
         if(lockNavigationToSelector)
         {

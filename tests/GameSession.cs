@@ -109,4 +109,10 @@ public sealed class GameSession : IDisposable
             return name.Name != "Tests" && File.Exists(path) && !name.Name.StartsWith("xunit") ? LoadFromAssemblyPath(path) : null;
         }
     }
+
+    /// <summary>A public static property of one of the game's classes, e.g. Static("SLM", "SaveDataGame") (dynamic: it lives in the running program).</summary>
+    public dynamic Static(string type, string property) => TypeOf("Game", type).GetProperty(property, BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy).GetValue(null);
+
+    /// <summary>A value of one of the game's enums, e.g. Enum("DLCID", "CubeMode").</summary>
+    public object Enum(string type, string name) => System.Enum.Parse(TypeOf("Game", type), name);
 }

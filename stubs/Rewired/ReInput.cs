@@ -18,6 +18,12 @@ namespace Rewired
 
         public static event Action<ControllerStatusChangedEventArgs> ControllerDisconnectedEvent;
 
+        /// <summary>A test's hook: the controller was unplugged (raises ControllerDisconnectedEvent).</summary>
+        public static void RaiseControllerDisconnected(Controller controller)
+        {
+            ControllerDisconnectedEvent?.Invoke(new ControllerStatusChangedEventArgs(controller));
+        }
+
         public sealed class PlayerHelper
         {
             private readonly List<Player> all = new List<Player>();

@@ -109,12 +109,13 @@ namespace UnityEngine
         KeypadPlus = 270
     }
 
-    // Legacy input: the game reads its input through Rewired; here nothing is ever pressed.
+    // Legacy input: the game reads its input through Rewired; here nothing is ever pressed and the
+    // mouse rests at the centre of the screen (at a corner, the game camera would edge-scroll).
     public static class Input
     {
         public static Vector3 mousePosition
         {
-            get { return Vector3.zero; }
+            get { return new Vector3(Screen.width / 2f, Screen.height / 2f, 0f); }
         }
 
         public static bool anyKey

@@ -1,0 +1,301 @@
+using Xunit;
+
+/// <summary>The front end's menus, each opened from the start menu and driven as a player does.</summary>
+public class MenuTests
+{
+    /// <summary>Moves down the open menu until the button showing label is selected, then presses it.</summary>
+    private static string Choose(GameSession game, string label, string then)
+    {
+        game.PressUntil("pad UISelectAxisY -1", "\"" + label + "\"  <- selected", 12);
+        return game.PressUntil("pad UISelect", then);
+    }
+
+    /// <summary>From a first start: New Game in a slot, through the autosave notice, to the slot's menu.</summary>
+    private static string NewGame(GameSession game, string slot)
+    {
+        game.ToStartMenu();
+        Choose(game, "New Game", "New Game: choose a slot");
+        Choose(game, slot, "The game saves automatically.");
+        return game.PressUntil("pad UISelect", "Mission Select");
+    }
+
+    /// <summary>The label of the button on the row after the text row (a setting's value).</summary>
+    private static string Value(string screen, string row)
+    {
+        string rest = screen.Substring(screen.IndexOf("text \"" + row + "\"") + row.Length + 7);
+        rest = rest.Substring(rest.IndexOf('"') + 1);
+        return rest.Substring(0, rest.IndexOf('"'));
+    }
+
+    /// <summary>An FMOD VCA's volume, as the game set it.</summary>
+    private static float Volume(GameSession game, string vca)
+    {
+        object handle = game.TypeOf("Stubs", "FMODUnity.RuntimeManager").GetMethod("GetVCA").Invoke(null, new object[] { vca });
+        object[] args = { 0f };
+        handle.GetType().GetMethod("getVolume").Invoke(handle, args);
+        return (float)args[0];
+    }
+
+    /// <summary>Presses a command, then waits for the game to take it in (menus ease for a few frames).</summary>
+    private static string Press(GameSession game, string command, int times = 1)
+    {
+        for (int i = 0; i < times; i++)
+        {
+            game.Run(command, "wait 30");
+        }
+        return game.Screen();
+    }
+
+    [Fact]
+    public void NewGameTakesASlotAndAsksBeforeOverwritingIt()
+    {
+        using var game = new GameSession();
+        NewGame(game, "Slot 1");
+        Choose(game, "Back", "Load Game");
+        Assert.Contains("0% complete", Choose(game, "New Game", "New Game: choose a slot"));
+        Choose(game, "Slot 1", "Overwrite save?");
+        game.PressUntil("pad UISelect", "The game saves automatically.");
+        Assert.Contains("Mission Select", game.PressUntil("pad UISelect", "Mission Select"));
+
+        game.Boot();
+        game.WaitFor("Press any button");
+        Assert.Contains("Load Game", game.PressUntil("pad UISelect", "New Game"));
+        Assert.Equal("", game.Errors());
+    }
+
+    [Fact]
+    public void LoadGameOpensTheSavedSlot()
+    {
+        using var game = new GameSession();
+        NewGame(game, "Slot 2");
+
+        game.Boot();
+        game.WaitFor("Press any button");
+        game.PressUntil("pad UISelect", "Load Game");
+        string slots = Choose(game, "Load Game", "Load Game: choose a slot");
+        int one = slots.IndexOf("\"Slot 1\""), two = slots.IndexOf("\"Slot 2\""), three = slots.IndexOf("\"Slot 3\"");
+        Assert.DoesNotContain("complete", slots.Substring(one, two - one));
+        Assert.Contains("0% complete", slots.Substring(two, three - two));
+        game.PressUntil("pad UISelectAxisY -1", "\"Slot 2\"  <- selected");
+        game.Run("pad UISelect", "wait 30");
+        string menu = game.Screen();
+        Assert.Contains("Mission Select", menu);
+        Assert.DoesNotContain("[Confirm]", menu);
+        Assert.Equal("", game.Errors());
+    }
+
+    [Fact]
+    public void OptionsAreSavedOnCloseAndReadBackOnTheNextStart()
+    {
+        using var game = new GameSession();
+        NewGame(game, "Slot 1");
+        Assert.Equal("Off", Value(Choose(game, "Options", "Invert camera rotation"), "Invert camera rotation"));
+        Assert.Equal("On", Value(Press(game, "pad UISelect"), "Invert camera rotation"));
+        Press(game, "pad UITabRight");
+        Press(game, "pad UISelectAxisX -1");
+        Press(game, "pad UISelectAxisY -1");
+        Press(game, "pad UISelectAxisX -1", 2);
+        Press(game, "pad UISelectAxisY -1");
+        Press(game, "pad UISelectAxisX -1", 3);
+        Assert.Equal(new[] { 0.8f, 0.6f, 0.4f }, new[] { Volume(game, "vca:/Music"), Volume(game, "vca:/VO"), Volume(game, "vca:/SFX") }, (a, b) => System.Math.Abs(a - b) < 0.001f);
+        Assert.Equal("English", Value(Press(game, "pad UITabRight"), "Language"));
+        Press(game, "pad UISelectAxisY -1");
+        Assert.Equal("Fullscreen", Value(Press(game, "pad UISelectAxisX 1"), "Resolution"));
+        Assert.Contains("Mission Select", Press(game, "pad UIBack"));
+
+        game.Boot();
+        game.WaitFor("Press any button");
+        game.PressUntil("pad UISelect", "Load Game");
+        Choose(game, "Load Game", "Load Game: choose a slot");
+        game.PressUntil("pad UISelect", "Mission Select");
+        Assert.Equal(new[] { 0.8f, 0.6f, 0.4f }, new[] { Volume(game, "vca:/Music"), Volume(game, "vca:/VO"), Volume(game, "vca:/SFX") }, (a, b) => System.Math.Abs(a - b) < 0.001f);
+        Assert.Equal("On", Value(Choose(game, "Options", "Invert camera rotation"), "Invert camera rotation"));
+        Press(game, "pad UITabRight", 2);
+        Assert.Equal("Fullscreen", Value(game.Screen(), "Resolution"));
+        Assert.Equal("", game.Errors());
+    }
+
+    [Fact]
+    public void ResetSettingsRestoresTheDefaultsAndSavesThem()
+    {
+        using var game = new GameSession();
+        NewGame(game, "Slot 1");
+        Choose(game, "Options", "Invert camera rotation");
+        Press(game, "pad UISelect");
+        Press(game, "pad UIBack");
+        Assert.Equal("On", Value(Choose(game, "Options", "Invert camera rotation"), "Invert camera rotation"));
+        Press(game, "pad UITabRight", 2);
+        game.PressUntil("pad UISelectAxisY -1", "\"Reset settings\"  <- selected", 12);
+        Press(game, "pad UISelect");
+        Assert.Equal("Off", Value(Press(game, "pad UITabLeft", 2), "Invert camera rotation"));
+        Press(game, "pad UIBack");
+
+        game.Boot();
+        game.WaitFor("Press any button");
+        game.PressUntil("pad UISelect", "Load Game");
+        Choose(game, "Load Game", "Load Game: choose a slot");
+        game.PressUntil("pad UISelect", "Mission Select");
+        Assert.Equal("Off", Value(Choose(game, "Options", "Invert camera rotation"), "Invert camera rotation"));
+        Assert.Equal("", game.Errors());
+    }
+
+    [Fact]
+    public void WipeSaveDataClearsTheSlotsProgressAfterAConfirm()
+    {
+        using var game = new GameSession();
+        NewGame(game, "Slot 1");
+        // The slot's progress as a finished first mission leaves it.
+        game.Static("SLM", "SaveDataGame").TrySetHighestMissionIndex(0);
+        Choose(game, "Back", "Load Game");
+        Assert.DoesNotContain("\"0% complete\"", Choose(game, "Load Game", "Load Game: choose a slot"));
+        Assert.Contains("Continue", game.PressUntil("pad UISelect", "Mission Select"));
+        Choose(game, "Options", "Invert camera rotation");
+        Press(game, "pad UITabRight", 2);
+        Choose(game, "Wipe save data", "All progress in this slot will be lost.");
+        Assert.DoesNotContain("Continue", game.PressUntil("pad UISelect", "Invert camera rotation"));
+
+        game.Boot();
+        game.WaitFor("Press any button");
+        game.PressUntil("pad UISelect", "Load Game");
+        Assert.Contains("\"0% complete\"", Choose(game, "Load Game", "Load Game: choose a slot"));
+        Assert.DoesNotContain("Continue", game.PressUntil("pad UISelect", "Mission Select"));
+        Assert.Equal("", game.Errors());
+    }
+
+    [Fact]
+    public void TheStoreOpensAndClosesAndNothingBecomesOwned()
+    {
+        using var game = new GameSession();
+        game.ToStartMenu();
+        game.PressUntil("pad UISelectAxisY -1", "\"Store\"  <- selected", 12);
+        Press(game, "pad UISelect");
+        Assert.False((bool)game.Static("SLM", "SaveDataDLC").IsDLCUnlocked((dynamic)game.Enum("DLCID", "CubeMode")));
+        // The start menu takes input again once the store has closed (Exit is refused while it is open).
+        game.PressUntil("pad UISelectAxisY -1", "\"Exit\"  <- selected", 12);
+        game.Run("pad UISelect", "wait 2");
+        Assert.True((bool)game.Host.Quit);
+        Assert.Equal("", game.Errors());
+    }
+
+    [Fact]
+    public void SigningOutReturnsToPressAnyButtonAndSigningInAgainReachesTheStartMenu()
+    {
+        using var game = new GameSession();
+        NewGame(game, "Slot 1");
+        // The platform signs the user out (the call the start menu's Back makes with no slot chosen).
+        game.TypeOf("Game", "CS.Platform.Users").GetMethod("UserLeave").Invoke(null, new object[] { 0 });
+        Assert.DoesNotContain("Mission Select", game.WaitFor("Press any button"));
+        string menu = game.PressUntil("pad UISelect", "New Game");
+        Assert.Contains("Load Game", menu);
+        Assert.DoesNotContain("Mission Select", menu);
+        Assert.Equal("", game.Errors());
+    }
+
+    [Fact]
+    public void AControllerDisconnectShowsANoticeUntilResumed()
+    {
+        using var game = new GameSession();
+        NewGame(game, "Slot 1");
+        dynamic controllers = game.TypeOf("Stubs", "Rewired.ReInput").GetField("controllers").GetValue(null);
+        object pad = controllers.Joysticks[0];
+        game.TypeOf("Stubs", "Rewired.ReInput").GetMethod("RaiseControllerDisconnected").Invoke(null, new object[] { pad });
+        Assert.Contains("\"Resume\"  <- selected", game.WaitFor("Controller disconnected."));
+        string screen = Press(game, "pad UISelect");
+        Assert.DoesNotContain("Controller disconnected.", screen);
+        Assert.Contains("\"Mission Select\"  <- selected", screen);
+        Assert.Equal("", game.Errors());
+    }
+
+    [Fact]
+    public void ArcadePlayersJoinWithOneControllerOrTwo()
+    {
+        using var game = new GameSession();
+        NewGame(game, "Slot 1");
+        string players = Choose(game, "Arcade", "Player 1 joined");
+        Assert.Contains("text \"Player 2\"\n  text \"Press any button\"", players);
+        Assert.Contains("\"Choose mode\"  <- selected", players);
+        // A second player presses a key on the keyboard.
+        players = Press(game, "p2 UISelect");
+        Assert.Contains("Player 2 joined", players);
+        Assert.Contains("Keyboard and mouse", players);
+        Assert.DoesNotContain("Player 2 joined", Press(game, "p2 UIBack"));
+        Assert.Contains("[ArcadeSelectMenu]", game.PressUntil("pad UISelect", "[ArcadeSelectMenu]"));
+        Assert.Equal("", game.Errors());
+    }
+
+    [Fact]
+    public void ArcadeChoosesModeBiomeAndUnlockedDifficultyThenTeamSelect()
+    {
+        using var game = new GameSession();
+        NewGame(game, "Slot 1");
+        // Capture the Flag in the Suburbs won on Easy unlocks Medium there and the Desert on Easy.
+        game.Static("SLM", "SaveDataGame").UnlockAllForCompletedArcadeMission((dynamic)game.Enum("GameMode", "CaptureTheFlag"), (dynamic)game.Enum("Biome", "Suburbs"), (dynamic)game.Enum("Difficulty", "Easy"));
+        Choose(game, "Arcade", "Player 1 joined");
+        string modes = Choose(game, "Choose mode", "[ArcadeSelectMenu]");
+        Assert.Contains("\"Capture the Flag\"", modes);
+        Assert.DoesNotContain("\"Cube\"", modes);
+        string mission = Choose(game, "Capture the Flag", "Difficulty");
+        Assert.Contains("\"Suburbs\"", mission);
+        Assert.Contains("\"Desert\"", mission);
+        Assert.Contains("text \"Medium\"", Press(game, "pad UITabRight"));
+        // The Desert: back to the biomes, down to it, pick it; Medium is locked there.
+        Press(game, "pad UIBack");
+        game.PressUntil("pad UISelectAxisY -1", "\"Desert\"  <- selected");
+        Assert.Contains("text \"Easy\"", Press(game, "pad UISelect"));
+        Assert.Contains("text \"Easy\"", Press(game, "pad UITabRight"));
+        Assert.Contains("[CharacterSelectMenu]", Press(game, "pad UISelect"));
+        Assert.Equal("Easy", game.Static("GM", "Inst").currentDifficulty.ToString());
+        Assert.Equal("", game.Errors());
+    }
+
+    [Fact]
+    public void AbilityShopSellsAnAbilityForSparkPointsOnlyWhenAffordableAndEquipsIt()
+    {
+        using var game = new GameSession();
+        game.ToStartMenu();
+        // A campaign where Heavy Shot is bought in the shop rather than given at the start.
+        dynamic progression = game.Static("CommonProgressionData", "Inst");
+        dynamic heavyShot = null;
+        foreach (dynamic wrapper in progression.initialAbilityUnlocks)
+        {
+            if (wrapper.name == "HeavyShot")
+            {
+                heavyShot = wrapper;
+            }
+        }
+        progression.initialAbilityUnlocks.Remove(heavyShot);
+        progression.initialPurchasableAbilities.Add(heavyShot);
+        NewGame(game, "Slot 1");
+        // Three missions done (the shop opens after them) with 2 spark points earned.
+        dynamic save = game.Static("SLM", "SaveDataGame");
+        save.TrySetHighestMissionIndex(2);
+        save.AddSparkPoints(2);
+        Choose(game, "Back", "Load Game");
+        Choose(game, "Load Game", "Load Game: choose a slot");
+        game.PressUntil("pad UISelect", "Ability Shop");
+
+        Assert.Contains("\"Heavy Shot\"  <- selected", Choose(game, "Ability Shop", "Cost: 3"));
+        string refused = Press(game, "pad SelectWorld");
+        Assert.Contains("Not enough spark points", refused);
+        Assert.Contains("Spark points: 2", refused);
+        Assert.DoesNotContain("[Confirm]", refused);
+        Press(game, "pad UIBack");
+
+        save.AddSparkPoints(5);
+        Choose(game, "Ability Shop", "Cost: 3");
+        string confirm = Press(game, "pad SelectWorld");
+        Assert.Contains("Equip the ability?", confirm);
+        Assert.Contains("Bumblebee", confirm);
+        Assert.Contains("Spark points: 4", confirm);
+        Press(game, "pad UISelect");
+        Assert.True((bool)save.IsActorAbilitySelected((dynamic)game.Enum("PoolableActorType", "Bumblebee"), heavyShot));
+
+        game.Boot();
+        game.WaitFor("Press any button");
+        game.PressUntil("pad UISelect", "Load Game");
+        Choose(game, "Load Game", "Load Game: choose a slot");
+        game.PressUntil("pad UISelect", "Ability Shop");
+        Assert.Contains("Spark points: 4", Choose(game, "Ability Shop", "[AbilityShop]"));
+        Assert.Equal("", game.Errors());
+    }
+}

@@ -1,0 +1,307 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using Xunit;
+
+/// <summary>
+/// Automatic saves (SLM's queue, through the serializer and the platform storage into Saves/),
+/// achievements and statistics, and DLC ownership; each checked across a restart on the same disk.
+/// </summary>
+public class SaveTests
+{
+    /// <summary>Moves down the open menu until the button showing label is selected, then presses it.</summary>
+    private static string Choose(GameSession game, string label, string then)
+    {
+        game.PressUntil("pad UISelectAxisY -1", "\"" + label + "\"  <- selected", 12);
+        return game.PressUntil("pad UISelect", then);
+    }
+
+    /// <summary>From the start menu's buttons: New Game in a slot, through the autosave notice, to the slot's menu.</summary>
+    private static string NewGame(GameSession game, string slot)
+    {
+        Choose(game, "New Game", "New Game: choose a slot");
+        Choose(game, slot, "The game saves automatically.");
+        return game.PressUntil("pad UISelect", "Mission Select");
+    }
+
+    /// <summary>After a start: Load Game, then the slot, to the slot's menu.</summary>
+    private static string LoadGame(GameSession game, string slot)
+    {
+        game.WaitFor("Press any button");
+        game.PressUntil("pad UISelect", "Load Game");
+        Choose(game, "Load Game", "Load Game: choose a slot");
+        return Choose(game, slot, "Mission Select");
+    }
+
+    /// <summary>The value shown beside a setting's label in the open options.</summary>
+    private static string Setting(string screen, string label)
+    {
+        string[] lines = screen.Split('\n');
+        int row = Array.FindIndex(lines, line => line.Trim() == "text \"" + label + "\"");
+        Assert.True(row >= 0 && row + 1 < lines.Length, "no setting " + label + "\n" + screen);
+        return lines[row + 1].Trim();
+    }
+
+    /// <summary>Every field of the current slot's game and settings data, as text.</summary>
+    private static string SlotData(GameSession game)
+    {
+        StringBuilder text = new StringBuilder();
+        Dump(game.Static("SLM", "SaveDataGame"), text, 0);
+        Dump(game.Static("SLM", "SaveDataSettings"), text, 0);
+        return text.ToString();
+    }
+
+    private static void Dump(object value, StringBuilder text, int depth)
+    {
+        if (value == null || value is string || value.GetType().IsPrimitive || value.GetType().IsEnum || depth > 6)
+        {
+            text.Append(value).Append(';');
+            return;
+        }
+        if (value is IEnumerable list)
+        {
+            text.Append('[');
+            foreach (object item in list)
+            {
+                Dump(item, text, depth + 1);
+            }
+            text.Append(']');
+            return;
+        }
+        foreach (FieldInfo field in value.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+        {
+            text.Append(field.Name).Append('=');
+            Dump(field.GetValue(value), text, depth + 1);
+        }
+    }
+
+    [Fact]
+    public void ANewSlotIsSavedAndTheNextStartLoadsTheSameProgressAndSettings()
+    {
+        using var game = new GameSession();
+        game.ToStartMenu();
+        NewGame(game, "Slot 2");
+        string saved = SlotData(game);
+        Assert.Contains("hasUserAssignedThisSlot=True;", saved);
+        Assert.Contains("language=0;userSetLanguage=True;", saved);
+
+        game.Boot();
+        LoadGame(game, "Slot 2");
+        Assert.Equal(saved, SlotData(game));
+        Assert.Equal("", game.Errors());
+    }
+
+    [Fact]
+    public void ClosingTheOptionsSavesThemAndTheNextStartReadsThemBack()
+    {
+        using var game = new GameSession();
+        game.ToStartMenu();
+        NewGame(game, "Slot 1");
+        Choose(game, "Options", "[SettingsMenu]");
+        Assert.Equal("button Toggle(Clone) \"Off\"  <- selected", Setting(game.Screen(), "Invert camera rotation"));
+        game.Run("pad UISelect", "wait 10");
+        Assert.Equal("button Toggle(Clone) \"On\"  <- selected", Setting(game.Screen(), "Invert camera rotation"));
+        game.PressUntil("pad UIBack", "Mission Select");
+        string saved = SlotData(game);
+        Assert.Contains("invertCameraRotation=True;", saved);
+
+        game.Boot();
+        LoadGame(game, "Slot 1");
+        Assert.Equal(saved, SlotData(game));
+        Assert.Equal("button Toggle(Clone) \"On\"  <- selected", Setting(Choose(game, "Options", "[SettingsMenu]"), "Invert camera rotation"));
+        Assert.Equal("", game.Errors());
+    }
+
+    [Fact]
+    public void StartingAMissionSavesItsCheckpointAndWipingTheSaveClearsIt()
+    {
+        using var game = new GameSession();
+        game.ToStartMenu();
+        NewGame(game, "Slot 1");
+        string fresh = SlotData(game);
+        Choose(game, "Mission Select", "Mission 1");
+        game.PressUntil("pad UISelect", "\"Start\"  <- selected");
+        game.PressUntil("pad UISelect", "[CharacterSelectMenu]");
+        game.PressUntil("pad UISelect", "[HUD]");
+        game.WaitFor("turn: team Player_1");
+
+        game.Boot();
+        LoadGame(game, "Slot 1");
+        Assert.Equal(0, (int)game.Static("SLM", "SaveDataGame").GetCheckpointedMissionIndex());
+        Choose(game, "Options", "[SettingsMenu]");
+        game.Run("pad UITabLeft", "wait 10");
+        Choose(game, "Wipe save data", "Wipe save data?");
+        game.PressUntil("pad UISelect", "[SettingsMenu]");
+        game.PressUntil("pad UIBack", "Mission Select");
+
+        game.Boot();
+        LoadGame(game, "Slot 1");
+        Assert.Equal(fresh, SlotData(game));
+        Assert.Equal("", game.Errors());
+    }
+
+    [Fact]
+    public void AnUnreadableSaveIsReplacedByAFreshOneAndTheGameGoesOn()
+    {
+        using var game = new GameSession();
+        game.ToStartMenu();
+        NewGame(game, "Slot 1");
+        string saves = Path.Combine(game.Folder, "Saves");
+        File.WriteAllText(Path.Combine(saves, "SaveDataGame0"), "not a save");
+        File.WriteAllBytes(Path.Combine(saves, "SaveDataSettings0"), new byte[] { 0x53, 0x56, 0x42, 0x53, 1, 0, 0, 0, 0xff, 0xff });
+
+        // The slot reads back fresh: no game to load, and a new one starts there without asking to overwrite.
+        game.Boot();
+        game.WaitFor("Press any button");
+        Assert.DoesNotContain("Load Game", game.PressUntil("pad UISelect", "New Game"));
+        Assert.True((bool)game.Static("SLM", "SaveDataGame").Fresh);
+        Choose(game, "New Game", "New Game: choose a slot");
+        Assert.DoesNotContain("Overwrite save?", Choose(game, "Slot 1", "The game saves automatically."));
+        game.PressUntil("pad UISelect", "Mission Select");
+        string saved = SlotData(game);
+
+        game.Boot();
+        LoadGame(game, "Slot 1");
+        Assert.Equal(saved, SlotData(game));
+        Assert.Equal("", game.Errors());
+    }
+
+    /// <summary>
+    /// From the start menu's buttons: New Game in slot 1 with the campaign done up to the Skirmish
+    /// (with othersDone, every other campaign mission done on Easy too: the save is given that
+    /// progress), then the Skirmish (Mission Select picks the next mission) to the player's first turn.
+    /// </summary>
+    private static void ToSkirmish(GameSession game, bool othersDone)
+    {
+        NewGame(game, "Slot 1");
+        dynamic campaign = game.Static("CommonProgressionData", "Inst");
+        dynamic save = game.Static("SLM", "SaveDataGame");
+        int skirmish = -1;
+        for (int i = 0; i < (int)campaign.MissionCount; i++)
+        {
+            if (campaign.GetMissionDataAtIndex(i).name == "Skirmish")
+            {
+                skirmish = i;
+            }
+            else if (othersDone)
+            {
+                save.SetHighestCompletedDifficulty(i, (dynamic)game.Enum("Difficulty", "Easy"));
+            }
+        }
+        save.TrySetHighestMissionIndex(skirmish - 1);
+        game.PressUntil("pad UISelect", "\"Start\"  <- selected");
+        game.PressUntil("pad UISelect", "[CharacterSelectMenu]");
+        game.Run("pad UISelect");
+        game.WaitFor("mission: Skirmish (scene SC_AI01), playing\nstep: DefeatEnemies (TeamWipeStep), steps left 0\nturn: team Player_1 (player)", 900);
+    }
+
+    /// <summary>The game's answer on an achievement, asked until its record has been read (the first ask after a start reads it).</summary>
+    private static bool AchievementUnlocked(GameSession game, string code)
+    {
+        for (int i = 0; i < 10; i++)
+        {
+            if ((bool)game.Static("AM", "Inst").IsAchievementUnlocked(code))
+            {
+                return true;
+            }
+            game.Run("wait 1");
+        }
+        return false;
+    }
+
+    /// <summary>What the platform (the Steam stand-in) holds for a statistic or achievement; host/Data.cs names them in capitals there.</summary>
+    private static object Steam(GameSession game, string method, string name, object empty)
+    {
+        object[] args = { name, empty };
+        game.TypeOf("Stubs", "Steamworks.SteamUserStats").GetMethod(method, new[] { typeof(string), empty.GetType().MakeByRefType() }).Invoke(null, args);
+        return args[1];
+    }
+
+    [Fact]
+    public void CompletingTheCampaignOnEasyUnlocksItsAchievementWhichStaysUnlockedAfterARestart()
+    {
+        using var game = new GameSession();
+        game.ToStartMenu();
+        ToSkirmish(game, true);
+        Assert.False(AchievementUnlocked(game, "EasyComplete"));
+        // Bumblebee's Blaster on the 1 HP Megatron beside it (the cursor starts on Bumblebee) wins the last mission.
+        game.Run("pad SelectAxisX 1", "wait 30", "pad SelectWorld");
+        game.WaitFor("complete (won)", 600);
+        Assert.True(AchievementUnlocked(game, "EasyComplete"));
+        Assert.True((bool)Steam(game, "GetAchievement", "EASYCOMPLETE", false));
+        Assert.False(AchievementUnlocked(game, "MediumComplete"));
+        Assert.Equal(2, (int)Steam(game, "GetStat", "COMPLETEDMISSIONIDX", 0));
+
+        game.Boot();
+        game.WaitFor("Press any button");
+        Assert.True(AchievementUnlocked(game, "EasyComplete"));
+        Assert.False(AchievementUnlocked(game, "MediumComplete"));
+        Assert.Equal("", game.Errors());
+    }
+
+    /// <summary>In the Skirmish: ends the turn with all AP left (60 energon), waits out the enemy's turn, then wins with Bumblebee's ultimate.</summary>
+    private static void WinSkirmishWithTheUltimate(GameSession game)
+    {
+        game.PressUntil("pad EndTurn", "[EndTurn]");
+        game.Run("wait 30");
+        for (int i = 0; i < 5 && game.Screen().Contains("[EndTurn]"); i++)
+        {
+            game.Run("UISelect", "wait 10");
+        }
+        game.WaitFor("turn: team Computer_1 (AI)", 300);
+        game.WaitFor("turn: team Player_1 (player), actor P_Bumblebee(Clone)", 900);
+        game.Run("wait 60");
+        game.PressUntil("pad AbilitySelect3", "text \"Energon Barrage\"");
+        game.Run("pad SelectAxisX 1", "wait 30", "pad SelectWorld");
+        game.WaitFor("complete (won)", 600);
+    }
+
+    [Fact]
+    public void UltimatesSpentAreCountedAcrossRestarts()
+    {
+        using var game = new GameSession();
+        game.ToStartMenu();
+        ToSkirmish(game, false);
+        WinSkirmishWithTheUltimate(game);
+        Assert.Equal(1, (int)Steam(game, "GetStat", "ULTIMATES", 0));
+
+        game.Boot();
+        game.WaitFor("Press any button");
+        game.PressUntil("pad UISelect", "New Game");
+        ToSkirmish(game, false);
+        WinSkirmishWithTheUltimate(game);
+        Assert.Equal(2, (int)Steam(game, "GetStat", "ULTIMATES", 0));
+        Assert.Equal("", game.Errors());
+    }
+
+    /// <summary>Whether the DLC record the game keeps (SaveDataDLC, refreshed from the store) holds Cube mode.</summary>
+    private static bool CubeModeUnlocked(GameSession game) => game.Static("SLM", "SaveDataDLC").IsDLCUnlocked((dynamic)game.Enum("DLCID", "CubeMode"));
+
+    [Fact]
+    public void DlcStaysLockedUnlessTheStoreSaysItIsOwned()
+    {
+        using var game = new GameSession();
+        game.ToStartMenu();
+        Assert.False(CubeModeUnlocked(game));
+        Assert.False((bool)game.Static("SLM", "Inst").CheckForNewDLCPurchases(false));
+        Assert.False(File.Exists(Path.Combine(game.Folder, "Saves", "SaveDataDLC")));
+
+        // Only the store stand-in's own switch makes the DLC owned; the refresh at start then records it.
+        game.Boot();
+        uint cubeMode = (uint)game.TypeOf("Host", "Data").GetMethod("DlcAppId").Invoke(null, new object[] { "CubeMode" });
+        ((HashSet<uint>)game.TypeOf("Stubs", "Steamworks.SteamApps").GetProperty("OwnedDlc").GetValue(null)).Add(cubeMode);
+        game.WaitFor("Press any button");
+        Assert.True(CubeModeUnlocked(game));
+        Assert.True(File.Exists(Path.Combine(game.Folder, "Saves", "SaveDataDLC")));
+
+        // A later start without the licence takes it away again.
+        game.Boot();
+        game.WaitFor("Press any button");
+        Assert.False(CubeModeUnlocked(game));
+        Assert.Equal("", game.Errors());
+    }
+}

@@ -1,0 +1,181 @@
+using Xunit;
+using Xunit.Abstractions;
+
+/// <summary>Mission step types: a campaign mission running its steps in order, checkpoints, arcade modes.</summary>
+public class StepTests
+{
+    private readonly ITestOutputHelper output;
+
+    public StepTests(ITestOutputHelper output)
+    {
+        this.output = output;
+    }
+
+    /// <summary>
+    /// From a first start: New Game in slot 1 as a player who has finished Mission 1 (the campaign's
+    /// first mission) with tutorials off (the save is given both), Mission Select, Act I, the Relay mission, Start
+    /// on both menus; returns the screen at the mission's first gate.
+    /// </summary>
+    private static string StartRelay(GameSession game)
+    {
+        game.ToStartMenu();
+        game.PressUntil("pad UISelect", "New Game: choose a slot");
+        game.PressUntil("pad UISelect", "The game saves automatically.");
+        game.PressUntil("pad UISelect", "Mission Select");
+        game.Static("SLM", "SaveDataGame").TrySetHighestMissionIndex(0);
+        game.Static("SLM", "SaveDataSettings").tutorialsEnabled = false;
+        game.PressUntil("pad UISelect", "\"Act I\"  <- selected");
+        game.PressUntil("pad UISelect", "\"Start\"  <- selected");
+        Assert.Contains("text \"Relay\"", game.Screen());
+        game.PressUntil("pad UISelect", "[CharacterSelectMenu]");
+        game.Run("pad UISelect");
+        return game.WaitFor("step: WaitForBumblebeeMove", 900);
+    }
+
+    /// <summary>Gives a command, then runs frames until the screen shows text.</summary>
+    private static string Do(GameSession game, string command, string text, int maxFrames = 300)
+    {
+        game.Run(command);
+        return game.WaitFor(text, maxFrames);
+    }
+
+    [Fact]
+    public void CampaignMissionRunsItsStepsInOrder()
+    {
+        using var game = new GameSession();
+        // Before gate 1: loading screen, header, music, camera, HUD, fog, spawns, energon, HP changes, checkpoint.
+        string screen = StartRelay(game);
+        output.WriteLine(screen);
+        Assert.Contains("teams: Player_1 EP 20", screen);
+        Assert.Contains("P_Bumblebee(Clone) (Scout) team Player_1 cell (0,0,0) HP 4/6", screen);
+        Assert.Contains("P_Megatron1(Clone) (Commander) team Computer_1 cell (1,0,4) HP 3/6", screen);
+        Assert.Contains("Crate", screen);
+        Assert.Contains("actor P_Bumblebee", screen);
+
+        // Gate 1: Bumblebee moves; Windblade is then made the current unit.
+        game.Run("pad SelectAxisY 1", "wait 30");
+        screen = Do(game, "pad SelectWorld", "step: WaitForUnitChange");
+        output.WriteLine(screen);
+        Assert.Contains("actor P_Windblade", screen);
+        Assert.Contains("P_Bumblebee(Clone) (Scout) team Player_1 cell (1,0,0) HP 4/6 AP 2/3", screen);
+
+        // Gate 2: back to Bumblebee.
+        // The team is refreshed, the crate, Grimlock and the enemy team removed; the header shows.
+        screen = Do(game, "pad NextActor", "actors: 2");
+        Assert.Contains("P_Bumblebee(Clone) (Scout) team Player_1 cell (1,0,0) HP 6/6 AP 3/3", screen);
+        Assert.Contains("Operation Relay", screen);
+        // The last removal completes on the game loop's next pass (the cursor moving).
+        screen = Do(game, "pad SelectAxisY -1", "step: WaitForTurnEnd");
+
+        // Gate 3: the turn ends and the mission is won.
+        game.PressUntil("EndTurn", "[EndTurn]");
+        screen = Do(game, "UISelect", "complete (won)", 900);
+        Assert.Contains("Mission Complete", screen);
+        Assert.Equal(0.3f, (float)game.Static("GM", "Inst").SM.warningLayerThreshold);
+        Assert.Equal("", game.Errors());
+    }
+
+    [Fact]
+    public void CheckpointResumesTheMissionAfterARestart()
+    {
+        using var game = new GameSession();
+        StartRelay(game);
+        game.Run("pad SelectAxisY 1", "wait 30");
+        Do(game, "pad SelectWorld", "step: WaitForUnitChange");
+
+        game.Boot();
+        game.WaitFor("Press any button");
+        game.PressUntil("pad UISelect", "Load Game");
+        game.PressUntil("pad UISelect", "Load Game: choose a slot");
+        game.PressUntil("pad UISelect", "\"Continue\"  <- selected");
+
+        // Continue skips to the step after the checkpoint (gate 2): the units stand where they
+        // spawned, Bumblebee's HP and the team's energon come from the save. After the fade from
+        // the loading screen (0.5 s), the mission goes on from there.
+        string screen = Do(game, "pad UISelect", "step: WaitForUnitChange", 900);
+        Assert.Contains("P_Bumblebee(Clone) (Scout) team Player_1 cell (0,0,0) HP 4/6 AP 3/3", screen);
+        Assert.Contains("teams: Player_1 EP 20", screen);
+        game.Run("wait 60");
+        Do(game, "pad NextActor", "actors: 2");
+        Assert.Equal("", game.Errors());
+    }
+
+    /// <summary>
+    /// From a first start: New Game in slot 1 with tutorials off, Arcade, one player, the mode of
+    /// the given label, Suburbs, Start on both menus; returns the screen once the battle is played.
+    /// </summary>
+    private static string StartArcade(GameSession game, string mode)
+    {
+        game.ToStartMenu();
+        game.PressUntil("pad UISelect", "New Game: choose a slot");
+        game.PressUntil("pad UISelect", "The game saves automatically.");
+        game.PressUntil("pad UISelect", "Mission Select");
+        game.Static("SLM", "SaveDataSettings").tutorialsEnabled = false;
+        game.PressUntil("pad UISelectAxisY -1", "\"Arcade\"  <- selected");
+        game.PressUntil("pad UISelect", "\"Choose mode\"  <- selected");
+        game.PressUntil("pad UISelect", "[ArcadeSelectMenu]");
+        game.PressUntil("pad UISelectAxisY -1", "\"" + mode + "\"  <- selected", 8);
+        game.PressUntil("pad UISelect", "\"Start\"  <- selected");
+        game.PressUntil("pad UISelect", "[CharacterSelectMenu]");
+        game.Run("pad UISelect");
+        return game.WaitFor("turn: team Player_1 (player)", 900);
+    }
+
+    [Fact]
+    public void ArcadeTeamWipeIsWonByDefeatingTheTeamAndLostWhenTheRoundEnds()
+    {
+        using (var game = new GameSession())
+        {
+            string screen = StartArcade(game, "Decepticon Grudge");
+            Assert.Contains("P_Grimlock(Clone) (Brawler) team Computer_1 cell (0,0,3) HP 1/5", screen);
+            // The cursor up three cells to Grimlock; Bumblebee's blaster defeats it.
+            for (int i = 0; i < 3; i++)
+            {
+                game.Run("pad SelectAxisY 1", "wait 30");
+            }
+            screen = Do(game, "pad SelectWorld", "complete (won)", 600);
+            Assert.Contains("Mission Complete", screen);
+            Assert.Contains("HP 0/5 AP 2/2 dead", screen);
+            Assert.Equal("", game.Errors());
+        }
+        using (var game = new GameSession())
+        {
+            StartArcade(game, "Decepticon Grudge");
+            game.PressUntil("EndTurn", "[EndTurn]");
+            string screen = Do(game, "UISelect", "complete (lost)", 900);
+            Assert.Contains("Mission Failed", screen);
+            Assert.Contains("P_Grimlock(Clone) (Brawler) team Computer_1 cell (0,0,3) HP 1/5", screen);
+            Assert.Equal("", game.Errors());
+        }
+    }
+
+    [Fact]
+    public void ArcadeTimedSurvivalIsWonAfterTheRoundsAndLostWhenTheUnitFalls()
+    {
+        using (var game = new GameSession())
+        {
+            string screen = StartArcade(game, "Timed");
+            Assert.Contains("P_Bumblebee(Clone) (Scout) team Player_1 cell (0,0,0) HP 1/6 AP 3/3", screen);
+            // Bumblebee defeats the Grimlock next to it; no enemy follows (the timed step keeps none
+            // on the board after the first kill); two rounds pass.
+            game.Run("pad SelectAxisY 1", "wait 30");
+            Do(game, "pad SelectWorld", "HP 0/5 AP 2/2 dead");
+            game.PressUntil("EndTurn", "[EndTurn]");
+            Do(game, "UISelect", "AP 3/3", 900);
+            Assert.Contains("actors: 2", game.Screen());
+            game.PressUntil("EndTurn", "[EndTurn]");
+            screen = Do(game, "UISelect", "complete (won)", 900);
+            Assert.Contains("Mission Complete", screen);
+            Assert.Equal("", game.Errors());
+        }
+        using (var game = new GameSession())
+        {
+            StartArcade(game, "Timed");
+            game.PressUntil("EndTurn", "[EndTurn]");
+            string screen = Do(game, "UISelect", "complete (lost)", 1200);
+            Assert.Contains("Mission Failed", screen);
+            Assert.Contains("P_Bumblebee(Clone) (Scout) team Player_1 cell (0,0,0) HP 0/6 AP 0/3 dead", screen);
+            Assert.Equal("", game.Errors());
+        }
+    }
+}
