@@ -88,13 +88,13 @@ public class UIDifficultySelectorPanel : UIPanel
     {
         base.LateUpdate();
 
-        if (IM.CurrentConfig != InputConfiguration.KBM)
+        if (IM.CurrentConfig == InputConfiguration.KBM)
             return;
 
         if (UIM.Inst.IsStackAnimating())
             return;
 
-        // Keyboard cycling stops at the ends rather than wrapping, matching the arrows RefreshUI
+        // Tab cycling stops at the ends rather than wrapping, matching the arrows RefreshUI
         // hides at Easy and Hard.
         if (currentDiff != Difficulty.Hard && IM.Inst.IsInput(37, InputState.Up))
         {
