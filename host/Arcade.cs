@@ -22,6 +22,8 @@ public static class Arcade
         { NameKey + 10 + (int)GameMode.DecepticonGrudge, "Defeat the Decepticons within the round." },
         { NameKey + (int)GameMode.Timed, "Hold Out" },
         { NameKey + 10 + (int)GameMode.Timed, "Survive two rounds." },
+        { NameKey + (int)GameMode.Cube, "Cube Clash" },
+        { NameKey + 10 + (int)GameMode.Cube, "Outscore the Decepticons in one set of one round." },
     };
 
     // Per mode: the spawners in child order, the player's first (a spawn's coordIdx indexes them).
@@ -29,6 +31,7 @@ public static class Arcade
     {
         { GameMode.DecepticonGrudge, new[] { new Vector3Int(0, 0, 0), new Vector3Int(1, 0, 0), new Vector3Int(0, 0, 3) } },
         { GameMode.Timed, new[] { new Vector3Int(0, 0, 0), new Vector3Int(0, 0, 1) } },
+        { GameMode.Cube, new[] { new Vector3Int(0, 0, 0), new Vector3Int(0, 0, 1) } },
     };
 
     public static void Register()
@@ -88,6 +91,9 @@ public static class Arcade
                 case GameMode.Timed:
                     Timed(mission);
                     break;
+                case GameMode.Cube:
+                    Cube(mission, common);
+                    break;
             }
         }
     }
@@ -137,6 +143,19 @@ public static class Arcade
             datas[i].actors = new List<TimedStep.KillActorPair> { new TimedStep.KillActorPair { kills = 0, actor = PoolableActorType.Grimlock } };
         }
         mission.AllMissionSteps.Add(timed);
+    }
+
+    // Cube (a paid DLC mode): one set of one round, one unit (1 HP) next to Grimlock (1 HP); no cube
+    // is on the board, so the set ends level (a win) unless the unit falls.
+    private static void Cube(MissionData mission, CommonMission common)
+    {
+        Build.Set(common, "roundsPerSet", 1);
+        Build.Set(common, "setsPerGame", 1);
+        Build.Set(mission, "teamSize", 1);
+        mission.AllMissionSteps.Add(Spawn(1, PoolableActorType.Grimlock));
+        mission.AllMissionSteps.Add(Steps.Modify("WeakenGrimlock", PoolableActorType.Grimlock, ModifyAttributeStep.Modification.SetAsValue, 1));
+        mission.AllMissionSteps.Add(Steps.Modify("WeakenBumblebee", PoolableActorType.Bumblebee, ModifyAttributeStep.Modification.SetAsValue, 1));
+        mission.AllMissionSteps.Add(Build.Asset<CubeStep>("PlayCube"));
     }
 
     // The player's units (from character select) on the first spawners, then the enemies.

@@ -1,9 +1,10 @@
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.Rendering.PostProcessing;
 using UnityEngine.SceneManagement;
 
-// The host's story mission in its plainest working form: the campaign's second mission (act II), on
-// the first mission's floor with the same units. Its steps: the spawn of both teams, the intro
+// The host's story mission in its plainest working form: a campaign mission in act II, on the first
+// mission's floor with the same units. Its steps: the spawn of both teams, the intro
 // cutscene (CutsceneIntro), a checkpoint, the scripted move tutorial (a tutorial panel, then wait
 // for Bumblebee to move, then the panel hidden), and "defeat the enemy team". Missions.Register
 // calls Register; Missions.Fill ends with Fill.
@@ -41,8 +42,8 @@ public static class CutsceneMissions
         }
     }
 
-    // Adds the mission after the first one in the campaign, and the auto tutorials' prompts to
-    // CommonMission. managers is the object holding LM.
+    // Adds the mission to the campaign (after those added before it), the auto tutorials' prompts to
+    // CommonMission, and shapes the HUD's tutorial panel. managers is the object holding LM.
     public static void Fill(GameObject managers)
     {
         Mission = MakeMission();
@@ -66,8 +67,8 @@ public static class CutsceneMissions
             "act", Act.Act_Two, "biome", Biome.Desert, "cameraStartCoord", new Vector3Int(Missions.Size / 2, 0, Missions.Size / 2));
         mission.gameMode = GameMode.Campaign;
         // Its post-processing stack has the depth of field the cutscene turns on and off.
-        UnityEngine.Rendering.PostProcessing.PostProcessProfile postProcessing = Build.Asset<UnityEngine.Rendering.PostProcessing.PostProcessProfile>("Mission02PostProcessing");
-        postProcessing.AddSettings<UnityEngine.Rendering.PostProcessing.DepthOfField>();
+        PostProcessProfile postProcessing = Build.Asset<PostProcessProfile>("Mission02PostProcessing");
+        postProcessing.AddSettings<DepthOfField>();
         Build.Set(mission, "overridePostProStack", postProcessing);
         // Windblade speaks the cutscene's Role1 lines when she is on the team.
         Build.Item(mission, "missionSpecificRoles", "actor", PoolableActorType.Windblade, "role", DialogueRole.Role1);

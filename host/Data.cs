@@ -107,7 +107,7 @@ public static class Data
         return data;
     }
 
-    // The store's app id of each DLC (host-made ids; the Steam stand-in owns none of them).
+    // The store's app id of each DLC: host-made, one per DLCID name (the Steam stand-in owns none of them).
     public static uint DlcAppId(string dlcID)
     {
         return DlcAppIdBase + (uint)System.Array.IndexOf(System.Enum.GetNames(typeof(DLCID)), dlcID);
@@ -144,8 +144,6 @@ public static class Data
             Build.Item(statistics, "_entries", "code", code, "steamName", code.ToUpperInvariant());
         }
         CS.Platform.Systems.Progression.ScriptableAchievementLinker linker = Build.Asset<CS.Platform.Systems.Progression.ScriptableAchievementLinker>();
-        // The host's campaign is one act of one mission: completing mission index 0 completes it.
-        Build.Item(linker, "_links", "statistic", Statistics.CompletedMission, "achievement", AchievementInformation.COMPLETEACT1, "target", 0);
         Build.Item(linker, "_links", "statistic", Statistics.BlackHole, "achievement", AchievementInformation.ARCEEBLACKHOLE, "target", 1);
         Build.Item(linker, "_links", "statistic", Statistics.Ultimates, "achievement", AchievementInformation.ULTIMATES50, "target", 50);
         // One bit per mission index 0..3 (AM.OnActionEnd).

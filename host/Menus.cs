@@ -31,6 +31,8 @@ public static partial class Scenes
     private const int CostKey = 21022;
     private const int EquipHeaderKey = 21023;
     private const int EquipTextKey = 21024;
+    private const int KeyboardControlsKey = 21025;
+    private const int PadControlsKey = 21026;
 
     // The English text of each key the menus show: the game's own keys (named in its code) and the
     // host keys above.
@@ -86,6 +88,8 @@ public static partial class Scenes
         { CostKey, "Cost: [0]" },
         { EquipHeaderKey, "Equip the ability?" },
         { EquipTextKey, "It replaces the current one." },
+        { KeyboardControlsKey, "Mouse: point and click. Keyboard: Q and E switch tabs, Esc goes back." },
+        { PadControlsKey, "Gamepad: A selects, B goes back, the bumpers switch tabs, Start pauses." },
         { 240, "All" },
         { 630, "Ability" },
         { 243, "Ultimate" },
@@ -327,5 +331,30 @@ public static partial class Scenes
         panel.equipAbilityHeader = new DisplayString(EquipHeaderKey);
         panel.equipAbilityBody = new DisplayString(EquipTextKey);
         return panel;
+    }
+
+    // Controls: the picture of the controls for the device in use (here a line of text per
+    // device family), and Back.
+    private static UIPanel ControlsMenu(GameObject go)
+    {
+        UIControlsPanel panel = Build.Add<UIControlsPanel>(go, "backBtn", null);
+        foreach (InputConfiguration config in new[] { InputConfiguration.KBM, InputConfiguration.Xbox, InputConfiguration.PS4 })
+        {
+            GameObject display = Build.Go(config.ToString(), go.transform);
+            Label(display.transform, config == InputConfiguration.KBM ? KeyboardControlsKey : PadControlsKey);
+            Build.Item(panel, "configDisplays", "_editorName", config.ToString(), "config", config, "go", display);
+        }
+        Build.Set(panel, "backBtn", Button(go.transform, "Back", Data.Keys.Back));
+        return panel;
+    }
+
+    // Credits: the rows (header,text) laid out from copies of the templates, scrolled up.
+    private static UIPanel CreditsMenu(GameObject go)
+    {
+        RectTransform content = Build.Go("Content", go.transform).GetComponent<RectTransform>();
+        return Build.Add<UICreditsPanel>(go, "content", content, "companyTemplate", Build.Child<TMPro.TextMeshProUGUI>(content, "Company"),
+            "departmentTemplate", Build.Child<TMPro.TextMeshProUGUI>(content, "Department"), "titleNameTemplate", Build.Child<TMPro.TextMeshProUGUI>(content, "TitleName"),
+            "infoTemplate", Build.Child<TMPro.TextMeshProUGUI>(content, "Info"), "seperatorTemplate", Build.Go("Separator", content).GetComponent<RectTransform>(),
+            "creditsRaw", new[] { "Info,Thanks for playing" }, "creditsFile", null);
     }
 }

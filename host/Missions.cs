@@ -98,9 +98,9 @@ public static partial class Missions
                 commonAbility.statusChance = new[] { 0 };
             }
         }
-        Steps.Fill(managers);
         AIMissions.Fill(managers);
         CutsceneMissions.Fill(managers);
+        Steps.Fill(managers);
     }
 
     // The world cursor moves itself (cursorObject) and shows the selected node with a sprite under nodeSelection.

@@ -12,9 +12,7 @@ public static partial class Scenes
     private static readonly Dictionary<UIMenu, Type> MenuTypes = new Dictionary<UIMenu, Type>
     {
         { UIMenu.Background, typeof(UIPanel) },
-        { UIMenu.ControlsMenu, typeof(UIControlsPanel) },
         { UIMenu.AchievementMenu, typeof(UIAchievementMenuPanel) },
-        { UIMenu.Credits, typeof(UICreditsPanel) },
         { UIMenu.PauseMenu, typeof(UIPausePanel) },
         { UIMenu.EndTurn, typeof(UIEndTurnPanel) },
         { UIMenu.TurnSwitch, typeof(UITurnSwitchPanel) },
@@ -117,6 +115,10 @@ public static partial class Scenes
                 return ArcadeSelectMenu(go);
             case UIMenu.AbilityShop:
                 return AbilityShop(go);
+            case UIMenu.ControlsMenu:
+                return ControlsMenu(go);
+            case UIMenu.Credits:
+                return CreditsMenu(go);
         }
         Type type;
         return (UIPanel)Build.Add(go, MenuTypes.TryGetValue(menu, out type) ? type : typeof(UIPanel));

@@ -36,6 +36,7 @@ public static class Steps
     {
         SceneManager.RegisterBuilder(SceneName, () => BuildScene(Size, Spawners, true));
         AddText(Text);
+        StepsObjectives.Register();
         Arcade.Register();
     }
 
@@ -57,7 +58,8 @@ public static class Steps
         }
     }
 
-    // After Missions.Fill: the mission follows Mission01 in the campaign; the arcade battles.
+    // Last in Missions.Fill: Relay follows Mission01 in the campaign, Breakout comes last; the arcade
+    // battles.
     public static void Fill(GameObject managers)
     {
         Campaign = MakeCampaign();
@@ -66,7 +68,8 @@ public static class Steps
         {
             if (asset is CommonProgressionData progression)
             {
-                Build.Get<List<MissionData>>(progression, "missions").Add(Campaign);
+                Build.Get<List<MissionData>>(progression, "missions").Insert(1, Campaign);
+                Build.Get<List<MissionData>>(progression, "missions").Add(StepsObjectives.Make());
             }
             commonMission = asset as CommonMission ?? commonMission;
         }
@@ -150,7 +153,8 @@ public static class Steps
 
     // A mission scene: nodes on integer cells (x, 0, z), "Grid/Spawners" in the given order, "Actors";
     // with extras, a fog mesh named "Fog" and a crate (a grid blocker holding one actor) at BlockerCell.
-    public static void BuildScene(int size, Vector3Int[] spawnerCells, bool extras)
+    // Returns "Grid".
+    public static GameObject BuildScene(int size, Vector3Int[] spawnerCells, bool extras)
     {
         GameObject grid = Build.Go("Grid", null, false);
         for (int x = 0; x < size; x++)
@@ -173,7 +177,7 @@ public static class Steps
         GameObject actors = Build.Go("Actors", null, false);
         if (!extras)
         {
-            return;
+            return grid;
         }
         GameObject fog = Build.Go("Fog", null, false);
         Build.Add<MeshFilter>(fog);
@@ -188,5 +192,6 @@ public static class Steps
         Actor actor = Build.Add<Actor>(crate, "overheadUi", null, "attributes", new ActorAttribute[] { Build.Asset<AtHP>("AtHP", "maxHp", 2) },
             "_abilities", new List<Ability>());
         actor.displayName = new DisplayString(24003);
+        return grid;
     }
 }

@@ -14,6 +14,11 @@ public class MenuTests
     private static string NewGame(GameSession game, string slot)
     {
         game.ToStartMenu();
+        return NewGameFromStartMenu(game, slot);
+    }
+
+    private static string NewGameFromStartMenu(GameSession game, string slot)
+    {
         Choose(game, "New Game", "New Game: choose a slot");
         Choose(game, slot, "The game saves automatically.");
         return game.PressUntil("pad UISelect", "Mission Select");
@@ -45,6 +50,18 @@ public class MenuTests
         }
         return game.Screen();
     }
+
+    /// <summary>New Game, then the first mission with the team character select offers.</summary>
+    private static void ToMission(GameSession game)
+    {
+        NewGame(game, "Slot 1");
+        Choose(game, "Mission Select", "[MissionSelectMenu]");
+        game.PressUntil("pad UISelect", "[CharacterSelectMenu]");
+        game.Run("pad UISelect");
+        game.WaitFor("turn: team Player_1", 1500);
+    }
+
+    private static float TimeScale(GameSession game) => (float)game.TypeOf("Stubs", "UnityEngine.Time").GetProperty("timeScale").GetValue(null);
 
     [Fact]
     public void NewGameTakesASlotAndAsksBeforeOverwritingIt()
@@ -192,17 +209,33 @@ public class MenuTests
     }
 
     [Fact]
-    public void AControllerDisconnectShowsANoticeUntilResumed()
+    public void AControllerDisconnectPausesTheMissionUntilResumed()
     {
         using var game = new GameSession();
-        NewGame(game, "Slot 1");
+        ToMission(game);
         dynamic controllers = game.TypeOf("Stubs", "Rewired.ReInput").GetField("controllers").GetValue(null);
         object pad = controllers.Joysticks[0];
         game.TypeOf("Stubs", "Rewired.ReInput").GetMethod("RaiseControllerDisconnected").Invoke(null, new object[] { pad });
-        Assert.Contains("\"Resume\"  <- selected", game.WaitFor("Controller disconnected."));
+        string notice = Press(game, "wait 5");
+        Assert.Contains("Controller disconnected.", notice);
+        Assert.Contains("\"Resume\"  <- selected", notice);
+        Assert.Equal(0f, TimeScale(game));
         string screen = Press(game, "pad UISelect");
         Assert.DoesNotContain("Controller disconnected.", screen);
-        Assert.Contains("\"Mission Select\"  <- selected", screen);
+        Assert.Equal(1f, TimeScale(game));
+        Assert.Equal("", game.Errors());
+    }
+
+    [Fact]
+    public void ControlsOpenFromThePauseMenuForTheDeviceInUse()
+    {
+        using var game = new GameSession();
+        ToMission(game);
+        game.Run("pad Pause", "wait 30");
+        string controls = Choose(game, "Controls", "[ControlsMenu]");
+        Assert.Contains("Gamepad: A selects", controls);
+        Assert.DoesNotContain("Keyboard:", controls);
+        Assert.Contains("\"Controls\"", Press(game, "pad UIBack"));
         Assert.Equal("", game.Errors());
     }
 
@@ -265,7 +298,7 @@ public class MenuTests
         }
         progression.initialAbilityUnlocks.Remove(heavyShot);
         progression.initialPurchasableAbilities.Add(heavyShot);
-        NewGame(game, "Slot 1");
+        NewGameFromStartMenu(game, "Slot 1");
         // Three missions done (the shop opens after them) with 2 spark points earned.
         dynamic save = game.Static("SLM", "SaveDataGame");
         save.TrySetHighestMissionIndex(2);
@@ -296,6 +329,25 @@ public class MenuTests
         Choose(game, "Load Game", "Load Game: choose a slot");
         game.PressUntil("pad UISelect", "Ability Shop");
         Assert.Contains("Spark points: 4", Choose(game, "Ability Shop", "[AbilityShop]"));
+        Assert.Equal("", game.Errors());
+    }
+
+    [Fact]
+    public void CreditsRollTheirRowsThenPlayResumes()
+    {
+        using var game = new GameSession();
+        NewGame(game, "Slot 1");
+        // The story mission, whose cutscene ends with the credits, unlocked by the one before it.
+        dynamic progression = game.TypeOf("Game", "CommonProgressionData").GetProperty("Inst", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.FlattenHierarchy).GetValue(null);
+        dynamic story = game.TypeOf("Host", "CutsceneMissions").GetProperty("Mission").GetValue(null);
+        game.Static("SLM", "SaveDataGame").TrySetHighestMissionIndex((int)progression.GetMissionIndex(story) - 1);
+        Choose(game, "Mission Select", "Roll Out");
+        game.PressUntil("pad UISelect", "[CharacterSelectMenu]");
+        game.PressUntil("pad UISelect", "mission: Mission02");
+        game.PressUntil("pad SelectWorld", "[Credits]", 150);
+        Assert.Contains("text \"Thanks for playing\"", game.WaitFor("Thanks for playing", 600));
+        string play = game.WaitFor("turn: team Player_1", 1500);
+        Assert.DoesNotContain("[Credits]", play);
         Assert.Equal("", game.Errors());
     }
 }

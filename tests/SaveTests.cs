@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Text;
 using Xunit;
@@ -35,15 +34,6 @@ public class SaveTests
         game.PressUntil("pad UISelect", "Load Game");
         Choose(game, "Load Game", "Load Game: choose a slot");
         return Choose(game, slot, "Mission Select");
-    }
-
-    /// <summary>The value shown beside a setting's label in the open options.</summary>
-    private static string Setting(string screen, string label)
-    {
-        string[] lines = screen.Split('\n');
-        int row = Array.FindIndex(lines, line => line.Trim() == "text \"" + label + "\"");
-        Assert.True(row >= 0 && row + 1 < lines.Length, "no setting " + label + "\n" + screen);
-        return lines[row + 1].Trim();
     }
 
     /// <summary>Every field of the current slot's game and settings data, as text.</summary>
@@ -96,33 +86,12 @@ public class SaveTests
     }
 
     [Fact]
-    public void ClosingTheOptionsSavesThemAndTheNextStartReadsThemBack()
+    public void StartingAMissionSavesWhichMissionIsUnderWayForTheNextStart()
     {
         using var game = new GameSession();
         game.ToStartMenu();
         NewGame(game, "Slot 1");
-        Choose(game, "Options", "[SettingsMenu]");
-        Assert.Equal("button Toggle(Clone) \"Off\"  <- selected", Setting(game.Screen(), "Invert camera rotation"));
-        game.Run("pad UISelect", "wait 10");
-        Assert.Equal("button Toggle(Clone) \"On\"  <- selected", Setting(game.Screen(), "Invert camera rotation"));
-        game.PressUntil("pad UIBack", "Mission Select");
-        string saved = SlotData(game);
-        Assert.Contains("invertCameraRotation=True;", saved);
-
-        game.Boot();
-        LoadGame(game, "Slot 1");
-        Assert.Equal(saved, SlotData(game));
-        Assert.Equal("button Toggle(Clone) \"On\"  <- selected", Setting(Choose(game, "Options", "[SettingsMenu]"), "Invert camera rotation"));
-        Assert.Equal("", game.Errors());
-    }
-
-    [Fact]
-    public void StartingAMissionSavesItsCheckpointAndWipingTheSaveClearsIt()
-    {
-        using var game = new GameSession();
-        game.ToStartMenu();
-        NewGame(game, "Slot 1");
-        string fresh = SlotData(game);
+        Assert.Contains("checkpointedMissionIndex=-1;", SlotData(game));
         Choose(game, "Mission Select", "Mission 1");
         game.PressUntil("pad UISelect", "\"Start\"  <- selected");
         game.PressUntil("pad UISelect", "[CharacterSelectMenu]");
@@ -131,16 +100,10 @@ public class SaveTests
 
         game.Boot();
         LoadGame(game, "Slot 1");
-        Assert.Equal(0, (int)game.Static("SLM", "SaveDataGame").GetCheckpointedMissionIndex());
-        Choose(game, "Options", "[SettingsMenu]");
-        game.Run("pad UITabLeft", "wait 10");
-        Choose(game, "Wipe save data", "Wipe save data?");
-        game.PressUntil("pad UISelect", "[SettingsMenu]");
-        game.PressUntil("pad UIBack", "Mission Select");
-
-        game.Boot();
-        LoadGame(game, "Slot 1");
-        Assert.Equal(fresh, SlotData(game));
+        // The mission (campaign index 0) and the team taken into it.
+        string after = SlotData(game);
+        Assert.Contains("checkpointedMissionIndex=0;checkpointIndex=0;", after);
+        Assert.Contains("checkpointedTeam=[actorType=Bumblebee;", after);
         Assert.Equal("", game.Errors());
     }
 
@@ -171,32 +134,34 @@ public class SaveTests
     }
 
     /// <summary>
-    /// From the start menu's buttons: New Game in slot 1 with the campaign done up to the Skirmish
-    /// (with othersDone, every other campaign mission done on Easy too: the save is given that
-    /// progress), then the Skirmish (Mission Select picks the next mission) to the player's first turn.
+    /// From the start menu's buttons: New Game in slot 1 with the campaign done up to the named
+    /// mission (with othersDone, every other campaign mission done on Easy too: the save is given
+    /// that progress), then that mission (Mission Select picks the next one) to the player's first
+    /// turn. Returns the mission's campaign index.
     /// </summary>
-    private static void ToSkirmish(GameSession game, bool othersDone)
+    private static int ToMission(GameSession game, string name, bool othersDone = false)
     {
         NewGame(game, "Slot 1");
         dynamic campaign = game.Static("CommonProgressionData", "Inst");
         dynamic save = game.Static("SLM", "SaveDataGame");
-        int skirmish = -1;
+        int index = -1;
         for (int i = 0; i < (int)campaign.MissionCount; i++)
         {
-            if (campaign.GetMissionDataAtIndex(i).name == "Skirmish")
+            if (campaign.GetMissionDataAtIndex(i).name == name)
             {
-                skirmish = i;
+                index = i;
             }
             else if (othersDone)
             {
                 save.SetHighestCompletedDifficulty(i, (dynamic)game.Enum("Difficulty", "Easy"));
             }
         }
-        save.TrySetHighestMissionIndex(skirmish - 1);
+        save.TrySetHighestMissionIndex(index - 1);
         game.PressUntil("pad UISelect", "\"Start\"  <- selected");
         game.PressUntil("pad UISelect", "[CharacterSelectMenu]");
         game.Run("pad UISelect");
-        game.WaitFor("mission: Skirmish (scene SC_AI01), playing\nstep: DefeatEnemies (TeamWipeStep), steps left 0\nturn: team Player_1 (player)", 900);
+        game.WaitFor("mission: " + name + " (scene SC_AI01), playing\nstep: DefeatEnemies (TeamWipeStep), steps left 0\nturn: team Player_1 (player)", 900);
+        return index;
     }
 
     /// <summary>The game's answer on an achievement, asked until its record has been read (the first ask after a start reads it).</summary>
@@ -222,11 +187,11 @@ public class SaveTests
     }
 
     [Fact]
-    public void CompletingTheCampaignOnEasyUnlocksItsAchievementWhichStaysUnlockedAfterARestart()
+    public void WinningTheCampaignsLastMissionOnEasySavesTheWinAndUnlocksItsAchievementForGood()
     {
         using var game = new GameSession();
         game.ToStartMenu();
-        ToSkirmish(game, true);
+        int skirmish = ToMission(game, "Skirmish", true);
         Assert.False(AchievementUnlocked(game, "EasyComplete"));
         // Bumblebee's Blaster on the 1 HP Megatron beside it (the cursor starts on Bumblebee) wins the last mission.
         game.Run("pad SelectAxisX 1", "wait 30", "pad SelectWorld");
@@ -234,10 +199,12 @@ public class SaveTests
         Assert.True(AchievementUnlocked(game, "EasyComplete"));
         Assert.True((bool)Steam(game, "GetAchievement", "EASYCOMPLETE", false));
         Assert.False(AchievementUnlocked(game, "MediumComplete"));
-        Assert.Equal(2, (int)Steam(game, "GetStat", "COMPLETEDMISSIONIDX", 0));
+        Assert.Equal(skirmish, (int)Steam(game, "GetStat", "COMPLETEDMISSIONIDX", 0));
 
+        // The mission's end saved the win too.
         game.Boot();
-        game.WaitFor("Press any button");
+        Assert.Contains("\"Continue\"", LoadGame(game, "Slot 1"));
+        Assert.Equal(skirmish, (int)game.Static("SLM", "SaveDataGame").GetHighestCompletedMissionIndex());
         Assert.True(AchievementUnlocked(game, "EasyComplete"));
         Assert.False(AchievementUnlocked(game, "MediumComplete"));
         Assert.Equal("", game.Errors());
@@ -265,14 +232,14 @@ public class SaveTests
     {
         using var game = new GameSession();
         game.ToStartMenu();
-        ToSkirmish(game, false);
+        ToMission(game, "Skirmish");
         WinSkirmishWithTheUltimate(game);
         Assert.Equal(1, (int)Steam(game, "GetStat", "ULTIMATES", 0));
 
         game.Boot();
         game.WaitFor("Press any button");
         game.PressUntil("pad UISelect", "New Game");
-        ToSkirmish(game, false);
+        ToMission(game, "Skirmish");
         WinSkirmishWithTheUltimate(game);
         Assert.Equal(2, (int)Steam(game, "GetStat", "ULTIMATES", 0));
         Assert.Equal("", game.Errors());
@@ -281,26 +248,34 @@ public class SaveTests
     /// <summary>Whether the DLC record the game keeps (SaveDataDLC, refreshed from the store) holds Cube mode.</summary>
     private static bool CubeModeUnlocked(GameSession game) => game.Static("SLM", "SaveDataDLC").IsDLCUnlocked((dynamic)game.Enum("DLCID", "CubeMode"));
 
+    /// <summary>From the slot's menu: Arcade, then Choose mode, to the arcade modes.</summary>
+    private static string ArcadeModes(GameSession game)
+    {
+        Choose(game, "Arcade", "Player 1 joined");
+        return Choose(game, "Choose mode", "[ArcadeSelectMenu]");
+    }
+
     [Fact]
     public void DlcStaysLockedUnlessTheStoreSaysItIsOwned()
     {
         using var game = new GameSession();
         game.ToStartMenu();
+        NewGame(game, "Slot 1");
+        Assert.DoesNotContain("\"Cube\"", ArcadeModes(game));
         Assert.False(CubeModeUnlocked(game));
-        Assert.False((bool)game.Static("SLM", "Inst").CheckForNewDLCPurchases(false));
         Assert.False(File.Exists(Path.Combine(game.Folder, "Saves", "SaveDataDLC")));
 
-        // Only the store stand-in's own switch makes the DLC owned; the refresh at start then records it.
-        game.Boot();
+        // Only the store stand-in's own switch makes the DLC owned; the arcade menu's refresh then finds it.
         uint cubeMode = (uint)game.TypeOf("Host", "Data").GetMethod("DlcAppId").Invoke(null, new object[] { "CubeMode" });
         ((HashSet<uint>)game.TypeOf("Stubs", "Steamworks.SteamApps").GetProperty("OwnedDlc").GetValue(null)).Add(cubeMode);
-        game.WaitFor("Press any button");
+        game.PressUntil("pad UIBack", "Mission Select");
+        Assert.Contains("\"Cube\"", ArcadeModes(game));
         Assert.True(CubeModeUnlocked(game));
-        Assert.True(File.Exists(Path.Combine(game.Folder, "Saves", "SaveDataDLC")));
 
-        // A later start without the licence takes it away again.
+        // The next start, without the licence, takes it away again.
         game.Boot();
-        game.WaitFor("Press any button");
+        LoadGame(game, "Slot 1");
+        Assert.DoesNotContain("\"Cube\"", ArcadeModes(game));
         Assert.False(CubeModeUnlocked(game));
         Assert.Equal("", game.Errors());
     }

@@ -1,35 +1,37 @@
+using System.Reflection;
 using Xunit;
-using Xunit.Abstractions;
 
-/// <summary>Mission step types: a campaign mission running its steps in order, checkpoints, arcade modes.</summary>
+/// <summary>Mission step types: campaign missions running their steps in order, checkpoints, arcade modes.</summary>
 public class StepTests
 {
-    private readonly ITestOutputHelper output;
-
-    public StepTests(ITestOutputHelper output)
-    {
-        this.output = output;
-    }
-
     /// <summary>
-    /// From a first start: New Game in slot 1 as a player who has finished Mission 1 (the campaign's
-    /// first mission) with tutorials off (the save is given both), Mission Select, Act I, the Relay mission, Start
-    /// on both menus; returns the screen at the mission's first gate.
+    /// From a first start: New Game in slot 1 as a player who has finished the campaign's missions
+    /// before the given one (the host's type and property holding it), with tutorials off (the save
+    /// is given both), Mission Select (it offers that mission, named name, last), Start on both
+    /// menus; returns the screen once the mission shows the given text.
     /// </summary>
-    private static string StartRelay(GameSession game)
+    private static string StartCampaign(GameSession game, string type, string property, string name, string text)
     {
         game.ToStartMenu();
         game.PressUntil("pad UISelect", "New Game: choose a slot");
         game.PressUntil("pad UISelect", "The game saves automatically.");
         game.PressUntil("pad UISelect", "Mission Select");
-        game.Static("SLM", "SaveDataGame").TrySetHighestMissionIndex(0);
+        dynamic progression = game.TypeOf("Game", "CommonProgressionData").GetProperty("Inst", BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy).GetValue(null);
+        dynamic mission = game.TypeOf("Host", type).GetProperty(property).GetValue(null);
+        game.Static("SLM", "SaveDataGame").TrySetHighestMissionIndex((int)progression.GetMissionIndex(mission) - 1);
         game.Static("SLM", "SaveDataSettings").tutorialsEnabled = false;
         game.PressUntil("pad UISelect", "\"Act I\"  <- selected");
         game.PressUntil("pad UISelect", "\"Start\"  <- selected");
-        Assert.Contains("text \"Relay\"", game.Screen());
+        Assert.Contains("text \"" + name + "\"", game.Screen());
         game.PressUntil("pad UISelect", "[CharacterSelectMenu]");
         game.Run("pad UISelect");
-        return game.WaitFor("step: WaitForBumblebeeMove", 900);
+        return game.WaitFor(text, 900);
+    }
+
+    /// <summary>Starts the Relay mission; returns the screen at its first gate.</summary>
+    private static string StartRelay(GameSession game)
+    {
+        return StartCampaign(game, "Steps", "Campaign", "Relay", "step: WaitForBumblebeeMove");
     }
 
     /// <summary>Gives a command, then runs frames until the screen shows text.</summary>
@@ -43,24 +45,24 @@ public class StepTests
     public void CampaignMissionRunsItsStepsInOrder()
     {
         using var game = new GameSession();
-        // Before gate 1: loading screen, header, music, camera, HUD, fog, spawns, energon, HP changes, checkpoint.
+        // Before gate 1: loading screen, header, music, warning threshold, camera, HUD, fog, spawns,
+        // energon, HP changes.
         string screen = StartRelay(game);
-        output.WriteLine(screen);
         Assert.Contains("teams: Player_1 EP 20", screen);
         Assert.Contains("P_Bumblebee(Clone) (Scout) team Player_1 cell (0,0,0) HP 4/6", screen);
         Assert.Contains("P_Megatron1(Clone) (Commander) team Computer_1 cell (1,0,4) HP 3/6", screen);
         Assert.Contains("Crate", screen);
         Assert.Contains("actor P_Bumblebee", screen);
 
-        // Gate 1: Bumblebee moves; Windblade is then made the current unit.
+        // Gate 1: Bumblebee moves (the camera is turned 90 degrees, so the stick's up is +x);
+        // Windblade is then made the current unit.
         game.Run("pad SelectAxisY 1", "wait 30");
         screen = Do(game, "pad SelectWorld", "step: WaitForUnitChange");
-        output.WriteLine(screen);
         Assert.Contains("actor P_Windblade", screen);
         Assert.Contains("P_Bumblebee(Clone) (Scout) team Player_1 cell (1,0,0) HP 4/6 AP 2/3", screen);
 
-        // Gate 2: back to Bumblebee.
-        // The team is refreshed, the crate, Grimlock and the enemy team removed; the header shows.
+        // Gate 2: back to Bumblebee. The team is refreshed, the crate, Grimlock and the enemy team
+        // removed; the header shows.
         screen = Do(game, "pad NextActor", "actors: 2");
         Assert.Contains("P_Bumblebee(Clone) (Scout) team Player_1 cell (1,0,0) HP 6/6 AP 3/3", screen);
         Assert.Contains("Operation Relay", screen);
@@ -68,7 +70,7 @@ public class StepTests
         screen = Do(game, "pad SelectAxisY -1", "step: WaitForTurnEnd");
 
         // Gate 3: the turn ends and the mission is won.
-        game.PressUntil("EndTurn", "[EndTurn]");
+        game.PressUntil("EndTurn", "[EndTurn]", 12);
         screen = Do(game, "UISelect", "complete (won)", 900);
         Assert.Contains("Mission Complete", screen);
         Assert.Equal(0.3f, (float)game.Static("GM", "Inst").SM.warningLayerThreshold);
@@ -106,6 +108,12 @@ public class StepTests
     /// </summary>
     private static string StartArcade(GameSession game, string mode)
     {
+        return StartArcade(game, mode, out _);
+    }
+
+    /// <summary>The same; modes is the screen of the arcade select menu's mode list.</summary>
+    private static string StartArcade(GameSession game, string mode, out string modes)
+    {
         game.ToStartMenu();
         game.PressUntil("pad UISelect", "New Game: choose a slot");
         game.PressUntil("pad UISelect", "The game saves automatically.");
@@ -113,7 +121,7 @@ public class StepTests
         game.Static("SLM", "SaveDataSettings").tutorialsEnabled = false;
         game.PressUntil("pad UISelectAxisY -1", "\"Arcade\"  <- selected");
         game.PressUntil("pad UISelect", "\"Choose mode\"  <- selected");
-        game.PressUntil("pad UISelect", "[ArcadeSelectMenu]");
+        modes = game.PressUntil("pad UISelect", "[ArcadeSelectMenu]");
         game.PressUntil("pad UISelectAxisY -1", "\"" + mode + "\"  <- selected", 8);
         game.PressUntil("pad UISelect", "\"Start\"  <- selected");
         game.PressUntil("pad UISelect", "[CharacterSelectMenu]");
@@ -140,8 +148,11 @@ public class StepTests
         }
         using (var game = new GameSession())
         {
-            StartArcade(game, "Decepticon Grudge");
-            game.PressUntil("EndTurn", "[EndTurn]");
+            // Cube mode is a DLC the player doesn't own: the mode list leaves it out.
+            StartArcade(game, "Decepticon Grudge", out string modes);
+            Assert.Contains("\"Timed\"", modes);
+            Assert.DoesNotContain("\"Cube\"", modes);
+            game.PressUntil("EndTurn", "[EndTurn]", 12);
             string screen = Do(game, "UISelect", "complete (lost)", 900);
             Assert.Contains("Mission Failed", screen);
             Assert.Contains("P_Grimlock(Clone) (Brawler) team Computer_1 cell (0,0,3) HP 1/5", screen);
@@ -160,10 +171,10 @@ public class StepTests
             // on the board after the first kill); two rounds pass.
             game.Run("pad SelectAxisY 1", "wait 30");
             Do(game, "pad SelectWorld", "HP 0/5 AP 2/2 dead");
-            game.PressUntil("EndTurn", "[EndTurn]");
+            game.PressUntil("EndTurn", "[EndTurn]", 12);
             Do(game, "UISelect", "AP 3/3", 900);
             Assert.Contains("actors: 2", game.Screen());
-            game.PressUntil("EndTurn", "[EndTurn]");
+            game.PressUntil("EndTurn", "[EndTurn]", 12);
             screen = Do(game, "UISelect", "complete (won)", 900);
             Assert.Contains("Mission Complete", screen);
             Assert.Equal("", game.Errors());
@@ -171,10 +182,76 @@ public class StepTests
         using (var game = new GameSession())
         {
             StartArcade(game, "Timed");
-            game.PressUntil("EndTurn", "[EndTurn]");
+            game.PressUntil("EndTurn", "[EndTurn]", 12);
             string screen = Do(game, "UISelect", "complete (lost)", 1200);
             Assert.Contains("Mission Failed", screen);
             Assert.Contains("P_Bumblebee(Clone) (Scout) team Player_1 cell (0,0,0) HP 0/6 AP 0/3 dead", screen);
+            Assert.Equal("", game.Errors());
+        }
+    }
+
+    [Fact]
+    public void CampaignObjectivesAndWaitGatesCompleteInOrder()
+    {
+        using var game = new GameSession();
+        StartCampaign(game, "StepsObjectives", "Mission", "Breakout", "step: WaitForInspect");
+        // Inspect mode, then back; Heavy Shot selected, then fired at the cell ahead.
+        Do(game, "pad Info", "step: WaitForHeavyShotSelected");
+        game.Run("wait 30", "pad Undo", "wait 30");
+        Do(game, "pad NextAction", "step: WaitForHeavyShotUsed");
+        game.Run("pad SelectAxisY 1", "wait 30");
+        string screen = Do(game, "pad SelectWorld", "step: ReachExit");
+        Assert.Contains("P_Bumblebee(Clone) (Scout) team Player_1 cell (0,0,0) HP 6/6 AP 1/3", screen);
+        // Bumblebee steps into the exit area (Windblade stands in it); Megatron leaves by the portal.
+        screen = Do(game, "pad SelectWorld", "step: SurviveARound");
+        Assert.Contains("P_Bumblebee(Clone) (Scout) team Player_1 cell (0,0,1)", screen);
+        // Each survival step counts a round (the enemy's turn included); the step after it starts
+        // on the game loop's next pass (the cursor moving).
+        EndRound(game);
+        Do(game, "pad SelectAxisX 1", "step: SurviveAnotherRound");
+        EndRound(game);
+        screen = Do(game, "pad SelectAxisX -1", "complete (won)");
+        Assert.Contains("Mission Complete", screen);
+        Assert.Equal("", game.Errors());
+    }
+
+    /// <summary>Ends the player's turn and runs frames until the player's next turn.</summary>
+    private static void EndRound(GameSession game)
+    {
+        game.PressUntil("EndTurn", "[EndTurn]", 12);
+        Do(game, "UISelect", "turn: team Computer_1 (AI)", 300);
+        game.WaitFor("turn: team Player_1 (player)", 1200);
+    }
+
+    /// <summary>Gives the player the Cube mode DLC (the platform's answer, before the first frame).</summary>
+    private static void OwnCubeMode(GameSession game)
+    {
+        uint id = (uint)game.TypeOf("Host", "Data").GetMethod("DlcAppId").Invoke(null, new object[] { "CubeMode" });
+        ((System.Collections.Generic.HashSet<uint>)game.TypeOf("Stubs", "Steamworks.SteamApps").GetProperty("OwnedDlc").GetValue(null)).Add(id);
+    }
+
+    [Fact]
+    public void ArcadeCubeOwnedIsWonWhenTheSetEndsLevelAndLostWhenTheUnitFalls()
+    {
+        using (var game = new GameSession())
+        {
+            OwnCubeMode(game);
+            string screen = StartArcade(game, "Cube");
+            Assert.Contains("step: PlayCube (CubeStep)", screen);
+            game.Run("pad SelectAxisY 1", "wait 30");
+            Do(game, "pad SelectWorld", "HP 0/5 AP 2/2 dead");
+            game.PressUntil("EndTurn", "[EndTurn]", 12);
+            screen = Do(game, "UISelect", "complete (won)", 900);
+            Assert.Contains("Mission Complete", screen);
+            Assert.Equal("", game.Errors());
+        }
+        using (var game = new GameSession())
+        {
+            OwnCubeMode(game);
+            StartArcade(game, "Cube");
+            game.PressUntil("EndTurn", "[EndTurn]", 12);
+            string screen = Do(game, "UISelect", "complete (lost)", 1200);
+            Assert.Contains("Mission Failed", screen);
             Assert.Equal("", game.Errors());
         }
     }
