@@ -68,7 +68,7 @@ public class AICameraBehaviour : CameraBehaviour
             var rotateDir = IM.Inst.GetAxis2D(RewiredConsts.Action.CameraAxisX, RewiredConsts.Action.CameraAxisY);
             if (rotateDir.sqrMagnitude > 0)
             {
-                // Mouse rotation only applies while confirm is held; a joypad rotates freely.
+                // Mouse rotation only applies while the mouse-rotate input is held; a joypad rotates freely.
                 if (usingJoypad || (!usingJoypad && IM.Inst.IsInput(RewiredConsts.Action.EnableMouseRotate, InputState.Held)))
                 {
                     // The factor 60 scales the speed to per-frame values at 60 frames per second;

@@ -60,7 +60,7 @@ public class AbJump : Ability
       int outVal;
       if (this.TryGetStat(Ability.Stat.ApCost, out outVal))
       {
-        // AP is charged as a negative SetAP delta, e.g. a cost of 2 is sent as -2.
+        // AP is charged as a negative ModifyAP delta, e.g. a cost of 2 is sent as -2.
         ActionStep actionStep = ActionStep.CreateInt(this.Owner, IntStep.ModifyAP, -outVal, (ActionTrigger) null, AAnim.None, new AAnims.AArgs(), DamageSource.None, (Ability) null, global::TargetType.All);
         if (actionData.TryAddNextStep((ActionStep) null, actionStep) == StepAddResult.Success)
           nextStep = actionStep;
@@ -82,7 +82,7 @@ public class AbJump : Ability
       ActionStep actionStep2 = ActionStep.CreateV3I(this.Owner, V3IStep.Jump, vector3IntList, (ActionTrigger) null, AAnim.Jump, args, (Ability) this, global::TargetType.Caster);
       if (actionData.TryAddNextStep(nextStep, actionStep2) == StepAddResult.Success)
         nextStep = actionStep2;
-      // Ends with BecomeMobile, following the InUse step queued before the jump.
+      // Ends with UnblockMovement, following the BlockMovement step queued before the jump.
       ActionStep actionStep3 = ActionStep.CreateActor(this.Owner, ActorStep.UnblockMovement, (ActionTrigger) null, AAnim.None, new AAnims.AArgs(), (Ability) null, global::TargetType.All);
       actionData.TryAddNextStep(nextStep, actionStep3);
     }

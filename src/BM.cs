@@ -342,7 +342,7 @@ public class BM : MonoBehaviour
                         case AbIncomingDamageMod abIncomingDamageMod:
                             if (abIncomingDamageMod.IsDebuff)
                             {
-                                // An incoming-damage debuff is voiced as being stunned.
+                                // An incoming-damage debuff is voiced as a defense drop.
                                 step.onApplyBarkKey = barkData.RequestBark(BarkType.Buff, (int)BuffBarkType.Defense_Drop_Start);
                             }
                             else
@@ -354,7 +354,7 @@ public class BM : MonoBehaviour
                             }
                             break;
                         case AbOutgoingDamageMod abOutgoingDamageMod:
-                            // A non-buff outgoing modifier is voiced as slowness.
+                            // A non-buff outgoing modifier is voiced as an attack drop.
                             buffBarkType = abOutgoingDamageMod.IsBuff ? BuffBarkType.Attack_Surge_Start : BuffBarkType.Attack_Drop_Start;
                             step.onApplyBarkKey = barkData.RequestBark(BarkType.Buff, (int)buffBarkType);
                             break;

@@ -1693,7 +1693,8 @@ public class GM : MonoBehaviour
                         cacheAbility = ability;
                         cacheRange = cacheAbility.GetRange(cacheStartCoord);
                         bool activeAbility = (ability.CanOwnerUseAbility && ability.CanOwnerAffordAPCost) || IsInspecting;
-                        // Melee (range 1) previews skip the 3D line-of-sight requirement.
+                        // isMelee goes unused: DrawAreaOfEffect takes no line-of-sight option, so melee
+                        // (range 1) and ranged previews draw alike.
                         bool isMelee = ability.TryGetStat(Ability.Stat.AbilityRange, out int range) && range == 1;
                         UIM.Inst.DrawSelection.DrawAreaOfEffect(cacheRange,
                             activeAbility
