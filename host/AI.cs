@@ -12,9 +12,8 @@ public static class AI
 
     public static AtAIBehaviour Attribute(Actors.Unit unit)
     {
-        // AttackGoal knows an actor's attacks by their ability names only; the blaster is the one
-        // ability the enemies shoot with.
-        Build.Set(unit.attack, "abilityName", BlasterShot);
+        // AttackGoal knows an actor's attacks by their ability names only; the blaster (made under
+        // this name by Actors.Make) is the one ability the enemies shoot with.
         AttackGoal attack = Build.Asset<AttackGoal>("AttackGoal", "targetType", AttackGoal.AttackTargetType.Closest_Self, "endTurnIfAchieved", true,
             "actions", new[] { Action("Scout/" + BlasterShot, 1), Action("Move", 1) });
         AdvanceGoal advance = Build.Asset<AdvanceGoal>("AdvanceGoal", "threatRange", 0, "maxMoveAP", 1,

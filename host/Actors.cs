@@ -26,8 +26,10 @@ public static class Actors
     public const AnimClip AttackClip = AnimClip.MeleeAttack_Basic01;
 
     public static readonly List<Unit> Units = new List<Unit>();
-    // Every ability wrapper of the units; all are unlocked from the start.
+    // The ability wrappers of the units unlocked from the start.
     public static readonly List<AbilityWrapper> Wrappers = new List<AbilityWrapper>();
+    // The one bought in the ability shop instead (Heavy Shot).
+    public static AbilityWrapper Purchasable;
 
     // Text keys of the names the host's data shows (Missions.Text adds them to the localisation sheet).
     public static readonly Dictionary<int, string> Text = new Dictionary<int, string>
@@ -54,7 +56,8 @@ public static class Actors
     {
         Units.Clear();
         Wrappers.Clear();
-        Ability blaster = Attack("Blaster", 1, 20010, 1, 2, AbilityRange.Middle, 0);
+        // The shared blaster goes by the name the enemies' AI knows it by (AI.BlasterShot).
+        Ability blaster = Attack(AI.BlasterShot, 1, 20010, 1, 2, AbilityRange.Middle, 0);
         AbilityWrapper heavyShot = Wrapper("HeavyShot", 101, 20011, Attack("HeavyShot", 2, 20011, 2, 3, AbilityRange.Long, 0));
         AbilityWrapper wideBlast = Wrapper("WideBlast", 102, 20012, Attack("WideBlast", 3, 20012, 2, 2, AbilityRange.Middle, 1));
         // The ultimate: half the team's energon (50 EP) and 1 AP.
@@ -64,7 +67,7 @@ public static class Actors
         Units.Add(new Unit { type = PoolableActorType.Windblade, team = Team.Player_1, actorClass = ActorClass.Brawler, nameKey = 20002, hp = 7, ap = 3, moveRange = new[] { 2, 2 }, attack = blaster, classAbility = wideBlast });
         Units.Add(new Unit { type = PoolableActorType.Megatron1, team = Team.Computer_1, actorClass = ActorClass.Commander, nameKey = 20003, hp = 6, ap = 2, moveRange = new[] { 2 }, attack = blaster, classAbility = heavyShot });
         Units.Add(new Unit { type = PoolableActorType.Grimlock, team = Team.Computer_1, actorClass = ActorClass.Brawler, nameKey = 20004, hp = 5, ap = 2, moveRange = new[] { 2 }, attack = blaster, classAbility = wideBlast });
-        Wrappers.Add(heavyShot);
+        Purchasable = heavyShot;
         Wrappers.Add(wideBlast);
         Wrappers.Add(barrage);
     }

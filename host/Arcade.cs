@@ -24,7 +24,31 @@ public static class Arcade
         { NameKey + 10 + (int)GameMode.Timed, "Survive two rounds." },
         { NameKey + (int)GameMode.Cube, "Cube Clash" },
         { NameKey + 10 + (int)GameMode.Cube, "Outscore the Decepticons in one set of one round." },
+        { NameKey + (int)GameMode.CaptureTheFlag, "Flag Raid" },
+        { NameKey + 10 + (int)GameMode.CaptureTheFlag, "Bring the Decepticon flag home within the round." },
+        { NameKey + (int)GameMode.EnergonCapture, "Ore Field" },
+        { NameKey + 10 + (int)GameMode.EnergonCapture, "Hold the ore through one round." },
+        { NameKey + (int)GameMode.Horde, "Last Stand" },
+        { NameKey + 10 + (int)GameMode.Horde, "Face the waves until the last unit falls." },
+        { FlagKey, "Decepticon Flag" },
+        { OreKey, "Energon Ore" },
+        { 315, "Capture [0] flags." },
+        { (int)TextID.Text_Game_MissionZone, "Energon Capture" },
+        { (int)TextID.Text_Game_MissionZoneDescription, "Capture the ore." },
+        { MissionPanelLabel.HORDE, "Horde" },
+        { MissionPanelLabel.Horde_Description, "Survive the waves." },
+        { MissionPanelLabel.Horde_Mission, "Wave" },
     };
+
+    private const int FlagKey = 24120;
+    private const int OreKey = 24121;
+
+    // Capture the flag: the Autobot base (Bumblebee's cell and the one ahead), the Decepticon base
+    // and the Decepticon flag two cells ahead of Bumblebee. Energon capture: the ore beside him.
+    public static readonly Vector3Int[] AutobotBase = { new Vector3Int(0, 0, 0), new Vector3Int(0, 0, 1) };
+    public static readonly Vector3Int[] DecepticonBase = { new Vector3Int(4, 0, 4) };
+    public static readonly Vector3Int FlagCell = new Vector3Int(0, 0, 2);
+    public static readonly Vector3Int OreCell = new Vector3Int(1, 0, 0);
 
     // Per mode: the spawners in child order, the player's first (a spawn's coordIdx indexes them).
     private static readonly Dictionary<GameMode, Vector3Int[]> Spawners = new Dictionary<GameMode, Vector3Int[]>
@@ -32,13 +56,16 @@ public static class Arcade
         { GameMode.DecepticonGrudge, new[] { new Vector3Int(0, 0, 0), new Vector3Int(1, 0, 0), new Vector3Int(0, 0, 3) } },
         { GameMode.Timed, new[] { new Vector3Int(0, 0, 0), new Vector3Int(0, 0, 1) } },
         { GameMode.Cube, new[] { new Vector3Int(0, 0, 0), new Vector3Int(0, 0, 1) } },
+        { GameMode.CaptureTheFlag, new[] { new Vector3Int(0, 0, 0), new Vector3Int(1, 0, 0), new Vector3Int(4, 0, 4) } },
+        { GameMode.EnergonCapture, new[] { new Vector3Int(0, 0, 0), new Vector3Int(0, 0, 1), new Vector3Int(4, 0, 4) } },
+        { GameMode.Horde, new[] { new Vector3Int(0, 0, 0), new Vector3Int(0, 0, 1) } },
     };
 
     public static void Register()
     {
         foreach (KeyValuePair<GameMode, Vector3Int[]> mode in Spawners)
         {
-            SceneManager.RegisterBuilder(SceneName(mode.Key), () => Steps.BuildScene(Size, mode.Value, false));
+            SceneManager.RegisterBuilder(SceneName(mode.Key), () => BuildScene(mode.Key, mode.Value));
         }
         Steps.AddText(Text);
     }
@@ -48,8 +75,8 @@ public static class Arcade
         return "SC_Arcade" + mode;
     }
 
-    // Fills the arcade select menu's Suburbs mission of each mode built here (adding it if the menu
-    // has none), and the arcade scoring: points per reward and the star thresholds per mode.
+    // Fills the arcade select menu's missions of each mode built here (adding a Suburbs one if the
+    // menu has none), and the arcade scoring: points per reward and the star thresholds per mode.
     public static void Fill(UIPanel arcadeSelect, CommonMission common)
     {
         if (common.rewardPoints == null || common.rewardPoints.Length < (int)MissionReward.MAX)
@@ -73,10 +100,24 @@ public static class Arcade
             }
             Build.Set(common, "arcadePoints", points);
         }
+        // Capture the flag and energon capture: one flag wins; a fallen unit comes back two rounds on.
+        for (int i = 0; i < common.zoneDiffData.Length; i++)
+        {
+            common.zoneDiffData[i] = new CommonMission.ZoneDifficultyData { autobotRespawnTimer = 2, decepticonRespawnTimer = 2, flagPointsToWin = 1 };
+        }
 
         foreach (GameMode mode in Spawners.Keys)
         {
-            MissionData mission = Mission(arcadeSelect, mode);
+            Mission(arcadeSelect, mode);
+        }
+        // Every arcade mission of a mode built here (capture the flag is offered in two biomes).
+        foreach (MissionData mission in Build.Get<MissionData[]>(arcadeSelect, "availableMissions"))
+        {
+            if (mission == null || !Spawners.ContainsKey(mission.gameMode))
+            {
+                continue;
+            }
+            GameMode mode = mission.gameMode;
             Build.Set(mission, "sceneName", SceneName(mode));
             Build.Set(mission, "displayName", new DisplayString(NameKey + (int)mode));
             Build.Set(mission, "displayDescription", new DisplayString(NameKey + 10 + (int)mode));
@@ -93,6 +134,15 @@ public static class Arcade
                     break;
                 case GameMode.Cube:
                     Cube(mission, common);
+                    break;
+                case GameMode.CaptureTheFlag:
+                    Flag(mission);
+                    break;
+                case GameMode.EnergonCapture:
+                    Ore(mission);
+                    break;
+                case GameMode.Horde:
+                    Horde(mission);
                     break;
             }
         }
@@ -156,6 +206,105 @@ public static class Arcade
         mission.AllMissionSteps.Add(Steps.Modify("WeakenGrimlock", PoolableActorType.Grimlock, ModifyAttributeStep.Modification.SetAsValue, 1));
         mission.AllMissionSteps.Add(Steps.Modify("WeakenBumblebee", PoolableActorType.Bumblebee, ModifyAttributeStep.Modification.SetAsValue, 1));
         mission.AllMissionSteps.Add(Build.Asset<CubeStep>("PlayCube"));
+    }
+
+    // Capture the flag: one unit (1 HP) beside Grimlock (1 HP); Bumblebee takes the Decepticon flag
+    // and brings it into the Autobot base within the round (a win), or falls to Grimlock (a loss).
+    private static void Flag(MissionData mission)
+    {
+        Build.Set(mission, "teamSize", 1);
+        Build.Set(mission.MissionFailConditions, "roundLimitMax", 1);
+        mission.AllMissionSteps.Add(Spawn(1, PoolableActorType.Grimlock));
+        mission.AllMissionSteps.Add(Steps.Modify("WeakenGrimlock", PoolableActorType.Grimlock, ModifyAttributeStep.Modification.SetAsValue, 1));
+        mission.AllMissionSteps.Add(Steps.Modify("WeakenBumblebee", PoolableActorType.Bumblebee, ModifyAttributeStep.Modification.SetAsValue, 1));
+        CaptureTheFlagStep flag = Build.Asset<CaptureTheFlagStep>("CaptureTheFlag", "autobotBaseName", "AutobotBase", "decepticonBaseName", "DecepticonBase");
+        Base(flag, "autobotBase", AutobotBase[0], 0);
+        Base(flag, "decepticonBase", DecepticonBase[0], 2);
+        mission.AllMissionSteps.Add(flag);
+    }
+
+    // Energon capture: one unit (1 HP) beside the ore and Grimlock (1 HP); the ore is Bumblebee's
+    // when the round ends, and so is the win, unless Grimlock defeats him first (a loss).
+    private static void Ore(MissionData mission)
+    {
+        Build.Set(mission, "teamSize", 1);
+        Build.Set(mission.MissionFailConditions, "roundLimitMax", 1);
+        mission.AllMissionSteps.Add(Spawn(1, PoolableActorType.Grimlock));
+        mission.AllMissionSteps.Add(Steps.Modify("WeakenGrimlock", PoolableActorType.Grimlock, ModifyAttributeStep.Modification.SetAsValue, 1));
+        mission.AllMissionSteps.Add(Steps.Modify("WeakenBumblebee", PoolableActorType.Bumblebee, ModifyAttributeStep.Modification.SetAsValue, 1));
+        ZoneCaptureStep zone = Build.Asset<ZoneCaptureStep>("CaptureOre");
+        Base(zone, "autobotBase", AutobotBase[0], 0);
+        Base(zone, "decepticonBase", DecepticonBase[0], 2);
+        mission.AllMissionSteps.Add(zone);
+    }
+
+    // Horde: one unit (1 HP); the first wave is Grimlock beside him, the next comes a round after
+    // a wave. The horde ends when the last unit falls.
+    private static void Horde(MissionData mission)
+    {
+        Build.Set(mission, "teamSize", 1);
+        mission.AllMissionSteps.Add(Spawn(1));
+        mission.AllMissionSteps.Add(Steps.Modify("WeakenBumblebee", PoolableActorType.Bumblebee, ModifyAttributeStep.Modification.SetAsValue, 1));
+        HordeWavesStep horde = Build.Asset<HordeWavesStep>("Waves", "turnsBetweenWaves", 1);
+        WaveInfo wave = (WaveInfo)Build.Item(horde, "waveInfos", "waveIdx", 1);
+        wave.actors.Add(new WaveInfo.WaveActor { actor = PoolableActorType.Grimlock, difficulties = new List<Difficulty> { Difficulty.Easy, Difficulty.Medium, Difficulty.Hard } });
+        wave.maxActors = new[] { 1, 1, 1 };
+        mission.AllMissionSteps.Add(horde);
+    }
+
+    // A zone base (a private struct of the step): its deposit cell and the spawner its units
+    // come back on.
+    private static void Base(MissionStep step, string field, Vector3Int deposit, int spawner)
+    {
+        object zoneBase = Build.Get<object>(step, field);
+        Build.Set(zoneBase, "depositCoord", deposit);
+        Build.Item(zoneBase, "spawnInfos", "coordIdx", spawner, "spawnerInstID", 0,
+            "enabledDifficulties", new List<Difficulty> { Difficulty.Easy, Difficulty.Medium, Difficulty.Hard });
+        Build.Set(step, field, zoneBase);
+    }
+
+    // The mode's scene: the floor and spawners; capture the flag adds both bases (destination
+    // areas) and the Decepticon flag, energon capture the ore.
+    private static void BuildScene(GameMode mode, Vector3Int[] spawners)
+    {
+        GameObject grid = Steps.BuildScene(Size, spawners, false);
+        Transform actors = GameObject.Find("Actors").transform;
+        if (mode == GameMode.CaptureTheFlag)
+        {
+            Area(grid, "AutobotBase", AutobotBase);
+            Area(grid, "DecepticonBase", DecepticonBase);
+            AbHoldingFlag holding = Build.Asset<AbHoldingFlag>("HoldingFlag", "flagType", PoolableActorType.None, "buffsToApply", new TemporaryAbility[0]);
+            Prop(actors, "FlagDecepticon", FlagCell, FlagKey, Build.Asset<AbFlag>("FlagDecepticon", "flagTeam", Team.Computer, "holdFlag", holding));
+        }
+        else if (mode == GameMode.EnergonCapture)
+        {
+            // The owner's buff (the same for either side): the ore can't be shoved.
+            Ability buff = Build.Asset<AbIgnoreShove>("OreBuff");
+            Prop(actors, "EnergonOre", OreCell, OreKey, Build.Asset<AbCapturePoint>("CapturePoint", "captureTurnCount", 1,
+                "autobotBuff", buff, "decepticonBuff", buff, "debuffs", new Ability[0]));
+        }
+    }
+
+    private static void Area(GameObject grid, string name, Vector3Int[] cells)
+    {
+        List<Node> nodes = new List<Node>();
+        foreach (Vector3Int cell in cells)
+        {
+            nodes.Add(grid.transform.Find("Node_" + cell.x + "_" + cell.z).GetComponent<Node>());
+        }
+        Build.Add<DestinationArea>(Build.Go(name, null, false), "nodes", nodes);
+    }
+
+    // A teamless actor on the board holding one ability (it takes no space).
+    private static void Prop(Transform actors, string name, Vector3Int cell, int nameKey, Ability ability)
+    {
+        GameObject go = Build.Go(name, actors, false);
+        go.transform.position = cell;
+        GameObject avatar = Build.Go("Avatar", go.transform, false);
+        Build.Add<Avatar>(avatar);
+        Build.Add<MeshRenderer>(avatar).sharedMaterial = new Material((Shader)null);
+        Actor actor = Build.Add<Actor>(go, "overheadUi", null, "attributes", new ActorAttribute[0], "_abilities", new List<Ability> { ability });
+        actor.displayName = new DisplayString(nameKey);
     }
 
     // The player's units (from character select) on the first spawners, then the enemies.

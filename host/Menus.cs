@@ -271,12 +271,7 @@ public static partial class Scenes
         GameObject biomes = Build.Go("Biomes", go.transform);
         Label(Build.Child<UIAnimatedTransformButton>(biomes.transform, "Biome").transform, -1);
         UIImageSelectorPanel biomeSelector = Build.Add<UIImageSelectorPanel>(biomes);
-        GameObject infoGo = Build.Go("MissionInfo", go.transform);
-        // The rewards (campaign only) hold the unlock template the panel copies.
-        Transform rewards = Build.Go("Rewards", infoGo.transform).transform;
-        UIMissionSelectPanel info = Build.Add<UIMissionSelectPanel>(infoGo, "startBtn", Button(go.transform, "Start", StartKey),
-            "optionsBtn", Button(infoGo.transform, "Options", Data.Keys.Options), "rewardInfo", rewards, "unlockTemplate", Build.Child<UIUnlockPanel>(rewards, "Unlock"));
-        Build.Get<UILocalisedTMPTextBox>(Build.Get<UIDifficultySelectorPanel>(info, "difficultySelector"), "difficultyHeader").DisplayString._ChangeKeyEditor(DifficultyKey);
+        UIMissionSelectPanel info = MissionInfo(go.transform);
         List<MissionData> missions = new List<MissionData>();
         for (GameMode mode = GameMode.CaptureTheFlag; mode <= GameMode.Cube; mode++)
         {
@@ -285,6 +280,19 @@ public static partial class Scenes
         missions.Add(ArcadeMission(GameMode.CaptureTheFlag, Biome.Desert));
         return Build.Add<UIArcadeSelectMenuPanel>(go, "modeSelector", modeSelector, "biomeSelector", biomeSelector, "missionInfoPanel", info,
             "backBtn", Button(go.transform, "Back", Data.Keys.Back), "availableMissions", missions.ToArray());
+    }
+
+    // A mission's details as both mission selects show them: its difficulty (with its header),
+    // Options, and Start (beside the details, under menu); the rewards (campaign only) hold the
+    // unlock template the panel copies.
+    internal static UIMissionSelectPanel MissionInfo(Transform menu)
+    {
+        GameObject infoGo = Build.Go("MissionInfo", menu);
+        Transform rewards = Build.Go("Rewards", infoGo.transform).transform;
+        UIMissionSelectPanel info = Build.Add<UIMissionSelectPanel>(infoGo, "startBtn", Button(menu, "Start", StartKey),
+            "optionsBtn", Button(infoGo.transform, "Options", Data.Keys.Options), "rewardInfo", rewards, "unlockTemplate", Build.Child<UIUnlockPanel>(rewards, "Unlock"));
+        Build.Get<UILocalisedTMPTextBox>(Build.Get<UIDifficultySelectorPanel>(info, "difficultySelector"), "difficultyHeader").DisplayString._ChangeKeyEditor(DifficultyKey);
+        return info;
     }
 
     // An arcade mission as the menus show it (its battle is not built here).

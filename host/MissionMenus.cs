@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 
 // The two menus between the start menu and the mission: mission select (act and mission carousels,
-// the mission's details with its difficulty and Start button) and character select (a team slot
+// the mission's details with its difficulty, Options and Start button) and character select (a team slot
 // template the panel copies, the mission's details with Start); and the mission's pause menu. Fill
 // puts them in UIM's cached menus.
 public static partial class Missions
@@ -69,7 +69,7 @@ public static partial class Missions
         GameObject go = Build.Go("P_" + UIMenu.MissionSelectMenu);
         UIImageSelectorPanel acts = Carousel(go.transform, "ActSelector");
         UIImageSelectorPanel missions = Carousel(go.transform, "MissionSelector");
-        UIMissionSelectPanel info = Build.Child<UIMissionSelectPanel>(go.transform, "MissionInfo", "startBtn", Button(go.transform, "Start", StartKey));
+        UIMissionSelectPanel info = Scenes.MissionInfo(go.transform);
         return Build.Add<UIMissionSelectMenuPanel>(go, "actSelector", acts, "missionSelector", missions, "missionInfoPanel", info,
             "backBtn", Button(go.transform, "Back", Data.Keys.Back), "showOnAwake", false);
     }

@@ -77,6 +77,7 @@ public static partial class Missions
                     }
                 }
                 progression.initialAbilityUnlocks.AddRange(Actors.Wrappers);
+                progression.initialPurchasableAbilities.Add(Actors.Purchasable);
             }
             else if (asset is CommonActor commonActor)
             {

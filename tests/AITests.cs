@@ -6,18 +6,16 @@ using Xunit;
 public class AITests
 {
     /// <summary>
-    /// From a first start: New Game in slot 1 as a player who has finished the campaign's missions up
-    /// to highestCompleted (-1: none) and, with shopVisited, the ability shop's first visit (the save
-    /// is given that progress), Mission Select (it selects the next mission), Start on both menus;
+    /// From a first start: New Game in slot 1 as a player who has finished the campaign's missions
+    /// before the one named mission and, with shopVisited, the ability shop's first visit (the save
+    /// is given that progress), Mission Select (it selects that mission), Start on both menus;
     /// returns the screen at the player's first turn.
     /// </summary>
-    private static string StartMission(GameSession game, int highestCompleted, bool shopVisited = false)
+    private static string StartMission(GameSession game, string mission, bool shopVisited = false)
     {
         game.ToStartMenu();
-        game.PressUntil("pad UISelect", "New Game: choose a slot");
-        game.PressUntil("pad UISelect", "The game saves automatically.");
-        game.PressUntil("pad UISelect", "Mission Select");
-        game.Static("SLM", "SaveDataGame").TrySetHighestMissionIndex(highestCompleted);
+        game.NewGame("Slot 1");
+        game.CompleteMissionsBefore(mission);
         if (shopVisited)
         {
             game.Static("SLM", "SaveDataGame").SetShopTutorialCompleted();
@@ -43,6 +41,17 @@ public class AITests
         return game.WaitFor("complete (won)", 600);
     }
 
+    /// <summary>Waits for the results screen with a button selected; checks the texts it shows and one it hides.</summary>
+    private static void Results(GameSession game, string selected, int maxFrames, string hidden, params string[] shown)
+    {
+        string screen = game.WaitFor("\"" + selected + "\"  <- selected", maxFrames);
+        foreach (string text in shown)
+        {
+            Assert.Contains(text, screen);
+        }
+        Assert.DoesNotContain(hidden, screen);
+    }
+
     /// <summary>Down the results screen's buttons to one, then presses it (the first press from the pad only switches prompts).</summary>
     private static void Choose(GameSession game, string button)
     {
@@ -62,7 +71,7 @@ public class AITests
     public void TheAITeamMovesAndAttacksByItsGoalsThenPlayReturns()
     {
         using var game = new GameSession();
-        string before = StartMission(game, -1);
+        string before = StartMission(game, "Mission01");
         EndTurn(game);
         game.WaitFor("turn: team Computer_1 (AI)", 300);
         string after = game.WaitFor("turn: team Player_1 (player)", 900);
@@ -77,7 +86,7 @@ public class AITests
     public void HoldingFastForwardRunsTheAITurnAtDoubleSpeed()
     {
         using var game = new GameSession();
-        StartMission(game, -1);
+        StartMission(game, "Mission01");
         EndTurn(game);
         game.WaitFor("turn: team Computer_1 (AI)", 300);
         Func<float> timeScale = () => (float)game.TypeOf("Stubs", "UnityEngine.Time").GetProperty("timeScale").GetValue(null);
@@ -100,22 +109,17 @@ public class AITests
     public void WinningShowsSuccessAndUnlocksAndSavesProgressForContinue()
     {
         using var game = new GameSession();
-        StartMission(game, 1);
+        StartMission(game, "Skirmish");
         WinSkirmish(game);
         // Past the third mission with spark points to spend, the shop's first visit is the only way on.
-        string screen = game.WaitFor("\"Ability Shop\"  <- selected", 600);
-        Assert.Contains("text \"Mission Complete\"", screen);
-        Assert.Contains("text \"+3\"", screen);
-        Assert.Contains("Wide Blast", screen);
-        Assert.DoesNotContain("Next Mission", screen);
+        Results(game, "Ability Shop", 600, "Next Mission", "text \"Mission Complete\"", "text \"+3\"", "Wide Blast");
         game.Run("pad UISelect");
         Assert.Contains("ResultsScreen, AbilityShop", game.WaitFor("[AbilityShop]", 60));
 
         game.Boot();
         game.WaitFor("Press any button");
         game.PressUntil("pad UISelect", "\"Continue\"  <- selected");
-        screen = game.PressUntil("pad UISelect", "[CharacterSelectMenu]");
-        Assert.Contains("text \"Last Stand\"", screen);
+        Assert.Contains("text \"Last Stand\"", game.PressUntil("pad UISelect", "[CharacterSelectMenu]"));
         game.Run("pad UISelect");
         Assert.Contains("mission: LastStand (scene SC_AI01), playing", game.WaitFor("turn: team Player_1 (player)", 900));
     }
@@ -125,13 +129,9 @@ public class AITests
     {
         using var game = new GameSession();
         // A player who has already visited the shop: the usual buttons.
-        StartMission(game, 1, true);
+        StartMission(game, "Skirmish", true);
         WinSkirmish(game);
-        string screen = game.WaitFor("\"Next Mission\"  <- selected", 600);
-        Assert.Contains("\"Ability Shop\"", screen);
-        Assert.Contains("\"Replay\"", screen);
-        Assert.Contains("\"Return to Hub\"", screen);
-        Assert.DoesNotContain("Reload Checkpoint", screen);
+        Results(game, "Next Mission", 600, "Reload Checkpoint", "\"Ability Shop\"", "\"Replay\"", "\"Return to Hub\"");
 
         Choose(game, "Replay");
         game.WaitFor("mission: Skirmish (scene SC_AI01), playing", 900);
@@ -146,17 +146,12 @@ public class AITests
     public void LosingShowsFailureThenReloadsTheCheckpointOrReturnsToTheHub()
     {
         using var game = new GameSession();
-        StartMission(game, 2);
+        StartMission(game, "LastStand");
         EndTurn(game);
-        string screen = game.WaitFor("\"Replay\"  <- selected", 1200);
-        Assert.Contains("complete (lost)", screen);
-        Assert.Contains("text \"Mission Failed\"", screen);
-        Assert.Contains("text \"No spark points earned\"", screen);
-        Assert.Contains("\"Return to Hub\"", screen);
-        Assert.DoesNotContain("Next Mission", screen);
+        Results(game, "Replay", 1200, "Next Mission", "complete (lost)", "text \"Mission Failed\"", "text \"No spark points earned\"", "\"Return to Hub\"");
 
         Choose(game, "Reload Checkpoint");
-        screen = game.WaitFor("turn: team Player_1 (player)", 900);
+        string screen = game.WaitFor("turn: team Player_1 (player)", 900);
         Assert.Contains("mission: LastStand (scene SC_AI01), playing", screen);
         Assert.Equal(3, (int)game.Static("LM", "Inst").MissionSkipToIdx);
         Assert.Contains("P_Windblade(Clone) (Brawler) team Player_1 cell (5,0,5) HP 2/7", screen);

@@ -55,6 +55,21 @@ public class BattleTests
         return screen.Substring(start + 2, (end < 0 ? screen.Length : end) - start - 2).TrimEnd('\r');
     }
 
+    /// <summary>Makes Windblade the current unit, picks her class ability Wide Blast and puts the cursor on (x, z).</summary>
+    private static void AimWideBlast(GameSession game, int x, int z)
+    {
+        game.Run("pad NextActor", "wait 60");
+        game.PressUntil("pad NextAction", "text \"Wide Blast\"");
+        CursorTo(game, x, z);
+    }
+
+    /// <summary>Uses the chosen move or attack on the cell under the cursor; returns the screen once it has played (120 frames).</summary>
+    private static string Fire(GameSession game)
+    {
+        game.Run("pad SelectWorld", "wait 120");
+        return game.Screen();
+    }
+
     private static object Private(object target, string field)
     {
         return target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
@@ -105,17 +120,13 @@ public class BattleTests
         // Bumblebee's Blaster: 2 damage for 1 AP, on the enemy under the cursor in move mode.
         CursorTo(game, 2, 4);
         Assert.Contains("text \"Blaster\"", game.Screen());
-        game.Run("pad SelectWorld", "wait 120");
-        string screen = game.Screen();
+        string screen = Fire(game);
         Assert.EndsWith("cell (2,0,4) HP 4/6 AP 2/2", Line(screen, "P_Megatron1"));
         Assert.EndsWith("HP 6/6 AP 2/3", Line(screen, "P_Bumblebee"));
 
         // Windblade's class ability Wide Blast: 2 damage for 2 AP.
-        game.Run("pad NextActor", "wait 60");
-        game.PressUntil("pad NextAction", "text \"Wide Blast\"");
-        CursorTo(game, 2, 4);
-        game.Run("pad SelectWorld", "wait 120");
-        screen = game.Screen();
+        AimWideBlast(game, 2, 4);
+        screen = Fire(game);
         Assert.EndsWith("cell (2,0,4) HP 2/6 AP 2/2", Line(screen, "P_Megatron1"));
         Assert.EndsWith("HP 7/7 AP 1/3", Line(screen, "P_Windblade"));
         Assert.Equal("", game.Errors());
@@ -159,8 +170,7 @@ public class BattleTests
         string[] xyz = megatron.Substring(cell, megatron.IndexOf(')', cell) - cell).Split(',');
         int hp = int.Parse(megatron.Substring(megatron.IndexOf(" HP ", StringComparison.Ordinal) + 4).Split('/')[0]);
         CursorTo(game, int.Parse(xyz[0]), int.Parse(xyz[2]));
-        game.Run("pad SelectWorld", "wait 120");
-        screen = game.Screen();
+        screen = Fire(game);
         Assert.Contains("Player_1 EP 10", screen);
         Assert.EndsWith("AP 2/3", Line(screen, "P_Bumblebee"));
         Assert.Contains(" HP " + Math.Max(hp - 4, 0) + "/6", Line(screen, "P_Megatron1"));
@@ -189,9 +199,7 @@ public class BattleTests
     {
         using GameSession game = ToMission();
         // Windblade's Wide Blast (radius 1) on the empty cell beside Bumblebee.
-        game.Run("pad NextActor", "wait 60");
-        game.PressUntil("pad NextAction", "text \"Wide Blast\"");
-        CursorTo(game, 2, 1);
+        AimWideBlast(game, 2, 1);
         game.Run("pad SelectWorld");
         Assert.Contains("This attack will hit a friendly unit.", game.WaitFor("[Confirm]"));
         game.Run("wait 30", "pad UIBack", "wait 30");
@@ -261,8 +269,7 @@ public class BattleTests
     {
         using GameSession game = ToMission();
         CursorTo(game, 1, 2);
-        game.Run("pad SelectWorld", "wait 120");
-        Assert.Contains("cell (1,0,2) HP 6/6 AP 2/3", game.Screen());
+        Assert.Contains("cell (1,0,2) HP 6/6 AP 2/3", Fire(game));
 
         game.Run("pad Pause");
         string screen = game.WaitFor("[PauseMenu]");

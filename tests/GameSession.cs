@@ -115,4 +115,37 @@ public sealed class GameSession : IDisposable
 
     /// <summary>A value of one of the game's enums, e.g. Enum("DLCID", "CubeMode").</summary>
     public object Enum(string type, string name) => System.Enum.Parse(TypeOf("Game", type), name);
+
+    /// <summary>
+    /// Gives the open slot's save the campaign's missions before the one whose asset is named
+    /// mission as complete (through the game's save data), so Mission Select offers that mission.
+    /// </summary>
+    public void CompleteMissionsBefore(string mission)
+    {
+        dynamic progression = Static("CommonProgressionData", "Inst");
+        for (int i = 0; i < (int)progression.MissionCount; i++)
+        {
+            if (progression.GetMissionDataAtIndex(i).name == mission)
+            {
+                Static("SLM", "SaveDataGame").TrySetHighestMissionIndex(i - 1);
+                return;
+            }
+        }
+        Assert.Fail("no campaign mission " + mission);
+    }
+
+    /// <summary>Moves down the open menu until the button showing label is selected, then presses it until the screen shows then.</summary>
+    public string Choose(string label, string then)
+    {
+        PressUntil("pad UISelectAxisY -1", "\"" + label + "\"  <- selected", 12);
+        return PressUntil("pad UISelect", then);
+    }
+
+    /// <summary>From the start menu's buttons: New Game in a slot, through the autosave notice, to the slot's menu.</summary>
+    public string NewGame(string slot)
+    {
+        Choose("New Game", "New Game: choose a slot");
+        Choose(slot, "The game saves automatically.");
+        return PressUntil("pad UISelect", "Mission Select");
+    }
 }

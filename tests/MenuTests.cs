@@ -3,25 +3,20 @@ using Xunit;
 /// <summary>The front end's menus, each opened from the start menu and driven as a player does.</summary>
 public class MenuTests
 {
-    /// <summary>Moves down the open menu until the button showing label is selected, then presses it.</summary>
-    private static string Choose(GameSession game, string label, string then)
-    {
-        game.PressUntil("pad UISelectAxisY -1", "\"" + label + "\"  <- selected", 12);
-        return game.PressUntil("pad UISelect", then);
-    }
-
     /// <summary>From a first start: New Game in a slot, through the autosave notice, to the slot's menu.</summary>
     private static string NewGame(GameSession game, string slot)
     {
         game.ToStartMenu();
-        return NewGameFromStartMenu(game, slot);
+        return game.NewGame(slot);
     }
 
-    private static string NewGameFromStartMenu(GameSession game, string slot)
+    /// <summary>Starts the program again on the same disk and opens Load Game; returns its slots.</summary>
+    private static string RestartToLoadGame(GameSession game)
     {
-        Choose(game, "New Game", "New Game: choose a slot");
-        Choose(game, slot, "The game saves automatically.");
-        return game.PressUntil("pad UISelect", "Mission Select");
+        game.Boot();
+        game.WaitFor("Press any button");
+        game.PressUntil("pad UISelect", "Load Game");
+        return game.Choose("Load Game", "Load Game: choose a slot");
     }
 
     /// <summary>The label of the button on the row after the text row (a setting's value).</summary>
@@ -55,7 +50,7 @@ public class MenuTests
     private static void ToMission(GameSession game)
     {
         NewGame(game, "Slot 1");
-        Choose(game, "Mission Select", "[MissionSelectMenu]");
+        game.Choose("Mission Select", "[MissionSelectMenu]");
         game.PressUntil("pad UISelect", "[CharacterSelectMenu]");
         game.Run("pad UISelect");
         game.WaitFor("turn: team Player_1", 1500);
@@ -68,9 +63,9 @@ public class MenuTests
     {
         using var game = new GameSession();
         NewGame(game, "Slot 1");
-        Choose(game, "Back", "Load Game");
-        Assert.Contains("0% complete", Choose(game, "New Game", "New Game: choose a slot"));
-        Choose(game, "Slot 1", "Overwrite save?");
+        game.Choose("Back", "Load Game");
+        Assert.Contains("0% complete", game.Choose("New Game", "New Game: choose a slot"));
+        game.Choose("Slot 1", "Overwrite save?");
         game.PressUntil("pad UISelect", "The game saves automatically.");
         Assert.Contains("Mission Select", game.PressUntil("pad UISelect", "Mission Select"));
 
@@ -86,10 +81,7 @@ public class MenuTests
         using var game = new GameSession();
         NewGame(game, "Slot 2");
 
-        game.Boot();
-        game.WaitFor("Press any button");
-        game.PressUntil("pad UISelect", "Load Game");
-        string slots = Choose(game, "Load Game", "Load Game: choose a slot");
+        string slots = RestartToLoadGame(game);
         int one = slots.IndexOf("\"Slot 1\""), two = slots.IndexOf("\"Slot 2\""), three = slots.IndexOf("\"Slot 3\"");
         Assert.DoesNotContain("complete", slots.Substring(one, two - one));
         Assert.Contains("0% complete", slots.Substring(two, three - two));
@@ -106,7 +98,7 @@ public class MenuTests
     {
         using var game = new GameSession();
         NewGame(game, "Slot 1");
-        Assert.Equal("Off", Value(Choose(game, "Options", "Invert camera rotation"), "Invert camera rotation"));
+        Assert.Equal("Off", Value(game.Choose("Options", "Invert camera rotation"), "Invert camera rotation"));
         Assert.Equal("On", Value(Press(game, "pad UISelect"), "Invert camera rotation"));
         Press(game, "pad UITabRight");
         Press(game, "pad UISelectAxisX -1");
@@ -120,13 +112,10 @@ public class MenuTests
         Assert.Equal("Fullscreen", Value(Press(game, "pad UISelectAxisX 1"), "Resolution"));
         Assert.Contains("Mission Select", Press(game, "pad UIBack"));
 
-        game.Boot();
-        game.WaitFor("Press any button");
-        game.PressUntil("pad UISelect", "Load Game");
-        Choose(game, "Load Game", "Load Game: choose a slot");
+        RestartToLoadGame(game);
         game.PressUntil("pad UISelect", "Mission Select");
         Assert.Equal(new[] { 0.8f, 0.6f, 0.4f }, new[] { Volume(game, "vca:/Music"), Volume(game, "vca:/VO"), Volume(game, "vca:/SFX") }, (a, b) => System.Math.Abs(a - b) < 0.001f);
-        Assert.Equal("On", Value(Choose(game, "Options", "Invert camera rotation"), "Invert camera rotation"));
+        Assert.Equal("On", Value(game.Choose("Options", "Invert camera rotation"), "Invert camera rotation"));
         Press(game, "pad UITabRight", 2);
         Assert.Equal("Fullscreen", Value(game.Screen(), "Resolution"));
         Assert.Equal("", game.Errors());
@@ -137,22 +126,19 @@ public class MenuTests
     {
         using var game = new GameSession();
         NewGame(game, "Slot 1");
-        Choose(game, "Options", "Invert camera rotation");
+        game.Choose("Options", "Invert camera rotation");
         Press(game, "pad UISelect");
         Press(game, "pad UIBack");
-        Assert.Equal("On", Value(Choose(game, "Options", "Invert camera rotation"), "Invert camera rotation"));
+        Assert.Equal("On", Value(game.Choose("Options", "Invert camera rotation"), "Invert camera rotation"));
         Press(game, "pad UITabRight", 2);
         game.PressUntil("pad UISelectAxisY -1", "\"Reset settings\"  <- selected", 12);
         Press(game, "pad UISelect");
         Assert.Equal("Off", Value(Press(game, "pad UITabLeft", 2), "Invert camera rotation"));
         Press(game, "pad UIBack");
 
-        game.Boot();
-        game.WaitFor("Press any button");
-        game.PressUntil("pad UISelect", "Load Game");
-        Choose(game, "Load Game", "Load Game: choose a slot");
+        RestartToLoadGame(game);
         game.PressUntil("pad UISelect", "Mission Select");
-        Assert.Equal("Off", Value(Choose(game, "Options", "Invert camera rotation"), "Invert camera rotation"));
+        Assert.Equal("Off", Value(game.Choose("Options", "Invert camera rotation"), "Invert camera rotation"));
         Assert.Equal("", game.Errors());
     }
 
@@ -163,18 +149,15 @@ public class MenuTests
         NewGame(game, "Slot 1");
         // The slot's progress as a finished first mission leaves it.
         game.Static("SLM", "SaveDataGame").TrySetHighestMissionIndex(0);
-        Choose(game, "Back", "Load Game");
-        Assert.DoesNotContain("\"0% complete\"", Choose(game, "Load Game", "Load Game: choose a slot"));
+        game.Choose("Back", "Load Game");
+        Assert.DoesNotContain("\"0% complete\"", game.Choose("Load Game", "Load Game: choose a slot"));
         Assert.Contains("Continue", game.PressUntil("pad UISelect", "Mission Select"));
-        Choose(game, "Options", "Invert camera rotation");
+        game.Choose("Options", "Invert camera rotation");
         Press(game, "pad UITabRight", 2);
-        Choose(game, "Wipe save data", "All progress in this slot will be lost.");
+        game.Choose("Wipe save data", "All progress in this slot will be lost.");
         Assert.DoesNotContain("Continue", game.PressUntil("pad UISelect", "Invert camera rotation"));
 
-        game.Boot();
-        game.WaitFor("Press any button");
-        game.PressUntil("pad UISelect", "Load Game");
-        Assert.Contains("\"0% complete\"", Choose(game, "Load Game", "Load Game: choose a slot"));
+        Assert.Contains("\"0% complete\"", RestartToLoadGame(game));
         Assert.DoesNotContain("Continue", game.PressUntil("pad UISelect", "Mission Select"));
         Assert.Equal("", game.Errors());
     }
@@ -232,7 +215,7 @@ public class MenuTests
         using var game = new GameSession();
         ToMission(game);
         game.Run("pad Pause", "wait 30");
-        string controls = Choose(game, "Controls", "[ControlsMenu]");
+        string controls = game.Choose("Controls", "[ControlsMenu]");
         Assert.Contains("Gamepad: A selects", controls);
         Assert.DoesNotContain("Keyboard:", controls);
         Assert.Contains("\"Controls\"", Press(game, "pad UIBack"));
@@ -244,7 +227,7 @@ public class MenuTests
     {
         using var game = new GameSession();
         NewGame(game, "Slot 1");
-        string players = Choose(game, "Arcade", "Player 1 joined");
+        string players = game.Choose("Arcade", "Player 1 joined");
         Assert.Contains("text \"Player 2\"\n  text \"Press any button\"", players);
         Assert.Contains("\"Choose mode\"  <- selected", players);
         // A second player presses a key on the keyboard.
@@ -263,11 +246,11 @@ public class MenuTests
         NewGame(game, "Slot 1");
         // Capture the Flag in the Suburbs won on Easy unlocks Medium there and the Desert on Easy.
         game.Static("SLM", "SaveDataGame").UnlockAllForCompletedArcadeMission((dynamic)game.Enum("GameMode", "CaptureTheFlag"), (dynamic)game.Enum("Biome", "Suburbs"), (dynamic)game.Enum("Difficulty", "Easy"));
-        Choose(game, "Arcade", "Player 1 joined");
-        string modes = Choose(game, "Choose mode", "[ArcadeSelectMenu]");
+        game.Choose("Arcade", "Player 1 joined");
+        string modes = game.Choose("Choose mode", "[ArcadeSelectMenu]");
         Assert.Contains("\"Capture the Flag\"", modes);
         Assert.DoesNotContain("\"Cube\"", modes);
-        string mission = Choose(game, "Capture the Flag", "Difficulty");
+        string mission = game.Choose("Capture the Flag", "Difficulty");
         Assert.Contains("\"Suburbs\"", mission);
         Assert.Contains("\"Desert\"", mission);
         Assert.Contains("text \"Medium\"", Press(game, "pad UITabRight"));
@@ -285,29 +268,16 @@ public class MenuTests
     public void AbilityShopSellsAnAbilityForSparkPointsOnlyWhenAffordableAndEquipsIt()
     {
         using var game = new GameSession();
-        game.ToStartMenu();
-        // A campaign where Heavy Shot is bought in the shop rather than given at the start.
-        dynamic progression = game.Static("CommonProgressionData", "Inst");
-        dynamic heavyShot = null;
-        foreach (dynamic wrapper in progression.initialAbilityUnlocks)
-        {
-            if (wrapper.name == "HeavyShot")
-            {
-                heavyShot = wrapper;
-            }
-        }
-        progression.initialAbilityUnlocks.Remove(heavyShot);
-        progression.initialPurchasableAbilities.Add(heavyShot);
-        NewGameFromStartMenu(game, "Slot 1");
+        NewGame(game, "Slot 1");
         // Three missions done (the shop opens after them) with 2 spark points earned.
         dynamic save = game.Static("SLM", "SaveDataGame");
         save.TrySetHighestMissionIndex(2);
         save.AddSparkPoints(2);
-        Choose(game, "Back", "Load Game");
-        Choose(game, "Load Game", "Load Game: choose a slot");
+        game.Choose("Back", "Load Game");
+        game.Choose("Load Game", "Load Game: choose a slot");
         game.PressUntil("pad UISelect", "Ability Shop");
 
-        Assert.Contains("\"Heavy Shot\"  <- selected", Choose(game, "Ability Shop", "Cost: 3"));
+        Assert.Contains("\"Heavy Shot\"  <- selected", game.Choose("Ability Shop", "Cost: 3"));
         string refused = Press(game, "pad SelectWorld");
         Assert.Contains("Not enough spark points", refused);
         Assert.Contains("Spark points: 2", refused);
@@ -315,20 +285,18 @@ public class MenuTests
         Press(game, "pad UIBack");
 
         save.AddSparkPoints(5);
-        Choose(game, "Ability Shop", "Cost: 3");
+        game.Choose("Ability Shop", "Cost: 3");
         string confirm = Press(game, "pad SelectWorld");
         Assert.Contains("Equip the ability?", confirm);
         Assert.Contains("Bumblebee", confirm);
         Assert.Contains("Spark points: 4", confirm);
         Press(game, "pad UISelect");
+        dynamic heavyShot = game.Static("CommonProgressionData", "Inst").initialPurchasableAbilities[0];
         Assert.True((bool)save.IsActorAbilitySelected((dynamic)game.Enum("PoolableActorType", "Bumblebee"), heavyShot));
 
-        game.Boot();
-        game.WaitFor("Press any button");
-        game.PressUntil("pad UISelect", "Load Game");
-        Choose(game, "Load Game", "Load Game: choose a slot");
+        RestartToLoadGame(game);
         game.PressUntil("pad UISelect", "Ability Shop");
-        Assert.Contains("Spark points: 4", Choose(game, "Ability Shop", "[AbilityShop]"));
+        Assert.Contains("Spark points: 4", game.Choose("Ability Shop", "[AbilityShop]"));
         Assert.Equal("", game.Errors());
     }
 
@@ -338,10 +306,8 @@ public class MenuTests
         using var game = new GameSession();
         NewGame(game, "Slot 1");
         // The story mission, whose cutscene ends with the credits, unlocked by the one before it.
-        dynamic progression = game.TypeOf("Game", "CommonProgressionData").GetProperty("Inst", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.FlattenHierarchy).GetValue(null);
-        dynamic story = game.TypeOf("Host", "CutsceneMissions").GetProperty("Mission").GetValue(null);
-        game.Static("SLM", "SaveDataGame").TrySetHighestMissionIndex((int)progression.GetMissionIndex(story) - 1);
-        Choose(game, "Mission Select", "Roll Out");
+        game.CompleteMissionsBefore("Mission02");
+        game.Choose("Mission Select", "Roll Out");
         game.PressUntil("pad UISelect", "[CharacterSelectMenu]");
         game.PressUntil("pad UISelect", "mission: Mission02");
         game.PressUntil("pad SelectWorld", "[Credits]", 150);

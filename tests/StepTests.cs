@@ -255,4 +255,84 @@ public class StepTests
             Assert.Equal("", game.Errors());
         }
     }
+
+    /// <summary>
+    /// Starts the arcade mode of the label twice: the first battle is won by win (it returns the
+    /// screen once the battle is won), the second lost by ending the turn (Grimlock defeats
+    /// Bumblebee).
+    /// </summary>
+    private static void WinAndLoseArcade(string mode, string start, System.Func<GameSession, string> win)
+    {
+        using (var game = new GameSession())
+        {
+            Assert.Contains(start, StartArcade(game, mode));
+            Assert.Contains("Mission Complete", win(game));
+            Assert.Equal("", game.Errors());
+        }
+        using (var game = new GameSession())
+        {
+            StartArcade(game, mode);
+            game.PressUntil("EndTurn", "[EndTurn]", 12);
+            string screen = Do(game, "UISelect", "complete (lost)", 1200);
+            Assert.Contains("Mission Failed", screen);
+            Assert.Contains("P_Bumblebee(Clone) (Scout) team Player_1 cell (0,0,0) HP 0/6 AP 0/3 dead", screen);
+            Assert.Equal("", game.Errors());
+        }
+    }
+
+    /// <summary>How often the battle gave the reward of the name (a MissionReward).</summary>
+    private static int Reward(GameSession game, string name)
+    {
+        int[] rewards = (int[])game.TypeOf("Game", "GM").GetField("missionRewards", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(game.Static("GM", "Inst"));
+        return rewards[(int)game.Enum("MissionReward", name)];
+    }
+
+    [Fact]
+    public void ArcadeCaptureTheFlagIsWonByBringingTheFlagHomeAndLostWhenTheUnitFalls()
+    {
+        // Bumblebee moves onto the Decepticon flag two cells ahead (taking it off the board), then
+        // back into the Autobot base one cell ahead of his start: one flag wins.
+        WinAndLoseArcade("Capture the Flag", "FlagDecepticon (Brawler) team None cell (0,0,2)", game =>
+        {
+            game.Run("pad SelectAxisY 1", "wait 30", "pad SelectAxisY 1", "wait 30");
+            string screen = Do(game, "pad SelectWorld", "actors: 2");
+            Assert.Contains("P_Bumblebee(Clone) (Scout) team Player_1 cell (0,0,2) HP 1/6 AP 2/3", screen);
+            game.Run("wait 60", "pad SelectAxisY -1", "wait 30");
+            screen = Do(game, "pad SelectWorld", "complete (won)", 900);
+            Assert.Equal(1, Reward(game, "CTF_FlagCaptured"));
+            return screen;
+        });
+    }
+
+    [Fact]
+    public void ArcadeEnergonCaptureIsWonWhenTheRoundEndsAndLostWhenTheUnitFalls()
+    {
+        // Bumblebee defeats Grimlock ahead of him, stays beside the ore and ends the turn: the
+        // round ends with the ore his.
+        WinAndLoseArcade("Energon Capture", "EnergonOre (Brawler) team None cell (1,0,0)", game =>
+        {
+            game.Run("pad SelectAxisY 1", "wait 30");
+            Do(game, "pad SelectWorld", "HP 0/5 AP 2/2 dead");
+            game.PressUntil("EndTurn", "[EndTurn]", 12);
+            string screen = Do(game, "UISelect", "complete (won)", 900);
+            Assert.Equal(1, Reward(game, "Ore_ZoneCaptured"));
+            return screen;
+        });
+    }
+
+    [Fact]
+    public void ArcadeHordeSpawnsItsWaveAndEndsWhenTheLastUnitFalls()
+    {
+        // The first wave (Grimlock) spawns beside Bumblebee; ending the turn, Grimlock defeats him
+        // and the horde is over: the game ends a horde only this way, as a completed mission.
+        using var game = new GameSession();
+        string screen = StartArcade(game, "Horde");
+        Assert.Contains("step: Waves (HordeWavesStep)", screen);
+        Assert.Contains("P_Grimlock(Clone) (Brawler) team Computer_1 cell (0,0,1) HP 5/5", screen);
+        game.PressUntil("EndTurn", "[EndTurn]", 12);
+        screen = Do(game, "UISelect", "complete (won)", 1200);
+        Assert.Contains("Mission Complete", screen);
+        Assert.Contains("P_Bumblebee(Clone) (Scout) team Player_1 cell (0,0,0) HP 0/6 AP 0/3 dead", screen);
+        Assert.Equal("", game.Errors());
+    }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Reflection;
 using Xunit;
 
 /// <summary>
@@ -13,13 +12,6 @@ public class StoryTests
     private const string Line2 = "Not while we stand. Autobots, roll out!";
     private const string Line3 = "Decepticons, attack!";
 
-    /// <summary>Moves down the open menu until the button showing label is selected, then presses it.</summary>
-    private static string Choose(GameSession game, string label, string then)
-    {
-        game.PressUntil("pad UISelectAxisY -1", "\"" + label + "\"  <- selected", 12);
-        return game.PressUntil("pad UISelect", then);
-    }
-
     /// <summary>
     /// From a first start: a new game in slot 1 whose save has the campaign's missions before the
     /// story mission complete (set through the game's save data), then Mission Select, which offers
@@ -28,13 +20,9 @@ public class StoryTests
     private static void StartStoryMission(GameSession game)
     {
         game.ToStartMenu();
-        Choose(game, "New Game", "New Game: choose a slot");
-        Choose(game, "Slot 1", "The game saves automatically.");
-        game.PressUntil("pad UISelect", "Mission Select");
-        dynamic progression = game.TypeOf("Game", "CommonProgressionData").GetProperty("Inst", BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy).GetValue(null);
-        dynamic mission = game.TypeOf("Host", "CutsceneMissions").GetProperty("Mission").GetValue(null);
-        game.Static("SLM", "SaveDataGame").TrySetHighestMissionIndex((int)progression.GetMissionIndex(mission) - 1);
-        Choose(game, "Mission Select", "Roll Out");
+        game.NewGame("Slot 1");
+        game.CompleteMissionsBefore("Mission02");
+        game.Choose("Mission Select", "Roll Out");
         game.PressUntil("pad UISelect", "[CharacterSelectMenu]");
         game.PressUntil("pad UISelect", "mission: Mission02");
     }
@@ -114,9 +102,9 @@ public class StoryTests
         game.Boot();
         game.WaitFor("Press any button");
         game.PressUntil("pad UISelect", "Load Game");
-        Choose(game, "Load Game", "Load Game: choose a slot");
-        Choose(game, "Slot 1", "Continue");
-        Choose(game, "Continue", "mission: Mission02");
+        game.Choose("Load Game", "Load Game: choose a slot");
+        game.Choose("Slot 1", "Continue");
+        game.Choose("Continue", "mission: Mission02");
         string screen = "";
         for (int i = 0; i < 150 && !screen.Contains("step: WaitForMove"); i++)
         {
@@ -157,7 +145,7 @@ public class StoryTests
         // Pause, Options, Tutorials off: the prompt closes.
         game.Run("pad Pause");
         game.WaitFor("[PauseMenu]");
-        screen = Choose(game, "Options", "[SettingsMenu]");
+        screen = game.Choose("Options", "[SettingsMenu]");
         for (int i = 0; i < 12 && !Row(screen, "Tutorials").EndsWith("<- selected"); i++)
         {
             game.Run("pad UISelectAxisY -1", "wait 10");
