@@ -52,19 +52,7 @@ public static class AIMissions
     public static void Register()
     {
         SceneManager.RegisterBuilder(SceneName, () => Steps.BuildScene(Size, Spawners, false));
-        LocalisationData sheet = Resources.Load<LocalisationData>("Localisation");
-        HashSet<int> known = new HashSet<int>();
-        foreach (LocalisationObject entry in sheet.localisationObjects)
-        {
-            known.Add(entry.key);
-        }
-        foreach (KeyValuePair<int, string> entry in Text)
-        {
-            if (known.Add(entry.Key))
-            {
-                Build.Item(sheet, "localisationObjects", "key", entry.Key, "keyStr", entry.Key.ToString(), "languageStrings", new List<string> { entry.Value });
-            }
-        }
+        Steps.AddText(Text);
     }
 
     // After the other campaign missions: Skirmish, then Last Stand; the results buttons' labels.
@@ -114,7 +102,7 @@ public static class AIMissions
         MissionData mission = Mission("Skirmish", SkirmishKey, PoolableActorType.Megatron1);
         mission.sparkPointsEasy = mission.sparkPointsMedium = mission.sparkPointsHard = 3;
         mission.abilityPurchaseUnlocks.Add(Actors.Units[1].classAbility);
-        mission.AllMissionSteps.Add(Modify("WeakenMegatron", PoolableActorType.Megatron1, 1));
+        mission.AllMissionSteps.Add(Steps.Modify("WeakenMegatron", PoolableActorType.Megatron1, ModifyAttributeStep.Modification.SetAsValue, 1));
         mission.AllMissionSteps.Add(Build.Asset<TeamWipeStep>("DefeatEnemies", "team", Team.Computer_1));
         return mission;
     }
@@ -122,8 +110,8 @@ public static class AIMissions
     private static MissionData LastStand()
     {
         MissionData mission = Mission("LastStand", LastStandKey, PoolableActorType.Megatron1, PoolableActorType.Grimlock);
-        mission.AllMissionSteps.Add(Modify("WoundBumblebee", PoolableActorType.Bumblebee, 2));
-        mission.AllMissionSteps.Add(Modify("WoundWindblade", PoolableActorType.Windblade, 2));
+        mission.AllMissionSteps.Add(Steps.Modify("WoundBumblebee", PoolableActorType.Bumblebee, ModifyAttributeStep.Modification.SetAsValue, 2));
+        mission.AllMissionSteps.Add(Steps.Modify("WoundWindblade", PoolableActorType.Windblade, ModifyAttributeStep.Modification.SetAsValue, 2));
         mission.AllMissionSteps.Add(Build.Asset<CheckpointStep>("Checkpoint"));
         // After the checkpoint: a skipped step does not run, and the kill shots are the point here.
         mission.AllMissionSteps.Add(Build.Asset<DisableKillChanceStep>("AlwaysKill"));
@@ -138,28 +126,7 @@ public static class AIMissions
             "displayName", new DisplayString(nameKey), "displayDescription", new DisplayString(nameKey + 1), "displayObjective", new DisplayString(nameKey + 1),
             "act", Act.Act_One, "biome", Biome.Suburbs, "cameraStartCoord", new Vector3Int(Size / 2, 0, Size / 2));
         mission.gameMode = GameMode.Campaign;
-        SpawnStep spawn = Build.Asset<SpawnStep>("SpawnTeams");
-        spawn.getActorsFromCharacterSelect = true;
-        spawn.numSelectableActors = 2;
-        List<PoolableActorType> types = new List<PoolableActorType> { PoolableActorType.Bumblebee, PoolableActorType.Windblade };
-        types.AddRange(enemies);
-        for (int i = 0; i < types.Count; i++)
-        {
-            Build.Item(spawn.SpawnData, "spawnInfos", "actorType", types[i], "coordIdx", i,
-                "enabledDifficulties", new List<Difficulty> { Difficulty.Easy, Difficulty.Medium, Difficulty.Hard });
-        }
-        mission.AllMissionSteps.Add(spawn);
+        mission.AllMissionSteps.Add(Missions.Spawn(2, enemies));
         return mission;
-    }
-
-    // Sets a unit's HP.
-    private static ModifyAttributeStep Modify(string name, PoolableActorType type, int hp)
-    {
-        ModifyAttributeStep step = Build.Asset<ModifyAttributeStep>(name);
-        step.attribute = ModifyAttributeStep.Attribute.HP;
-        step.modification = ModifyAttributeStep.Modification.SetAsValue;
-        step.value = hp;
-        step.actorData = new ActorSearchData { actorType = type };
-        return step;
     }
 }

@@ -38,10 +38,15 @@ public static class Arcade
         { MissionPanelLabel.HORDE, "Horde" },
         { MissionPanelLabel.Horde_Description, "Survive the waves." },
         { MissionPanelLabel.Horde_Mission, "Wave" },
+        { IntroKey, "Page through with the tabs; the last page starts the battle." },
+        // The intro tutorial's page prompt (UITutorialPanel.SetTutorial): the last page's, the others'.
+        { 202, "Done" },
+        { 2706, "Next" },
     };
 
     private const int FlagKey = 24120;
     private const int OreKey = 24121;
+    private const int IntroKey = 24122;
 
     // Capture the flag: the Autobot base (Bumblebee's cell and the one ahead), the Decepticon base
     // and the Decepticon flag two cells ahead of Bumblebee. Energon capture: the ore beside him.
@@ -76,7 +81,8 @@ public static class Arcade
     }
 
     // Fills the arcade select menu's missions of each mode built here (adding a Suburbs one if the
-    // menu has none), and the arcade scoring: points per reward and the star thresholds per mode.
+    // menu has none), their intro tutorials (shown while tutorials are on, until the mode has
+    // progress), and the arcade scoring: points per reward and the star thresholds per mode.
     public static void Fill(UIPanel arcadeSelect, CommonMission common)
     {
         if (common.rewardPoints == null || common.rewardPoints.Length < (int)MissionReward.MAX)
@@ -109,6 +115,12 @@ public static class Arcade
         foreach (GameMode mode in Spawners.Keys)
         {
             Mission(arcadeSelect, mode);
+            // Two pages: the mode's objective, then how to page.
+            Build.Item(common, "introTutorials", "gameMode", mode, "tutorialPrompts", new List<TutorialPrompt>
+            {
+                new TutorialPrompt { body = new DisplayString(NameKey + 10 + (int)mode), actions = new List<int>() },
+                new TutorialPrompt { body = new DisplayString(IntroKey), actions = new List<int>() },
+            });
         }
         // Every arcade mission of a mode built here (capture the flag is offered in two biomes).
         foreach (MissionData mission in Build.Get<MissionData[]>(arcadeSelect, "availableMissions"))
@@ -145,6 +157,8 @@ public static class Arcade
                     Horde(mission);
                     break;
             }
+            // The intro tutorial follows the spawns.
+            mission.AllMissionSteps.Insert(1, Build.Asset<ArcadeIntroTutorialStep>("IntroTutorial"));
         }
     }
 
@@ -170,7 +184,7 @@ public static class Arcade
     {
         Build.Set(mission, "teamSize", 2);
         Build.Set(mission.MissionFailConditions, "roundLimitMax", 1);
-        mission.AllMissionSteps.Add(Spawn(2, PoolableActorType.Grimlock));
+        mission.AllMissionSteps.Add(Missions.Spawn(2, PoolableActorType.Grimlock));
         mission.AllMissionSteps.Add(Steps.Modify("WeakenGrimlock", PoolableActorType.Grimlock, ModifyAttributeStep.Modification.SetAsValue, 1));
         mission.AllMissionSteps.Add(Build.Asset<TeamWipeStep>("DefeatDecepticons", "team", Team.Computer_1));
     }
@@ -180,11 +194,8 @@ public static class Arcade
     // then none.
     private static void Timed(MissionData mission)
     {
-        Build.Set(mission, "teamSize", 1);
         Build.Set(mission.MissionFailConditions, "roundLimitMax", 2);
-        mission.AllMissionSteps.Add(Spawn(1, PoolableActorType.Grimlock));
-        mission.AllMissionSteps.Add(Steps.Modify("WeakenGrimlock", PoolableActorType.Grimlock, ModifyAttributeStep.Modification.SetAsValue, 1));
-        mission.AllMissionSteps.Add(Steps.Modify("WeakenBumblebee", PoolableActorType.Bumblebee, ModifyAttributeStep.Modification.SetAsValue, 1));
+        OneOnOne(mission);
         TimedStep timed = Build.Asset<TimedStep>("HoldOut");
         TimedStep.TimedDifficultyData[] datas = Build.Get<TimedStep.TimedDifficultyData[]>(timed, "difficultyDatas");
         for (int i = 0; i < datas.Length; i++)
@@ -201,10 +212,7 @@ public static class Arcade
     {
         Build.Set(common, "roundsPerSet", 1);
         Build.Set(common, "setsPerGame", 1);
-        Build.Set(mission, "teamSize", 1);
-        mission.AllMissionSteps.Add(Spawn(1, PoolableActorType.Grimlock));
-        mission.AllMissionSteps.Add(Steps.Modify("WeakenGrimlock", PoolableActorType.Grimlock, ModifyAttributeStep.Modification.SetAsValue, 1));
-        mission.AllMissionSteps.Add(Steps.Modify("WeakenBumblebee", PoolableActorType.Bumblebee, ModifyAttributeStep.Modification.SetAsValue, 1));
+        OneOnOne(mission);
         mission.AllMissionSteps.Add(Build.Asset<CubeStep>("PlayCube"));
     }
 
@@ -212,11 +220,8 @@ public static class Arcade
     // and brings it into the Autobot base within the round (a win), or falls to Grimlock (a loss).
     private static void Flag(MissionData mission)
     {
-        Build.Set(mission, "teamSize", 1);
         Build.Set(mission.MissionFailConditions, "roundLimitMax", 1);
-        mission.AllMissionSteps.Add(Spawn(1, PoolableActorType.Grimlock));
-        mission.AllMissionSteps.Add(Steps.Modify("WeakenGrimlock", PoolableActorType.Grimlock, ModifyAttributeStep.Modification.SetAsValue, 1));
-        mission.AllMissionSteps.Add(Steps.Modify("WeakenBumblebee", PoolableActorType.Bumblebee, ModifyAttributeStep.Modification.SetAsValue, 1));
+        OneOnOne(mission);
         CaptureTheFlagStep flag = Build.Asset<CaptureTheFlagStep>("CaptureTheFlag", "autobotBaseName", "AutobotBase", "decepticonBaseName", "DecepticonBase");
         Base(flag, "autobotBase", AutobotBase[0], 0);
         Base(flag, "decepticonBase", DecepticonBase[0], 2);
@@ -227,11 +232,8 @@ public static class Arcade
     // when the round ends, and so is the win, unless Grimlock defeats him first (a loss).
     private static void Ore(MissionData mission)
     {
-        Build.Set(mission, "teamSize", 1);
         Build.Set(mission.MissionFailConditions, "roundLimitMax", 1);
-        mission.AllMissionSteps.Add(Spawn(1, PoolableActorType.Grimlock));
-        mission.AllMissionSteps.Add(Steps.Modify("WeakenGrimlock", PoolableActorType.Grimlock, ModifyAttributeStep.Modification.SetAsValue, 1));
-        mission.AllMissionSteps.Add(Steps.Modify("WeakenBumblebee", PoolableActorType.Bumblebee, ModifyAttributeStep.Modification.SetAsValue, 1));
+        OneOnOne(mission);
         ZoneCaptureStep zone = Build.Asset<ZoneCaptureStep>("CaptureOre");
         Base(zone, "autobotBase", AutobotBase[0], 0);
         Base(zone, "decepticonBase", DecepticonBase[0], 2);
@@ -243,13 +245,22 @@ public static class Arcade
     private static void Horde(MissionData mission)
     {
         Build.Set(mission, "teamSize", 1);
-        mission.AllMissionSteps.Add(Spawn(1));
+        mission.AllMissionSteps.Add(Missions.Spawn(1));
         mission.AllMissionSteps.Add(Steps.Modify("WeakenBumblebee", PoolableActorType.Bumblebee, ModifyAttributeStep.Modification.SetAsValue, 1));
         HordeWavesStep horde = Build.Asset<HordeWavesStep>("Waves", "turnsBetweenWaves", 1);
         WaveInfo wave = (WaveInfo)Build.Item(horde, "waveInfos", "waveIdx", 1);
         wave.actors.Add(new WaveInfo.WaveActor { actor = PoolableActorType.Grimlock, difficulties = new List<Difficulty> { Difficulty.Easy, Difficulty.Medium, Difficulty.Hard } });
         wave.maxActors = new[] { 1, 1, 1 };
         mission.AllMissionSteps.Add(horde);
+    }
+
+    // One unit (1 HP) against Grimlock (1 HP).
+    private static void OneOnOne(MissionData mission)
+    {
+        Build.Set(mission, "teamSize", 1);
+        mission.AllMissionSteps.Add(Missions.Spawn(1, PoolableActorType.Grimlock));
+        mission.AllMissionSteps.Add(Steps.Modify("WeakenGrimlock", PoolableActorType.Grimlock, ModifyAttributeStep.Modification.SetAsValue, 1));
+        mission.AllMissionSteps.Add(Steps.Modify("WeakenBumblebee", PoolableActorType.Bumblebee, ModifyAttributeStep.Modification.SetAsValue, 1));
     }
 
     // A zone base (a private struct of the step): its deposit cell and the spawner its units
@@ -305,22 +316,5 @@ public static class Arcade
         Build.Add<MeshRenderer>(avatar).sharedMaterial = new Material((Shader)null);
         Actor actor = Build.Add<Actor>(go, "overheadUi", null, "attributes", new ActorAttribute[0], "_abilities", new List<Ability> { ability });
         actor.displayName = new DisplayString(nameKey);
-    }
-
-    // The player's units (from character select) on the first spawners, then the enemies.
-    private static SpawnStep Spawn(int players, params PoolableActorType[] enemies)
-    {
-        SpawnStep spawn = Build.Asset<SpawnStep>("SpawnTeams");
-        spawn.getActorsFromCharacterSelect = true;
-        spawn.numSelectableActors = players;
-        List<PoolableActorType> types = new List<PoolableActorType> { PoolableActorType.Bumblebee, PoolableActorType.Windblade };
-        types.RemoveRange(players, types.Count - players);
-        types.AddRange(enemies);
-        for (int i = 0; i < types.Count; i++)
-        {
-            Build.Item(spawn.SpawnData, "spawnInfos", "actorType", types[i], "coordIdx", i,
-                "enabledDifficulties", new List<Difficulty> { Difficulty.Easy, Difficulty.Medium, Difficulty.Hard });
-        }
-        return spawn;
     }
 }

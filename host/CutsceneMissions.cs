@@ -32,13 +32,9 @@ public static class CutsceneMissions
     public static void Register()
     {
         SceneManager.RegisterBuilder(SceneName, BuildScene);
-        LocalisationData localisation = Resources.Load<LocalisationData>("Localisation");
         foreach (Dictionary<int, string> texts in new[] { Text, CutsceneIntro.Text, Tutorials.Text })
         {
-            foreach (KeyValuePair<int, string> entry in texts)
-            {
-                Build.Item(localisation, "localisationObjects", "key", entry.Key, "keyStr", entry.Key.ToString(), "languageStrings", new List<string> { entry.Value });
-            }
+            Steps.AddText(texts);
         }
     }
 
@@ -75,14 +71,7 @@ public static class CutsceneMissions
 
         // As in the first mission: the first two spawns are the player's team from character
         // select, the others the enemies.
-        SpawnStep spawn = Build.Asset<SpawnStep>("SpawnTeams");
-        spawn.getActorsFromCharacterSelect = true;
-        spawn.numSelectableActors = 2;
-        for (int i = 0; i < Actors.Units.Count; i++)
-        {
-            Build.Item(spawn.SpawnData, "spawnInfos", "actorType", Actors.Units[i].type, "coordIdx", i,
-                "enabledDifficulties", new List<Difficulty> { Difficulty.Easy, Difficulty.Medium, Difficulty.Hard });
-        }
+        SpawnStep spawn = Missions.Spawn(2, PoolableActorType.Megatron1, PoolableActorType.Grimlock);
         // The cutscene is a group of its own (the group a skip skips; its end restores the HUD).
         CutsceneStep intro = Build.Asset<CutsceneStep>("IntroCutscene", "group", "Intro", "isEndOfGroup", true);
         intro.cutscene = CutsceneIntro.Make();

@@ -7,6 +7,7 @@ using UnityEngine;
 public static class Data
 {
     public const int English = 0;
+    public const int French = LocalisationConsts.Language.French;
 
     // Text keys the host's menus show, with the English text; the keys below 10000 are the ones
     // the game's code names itself.
@@ -38,6 +39,56 @@ public static class Data
         { Keys.LoggedInUser, "Signed in as [0]" },
         { Keys.Confirm, "Confirm" },
         { Keys.Cancel, "Cancel" },
+    };
+
+    // The French column of the sheet: the texts of the start menu, the options, the slots and the
+    // mission's few HUD words; every other key shows its English text in French too.
+    public static readonly Dictionary<int, string> FrenchText = new Dictionary<int, string>
+    {
+        { 2547, "Appuyez sur un bouton" },
+        { 7028, "Fenêtré [0] x [1]" },
+        { 7029, "Plein écran" },
+        { 7030, "Sans bordure" },
+        { Keys.New, "Nouvelle partie" },
+        { Keys.Load, "Charger une partie" },
+        { Keys.Continue, "Continuer" },
+        { Keys.Demo, "Démo" },
+        { Keys.Mission, "Choix de mission" },
+        { Keys.AbilityShop, "Boutique de capacités" },
+        { Keys.Back, "Retour" },
+        { Keys.Exit, "Quitter" },
+        { Keys.Store, "Boutique" },
+        { Keys.Achievements, "Succès" },
+        { Keys.LoggedInUser, "Connecté : [0]" },
+        { Keys.Confirm, "Confirmer" },
+        { Keys.Cancel, "Annuler" },
+        { 609, "Nouvelle partie : choisissez un emplacement" },
+        { 2591, "Charger une partie : choisissez un emplacement" },
+        { 21000, "Emplacement [0]" },
+        { 186, "Activé" },
+        { 187, "Désactivé" },
+        { 1880, "Jeu" },
+        { 1896, "Système" },
+        { 1252, "Inverser la rotation de la caméra" },
+        { 1338, "Fin de tour automatique" },
+        { 2530, "Tutoriels" },
+        { 1439, "Volume de la musique" },
+        { 1506, "Volume des voix" },
+        { 1440, "Volume des effets" },
+        { 1251, "Langue" },
+        { 31, "Français" },
+        { 7027, "Résolution" },
+        { 1899, "Réinitialiser les réglages" },
+        { 1900, "Effacer la sauvegarde" },
+        { Missions.StartKey, "Commencer" },
+        { Missions.MoveKey, "Déplacer" },
+        { Missions.ResumeKey, "Reprendre" },
+        { Missions.RestartKey, "Recommencer" },
+        { Missions.QuitKey, "Quitter" },
+        { 628, "[0] PA" },
+        { 651, "Finir le tour ?" },
+        { 56, "Annuler" },
+        { 204, "Retour" },
     };
 
     // Keys for texts that only the menus' data names (prefab labels).
@@ -100,11 +151,26 @@ public static class Data
         LocalisationData data = Build.Asset<LocalisationData>("Localisation");
         data.languageIDs.Add(English);
         data.languageConstNames.Add("English");
+        data.languageIDs.Add(French);
+        data.languageConstNames.Add("French");
         foreach (KeyValuePair<int, string> entry in EnglishText)
         {
             Build.Item(data, "localisationObjects", "key", entry.Key, "keyStr", entry.Key.ToString(), "languageStrings", new List<string> { entry.Value });
         }
         return data;
+    }
+
+    // Gives every entry of the sheet its French text, or its English one where FrenchText has none.
+    // Called when SC_Global is built, after every part has added its texts and before LCM reads the sheet.
+    private static void FrenchColumn()
+    {
+        foreach (LocalisationObject entry in Resources.Load<LocalisationData>("Localisation").localisationObjects)
+        {
+            if (entry.languageStrings.Count == 1)
+            {
+                entry.languageStrings.Add(FrenchText.TryGetValue(entry.key, out string french) ? french : entry.languageStrings[0]);
+            }
+        }
     }
 
     // The store's app id of each DLC: host-made, one per DLCID name (the Steam stand-in owns none of them).
@@ -169,6 +235,11 @@ public static class Data
         Build.Item(language, "fontScales", "_editorName", "English", "languageKey", English, "scale", 1f);
         Build.Item(language, "voLanguages", "_editorName", "English", "languageKey", English, "voLanguageKey", English);
         Build.Item(language, "voBanks", "voLanguageKey", English, "bankName", "VO_English");
+        Build.Item(language, "replacementFonts", "_editorName", "French", "languageKey", French, "replacementFonts", new List<TMP_FontAsset> { Font }, "defaultBackupFont", Font);
+        Build.Item(language, "fontScales", "_editorName", "French", "languageKey", French, "scale", 1f);
+        Build.Item(language, "voLanguages", "_editorName", "French", "languageKey", French, "voLanguageKey", French);
+        Build.Item(language, "voBanks", "voLanguageKey", French, "bankName", "VO_French");
+        FrenchColumn();
 
         CommonGraphics graphics = Build.Asset<CommonGraphics>();
         for (int i = 0; i < (int)CommonGraphic.MAX; i++)

@@ -41,9 +41,6 @@ public class HostRunner
 
     public string DataFolder { get; }
 
-    /// <summary>Frames run since the boot.</summary>
-    public int FrameCount { get; private set; }
-
     /// <summary>True once the game asked to quit (Application.Quit) or a "quit" command ran.</summary>
     public bool Quit
     {
@@ -55,7 +52,6 @@ public class HostRunner
     {
         Engine.Frame();
         InputTable.EndFrame();
-        FrameCount++;
     }
 
     /// <summary>Runs up to count frames; stops early when the game quits.</summary>

@@ -126,24 +126,6 @@ public static partial class Scenes
         { 1162, "Hold the Cube." },
     };
 
-    // Adds the menus' texts to the localisation sheet (keys another part already added are kept).
-    private static void AddMenuText()
-    {
-        LocalisationData sheet = Resources.Load<LocalisationData>("Localisation");
-        HashSet<int> known = new HashSet<int>();
-        foreach (LocalisationObject entry in sheet.localisationObjects)
-        {
-            known.Add(entry.key);
-        }
-        foreach (KeyValuePair<int, string> entry in MenuText)
-        {
-            if (known.Add(entry.Key))
-            {
-                Build.Item(sheet, "localisationObjects", "key", entry.Key, "keyStr", entry.Key.ToString(), "languageStrings", new List<string> { entry.Value });
-            }
-        }
-    }
-
     // The save slot panel of the start menu: a header, a Back button, one button per slot with its
     // progress, and the texts of its confirmations.
     private static void SaveSlots(UISaveSlotSelectionPanel slots)

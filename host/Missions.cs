@@ -28,13 +28,9 @@ public static partial class Missions
     public static void Register()
     {
         SceneManager.RegisterBuilder(SceneName, BuildScene);
-        LocalisationData localisation = Resources.Load<LocalisationData>("Localisation");
         foreach (Dictionary<int, string> texts in new[] { Text, MenuText, Actors.Text })
         {
-            foreach (KeyValuePair<int, string> entry in texts)
-            {
-                Build.Item(localisation, "localisationObjects", "key", entry.Key, "keyStr", entry.Key.ToString(), "languageStrings", new List<string> { entry.Value });
-            }
+            Steps.AddText(texts);
         }
         Steps.Register();
         AIMissions.Register();
@@ -147,14 +143,7 @@ public static partial class Missions
         mission.gameMode = GameMode.Campaign;
 
         // The first two spawns are the player's team from character select; the others the enemies.
-        SpawnStep spawn = Build.Asset<SpawnStep>("SpawnTeams");
-        spawn.getActorsFromCharacterSelect = true;
-        spawn.numSelectableActors = 2;
-        for (int i = 0; i < Actors.Units.Count; i++)
-        {
-            Build.Item(spawn.SpawnData, "spawnInfos", "actorType", Actors.Units[i].type, "coordIdx", i,
-                "enabledDifficulties", new List<Difficulty> { Difficulty.Easy, Difficulty.Medium, Difficulty.Hard });
-        }
+        SpawnStep spawn = Spawn(2, PoolableActorType.Megatron1, PoolableActorType.Grimlock);
         TeamWipeStep wipe = Build.Asset<TeamWipeStep>("DefeatEnemies", "team", Team.Computer_1);
 
         mission.AllMissionSteps.Add(spawn);
@@ -162,27 +151,27 @@ public static partial class Missions
         return mission;
     }
 
+    // The player's units (from character select) on the first spawners, then the enemies: a
+    // mission's spawn step.
+    public static SpawnStep Spawn(int players, params PoolableActorType[] enemies)
+    {
+        SpawnStep spawn = Build.Asset<SpawnStep>("SpawnTeams");
+        spawn.getActorsFromCharacterSelect = true;
+        spawn.numSelectableActors = players;
+        List<PoolableActorType> types = new List<PoolableActorType> { PoolableActorType.Bumblebee, PoolableActorType.Windblade };
+        types.RemoveRange(players, types.Count - players);
+        types.AddRange(enemies);
+        for (int i = 0; i < types.Count; i++)
+        {
+            Build.Item(spawn.SpawnData, "spawnInfos", "actorType", types[i], "coordIdx", i,
+                "enabledDifficulties", new List<Difficulty> { Difficulty.Easy, Difficulty.Medium, Difficulty.Hard });
+        }
+        return spawn;
+    }
+
     // The mission scene: nodes on integer cells (x, 0, z), 4-connected by Grid; "Actors"; "Grid/Spawners".
     internal static void BuildScene()
     {
-        GameObject grid = Build.Go("Grid", null, false);
-        for (int x = 0; x < Size; x++)
-        {
-            for (int z = 0; z < Size; z++)
-            {
-                GameObject node = Build.Go("Node_" + x + "_" + z, grid.transform, false);
-                node.transform.position = new Vector3(x, 0, z);
-                Build.Add<Snap>(node);
-                Build.Add<Node>(node, "debugRenderer", null);
-            }
-        }
-        GameObject spawners = Build.Go("Spawners", grid.transform, false);
-        for (int i = 0; i < Spawners.Length; i++)
-        {
-            GameObject spawner = Build.Go("Spawner" + i, spawners.transform, false);
-            spawner.transform.position = Spawners[i];
-            Build.Add<ActorSpawner>(spawner);
-        }
-        Build.Go("Actors", null, false);
+        Steps.BuildScene(Size, Spawners, false);
     }
 }

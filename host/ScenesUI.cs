@@ -21,7 +21,7 @@ public static partial class Scenes
 
     private static void BuildUI(out UIConfirmationPanel globalConfirm)
     {
-        AddMenuText();
+        Steps.AddText(MenuText);
         GameObject ui = Build.Go("UIM");
         Build.Add<Canvas>(ui);
         Build.Go("MenuStack", ui.transform);
@@ -166,6 +166,7 @@ public static partial class Scenes
         Build.Child<TextMeshProUGUI>(template.transform, "Label");
         UILanguagePanel panel = Build.Add<UILanguagePanel>(go, "templateLanguageButton", template);
         Build.Item(panel, "languageNameFont", "name", "English", "languageKey", Data.English, "font", Data.Font);
+        Build.Item(panel, "languageNameFont", "name", "Français", "languageKey", Data.French, "font", Data.Font);
         return panel;
     }
 

@@ -37,6 +37,7 @@ public static class Steps
         SceneManager.RegisterBuilder(SceneName, () => BuildScene(Size, Spawners, true));
         AddText(Text);
         StepsObjectives.Register();
+        StepsInfinite.Register();
         Arcade.Register();
     }
 
@@ -58,8 +59,8 @@ public static class Steps
         }
     }
 
-    // Last in Missions.Fill: Relay follows Mission01 in the campaign, Breakout comes last; the arcade
-    // battles.
+    // Last in Missions.Fill: Relay follows Mission01 in the campaign, Breakout and Standoff come
+    // last; the arcade battles.
     public static void Fill(GameObject managers)
     {
         Campaign = MakeCampaign();
@@ -70,6 +71,7 @@ public static class Steps
             {
                 Build.Get<List<MissionData>>(progression, "missions").Insert(1, Campaign);
                 Build.Get<List<MissionData>>(progression, "missions").Add(StepsObjectives.Make());
+                Build.Get<List<MissionData>>(progression, "missions").Add(StepsInfinite.Make());
             }
             commonMission = asset as CommonMission ?? commonMission;
         }

@@ -35,17 +35,6 @@ public class BattleTests
         return ((int)coord.x, (int)coord.z);
     }
 
-    /// <summary>Flicks the stick one cell at a time until the cursor is on (x, z).</summary>
-    private static void CursorTo(GameSession game, int x, int z)
-    {
-        for (int i = 0; i < 24 && Cursor(game) != (x, z); i++)
-        {
-            (int cx, int cz) = Cursor(game);
-            game.Run(cx != x ? "pad SelectAxisX " + Math.Sign(x - cx) : "pad SelectAxisY " + Math.Sign(z - cz), "wait 20");
-        }
-        Assert.Equal((x, z), Cursor(game));
-    }
-
     /// <summary>An actor's line on the screen, e.g. "P_Bumblebee(Clone) (Scout) team Player_1 cell (1,0,1) HP 6/6 AP 3/3".</summary>
     private static string Line(string screen, string actor)
     {
@@ -60,7 +49,7 @@ public class BattleTests
     {
         game.Run("pad NextActor", "wait 60");
         game.PressUntil("pad NextAction", "text \"Wide Blast\"");
-        CursorTo(game, x, z);
+        game.CursorTo(x, z);
     }
 
     /// <summary>Uses the chosen move or attack on the cell under the cursor; returns the screen once it has played (120 frames).</summary>
@@ -82,11 +71,11 @@ public class BattleTests
         Assert.Equal((1, 1), Cursor(game));
         dynamic apCost = Private(Uim(game).UIContextSensitiveInput, "apCounter");
 
-        CursorTo(game, 1, 2);
+        game.CursorTo(1, 2);
         Assert.Contains("text \"Move\"", game.Screen());
         Assert.Equal(1, (int)apCost.MaxValue);
         // Bumblebee moves 3 cells for the first AP and 2 more for the second.
-        CursorTo(game, 1, 5);
+        game.CursorTo(1, 5);
         Assert.Contains("text \"Move\"", game.Screen());
         Assert.Equal(2, (int)apCost.MaxValue);
 
@@ -104,7 +93,7 @@ public class BattleTests
         game.Run("pad PreviousActor", "wait 60");
         Assert.Contains("actor P_Bumblebee(Clone)", game.Screen());
 
-        CursorTo(game, 3, 1);
+        game.CursorTo(3, 1);
         Assert.Contains("text \"Windblade\"", game.Screen());
         game.Run("pad SelectWorld", "wait 60");
         string screen = game.Screen();
@@ -118,7 +107,7 @@ public class BattleTests
     {
         using GameSession game = ToMission();
         // Bumblebee's Blaster: 2 damage for 1 AP, on the enemy under the cursor in move mode.
-        CursorTo(game, 2, 4);
+        game.CursorTo(2, 4);
         Assert.Contains("text \"Blaster\"", game.Screen());
         string screen = Fire(game);
         Assert.EndsWith("cell (2,0,4) HP 4/6 AP 2/2", Line(screen, "P_Megatron1"));
@@ -169,7 +158,7 @@ public class BattleTests
         int cell = megatron.IndexOf("cell (", StringComparison.Ordinal) + 6;
         string[] xyz = megatron.Substring(cell, megatron.IndexOf(')', cell) - cell).Split(',');
         int hp = int.Parse(megatron.Substring(megatron.IndexOf(" HP ", StringComparison.Ordinal) + 4).Split('/')[0]);
-        CursorTo(game, int.Parse(xyz[0]), int.Parse(xyz[2]));
+        game.CursorTo(int.Parse(xyz[0]), int.Parse(xyz[2]));
         screen = Fire(game);
         Assert.Contains("Player_1 EP 10", screen);
         Assert.EndsWith("AP 2/3", Line(screen, "P_Bumblebee"));
@@ -180,7 +169,7 @@ public class BattleTests
     public void InfoInspectsTheUnitUnderTheCursorAndUndoEndsIt()
     {
         using GameSession game = ToMission();
-        CursorTo(game, 2, 4);
+        game.CursorTo(2, 4);
         game.Run("pad Info", "wait 30");
         string screen = game.Screen();
         Assert.Contains("(inspecting)", screen);
@@ -268,7 +257,7 @@ public class BattleTests
     public void ThePauseMenuRestartsTheMissionAndQuitsToTheStartMenu()
     {
         using GameSession game = ToMission();
-        CursorTo(game, 1, 2);
+        game.CursorTo(1, 2);
         Assert.Contains("cell (1,0,2) HP 6/6 AP 2/3", Fire(game));
 
         game.Run("pad Pause");

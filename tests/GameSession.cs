@@ -148,4 +148,27 @@ public sealed class GameSession : IDisposable
         Choose(slot, "The game saves automatically.");
         return PressUntil("pad UISelect", "Mission Select");
     }
+
+    /// <summary>After a start: Load Game on the start menu, to its slots.</summary>
+    public string LoadGame()
+    {
+        WaitFor("Press any button");
+        PressUntil("pad UISelect", "Load Game");
+        return Choose("Load Game", "Load Game: choose a slot");
+    }
+
+    /// <summary>In a mission: flicks the stick one cell at a time until the world cursor is on (x, z).</summary>
+    public void CursorTo(int x, int z)
+    {
+        for (int i = 0; i < 24; i++)
+        {
+            dynamic coord = Static("UIM", "Inst").Cursor.CurrentCoordSelection;
+            if ((int)coord.x == x && (int)coord.z == z)
+            {
+                return;
+            }
+            Run((int)coord.x != x ? "pad SelectAxisX " + Math.Sign(x - (int)coord.x) : "pad SelectAxisY " + Math.Sign(z - (int)coord.z), "wait 20");
+        }
+        Assert.Fail("the cursor never reached " + x + "," + z);
+    }
 }

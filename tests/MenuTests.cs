@@ -14,9 +14,7 @@ public class MenuTests
     private static string RestartToLoadGame(GameSession game)
     {
         game.Boot();
-        game.WaitFor("Press any button");
-        game.PressUntil("pad UISelect", "Load Game");
-        return game.Choose("Load Game", "Load Game: choose a slot");
+        return game.LoadGame();
     }
 
     /// <summary>The label of the button on the row after the text row (a setting's value).</summary>
@@ -108,16 +106,23 @@ public class MenuTests
         Press(game, "pad UISelectAxisX -1", 3);
         Assert.Equal(new[] { 0.8f, 0.6f, 0.4f }, new[] { Volume(game, "vca:/Music"), Volume(game, "vca:/VO"), Volume(game, "vca:/SFX") }, (a, b) => System.Math.Abs(a - b) < 0.001f);
         Assert.Equal("English", Value(Press(game, "pad UITabRight"), "Language"));
+        Assert.Equal("Français", Value(Press(game, "pad UISelectAxisX 1"), "Langue"));
         Press(game, "pad UISelectAxisY -1");
-        Assert.Equal("Fullscreen", Value(Press(game, "pad UISelectAxisX 1"), "Resolution"));
-        Assert.Contains("Mission Select", Press(game, "pad UIBack"));
+        Assert.Equal("Plein écran", Value(Press(game, "pad UISelectAxisX 1"), "Résolution"));
+        string menu = Press(game, "pad UIBack");
+        Assert.Contains("Choix de mission", menu);
+        Assert.DoesNotContain("Mission Select", menu);
 
-        RestartToLoadGame(game);
-        game.PressUntil("pad UISelect", "Mission Select");
+        game.Boot();
+        game.WaitFor("Appuyez sur un bouton");
+        game.PressUntil("pad UISelect", "Charger une partie");
+        game.Choose("Charger une partie", "Charger une partie : choisissez un emplacement");
+        game.PressUntil("pad UISelect", "Choix de mission");
         Assert.Equal(new[] { 0.8f, 0.6f, 0.4f }, new[] { Volume(game, "vca:/Music"), Volume(game, "vca:/VO"), Volume(game, "vca:/SFX") }, (a, b) => System.Math.Abs(a - b) < 0.001f);
-        Assert.Equal("On", Value(game.Choose("Options", "Invert camera rotation"), "Invert camera rotation"));
+        Assert.Equal("Activé", Value(game.Choose("Options", "Inverser la rotation de la caméra"), "Inverser la rotation de la caméra"));
         Press(game, "pad UITabRight", 2);
-        Assert.Equal("Fullscreen", Value(game.Screen(), "Resolution"));
+        Assert.Equal("Français", Value(game.Screen(), "Langue"));
+        Assert.Equal("Plein écran", Value(game.Screen(), "Résolution"));
         Assert.Equal("", game.Errors());
     }
 

@@ -12,28 +12,11 @@ using Xunit;
 /// </summary>
 public class SaveTests
 {
-    /// <summary>Moves down the open menu until the button showing label is selected, then presses it.</summary>
-    private static string Choose(GameSession game, string label, string then)
-    {
-        game.PressUntil("pad UISelectAxisY -1", "\"" + label + "\"  <- selected", 12);
-        return game.PressUntil("pad UISelect", then);
-    }
-
-    /// <summary>From the start menu's buttons: New Game in a slot, through the autosave notice, to the slot's menu.</summary>
-    private static string NewGame(GameSession game, string slot)
-    {
-        Choose(game, "New Game", "New Game: choose a slot");
-        Choose(game, slot, "The game saves automatically.");
-        return game.PressUntil("pad UISelect", "Mission Select");
-    }
-
     /// <summary>After a start: Load Game, then the slot, to the slot's menu.</summary>
     private static string LoadGame(GameSession game, string slot)
     {
-        game.WaitFor("Press any button");
-        game.PressUntil("pad UISelect", "Load Game");
-        Choose(game, "Load Game", "Load Game: choose a slot");
-        return Choose(game, slot, "Mission Select");
+        game.LoadGame();
+        return game.Choose(slot, "Mission Select");
     }
 
     /// <summary>Every field of the current slot's game and settings data, as text.</summary>
@@ -74,7 +57,7 @@ public class SaveTests
     {
         using var game = new GameSession();
         game.ToStartMenu();
-        NewGame(game, "Slot 2");
+        game.NewGame("Slot 2");
         string saved = SlotData(game);
         Assert.Contains("hasUserAssignedThisSlot=True;", saved);
         Assert.Contains("language=0;userSetLanguage=True;", saved);
@@ -90,9 +73,9 @@ public class SaveTests
     {
         using var game = new GameSession();
         game.ToStartMenu();
-        NewGame(game, "Slot 1");
+        game.NewGame("Slot 1");
         Assert.Contains("checkpointedMissionIndex=-1;", SlotData(game));
-        Choose(game, "Mission Select", "Mission 1");
+        game.Choose("Mission Select", "Mission 1");
         game.PressUntil("pad UISelect", "\"Start\"  <- selected");
         game.PressUntil("pad UISelect", "[CharacterSelectMenu]");
         game.PressUntil("pad UISelect", "[HUD]");
@@ -112,7 +95,7 @@ public class SaveTests
     {
         using var game = new GameSession();
         game.ToStartMenu();
-        NewGame(game, "Slot 1");
+        game.NewGame("Slot 1");
         string saves = Path.Combine(game.Folder, "Saves");
         File.WriteAllText(Path.Combine(saves, "SaveDataGame0"), "not a save");
         File.WriteAllBytes(Path.Combine(saves, "SaveDataSettings0"), new byte[] { 0x53, 0x56, 0x42, 0x53, 1, 0, 0, 0, 0xff, 0xff });
@@ -122,8 +105,8 @@ public class SaveTests
         game.WaitFor("Press any button");
         Assert.DoesNotContain("Load Game", game.PressUntil("pad UISelect", "New Game"));
         Assert.True((bool)game.Static("SLM", "SaveDataGame").Fresh);
-        Choose(game, "New Game", "New Game: choose a slot");
-        Assert.DoesNotContain("Overwrite save?", Choose(game, "Slot 1", "The game saves automatically."));
+        game.Choose("New Game", "New Game: choose a slot");
+        Assert.DoesNotContain("Overwrite save?", game.Choose("Slot 1", "The game saves automatically."));
         game.PressUntil("pad UISelect", "Mission Select");
         string saved = SlotData(game);
 
@@ -141,7 +124,7 @@ public class SaveTests
     /// </summary>
     private static int ToMission(GameSession game, string name, bool othersDone = false)
     {
-        NewGame(game, "Slot 1");
+        game.NewGame("Slot 1");
         dynamic campaign = game.Static("CommonProgressionData", "Inst");
         dynamic save = game.Static("SLM", "SaveDataGame");
         int index = -1;
@@ -251,8 +234,8 @@ public class SaveTests
     /// <summary>From the slot's menu: Arcade, then Choose mode, to the arcade modes.</summary>
     private static string ArcadeModes(GameSession game)
     {
-        Choose(game, "Arcade", "Player 1 joined");
-        return Choose(game, "Choose mode", "[ArcadeSelectMenu]");
+        game.Choose("Arcade", "Player 1 joined");
+        return game.Choose("Choose mode", "[ArcadeSelectMenu]");
     }
 
     [Fact]
@@ -260,7 +243,7 @@ public class SaveTests
     {
         using var game = new GameSession();
         game.ToStartMenu();
-        NewGame(game, "Slot 1");
+        game.NewGame("Slot 1");
         Assert.DoesNotContain("\"Cube\"", ArcadeModes(game));
         Assert.False(CubeModeUnlocked(game));
         Assert.False(File.Exists(Path.Combine(game.Folder, "Saves", "SaveDataDLC")));

@@ -7,6 +7,7 @@ public class StartTests
     public void FirstRunPicksALanguageThenReachesTheStartMenuAndTheChoiceIsSaved()
     {
         using var game = new GameSession();
+        Assert.Contains("\"Français\"", game.WaitFor("[LanguageMenu]"));
         string screen = game.ToStartMenu();
         Assert.Contains("[StartMenu]", screen);
         Assert.Contains("New Game\"  <- selected", screen);

@@ -6,19 +6,17 @@ public class StepTests
 {
     /// <summary>
     /// From a first start: New Game in slot 1 as a player who has finished the campaign's missions
-    /// before the given one (the host's type and property holding it), with tutorials off (the save
-    /// is given both), Mission Select (it offers that mission, named name, last), Start on both
-    /// menus; returns the screen once the mission shows the given text.
+    /// before the one whose asset is named mission, with tutorials off (the save is given both),
+    /// Mission Select (it offers that mission, named name, last), Start on both menus; returns the
+    /// screen once the mission shows the given text.
     /// </summary>
-    private static string StartCampaign(GameSession game, string type, string property, string name, string text)
+    private static string StartCampaign(GameSession game, string mission, string name, string text)
     {
         game.ToStartMenu();
         game.PressUntil("pad UISelect", "New Game: choose a slot");
         game.PressUntil("pad UISelect", "The game saves automatically.");
         game.PressUntil("pad UISelect", "Mission Select");
-        dynamic progression = game.TypeOf("Game", "CommonProgressionData").GetProperty("Inst", BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy).GetValue(null);
-        dynamic mission = game.TypeOf("Host", type).GetProperty(property).GetValue(null);
-        game.Static("SLM", "SaveDataGame").TrySetHighestMissionIndex((int)progression.GetMissionIndex(mission) - 1);
+        game.CompleteMissionsBefore(mission);
         game.Static("SLM", "SaveDataSettings").tutorialsEnabled = false;
         game.PressUntil("pad UISelect", "\"Act I\"  <- selected");
         game.PressUntil("pad UISelect", "\"Start\"  <- selected");
@@ -31,7 +29,7 @@ public class StepTests
     /// <summary>Starts the Relay mission; returns the screen at its first gate.</summary>
     private static string StartRelay(GameSession game)
     {
-        return StartCampaign(game, "Steps", "Campaign", "Relay", "step: WaitForBumblebeeMove");
+        return StartCampaign(game, "Steps01", "Relay", "step: WaitForBumblebeeMove");
     }
 
     /// <summary>Gives a command, then runs frames until the screen shows text.</summary>
@@ -111,14 +109,17 @@ public class StepTests
         return StartArcade(game, mode, out _);
     }
 
-    /// <summary>The same; modes is the screen of the arcade select menu's mode list.</summary>
-    private static string StartArcade(GameSession game, string mode, out string modes)
+    /// <summary>
+    /// The same; modes is the screen of the arcade select menu's mode list. With intro, tutorials
+    /// stay on and it returns the screen once the battle shows intro.
+    /// </summary>
+    private static string StartArcade(GameSession game, string mode, out string modes, string intro = null)
     {
         game.ToStartMenu();
         game.PressUntil("pad UISelect", "New Game: choose a slot");
         game.PressUntil("pad UISelect", "The game saves automatically.");
         game.PressUntil("pad UISelect", "Mission Select");
-        game.Static("SLM", "SaveDataSettings").tutorialsEnabled = false;
+        game.Static("SLM", "SaveDataSettings").tutorialsEnabled = intro != null;
         game.PressUntil("pad UISelectAxisY -1", "\"Arcade\"  <- selected");
         game.PressUntil("pad UISelect", "\"Choose mode\"  <- selected");
         modes = game.PressUntil("pad UISelect", "[ArcadeSelectMenu]");
@@ -126,7 +127,7 @@ public class StepTests
         game.PressUntil("pad UISelect", "\"Start\"  <- selected");
         game.PressUntil("pad UISelect", "[CharacterSelectMenu]");
         game.Run("pad UISelect");
-        return game.WaitFor("turn: team Player_1 (player)", 900);
+        return game.WaitFor(intro ?? "turn: team Player_1 (player)", 900);
     }
 
     [Fact]
@@ -194,7 +195,7 @@ public class StepTests
     public void CampaignObjectivesAndWaitGatesCompleteInOrder()
     {
         using var game = new GameSession();
-        StartCampaign(game, "StepsObjectives", "Mission", "Breakout", "step: WaitForInspect");
+        StartCampaign(game, "Steps02", "Breakout", "step: WaitForInspect");
         // Inspect mode, then back; Heavy Shot selected, then fired at the cell ahead.
         Do(game, "pad Info", "step: WaitForHeavyShotSelected");
         game.Run("wait 30", "pad Undo", "wait 30");
@@ -333,6 +334,48 @@ public class StepTests
         screen = Do(game, "UISelect", "complete (won)", 1200);
         Assert.Contains("Mission Complete", screen);
         Assert.Contains("P_Bumblebee(Clone) (Scout) team Player_1 cell (0,0,0) HP 0/6 AP 0/3 dead", screen);
+        Assert.Equal("", game.Errors());
+    }
+
+    [Fact]
+    public void ArcadeIntroTutorialPagesThroughAndTheLastPageStartsTheBattle()
+    {
+        // Tutorials on and no progress in the mode: the battle waits on the mode's intro.
+        using var game = new GameSession();
+        string screen = StartArcade(game, "Decepticon Grudge", out _, "text \"Defeat the Decepticons within the round.\"");
+        Assert.Contains("step: IntroTutorial (ArcadeIntroTutorialStep)", screen);
+        Assert.DoesNotContain("turn: team Player_1", screen);
+        Assert.Contains("text \"Next\"", screen);
+        // The tabs page forward and back; past the last page the panel closes and play starts.
+        screen = Do(game, "pad UITabRight", "text \"Page through with the tabs; the last page starts the battle.\"");
+        Assert.Contains("text \"Done\"", screen);
+        Do(game, "pad UITabLeft", "text \"Defeat the Decepticons within the round.\"");
+        Do(game, "pad UITabRight", "text \"Page through with the tabs; the last page starts the battle.\"");
+        screen = Do(game, "pad UITabRight", "turn: team Player_1 (player)");
+        Assert.Contains("step: DefeatDecepticons (TeamWipeStep)", screen);
+        Assert.DoesNotContain("Page through with the tabs", screen);
+        Assert.Equal("", game.Errors());
+    }
+
+    [Fact]
+    public void InfiniteStepHoldsTheMissionUntilTheCheckpointContinueSkipsItsGroup()
+    {
+        using var game = new GameSession();
+        // Played through: the cutscene, the checkpoint, then the wait forever holds.
+        StartCampaign(game, "Steps03", "Standoff", "step: AwaitOrders (InfiniteStep)");
+        string screen = Do(game, "wait 600", "step: AwaitOrders (InfiniteStep)");
+        // The group has not ended, so the cutscene's hidden HUD stays hidden.
+        Assert.Contains("menu stack (bottom to top): empty", screen);
+
+        // Continued from the checkpoint: the cutscene's skip skips the group, the wait with it.
+        game.Boot();
+        game.WaitFor("Press any button");
+        game.PressUntil("pad UISelect", "Load Game");
+        game.Choose("Load Game", "Load Game: choose a slot");
+        game.Choose("Slot 1", "Continue");
+        game.Choose("Continue", "mission: Steps03");
+        screen = game.WaitFor("step: DefeatEnemies (TeamWipeStep)", 900);
+        Assert.Contains("menu stack (bottom to top): HUD", screen);
         Assert.Equal("", game.Errors());
     }
 }

@@ -37,21 +37,6 @@ public class StoryTests
         return game.WaitFor("step: WaitForMove (WaitForMovementStep)", 3000);
     }
 
-    /// <summary>Flicks the stick one cell at a time until the world cursor is on (x, z).</summary>
-    private static void CursorTo(GameSession game, int x, int z)
-    {
-        for (int i = 0; i < 24; i++)
-        {
-            dynamic coord = game.Static("UIM", "Inst").Cursor.CurrentCoordSelection;
-            if ((int)coord.x == x && (int)coord.z == z)
-            {
-                return;
-            }
-            game.Run((int)coord.x != x ? "pad SelectAxisX " + Math.Sign(x - (int)coord.x) : "pad SelectAxisY " + Math.Sign(z - (int)coord.z), "wait 20");
-        }
-        Assert.Fail("the cursor never reached " + x + "," + z);
-    }
-
     [Fact]
     public void TheStoryMissionsCutscenePlaysItsNodesInOrderThenPlayResumes()
     {
@@ -100,9 +85,7 @@ public class StoryTests
 
         // The next start: Load Game, slot 1, Continue; the mission skips to its checkpoint.
         game.Boot();
-        game.WaitFor("Press any button");
-        game.PressUntil("pad UISelect", "Load Game");
-        game.Choose("Load Game", "Load Game: choose a slot");
+        game.LoadGame();
         game.Choose("Slot 1", "Continue");
         game.Choose("Continue", "mission: Mission02");
         string screen = "";
@@ -185,7 +168,7 @@ public class StoryTests
 
         // Another unit's move leaves the step waiting, the prompt up.
         game.PressUntil("pad NextActor", "actor P_Windblade(Clone)");
-        CursorTo(game, 3, 2);
+        game.CursorTo(3, 2);
         game.Run("pad SelectWorld", "wait 120");
         screen = game.Screen();
         Assert.Contains("P_Windblade(Clone) (Brawler) team Player_1 cell (3,0,2)", screen);
@@ -194,7 +177,7 @@ public class StoryTests
 
         // Bumblebee's move completes it: the prompt goes and the next step starts.
         game.PressUntil("pad PreviousActor", "actor P_Bumblebee(Clone)");
-        CursorTo(game, 0, 3);
+        game.CursorTo(0, 3);
         game.Run("pad SelectWorld", "wait 120");
         screen = game.Screen();
         Assert.Contains("P_Bumblebee(Clone) (Scout) team Player_1 cell (0,0,3)", screen);

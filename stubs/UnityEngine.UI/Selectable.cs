@@ -65,22 +65,42 @@ namespace UnityEngine.UI
 
         public virtual Selectable FindSelectableOnLeft()
         {
-            return m_Navigation.mode == Navigation.Mode.Explicit ? m_Navigation.selectOnLeft : null;
+            return m_Navigation.mode == Navigation.Mode.Explicit ? m_Navigation.selectOnLeft : Neighbour(Navigation.Mode.Horizontal, -1);
         }
 
         public virtual Selectable FindSelectableOnRight()
         {
-            return m_Navigation.mode == Navigation.Mode.Explicit ? m_Navigation.selectOnRight : null;
+            return m_Navigation.mode == Navigation.Mode.Explicit ? m_Navigation.selectOnRight : Neighbour(Navigation.Mode.Horizontal, 1);
         }
 
         public virtual Selectable FindSelectableOnUp()
         {
-            return m_Navigation.mode == Navigation.Mode.Explicit ? m_Navigation.selectOnUp : null;
+            return m_Navigation.mode == Navigation.Mode.Explicit ? m_Navigation.selectOnUp : Neighbour(Navigation.Mode.Vertical, -1);
         }
 
         public virtual Selectable FindSelectableOnDown()
         {
-            return m_Navigation.mode == Navigation.Mode.Explicit ? m_Navigation.selectOnDown : null;
+            return m_Navigation.mode == Navigation.Mode.Explicit ? m_Navigation.selectOnDown : Neighbour(Navigation.Mode.Vertical, 1);
+        }
+
+        // Automatic navigation without layout geometry: the siblings stand in a row or column in
+        // their order, so the neighbour is the nearest active sibling before or after this one.
+        private Selectable Neighbour(Navigation.Mode axis, int step)
+        {
+            if ((m_Navigation.mode & axis) == 0 || transform.parent == null)
+            {
+                return null;
+            }
+            Transform parent = transform.parent;
+            for (int i = transform.GetSiblingIndex() + step; i >= 0 && i < parent.childCount; i += step)
+            {
+                Selectable other = parent.GetChild(i).GetComponent<Selectable>();
+                if (other != null && other.IsActive() && other.m_Navigation.mode != Navigation.Mode.None)
+                {
+                    return other;
+                }
+            }
+            return null;
         }
 
         // Selects the neighbour in the move's direction, if there is an active one.
