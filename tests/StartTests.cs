@@ -7,15 +7,17 @@ public class StartTests
     public void FirstRunPicksALanguageThenReachesTheStartMenuAndTheChoiceIsSaved()
     {
         using var game = new GameSession();
-        Assert.Contains("\"Français\"", game.WaitFor("[LanguageMenu]"));
-        string screen = game.ToStartMenu();
+        Assert.Contains("\"English\"", game.WaitFor("[LanguageMenu]"));
+        game.PressUntil("pad UISelectAxisY -1", "\"Français\"  <- selected");
+        game.PressUntil("pad UISelect", "Appuyez sur un bouton");
+        string screen = game.PressUntil("pad UISelect", "Nouvelle partie");
         Assert.Contains("[StartMenu]", screen);
-        Assert.Contains("New Game\"  <- selected", screen);
+        Assert.Contains("Nouvelle partie\"  <- selected", screen);
 
         game.Boot();
-        screen = game.WaitFor("Press any button");
+        screen = game.WaitFor("Appuyez sur un bouton");
         Assert.DoesNotContain("[LanguageMenu]", screen);
-        Assert.Contains("New Game", game.PressUntil("pad UISelect", "New Game"));
+        Assert.Contains("Nouvelle partie", game.PressUntil("pad UISelect", "Nouvelle partie"));
         Assert.Equal("", game.Errors());
     }
 
