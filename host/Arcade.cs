@@ -296,7 +296,7 @@ public static class Arcade
         }
     }
 
-    private static void Area(GameObject grid, string name, Vector3Int[] cells)
+    internal static void Area(GameObject grid, string name, Vector3Int[] cells)
     {
         List<Node> nodes = new List<Node>();
         foreach (Vector3Int cell in cells)

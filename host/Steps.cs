@@ -102,16 +102,7 @@ public static class Steps
         steps.Add(Build.Asset<FogStep>("FadeFogOut", "fogMeshName", "Fog", "targetAlpha", 0f, "lerpTime", 0.25f));
 
         // The player's two units from character select, then the enemies.
-        SpawnStep spawn = Build.Asset<SpawnStep>("SpawnTeams");
-        spawn.getActorsFromCharacterSelect = true;
-        spawn.numSelectableActors = 2;
-        PoolableActorType[] types = { PoolableActorType.Bumblebee, PoolableActorType.Windblade, PoolableActorType.Megatron1, PoolableActorType.Grimlock };
-        for (int i = 0; i < types.Length; i++)
-        {
-            Build.Item(spawn.SpawnData, "spawnInfos", "actorType", types[i], "coordIdx", i,
-                "enabledDifficulties", new List<Difficulty> { Difficulty.Easy, Difficulty.Medium, Difficulty.Hard });
-        }
-        steps.Add(spawn);
+        steps.Add(Missions.Spawn(2, PoolableActorType.Megatron1, PoolableActorType.Grimlock));
 
         // State changes.
         steps.Add(Build.Asset<AddEnergonStep>("AddEnergon", "team", Team.Player_1, "energonToAdd", 20));

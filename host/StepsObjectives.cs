@@ -87,12 +87,6 @@ public static class StepsObjectives
 
     private static void BuildScene()
     {
-        GameObject grid = Steps.BuildScene(Size, Spawners, false);
-        List<Node> nodes = new List<Node>();
-        foreach (Vector3Int cell in Exit)
-        {
-            nodes.Add(grid.transform.Find("Node_" + cell.x + "_" + cell.z).GetComponent<Node>());
-        }
-        Build.Add<DestinationArea>(Build.Go("Exit", null, false), "nodes", nodes);
+        Arcade.Area(Steps.BuildScene(Size, Spawners, false), "Exit", Exit);
     }
 }
