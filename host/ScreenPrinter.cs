@@ -175,6 +175,7 @@ public static class ScreenPrinter
         string team = Try(() => gm.TryGetCurrentTeam(out TeamData current) ? current.team + (gm.IsAITurn ? " (AI)" : " (player)") : "none");
         string actor = Try(() => gm.TryGetCurrentActor(out Actor current) && current != null ? current.name : "none");
         sb.AppendLine("turn: team " + team + ", actor " + actor + (gm.IsInspecting ? " (inspecting)" : ""));
+        sb.AppendLine("cursor: " + Try(() => { Vector3Int c = UIM.Inst.Cursor.CurrentCoordSelection; return "cell (" + c.x + "," + c.y + "," + c.z + ")"; }));
         if (gm.ReadOnlyTeams != null)
         {
             sb.AppendLine("teams: " + (gm.ReadOnlyTeams.Count == 0 ? "none" : string.Join(", ", gm.ReadOnlyTeams.Select(t => t.team + " EP " + Try(() => t.TryGetEp(out int ep) ? ep.ToString() : "?")))));
