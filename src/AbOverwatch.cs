@@ -88,8 +88,8 @@ public class AbOverwatch : AbAttack
 
         action.LogString = LogString();
 
-        // Both barks are blocked here because deploying overwatch plays its own awareness sound on
-        // the next step instead.
+        // AddInitialAttackStep has no bark-blocking flags, so the initial step keeps its barks;
+        // deploying overwatch plays its own awareness sound on the next step.
         AddInitialAttackStep(action, out ActionStep lastStep);
         ActionStep step;
         // This step is what OnActionEnd looks for to flip isActive; without it the ability never

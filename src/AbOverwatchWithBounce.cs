@@ -97,7 +97,7 @@ public class AbOverwatchWithBounce : AbOverwatch
                 // Delay i + 2 staggers each bounce after the main hit, so the first bounce uses 2,
                 // the second 3.
                 ActionTrigger trigger = ActionTrigger.Create(ActionTrigger.TriggerType.AttackFired, null, default, i + 2);
-                // Bounce damage comes off ShieldPoint at a flat bounceDamage, not the Damage stat.
+                // Bounce damage comes off HP (ModifyHP) at a flat bounceDamage, not the Damage stat.
                 ActionStep intStep = ActionStep.CreateInt(a, IntStep.ModifyHP, -bounceDamage, trigger, anim, aArgs, DamageSource.Attack, this);
                 if (action.TryAddNextStep(currentStep, intStep) == StepAddResult.Success)
                 {

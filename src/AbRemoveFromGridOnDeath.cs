@@ -19,7 +19,7 @@ public class AbRemoveFromGridOnDeath : AbOnDeath
         var unlinkStep = ActionStep.CreateActor(Owner, ActorStep.RemoveFromGrid, null, anim, new AAnims.AArgs() { sfxEventArg0 = onDeathSFX});
 
         action.TryAddNextStep(null, unlinkStep, false, false);
-        // Forces the trigger so the removal runs even though it comes out of another action's end.
+        // Injected (InjectAction has no force flag) so the removal runs after another action's end.
         GM.Inst.InjectAction(action);
     }
 }

@@ -733,7 +733,7 @@ public static class ActionGenerator {
 
                     if (result == StepAddResult.Success && damageStep != null && postDamageStep != null) {
                         if (ability.TryGetStat(Ability.Stat.TargettingAnim, out int tAnim) && tAnim == (int)TargettingAnim.Turbine) {
-                            // BallHit anims chain post damage from the firing animation instead of
+                            // Turbine (ball hit) anims chain post damage from the firing animation instead of
                             // the damage step.
                             result = postDamageStep(action, animStepData.step, targetActor).result;
                         } else {

@@ -150,7 +150,7 @@ public class InfiniteSpawnData
                     actionData.TryAddNextStep(lastStep, step);
                 }
             }
-            // Forced so the despawn runs even if another action is in progress.
+            // Injected (InjectAction has no force flag), so the despawn queues behind an action in progress.
             GM.Inst.InjectAction(actionData);
         }
     }
