@@ -37,6 +37,5 @@ namespace UnityEngine.EventSystems
 
     public interface IMoveHandler : IEventSystemHandler
     {
-        void OnMove(AxisEventData eventData);
     }
 }

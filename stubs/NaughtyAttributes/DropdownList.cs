@@ -8,11 +8,6 @@ namespace NaughtyAttributes
     {
         private readonly List<KeyValuePair<string, object>> values = new List<KeyValuePair<string, object>>();
 
-        public void Add(string displayName, T value)
-        {
-            values.Add(new KeyValuePair<string, object>(displayName, value));
-        }
-
         public IEnumerator<KeyValuePair<string, object>> GetEnumerator()
         {
             return values.GetEnumerator();

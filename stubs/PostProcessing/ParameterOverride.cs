@@ -26,7 +26,5 @@ namespace UnityEngine.Rendering.PostProcessing
             overrideState = true;
             value = x;
         }
-
-        public static implicit operator T(ParameterOverride<T> prop) => prop.value;
     }
 }

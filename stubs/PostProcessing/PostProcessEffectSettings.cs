@@ -7,7 +7,6 @@ namespace UnityEngine.Rendering.PostProcessing
     [Serializable]
     public class PostProcessEffectSettings : ScriptableObject
     {
-        public bool active = true;
         public BoolParameter enabled = new BoolParameter { value = false };
     }
 }

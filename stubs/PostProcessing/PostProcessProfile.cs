@@ -22,8 +22,6 @@ namespace UnityEngine.Rendering.PostProcessing
             return false;
         }
 
-        public bool HasSettings<T>() where T : PostProcessEffectSettings => TryGetSettings(out T _);
-
         public T AddSettings<T>() where T : PostProcessEffectSettings
         {
             T setting = (T)CreateInstance(typeof(T));

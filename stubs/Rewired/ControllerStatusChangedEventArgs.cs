@@ -13,9 +13,5 @@ namespace Rewired
         public Controller controller { get; }
 
         public string name { get { return controller.name; } }
-
-        public int controllerId { get { return controller.id; } }
-
-        public ControllerType controllerType { get { return controller.type; } }
     }
 }

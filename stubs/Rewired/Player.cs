@@ -17,8 +17,6 @@ namespace Rewired
 
         public string name { get; }
 
-        public bool isPlaying { get; set; } = true;
-
         public ControllerHelper controllers { get; }
 
         public bool GetButton(int actionId)

@@ -10,11 +10,7 @@ namespace Rewired
 
         public static readonly PlayerHelper players = new PlayerHelper();
 
-        public static bool isReady { get { return true; } }
-
         public static event Action<ControllerStatusChangedEventArgs> ControllerConnectedEvent;
-
-        public static event Action<ControllerStatusChangedEventArgs> ControllerPreDisconnectEvent;
 
         public static event Action<ControllerStatusChangedEventArgs> ControllerDisconnectedEvent;
 
@@ -36,8 +32,6 @@ namespace Rewired
                 all[0].controllers.AddController(controllers.Mouse, false);
                 all[0].controllers.AddController(controllers.Joysticks[0], false);
             }
-
-            public int playerCount { get { return all.Count; } }
 
             public Player GetPlayer(int playerId)
             {
@@ -64,8 +58,6 @@ namespace Rewired
 
             public IList<Joystick> Joysticks { get { return joysticks; } }
 
-            public int joystickCount { get { return joysticks.Count; } }
-
             public IEnumerable<Controller> Controllers
             {
                 get
@@ -77,18 +69,6 @@ namespace Rewired
                         yield return joystick;
                     }
                 }
-            }
-
-            public Controller GetController(ControllerType type, int controllerId)
-            {
-                foreach (Controller controller in Controllers)
-                {
-                    if (controller.type == type && controller.id == controllerId)
-                    {
-                        return controller;
-                    }
-                }
-                return null;
             }
         }
     }

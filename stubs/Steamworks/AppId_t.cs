@@ -17,21 +17,6 @@ namespace Steamworks
             return new AppId_t(value);
         }
 
-        public static explicit operator uint(AppId_t that)
-        {
-            return that.m_AppId;
-        }
-
-        public static bool operator ==(AppId_t x, AppId_t y)
-        {
-            return x.m_AppId == y.m_AppId;
-        }
-
-        public static bool operator !=(AppId_t x, AppId_t y)
-        {
-            return x.m_AppId != y.m_AppId;
-        }
-
         public bool Equals(AppId_t other)
         {
             return m_AppId == other.m_AppId;

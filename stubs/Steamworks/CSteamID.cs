@@ -17,21 +17,6 @@ namespace Steamworks
             return that.m_SteamID;
         }
 
-        public static explicit operator CSteamID(ulong value)
-        {
-            return new CSteamID(value);
-        }
-
-        public static bool operator ==(CSteamID x, CSteamID y)
-        {
-            return x.m_SteamID == y.m_SteamID;
-        }
-
-        public static bool operator !=(CSteamID x, CSteamID y)
-        {
-            return x.m_SteamID != y.m_SteamID;
-        }
-
         public bool Equals(CSteamID other)
         {
             return m_SteamID == other.m_SteamID;

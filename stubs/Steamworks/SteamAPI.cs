@@ -21,16 +21,6 @@ namespace Steamworks
             initialised = false;
         }
 
-        public static bool IsSteamRunning()
-        {
-            return true;
-        }
-
-        public static bool RestartAppIfNecessary(AppId_t unOwnAppID)
-        {
-            return false;
-        }
-
         /// <summary>Delivers the callbacks posted since the last call to the handlers made with Callback&lt;T&gt;.Create.</summary>
         public static void RunCallbacks()
         {

@@ -12,20 +12,5 @@ namespace Steamworks
         {
             return OwnedDlc.Contains(appID.m_AppId);
         }
-
-        public static bool BIsSubscribedApp(AppId_t appID)
-        {
-            return OwnedDlc.Contains(appID.m_AppId);
-        }
-
-        public static string GetCurrentGameLanguage()
-        {
-            return "english";
-        }
-
-        public static int GetDLCCount()
-        {
-            return 0;
-        }
     }
 }

@@ -3,20 +3,6 @@ namespace Steamworks
 {
     public static class SteamFriends
     {
-        public static string GetPersonaName()
-        {
-            return "Player";
-        }
-
-        public static void ActivateGameOverlay(string pchDialog)
-        {
-            OpenAndCloseOverlay();
-        }
-
-        public static void ActivateGameOverlayToWebPage(string pchURL)
-        {
-            OpenAndCloseOverlay();
-        }
 
         public static void ActivateGameOverlayToStore(AppId_t nAppID, EOverlayToStoreFlag eFlag)
         {

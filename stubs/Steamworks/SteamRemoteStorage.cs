@@ -46,15 +46,5 @@ namespace Steamworks
         {
             return FileExists(pchFile) ? (int)new FileInfo(PathOf(pchFile)).Length : 0;
         }
-
-        public static bool FileDelete(string pchFile)
-        {
-            if (!FileExists(pchFile))
-            {
-                return false;
-            }
-            File.Delete(PathOf(pchFile));
-            return true;
-        }
     }
 }

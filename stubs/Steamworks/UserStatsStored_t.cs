@@ -3,7 +3,6 @@ namespace Steamworks
 {
     public struct UserStatsStored_t
     {
-        public ulong m_nGameID;
         public EResult m_eResult;
     }
 }

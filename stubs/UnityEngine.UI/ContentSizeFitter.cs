@@ -5,10 +5,6 @@ namespace UnityEngine.UI
 {
     public class ContentSizeFitter : UIBehaviour
     {
-        public virtual void SetLayoutHorizontal()
-        {
-        }
-
         public virtual void SetLayoutVertical()
         {
         }

@@ -27,10 +27,6 @@ namespace UnityEngine.UI
             }
         }
 
-        public virtual void CalculateLayoutInputHorizontal()
-        {
-        }
-
         public abstract void CalculateLayoutInputVertical();
 
         public abstract void SetLayoutHorizontal();

@@ -29,27 +29,10 @@ namespace UnityEngine.UI
             set => m_MaxValue = value;
         }
 
-        public bool wholeNumbers
-        {
-            get => m_WholeNumbers;
-            set => m_WholeNumbers = value;
-        }
-
         public virtual float value
         {
             get => m_Value;
             set => Set(value, true);
-        }
-
-        public SliderEvent onValueChanged
-        {
-            get => m_OnValueChanged;
-            set => m_OnValueChanged = value;
-        }
-
-        public virtual void SetValueWithoutNotify(float input)
-        {
-            Set(input, false);
         }
 
         protected virtual void Set(float input, bool sendCallback)

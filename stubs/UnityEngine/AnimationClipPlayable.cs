@@ -34,8 +34,5 @@ namespace UnityEngine.Animations
                 m_Handle.node.destroyed = true;
             }
         }
-
-        public static implicit operator Playable(AnimationClipPlayable playable) => new Playable(playable.m_Handle);
-        public static explicit operator AnimationClipPlayable(Playable playable) => new AnimationClipPlayable(playable.GetHandle());
     }
 }

@@ -19,11 +19,6 @@ namespace UnityEngine.Animations
 
         public PlayableHandle GetHandle() => m_Handle;
 
-        public bool IsLayerAdditive(uint layerIndex)
-        {
-            return m_Handle.IsValid() && m_Handle.node.layerAdditive.TryGetValue(layerIndex, out bool additive) && additive;
-        }
-
         public void SetLayerAdditive(uint layerIndex, bool value)
         {
             if (m_Handle.IsValid())
@@ -39,8 +34,5 @@ namespace UnityEngine.Animations
                 m_Handle.node.layerMasks[layerIndex] = mask;
             }
         }
-
-        public static implicit operator Playable(AnimationLayerMixerPlayable playable) => new Playable(playable.m_Handle);
-        public static explicit operator AnimationLayerMixerPlayable(Playable playable) => new AnimationLayerMixerPlayable(playable.GetHandle());
     }
 }

@@ -18,8 +18,5 @@ namespace UnityEngine.Animations
         }
 
         public PlayableHandle GetHandle() => m_Handle;
-
-        public static implicit operator Playable(AnimationMixerPlayable playable) => new Playable(playable.m_Handle);
-        public static explicit operator AnimationMixerPlayable(Playable playable) => new AnimationMixerPlayable(playable.GetHandle());
     }
 }

@@ -20,15 +20,5 @@ namespace UnityEngine.Animations
         }
 
         public PlayableOutputHandle GetHandle() => m_Handle;
-
-        public Animator GetTarget() => m_Handle.node?.target as Animator;
-
-        public void SetTarget(Animator value)
-        {
-            if (m_Handle.node != null)
-            {
-                m_Handle.node.target = value;
-            }
-        }
     }
 }

@@ -35,21 +35,7 @@ namespace UnityEngine
             get { return true; }
         }
 
-        public static bool isEditor
-        {
-            get { return false; }
-        }
-
-        public static bool isFocused
-        {
-            get { return true; }
-        }
-
-        public static bool runInBackground { get; set; } = true;
-
         public static int targetFrameRate { get; set; } = -1;
-
-        public static string version { get; set; } = "1.0";
 
         public static void Quit()
         {
@@ -63,10 +49,6 @@ namespace UnityEngine
         public static void Quit(int exitCode)
         {
             Quit();
-        }
-
-        public static void OpenURL(string url)
-        {
         }
 
         internal static void RaiseLog(string condition, string stackTrace, LogType type)

@@ -44,10 +44,6 @@ namespace UnityEngine
     {
     }
 
-    public sealed class WaitForFixedUpdate : YieldInstruction
-    {
-    }
-
     public abstract class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
@@ -72,11 +68,6 @@ namespace UnityEngine
         private float m_WaitUntilTime = -1f;
 
         public float waitTime { get; set; }
-
-        public WaitForSecondsRealtime(float time)
-        {
-            waitTime = time;
-        }
 
         public override bool keepWaiting
         {

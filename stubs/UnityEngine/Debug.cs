@@ -66,11 +66,6 @@ namespace UnityEngine
             Write(LogType.Log, string.Format(format, args), null);
         }
 
-        public static void LogFormat(Object context, string format, params object[] args)
-        {
-            Write(LogType.Log, string.Format(format, args), null);
-        }
-
         public static void LogWarning(object message)
         {
             Write(LogType.Warning, message, null);
@@ -82,11 +77,6 @@ namespace UnityEngine
         }
 
         public static void LogWarningFormat(string format, params object[] args)
-        {
-            Write(LogType.Warning, string.Format(format, args), null);
-        }
-
-        public static void LogWarningFormat(Object context, string format, params object[] args)
         {
             Write(LogType.Warning, string.Format(format, args), null);
         }
@@ -111,39 +101,11 @@ namespace UnityEngine
             Write(LogType.Exception, exception, exception);
         }
 
-        public static void Assert(bool condition)
-        {
-            if (!condition)
-            {
-                Write(LogType.Assert, "Assertion failed", null);
-            }
-        }
-
-        public static void Assert(bool condition, object message)
-        {
-            if (!condition)
-            {
-                Write(LogType.Assert, message, null);
-            }
-        }
-
-        public static void Assert(bool condition, object message, Object context)
-        {
-            if (!condition)
-            {
-                Write(LogType.Assert, message, null);
-            }
-        }
-
         public static void Break()
         {
         }
 
         public static void ClearDeveloperConsole()
-        {
-        }
-
-        public static void DrawLine(Vector3 start, Vector3 end)
         {
         }
 
@@ -156,22 +118,6 @@ namespace UnityEngine
         }
 
         public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration, bool depthTest)
-        {
-        }
-
-        public static void DrawRay(Vector3 start, Vector3 dir)
-        {
-        }
-
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color)
-        {
-        }
-
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration)
-        {
-        }
-
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration, bool depthTest)
         {
         }
     }

@@ -863,17 +863,6 @@ namespace UnityEngine
             }
         }
 
-        internal static void StopCoroutine(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (Coroutine co in s_Coroutines)
-            {
-                if (co.owner == owner && co.routine == routine && !co.done)
-                {
-                    Stop(co);
-                }
-            }
-        }
-
         internal static void StopAllCoroutines(MonoBehaviour owner)
         {
             foreach (Coroutine co in s_Coroutines)

@@ -8,12 +8,6 @@ namespace UnityEngine.Events
 
     public delegate void UnityAction<T0>(T0 arg0);
 
-    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
-
-    public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
-
-    public delegate void UnityAction<T0, T1, T2, T3>(T0 arg0, T1 arg1, T2 arg2, T3 arg3);
-
     [Serializable]
     public abstract class UnityEventBase
     {
@@ -23,11 +17,6 @@ namespace UnityEngine.Events
         internal void Add(Delegate call)
         {
             Listeners().Add(call);
-        }
-
-        internal void Remove(Delegate call)
-        {
-            Listeners().Remove(call);
         }
 
         // The listeners to call now (a copy, so a listener may add or remove others).
@@ -49,11 +38,6 @@ namespace UnityEngine.Events
         {
             Listeners().Clear();
         }
-
-        public int GetPersistentEventCount()
-        {
-            return 0;
-        }
     }
 
     [Serializable]
@@ -62,11 +46,6 @@ namespace UnityEngine.Events
         public void AddListener(UnityAction call)
         {
             Add(call);
-        }
-
-        public void RemoveListener(UnityAction call)
-        {
-            Remove(call);
         }
 
         public void Invoke()
@@ -81,65 +60,12 @@ namespace UnityEngine.Events
     [Serializable]
     public class UnityEvent<T0> : UnityEventBase
     {
-        public void AddListener(UnityAction<T0> call)
-        {
-            Add(call);
-        }
-
-        public void RemoveListener(UnityAction<T0> call)
-        {
-            Remove(call);
-        }
 
         public void Invoke(T0 arg0)
         {
             foreach (Delegate call in Calls())
             {
                 ((UnityAction<T0>)call)(arg0);
-            }
-        }
-    }
-
-    [Serializable]
-    public class UnityEvent<T0, T1> : UnityEventBase
-    {
-        public void AddListener(UnityAction<T0, T1> call)
-        {
-            Add(call);
-        }
-
-        public void RemoveListener(UnityAction<T0, T1> call)
-        {
-            Remove(call);
-        }
-
-        public void Invoke(T0 arg0, T1 arg1)
-        {
-            foreach (Delegate call in Calls())
-            {
-                ((UnityAction<T0, T1>)call)(arg0, arg1);
-            }
-        }
-    }
-
-    [Serializable]
-    public class UnityEvent<T0, T1, T2> : UnityEventBase
-    {
-        public void AddListener(UnityAction<T0, T1, T2> call)
-        {
-            Add(call);
-        }
-
-        public void RemoveListener(UnityAction<T0, T1, T2> call)
-        {
-            Remove(call);
-        }
-
-        public void Invoke(T0 arg0, T1 arg1, T2 arg2)
-        {
-            foreach (Delegate call in Calls())
-            {
-                ((UnityAction<T0, T1, T2>)call)(arg0, arg1, arg2);
             }
         }
     }

@@ -166,12 +166,6 @@ namespace UnityEngine
             return default(T);
         }
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
         public T[] GetComponents<T>()
         {
             List<T> result = new List<T>();
@@ -216,20 +210,6 @@ namespace UnityEngine
             return result.Count > 0 ? result[0] : default(T);
         }
 
-        public Component GetComponentInChildren(Type type, bool includeInactive)
-        {
-            List<Component> result = new List<Component>();
-            Collect(this, includeInactive, result, false);
-            foreach (Component component in result)
-            {
-                if (type.IsInstanceOfType(component))
-                {
-                    return component;
-                }
-            }
-            return null;
-        }
-
         public T[] GetComponentsInChildren<T>()
         {
             return GetComponentsInChildren<T>(false);
@@ -240,12 +220,6 @@ namespace UnityEngine
             List<T> result = new List<T>();
             Collect(this, includeInactive, result, false);
             return result.ToArray();
-        }
-
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
-        {
-            results.Clear();
-            Collect(this, includeInactive, results, false);
         }
 
         private static bool Collect<T>(GameObject go, bool includeInactive, List<T> result, bool firstOnly)
@@ -300,11 +274,6 @@ namespace UnityEngine
         {
             T[] found = GetComponentsInParent<T>(includeInactive);
             return found.Length > 0 ? found[0] : default(T);
-        }
-
-        public T[] GetComponentsInParent<T>()
-        {
-            return GetComponentsInParent<T>(false);
         }
 
         public T[] GetComponentsInParent<T>(bool includeInactive)

@@ -50,12 +50,6 @@ namespace UnityEngine
 
         public static FullScreenMode fullScreenMode { get; set; }
 
-        public static bool fullScreen
-        {
-            get { return fullScreenMode != FullScreenMode.Windowed; }
-            set { fullScreenMode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed; }
-        }
-
         public static Resolution currentResolution
         {
             get
@@ -78,11 +72,6 @@ namespace UnityEngine
             s_Width = width;
             s_Height = height;
             fullScreenMode = fullscreenMode;
-        }
-
-        public static void SetResolution(int width, int height, bool fullscreen)
-        {
-            SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
         }
 
         internal static void ResetState()
@@ -118,27 +107,7 @@ namespace UnityEngine
             get { return new Vector3(Screen.width / 2f, Screen.height / 2f, 0f); }
         }
 
-        public static bool anyKey
-        {
-            get { return false; }
-        }
-
-        public static bool anyKeyDown
-        {
-            get { return false; }
-        }
-
-        public static bool GetKey(KeyCode key)
-        {
-            return false;
-        }
-
         public static bool GetKeyDown(KeyCode key)
-        {
-            return false;
-        }
-
-        public static bool GetKeyUp(KeyCode key)
         {
             return false;
         }

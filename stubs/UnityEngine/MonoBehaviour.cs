@@ -5,8 +5,6 @@ namespace UnityEngine
 {
     public class MonoBehaviour : Behaviour
     {
-        public bool useGUILayout { get; set; } = true;
-
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             return Engine.StartCoroutine(this, routine);
@@ -15,21 +13,6 @@ namespace UnityEngine
         public void StopCoroutine(Coroutine routine)
         {
             Engine.StopCoroutine(this, routine);
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            Engine.StopCoroutine(this, routine);
-        }
-
-        public void StopAllCoroutines()
-        {
-            Engine.StopAllCoroutines(this);
-        }
-
-        public static void print(object message)
-        {
-            Debug.Log(message);
         }
     }
 }

@@ -8,13 +8,10 @@ namespace UnityEngine
         private float m_Duration = 5f;
         private bool m_Loop = true;
         private MinMaxCurve m_StartDelay;
-        private MinMaxCurve m_StartLifetime = 5f;
         private float m_SimulationSpeed = 1f;
-        private bool m_PlayOnAwake = true;
         private Vector3 m_ShapeScale = Vector3.one;
         private bool m_ShapeEnabled = true;
         private bool m_TrailsEnabled;
-        private bool m_EmissionEnabled = true;
 
         private bool m_Playing;
         private bool m_Paused;
@@ -24,21 +21,14 @@ namespace UnityEngine
         public MainModule main => new MainModule(this);
         public ShapeModule shape => new ShapeModule(this);
         public TrailModule trails => new TrailModule(this);
-        public EmissionModule emission => new EmissionModule(this);
 
         private float Elapsed => m_Paused ? m_PausedElapsed : (Time.time - m_StartTime) * m_SimulationSpeed;
 
         private bool Running => m_Playing && (m_Loop || Elapsed < m_StartDelay.constant + m_Duration);
 
         public bool isPlaying => Running && !m_Paused;
-        public bool isPaused => Running && m_Paused;
-        public bool isStopped => !Running;
-        public bool isEmitting => isPlaying;
         public int particleCount => isPlaying ? 1 : 0;
         public float time => Running ? Elapsed : 0f;
-
-        public bool IsAlive() => IsAlive(true);
-        public bool IsAlive(bool withChildren) => Running;
 
         private ParticleSystem[] Targets(bool withChildren)
         {
@@ -98,13 +88,6 @@ namespace UnityEngine
         public struct MinMaxCurve
         {
             public float constant;
-
-            public MinMaxCurve(float constant)
-            {
-                this.constant = constant;
-            }
-
-            public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
         public struct MainModule
@@ -119,9 +102,6 @@ namespace UnityEngine
             public float duration { get => m_System.m_Duration; set => m_System.m_Duration = value; }
             public bool loop { get => m_System.m_Loop; set => m_System.m_Loop = value; }
             public MinMaxCurve startDelay { get => m_System.m_StartDelay; set => m_System.m_StartDelay = value; }
-            public MinMaxCurve startLifetime { get => m_System.m_StartLifetime; set => m_System.m_StartLifetime = value; }
-            public float simulationSpeed { get => m_System.m_SimulationSpeed; set => m_System.m_SimulationSpeed = value; }
-            public bool playOnAwake { get => m_System.m_PlayOnAwake; set => m_System.m_PlayOnAwake = value; }
         }
 
         public struct ShapeModule
@@ -147,18 +127,6 @@ namespace UnityEngine
             }
 
             public bool enabled { get => m_System.m_TrailsEnabled; set => m_System.m_TrailsEnabled = value; }
-        }
-
-        public struct EmissionModule
-        {
-            private readonly ParticleSystem m_System;
-
-            internal EmissionModule(ParticleSystem system)
-            {
-                m_System = system;
-            }
-
-            public bool enabled { get => m_System.m_EmissionEnabled; set => m_System.m_EmissionEnabled = value; }
         }
     }
 }

@@ -7,10 +7,5 @@ namespace UnityEngine
         {
             return 0;
         }
-
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask)
-        {
-            return 0;
-        }
     }
 }

@@ -12,12 +12,6 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public Vector3 velocity { get; set; }
-
-        public void AddForce(Vector3 force)
-        {
-        }
 
         public void AddForce(Vector3 force, ForceMode mode)
         {

@@ -69,8 +69,6 @@ namespace UnityEngine.Playables
             }
         }
 
-        public static PlayState GetPlayState<U>(this U playable) where U : struct, IPlayable => Node(playable)?.playState ?? PlayState.Paused;
-
         public static void Play<U>(this U playable) where U : struct, IPlayable
         {
             PlayableNode node = Node(playable);
@@ -95,18 +93,6 @@ namespace UnityEngine.Playables
         {
             Node(playable)?.SetInputCount(value);
         }
-
-        public static Playable GetInput<U>(this U playable, int inputPort) where U : struct, IPlayable
-        {
-            PlayableNode node = Node(playable);
-            if (node == null || inputPort < 0 || inputPort >= node.inputs.Count)
-            {
-                return Playable.Null;
-            }
-            return new Playable(new PlayableHandle(node.inputs[inputPort]));
-        }
-
-        public static int GetOutputCount<U>(this U playable) where U : struct, IPlayable => Node(playable)?.outputs.Count ?? 0;
 
         public static Playable GetOutput<U>(this U playable, int outputPort) where U : struct, IPlayable
         {

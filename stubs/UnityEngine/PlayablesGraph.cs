@@ -7,8 +7,6 @@ namespace UnityEngine.Playables
     {
         internal PlayableGraphData data;
 
-        public static PlayableGraph Create() => Create(null);
-
         public static PlayableGraph Create(string name)
         {
             PlayableGraph graph = new PlayableGraph();
@@ -17,22 +15,12 @@ namespace UnityEngine.Playables
         }
 
         public bool IsValid() => data != null && data.valid;
-        public bool IsPlaying() => IsValid() && data.playing;
-        public string GetEditorName() => data?.name;
 
         public void Play()
         {
             if (IsValid())
             {
                 data.playing = true;
-            }
-        }
-
-        public void Stop()
-        {
-            if (IsValid())
-            {
-                data.playing = false;
             }
         }
 
@@ -43,10 +31,6 @@ namespace UnityEngine.Playables
                 data.updateMode = value;
             }
         }
-
-        public DirectorUpdateMode GetTimeUpdateMode() => IsValid() ? data.updateMode : DirectorUpdateMode.GameTime;
-
-        public void Evaluate() => Evaluate(0f);
 
         public void Evaluate(float deltaTime)
         {

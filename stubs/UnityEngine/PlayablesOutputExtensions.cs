@@ -3,8 +3,6 @@ namespace UnityEngine.Playables
 {
     public static class PlayableOutputExtensions
     {
-        public static bool IsOutputValid<U>(this U output) where U : struct, IPlayableOutput => output.GetHandle().IsValid();
-
         public static void SetSourcePlayable<U, V>(this U output, V value)
             where U : struct, IPlayableOutput
             where V : struct, IPlayable
@@ -14,11 +12,6 @@ namespace UnityEngine.Playables
             {
                 node.source = value.GetHandle().node;
             }
-        }
-
-        public static Playable GetSourcePlayable<U>(this U output) where U : struct, IPlayableOutput
-        {
-            return new Playable(new PlayableHandle(output.GetHandle().node?.source));
         }
     }
 }

@@ -12,11 +12,6 @@ namespace UnityEngine.Playables
 
         public static Playable Null => new Playable(PlayableHandle.Null);
 
-        public static Playable Create(PlayableGraph graph, int inputCount = 0)
-        {
-            return new Playable(new PlayableHandle(PlayableNode.Create(graph, inputCount)));
-        }
-
         public PlayableHandle GetHandle() => m_Handle;
     }
 }

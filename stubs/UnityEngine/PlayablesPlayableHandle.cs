@@ -47,7 +47,5 @@ namespace UnityEngine.Playables
         {
             this.node = node;
         }
-
-        public bool IsValid() => node != null && !node.destroyed && node.graph != null && node.graph.valid;
     }
 }

@@ -52,13 +52,6 @@ namespace UnityEngine
             }
         }
 
-        public Quaternion normalized => Normalize(this);
-
-        public void Normalize()
-        {
-            this = Normalize(this);
-        }
-
         private static float NormalizeAngle(float angle)
         {
             angle %= 360f;

@@ -6,9 +6,5 @@ namespace UnityEngine
         public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor)
         {
         }
-
-        public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor, float depth)
-        {
-        }
     }
 }

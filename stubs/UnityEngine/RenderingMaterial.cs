@@ -70,31 +70,10 @@ namespace UnityEngine
         {
             return Values.TryGetValue(id, out object value) && value is T t ? t : default(T);
         }
-
-        public bool HasProperty(int nameID) => Values.ContainsKey(nameID);
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
         public void SetFloat(int nameID, float value) => Values[nameID] = value;
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public float GetFloat(int nameID) => Get<float>(nameID);
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public int GetInt(int nameID) => (int)GetFloat(nameID);
-        public int GetInt(string name) => (int)GetFloat(name);
         public void SetColor(int nameID, Color value) => Values[nameID] = value;
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public Color GetColor(int nameID) => Get<Color>(nameID);
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public void SetVector(int nameID, Vector4 value) => Values[nameID] = value;
-        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
-        public Vector4 GetVector(int nameID) => Get<Vector4>(nameID);
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-        public void SetTexture(int nameID, Texture value) => Values[nameID] = value;
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
-        public Texture GetTexture(int nameID) => Get<Texture>(nameID);
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
-        public void EnableKeyword(string keyword) => Keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => Keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => Keywords.Contains(keyword);
     }
 }

@@ -22,8 +22,6 @@ namespace UnityEngine
             }
         }
 
-        public bool isEmpty => Values.Count == 0;
-
         internal void CopyFrom(MaterialPropertyBlock other)
         {
             m_Values = new Dictionary<int, object>(other.Values);
@@ -37,20 +35,9 @@ namespace UnityEngine
 
         public void Clear() => Values.Clear();
         public void SetFloat(int nameID, float value) => Values[nameID] = value;
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public float GetFloat(int nameID) => Get<float>(nameID);
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
         public void SetColor(int nameID, Color value) => Values[nameID] = value;
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-        public Color GetColor(int nameID) => Get<Color>(nameID);
         public void SetVector(int nameID, Vector4 value) => Values[nameID] = value;
-        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
-        public Vector4 GetVector(int nameID) => Get<Vector4>(nameID);
         public void SetTexture(int nameID, Texture value) => Values[nameID] = value;
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
-        public Texture GetTexture(int nameID) => Get<Texture>(nameID);
-        public void SetVectorArray(int nameID, Vector4[] values) => Values[nameID] = values;
-        public void SetFloatArray(int nameID, float[] values) => Values[nameID] = values;
     }
 }

@@ -24,7 +24,6 @@ namespace UnityEngine
 
         public Bounds bounds { get; set; }
         public int vertexCount => m_Vertices.Length;
-        public int subMeshCount => 1;
 
         public Vector3[] vertices
         {
@@ -87,11 +86,6 @@ namespace UnityEngine
             m_UVs[channel] = uvs?.ConvertAll(uv => new Vector4(uv.x, uv.y, 0f, 0f));
         }
 
-        public void SetUVs(int channel, List<Vector3> uvs)
-        {
-            m_UVs[channel] = uvs?.ConvertAll(uv => new Vector4(uv.x, uv.y, uv.z, 0f));
-        }
-
         public void SetUVs(int channel, List<Vector4> uvs)
         {
             m_UVs[channel] = uvs != null ? new List<Vector4>(uvs) : null;
@@ -103,15 +97,6 @@ namespace UnityEngine
             if (m_UVs[channel] != null)
             {
                 uvs.AddRange(m_UVs[channel]);
-            }
-        }
-
-        public void GetUVs(int channel, List<Vector2> uvs)
-        {
-            uvs.Clear();
-            if (m_UVs[channel] != null)
-            {
-                uvs.AddRange(m_UVs[channel].ConvertAll(uv => new Vector2(uv.x, uv.y)));
             }
         }
 

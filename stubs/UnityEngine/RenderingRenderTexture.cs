@@ -24,8 +24,6 @@ namespace UnityEngine
         public static RenderTexture active { get; set; }
 
         public int depth { get; set; }
-        public bool IsCreated() => true;
-        public bool Create() => true;
 
         public void Release()
         {

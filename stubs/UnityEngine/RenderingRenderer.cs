@@ -12,10 +12,7 @@ namespace UnityEngine
         private bool m_HasBounds;
 
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled && gameObject != null && gameObject.activeInHierarchy;
         public int sortingOrder { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public int sortingLayerID { get; set; }
 
         public Bounds bounds
         {
@@ -84,8 +81,6 @@ namespace UnityEngine
                 m_Instanced = true;
             }
         }
-
-        public bool HasPropertyBlock() => !m_Block.isEmpty;
 
         public void SetPropertyBlock(MaterialPropertyBlock properties)
         {

@@ -40,18 +40,10 @@ namespace UnityEngine
         }
 
         public static void SetGlobalFloat(int nameID, float value) => s_Globals[nameID] = value;
-        public static void SetGlobalFloat(string name, float value) => SetGlobalFloat(PropertyToID(name), value);
         public static float GetGlobalFloat(int nameID) => GetGlobal<float>(nameID);
-        public static float GetGlobalFloat(string name) => GetGlobalFloat(PropertyToID(name));
-        public static void SetGlobalInt(int nameID, int value) => s_Globals[nameID] = (float)value;
         public static void SetGlobalColor(int nameID, Color value) => s_Globals[nameID] = value;
-        public static void SetGlobalColor(string name, Color value) => SetGlobalColor(PropertyToID(name), value);
         public static void SetGlobalVector(int nameID, Vector4 value) => s_Globals[nameID] = value;
-        public static void SetGlobalVector(string name, Vector4 value) => SetGlobalVector(PropertyToID(name), value);
         public static void SetGlobalTexture(int nameID, Texture value) => s_Globals[nameID] = value;
-        public static void SetGlobalTexture(string name, Texture value) => SetGlobalTexture(PropertyToID(name), value);
         public static void SetGlobalVectorArray(int nameID, Vector4[] values) => s_Globals[nameID] = values;
-        public static void SetGlobalVectorArray(int nameID, List<Vector4> values) => s_Globals[nameID] = values.ToArray();
-        public static void SetGlobalVectorArray(string name, Vector4[] values) => SetGlobalVectorArray(PropertyToID(name), values);
     }
 }

@@ -36,19 +36,7 @@ namespace UnityEngine
             return m_Pixels[y * width + x];
         }
 
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x >= 0 && y >= 0 && x < width && y < height && m_Pixels.Length == width * height)
-            {
-                m_Pixels[y * width + x] = color;
-            }
-        }
-
         public void ReadPixels(Rect source, int destX, int destY)
-        {
-        }
-
-        public void Apply()
         {
         }
 

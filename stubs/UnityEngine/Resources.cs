@@ -173,11 +173,6 @@ namespace UnityEngine
             get { return m_Text; }
         }
 
-        public byte[] bytes
-        {
-            get { return System.Text.Encoding.UTF8.GetBytes(m_Text); }
-        }
-
         public override string ToString()
         {
             return m_Text;

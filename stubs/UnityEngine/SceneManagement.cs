@@ -38,16 +38,6 @@ namespace UnityEngine.SceneManagement
             get { return m_Data != null ? m_Data.name : null; }
         }
 
-        public string path
-        {
-            get { return m_Data != null ? "Assets/Scenes/" + m_Data.name + ".unity" : null; }
-        }
-
-        public int buildIndex
-        {
-            get { return m_Data != null ? m_Data.buildIndex : -1; }
-        }
-
         public bool isLoaded
         {
             get { return m_Data != null && m_Data.isLoaded; }
@@ -75,16 +65,6 @@ namespace UnityEngine.SceneManagement
                     rootGameObjects.Add(root.gameObject);
                 }
             }
-        }
-
-        public static bool operator ==(Scene lhs, Scene rhs)
-        {
-            return lhs.m_Data == rhs.m_Data;
-        }
-
-        public static bool operator !=(Scene lhs, Scene rhs)
-        {
-            return lhs.m_Data != rhs.m_Data;
         }
 
         public override bool Equals(object other)
@@ -123,11 +103,6 @@ namespace UnityEngine.SceneManagement
             get { return s_Loaded.Count; }
         }
 
-        public static int sceneCountInBuildSettings
-        {
-            get { return s_BuildOrder.Count; }
-        }
-
         public static Scene GetSceneAt(int index)
         {
             return new Scene(s_Loaded[index]);
@@ -163,16 +138,6 @@ namespace UnityEngine.SceneManagement
         public static void LoadScene(string sceneName)
         {
             Load(sceneName, LoadSceneMode.Single);
-        }
-
-        public static void LoadScene(string sceneName, LoadSceneMode mode)
-        {
-            Load(sceneName, mode);
-        }
-
-        public static AsyncOperation LoadSceneAsync(string sceneName)
-        {
-            return LoadSceneAsync(sceneName, LoadSceneMode.Single);
         }
 
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)

@@ -43,11 +43,6 @@ namespace UnityEngine
             get { return s_Time - s_LevelLoadTime; }
         }
 
-        public static float fixedTime
-        {
-            get { return s_Time; }
-        }
-
         public static float fixedUnscaledTime
         {
             get { return s_UnscaledTime; }

@@ -7,6 +7,5 @@ namespace UnityEngine.Video
         public uint width { get; set; } = 1920;
         public uint height { get; set; } = 1080;
         public double frameRate { get; set; } = 30.0;
-        public ulong frameCount => (ulong)(length * frameRate);
     }
 }

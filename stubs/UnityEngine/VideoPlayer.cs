@@ -18,11 +18,9 @@ namespace UnityEngine.Video
 
         public VideoClip clip { get; set; }
         public bool isLooping { get; set; }
-        public bool playOnAwake { get; set; } = true;
         public float playbackSpeed { get; set; } = 1f;
         public RenderTexture targetTexture { get; set; }
         public bool isPrepared { get; private set; }
-        public bool isPaused => m_Paused;
         public double length => clip != null ? clip.length : 0.0;
         public double frameRate => clip != null ? clip.frameRate : 0.0;
 

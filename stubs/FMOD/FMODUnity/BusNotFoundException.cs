@@ -5,8 +5,5 @@ namespace FMODUnity
 {
     public class BusNotFoundException : Exception
     {
-        public BusNotFoundException(string path) : base("FMOD Studio bus not found '" + path + "'")
-        {
-        }
     }
 }

@@ -33,11 +33,6 @@ namespace FMODUnity
             return false;
         }
 
-        public static bool HaveAllBanksLoaded
-        {
-            get { return true; }
-        }
-
         public static EventInstance CreateInstance(Guid guid)
         {
             return EventInstance.Create(guid);

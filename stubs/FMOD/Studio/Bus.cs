@@ -14,11 +14,5 @@ namespace FMOD.Studio
             Bus.paused[path ?? ""] = paused;
             return RESULT.OK;
         }
-
-        public RESULT getPaused(out bool paused)
-        {
-            Bus.paused.TryGetValue(path ?? "", out paused);
-            return RESULT.OK;
-        }
     }
 }
