@@ -193,6 +193,26 @@ public class SaveTests
         Assert.Equal("", game.Errors());
     }
 
+    [Fact]
+    public void AnUnreadableProgressionFileIsReplacedByTheNextWin()
+    {
+        using var game = new GameSession();
+        Directory.CreateDirectory(Path.Combine(game.Folder, "Saves"));
+        // One achievement announced, then the file ends.
+        File.WriteAllBytes(Path.Combine(game.Folder, "Saves", "Progression1"), new byte[] { 1, 0, 0, 0 });
+        game.Boot();
+        game.ToStartMenu();
+        ToMission(game, "Skirmish", true);
+        game.Run("pad SelectAxisX 1", "wait 30", "pad SelectWorld");
+        game.WaitFor("complete (won)", 600);
+        Assert.Equal("", game.Errors());
+
+        game.Boot();
+        game.WaitFor("Press any button");
+        Assert.True(AchievementUnlocked(game, "EasyComplete"));
+        Assert.Equal("", game.Errors());
+    }
+
     /// <summary>In the Skirmish: ends the turn with all AP left (60 energon), waits out the enemy's turn, then wins with Bumblebee's ultimate.</summary>
     private static void WinSkirmishWithTheUltimate(GameSession game)
     {

@@ -1,7 +1,9 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using CS.Platform.Systems.Storage;
 using CS.Platform.Systems.User;
+using CS.Platform.Utils;
 
 namespace CS.Platform.Systems.Progression
 {
@@ -119,11 +121,21 @@ namespace CS.Platform.Systems.Progression
                     {
                         continue;
                     }
-                    if (record.loadTask.IsSuccessful)
-                    {
-                        Read(record, record.loadTask.Data);
-                    }
+                    SingleStorageTask loaded = record.loadTask;
                     record.loadTask = null;
+                    if (loaded.IsSuccessful)
+                    {
+                        try
+                        {
+                            Read(record, loaded.Data);
+                        }
+                        catch (Exception exception) when (exception is IOException || exception is FormatException)
+                        {
+                            // An unreadable file counts as a missing one: the record starts empty and is written afresh.
+                            Debug.LogErro("[PROGRESSION] Update: Unreadable file | File: {0} | Error: {1}", loaded.File, exception.Message);
+                            record.dirty = true;
+                        }
+                    }
                 }
                 if (record.dirty && (record.saveTask == null || record.saveTask.IsComplete))
                 {
@@ -189,35 +201,39 @@ namespace CS.Platform.Systems.Progression
             }
         }
 
+        /// <summary>
+        /// Adds the values of a whole file to record (the ones already set win); a file that ends
+        /// early or is malformed throws before anything is added.
+        /// </summary>
         private static void Read(Record record, byte[] data)
         {
+            Record stored = new Record();
             using (var reader = new BinaryReader(new MemoryStream(data)))
             {
                 int count = reader.ReadInt32();
                 for (int i = 0; i < count; i++)
                 {
-                    record.achievements.Add(reader.ReadString());
+                    stored.achievements.Add(reader.ReadString());
                 }
                 count = reader.ReadInt32();
                 for (int i = 0; i < count; i++)
                 {
-                    string code = reader.ReadString();
-                    int value = reader.ReadInt32();
-                    if (!record.intStatistics.ContainsKey(code))
-                    {
-                        record.intStatistics.Add(code, value);
-                    }
+                    stored.intStatistics[reader.ReadString()] = reader.ReadInt32();
                 }
                 count = reader.ReadInt32();
                 for (int i = 0; i < count; i++)
                 {
-                    string code = reader.ReadString();
-                    float value = reader.ReadSingle();
-                    if (!record.floatStatistics.ContainsKey(code))
-                    {
-                        record.floatStatistics.Add(code, value);
-                    }
+                    stored.floatStatistics[reader.ReadString()] = reader.ReadSingle();
                 }
+            }
+            record.achievements.UnionWith(stored.achievements);
+            foreach (KeyValuePair<string, int> statistic in stored.intStatistics)
+            {
+                record.intStatistics.TryAdd(statistic.Key, statistic.Value);
+            }
+            foreach (KeyValuePair<string, float> statistic in stored.floatStatistics)
+            {
+                record.floatStatistics.TryAdd(statistic.Key, statistic.Value);
             }
         }
     }
