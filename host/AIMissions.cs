@@ -6,7 +6,9 @@ using UnityEngine.UI;
 // Two short campaign missions after the others, in their plainest working form, for the ends of a
 // mission: "Skirmish" (one enemy weakened to 1 HP beside Bumblebee: one shot wins; it pays the
 // spark points of the ability shop's first visit) and "Last Stand" (the player's units cut to 2 HP,
-// an enemy beside each: the enemies' turn loses it; a checkpoint after the cuts). Also the results
+// an enemy beside each; a checkpoint after the cuts, then Megatron cut to 3 HP and Grimlock to 2:
+// Bumblebee's Heavy Shot and Windblade's Blaster win it in the first turn; the enemies always take
+// their kill shots, so ending the turn with both standing loses it). Also the results
 // screen's texts, its buttons' labels and order, and its per-mode parts under the objects that hold
 // them. Missions.Register calls Register; Missions.Fill calls Fill.
 public static class AIMissions
@@ -113,6 +115,8 @@ public static class AIMissions
         mission.AllMissionSteps.Add(Steps.Modify("WoundBumblebee", PoolableActorType.Bumblebee, ModifyAttributeStep.Modification.SetAsValue, 2));
         mission.AllMissionSteps.Add(Steps.Modify("WoundWindblade", PoolableActorType.Windblade, ModifyAttributeStep.Modification.SetAsValue, 2));
         mission.AllMissionSteps.Add(Build.Asset<CheckpointStep>("Checkpoint"));
+        mission.AllMissionSteps.Add(Steps.Modify("WoundMegatron", PoolableActorType.Megatron1, ModifyAttributeStep.Modification.SetAsValue, 3));
+        mission.AllMissionSteps.Add(Steps.Modify("WoundGrimlock", PoolableActorType.Grimlock, ModifyAttributeStep.Modification.SetAsValue, 2));
         // After the checkpoint: a skipped step does not run, and the kill shots are the point here.
         mission.AllMissionSteps.Add(Build.Asset<DisableKillChanceStep>("AlwaysKill"));
         mission.AllMissionSteps.Add(Build.Asset<TeamWipeStep>("DefeatEnemies", "team", Team.Computer_1));

@@ -34,6 +34,7 @@ public static partial class Missions
         { 1892, "Autobots" },
         { 1893, "Decepticons" },
         { 204, "Back" },
+        { 214, "Return to Hub" },
         { 2701, "Act [0]" },
         { 2550, "I" },
         { 666, "Easy" },

@@ -139,7 +139,7 @@ public class UIResultsScreenPanel : UIPanel {
             if (nextMission != null) {
                 UICharacterSelectMenuPanel menuPanel;
                 if (UIM.Inst.TryGetMenuPanel<UICharacterSelectMenuPanel>(UIMenu.CharacterSelectMenu, out menuPanel)) {
-                    menuPanel.SetMissionData(nextMission);
+                    menuPanel.SetMissionData(nextMission, false);
                     UIM.Inst.PushToStack(UIMenu.CharacterSelectMenu, false);
                 } else {
                     Debug.LogError("Character select menu not found!!!!!");

@@ -143,6 +143,38 @@ public class AITests
     }
 
     [Fact]
+    public void BackOnCharacterSelectAfterNextMissionReturnsToTheStartMenu()
+    {
+        using var game = new GameSession();
+        StartMission(game, "Skirmish", true);
+        WinSkirmish(game);
+        game.WaitFor("\"Next Mission\"  <- selected", 600);
+        game.Run("pad UISelect");
+        game.WaitFor("[CharacterSelectMenu]", 120);
+        // Entered from the results screen, not the menus: its Back returns to the hub and unloads the mission.
+        game.Choose("Return to Hub", "[StartMenu]");
+        Assert.DoesNotContain("mission:", game.WaitFor("\"Continue\"  <- selected", 600));
+        Assert.Contains("text \"Last Stand\"", game.Choose("Continue", "[CharacterSelectMenu]"));
+        Assert.Equal("", game.Errors());
+    }
+
+    [Fact]
+    public void LastStandIsWonByPlay()
+    {
+        using var game = new GameSession();
+        StartMission(game, "LastStand");
+        // Bumblebee's Heavy Shot (3) on the 3 HP Megatron beside him, Windblade's Blaster (2) on the 2 HP Grimlock beside her.
+        game.PressUntil("pad NextAction", "text \"Heavy Shot\"");
+        game.CursorTo(1, 0);
+        game.Run("pad SelectWorld", "wait 120");
+        game.PressUntil("pad NextActor", "actor P_Windblade(Clone)");
+        game.CursorTo(4, 5);
+        game.Run("pad SelectWorld");
+        Assert.Contains("Mission Complete", game.WaitFor("complete (won)", 600));
+        Assert.Equal("", game.Errors());
+    }
+
+    [Fact]
     public void LosingShowsFailureThenReloadsTheCheckpointOrReturnsToTheHub()
     {
         using var game = new GameSession();
