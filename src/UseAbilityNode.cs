@@ -12,11 +12,11 @@ public class UseAbilityNode : CutsceneNode
     public SpawnTag targetSpawnTag;
 
     /// <summary>
-    /// Skipping forces the action without waiting for it to finish.
+    /// Skipping queues the action; GM runs it to its end before it goes on.
     /// </summary>
     public override void Skip()
     {
-        if (TryGetAbilityAction(out var action)) GM.Inst.ForceAction(action);
+        if (TryGetAbilityAction(out var action)) GM.Inst.InjectAction(action);
     }
 
     protected override IEnumerator RunNode()

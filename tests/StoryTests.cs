@@ -98,6 +98,8 @@ public class StoryTests
         }
         // The skipped nodes left the scene as the played cutscene does; the checkpoint's HP stands.
         Assert.Contains("step: WaitForMove (WaitForMovementStep)", screen);
+        game.Run("wait 60");
+        screen = game.Screen();
         Assert.Contains("P_Bumblebee(Clone) (Scout) team Player_1 cell (1,0,3) HP 4/6", screen);
         Assert.Contains("P_Windblade(Clone) (Brawler) team Player_1 cell (4,0,2)", screen);
         Assert.DoesNotContain("P_Grimlock(Clone)", screen);
