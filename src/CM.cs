@@ -153,6 +153,21 @@ public class CM : MonoBehaviour
 		skipPanel.Show(false, true);
 	}
 
+	/// <summary>
+	/// While a cutscene plays, a skip input brings up the skip panel; holding one fills it over a
+	/// second, and a full fill skips the cutscene.
+	/// </summary>
+	private void Update()
+	{
+		if (!IsPlaying)
+			return;
+		if (showSkipInputs.IsInput())
+			skipPanel.Show(true);
+		skipFill.fillAmount = skipPanel.IsShown && IM.Inst.AreInputs(out _, InputState.Held, showSkipInputs.inputActions) ? skipFill.fillAmount + Time.deltaTime : 0f;
+		if (skipFill.fillAmount >= 1f)
+			SkipCutscene();
+	}
+
 	public void OnLevelStart()
 	{
 		ResetScene();

@@ -2,9 +2,9 @@ using System;
 using Xunit;
 
 /// <summary>
-/// Cutscenes and tutorials: the story mission's intro cutscene (played, and skipped by continuing
-/// from the checkpoint after it), an auto tutorial and the options switch that turns tutorials off,
-/// and the scripted move tutorial.
+/// Cutscenes and tutorials: the story mission's intro cutscene (played, skipped by holding, and
+/// skipped by continuing from the checkpoint after it), an auto tutorial and the options switch
+/// that turns tutorials off, and the scripted move tutorial.
 /// </summary>
 public class StoryTests
 {
@@ -72,6 +72,31 @@ public class StoryTests
         dynamic cm = game.Static("CM", "Inst");
         Assert.False((bool)cm.IsPlaying);
         Assert.Equal((int)cm.CurrentCutscene.CutsceneNodes.Count, (int)cm.CurrentIdx);
+        Assert.Equal("", game.Errors());
+    }
+
+    [Fact]
+    public void HoldingASkipInputSkipsThePlayingCutscene()
+    {
+        using var game = new GameSession();
+        StartStoryMission(game);
+        game.WaitFor(Line1);
+
+        // A press brings up the skip panel; the line stays.
+        string screen = game.Run("pad Undo", "screen");
+        Assert.Contains("[panel] skipPanel", screen);
+        Assert.Contains(Line1, screen);
+        // Held (pressed on each frame) for a second, it skips to the cutscene's end state.
+        for (int i = 0; i < 61; i++)
+        {
+            game.Run("pad Undo");
+        }
+        screen = game.WaitFor("step: WaitForMove (WaitForMovementStep)", 300);
+        Assert.DoesNotContain("[panel] Speaker", screen);
+        Assert.DoesNotContain("[Credits]", screen);
+        Assert.Contains("P_Bumblebee(Clone) (Scout) team Player_1 cell (1,0,3) HP 4/6", screen);
+        Assert.Contains("P_Windblade(Clone) (Brawler) team Player_1 cell (4,0,2)", screen);
+        Assert.DoesNotContain("P_Grimlock(Clone)", screen);
         Assert.Equal("", game.Errors());
     }
 
