@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using UnityEngine.UI;
 
 // Two short campaign missions after the others, in their plainest working form, for the ends of a
 // mission: "Skirmish" (one enemy weakened to 1 HP beside Bumblebee: one shot wins; it pays the
@@ -68,23 +67,15 @@ public static class AIMissions
             }
         }
         UIPanel results = Build.Get<CachedMenus>(Object.FindObjectOfType<UIM>(), "cachedMenus").menuPrefabs.Find(p => p != null && p.name == "P_" + UIMenu.ResultsScreen);
-        // The buttons in a column (down and up move along it; the engine finds these neighbours from
-        // the layout), ordered so that the ones each outcome shows are next to each other.
+        // The buttons in a column in this order (down and up move along it; the engine finds these
+        // neighbours from the layout, among the buttons shown).
         string[] buttons = { "nextMissionBtn", "abilityShopBtn", "replayMissionBtn", "returnToHubBtn", "reloadCheckpointBtn" };
         int[] keys = { NextKey, ShopKey, ReplayKey, HubKey, CheckpointKey };
-        Button[] column = new Button[buttons.Length];
         for (int i = 0; i < buttons.Length; i++)
         {
             UIButton button = Build.Get<UIButton>(results, buttons[i]);
             Build.Child<UILocalisedTMPTextBox>(button.transform, "Label").DisplayString._ChangeKeyEditor(keys[i]);
-            column[i] = button.GetComponent<Button>();
-        }
-        for (int i = 0; i < column.Length; i++)
-        {
-            UnityEngine.UI.Navigation navigation = new UnityEngine.UI.Navigation { mode = UnityEngine.UI.Navigation.Mode.Explicit };
-            navigation.selectOnUp = i > 0 ? column[i - 1] : null;
-            navigation.selectOnDown = i + 1 < column.Length ? column[i + 1] : null;
-            column[i].navigation = navigation;
+            button.transform.SetAsLastSibling();
         }
         // The arcade's and the campaign's parts sit under the objects the panel shows for each mode.
         foreach (string part in new[] { "starInfo", "pointsBreakdown", "pointsTotal" })

@@ -117,14 +117,15 @@ public static partial class Missions
         return Build.Add<UIPausePanel>(go, fields);
     }
 
-    // A vertical list of option buttons: its button template comes first among its children.
+    // A vertical list of option buttons: its button template comes first among its children; the
+    // pad moves from its options to the buttons around it as the layout has them (no side links).
     private static T List<T>(Transform parent, string name) where T : UIVerticalSelectorPanel
     {
         GameObject go = Build.Go(name, parent);
         Button(go.transform, "Option", -1);
         GameObject header = Build.Go("Header", go.transform);
         Label(header.transform, -1);
-        return Build.Add<T>(go, "headerTemplateGo", header, "leftButton", null, "rightButton", null);
+        return Build.Add<T>(go, "headerTemplateGo", header, "leftButton", null, "rightButton", null, "lockNavigationToSelector", false);
     }
 
     // A picture carousel: its option button template comes first among its children.

@@ -68,7 +68,12 @@ public static partial class Scenes
         Build.Add<CutsceneCam>(rig);
         Build.Add<DebugCam>(rig);
 
-        Build.Add<EventSystem>(Build.Go("EventSystem", null, false));
+        // The input module on the UI actions, for the end-turn question: UIM.Update leaves it to the
+        // event system and its panel answers only the keyboard. (UIM.Update answers the other menus
+        // but the HUD, played with its own actions, and the confirmation, which answers the pad itself.)
+        Build.Add<EventSystem>(Build.Go("EventSystem", null, false), "m_HorizontalAxis", RewiredConsts.Action.UISelectAxisX,
+            "m_VerticalAxis", RewiredConsts.Action.UISelectAxisY, "m_SubmitButton", RewiredConsts.Action.UISelect);
+        EventSystem.LeftToInputModule = () => UIM.Inst.TryGetTopOfStack(out UIMenu top) && top == UIMenu.EndTurn && !UIM.Inst.UIControllerDisconnectPanel.IsShown;
         Missions.Fill(managers);
     }
 

@@ -111,7 +111,7 @@ public static class ScreenPrinter
         {
             string label = string.Join(" / ", Texts(go));
             bool interactable = button == null || button.IsInteractable();
-            bool isSelected = go == selected || (uiButton != null && uiButton == selectedButton);
+            bool isSelected = go == selected || (selected == null && uiButton != null && uiButton == selectedButton);
             sb.AppendLine(indent + "button " + go.name + (label.Length > 0 ? " \"" + label + "\"" : "")
                 + (interactable ? "" : " (not interactable)") + (isSelected ? "  <- selected" : ""));
             return;

@@ -166,6 +166,26 @@ public class BattleTests
     }
 
     [Fact]
+    public void TheEndTurnQuestionAnswersThePadOnTheSelectedButton()
+    {
+        using GameSession game = ToMission();
+        // The stick moves to Cancel and UISelect presses it: the turn goes on.
+        game.PressUntil("pad EndTurn", "[EndTurn]");
+        game.Run("wait 30");
+        game.PressUntil("pad UISelectAxisX 1", "\"Cancel\"  <- selected");
+        game.Run("pad UISelect", "wait 30");
+        string screen = game.Screen();
+        Assert.DoesNotContain("[EndTurn]", screen);
+        Assert.Contains("turn: team Player_1 (player)", screen);
+
+        // Confirm, selected as the question opens: the turn ends.
+        game.PressUntil("pad EndTurn", "[EndTurn]");
+        game.Run("wait 30", "pad UISelect");
+        Assert.Contains("Player_1 EP 60", game.WaitFor("turn: team Computer_1 (AI)"));
+        Assert.Equal("", game.Errors());
+    }
+
+    [Fact]
     public void InfoInspectsTheUnitUnderTheCursorAndUndoEndsIt()
     {
         using GameSession game = ToMission();

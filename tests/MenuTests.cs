@@ -270,6 +270,24 @@ public class MenuTests
     }
 
     [Fact]
+    public void ThePadReachesCharacterSelectsSlotAndItsPickersBeyondStartAndBack()
+    {
+        using var game = new GameSession();
+        NewGame(game, "Slot 1");
+        game.Choose("Arcade", "Player 1 joined");
+        game.Choose("Choose mode", "[ArcadeSelectMenu]");
+        game.Choose("Capture the Flag", "Difficulty");
+        game.PressUntil("pad UISelect", "[CharacterSelectMenu]");
+        // Down from Start past Back to the slot's unit picker; it offers the other unit.
+        game.Choose("Bumblebee", "\"Windblade\"");
+        game.Choose("Windblade", "button Name \"Windblade\"  <- selected");
+        // On down to the unit's ability picker, and back up to Start.
+        game.PressUntil("pad UISelectAxisY -1", "\"Wide Blast\"  <- selected");
+        game.PressUntil("pad UISelectAxisY 1", "\"Start\"  <- selected");
+        Assert.Equal("", game.Errors());
+    }
+
+    [Fact]
     public void AbilityShopSellsAnAbilityForSparkPointsOnlyWhenAffordableAndEquipsIt()
     {
         using var game = new GameSession();

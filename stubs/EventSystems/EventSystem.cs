@@ -1,5 +1,8 @@
-// Stand-in for Unity's uGUI (UnityEngine.EventSystems): the current selection, and select/deselect events sent to the handlers on it.
+// Stand-in for Unity's uGUI (UnityEngine.EventSystems): the current selection, and select/deselect events sent to the handlers on it;
+// with its input module's gamepad part (Rewired's): the UI stick moves the selection and submit clicks the selected button.
 using System.Collections.Generic;
+using Rewired;
+using UnityEngine.UI;
 
 namespace UnityEngine.EventSystems
 {
@@ -9,6 +12,14 @@ namespace UnityEngine.EventSystems
 
         private GameObject m_CurrentSelected;
         private bool m_SelectionGuard;
+
+        // The input module's actions, as the scene sets them.
+        [SerializeField] private int m_HorizontalAxis = -1;
+        [SerializeField] private int m_VerticalAxis = -1;
+        [SerializeField] private int m_SubmitButton = -1;
+
+        /// <summary>The host's answer whether the game leaves the open menu's buttons to the input module now (it answers most menus itself).</summary>
+        public static System.Func<bool> LeftToInputModule = () => false;
 
         public static EventSystem current
         {
@@ -65,6 +76,33 @@ namespace UnityEngine.EventSystems
         public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
         {
             raycastResults.Clear();
+        }
+
+        // On the gamepad: a push of the UI stick moves the selection to its neighbour that way, the
+        // submit button clicks the selected button.
+        private void Update()
+        {
+            Selectable selected = m_CurrentSelected != null ? m_CurrentSelected.GetComponent<Selectable>() : null;
+            if (selected == null || !selected.IsActive() || !selected.IsInteractable() || !LeftToInputModule())
+            {
+                return;
+            }
+
+            foreach (Player player in ReInput.players.GetPlayers())
+            {
+                if (player.GetButtonDown(m_SubmitButton) && player.IsCurrentInputSource(m_SubmitButton, ControllerType.Joystick))
+                {
+                    (selected as Button)?.onClick.Invoke();
+                    return;
+                }
+
+                if (player.IsCurrentInputSource(m_HorizontalAxis, ControllerType.Joystick) || player.IsCurrentInputSource(m_VerticalAxis, ControllerType.Joystick))
+                {
+                    Vector2 move = player.GetAxis2D(m_HorizontalAxis, m_VerticalAxis);
+                    selected.OnMove(new AxisEventData(this) { moveDir = Mathf.Abs(move.x) > Mathf.Abs(move.y) ? (move.x > 0 ? MoveDirection.Right : MoveDirection.Left) : (move.y > 0 ? MoveDirection.Up : MoveDirection.Down) });
+                    return;
+                }
+            }
         }
 
         protected override void OnEnable()

@@ -1,5 +1,5 @@
 // Stand-in for Unity's uGUI (UnityEngine.UI): a UI element that can be selected and navigated;
-// moves follow explicit navigation links only (no layout here to search by position).
+// moves follow explicit links, else the hierarchy order (no layout here to search by position).
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
@@ -83,21 +83,21 @@ namespace UnityEngine.UI
             return m_Navigation.mode == Navigation.Mode.Explicit ? m_Navigation.selectOnDown : Neighbour(Navigation.Mode.Vertical, 1);
         }
 
-        // Automatic navigation without layout geometry: the siblings stand in a row or column in
-        // their order, so the neighbour is the nearest active sibling before or after this one.
+        // Automatic navigation without layout geometry: the selectables stand in a row or column in
+        // their hierarchy order, so the neighbour is the nearest one before or after this one that
+        // can be selected (active, interactable, navigable), as the engine finds it among all of them.
         private Selectable Neighbour(Navigation.Mode axis, int step)
         {
-            if ((m_Navigation.mode & axis) == 0 || transform.parent == null)
+            if ((m_Navigation.mode & axis) == 0)
             {
                 return null;
             }
-            Transform parent = transform.parent;
-            for (int i = transform.GetSiblingIndex() + step; i >= 0 && i < parent.childCount; i += step)
+            Selectable[] all = transform.root.GetComponentsInChildren<Selectable>();
+            for (int i = System.Array.IndexOf(all, this) + step; i >= 0 && i < all.Length; i += step)
             {
-                Selectable other = parent.GetChild(i).GetComponent<Selectable>();
-                if (other != null && other.IsActive() && other.m_Navigation.mode != Navigation.Mode.None)
+                if (all[i].IsActive() && all[i].IsInteractable() && all[i].m_Navigation.mode != Navigation.Mode.None)
                 {
-                    return other;
+                    return all[i];
                 }
             }
             return null;
