@@ -130,8 +130,9 @@ public class Routine
         {
             host.StopCoroutine(internalRoutineCache);
         }
-        runRoutineCache = host.StartCoroutine(RunRoutine());
+        // Set before the first step runs, so a routine that stops itself there stays stopped.
         IsRunning = true;
+        runRoutineCache = host.StartCoroutine(RunRoutine());
         return WaitWhileRunning;
     }
 

@@ -128,6 +128,8 @@ public class StoryTests
         Assert.Contains("P_Bumblebee(Clone) (Scout) team Player_1 cell (1,0,3) HP 4/6", screen);
         Assert.Contains("P_Windblade(Clone) (Brawler) team Player_1 cell (4,0,2)", screen);
         Assert.DoesNotContain("P_Grimlock(Clone)", screen);
+        // Megatron spent one AP on the shot, once.
+        Assert.Contains("P_Megatron1(Clone) (Commander) team Computer_1 cell (2,0,4) HP 6/6 AP 1/2", screen);
         Assert.Contains("menu stack (bottom to top): HUD", screen);
         Assert.Contains("text \"Moving\"", screen);
         Assert.Equal("", game.Errors());
