@@ -28,9 +28,17 @@ public class ActorAbilityData
     private readonly Dictionary<Ability, Ability> sourceOf = new Dictionary<Ability, Ability>();
     private readonly List<Ability> spareCalcAbilities = new List<Ability>();
 
+    /// <summary>
+    /// A new actor holds its own abilities from the start, as Actor.ResetToPrefab keeps them for a
+    /// reused one, so the abilities its link adds on the grid come after them either way.
+    /// </summary>
     public ActorAbilityData(Actor owner)
     {
         this.owner = owner;
+        foreach (Ability ability in owner._DefaultAbilities)
+        {
+            TryAddAbility(State.Active, ability);
+        }
     }
 
     private static StateWrapper<List<Ability>> CreateLists()

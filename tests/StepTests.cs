@@ -196,10 +196,10 @@ public class StepTests
     {
         using var game = new GameSession();
         StartCampaign(game, "Steps02", "Breakout", "step: WaitForInspect");
-        // Inspect mode, then back; Heavy Shot selected, then fired at the cell ahead.
+        // Inspect mode, then back; Heavy Shot selected (after the blaster), then fired at the cell ahead.
         Do(game, "pad Info", "step: WaitForHeavyShotSelected");
         game.Run("wait 30", "pad Undo", "wait 30");
-        Do(game, "pad NextAction", "step: WaitForHeavyShotUsed");
+        game.PressUntil("pad NextAction", "step: WaitForHeavyShotUsed");
         game.Run("pad SelectAxisY 1", "wait 30");
         string screen = Do(game, "pad SelectWorld", "step: ReachExit");
         Assert.Contains("P_Bumblebee(Clone) (Scout) team Player_1 cell (0,0,0) HP 6/6 AP 1/3", screen);
