@@ -5,7 +5,8 @@ using UnityEngine.UI;
 
 // Two short campaign missions after the others, in their plainest working form, for the ends of a
 // mission: "Skirmish" (one enemy weakened to 1 HP beside Bumblebee: one shot wins; it pays the
-// spark points of the ability shop's first visit) and "Last Stand" (the player's units cut to 2 HP,
+// spark points of the ability shop's first visit and puts the ultimate that visit sells on sale)
+// and "Last Stand" (the player's units cut to 2 HP,
 // an enemy beside each: the enemies' turn loses it; a checkpoint after the cuts). Also the results
 // screen's texts, its buttons' labels and order, and its per-mode parts under the objects that hold
 // them. Missions.Register calls Register; Missions.Fill calls Fill.
@@ -21,6 +22,8 @@ public static class AIMissions
     private const int HubKey = 25012;
     private const int CheckpointKey = 25013;
     private const int ShopKey = 25014;
+    private const int PointsBreakdownKey = 25015;
+    private const int PointsTotalKey = 25016;
 
     // Player units on spawners 0 and 1, enemies on 2 and 3.
     private static readonly Vector3Int[] Spawners =
@@ -47,6 +50,8 @@ public static class AIMissions
         { HubKey, "Return to Hub" },
         { CheckpointKey, "Reload Checkpoint" },
         { ShopKey, "Ability Shop" },
+        { PointsBreakdownKey, "[0] x[1]: [2]" },
+        { PointsTotalKey, "Points: [0]" },
     };
 
     public static void Register()
@@ -95,13 +100,16 @@ public static class AIMissions
         {
             Build.Get<Component>(results, part).transform.SetParent(Build.Get<GameObject>(results, "CampaignInfo").transform, false);
         }
+        // The arcade's tally: each reward's line, then the points.
+        Build.Get<UILocalisedTMPTextBox>(results, "pointsBreakdown").DisplayString._ChangeKeyEditor(PointsBreakdownKey);
+        Build.Get<UILocalisedTMPTextBox>(results, "pointsTotal").DisplayString._ChangeKeyEditor(PointsTotalKey);
     }
 
     private static MissionData Skirmish()
     {
         MissionData mission = Mission("Skirmish", SkirmishKey, PoolableActorType.Megatron1);
         mission.sparkPointsEasy = mission.sparkPointsMedium = mission.sparkPointsHard = 3;
-        mission.abilityPurchaseUnlocks.Add(Actors.Units[1].classAbility);
+        mission.abilityPurchaseUnlocks.Add(Actors.TutorialUltimate);
         mission.AllMissionSteps.Add(Steps.Modify("WeakenMegatron", PoolableActorType.Megatron1, ModifyAttributeStep.Modification.SetAsValue, 1));
         mission.AllMissionSteps.Add(Build.Asset<TeamWipeStep>("DefeatEnemies", "team", Team.Computer_1));
         return mission;

@@ -3,8 +3,8 @@ using UnityEngine;
 
 // The actors of the host's mission in their plainest working form (art blank): a pooled prefab per
 // actor type (Actor, its attributes, a default attack, a TransformerAvatar with the parts the code
-// dereferences), the abilities, and each type's ActorAbilityLink with one class ability (Bumblebee
-// also an ultimate).
+// dereferences), the abilities, each type's ActorAbilityLink with one class ability (Bumblebee also
+// an ultimate) and the others it may equip instead, and the player units' skins.
 public static class Actors
 {
     // One playable unit or enemy: its type, team, class, stats and the abilities it uses.
@@ -20,6 +20,11 @@ public static class Actors
         public Ability attack;
         public AbilityWrapper classAbility;
         public AbilityWrapper ultimate;
+        // The abilities it may equip instead (character select, the ability shop).
+        public AbilityWrapper[] options = new AbilityWrapper[0];
+        // A player unit's name for its skins (AtNamedBot) and its skins' name keys.
+        public BaseActorType bot;
+        public int[] skins = new int[0];
     }
 
     // The one clip the attacks play: half a second, with its attack frame (the hit) at 0.2 s.
@@ -28,8 +33,12 @@ public static class Actors
     public static readonly List<Unit> Units = new List<Unit>();
     // The ability wrappers of the units unlocked from the start.
     public static readonly List<AbilityWrapper> Wrappers = new List<AbilityWrapper>();
-    // The one bought in the ability shop instead (Heavy Shot).
+    // The one bought in the ability shop instead (Heavy Shot): Bumblebee equips it once bought.
     public static AbilityWrapper Purchasable;
+    // The ultimate the shop's first visit (its tutorial) sells: Skirmish puts it on sale.
+    public static AbilityWrapper TutorialUltimate;
+    // The DLC that owns the DLC skin (the platform stand-in owns none).
+    public const DLCID SkinDlc = DLCID.GoldAutobots;
 
     // Text keys of the names the host's data shows (Missions.Text adds them to the localisation sheet).
     public static readonly Dictionary<int, string> Text = new Dictionary<int, string>
@@ -42,10 +51,17 @@ public static class Actors
         { 20011, "Heavy Shot" },
         { 20012, "Wide Blast" },
         { 20013, "Energon Barrage" },
+        { 20014, "Long Shot" },
+        { 20015, "Energon Storm" },
         { 20040, "A quick shot." },
         { 20041, "A slow, heavy shot." },
         { 20042, "Hits the target cell and the cells around it." },
         { 20043, "Spends half the energon bar on one heavy hit." },
+        { 20044, "A light shot that reaches far." },
+        { 20045, "Spends half the energon bar on a blast around the target cell." },
+        { 20050, "Classic" },
+        { 20051, "Night Ops" },
+        { 20052, "Gold (DLC)" },
         { 20020, "Scout" },
         { 20021, "Brawler" },
         { 20022, "Commander" },
@@ -63,11 +79,20 @@ public static class Actors
         // The ultimate: half the team's energon (50 EP) and 1 AP.
         AbilityWrapper barrage = Wrapper("EnergonBarrage", 103, 20013,
             Attack("EnergonBarrage", 4, 20013, 1, 4, AbilityRange.Ultimate_Long, 0, SelectionType.Ultimate, EnergonCost.Half), AbilityDisplayType.Ultimate);
-        Units.Add(new Unit { type = PoolableActorType.Bumblebee, team = Team.Player_1, actorClass = ActorClass.Scout, nameKey = 20001, hp = 6, ap = 3, moveRange = new[] { 3, 2 }, attack = blaster, classAbility = heavyShot, ultimate = barrage });
-        Units.Add(new Unit { type = PoolableActorType.Windblade, team = Team.Player_1, actorClass = ActorClass.Brawler, nameKey = 20002, hp = 7, ap = 3, moveRange = new[] { 2, 2 }, attack = blaster, classAbility = wideBlast });
+        AbilityWrapper longShot = Wrapper("LongShot", 104, 20014, Attack("LongShot", 5, 20014, 1, 1, AbilityRange.Long, 0));
+        AbilityWrapper storm = Wrapper("EnergonStorm", 105, 20015,
+            Attack("EnergonStorm", 6, 20015, 1, 3, AbilityRange.Ultimate_Middle, 1, SelectionType.Ultimate, EnergonCost.Half), AbilityDisplayType.Ultimate);
+        // Bumblebee starts with Long Shot and may equip Heavy Shot once bought; Windblade may pick
+        // Long Shot instead of Wide Blast, and the bought Energon Storm fills her empty ultimate slot.
+        Units.Add(new Unit { type = PoolableActorType.Bumblebee, team = Team.Player_1, actorClass = ActorClass.Scout, nameKey = 20001, hp = 6, ap = 3, moveRange = new[] { 3, 2 }, attack = blaster, classAbility = longShot, ultimate = barrage,
+            options = new[] { heavyShot }, bot = BaseActorType.BumbleBee, skins = new[] { 20050, 20051, 20052 } });
+        Units.Add(new Unit { type = PoolableActorType.Windblade, team = Team.Player_1, actorClass = ActorClass.Brawler, nameKey = 20002, hp = 7, ap = 3, moveRange = new[] { 2, 2 }, attack = blaster, classAbility = wideBlast,
+            options = new[] { longShot, storm }, bot = BaseActorType.Windblade, skins = new[] { 20050 } });
         Units.Add(new Unit { type = PoolableActorType.Megatron1, team = Team.Computer_1, actorClass = ActorClass.Commander, nameKey = 20003, hp = 6, ap = 2, moveRange = new[] { 2 }, attack = blaster, classAbility = heavyShot });
         Units.Add(new Unit { type = PoolableActorType.Grimlock, team = Team.Computer_1, actorClass = ActorClass.Brawler, nameKey = 20004, hp = 5, ap = 2, moveRange = new[] { 2 }, attack = blaster, classAbility = wideBlast });
         Purchasable = heavyShot;
+        TutorialUltimate = storm;
+        Wrappers.Add(longShot);
         Wrappers.Add(wideBlast);
         Wrappers.Add(barrage);
     }
@@ -102,6 +127,7 @@ public static class Actors
         AbilityWrapper wrapper = Build.Asset<AbilityWrapper>(name, "wrapperIdentifier", id);
         wrapper.abilityType = type;
         wrapper.displayName = new DisplayString(nameKey);
+        wrapper.displayDescription = new DisplayString(nameKey + 30);
         wrapper.abilities.Add(ability);
         return wrapper;
     }
@@ -122,6 +148,7 @@ public static class Actors
             {
                 // Energy (EP) the team gains for 1, 2 or 3 AP left at the end of its turn.
                 attributes.Add(Build.Asset<AtEPModifers>("AtEPModifers", "epGainOnAPSaved", new[] { 10, 20, 30 }));
+                attributes.Add(Build.Asset<AtNamedBot>("AtNamedBot", "botName", unit.bot));
             }
             else
             {
@@ -161,10 +188,11 @@ public static class Actors
     }
 
     // The unit's link: its class ability in the Class slot, its ultimate (if any) in the Ultimate
-    // slot; the Tiered slot empty.
+    // slot; the Tiered slot empty; its options possible too.
     public static ActorAbilityLink Link(Unit unit)
     {
         List<AbilityWrapper> possible = new List<AbilityWrapper> { unit.classAbility };
+        possible.AddRange(unit.options);
         if (unit.ultimate != null)
         {
             possible.Add(unit.ultimate);
@@ -172,5 +200,18 @@ public static class Actors
         return Build.Asset<ActorAbilityLink>("Link_" + unit.type, "actorType", unit.type,
             "possibleAbilities", possible,
             "currentAbilities", new List<AbilityWrapper> { unit.classAbility, null, unit.ultimate });
+    }
+
+    // A player unit's skins, named by its skin keys: all unlocked from the start but a third, a DLC
+    // skin (SkinDlc).
+    public static SkinData Skins(Unit unit)
+    {
+        SkinData data = Build.Asset<SkinData>("Skins_" + unit.type, "actor", unit.bot);
+        for (int i = 0; i < unit.skins.Length; i++)
+        {
+            bool dlc = i == 2;
+            Build.Item(data, "skins", "skinName", new DisplayString(unit.skins[i]), "unlockedByDefault", !dlc, "isDLC", dlc, "dlcID", dlc ? SkinDlc : DLCID.None);
+        }
+        return data;
     }
 }

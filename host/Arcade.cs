@@ -42,6 +42,29 @@ public static class Arcade
         // The intro tutorial's page prompt (UITutorialPanel.SetTutorial): the last page's, the others'.
         { 202, "Done" },
         { 2706, "Next" },
+        // The points each reward scores (UIPointsScored.GetMissionRewardLocKey) and the cube mode's texts.
+        { 301, "Double kill" },
+        { 302, "Multi-kill" },
+        { 303, "Impact kill" },
+        { 304, "Multi-shove" },
+        { 305, "No damage taken" },
+        { 306, "No units lost" },
+        { 2549, "Fifth kill" },
+        { 309, "Flag captured" },
+        { 310, "Won without losing the flag" },
+        { 311, "Flag lost" },
+        { 313, "Unit lost" },
+        { 1009, "Ore captured" },
+        { 1010, "All ore captured" },
+        { 711, "Round survived" },
+        { 712, "Leader defeated" },
+        { 299, "Wave milestone" },
+        { 1877, "Holding the Cube at the round's end" },
+        { 1878, "Holding the Cube at the set's end" },
+        { 2563, "First set" },
+        { 2564, "Second set" },
+        { (int)CommonMission.MissionLoc.CubeMissionHeader, "Cube" },
+        { (int)CommonMission.MissionLoc.CubeMissionDescription, "Hold the Cube to score." },
     };
 
     private const int FlagKey = 24120;

@@ -62,6 +62,8 @@ public static class CutsceneMissions
             "displayName", new DisplayString(NameKey), "displayDescription", new DisplayString(DescriptionKey), "displayObjective", new DisplayString(DescriptionKey),
             "act", Act.Act_Two, "biome", Biome.Desert, "cameraStartCoord", new Vector3Int(Missions.Size / 2, 0, Missions.Size / 2));
         mission.gameMode = GameMode.Campaign;
+        // It pays the spark points Heavy Shot costs in the ability shop (Breakout asks for Heavy Shot).
+        mission.sparkPointsEasy = mission.sparkPointsMedium = mission.sparkPointsHard = 3;
         // Its post-processing stack has the depth of field the cutscene turns on and off.
         PostProcessProfile postProcessing = Build.Asset<PostProcessProfile>("Mission02PostProcessing");
         postProcessing.AddSettings<DepthOfField>();

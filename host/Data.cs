@@ -80,6 +80,8 @@ public static class Data
         { 7027, "Résolution" },
         { 1899, "Réinitialiser les réglages" },
         { 1900, "Effacer la sauvegarde" },
+        { 1901, "Êtes-vous sûr ?" },
+        { 1898, "Effacer la sauvegarde ? Toute la progression de cet emplacement sera perdue." },
         { Missions.StartKey, "Commencer" },
         { Missions.MoveKey, "Déplacer" },
         { Missions.ResumeKey, "Reprendre" },

@@ -69,8 +69,8 @@ public static partial class Scenes
         { 7027, "Resolution" },
         { 1899, "Reset settings" },
         { 1900, "Wipe save data" },
-        { 1901, "Wipe save data?" },
-        { 1898, "All progress in this slot will be lost." },
+        { 1901, "Are you sure?" },
+        { 1898, "Wipe save data? All progress in this slot will be lost." },
         { DisconnectedKey, "Controller disconnected. Reconnect it to continue." },
         { ResumeKey, "Resume" },
         { PlayerKey, "Player 1" },
@@ -314,6 +314,7 @@ public static partial class Scenes
         GameObject greyOut = Build.Go("CannotAfford", go.transform);
         Label(greyOut.transform, CannotAffordKey);
         greyOut.SetActive(false);
+        // The ultimate its first visit (the tutorial) sells is set once the abilities exist (Missions.Fill).
         UIAbilityShopPanel panel = Build.Add<UIAbilityShopPanel>(go, "abilitySelector", selector, "backBtn", Button(go.transform, "Back", Data.Keys.Back),
             "buyBtn", buy, "greyOutBuyBtn", greyOut, "sparkPoints", points, "abilityWidgetPanel", widget,
             "abilityName", Label(widget.transform, -1), "abilityType", Label(widget.transform, -1), "abilityCost", Label(widget.transform, CostKey),

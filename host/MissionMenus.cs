@@ -40,6 +40,17 @@ public static partial class Missions
         { 667, "Medium" },
         { 668, "Hard" },
         { 2582, "Defeat all enemies" },
+        { 1396, "Autobot turn" },
+        { 1395, "Decepticon turn" },
+        { 1890, "Player 1" },
+        { 1891, "Player 2" },
+        { 1879, "Cube" },
+        { 1894, "Cube" },
+        { 1917, "Not enough AP" },
+        { 1918, "Not enough energon" },
+        { 1919, "Disarmed: no attacks this turn" },
+        { 2605, "No attacks while holding the flag" },
+        { 2705, "Not usable now" },
     };
 
     // Replaces the placeholder prefabs of the two menus in UIM's cached menus (UIM maps P_<UIMenu>).
@@ -82,6 +93,8 @@ public static partial class Missions
         Build.Add<UICharacterSelectInfoPanel>(slot, "nameButton", Button(slot.transform, "Name", -1),
             "equippedAbilitiesPanel", List<UIVerticalSelectorPanel>(slot.transform, "Abilities"),
             "infoSelectorPanel", List<UIInfoSelectorPanel>(slot.transform, "InfoSelector"));
+        // The skin button shows the chosen skin's name.
+        Label(Build.Get<UIButton>(slot.GetComponent<UICharacterSelectInfoPanel>(), "skinButton").transform, -1);
         UIMissionInfoPanel info = Build.Child<UIMissionInfoPanel>(go.transform, "MissionInfo", "startBtn", Button(go.transform, "Start", StartKey));
         return Build.Add<UICharacterSelectMenuPanel>(go, "missionInfoPanel", info, "backBtn", Button(go.transform, "Back", Data.Keys.Back),
             "topThreeCharactersparent", Build.Go("TopRow", go.transform).transform, "bottomThreeCharactersParent", Build.Go("BottomRow", go.transform).transform,

@@ -48,6 +48,9 @@ public static partial class Missions
         Mission = MakeMission();
         UIM uim = Object.FindObjectOfType<UIM>();
         FillMenus(Build.Get<CachedMenus>(uim, "cachedMenus"));
+        // The shop's first visit sells only the tutorial ultimate.
+        UIPanel shop = Build.Get<CachedMenus>(uim, "cachedMenus").menuPrefabs.Find(p => p != null && p.name == "P_" + UIMenu.AbilityShop);
+        Build.Set(shop, "tutorialAbilityWrapper", Actors.TutorialUltimate);
         FillCursor(Build.Get<UIWorldCursor>(uim, "cursor"));
         FillCamera(Object.FindObjectOfType<GameCam>());
         FillParticles(Build.Get<CachedParticle>(managers.GetComponent<PSM>(), "cachedParticles"));
@@ -70,6 +73,7 @@ public static partial class Missions
                     {
                         progression.allAutobots.Add(unit.type);
                         progression.initialActorUnlocks.Add(unit.type);
+                        progression.skinDatas.Add(Actors.Skins(unit));
                     }
                 }
                 progression.initialAbilityUnlocks.AddRange(Actors.Wrappers);

@@ -22,6 +22,7 @@ public static partial class Scenes
     private static void BuildUI(out UIConfirmationPanel globalConfirm)
     {
         Steps.AddText(MenuText);
+        Steps.AddText(HudTexts);
         GameObject ui = Build.Go("UIM");
         Build.Add<Canvas>(ui);
         Build.Go("MenuStack", ui.transform);
@@ -65,6 +66,46 @@ public static partial class Scenes
         }
     }
 
+    // Host keys of the HUD's texts that only its prefab names.
+    private const int ObjectiveKey = 21100;
+    private const int TurnsLeftKey = 21110;
+    private const int UseAbilityKey = 21111;
+    private const int ScoreKey = 21112;
+    private const int PointsKey = 21113;
+    private const int AutobotScoreKey = 21114;
+    private const int DecepticonScoreKey = 21115;
+    private const int CubeRoundKey = 21116;
+    private const int UnitKey = 21117;
+
+    private static readonly Dictionary<int, string> HudTexts = new Dictionary<int, string>
+    {
+        { ObjectiveKey, "Defeat the enemies" },
+        { ObjectiveKey + 1, "Reach the destination" },
+        { ObjectiveKey + 2, "Survive" },
+        { ObjectiveKey + 3, "Use the ability" },
+        { ObjectiveKey + 4, "Inspect a unit" },
+        { ObjectiveKey + 5, "Protect the unit" },
+        { TurnsLeftKey, "Rounds left: [0]" },
+        { UseAbilityKey, "[0]" },
+        { ScoreKey, "Score: [0]" },
+        { PointsKey, "[0]" },
+        { AutobotScoreKey, "Autobots: [0]" },
+        { DecepticonScoreKey, "Decepticons: [0]" },
+        { CubeRoundKey, "[0]Round [1] of [2]" },
+        { UnitKey, "Unit" },
+    };
+
+    // A text of a HUD part: its key, and the object it sits under (null: where it is).
+    private static void HudText(Component part, string field, Transform parent, int key)
+    {
+        UILocalisedTMPTextBox text = Build.Get<UILocalisedTMPTextBox>(part, field);
+        text.DisplayString._ChangeKeyEditor(key);
+        if (parent != null)
+        {
+            text.transform.SetParent(parent, false);
+        }
+    }
+
     // A menu prefab starts hidden (UIM hides each one as soon as it is made).
     private static UIPanel Menu(UIMenu menu)
     {
@@ -82,20 +123,35 @@ public static partial class Scenes
             case UIMenu.HUD:
                 Build.Child<UIActionBarPanel>(go.transform);
                 Build.Child<UIPortraitsPanel>(go.transform);
-                Build.Child<UIActorOverviewPanel>(go.transform);
-                Build.Child<UIAbilityDescriptionPanel>(go.transform);
-                Build.Child<UIContextSensitiveInputPanel>(go.transform);
-                // The mission panel reads its objective panels by child order (ClearArea .. Defend).
+                // The unit's name and the prompt at the cursor show before the game gives them theirs.
+                HudText(Build.Child<UIActorOverviewPanel>(go.transform), "name", null, UnitKey);
+                // The ability's details show once the game gives them an ability.
+                Build.Child<UIAbilityDescriptionPanel>(go.transform, null, "showOnAwake", false);
+                HudText(Build.Child<UIContextSensitiveInputPanel>(go.transform), "contextText", null, Missions.MoveKey);
+                // The mission panel reads its objective panels by child order (ClearArea .. Defend);
+                // each names its objective, and the survival counter and the ability to use sit in
+                // theirs; the arcade modes' counters sit in their modes' parts.
                 UIMissionPanel mission = Build.Child<UIMissionPanel>(go.transform);
                 Build.Set(Build.Get<UIClearAreaPanel>(mission, "clearAreaPanel"), "displayTeam", DisplayTeam.Decepticon);
                 Build.Set(Build.Get<UIClearAreaPanel>(mission, "clearAreaArcade"), "displayTeam", DisplayTeam.Decepticon);
                 Transform objectives = Build.Get<Transform>(mission, "objectiveRoot");
-                foreach (string objective in new[] { "ClearArea", "ReachDestination", "Survive", "UseAbility", "InspectMode", "Defend" })
+                string[] objectiveNames = { "ClearArea", "ReachDestination", "Survive", "UseAbility", "InspectMode", "Defend" };
+                for (int i = 0; i < objectiveNames.Length; i++)
                 {
-                    Build.Child<UILocalisedTMPTextBox>(objectives, objective);
+                    Build.Child<UILocalisedTMPTextBox>(objectives, objectiveNames[i]).DisplayString._ChangeKeyEditor(ObjectiveKey + i);
                 }
+                HudText(mission, "survivalCounter", objectives.GetChild(2), TurnsLeftKey);
+                HudText(mission, "abilityInstuction", objectives.GetChild(3), UseAbilityKey);
+                HudText(mission, "turnsRemaining", Build.Get<GameObject>(mission, "timedBack").transform, TurnsLeftKey);
+                HudText(mission, "oreTurnsRemaining", Build.Get<GameObject>(mission, "oreBack").transform, TurnsLeftKey);
+                HudText(mission, "cubePlayerScore", Build.Get<GameObject>(mission, "cubeBack").transform, AutobotScoreKey);
+                HudText(mission, "cubeComputerScore", Build.Get<GameObject>(mission, "cubeBack").transform, DecepticonScoreKey);
+                HudText(mission, "cubeRoundCounter", Build.Get<GameObject>(mission, "cubeBack").transform, CubeRoundKey);
+                HudText(mission, "currentScore", null, ScoreKey);
+                UIPointsScored points = Build.Get<UIPointsScored>(mission, "pointTemplate");
+                points.points.DisplayString._ChangeKeyEditor(PointsKey);
                 Build.Child<UIOffScreenActorsPanel>(go.transform);
-                Build.Child<UIAuxInputOptionsPanel>(go.transform);
+                HudText(Build.Child<UIAuxInputOptionsPanel>(go.transform), "backPromptText", null, 56);
                 Build.Child<UIInspectionPanel>(go.transform);
                 Build.Child<UIActorInspectionPanel>(go.transform);
                 Build.Child<UITutorialPanel>(go.transform);

@@ -3,10 +3,11 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 
 // The campaign's last mission, "Breakout" (scene SC_Steps02), in its plainest working form: the
-// objective and wait steps in sequence. The player inspects a unit, selects and uses Heavy Shot,
-// brings the team into the exit area, watches Megatron leave through a portal, then survives two
-// rounds (a survival step, then a portal survival step). Its scene is a 6x6 floor with the
-// destination area "Exit". Steps.Register and Steps.Fill call Register and Make.
+// objective and wait steps in sequence. The player inspects a unit, selects and uses Heavy Shot
+// (bought in the ability shop with Roll Out's spark points), brings the team into the exit area,
+// watches Megatron leave through a portal, then survives two rounds (a survival step, then a
+// portal survival step). Its scene is a 6x6 floor with the destination area "Exit". Steps.Register
+// and Steps.Fill call Register and Make.
 public static class StepsObjectives
 {
     public const string SceneName = "SC_Steps02";
@@ -46,7 +47,7 @@ public static class StepsObjectives
         mission.gameMode = GameMode.Campaign;
         Mission = mission;
         List<MissionStep> steps = mission.AllMissionSteps;
-        Ability heavyShot = Actors.Units[0].classAbility.abilities[0];
+        Ability heavyShot = Actors.Purchasable.abilities[0];
 
         SpawnStep spawn = Build.Asset<SpawnStep>("SpawnTeams");
         spawn.getActorsFromCharacterSelect = true;

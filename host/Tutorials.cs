@@ -14,7 +14,7 @@ public static class Tutorials
         (AutoTutorials.Tutorial.ChangeBot, 22022, "Change unit", "This unit is out of AP: switch to another.", new[] { RewiredConsts.Action.PreviousActor, RewiredConsts.Action.NextActor }),
         (AutoTutorials.Tutorial.MovementRange, 22024, "Movement range", "Move further in one go: one AP covers the inner range.", new[] { RewiredConsts.Action.SelectWorld }),
         (AutoTutorials.Tutorial.OneAttack, 22026, "One attack", "Each unit can attack once a turn.", new int[0]),
-        (AutoTutorials.Tutorial.UltimatesRequireEnergon, 22028, "Ultimates", "Ultimate abilities need a full energon bar.", new int[0]),
+        (AutoTutorials.Tutorial.UltimatesRequireEnergon, 22028, "Ultimates", "Ultimate abilities cost 50 energon.", new int[0]),
         (AutoTutorials.Tutorial.SpendEnergonOnUltimates, 22030, "Energon full", "Your energon is full: spend it on an ultimate.", new int[0]),
         (AutoTutorials.Tutorial.ReturnToMovementMode, 22032, "Back to moving", "Cancel the ability to move again.", new[] { RewiredConsts.Action.Undo }),
         (AutoTutorials.Tutorial.InspectMode, 22034, "Inspect", "Inspect a unit to see its abilities.", new[] { RewiredConsts.Action.Info }),

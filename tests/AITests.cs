@@ -112,7 +112,7 @@ public class AITests
         StartMission(game, "Skirmish");
         WinSkirmish(game);
         // Past the third mission with spark points to spend, the shop's first visit is the only way on.
-        Results(game, "Ability Shop", 600, "Next Mission", "text \"Mission Complete\"", "text \"+3\"", "Wide Blast");
+        Results(game, "Ability Shop", 600, "Next Mission", "text \"Mission Complete\"", "text \"+3\"", "Energon Storm");
         game.Run("pad UISelect");
         Assert.Contains("ResultsScreen, AbilityShop", game.WaitFor("[AbilityShop]", 60));
 

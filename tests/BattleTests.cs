@@ -190,7 +190,9 @@ public class BattleTests
         // Windblade's Wide Blast (radius 1) on the empty cell beside Bumblebee.
         AimWideBlast(game, 2, 1);
         game.Run("pad SelectWorld");
-        Assert.Contains("This attack will hit a friendly unit.", game.WaitFor("[Confirm]"));
+        string warning = game.WaitFor("[Confirm]");
+        Assert.Contains("Are you sure?", warning);
+        Assert.Contains("This attack will hit a friendly unit.", warning);
         game.Run("wait 30", "pad UIBack", "wait 30");
         string screen = game.Screen();
         Assert.DoesNotContain("[Confirm]", screen);

@@ -306,6 +306,148 @@ public class MenuTests
     }
 
     [Fact]
+    public void TheShopsFirstVisitSellsOnlyTheUltimateAndBuyingItEndsTheTutorial()
+    {
+        using var game = new GameSession();
+        NewGame(game, "Slot 1");
+        // Skirmish, the third mission, done: its spark points, and the ultimate it puts on sale.
+        dynamic save = game.Static("SLM", "SaveDataGame");
+        save.TrySetHighestMissionIndex(2);
+        save.AddSparkPoints(3);
+        save.UnlockAllForCampaignMission(game.Static("CommonProgressionData", "Inst").GetMissionDataAtIndex(2));
+        game.Choose("Back", "Load Game");
+        game.Choose("Load Game", "Load Game: choose a slot");
+        game.PressUntil("pad UISelect", "Ability Shop");
+
+        string shop = game.Choose("Ability Shop", "Cost: 3");
+        Assert.Contains("\"Energon Storm\"  <- selected", shop);
+        Assert.DoesNotContain("Heavy Shot", shop);
+        Assert.DoesNotContain("\"Back\"", shop);
+        Assert.Contains("[AbilityShop]", Press(game, "pad UIBack"));
+        Assert.Contains("Windblade", Press(game, "pad SelectWorld"));
+        string after = Press(game, "pad UISelect");
+        Assert.True((bool)save.CompletedShopTutorial);
+        Assert.Contains("\"Heavy Shot\"", after);
+        Assert.Contains("\"Back\"", after);
+        Assert.Equal("", game.Errors());
+    }
+
+    /// <summary>The objects of a game type that are up (character select's parts are pressed through their own handlers: the pad doesn't reach them yet).</summary>
+    private static System.Collections.IEnumerable Find(GameSession game, string type)
+    {
+        System.Reflection.MethodInfo find = game.TypeOf("Stubs", "UnityEngine.Object").GetMethod("FindObjectsOfType", System.Type.EmptyTypes);
+        return (System.Collections.IEnumerable)find.MakeGenericMethod(game.TypeOf("Game", type)).Invoke(null, null);
+    }
+
+    /// <summary>A part's private field (a button or list of character select).</summary>
+    private static dynamic Field(object part, string field)
+    {
+        return part.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(part);
+    }
+
+    /// <summary>Character select's team slot showing the unit.</summary>
+    private static dynamic Slot(GameSession game, string unit)
+    {
+        foreach (dynamic slot in Find(game, "UICharacterSelectInfoPanel"))
+        {
+            if (slot.selectedActor.ToString() == unit)
+            {
+                return slot;
+            }
+        }
+        Assert.Fail("no slot for " + unit);
+        return null;
+    }
+
+    /// <summary>Presses the option at idx of a slot's list (its abilities, or the picker they open).</summary>
+    private static string PressOption(GameSession game, object slot, string list, int idx)
+    {
+        object panel = Field(slot, list);
+        object[] args = { idx, null };
+        Assert.True((bool)panel.GetType().GetMethod("TryGetButtonAtIdx").Invoke(panel, args));
+        ((dynamic)args[1]).Invoke();
+        return Press(game, "wait 1");
+    }
+
+    /// <summary>Presses a slot's skin button; returns the skin it shows.</summary>
+    private static string NextSkin(GameSession game, object slot)
+    {
+        Field(slot, "skinButton").Invoke();
+        string screen = Press(game, "wait 1");
+        int start = screen.IndexOf("button skinButton \"") + 19;
+        return screen.Substring(start, screen.IndexOf('"', start) - start);
+    }
+
+    [Fact]
+    public void CharacterSelectPicksASecondAbilityAndASkinButNotTheDlcSkinUnowned()
+    {
+        using (var game = new GameSession())
+        {
+            NewGame(game, "Slot 1");
+            game.Choose("Mission Select", "[MissionSelectMenu]");
+            game.PressUntil("pad UISelect", "[CharacterSelectMenu]");
+            dynamic windblade = Slot(game, "Windblade");
+            PressOption(game, windblade, "equippedAbilitiesPanel", 0);
+            string picked = PressOption(game, windblade, "infoSelectorPanel", 1);
+            Assert.Contains("button Name \"Windblade\"\n  panel Abilities (UIVerticalSelectorPanel)\n  button Option(Clone) \"Long Shot\"", picked);
+            dynamic bumblebee = Slot(game, "Bumblebee");
+            Assert.Equal("Night Ops", NextSkin(game, bumblebee));
+            Assert.Equal("Classic", NextSkin(game, bumblebee));
+            Assert.Equal("", game.Errors());
+        }
+        using (var game = new GameSession())
+        {
+            // The DLC owned (the platform's answer, set by the test): its skin comes third.
+            uint id = (uint)game.TypeOf("Host", "Data").GetMethod("DlcAppId").Invoke(null, new object[] { "GoldAutobots" });
+            ((System.Collections.Generic.HashSet<uint>)game.TypeOf("Stubs", "Steamworks.SteamApps").GetProperty("OwnedDlc").GetValue(null)).Add(id);
+            NewGame(game, "Slot 1");
+            game.Choose("Mission Select", "[MissionSelectMenu]");
+            game.PressUntil("pad UISelect", "[CharacterSelectMenu]");
+            dynamic bumblebee = Slot(game, "Bumblebee");
+            Assert.Equal("Night Ops", NextSkin(game, bumblebee));
+            Assert.Equal("Gold (DLC)", NextSkin(game, bumblebee));
+        }
+    }
+
+    [Fact]
+    public void HeavyShotIsEquippedAndFiredOnlyOnceBought()
+    {
+        using var game = new GameSession();
+        NewGame(game, "Slot 1");
+        game.Choose("Mission Select", "[MissionSelectMenu]");
+        game.PressUntil("pad UISelect", "[CharacterSelectMenu]");
+        dynamic bumblebee = Slot(game, "Bumblebee");
+        // The picker offers Heavy Shot, but picking it before it is bought keeps Long Shot.
+        Assert.Contains("\"Heavy Shot\"", PressOption(game, bumblebee, "equippedAbilitiesPanel", 0));
+        PressOption(game, bumblebee, "infoSelectorPanel", 1);
+        Assert.True(bumblebee.OnBackButtonPressed());
+        Assert.Contains("button Name \"Bumblebee\"\n  panel Abilities (UIVerticalSelectorPanel)\n  button Option(Clone) \"Long Shot\"", Press(game, "wait 1"));
+
+        // Bought (the shop's purchase, with the spark points it costs), then picked.
+        dynamic save = game.Static("SLM", "SaveDataGame");
+        save.AddSparkPoints(3);
+        save.PurchaseAbility(game.Static("CommonProgressionData", "Inst").initialPurchasableAbilities[0]);
+        PressOption(game, bumblebee, "equippedAbilitiesPanel", 0);
+        string picked = PressOption(game, bumblebee, "infoSelectorPanel", 1);
+        Assert.Contains("button Name \"Bumblebee\"\n  panel Abilities (UIVerticalSelectorPanel)\n  button Option(Clone) \"Heavy Shot\"", picked);
+
+        // Start; in the mission, after the blaster, Heavy Shot: 3 damage on Megatron for 2 AP.
+        foreach (object menu in Find(game, "UICharacterSelectMenuPanel"))
+        {
+            Field(Field(menu, "missionInfoPanel"), "startBtn").Invoke();
+        }
+        game.WaitFor("turn: team Player_1 (player)", 900);
+        game.PressUntil("pad NextAction", "text \"Blaster\"");
+        game.PressUntil("pad NextAction", "text \"Heavy Shot\"");
+        game.CursorTo(2, 4);
+        game.Run("pad SelectWorld", "wait 120");
+        string screen = game.Screen();
+        Assert.Contains("P_Megatron1(Clone) (Commander) team Computer_1 cell (2,0,4) HP 3/6", screen);
+        Assert.Contains("P_Bumblebee(Clone) (Scout) team Player_1 cell (1,0,1) HP 6/6 AP 1/3", screen);
+        Assert.Equal("", game.Errors());
+    }
+
+    [Fact]
     public void CreditsRollTheirRowsThenPlayResumes()
     {
         using var game = new GameSession();

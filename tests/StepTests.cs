@@ -6,24 +6,38 @@ public class StepTests
 {
     /// <summary>
     /// From a first start: New Game in slot 1 as a player who has finished the campaign's missions
-    /// before the one whose asset is named mission, with tutorials off (the save is given both),
-    /// Mission Select (it offers that mission, named name, last), Start on both menus; returns the
-    /// screen once the mission shows the given text.
+    /// before the one whose asset is named mission, with tutorials off and, with heavyShot, Heavy
+    /// Shot bought and equipped on Bumblebee (the save is given them), Mission Select (it offers that
+    /// mission, named name, last), Start on both menus; returns the screen once the mission shows
+    /// the given text.
     /// </summary>
-    private static string StartCampaign(GameSession game, string mission, string name, string text)
+    private static string StartCampaign(GameSession game, string mission, string name, string text, bool heavyShot = false)
+    {
+        ToCharacterSelect(game, mission, name, heavyShot, false);
+        game.Run("pad UISelect");
+        return game.WaitFor(text, 900);
+    }
+
+    /// <summary>StartCampaign's way to character select, with tutorials on or off.</summary>
+    private static void ToCharacterSelect(GameSession game, string mission, string name, bool heavyShot, bool tutorials)
     {
         game.ToStartMenu();
         game.PressUntil("pad UISelect", "New Game: choose a slot");
         game.PressUntil("pad UISelect", "The game saves automatically.");
         game.PressUntil("pad UISelect", "Mission Select");
         game.CompleteMissionsBefore(mission);
-        game.Static("SLM", "SaveDataSettings").tutorialsEnabled = false;
+        game.Static("SLM", "SaveDataSettings").tutorialsEnabled = tutorials;
+        if (heavyShot)
+        {
+            dynamic save = game.Static("SLM", "SaveDataGame");
+            dynamic wrapper = game.Static("CommonProgressionData", "Inst").initialPurchasableAbilities[0];
+            save.UnlockAbility(wrapper);
+            save.SelectActorAbility((dynamic)game.Enum("PoolableActorType", "Bumblebee"), wrapper);
+        }
         game.PressUntil("pad UISelect", "\"Act I\"  <- selected");
         game.PressUntil("pad UISelect", "\"Start\"  <- selected");
         Assert.Contains("text \"" + name + "\"", game.Screen());
         game.PressUntil("pad UISelect", "[CharacterSelectMenu]");
-        game.Run("pad UISelect");
-        return game.WaitFor(text, 900);
     }
 
     /// <summary>Starts the Relay mission; returns the screen at its first gate.</summary>
@@ -195,7 +209,7 @@ public class StepTests
     public void CampaignObjectivesAndWaitGatesCompleteInOrder()
     {
         using var game = new GameSession();
-        StartCampaign(game, "Steps02", "Breakout", "step: WaitForInspect");
+        StartCampaign(game, "Steps02", "Breakout", "step: WaitForInspect", true);
         // Inspect mode, then back; Heavy Shot selected (after the blaster), then fired at the cell ahead.
         Do(game, "pad Info", "step: WaitForHeavyShotSelected");
         game.Run("wait 30", "pad Undo", "wait 30");
@@ -213,6 +227,55 @@ public class StepTests
         EndRound(game);
         screen = Do(game, "pad SelectAxisX -1", "complete (won)");
         Assert.Contains("Mission Complete", screen);
+        Assert.Equal("", game.Errors());
+    }
+
+    [Fact]
+    public void EveryScreenOfAMissionShowsItsTexts()
+    {
+        // Breakout with tutorials on, from character select's Start to the results: every tenth
+        // frame's screen shows no text key the localisation sheet lacks.
+        using var game = new GameSession();
+        ToCharacterSelect(game, "Steps02", "Breakout", true, true);
+        void Play(string command, string text, int maxFrames = 1200)
+        {
+            game.Run(command);
+            string screen = game.Screen();
+            for (int i = 0; i < maxFrames && !screen.Contains(text); i += 10)
+            {
+                Assert.DoesNotContain("INVALID KEY", screen);
+                game.Run("wait 10");
+                screen = game.Screen();
+            }
+            Assert.Contains(text, screen);
+            Assert.DoesNotContain("INVALID KEY", screen);
+        }
+        Play("pad UISelect", "step: WaitForInspect");
+        Play("pad Info", "step: WaitForHeavyShotSelected");
+        Play("wait 30", "(inspecting)");
+        Play("pad Undo", "actor P_Bumblebee(Clone)\n");
+        Play("pad NextAction", "text \"Blaster\"");
+        Play("pad NextAction", "step: WaitForHeavyShotUsed");
+        Play("pad SelectAxisY 1", "cursor: cell (0,0,1)");
+        Play("pad SelectWorld", "step: ReachExit");
+        // Heavy Shot again with 1 AP left: the HUD says why it can't be used.
+        Play("pad NextAction", "text \"Blaster\"");
+        Play("pad NextAction", "Not enough AP");
+        Play("pad Undo", "text \"Move\"");
+        Play("pad SelectWorld", "step: SurviveARound");
+        for (int round = 0; round < 2; round++)
+        {
+            // The end-turn question listens to the keyboard; its first press there only switches prompts.
+            for (int i = 0; i < 12 && !game.Screen().Contains("[EndTurn]"); i++)
+            {
+                Play("EndTurn", "");
+                Play("wait 10", "");
+            }
+            Play("UISelect", "turn: team Computer_1 (AI)");
+            Play("wait 1", "turn: team Player_1 (player)");
+            Play("pad SelectAxisX " + (round == 0 ? 1 : -1), round == 0 ? "step: SurviveAnotherRound" : "complete (won)");
+        }
+        Play("wait 1", "\"Next Mission\"  <- selected");
         Assert.Equal("", game.Errors());
     }
 
@@ -317,6 +380,8 @@ public class StepTests
             game.PressUntil("EndTurn", "[EndTurn]", 12);
             string screen = Do(game, "UISelect", "complete (won)", 900);
             Assert.Equal(1, Reward(game, "Ore_ZoneCaptured"));
+            // The results tally the rewards into the points.
+            game.WaitFor("text \"Points: 40\"", 600);
             return screen;
         });
     }
