@@ -4,12 +4,12 @@ using UnityEngine.SceneManagement;
 
 // Two short campaign missions after the others, in their plainest working form, for the ends of a
 // mission: "Skirmish" (one enemy weakened to 1 HP beside Bumblebee: one shot wins; it pays the
-// spark points of the ability shop's first visit) and "Last Stand" (the player's units cut to 2 HP,
-// an enemy beside each; a checkpoint after the cuts, then Megatron cut to 3 HP and Grimlock to 2:
-// Bumblebee's Heavy Shot and Windblade's Blaster win it in the first turn; the enemies always take
-// their kill shots, so ending the turn with both standing loses it). Also the results
-// screen's texts, its buttons' labels and order, and its per-mode parts under the objects that hold
-// them. Missions.Register calls Register; Missions.Fill calls Fill.
+// spark points of the ability shop's first visit and puts the ultimate that visit sells on sale)
+// and "Last Stand" (the player's units cut to 2 HP, an enemy beside each; a checkpoint after the
+// cuts, then both enemies cut to 2 HP: a Blaster shot from each unit wins it in the first turn;
+// the enemies always take their kill shots, so ending the turn with both standing loses it). Also
+// the results screen's texts, its buttons' labels and order, and its per-mode parts under the
+// objects that hold them. Missions.Register calls Register; Missions.Fill calls Fill.
 public static class AIMissions
 {
     public const string SceneName = "SC_AI01";
@@ -22,6 +22,8 @@ public static class AIMissions
     private const int HubKey = 25012;
     private const int CheckpointKey = 25013;
     private const int ShopKey = 25014;
+    private const int PointsBreakdownKey = 25015;
+    private const int PointsTotalKey = 25016;
 
     // Player units on spawners 0 and 1, enemies on 2 and 3.
     private static readonly Vector3Int[] Spawners =
@@ -48,6 +50,8 @@ public static class AIMissions
         { HubKey, "Return to Hub" },
         { CheckpointKey, "Reload Checkpoint" },
         { ShopKey, "Ability Shop" },
+        { PointsBreakdownKey, "[0] x[1]: [2]" },
+        { PointsTotalKey, "Points: [0]" },
     };
 
     public static void Register()
@@ -88,13 +92,16 @@ public static class AIMissions
         {
             Build.Get<Component>(results, part).transform.SetParent(Build.Get<GameObject>(results, "CampaignInfo").transform, false);
         }
+        // The arcade's tally: each reward's line, then the points.
+        Build.Get<UILocalisedTMPTextBox>(results, "pointsBreakdown").DisplayString._ChangeKeyEditor(PointsBreakdownKey);
+        Build.Get<UILocalisedTMPTextBox>(results, "pointsTotal").DisplayString._ChangeKeyEditor(PointsTotalKey);
     }
 
     private static MissionData Skirmish()
     {
         MissionData mission = Mission("Skirmish", SkirmishKey, PoolableActorType.Megatron1);
         mission.sparkPointsEasy = mission.sparkPointsMedium = mission.sparkPointsHard = 3;
-        mission.abilityPurchaseUnlocks.Add(Actors.Units[1].classAbility);
+        mission.abilityPurchaseUnlocks.Add(Actors.TutorialUltimate);
         mission.AllMissionSteps.Add(Steps.Modify("WeakenMegatron", PoolableActorType.Megatron1, ModifyAttributeStep.Modification.SetAsValue, 1));
         mission.AllMissionSteps.Add(Build.Asset<TeamWipeStep>("DefeatEnemies", "team", Team.Computer_1));
         return mission;
@@ -106,7 +113,7 @@ public static class AIMissions
         mission.AllMissionSteps.Add(Steps.Modify("WoundBumblebee", PoolableActorType.Bumblebee, ModifyAttributeStep.Modification.SetAsValue, 2));
         mission.AllMissionSteps.Add(Steps.Modify("WoundWindblade", PoolableActorType.Windblade, ModifyAttributeStep.Modification.SetAsValue, 2));
         mission.AllMissionSteps.Add(Build.Asset<CheckpointStep>("Checkpoint"));
-        mission.AllMissionSteps.Add(Steps.Modify("WoundMegatron", PoolableActorType.Megatron1, ModifyAttributeStep.Modification.SetAsValue, 3));
+        mission.AllMissionSteps.Add(Steps.Modify("WoundMegatron", PoolableActorType.Megatron1, ModifyAttributeStep.Modification.SetAsValue, 2));
         mission.AllMissionSteps.Add(Steps.Modify("WoundGrimlock", PoolableActorType.Grimlock, ModifyAttributeStep.Modification.SetAsValue, 2));
         // After the checkpoint: a skipped step does not run, and the kill shots are the point here.
         mission.AllMissionSteps.Add(Build.Asset<DisableKillChanceStep>("AlwaysKill"));

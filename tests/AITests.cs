@@ -112,7 +112,7 @@ public class AITests
         StartMission(game, "Skirmish");
         WinSkirmish(game);
         // Past the third mission with spark points to spend, the shop's first visit is the only way on.
-        Results(game, "Ability Shop", 600, "Next Mission", "text \"Mission Complete\"", "text \"+3\"", "Wide Blast");
+        Results(game, "Ability Shop", 600, "Next Mission", "text \"Mission Complete\"", "text \"+3\"", "Energon Storm");
         game.Run("pad UISelect");
         Assert.Contains("ResultsScreen, AbilityShop", game.WaitFor("[AbilityShop]", 60));
 
@@ -163,8 +163,8 @@ public class AITests
     {
         using var game = new GameSession();
         StartMission(game, "LastStand");
-        // Bumblebee's Heavy Shot (3) on the 3 HP Megatron beside him, Windblade's Blaster (2) on the 2 HP Grimlock beside her.
-        game.PressUntil("pad NextAction", "text \"Heavy Shot\"");
+        // Each unit's Blaster (2) on the 2 HP enemy beside it.
+        game.PressUntil("pad NextAction", "text \"Blaster\"");
         game.CursorTo(1, 0);
         game.Run("pad SelectWorld", "wait 120");
         game.PressUntil("pad NextActor", "actor P_Windblade(Clone)");
