@@ -47,9 +47,7 @@ public class MenuTests
     /// <summary>New Game, then the first mission with the team character select offers.</summary>
     private static void ToMission(GameSession game)
     {
-        NewGame(game, "Slot 1");
-        game.Choose("Mission Select", "[MissionSelectMenu]");
-        game.PressUntil("pad UISelect", "[CharacterSelectMenu]");
+        ToCharacterSelect(game);
         game.Run("pad UISelect");
         game.WaitFor("turn: team Player_1", 1500);
     }
@@ -350,50 +348,28 @@ public class MenuTests
         Assert.Equal("", game.Errors());
     }
 
-    /// <summary>The objects of a game type that are up (character select's parts are pressed through their own handlers: the pad doesn't reach them yet).</summary>
-    private static System.Collections.IEnumerable Find(GameSession game, string type)
+    /// <summary>New Game, then Mission Select's first mission to character select.</summary>
+    private static void ToCharacterSelect(GameSession game)
     {
-        System.Reflection.MethodInfo find = game.TypeOf("Stubs", "UnityEngine.Object").GetMethod("FindObjectsOfType", System.Type.EmptyTypes);
-        return (System.Collections.IEnumerable)find.MakeGenericMethod(game.TypeOf("Game", type)).Invoke(null, null);
+        NewGame(game, "Slot 1");
+        game.Choose("Mission Select", "[MissionSelectMenu]");
+        game.PressUntil("pad UISelect", "[CharacterSelectMenu]");
     }
 
-    /// <summary>A part's private field (a button or list of character select).</summary>
-    private static dynamic Field(object part, string field)
+    /// <summary>Character select: opens a unit's ability (label) and picks the option in its list; returns the screen.</summary>
+    private static string PickAbility(GameSession game, string label, string option)
     {
-        return part.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(part);
+        game.Choose(label, "(not interactable)");
+        game.PressUntil("pad UISelectAxisY -1", "\"" + option + "\"  <- selected");
+        return Press(game, "pad UISelect");
     }
 
-    /// <summary>Character select's team slot showing the unit.</summary>
-    private static dynamic Slot(GameSession game, string unit)
+    /// <summary>Up character select to Start, then into the mission's first turn.</summary>
+    private static void StartFromCharacterSelect(GameSession game)
     {
-        foreach (dynamic slot in Find(game, "UICharacterSelectInfoPanel"))
-        {
-            if (slot.selectedActor.ToString() == unit)
-            {
-                return slot;
-            }
-        }
-        Assert.Fail("no slot for " + unit);
-        return null;
-    }
-
-    /// <summary>Presses the option at idx of a slot's list (its abilities, or the picker they open).</summary>
-    private static string PressOption(GameSession game, object slot, string list, int idx)
-    {
-        object panel = Field(slot, list);
-        object[] args = { idx, null };
-        Assert.True((bool)panel.GetType().GetMethod("TryGetButtonAtIdx").Invoke(panel, args));
-        ((dynamic)args[1]).Invoke();
-        return Press(game, "wait 1");
-    }
-
-    /// <summary>Presses a slot's skin button; returns the skin it shows.</summary>
-    private static string NextSkin(GameSession game, object slot)
-    {
-        Field(slot, "skinButton").Invoke();
-        string screen = Press(game, "wait 1");
-        int start = screen.IndexOf("button skinButton \"") + 19;
-        return screen.Substring(start, screen.IndexOf('"', start) - start);
+        game.PressUntil("pad UISelectAxisY 1", "\"Start\"  <- selected", 12);
+        game.Run("pad UISelect");
+        game.WaitFor("turn: team Player_1 (player)", 1500);
     }
 
     [Fact]
@@ -401,16 +377,19 @@ public class MenuTests
     {
         using (var game = new GameSession())
         {
-            NewGame(game, "Slot 1");
-            game.Choose("Mission Select", "[MissionSelectMenu]");
-            game.PressUntil("pad UISelect", "[CharacterSelectMenu]");
-            dynamic windblade = Slot(game, "Windblade");
-            PressOption(game, windblade, "equippedAbilitiesPanel", 0);
-            string picked = PressOption(game, windblade, "infoSelectorPanel", 1);
-            Assert.Contains("button Name \"Windblade\"\n  panel Abilities (UIVerticalSelectorPanel)\n  button Option(Clone) \"Long Shot\"", picked);
-            dynamic bumblebee = Slot(game, "Bumblebee");
-            Assert.Equal("Night Ops", NextSkin(game, bumblebee));
-            Assert.Equal("Classic", NextSkin(game, bumblebee));
+            ToCharacterSelect(game);
+            Assert.Contains("button Name \"Windblade\"\n  panel Abilities (UIVerticalSelectorPanel)\n  button Option(Clone) \"Long Shot\"", PickAbility(game, "Wide Blast", "Long Shot"));
+            // Bumblebee's skins: the DLC one is passed over.
+            game.PressUntil("pad UISelectAxisY 1", "\"Classic\"  <- selected", 12);
+            Assert.Contains("skinButton \"Night Ops\"", Press(game, "pad UISelect"));
+            Assert.Contains("skinButton \"Classic\"", Press(game, "pad UISelect"));
+            Press(game, "pad UISelect");
+            StartFromCharacterSelect(game);
+            Assert.Equal(1, (int)game.Static("SLM", "SaveDataGame").GetSelectedSkin((dynamic)game.Enum("BaseActorType", "BumbleBee")));
+            // Windblade's abilities: the blaster, then Long Shot.
+            game.PressUntil("pad NextActor", "actor P_Windblade(Clone)");
+            game.PressUntil("pad NextAction", "text \"Blaster\"");
+            Assert.Contains("text \"Long Shot\"", Press(game, "pad NextAction"));
             Assert.Equal("", game.Errors());
         }
         using (var game = new GameSession())
@@ -418,12 +397,10 @@ public class MenuTests
             // The DLC owned (the platform's answer, set by the test): its skin comes third.
             uint id = (uint)game.TypeOf("Host", "Data").GetMethod("DlcAppId").Invoke(null, new object[] { "GoldAutobots" });
             ((System.Collections.Generic.HashSet<uint>)game.TypeOf("Stubs", "Steamworks.SteamApps").GetProperty("OwnedDlc").GetValue(null)).Add(id);
-            NewGame(game, "Slot 1");
-            game.Choose("Mission Select", "[MissionSelectMenu]");
-            game.PressUntil("pad UISelect", "[CharacterSelectMenu]");
-            dynamic bumblebee = Slot(game, "Bumblebee");
-            Assert.Equal("Night Ops", NextSkin(game, bumblebee));
-            Assert.Equal("Gold (DLC)", NextSkin(game, bumblebee));
+            ToCharacterSelect(game);
+            game.PressUntil("pad UISelectAxisY -1", "\"Classic\"  <- selected", 12);
+            Press(game, "pad UISelect");
+            Assert.Contains("skinButton \"Gold (DLC)\"", Press(game, "pad UISelect"));
         }
     }
 
@@ -431,30 +408,19 @@ public class MenuTests
     public void HeavyShotIsEquippedAndFiredOnlyOnceBought()
     {
         using var game = new GameSession();
-        NewGame(game, "Slot 1");
-        game.Choose("Mission Select", "[MissionSelectMenu]");
-        game.PressUntil("pad UISelect", "[CharacterSelectMenu]");
-        dynamic bumblebee = Slot(game, "Bumblebee");
-        // The picker offers Heavy Shot, but picking it before it is bought keeps Long Shot.
-        Assert.Contains("\"Heavy Shot\"", PressOption(game, bumblebee, "equippedAbilitiesPanel", 0));
-        PressOption(game, bumblebee, "infoSelectorPanel", 1);
-        Assert.True(bumblebee.OnBackButtonPressed());
-        Assert.Contains("button Name \"Bumblebee\"\n  panel Abilities (UIVerticalSelectorPanel)\n  button Option(Clone) \"Long Shot\"", Press(game, "wait 1"));
+        ToCharacterSelect(game);
+        // The picker offers Heavy Shot, but before it is bought it can't be picked: Back keeps Long Shot.
+        PickAbility(game, "Long Shot", "Heavy Shot");
+        Assert.Contains("button Name \"Bumblebee\"\n  panel Abilities (UIVerticalSelectorPanel)\n  button Option(Clone) \"Long Shot\"", Press(game, "pad UIBack"));
 
         // Bought (the shop's purchase, with the spark points it costs), then picked.
         dynamic save = game.Static("SLM", "SaveDataGame");
         save.AddSparkPoints(3);
         save.PurchaseAbility(game.Static("CommonProgressionData", "Inst").initialPurchasableAbilities[0]);
-        PressOption(game, bumblebee, "equippedAbilitiesPanel", 0);
-        string picked = PressOption(game, bumblebee, "infoSelectorPanel", 1);
-        Assert.Contains("button Name \"Bumblebee\"\n  panel Abilities (UIVerticalSelectorPanel)\n  button Option(Clone) \"Heavy Shot\"", picked);
+        Assert.Contains("button Name \"Bumblebee\"\n  panel Abilities (UIVerticalSelectorPanel)\n  button Option(Clone) \"Heavy Shot\"", PickAbility(game, "Long Shot", "Heavy Shot"));
 
         // Start; in the mission, after the blaster, Heavy Shot: 3 damage on Megatron for 2 AP.
-        foreach (object menu in Find(game, "UICharacterSelectMenuPanel"))
-        {
-            Field(Field(menu, "missionInfoPanel"), "startBtn").Invoke();
-        }
-        game.WaitFor("turn: team Player_1 (player)", 900);
+        StartFromCharacterSelect(game);
         game.PressUntil("pad NextAction", "text \"Blaster\"");
         game.PressUntil("pad NextAction", "text \"Heavy Shot\"");
         game.CursorTo(2, 4);
