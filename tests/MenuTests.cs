@@ -285,6 +285,14 @@ public class MenuTests
         Assert.Equal("", game.Errors());
     }
 
+    /// <summary>From the slot's menu: Back, then Load Game of the same slot, so the menu reads the save given progress (the Ability Shop shows).</summary>
+    private static void ReloadSlot(GameSession game)
+    {
+        game.Choose("Back", "Load Game");
+        game.Choose("Load Game", "Load Game: choose a slot");
+        game.PressUntil("pad UISelect", "Ability Shop");
+    }
+
     [Fact]
     public void AbilityShopSellsAnAbilityForSparkPointsOnlyWhenAffordableAndEquipsIt()
     {
@@ -294,9 +302,7 @@ public class MenuTests
         dynamic save = game.Static("SLM", "SaveDataGame");
         save.TrySetHighestMissionIndex(2);
         save.AddSparkPoints(2);
-        game.Choose("Back", "Load Game");
-        game.Choose("Load Game", "Load Game: choose a slot");
-        game.PressUntil("pad UISelect", "Ability Shop");
+        ReloadSlot(game);
 
         Assert.Contains("\"Heavy Shot\"  <- selected", game.Choose("Ability Shop", "Cost: 3"));
         string refused = Press(game, "pad SelectWorld");
@@ -331,9 +337,7 @@ public class MenuTests
         save.TrySetHighestMissionIndex(2);
         save.AddSparkPoints(3);
         save.UnlockAllForCampaignMission(game.Static("CommonProgressionData", "Inst").GetMissionDataAtIndex(2));
-        game.Choose("Back", "Load Game");
-        game.Choose("Load Game", "Load Game: choose a slot");
-        game.PressUntil("pad UISelect", "Ability Shop");
+        ReloadSlot(game);
 
         string shop = game.Choose("Ability Shop", "Cost: 3");
         Assert.Contains("\"Energon Storm\"  <- selected", shop);

@@ -75,6 +75,15 @@ public class StoryTests
         Assert.Equal("", game.Errors());
     }
 
+    /// <summary>The scene as the played intro leaves it: Megatron's one shot (one AP) on Bumblebee, Windblade moved, Grimlock gone.</summary>
+    private static void AssertCutscenesEndState(string screen)
+    {
+        Assert.Contains("P_Bumblebee(Clone) (Scout) team Player_1 cell (1,0,3) HP 4/6", screen);
+        Assert.Contains("P_Windblade(Clone) (Brawler) team Player_1 cell (4,0,2)", screen);
+        Assert.DoesNotContain("P_Grimlock(Clone)", screen);
+        Assert.Contains("P_Megatron1(Clone) (Commander) team Computer_1 cell (2,0,4) HP 6/6 AP 1/2", screen);
+    }
+
     [Fact]
     public void HoldingASkipInputSkipsThePlayingCutscene()
     {
@@ -94,9 +103,7 @@ public class StoryTests
         screen = game.WaitFor("step: WaitForMove (WaitForMovementStep)", 300);
         Assert.DoesNotContain("[panel] Speaker", screen);
         Assert.DoesNotContain("[Credits]", screen);
-        Assert.Contains("P_Bumblebee(Clone) (Scout) team Player_1 cell (1,0,3) HP 4/6", screen);
-        Assert.Contains("P_Windblade(Clone) (Brawler) team Player_1 cell (4,0,2)", screen);
-        Assert.DoesNotContain("P_Grimlock(Clone)", screen);
+        AssertCutscenesEndState(screen);
         Assert.Equal("", game.Errors());
     }
 
@@ -125,11 +132,7 @@ public class StoryTests
         Assert.Contains("step: WaitForMove (WaitForMovementStep)", screen);
         game.Run("wait 60");
         screen = game.Screen();
-        Assert.Contains("P_Bumblebee(Clone) (Scout) team Player_1 cell (1,0,3) HP 4/6", screen);
-        Assert.Contains("P_Windblade(Clone) (Brawler) team Player_1 cell (4,0,2)", screen);
-        Assert.DoesNotContain("P_Grimlock(Clone)", screen);
-        // Megatron spent one AP on the shot, once.
-        Assert.Contains("P_Megatron1(Clone) (Commander) team Computer_1 cell (2,0,4) HP 6/6 AP 1/2", screen);
+        AssertCutscenesEndState(screen);
         Assert.Contains("menu stack (bottom to top): HUD", screen);
         Assert.Contains("text \"Moving\"", screen);
         Assert.Equal("", game.Errors());
