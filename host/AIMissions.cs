@@ -72,7 +72,7 @@ public static class AIMissions
                 missions.Add(LastStand());
             }
         }
-        UIPanel results = Build.Get<CachedMenus>(Object.FindObjectOfType<UIM>(), "cachedMenus").menuPrefabs.Find(p => p != null && p.name == "P_" + UIMenu.ResultsScreen);
+        UIPanel results = Scenes.MenuPrefab(UIMenu.ResultsScreen);
         // The buttons in a column in this order (down and up move along it; the engine finds these
         // neighbours from the layout, among the buttons shown).
         string[] buttons = { "nextMissionBtn", "abilityShopBtn", "replayMissionBtn", "returnToHubBtn", "reloadCheckpointBtn" };

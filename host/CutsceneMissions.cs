@@ -51,7 +51,7 @@ public static class CutsceneMissions
             }
             else if (asset is CommonMission commonMission)
             {
-                Tutorials.Fill(commonMission, Build.Get<CachedMenus>(Object.FindObjectOfType<UIM>(), "cachedMenus").menuPrefabs.Find(p => p != null && p.name == "P_" + UIMenu.HUD));
+                Tutorials.Fill(commonMission, Scenes.MenuPrefab(UIMenu.HUD));
             }
         }
     }

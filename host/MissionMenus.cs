@@ -61,10 +61,10 @@ public static partial class Missions
         Replace(menus, Engine.BuildPrefab(CharacterSelectMenu));
         Replace(menus, Engine.BuildPrefab(PauseMenu));
         // The HUD's prompt at the cursor names the move it would make ("Move") with its AP cost.
-        UIPanel hud = menus.menuPrefabs.Find(p => p != null && p.name == "P_" + UIMenu.HUD);
+        UIPanel hud = Scenes.MenuPrefab(UIMenu.HUD);
         Build.Set(hud.GetComponentInChildren<UIContextSensitiveInputPanel>(true), "movementKey", MoveKey);
         // The end-turn question's buttons and its note on energon.
-        UIPanel endTurn = menus.menuPrefabs.Find(p => p != null && p.name == "P_" + UIMenu.EndTurn);
+        UIPanel endTurn = Scenes.MenuPrefab(UIMenu.EndTurn);
         Label(Build.Get<UIButton>(endTurn, "uiAcceptButton").transform, Data.Keys.Confirm);
         Label(Build.Get<UIButton>(endTurn, "uiCancelButton").transform, Data.Keys.Cancel);
         Build.Get<UILocalisedTMPTextBox>(endTurn, "uiMessageEnergon").DisplayString._ChangeKeyEditor(EnergonKey);

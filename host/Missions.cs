@@ -49,8 +49,7 @@ public static partial class Missions
         UIM uim = Object.FindObjectOfType<UIM>();
         FillMenus(Build.Get<CachedMenus>(uim, "cachedMenus"));
         // The shop's first visit sells only the tutorial ultimate.
-        UIPanel shop = Build.Get<CachedMenus>(uim, "cachedMenus").menuPrefabs.Find(p => p != null && p.name == "P_" + UIMenu.AbilityShop);
-        Build.Set(shop, "tutorialAbilityWrapper", Actors.TutorialUltimate);
+        Build.Set(Scenes.MenuPrefab(UIMenu.AbilityShop), "tutorialAbilityWrapper", Actors.TutorialUltimate);
         FillCursor(Build.Get<UIWorldCursor>(uim, "cursor"));
         FillCamera(Object.FindObjectOfType<GameCam>());
         FillParticles(Build.Get<CachedParticle>(managers.GetComponent<PSM>(), "cachedParticles"));

@@ -7,6 +7,12 @@ using UnityEngine.UI;
 // SC_Global's UI: the UIM canvas with its children, and the menu prefabs (P_<UIMenu>) it instantiates.
 public static partial class Scenes
 {
+    // The prefab UIM instantiates for a menu (its cached menus, once SC_Global is built).
+    public static UIPanel MenuPrefab(UIMenu menu)
+    {
+        return Build.Get<CachedMenus>(UnityEngine.Object.FindObjectOfType<UIM>(), "cachedMenus").menuPrefabs.Find(p => p != null && p.name == "P_" + menu);
+    }
+
     // The panel class of each menu built so far; the others are plain panels that hold the menu's
     // place on the stack until their jobs' issues build them.
     private static readonly Dictionary<UIMenu, Type> MenuTypes = new Dictionary<UIMenu, Type>

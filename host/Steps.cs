@@ -75,7 +75,7 @@ public static class Steps
             }
             commonMission = asset as CommonMission ?? commonMission;
         }
-        UIPanel arcadeSelect = Build.Get<CachedMenus>(Object.FindObjectOfType<UIM>(), "cachedMenus").menuPrefabs.Find(p => p != null && p.name == "P_" + UIMenu.ArcadeSelectMenu);
+        UIPanel arcadeSelect = Scenes.MenuPrefab(UIMenu.ArcadeSelectMenu);
         if (arcadeSelect is UIArcadeSelectMenuPanel)
         {
             Arcade.Fill(arcadeSelect, commonMission);
