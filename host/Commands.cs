@@ -12,6 +12,7 @@ using Rewired;
 ///                        instead of the keyboard (both prefixes may be combined: "p2 pad UISelect")
 ///   wait [N]             run N frames (default 1)
 ///   screen               print what a player would see
+///   unplug               unplug the gamepad (Rewired's ControllerDisconnectedEvent), then run a frame
 ///   quit                 end the run
 /// Empty lines and lines starting with '#' do nothing.
 /// </summary>
@@ -56,6 +57,12 @@ public static class Commands
         if (verb == "screen" && words.Length == 1)
         {
             return runner.Screen();
+        }
+        if (verb == "unplug" && words.Length == 1)
+        {
+            ReInput.RaiseControllerDisconnected(ReInput.controllers.Joysticks[0]);
+            runner.Frame();
+            return string.Empty;
         }
         if (verb == "wait" && words.Length <= 2)
         {

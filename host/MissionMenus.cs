@@ -47,7 +47,7 @@ public static partial class Missions
         { 1891, "Player 2" },
         { 1879, "Cube" },
         { 1894, "Cube" },
-        { 1917, "Not enough AP" },
+        { 1917, "Already attacked this turn" },
         { 1918, "Not enough energon" },
         { 1919, "Disarmed: no attacks this turn" },
         { 2605, "No attacks while holding the flag" },

@@ -199,10 +199,7 @@ public class MenuTests
     {
         using var game = new GameSession();
         ToMission(game);
-        dynamic controllers = game.TypeOf("Stubs", "Rewired.ReInput").GetField("controllers").GetValue(null);
-        object pad = controllers.Joysticks[0];
-        game.TypeOf("Stubs", "Rewired.ReInput").GetMethod("RaiseControllerDisconnected").Invoke(null, new object[] { pad });
-        string notice = Press(game, "wait 5");
+        string notice = Press(game, "unplug");
         Assert.Contains("Controller disconnected.", notice);
         Assert.Contains("\"Resume\"  <- selected", notice);
         Assert.Equal(0f, TimeScale(game));

@@ -258,9 +258,9 @@ public class StepTests
         Play("pad NextAction", "step: WaitForHeavyShotUsed");
         Play("pad SelectAxisY 1", "cursor: cell (0,0,1)");
         Play("pad SelectWorld", "step: ReachExit");
-        // Heavy Shot again with 1 AP left: the HUD says why it can't be used.
+        // Heavy Shot again after the shot: the HUD says why it can't be used.
         Play("pad NextAction", "text \"Blaster\"");
-        Play("pad NextAction", "Not enough AP");
+        Play("pad NextAction", "Already attacked this turn");
         Play("pad Undo", "text \"Move\"");
         Play("pad SelectWorld", "step: SurviveARound");
         for (int round = 0; round < 2; round++)

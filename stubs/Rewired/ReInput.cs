@@ -14,7 +14,7 @@ namespace Rewired
 
         public static event Action<ControllerStatusChangedEventArgs> ControllerDisconnectedEvent;
 
-        /// <summary>A test's hook: the controller was unplugged (raises ControllerDisconnectedEvent).</summary>
+        /// <summary>The host's unplug command: the controller was unplugged (raises ControllerDisconnectedEvent).</summary>
         public static void RaiseControllerDisconnected(Controller controller)
         {
             ControllerDisconnectedEvent?.Invoke(new ControllerStatusChangedEventArgs(controller));
