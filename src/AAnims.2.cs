@@ -61,10 +61,13 @@ public partial class AAnims : MonoBehaviour {
 
                 bool hasActor = args.actorArg0 != null;
                 Transform cachedTransform = hasActor ? args.actorArg0.transform : null;
-                // The out argument replaces the actor transform assigned above. The chest anchor
-                // is aimed at only when the lookup succeeds and the chest object is active in the
-                // hierarchy.
-                bool actorTargetHasActiveChest = hasActor && args.actorArg0.Avatar.TryGetAnchorPoint(Avatar.AnchorPoint.Chest, out cachedTransform) && cachedTransform.gameObject.activeInHierarchy;
+                // The chest anchor replaces the actor transform assigned above. It is aimed at
+                // only when the lookup succeeds and the chest object is active in the hierarchy.
+                Transform chestTransform = null;
+                bool actorTargetHasActiveChest = hasActor && args.actorArg0.Avatar.TryGetAnchorPoint(Avatar.AnchorPoint.Chest, out chestTransform) && chestTransform.gameObject.activeInHierarchy;
+                if (actorTargetHasActiveChest) {
+                    cachedTransform = chestTransform;
+                }
                 while (t < animTime) {
                     t += Time.deltaTime;
                     
@@ -368,14 +371,16 @@ public partial class AAnims : MonoBehaviour {
 
             // got to the end, destroy projectiles
             for (int i = 0; i < projectiles.Length; i++) {
-                // Every projectile slot is stopped with no fade.
-                projectiles[i].StopParticles(0);
+                // Every spawned projectile is stopped with no fade.
+                if (projectiles[i] != null) {
+                    projectiles[i].StopParticles(0);
+                }
             }
 
             CamM.Inst.SetShakeTrauma(step.animArgs.cameraShakeArg0);
 
             // after impact SFX
-            if (step.animArgs.sfxEventArg3.IsValid) {
+            if (step.animArgs.sfxEventArg3.IsValid && impactParticle != null) {
                 // The after-impact sound is attached to the impact particle object played above.
                 step.animArgs.sfxEventArg3.TryPlay(float.NegativeInfinity, impactParticle.gameObject);
             }
@@ -475,12 +480,14 @@ public partial class AAnims : MonoBehaviour {
                 }
             }
 
-            grenadePFX.StopParticles();
-            // The explosion plays where the grenade ended, which is the target point when every
-            // bounce ran.
-            step.animArgs.pfxData2.TryPlay(grenadePFX.transform.position, out ParticlePrefab explode);
-            if (step.animArgs.sfxEventArg1.IsValid) {
-                step.animArgs.sfxEventArg1.TryPlay(grenadePFX.transform.position);
+            if (grenadePFX != null) {
+                grenadePFX.StopParticles();
+                // The explosion plays where the grenade ended, which is the target point when every
+                // bounce ran.
+                step.animArgs.pfxData2.TryPlay(grenadePFX.transform.position, out ParticlePrefab explode);
+                if (step.animArgs.sfxEventArg1.IsValid) {
+                    step.animArgs.sfxEventArg1.TryPlay(grenadePFX.transform.position);
+                }
             }
         }
 
@@ -621,17 +628,21 @@ public partial class AAnims : MonoBehaviour {
             if (args.pfxData2.particleType != ParticleType.None && previousActor != null) {
                 Vector3 startPos = (Vector3)previousActor.ActiveState.coord + Util.V3_UP_3_QUARTERS;
                 Vector3 targetPos = (Vector3)currentActor.ActiveState.coord + Util.V3_UP_3_QUARTERS;
-                args.pfxData2.TryPlay(startPos, out ParticlePrefab pp);
-                Quaternion rot = pp.transform.rotation;
-                Quaternion dirRot = Quaternion.FromToRotation(Vector3X.forward, (targetPos - startPos).normalized);
-                rot *= dirRot;
-                pp.transform.rotation = rot;
+                bool travelPlayed = args.pfxData2.TryPlay(startPos, out ParticlePrefab pp);
+                if (travelPlayed) {
+                    Quaternion rot = pp.transform.rotation;
+                    Quaternion dirRot = Quaternion.FromToRotation(Vector3X.forward, (targetPos - startPos).normalized);
+                    rot *= dirRot;
+                    pp.transform.rotation = rot;
+                }
 
                 float t = 0;
                 // The traveling effect moves over floatArg0 seconds. Without it the routine still
                 // waits that long, so the timing stays the same.
                 while (t < args.floatArg0) {
-                    pp.transform.position = Vector3.Lerp(startPos, targetPos, t / args.floatArg0);
+                    if (travelPlayed) {
+                        pp.transform.position = Vector3.Lerp(startPos, targetPos, t / args.floatArg0);
+                    }
                     t += Time.deltaTime;
                     yield return null;
                 }
