@@ -203,6 +203,18 @@ public partial class AAnims : MonoBehaviour
 
             yield return beam3Routine;
         }
+        else
+        {
+            step.Apply(State.Active);
+
+            foreach (ActionStep nextStep in step.nextSteps)
+            {
+                if (!nextStep.IsApplied && !nextStep.HasAnimStarted)
+                {
+                    nextStep.PlayAnim();
+                }
+            }
+        }
     }
 
     static IEnumerator TargetAcquisitionBeam(Vector3 startPos, Vector3 endPos, ActionStep step, float delay = 0f)
@@ -564,9 +576,9 @@ public partial class AAnims : MonoBehaviour
             
             if (tAvatar)
             {
-                // Index 2 requires the path to hold at least three nodes. The branch condition
-                // guarantees this only when intArg0 is 1 or more.
-                yield return tAvatar.LookAt(step.v3iValue[2], 0.35f);
+                // Looks at index 2, or at the last node when the path holds fewer than three
+                // nodes.
+                yield return tAvatar.LookAt(step.v3iValue[Mathf.Min(2, step.v3iValue.Count - 1)], 0.35f);
                 
                 tAvatar.TryAnimateToForm(TransformerAvatar.Form.Bot, TransformerAvatar.Form.Vehicle, out _, out remainingTransformTime);
               
