@@ -66,8 +66,8 @@ public partial class AAnims : MonoBehaviour {
             step.actorValue.Avatar.AddCallbackToCurrentController(startSFXCallback);
         }
 
-        // Slows or speeds the first actor argument until the first target is hit, where its time
-        // scale is set back to 1.
+        // Slows or speeds the first actor argument until the first target is hit, or the flight
+        // ends, where its time scale is set back to 1.
         step.animArgs.actorArg0.Avatar.TimeScale = step.animArgs.floatArg1;
 
         // Play throw
@@ -276,6 +276,8 @@ public partial class AAnims : MonoBehaviour {
                 rightPP.StopParticles();
             }
         }
+
+        step.animArgs.actorArg0.Avatar.TimeScale = 1f;
 
         // The step is applied whether or not the flight ran, and before any remaining next steps
         // are played.
@@ -574,7 +576,7 @@ public partial class AAnims : MonoBehaviour {
         for(int i = path.Count - 1; i >= 0; i--) {
             var cpOffset = minOffset;
             // Squish control points to make nice curves
-            if(i > path.Count - startDroppingXBeforeEnd) {
+            if(i > path.Count - startDroppingXBeforeEnd && path.Count > 1) {
                 cpOffset *= 1f - (float)i / (path.Count - 1) + 0.05f;
             }
 
