@@ -651,7 +651,7 @@ public partial class AAnims : MonoBehaviour
 		if (transformerAvatar != null && args.actorArg0 != null)
 		{
 			args.sfxEventArg2.TryPlay();
-			if(args.floatArg1 != 0f)
+			if(args.floatArg1 != 0f && targetAvatar != null)
             {
 				targetAvatar.TimeScale = args.floatArg1;
             }
@@ -774,7 +774,7 @@ public partial class AAnims : MonoBehaviour
             {
 				idleClip = AnimClip.ActiveIdle_Loop;
 			}
-			transformerAvatar.TrySetIdle(idleClip);
+			transformerAvatar?.TrySetIdle(idleClip);
 			yield return rangeShotHandle.waitUntilDone;
 		}
 
