@@ -117,7 +117,8 @@ public partial class AAnims : MonoBehaviour
             {
                 sfxInstance.setParameterByName(EventParameter.MatrixOfLeadershipBarriers.ToString(), 1.6f);
             }
-            shieldPFX.StopParticles(-1f, true, aArgs.pfxData0.fadeOutTime, false);
+            if (shieldPFX != null)
+                shieldPFX.StopParticles(-1f, true, aArgs.pfxData0.fadeOutTime, false);
         }
 
         step.Apply(State.Active);
