@@ -706,10 +706,9 @@ public class AIM
 	private void CalculateDefaultAction()
 	{
 		chosenActor.TryGetAttribute(out AtAP attr, State.Calc);
-		// The chosen ability can be null if nothing fits the AP, and GetRange is then called on
-		// it.
+		// The chosen ability can be null if nothing fits the AP, and the actor then only moves.
 		Ability ability = CalculateAbilityToUse(chosenActor, attr.ap);
-		if (ActionGenerator.FindNearestTarget(ability.GetRange(chosenActor.CalcState.coord), opposingTeam, out Vector3Int targetCoord, State.Calc))
+		if ((Object)ability != (Object)null && ActionGenerator.FindNearestTarget(ability.GetRange(chosenActor.CalcState.coord), opposingTeam, out Vector3Int targetCoord, State.Calc))
 		{
 			aiAction = ActionGenerator.GetAttackAction(chosenActor, targetCoord, ref ability);
 			chosenActor = null;
@@ -771,6 +770,11 @@ public class AIM
 					return true;
 				}
 				Ability ability = CalculateAbilityToUse(chosenActor, atAP.ap - apCostOfRange);
+				if ((Object)ability == (Object)null)
+				{
+					aiAction = ActionGenerator.GetMovementAction(chosenActor, validCoord, false, true);
+					return true;
+				}
 				int stopIndex = -1;
 				// Otherwise the destination becomes the first path tile from which the ability can
 				// reach the target. The false return keeps the actor so it can attack next pass.
