@@ -53,6 +53,7 @@ public class AM : MonoBehaviour
 		if (!CS.Platform.Progression.IsAchievementUnlocked(CS.Platform.Users.PrimaryUser, code))
 		{
 			CS.Platform.Progression.SetAchievement(CS.Platform.Users.PrimaryUser, code, true);
+			this.requireSave = true;
 		}
 		else
 		{
