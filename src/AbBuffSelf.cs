@@ -32,10 +32,7 @@ using UnityEngine;
             if (AddInitialAttackStep(abilityActionData, out ActionStep firstStep, null, true) != StepAddResult.Success) return abilityActionData;
 
             //Attack Actors in AoE
-            foreach (TemporaryAbility buffToApply in buffsToApply)
-            {
-                ApplyBuffs(abilityActionData, firstStep, Owner);
-            }
+            ApplyBuffs(abilityActionData, firstStep, Owner);
 
             return abilityActionData;
         }
