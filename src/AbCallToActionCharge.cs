@@ -40,6 +40,7 @@ public class AbCallToActionCharge : AbCharging
             UIM.Inst.UIGridIcons.DrawIcon(node.Coord, icon, 2, false, default, CommonGraphic.Danger, 1f, 0.15f, UIGridIcons.LifeSpan.UntilSpawn);
 
         }
+        System.Array.Resize(ref spawnCoords, attempts);
     }
 
     protected override void TurnCounterDecremented(ActionData startAction)
@@ -48,7 +49,7 @@ public class AbCallToActionCharge : AbCharging
         if (turnCounter == 0) icon = Icon.CountZero;
         else if (turnCounter == 1) icon = Icon.CountOne;
         else icon = Icon.CountTwo;
-        // Icons are redrawn on every tile, including ones left at the default coordinate.
+        // Icons are redrawn on every chosen spawn tile.
         for(int i = 0; i < spawnCoords.Length; ++i)
         {
             UIM.Inst.UIGridIcons.DrawIcon(spawnCoords[i], icon, 2, true, default, CommonGraphic.Danger, 1f, 0.15f, UIGridIcons.LifeSpan.UntilSpawn);  
@@ -71,7 +72,7 @@ public class AbCallToActionCharge : AbCharging
         }
 
         var spawnTrigger = ActionTrigger.Create(ActionTrigger.TriggerType.AnimComplete, Owner);
-        for (int i = 0; i < numberToSpawn; i++)
+        for (int i = 0; i < spawnCoords.Length; i++)
         {
             if(GM.Inst.Grid.TryAddSpawnStep(actorToSpawn, Team.Computer_1, spawnCoords[i], abilAction, out var actorSpawnStep, spawnTrigger, lastSpawnStep, false) == StepAddResult.Added)
             {
