@@ -543,7 +543,7 @@ public class AbCapturePoint : Ability
             }
         }
 
-        if (!inactivePFX || inactivePFX.isPlaying)
+        if (inactivePFX && inactivePFX.isPlaying)
         {
             inactivePFX.StopParticles();
             activePFX = PSM.Inst.Play(ParticleType.VFXHandler_EnergonOre, this.Owner.transform);
