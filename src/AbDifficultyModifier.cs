@@ -177,6 +177,7 @@ public class AbDifficultyModifier : Ability
                     {
                         reviving = true;
                         turnCounter = turnsUntilRevive;
+                        actorInsideStorm = false;
 
                         if (GM.Inst.Grid.TryFindPooledActor(PoolableActorType.EnergonStormDirector, State.Active, out Actor stormDirector, SpawnTag.Untagged) && stormDirector.TryGetAbilityOfType(out AbEnergonStormDirector energyStorm, State.Active))
                         {
