@@ -88,7 +88,7 @@ public class AbDropDown : AbAttack
                     path.Add(targetCoord);
                 moveActionStep = new ActionStep(Owner, ActionTrigger.Create(ActionTrigger.TriggerType.InLine), animToUse,default(AAnims.AArgs),this,TargetType.Caster);
 				SetupSFXData(ref moveActionStep.animArgs);
-                moveActionStep.v3iValue = path;
+                moveActionStep.v3iValue = new List<Vector3Int>(path);
                 moveAddResult = triggerData.TryAddNextStep(initialAttackStep, moveActionStep);
             }
             else
