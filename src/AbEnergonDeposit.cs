@@ -46,9 +46,11 @@ public class AbEnergonDeposit : Ability
 
     /// <summary>
     /// Only valid while linkedDeposit is set; it picks one of the pair to own the shared visuals,
-    /// by comparing the avatars' child counts.
+    /// by comparing the avatars' child counts, with the owners' instance ids deciding a tie.
     /// </summary>
-    private bool IsLeftSide => Owner.Avatar.transform.childCount > linkedDeposit.Owner.Avatar.transform.childCount;
+    private bool IsLeftSide => Owner.Avatar.transform.childCount != linkedDeposit.Owner.Avatar.transform.childCount
+        ? Owner.Avatar.transform.childCount > linkedDeposit.Owner.Avatar.transform.childCount
+        : Owner.GetInstanceID() > linkedDeposit.Owner.GetInstanceID();
 
     public Actor LinkedActor => linkedDeposit?.Owner;
     #endregion
@@ -501,7 +503,13 @@ public class AbEnergonDeposit : Ability
         
         //If we've affected other units:
         if (currentActorsInRange.Count > 0) {
-            previousActorsInRange.AddRange(currentActorsInRange);
+            foreach (Actor actor in currentActorsInRange)
+            {
+                if (!previousActorsInRange.Contains(actor))
+                {
+                    previousActorsInRange.Add(actor);
+                }
+            }
             currentActorsInRange.Clear();
         }
     }
@@ -540,6 +548,18 @@ public class AbEnergonDeposit : Ability
             }
 
             //Clear all references for the energon deposit
+            if (linkedDeposit)
+            {
+                AbEnergonDeposit partner = linkedDeposit;
+                partner.linkedDeposit = null;
+                linkedDeposit = null;
+                int partnerRange;
+                if (partner.TryGetStat(Stat.AoERadius, out partnerRange))
+                {
+                    partner.currAOERangeList.Clear();
+                    partner.currAOERangeList.AddRange(partner.GetAreaOfEffect(partner.Owner.ActiveState.coord, partnerRange).Keys);
+                }
+            }
             currAOERangeList.Clear();
             previousActorsInRange.Clear();
             currentActorsInRange.Clear();
@@ -696,6 +716,7 @@ public class AbEnergonDeposit : Ability
                 }
             }
 
+            GM.Inst.InjectAction(newAction);
             previousActorsInRange.Clear();
             idleParticle = null;
         }
