@@ -194,7 +194,7 @@ public class AbEnergonStormDirector : Ability
 
             currentPhase += movementDirection;
             // Linear leaves currentPhase at maxPhases, which ends the storm.
-            if (currentPhase == maxPhases || currentPhase == 0)
+            if (currentPhase == maxPhases || currentPhase < 0)
             {
                 switch (movementType)
                 {
