@@ -57,9 +57,9 @@ public class AbEnergonTransfer : AbAttack
                             }
                             healNodes.Clear();
                             // Seeds the attacker's own tile so it is healed too; the range search
-                            // is run against the Active state while positions come from Calc.
+                            // is run against the Calc state, the same state positions come from.
                             healNodes.Add(Owner.CalcState.coord, new CoordTargetInfo(0, true));
-                            healNodes = GM.Inst.Grid.GetNodesInRange(Owner.CalcState.coord, healNodes, healRange, float.MaxValue, State.Active, default, V3IStep.VoluntaryMovement, healRangeMode);
+                            healNodes = GM.Inst.Grid.GetNodesInRange(Owner.CalcState.coord, healNodes, healRange, float.MaxValue, State.Calc, default, V3IStep.VoluntaryMovement, healRangeMode);
                             //Adds healing for team when keeping the Ep drain
                             if (Owner.CalcState.TryGetAttribute(out AtTeam sourceAT))
                             {
