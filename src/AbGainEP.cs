@@ -42,13 +42,10 @@ public class AbGainEP : Ability
                     // try to find movement, if found this supersedes any other attempts to gain EP (like on damage via attacks)
                     else if (!foundMovement && foundStep.intStep == IntStep.ModifyEP && (foundStep.intValue > 0))
                     {
-                        // A positive EP step that does not follow voluntary movement stops the
-                        // attack bonus.
-                        if (!(foundStep.PreviousStep != null && (foundStep.PreviousStep.v3iStep & V3IStep.VoluntaryMovement) != 0))
-                        {
-                            foundMovement = true;
-                            break;
-                        }
+                        // Any positive EP step stops the attack bonus: the one that follows
+                        // voluntary movement, or a bonus this action already holds.
+                        foundMovement = true;
+                        break;
                     }
                 }
 
