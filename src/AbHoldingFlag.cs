@@ -92,12 +92,11 @@ public class AbHoldingFlag : Ability
     public void SpawnFlagStep(ActionData action, ActionStep step, Vector3Int coord)
     {
         Node spawnNode;
-        // The result of the spawn search is ignored, so spawnNode is used even when the search
-        // fails.
-        GM.Inst.Grid.TryFindValidSpawnCoord(coord, out spawnNode, State.Calc, true, 3);
+        // When the spawn search fails the flag falls back to the given coord.
+        bool foundSpawnNode = GM.Inst.Grid.TryFindValidSpawnCoord(coord, out spawnNode, State.Calc, true, 3);
         PooledActorData actorData = new PooledActorData()
         {
-            coord = spawnNode.Coord,
+            coord = foundSpawnNode ? spawnNode.Coord : coord,
             actorType = flagType,
         };
         ActionStep spawnFlagStep = ActionStep.CreatePooledActor(Owner, PooledActorStep.Add, actorData, null, AAnim.None, default, false, this, TargetType.Caster);
