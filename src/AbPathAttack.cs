@@ -381,6 +381,10 @@ public class AbPathAttack : AbAttack
 			if (testCoord != Util.NULL_V3I)
 			{
 				var action = GetAction(curCoord, testCoord);
+				if (action == null)
+				{
+					continue;
+				}
 				actorHits.Clear();
 				bool hitKillShot = false;
 				foreach (var step in action.steps)
@@ -553,7 +557,7 @@ public class AbPathAttack : AbAttack
 					V3IStep.Vehicle, State.Calc, 0, range);
 				if (testCoord != Util.NULL_V3I)
 				{
-					action = GetAction(curCoord, testCoord);
+					action = GetAction(curCoord, testCoord) ?? action;
 					actorsHealed.Clear();
 					foreach (var step in action.steps)
 					{
