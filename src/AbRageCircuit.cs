@@ -121,9 +121,8 @@ public class AbRageCircuit : AbAttack
             }
         }
 
-        // Drops the last entry, which is taken to be the nearest target already held in
-        // targetActor.
-        targetActors.RemoveAt(targetActors.Count - 1);
+        // Drops the nearest target, already held in targetActor.
+        targetActors.Remove(targetActor);
 
 
         do
