@@ -261,7 +261,7 @@ public class AbShieldsUp : AbAttack
 				Owner.CalcState.coord,
 				postActionRange,
 				Owner.ActiveState.occupyingSpace,
-				movementTeam.team,
+				ownerTeam.team,
 				State.Calc
 				);
 			// The mover's last coord is the one tested against range, so only an actor that ends
