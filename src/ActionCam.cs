@@ -303,9 +303,9 @@ public class ActionCam : CameraBehaviour {
 			yield return null;
 		}
 		IsRequestingActionPause = false;
-		// Hold here until the avatar actually starts moving, so the follow loop below does not end
-		// at once.
-		while(!mover.Avatar.IsMoving) {
+		// Hold here until the avatar actually starts moving, or the action ends, so the follow
+		// loop below does not end at once.
+		while(!mover.Avatar.IsMoving && GM.Inst.IsRunningAction) {
 			yield return null;
 		}
 
