@@ -124,7 +124,7 @@ public static class ActionGenerator {
             // three coords is charged GetApCostOfRange(3).
             if (actor.CalcState.accessibleArea.ContainsKey(targetCoord)) {
                 if (actor.CalcState.accessibleArea.ContainsKey(moveStep.GetLastV3I())) {
-                    apStep.intValue = -ap.GetApCostOfRange(actor.CalcState.accessibleArea[targetCoord].weight);
+                    apStep.intValue = -ap.GetApCostOfRange(actor.CalcState.accessibleArea[moveStep.GetLastV3I()].weight);
                 } else {
                     // The ?? 0 covers a move halted before any coord was added, charging the cost
                     // of range zero.
@@ -206,6 +206,14 @@ public static class ActionGenerator {
         }
 
         previousStepResult = TryAddMovePathToAction(actor, path, calculatedAction, previousStep, ref moveStep);
+
+        if (spendsActorMovement && moveStep.v3iValue != null) {
+            AtMoveRange ap;
+            if (actor.ActiveState.TryGetAttribute(out ap)) {
+                // A move stopped short is charged only for the coords actually moved.
+                moveStep.intValue = -ap.GetApCostOfRange(moveStep.v3iValue.Count - 1);
+            }
+        }
 
         if (flyingPath) {
             ActionStep flyingDisableStep = ActionStep.CreateActor(
@@ -321,7 +329,8 @@ public static class ActionGenerator {
         }
 
         AtAP ap;
-        if (!GM.Inst.CurrentStep.CanUseAbility(abAttack) || 
+        if (abAttack == null ||
+            !GM.Inst.CurrentStep.CanUseAbility(abAttack) || 
             !abAttack.IsUsable ||
             (actor.TryGetAttribute(out ap) && ap.ap < abAttack.APCost)) {
             return attackAction;
