@@ -281,7 +281,7 @@ public class ActionStep
 
 	public static ActionStep CreateLevelStep(Actor actor, LevelStep levelStep, ActionTrigger trigger = null, AAnim animID = AAnim.None, AAnims.AArgs animArgs = default, Ability source = null, TargetType actorType = TargetType.All)
 	{
-		return new ActionStep(actor, trigger, animID, animArgs, source, actorType) { levelStep = levelStep };
+		return new ActionStep(actor, trigger ?? ActionTrigger.Create(), animID, animArgs, source, actorType) { levelStep = levelStep };
 	}
 
 	#endregion
