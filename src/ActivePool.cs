@@ -82,6 +82,7 @@ public class ActivePool<K, V> : IActivePool where V : IActivePoolValue
             {
                 if (!value.IsActiveInPool())
                 {
+                    RemoveKeysFor(value);
                     value.OnSpawn();
                     activeDict.Add(key, value);
                     return value;
@@ -90,6 +91,22 @@ public class ActivePool<K, V> : IActivePool where V : IActivePoolValue
             Debug.LogError("Ran out of values in " + ToString());
         }
         return default(V);
+    }
+
+    private void RemoveKeysFor(V value)
+    {
+        List<K> stale = new List<K>();
+        foreach (KeyValuePair<K, V> pair in activeDict)
+        {
+            if (EqualityComparer<V>.Default.Equals(pair.Value, value))
+            {
+                stale.Add(pair.Key);
+            }
+        }
+        for (int i = 0; i < stale.Count; i++)
+        {
+            activeDict.Remove(stale[i]);
+        }
     }
 
     public bool TryGetActiveValue(K key, out V value)
