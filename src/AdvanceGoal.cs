@@ -471,14 +471,16 @@ public class AdvanceGoal : Goal
 				}
 			}
 
-			flagPos = bestData.coord;
+			if (bestData.isValid)
+			{
+				flagPos = bestData.coord;
+			}
 			sw.Stop();
 			Util.ConditionalDebugLog($"Time taken {sw.ElapsedMilliseconds}ms");
 		}
 
-		// The path is still built toward the flag coord, so flagPos chosen from cover above does
-		// not change the move.
-		return GenerateTrimmedPathMoveAction(actor.CalcState.coord, gameState.playerFlag.CalcState.coord,
+		// The path is built toward flagPos, which is the chosen cover coord when cover was found.
+		return GenerateTrimmedPathMoveAction(actor.CalcState.coord, flagPos,
 			maxMoveAP, advancePath, actor.GetMoveSpace(State.Calc), gameState.playerFlag, actor);
 	}
 
@@ -798,7 +800,7 @@ public class AdvanceGoal : Goal
 		}
 		
 		//Try to see if a node can be found that is close to us and the target close enough between the closest enemy and ally back.
-		GM.Inst.Grid.TryFindNearestValidSurroundingNode(closenessActor.CalcState.coord, minActor.CalcState.coord, out movePos, V3IStep.VoluntaryMovement, actor.CalcState.occupyingSpace, State.Calc, 1.5f);
+		GM.Inst.Grid.TryFindNearestValidSurroundingNode(closenessActor != null ? closenessActor.CalcState.coord : actor.CalcState.coord, minActor.CalcState.coord, out movePos, V3IStep.VoluntaryMovement, actor.CalcState.occupyingSpace, State.Calc, 1.5f);
 				
 		advancePath.Clear();
 		//Note: It's safer not to send the target actor as context in case the pathfinding is too long to trip checks. [Check GetFurthestValidCoordInDirection() for details]
