@@ -178,8 +178,9 @@ public class AnimValue<T>
 	{
 		// An early return when finished, so the finish callback fires once and not on every later
 		// frame.
-		if (@this.valueCurrent == @this.valueEnd) return @this.valueCurrent;
+		if (@this.valueCurrent == @this.valueEnd) return @this.valueCurrent = @this.valueEnd;
 		@this.valueCurrent = Color.Lerp(@this.valueStart, @this.valueEnd, @this._UpdateInternals(step));
+		if (@this.valueCurrent == @this.valueEnd) @this.valueCurrent = @this.valueEnd;
 		@this.onCurrentValueChanged?.Invoke(@this.valueCurrent);
 		// The end is reached only when the curve returns exactly 1 at t = 1, and for this exact
 		// equality check it must.
@@ -195,7 +196,8 @@ public class AnimValue<T>
 	public static float Update(AnimValue<float> @this, float step)
 	{
 		if (@this.valueCurrent == @this.valueEnd) return @this.valueCurrent;
-		@this.valueCurrent = @this.valueStart + (@this.valueEnd - @this.valueStart) * @this._UpdateInternals(step);
+		float t = @this._UpdateInternals(step);
+		@this.valueCurrent = @this.valueStart * (1f - t) + @this.valueEnd * t;
 		@this.onCurrentValueChanged?.Invoke(@this.valueCurrent);
 		if (@this.valueCurrent == @this.valueEnd) @this.onAnimFinished?.Invoke();
 		return @this.valueCurrent;
@@ -208,8 +210,9 @@ public class AnimValue<T>
 
 	public static Vector2 Update(AnimValue<Vector2> @this, float step)
 	{
-		if (@this.valueCurrent == @this.valueEnd) return @this.valueCurrent;
+		if (@this.valueCurrent == @this.valueEnd) return @this.valueCurrent = @this.valueEnd;
 		@this.valueCurrent = Vector2.Lerp(@this.valueStart, @this.valueEnd, @this._UpdateInternals(step));
+		if (@this.valueCurrent == @this.valueEnd) @this.valueCurrent = @this.valueEnd;
 		@this.onCurrentValueChanged?.Invoke(@this.valueCurrent);
 		if (@this.valueCurrent == @this.valueEnd) @this.onAnimFinished?.Invoke();
 		return @this.valueCurrent;
@@ -222,8 +225,9 @@ public class AnimValue<T>
 
 	public static Vector3 Update(AnimValue<Vector3> @this, float step)
 	{
-		if (@this.valueCurrent == @this.valueEnd) return @this.valueCurrent;
+		if (@this.valueCurrent == @this.valueEnd) return @this.valueCurrent = @this.valueEnd;
 		@this.valueCurrent = Vector3.Lerp(@this.valueStart, @this.valueEnd, @this._UpdateInternals(step));
+		if (@this.valueCurrent == @this.valueEnd) @this.valueCurrent = @this.valueEnd;
 		@this.onCurrentValueChanged?.Invoke(@this.valueCurrent);
 		if (@this.valueCurrent == @this.valueEnd) @this.onAnimFinished?.Invoke();
 		return @this.valueCurrent;
@@ -236,8 +240,9 @@ public class AnimValue<T>
 
 	public static Vector4 Update(AnimValue<Vector4> @this, float step)
 	{
-		if (@this.valueCurrent == @this.valueEnd) return @this.valueCurrent;
+		if (@this.valueCurrent == @this.valueEnd) return @this.valueCurrent = @this.valueEnd;
 		@this.valueCurrent = Vector4.Lerp(@this.valueStart, @this.valueEnd, @this._UpdateInternals(step));
+		if (@this.valueCurrent == @this.valueEnd) @this.valueCurrent = @this.valueEnd;
 		@this.onCurrentValueChanged?.Invoke(@this.valueCurrent);
 		if (@this.valueCurrent == @this.valueEnd) @this.onAnimFinished?.Invoke();
 		return @this.valueCurrent;
@@ -250,8 +255,9 @@ public class AnimValue<T>
 
 	public static Quaternion Update(AnimValue<Quaternion> @this, float step)
 	{
-		if (@this.valueCurrent == @this.valueEnd) return @this.valueCurrent;
+		if (@this.valueCurrent == @this.valueEnd) return @this.valueCurrent = @this.valueEnd;
 		@this.valueCurrent = Quaternion.Slerp(@this.valueStart, @this.valueEnd, @this._UpdateInternals(step));
+		if (@this.valueCurrent == @this.valueEnd) @this.valueCurrent = @this.valueEnd;
 		@this.onCurrentValueChanged?.Invoke(@this.valueCurrent);
 		if (@this.valueCurrent == @this.valueEnd) @this.onAnimFinished?.Invoke();
 		return @this.valueCurrent;

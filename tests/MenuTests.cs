@@ -1,3 +1,4 @@
+using System.Reflection;
 using Xunit;
 
 /// <summary>The front end's menus, each opened from the start menu and driven as a player does.</summary>
@@ -220,6 +221,23 @@ public class MenuTests
         Assert.DoesNotContain("Keyboard:", controls);
         Assert.Contains("\"Controls\"", Press(game, "pad UIBack"));
         Assert.Equal("", game.Errors());
+    }
+
+    [Fact]
+    public void AFadeEndsOnItsTargetValue()
+    {
+        // The panels' fades are float tweens, waited on until they land on their end value.
+        using var game = new GameSession();
+        System.Type tween = game.TypeOf("Game", "AnimValue`1").MakeGenericType(typeof(float));
+        object fade = System.Activator.CreateInstance(tween, new object[] { null });
+        tween.GetField("valueCurrent").SetValue(fade, 1f);
+        tween.GetMethod("Play", new[] { typeof(float), typeof(float) }).Invoke(fade, new object[] { 0.1f, 0.5f });
+        MethodInfo update = tween.GetMethod("Update", new[] { tween, typeof(float) });
+        for (int i = 0; i < 10; i++)
+        {
+            update.Invoke(null, new object[] { fade, 0.1f });
+        }
+        Assert.False((bool)tween.GetProperty("IsAnimating").GetValue(fade));
     }
 
     [Fact]
