@@ -522,7 +522,7 @@ public class AnimationController
                 AnimationClipPlayable inputToAdd = AnimationClipPlayable.Create( playableGraph, newAnimClip );
 
                 // Non-looping clips get a duration so the playable can reach its end.
-                // UpdateAnimator divides time by duration to find the exit point.
+                // UpdateAnimator divides time by the clip length to find the exit point.
                 if( newAnimClip.isLooping == false )
                 {
                     inputToAdd.SetDuration( newAnimClip.length );
@@ -610,10 +610,10 @@ public class AnimationController
         
         public void QueueAnimation( AnimationInfo animationInfo, float startTime = 0.0f, float transitionTime = float.MaxValue, float speed = 1.0f, Action playStartedCallback = null )
         {
-            // This "idle" means the default animation is playing, so a new clip interrupts it
-            // right away. The caller's transitionTime is ignored in that case and the clip's own
-            // times are used.
-            bool isCurrStateIdle = currentAnimationID == defaultAnimationID;
+            // This "idle" means the default animation is playing or the layer is empty, so a new
+            // clip interrupts it right away. The caller's transitionTime is ignored in that case
+            // and the clip's own times are used.
+            bool isCurrStateIdle = currentAnimationID == defaultAnimationID || currentAnimationID == cachedHashCode;
 
             if( isCurrStateIdle )
             {
@@ -791,7 +791,7 @@ public class AnimationController
                 // The exit check waits for any running transition to finish, so a queued clip
                 // never cuts into a fade. For looping clips the threshold is 1.0, so they hand off
                 // when one full duration has elapsed.
-                if( playable.GetTime() / playable.GetDuration() >= normalizedExitTimer && transitionToRoutine.IsRunning == false )
+                if( playable.GetTime() / info.clip.length >= normalizedExitTimer && transitionToRoutine.IsRunning == false )
                 {
                     // With an empty queue this returns to the default animation. If no default was
                     // ever set, the ID is the sentinel, ContainsKey fails, and the finished clip
@@ -817,7 +817,7 @@ public class AnimationController
                         // A looping clip with an empty queue is restarted at its wrapped time and
                         // current speed. Example: time 2.3 on a 2.0 s clip resumes at 0.3, so the
                         // loop continues with no visible jump.
-                        startTime = animData.loop ? playable.GetTime() % playable.GetDuration() : 0.0;
+                        startTime = animData.loop ? playable.GetTime() % info.clip.length : 0.0;
                         speed = animData.loop ? playable.GetSpeed() : 1.0;
                     }
 
@@ -990,7 +990,7 @@ public class AnimationController
 
                         listeningForSFXPFXDatas.RemoveAt( i );
                     }
-                    else if( ( ( Time.time - listeningForSFXPFXDatas[ i ].startedTimeOutTime ) / timeScale ) > 10.0f )
+                    else if( ( ( Time.time - listeningForSFXPFXDatas[ i ].startedTimeOutTime ) * timeScale ) > 10.0f )
                     {
                         Debug.LogError( $"Timed out trying to play {checkSFXPFXData.ToString()} on Actor {listeningForSFXPFXDatas[ i ].actor.name} on frame event {checkSFXPFXData.eventType}", listeningForSFXPFXDatas[ i ].actor.gameObject );
                         listeningForSFXPFXDatas.RemoveAt( i );
