@@ -31,7 +31,7 @@ public class AnimationInfo
 			for (int i = 0; i < animationEvents.Length; i++)
 			{
 				int eventFrame = animationEvents[i].eventFrame;
-				if (eventFrame < endOfClipFrame && eventFrame > 0)
+				if (eventFrame < endOfClipFrame && eventFrame >= 0)
 				{
 					// Example: frame 15 of 30 on a 1s clip gives eventTime 0.5.
 					animationEvents[i].eventTime = eventFrame / (float)endOfClipFrame * clip.length;
