@@ -2334,6 +2334,10 @@ public class AttackGoal : Goal
 
                 foreach (var pair in surroundingNodes)
                 {
+                    hitCount = 0;
+                    lineHitCount = default;
+                    foundKeyTarget = keyTarget == null;
+
                     foreach (Actor target in allTargets)
                     {
                         if(invalidTargets.Contains(target, ability))
@@ -2549,6 +2553,8 @@ public class AttackGoal : Goal
 
                     foreach (var pair in surroundingNodes)
                     {
+                        closestTarget = int.MaxValue;
+
                         foreach (Actor target in allTargets)
                         {
                             if (target.IsAlive(State.Active)
