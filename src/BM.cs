@@ -786,6 +786,11 @@ public class BM : MonoBehaviour
     {
         bool missionTriggered = false;
 
+        if (actors.Count == 0)
+        {
+            return false;
+        }
+
         // Really inelegant mess of a do while loop that essentially doesn't require any explicit iteration through list contents
         do
         {
