@@ -342,7 +342,7 @@ public class CM : MonoBehaviour
 		// Neutral, and a null Neutral does nothing.
 		PoolableActorType actor = occupiedCutscenePosition[CutscenePosition.Left];
 		UIActorPortraitPanel portrait = portraitUI[actor];
-		Sprite portraitSprite = portraitSprites[actor][emotion];
+		portraitSprites[actor].TryGetValue(emotion, out Sprite portraitSprite);
 		if (portraitSprite == null)
 		{
 			if (emotion != CutsceneEmotion.Neutral)
