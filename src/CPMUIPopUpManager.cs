@@ -19,7 +19,10 @@ public partial class CPM
 
       public void Show( IDisplayTask taskResult )
       {
-         queuedTasks.Enqueue( taskResult );
+         lock ( queuedTasks )
+         {
+            queuedTasks.Enqueue( taskResult );
+         }
          CS.Platform.Core.AddMainThreadAction( StartRoutine );
       }
 
@@ -41,9 +44,17 @@ public partial class CPM
 
          // Queued tasks are shown one at a time in arrival order; Show calls made while this runs
          // are picked up by this same loop.
-         while ( queuedTasks.Count > 0 )
+         while ( true )
          {
-            IDisplayTask task = queuedTasks.Dequeue();
+            IDisplayTask task;
+            lock ( queuedTasks )
+            {
+               if ( queuedTasks.Count == 0 )
+               {
+                  break;
+               }
+               task = queuedTasks.Dequeue();
+            }
             int key = int.TryParse( task.Message, out int result ) ? result : -1;
             
             DisplayString header = new DisplayString( 1901 );
