@@ -82,7 +82,7 @@ namespace CS.Platform.Steam
                         _messageStream.Position = 0;
                         uint bytesRead = 0;
                         CSteamID pSteamIDRemote;
-                        if (SteamNetworking.ReadP2PPacket(_rawArray, pSize, out bytesRead, out pSteamIDRemote, _channelID))
+                        if (SteamNetworking.ReadP2PPacket(_rawArray, (uint)_rawArray.Length, out bytesRead, out pSteamIDRemote, _channelID))
                         {
                             UserInfo userInfo = new UserInfo(PlatformID.Steam, (OnlineID)pSteamIDRemote.m_SteamID);
 
