@@ -396,6 +396,7 @@ public class CamM : MonoBehaviour
 		mainCam.Render();
 		RenderTexture.active = currentCamTarget;
 		newScreenshot.ReadPixels(new Rect(0, 0, shotScreenShotRT.width, shotScreenShotRT.height), 0, 0);
+		newScreenshot.Apply();
 		// Restoring the target and active texture returns the camera to drawing to the screen.
 		mainCam.targetTexture = null;
 		RenderTexture.active = null;

@@ -40,6 +40,11 @@ namespace UnityEngine
         {
         }
 
+        // Uploads the pixels to the GPU; there is none here.
+        public void Apply()
+        {
+        }
+
         public byte[] EncodeToPNG()
         {
             return new byte[0];
