@@ -37,7 +37,7 @@ public class CameraRotationStep : MissionStep
 	protected override void EvaluateInternal()
 	{
 		if (this.time > 0f && CamM.TryGetCamera<GameCam>(CamM.CamMode.Game, out var gameCam)
-			&& gameCam.transform.eulerAngles.y == this.angle)
+			&& Mathf.Approximately(Mathf.Repeat(gameCam.transform.eulerAngles.y - this.angle + 180f, 360f), 180f))
 		{
 			OnComplete();
 		}
