@@ -117,10 +117,10 @@ public class CinematicMoveThroughPortalNode : CutsceneNode
                 actor.SetNode(State.Active, actorPortalData.targetPosition, true);
 
                 TransformerAvatar transformerAvatar = actor.Avatar as TransformerAvatar;
-                // Same toggle as at the start of the run, so skipping leaves the hologram in its
-                // starting state.
+                // Opposite of the toggle at the start of the run, so skipping leaves the hologram
+                // in the state a full run ends in.
                 if (transformerAvatar != null)
-                    transformerAvatar.ForceHologramToggle(!isExitingPortal);
+                    transformerAvatar.ForceHologramToggle(isExitingPortal);
             }
         }
     }
