@@ -118,8 +118,8 @@ public class CoverGoal : Goal
         // Takes the first actor at the coord as the cover source; the list must not be empty.
         Actor coverActor = grid.GetActorsAtCoord(State.Calc, coverCoord)[0];
 
-        // lastAddedDir is never changed from zero, so the shifted coord always equals the side
-        // coord itself.
+        // lastAddedDir holds the offset of a blocking side node from the cover node, so the shifted
+        // coord lies one step past that side.
         Vector3Int lastAddedDir = Vector3Int.zero; //if the coord we're trying to get to is already occupied... shift around it
         bestCoverData = new CoverData();
         for (int dir = 0; dir < 4; dir++)
@@ -145,6 +145,7 @@ public class CoverGoal : Goal
                         AbCover abCover;
                         if (GM.Inst.TryGetActorAbilityData(actor, State.Calc, out actorAbilityData) && Util.HasAbilityInList(actorAbilityData.nonGlobalAbilities[State.Calc], out abCover) && abCover.OnGetProvideCover(aiActor.Team))
                         {
+                            lastAddedDir = currCoverData.coord - coverCoord;
                             Vector3Int newCoord = Util.Plus(currCoverData.coord, Util.ToDir(lastAddedDir));
 
                             //Then offset the cover position by that nodes offset from the cover node position
