@@ -40,7 +40,17 @@ public class CutsceneCam : CameraBehaviour
 
     public void SkipCameraAction(CameraMoveNode cameraAction)
     {
-        MoveTo(cameraAction);
+        if (cameraAction.action == CameraAction.LookAt)
+        {
+            if (cameraAction.affectRotation)
+            {
+                CameraRotation = Quaternion.LookRotation((cameraAction.targetPosition - this.CameraPosition).normalized, Vector3.up);
+            }
+        }
+        else
+        {
+            MoveTo(cameraAction);
+        }
         // Skipping puts the end pose in place and then jumps the real camera to it, bypassing any
         // smoothing.
         CamM.Inst.JumpCamToPosRotTarget();
