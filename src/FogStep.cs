@@ -61,10 +61,11 @@ public class FogStep : MissionStep
             fogAlphaRoutine.Stop(true);
         }
 
-        // Skipping jumps straight to the final values. Unlike the routine, it leaves the object's
-        // active state unchanged.
+        // Skipping jumps straight to the final values. Like the routine, it applies the object's
+        // end active state.
         SetFogValue(targetAlpha, alphaPropertyID);
         SetFogValue(targetBoundaryCutoff, cutoffPropertyID);
+        fogMeshRenderer.gameObject.SetActive(activeStateOnEnd);
     }
 
     protected override void EvaluateInternal()
