@@ -799,7 +799,7 @@ public class GM : MonoBehaviour
             currentDifficulty = saveData.GetCheckpointDifficulty();
             // The steps are skipped up to and including MissionSkipToIdx. Each skipped step's
             // actions run to completion before the next step is taken. If no step is available the
-            // loop makes no progress.
+            // loop stops.
             while (currentSkipIdx <= LM.Inst.MissionSkipToIdx)
             {
                 if (LM.Inst.TryGetNextMissionStep(out currentStep))
@@ -819,6 +819,10 @@ public class GM : MonoBehaviour
                     // The out value is discarded, so a group-end reset during skipping does not
                     // start the fade-in wait used by CheckMissionStepsRoutine.
                     PostStepCompleted(out var junk);
+                }
+                else
+                {
+                    break;
                 }
             }
             
@@ -1497,10 +1501,9 @@ public class GM : MonoBehaviour
                         if (beginEndOfTurn)
                         {
                             ResetInactionTimer();
-                            // teamData can be null here when no current team exists, which would
-                            // throw.
-                            bool isTeamAI = AIEnabled && aiTeams.Contains(teamData.team);
-                            if (!isTeamAI && SLM.Inst.GetSettingsSaveData().gameplayWarningsEnabled &&
+                            // teamData can be null here when no current team exists.
+                            bool isTeamAI = AIEnabled && teamData != null && aiTeams.Contains(teamData.team);
+                            if (!isTeamAI && teamData != null && SLM.Inst.GetSettingsSaveData().gameplayWarningsEnabled &&
                                 UIM.Inst.TryGetMenuPanel(UIMenu.EndTurn, out UIEndTurnPanel endTurnPanel))
                             {
                                 // Asks the player to confirm only when some actors still have
