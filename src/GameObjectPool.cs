@@ -174,7 +174,7 @@ public abstract class GameObjectPool<T, W> : MonoBehaviour
 		{
 			pr.go.SetActive(false);
 			returnList.Add(pr);
-			updateRunner.RunUpdate(update);
+			updateRunner.RunUpdate(update ?? (update = UpdatePool));
 		}
 		else
 		{
