@@ -223,12 +223,14 @@ public abstract class Goal : ScriptableObject
                     }
                     else
                     {
-                        // The shared queue grows in place, so a later action on this level extends
-                        // a branch that already holds the earlier one.
-                        queue.AddToQueue(action);
+                        // Each action on this level extends its own copy of the branch, and state
+                        // is rebuilt afterwards, so sibling actions start from the same point.
+                        GoalActionQueue branchQueue = new GoalActionQueue(queue);
+                        branchQueue.AddToQueue(action);
 
                         //Recursively call function until
-                        yield return CalculateActionQueueRecursive(queue, behaviour);
+                        yield return CalculateActionQueueRecursive(branchQueue, behaviour);
+                        ResetQueueBranch(queue, behaviour);
 
                     }
                 }
