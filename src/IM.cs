@@ -33,8 +33,8 @@ public partial class IM : MonoBehaviour
 			InputConfiguration oldConfig = platformJoypadConfig;
 			// The prompt style always follows player one's first joystick, whichever player got
 			// the new device.
-			Controller controller = ReInput.players.GetPlayer(0).controllers.Joysticks[0];
-			if (controller.GetExtension<DualShock4Extension>() == null)
+			Controller controller = ReInput.players.GetPlayer(0).controllers.joystickCount > 0 ? ReInput.players.GetPlayer(0).controllers.Joysticks[0] : null;
+			if (controller == null || controller.GetExtension<DualShock4Extension>() == null)
 			{
 				platformJoypadConfig = InputConfiguration.Xbox;
 			}
