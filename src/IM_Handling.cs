@@ -34,6 +34,10 @@ public partial class IM : MonoBehaviour
                 // A simulated UI input overrides real input while the UI reports one, which is any
                 // value other than -1.
                 if (UIM.Inst.LastSimulatedInput != -1) {
+                    if (System.Array.IndexOf(inputActionIDs, UIM.Inst.LastSimulatedInput) < 0)
+                    {
+                        return false;
+                    }
                     lastInputID = UIM.Inst.LastSimulatedInput;
                     return true;
                 }
