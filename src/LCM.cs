@@ -246,14 +246,19 @@ public class LCM : MonoBehaviour
     {
         int constIdx = currentLanguageIdx - 1;
         int c = -1;
-        // Wraps from the first language to the last.
-        if (constIdx < 0)
+        // Walks backwards, wrapping from the first language to the last, to the nearest allowed one.
+        for (int n = 0; n < languageConstValues.Count; n++)
         {
-            c = languageConstValues[languageConstValues.Count - 1];
-        }
-        else
-        {
+            if (constIdx < 0)
+            {
+                constIdx = languageConstValues.Count - 1;
+            }
             c = languageConstValues[constIdx];
+            if (CommonBase<CommonLanguage>.Inst.LanguageAllowed(c))
+            {
+                break;
+            }
+            constIdx--;
         }
         return ChangeLanguage(c);
     }
