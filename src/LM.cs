@@ -359,6 +359,7 @@ public class LM : MonoBehaviour
         DM.Inst.DisplayGeneralInfo("INIT: Initialized! Enabling all systems" + (Time.timeSinceLevelLoad - timeSinceLoad).ToString());
         Util.ConditionalDebugLog("INIT: Initialized! enabling all systems");
 
+        timeManager.enabled = true;
         localisationManager.enabled = true;
         debugManager.enabled = true;
         aAnims.enabled = true;
