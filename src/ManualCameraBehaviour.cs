@@ -54,15 +54,15 @@ public class ManualCameraBehaviour : CameraBehaviour
             float nextAngle = Mathf.Lerp(startAngle, endAngle, MathfX.EaseInOutCurve(timer / time));
             // Each frame applies only the change since the last frame, so easing stays smooth
             // whatever the rotation was at the start.
-            float delta     = prevAngle - nextAngle;
+            float delta     = nextAngle - prevAngle;
             transform.rotation *= Quaternion.AngleAxis(delta, Vector3.up);
             prevAngle          =  nextAngle;
             yield return null;
         }
 
-        // This sets an absolute rotation of `degrees` around up, not one relative to the starting
-        // rotation.
-        transform.rotation = Quaternion.AngleAxis(degrees, Vector3.up);
+        // This applies the remaining change around up, so the total is `degrees` relative to the
+        // starting rotation.
+        transform.rotation *= Quaternion.AngleAxis(endAngle - prevAngle, Vector3.up);
     }
 
     private IEnumerator Target()
