@@ -227,6 +227,8 @@ public class MissionData : ScriptableObject
 
         MissionDismissesLoadingScreen = false;
 
+        abilitiesToAdd = new List<Ability>();
+
         foreach (MissionStep step in missionSteps)
         {
             if (step == null)
@@ -235,8 +237,8 @@ public class MissionData : ScriptableObject
                 continue;
             }
 
-            // Each step adds its abilities to the shared list, which is never cleared here, so a
-            // second OnLevelStart adds them again.
+            // Each step adds its abilities to the shared list, which is reset at the start of
+            // OnLevelStart.
             step.AbilitiesToAdd(ref abilitiesToAdd);
             step.SetMissionData(this);
             step.OnLevelStart();
