@@ -527,12 +527,12 @@ public static class Navigation
                             else
                             {
                                 Navigation.PassUnitData.NeighbourData value = currentPath.neighbours[num];
-                                value.pathCoord = keyValuePair.Value;
-                                currentPath.neighbours[num] = value;
                                 if (!dictionary.ContainsKey(keyValuePair.Key))
                                 {
                                     dictionary.Add(keyValuePair.Key, currentPath.neighbours[num].pathCoord);
                                 }
+                                value.pathCoord = keyValuePair.Value;
+                                currentPath.neighbours[num] = value;
                             }
                             foreach (Actor other in GM.Inst.Grid.GetActorsAtCoord(stateContext, keyValuePair.Key))
                             {
@@ -543,16 +543,22 @@ public static class Navigation
                                 {
                                     if ((other.Team & priorityTeam) != Team.None)
                                     {
-                                        dictionary2.Add(keyValuePair.Key, true);
-                                        currentPath.priorityUnits.Add(keyValuePair.Key);
+                                        if (!currentPath.priorityUnits.Contains(keyValuePair.Key))
+                                        {
+                                            dictionary2.Add(keyValuePair.Key, true);
+                                            currentPath.priorityUnits.Add(keyValuePair.Key);
+                                        }
                                         break;
                                     }
                                     if ((other.Team & secondaryTeam) == Team.None)
                                     {
                                         break;
                                     }
-                                    dictionary3.Add(keyValuePair.Key, true);
-                                    currentPath.secondaryUnits.Add(keyValuePair.Key);
+                                    if (!currentPath.secondaryUnits.Contains(keyValuePair.Key))
+                                    {
+                                        dictionary3.Add(keyValuePair.Key, true);
+                                        currentPath.secondaryUnits.Add(keyValuePair.Key);
+                                    }
                                     break;
                                 }
                             }
