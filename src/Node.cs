@@ -306,8 +306,7 @@ public class Node : MonoBehaviour, System.IEquatable<Node>, IEqualityComparer<No
 
     public int GetHashCode(Node obj)
     {
-        // Uses the default object hash, which does not follow the x/z equality, so equal nodes can
-        // hash differently in hashed collections.
-        return obj.GetHashCode();
+        // Hashes only x and z, so it follows the x/z equality in hashed collections.
+        return unchecked((obj.x * 397) ^ obj.z);
     }
 }
