@@ -149,11 +149,14 @@ public class ParticleAnimation : MonoBehaviour
             yield return null;
         }
 
-        // The final value is always written with SetFloat to the parent renderer only, whatever
-        // animType and applyToAll are.
+        // The final value is written according to animType, to the same renderers as each frame.
         time = duration;
-        mpb.SetFloat(property.id, Mathf.Lerp(startValue, endValue, curve.Evaluate(1)));
-        parentRenderer.SetPropertyBlock(mpb);
+        var endVal = Mathf.Lerp(startValue, endValue, curve.Evaluate(1));
+        if (animType == ParticleAnimType.AlphaTint)
+            mpb.SetColor(property.id, Color.white.RepA(endVal));
+        else
+            mpb.SetFloat(property.id, endVal);
+        ApplyMPB();
     }
 
     void ApplyMPB()
