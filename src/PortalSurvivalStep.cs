@@ -68,9 +68,9 @@ public class PortalSurvivalStep : MissionStep {
                     {
                         if(poolableActorPrefab.actor.Avatar is TransformerAvatar tAvatar)
                         {
-                            // Despite the name, this holds whether the destination is blocking;
+                            // True when the destination is free;
                             // when it is false the code searches for a nearby free node instead.
-                            bool anySpawnerValid = grid.IsCoordBlocking(moveCoord, default, State.Active, V3IStep.VoluntaryMovement, null, null);
+                            bool anySpawnerValid = !grid.IsCoordBlocking(moveCoord, default, State.Active, V3IStep.VoluntaryMovement, null, null);
                             Vector3Int finalSpawnCoord = moveCoord;
                             if(!anySpawnerValid) {
                                 if (grid.TryFindNearestValidSurroundingNode(infiniteSpawnData.SpawnData.GetSpawnerFromID(id), moveCoord, out finalSpawnCoord, V3IStep.VoluntaryMovement, OccupySpace.Ground, State.Active))
