@@ -17,10 +17,18 @@ public static class ReflectionHelpers
         {
             // GetTypes throws ReflectionTypeLoadException when an assembly contains types that
             // fail to load.
-            Type[] types = assembly.GetTypes();
+            Type[] types;
+            try
+            {
+                types = assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException e)
+            {
+                types = e.Types;
+            }
             foreach (Type type in types)
             {
-                if (type.IsSubclassOf(aType))
+                if (type != null && type.IsSubclassOf(aType))
                     result.Add(type);
             }
         }
