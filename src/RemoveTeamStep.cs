@@ -47,9 +47,9 @@ public class RemoveTeamStep : MissionStep {
     {
         if (GM.Inst.TryGetTeamData(teamToRemove, out TeamData teamData))
         {
-            List<Actor> actors = teamData.Actors;
+            List<Actor> actors = new List<Actor>(teamData.Actors);
             // Iterates backwards so RemoveAt does not shift entries still to be checked; this
-            // removes from the team's own list.
+            // removes from a copy of the team's list.
             for(int i = actors.Count - 1; i >= 0; i--)
             {
                 Actor actor = actors[i];
