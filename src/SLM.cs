@@ -635,14 +635,17 @@ public class SLM : MonoBehaviour, IUnityObjectSerializer
         for (int i=0;i<7;i++) {
            GameMode gameMode = (GameMode)i;
             if (Util.IsArcade(gameMode)) {
-                 // Goes through the static SaveDataGame property, which reads the current slot,
-                 // not slotIDX.
-                 SaveDataGame.UnlockOrCompleteArcadeMission(gameMode, Biome.Suburbs, Difficulty.Easy, false);
+                 // Works on the slot given, not the current one.
+                 gameSaveContainer.UnlockOrCompleteArcadeMission(gameMode, Biome.Suburbs, Difficulty.Easy, false);
             }
         }
 
-        // UnlockAllUpToMission also uses the current slot through SaveDataGame, not slotIDX.
+        // UnlockAllUpToMission uses the current slot through SaveDataGame, so slotIDX is made
+        // current for the call and the previous slot is restored afterwards.
+        int previousSlot = currentSaveSlot;
+        currentSaveSlot = slotIDX;
         UnlockAllUpToMission(comProg.debug_lastCompletedMissionIndex);
+        currentSaveSlot = previousSlot;
     }
 
     private void InitialiseAllSaveDataSettings()
