@@ -144,7 +144,7 @@ public class SimpleMeshGenerator : MonoBehaviour
 
             foreach (MeshEdge edge in edges)
             {
-                changes |= edge.HasChanged();
+                changes = changes || edge.HasChanged();
                 if (changes)
                 {
                     break;
