@@ -253,7 +253,7 @@ public class SpawnData
                         if (info.spawnerInstID == spawnerCoordToID[coord])
                         {
                             coordMatchFound = true;
-                            if (info.coordIdx >= spawnerCoords.Count || coord != spawnerCoords[info.coordIdx])
+                            if (info.coordIdx < 0 || info.coordIdx >= spawnerCoords.Count || coord != spawnerCoords[info.coordIdx])
                             {
                                 // An ID match wins; the index is re-derived from the coord.
                                 info.coordIdx = spawnerCoords.IndexOf(coord);
@@ -267,7 +267,7 @@ public class SpawnData
                     {
                         // No matching ID and an invalid index: the ID is cleared to 0, so the
                         // entry is left unlinked.
-                        if (info.coordIdx >= spawnerCoords.Count)
+                        if (info.coordIdx < 0 || info.coordIdx >= spawnerCoords.Count)
                         {
                             info.spawnerInstID = 0;
                             EditorIsStepDirty = true;
