@@ -109,6 +109,12 @@ namespace Syvebex.Common
         public static T GetComponentInDirectChild<T>(this GameObject gameObject, bool includeSelf = false, bool includeInactive = true) where T : class
         {
             Transform t = gameObject.transform;
+            if (includeSelf && (gameObject.activeInHierarchy || includeInactive))
+            {
+                var selfComp = t.GetComponent<T>();
+                if (selfComp != null)
+                    return selfComp;
+            }
             foreach (Transform child in t)
             {
                 if (child == t && !includeSelf)
