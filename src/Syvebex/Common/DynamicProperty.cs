@@ -140,9 +140,10 @@ namespace Syvebex.Common
                         }
                     }
                 }
-                // Stored even when get stayed null, so a failed lookup is not repeated for the
-                // same key.
-                cache[new Field(type, fieldName, paramIdx)] = this;
+                // Stored only when an accessor was found, so a later required request for the
+                // same key can still try reflection.
+                if (get != null)
+                    cache[new Field(type, fieldName, paramIdx)] = this;
             }
             // Set after caching, so cache entries never hold a target object.
             this.obj = obj;
@@ -170,11 +171,11 @@ namespace Syvebex.Common
         }
 
         /// <summary>
-        /// True whenever a target object was given, even if no accessor was found.
+        /// True when a target object was given and an accessor was found.
         /// </summary>
         public static implicit operator bool(DynamicProperty<T> prop)
         {
-            return prop.obj != null;
+            return prop.obj != null && prop.get != null;
         }
     }
 
