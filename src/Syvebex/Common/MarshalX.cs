@@ -66,7 +66,14 @@ namespace Syvebex.Common
             if (optionalBuffer == null)
                 optionalBuffer = new byte[byteLen];
 
-            reader.Read(optionalBuffer, 0, byteLen);
+            int totalRead = 0;
+            while (totalRead < byteLen)
+            {
+                int bytesRead = reader.Read(optionalBuffer, totalRead, byteLen - totalRead);
+                if (bytesRead == 0)
+                    throw new EndOfStreamException();
+                totalRead += bytesRead;
+            }
             return optionalBuffer.ToStruct<T>();
         }
 
@@ -130,7 +137,7 @@ namespace Syvebex.Common
             IntPtr ptr = Marshal.AllocHGlobal(arrayLen);
             try
             {
-                Marshal.StructureToPtr(s, ptr, true);
+                Marshal.StructureToPtr(s, ptr, false);
                 Marshal.Copy(ptr, arr, 0, arrayLen);
             }
             finally
@@ -154,7 +161,7 @@ namespace Syvebex.Common
             IntPtr ptr = Marshal.AllocHGlobal(arrayLen);
             try
             {
-                Marshal.StructureToPtr(s, ptr, true);
+                Marshal.StructureToPtr(s, ptr, false);
                 Marshal.Copy(ptr, array, 0, arrayLen);
             }
             finally
