@@ -3709,7 +3709,7 @@ public class TransformerAvatar : Avatar
         {
             if(type == AnimationEventType.AttackFrame)
             {
-                attackFrameTrigger.Trip();
+                attackFrameTrigger?.Trip();
             }
         };
 
