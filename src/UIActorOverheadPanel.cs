@@ -130,9 +130,10 @@ public class UIActorOverheadPanel : UIOverheadPanel
 
         StatusEffects.ResetUI();
 
-        // If the actor has no active HP attribute, atHp is left at its default, yet it is still
-        // read below when the pip rows are sized.
-        if (actor.TryGetAttribute<AtHP>(out var atHp, State.Active))
+        // If the actor has no active HP attribute, atHp is left at its default and no extra pip
+        // rows are counted below.
+        var hasHp = actor.TryGetAttribute<AtHP>(out var atHp, State.Active);
+        if (hasHp)
             ResetHealthUI(atHp.maxHp, atHp.HP);
 
         bool isEnemy;
@@ -155,7 +156,7 @@ public class UIActorOverheadPanel : UIOverheadPanel
         // This counts extra pip rows, using integer division. For example, maxHp 9 with pipsPerRow
         // 4 gives (9-1)/4 = 2 extra rows, so the expanded Y scale is 1.9 and the minimised one is
         // 3.2.
-        var max = atHp.maxHp - 1;
+        var max = hasHp ? atHp.maxHp - 1 : 0;
         max /= pipsPerRow;
         expandedData.scale = new Vector2(1, 1 + 0.45f * max);
         minimizedData.scale = new Vector2(1, 1 + 1.1f * max);
