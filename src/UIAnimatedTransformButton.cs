@@ -24,19 +24,17 @@ public class UIAnimatedTransformButton : UIButton
 
 	private IEnumerator AnimToPositionAnim(Vector3 endPosAS, Vector3 endScale)
 	{
-		// The start value is read as an anchored position but written to localPosition. These
-		// agree only when the anchors and pivot make them equal.
+		// The start value is read and written as an anchored position, like an immediate move.
 		Vector2 startPosAS = this.rectTransform.anchoredPosition;
 		Vector3 startScale = this.rectTransform.localScale;
 		float t = 0f;
 		float animTime = 0.15f;
-		// Lasts 0.15 s. The last frame can overshoot past 1 on the curve input, and there is no
-		// final snap to the end values.
+		// Lasts 0.15 s. The curve clamps its input to 1, so the last frame lands on the end values.
 		while (t < animTime)
 		{
 			t += Time.deltaTime;
 			float i = Syvebex.Common.MathfX.EaseInOutCurve(t / animTime);
-			base.transform.localPosition = Vector3.Lerp(startPosAS, endPosAS, i);
+			this.rectTransform.anchoredPosition = Vector3.Lerp(startPosAS, endPosAS, i);
 			base.transform.localScale = Vector3.Lerp(startScale, endScale, i);
 			yield return null;
 		}
