@@ -79,7 +79,7 @@ public class UICircularPipCounterPanel : UIPipCounterPanel
     public override void SetMaxValue(int maxValue, int currentValue)
     {
         maxVal = maxValue;
-        if (maxValue > pipPool.Count)
+        if (maxValue >= pipPool.Count)
         {
             for (int i = pipPool.Count; i <= maxValue; i++)
             {
