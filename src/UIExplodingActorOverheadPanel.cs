@@ -77,5 +77,9 @@ public class UIExplodingActorOverheadPanel : UIOverheadPanel
 			Show(show: true);
 			Expanded = true;
 		}
+		else if (IsShown)
+		{
+			UpdateDamageStatus();
+		}
 	}
 }
