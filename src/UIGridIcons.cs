@@ -227,7 +227,8 @@ public class UIGridIcons : MonoBehaviour
 		icR.Transform.position = icR.Transform.position.RepY( heightOffset );
 		icR.Transform.rotation *= Quaternion.AngleAxis( angle, Vector3.left );
   
-        icR.Transform.localScale *= scaleOffset;
+        icR.Transform.SetParent(this.transform);
+        icR.Transform.localScale = Vector3.one * scaleOffset;
         
         // Parented after positioning so it follows the actor; Hide puts it back under UIGridIcons.
         if(actorXform != null)
