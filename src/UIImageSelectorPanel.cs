@@ -50,7 +50,7 @@ public class UIImageSelectorPanel : UISelectorPanel
         upButton.AssignOnClick(() =>
         {
             selectedOptionIdx--;
-            if(selectedOptionIdx < 0) { selectedOptionIdx = imageBtns.Count - 1; }
+            if(selectedOptionIdx < 0) { selectedOptionIdx = Mathf.Max(0, imageBtns.Count - 1); }
             InvokeOnChangeSelection();
             DrawButtons();
         });
@@ -278,6 +278,7 @@ public class UIImageSelectorPanel : UISelectorPanel
     {
         selectedOptionIdx = 0;
         options.Clear();
+        optionsDirty = true;
     }
 
     /// <summary>
