@@ -9,8 +9,8 @@ public class UILabelPanel : UIPanel
 
 	public override void OnLMAwake()
 	{
-		// Only active children are searched, so an inactive text box is not found.
-		textBox = GetComponentInChildren<UILocalisedTMPTextBox>(false);
+		// Inactive children are searched too, so an inactive text box is still found.
+		textBox = GetComponentInChildren<UILocalisedTMPTextBox>(true);
 		if (textBox == null)
         {
 			Debug.LogError("UILabel is missing a TMP Text Component", gameObject);
