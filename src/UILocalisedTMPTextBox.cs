@@ -48,7 +48,7 @@ public class UILocalisedTMPTextBox : MonoBehaviour
     public DisplayString DisplayString
     {
         get => displayString;
-        // Value must not be null: the new value is registered and drawn at once.
+        // Value must not be null: once awake, the new value is registered and drawn at once.
         set
         {
             if (displayString != null)
@@ -57,14 +57,17 @@ public class UILocalisedTMPTextBox : MonoBehaviour
             }
 
             displayString = value;
-            displayString.RegisterLocalisedValueChangedCallback(UpdateText);
-            UpdateText();
+            if (isAwake)
+            {
+                displayString.RegisterLocalisedValueChangedCallback(UpdateText);
+                UpdateText();
+            }
         }
     }
 
     /// <summary>
-    /// isAwake is set before registering so the first UpdateText applies font scaling; earlier
-    /// UpdateText calls from the DisplayString setter skip scaling.
+    /// isAwake is set before registering so the first UpdateText applies font scaling; the
+    /// DisplayString setter only registers and draws once awake.
     /// </summary>
     public void OnLMAwake()
     {
