@@ -27,6 +27,8 @@ public class UILocalisedTextBox : MonoBehaviour
                 displayString.UnregisterLocalisedValueChangedCallback(updateTextCallback);
 
             displayString = value;
+            if(updateTextCallback == null)
+                return;
             displayString.RegisterLocalisedValueChangedCallback(updateTextCallback);
             updateTextCallback();
         }
