@@ -251,9 +251,8 @@ public class UIMissionSelectMenuPanel : UIPanel
         var lastMissionData = CommonBase<CommonProgressionData>.Inst.GetMissionDataAtIndex(lastUnlockedMission);
 
         RefreshActSelector();
-        // Act selection uses the mission's Biome value as the act option id, so it relies on Biome
-        // and Act lining up.
-        actSelector.TryForceSelection((int)lastMissionData.Biome);
+        // Act selection uses the mission's Act value as the act option id.
+        actSelector.TryForceSelection((int)lastMissionData.Act);
         RefreshMissionSelector();
         for (int i = 0; i < availableMissions.Count; ++i)
         {
