@@ -67,6 +67,7 @@ public class UIMultiOptionButton : UIButton
     public void ClearOptions()
     {
         options.Clear();
+        selectionIdx = 0;
     }
 
     public void AddOption(UISelectorPanel.Option option)
@@ -164,7 +165,7 @@ public class UIMultiOptionButton : UIButton
 
     private void DrawSelection()
     {
-        // Guards against an index past the list after ClearOptions leaves selectionIdx unchanged.
+        // Guards against an index past the list, such as while the list is empty.
         if (selectionIdx < options.Count)
         {
             SetDisplayString(options[selectionIdx].name);
