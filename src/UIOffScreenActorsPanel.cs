@@ -87,10 +87,10 @@ public class UIOffScreenActorsPanel : UIPanel
 		{
 	        // Grab screen space coordinates for unit.
 	        Vector3 SSActorPos = CamM.Inst.WorldToScreenPoint(pos);
-	        // A point behind the camera gets a negative z; flipping the vector makes the marker
-	        // point toward the mirrored side.
+	        // A point behind the camera gets a negative z; mirroring it about the panel centre makes
+	        // the marker point toward the mirrored side.
 	        if (SSActorPos.z < 0)
-	            SSActorPos *= -1;
+	            SSActorPos = base.transform.position * 2f - SSActorPos;
 	        Vector3 pointer = SSActorPos - base.transform.position;
 
 	        // Only show offscreen arrow if actor is offscreen.
