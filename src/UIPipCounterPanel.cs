@@ -217,10 +217,10 @@ public class UIPipCounterPanel : UIPanel
 		int prevMod = modIndexes[modIndexes.Count - 1];
 		// Continues from the last marked index; the check below picks whether to step past it or
 		// start on it.
-		int idx = prevMod - 1;
+		int idx = mod > 0 ? prevMod + 1 : prevMod - 1;
 
 		if ((prevMod >= currentDisplayedValue && mod < 0) ||
-			prevMod <= currentDisplayedValue && mod > 0)
+			prevMod < currentDisplayedValue && mod > 0)
 		{
 			idx = prevMod;
 		}
