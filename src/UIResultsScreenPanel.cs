@@ -449,6 +449,14 @@ public class UIResultsScreenPanel : UIPanel {
         // the final values and shows the unlocks without any animation.
         if (skipAnimation || (UIM.Inst.TryGetPreviousMenu(out UIMenu previousMenu) && previousMenu == UIMenu.PauseMenu)) {
             sparkPointsText.DisplayString.Value0 = sparkPointTarget.ToString();
+            if (!isCampaign) {
+                int finalTotal = 0;
+                for (int i = 0; i < (int)MissionReward.MAX; i++) {
+                    finalTotal += GM.Inst.GetMissionPoints((MissionReward)i);
+                }
+                pointsTotal.DisplayString.Value0 = finalTotal.ToString();
+                starInfo.SetStars(CommonBase<CommonMission>.Inst.GetStars(finalTotal, LM.Inst.Mission.gameMode, GM.Inst.currentDifficulty));
+            }
             if (missionSuccess && numUnlocks > 0) {
                 for (int i = 0; i < numUnlocks; i++) {
                     unlocks[i].Show(true, false, 0);
