@@ -63,9 +63,9 @@ public class UISaveSlot : MonoBehaviour
             // CeilToInt rounds up, e.g. 0.123 gives 12.3 and shows 13.
             percentageComplete.DisplayString.Value0 = Mathf.CeilToInt(data.PercentComplete * 100).ToString();
 
-            // Clamped so an index of -1 (nothing done) or one past the end still maps to a valid
-            // mission.
-            var missionIndex = Mathf.Clamp(data.GetHighestCompletedMissionIndex(), 0, CommonProgressionData.Inst.MissionCount - 1);
+            // The next mission follows the highest completed one; clamped so an index one past the
+            // end still maps to a valid mission.
+            var missionIndex = Mathf.Clamp(data.GetHighestCompletedMissionIndex() + 1, 0, CommonProgressionData.Inst.MissionCount - 1);
             var mission = CommonProgressionData.Inst.GetMissionDataAtIndex(missionIndex);
             nextMissionName.DisplayString.ChangeKey(mission.DisplayName.LocalisationKey);
             nextMissionImage.sprite = mission.MenuImage;
