@@ -86,7 +86,7 @@ public class UIStarInfoPanel : UIPanel
 				{
 					// Doubled so the half star is fully opaque once the count is half a star past
 					// the whole ones.
-					var halfTransparency = Mathf.Clamp01(currentStarCount - numWhole) * 2;
+					var halfTransparency = Mathf.Clamp01((currentStarCount - numWhole) * 2);
 					var color = halfStar.color;
 					color.a = halfTransparency;
 					halfStar.color = color;
