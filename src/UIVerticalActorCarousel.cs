@@ -118,9 +118,8 @@ public class UIVerticalActorCarousel : UIPanel
 
 	private void SetUpIcon(int actorIdx, int iconIdx)
 	{
-		// The actor index wraps at a fixed 6, not at actors.Count, so it can go out of range if
-		// fewer than six actors were added.
-		actorIdx = this.Wrap(actorIdx, 6);
+		// The actor index wraps at actors.Count, so neighbours follow the actual actor list.
+		actorIdx = this.Wrap(actorIdx, this.actors.Count);
 		iconIdx = this.Wrap(iconIdx, 3);
 		bool flag = SLM.SaveDataGame.IsActorUnlocked(this.actors[actorIdx]);
 		this.icons[iconIdx].sprite = (flag ? this.sprites[actorIdx] : this.padlock);
