@@ -121,7 +121,7 @@ public class UIVideoPanel : MonoBehaviour
 	public void Play()
 	{
 		ShowBackground(true);
-		activeVideoPlayer.transform.localScale = Vector3.one;
+		activeVideoPlayer.transform.localScale = targetScale;
 		activeVideoPlayer.Play();
 	}
 
