@@ -59,7 +59,8 @@ public class UpdateActorAbilitiesStep : MissionStep
     protected override void SkipInternal()
     {
         // Skipping still applies the ability changes, so later steps see the same loadout.
-        UpdateAbilities();
+        if (!actionCreated)
+            UpdateAbilities();
     }
 
     private void UpdateAbilities()
