@@ -297,7 +297,7 @@ public class UIArcadeSelectMenuPanel : UIPanel
  
     // If focus is in the mission info panel, pressing back returns focus to the biome selector and
     // keeps the current biome.
-    biomeSelector.TryForceSelection(currentBiome);
+    biomeSelector.TryForceSelection((int)currentBiome);
     UIM.Inst.SetSelectedButton((biomeSelector.GetRootButton()));
     RefreshSelectedMission();
   }
