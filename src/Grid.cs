@@ -119,8 +119,7 @@ public class Grid
 		spawners.Clear();
 		if (nodeArray != null)
 		{
-			Node[] array = nodeArray;
-			foreach (Node node in array)
+			foreach (Node node in nodeArray)
 			{
 				node.Cleanup();
 			}
@@ -143,8 +142,7 @@ public class Grid
 		gridBlockers.Clear();
 		spawners.Clear();
 		ArtStub[] array = UnityEngine.Object.FindObjectsOfType<ArtStub>();
-		ArtStub[] array2 = array;
-		foreach (ArtStub artStub in array2)
+		foreach (ArtStub artStub in array)
 		{
 			if (!artStubDict.TryGetValue(artStub.GetType(), out var value))
 			{
@@ -158,8 +156,7 @@ public class Grid
 			actors[(State)j].Clear();
 		}
 		nodeArray = UnityEngine.Object.FindObjectsOfType<Node>();
-		Node[] array3 = nodeArray;
-		foreach (Node node in array3)
+		foreach (Node node in nodeArray)
 		{
 			node.OnLevelStart();
 			nodes.Add(node.Coord, node);
@@ -167,8 +164,7 @@ public class Grid
 		// Navigation data is built before neighbours are linked and actors placed. Only directions
 		// 0 to 3 are linked, both ways, so the grid is 4-connected.
 		Navigation.InitNavData(nodeArray);
-		Node[] array4 = nodeArray;
-		foreach (Node node2 in array4)
+		foreach (Node node2 in nodeArray)
 		{
 			for (int l = 0; l < 4; l++)
 			{
@@ -194,8 +190,7 @@ public class Grid
 		{
 			GridBlocker[] componentsInChildren = actorParent.GetComponentsInChildren<GridBlocker>();
 			int num2 = 0;
-			GridBlocker[] array6 = componentsInChildren;
-			foreach (GridBlocker gridBlocker in array6)
+			foreach (GridBlocker gridBlocker in componentsInChildren)
 			{
 				gridBlocker.OnLevelStart();
 				// Blocker keys are their order among the Actors object's children.
@@ -234,8 +229,7 @@ public class Grid
 
 	public void OnLevelEnd()
 	{
-		Node[] array = nodeArray;
-		foreach (Node node in array)
+		foreach (Node node in nodeArray)
 		{
 			node.OnLevelEnd();
 		}
