@@ -141,15 +141,15 @@ public class Grid
 		nodes.Clear();
 		gridBlockers.Clear();
 		spawners.Clear();
-		ArtStub[] array = UnityEngine.Object.FindObjectsOfType<ArtStub>();
-		foreach (ArtStub artStub in array)
+		ArtStub[] artStubs = UnityEngine.Object.FindObjectsOfType<ArtStub>();
+		foreach (ArtStub artStub in artStubs)
 		{
-			if (!artStubDict.TryGetValue(artStub.GetType(), out var value))
+			if (!artStubDict.TryGetValue(artStub.GetType(), out var stubs))
 			{
-				value = new List<ArtStub>();
-				artStubDict.Add(artStub.GetType(), value);
+				stubs = new List<ArtStub>();
+				artStubDict.Add(artStub.GetType(), stubs);
 			}
-			value.Add(artStub);
+			stubs.Add(artStub);
 		}
 		for (int j = 0; j < 2; j++)
 		{
@@ -164,20 +164,20 @@ public class Grid
 		// Navigation data is built before neighbours are linked and actors placed. Only directions
 		// 0 to 3 are linked, both ways, so the grid is 4-connected.
 		Navigation.InitNavData(nodeArray);
-		foreach (Node node2 in nodeArray)
+		foreach (Node node in nodeArray)
 		{
 			for (int l = 0; l < 4; l++)
 			{
 				Node other = null;
-				if (nodes.TryGetValue(Util.Plus(node2.Coord, (Dir)l), out other))
+				if (nodes.TryGetValue(Util.Plus(node.Coord, (Dir)l), out other))
 				{
-					node2.AddNeighbour(other);
-					other.AddNeighbour(node2);
+					node.AddNeighbour(other);
+					other.AddNeighbour(node);
 				}
 			}
 		}
-		DifficultyEnabler[] array5 = UnityEngine.Object.FindObjectsOfType<DifficultyEnabler>();
-		foreach (DifficultyEnabler difficultyEnabler in array5)
+		DifficultyEnabler[] difficultyEnablers = UnityEngine.Object.FindObjectsOfType<DifficultyEnabler>();
+		foreach (DifficultyEnabler difficultyEnabler in difficultyEnablers)
 		{
 			difficultyEnabler.Setup();
 		}
@@ -189,18 +189,18 @@ public class Grid
 		else
 		{
 			GridBlocker[] componentsInChildren = actorParent.GetComponentsInChildren<GridBlocker>();
-			int num2 = 0;
+			int blockerIndex = 0;
 			foreach (GridBlocker gridBlocker in componentsInChildren)
 			{
 				gridBlocker.OnLevelStart();
 				// Blocker keys are their order among the Actors object's children.
 				// RemoveBlockerStep indices depend on that order staying the same.
-				gridBlockers.Add(num2, gridBlocker);
-				num2++;
+				gridBlockers.Add(blockerIndex, gridBlocker);
+				blockerIndex++;
 			}
 		}
-		Actor[] array7 = UnityEngine.Object.FindObjectsOfType<Actor>();
-		foreach (Actor actor in array7)
+		Actor[] sceneActors = UnityEngine.Object.FindObjectsOfType<Actor>();
+		foreach (Actor actor in sceneActors)
 		{
 			// Actors are placed by their world position rounded to a cell. Actors with no node are
 			// skipped, with an error unless they may be off the grid.
@@ -249,11 +249,11 @@ public class Grid
 		copyHashSet.Clear();
 		copyHashSet.UnionWith(actors[State.Calc]);
 		// Iterates a copy because RemoveActor may change actors[Calc] during the loop.
-		foreach (Actor item in copyHashSet)
+		foreach (Actor calcActor in copyHashSet)
 		{
-			if (!actors[State.Active].Contains(item))
+			if (!actors[State.Active].Contains(calcActor))
 			{
-				GM.Inst.RemoveActor(State.Calc, item);
+				GM.Inst.RemoveActor(State.Calc, calcActor);
 			}
 		}
 		copyHashSet.Clear();
@@ -285,9 +285,9 @@ public class Grid
 
 	public List<Actor> GetActorsAtCoord(State state, Vector3Int coord)
 	{
-		if (nodes.TryGetValue(coord, out var value))
+		if (nodes.TryGetValue(coord, out var node))
 		{
-			return value.GetActors(state);
+			return node.GetActors(state);
 		}
 		noActorList.Clear();
 		return noActorList;
@@ -306,18 +306,18 @@ public class Grid
 		foreach (Vector3Int key in nodeRange.Keys)
 		{
 			List<Actor> actorsAtCoord = GetActorsAtCoord(state, key);
-			foreach (Actor item in actorsAtCoord)
+			foreach (Actor actor in actorsAtCoord)
 			{
 				if (filter != null)
 				{
-					if (filter(item))
+					if (filter(actor))
 					{
-						actorsFound.Add(item);
+						actorsFound.Add(actor);
 					}
 				}
 				else
 				{
-					actorsFound.Add(item);
+					actorsFound.Add(actor);
 				}
 			}
 		}
@@ -334,21 +334,21 @@ public class Grid
 		{
 			actorsFound = new List<Actor>();
 		}
-		foreach (Vector3Int item in nodeRange)
+		foreach (Vector3Int coord in nodeRange)
 		{
-			List<Actor> actorsAtCoord = GetActorsAtCoord(state, item);
-			foreach (Actor item2 in actorsAtCoord)
+			List<Actor> actorsAtCoord = GetActorsAtCoord(state, coord);
+			foreach (Actor actor in actorsAtCoord)
 			{
 				if (filter != null)
 				{
-					if (filter(item2))
+					if (filter(actor))
 					{
-						actorsFound.Add(item2);
+						actorsFound.Add(actor);
 					}
 				}
 				else
 				{
-					actorsFound.Add(item2);
+					actorsFound.Add(actor);
 				}
 			}
 		}
@@ -367,18 +367,18 @@ public class Grid
 
 	public bool TryRemoveGridBlockers(RemoveBlockerStep step)
 	{
-		int num = 0;
+		int removedCount = 0;
 		for (int i = 0; i < step.BlockerIdxs.Length; i++)
 		{
-			if (gridBlockers.TryGetValue(step.BlockerIdxs[i], out var value))
+			if (gridBlockers.TryGetValue(step.BlockerIdxs[i], out var blocker))
 			{
 				gridBlockers.Remove(step.BlockerIdxs[i]);
-				foreach (Actor actor in value.Actors)
+				foreach (Actor actor in blocker.Actors)
 				{
 					RemoveActorFromGrid(State.Active, actor);
 					actor.gameObject.SetActive(value: false);
 				}
-				num++;
+				removedCount++;
 			}
 			else
 			{
@@ -387,7 +387,7 @@ public class Grid
 		}
 		// True only when every requested index was found. Indices that are missing are logged and
 		// skipped, and the rest are still removed.
-		return num == step.BlockerIdxs.Length;
+		return removedCount == step.BlockerIdxs.Length;
 	}
 
 	public bool TryFindPooledActor(PoolableActorType actorType, State state, out Actor outActor, SpawnTag tag = SpawnTag.Untagged)
@@ -409,9 +409,9 @@ public class Grid
 		}
 		else if (Util.TryCastToDialogueRole(actorType, out var role))
 		{
-			if (CM.Inst.TryGetActorForRole(role, out var actorType2))
+			if (CM.Inst.TryGetActorForRole(role, out var roleActorType))
 			{
-				TryFindPooledActor(actorType2, state, out outActor, tag);
+				TryFindPooledActor(roleActorType, state, out outActor, tag);
 			}
 			else
 			{
@@ -469,7 +469,7 @@ public class Grid
 	public StepAddResult TryAddSpawnStep(PoolableActorType type, Team team, Vector3Int spawnerCoord, ActionData action, out ActionStep addedStep, ActionTrigger trigger = null, ActionStep lastStep = null, bool requiresSpawner = true, bool forceClearCoord = false, bool forceAddStep = false, bool animateIn = true, SpawnTag spawnTag = SpawnTag.Untagged, bool spawnInvisible = false)
 	{
 		addedStep = null;
-		bool flag = false;
+		bool foundSpawn = false;
 		ActorSpawner actorSpawner = null;
 		if (requiresSpawner)
 		{
@@ -484,11 +484,11 @@ public class Grid
 				if (spawner.DisabledSpawningHere)
 				{
 					GetActorsInTeam(State.Active, Team.PlayerControlled, ref playerActors);
-					for (int num = playerActors.Count - 1; num >= 0; num--)
+					for (int playerIndex = playerActors.Count - 1; playerIndex >= 0; playerIndex--)
 					{
-						if (!playerActors[num].IsAlive(State.Active))
+						if (!playerActors[playerIndex].IsAlive(State.Active))
 						{
-							playerActors.RemoveAt(num);
+							playerActors.RemoveAt(playerIndex);
 						}
 					}
 					if (playerActors.Count <= 0)
@@ -496,19 +496,19 @@ public class Grid
 						continue;
 					}
 					spawnerCoord = playerActors[UnityEngine.Random.Range(0, playerActors.Count)].ActiveState.coord;
-					flag = true;
+					foundSpawn = true;
 					break;
 				}
 				actorSpawner = spawner;
-				flag = true;
+				foundSpawn = true;
 				break;
 			}
 		}
 		else
 		{
-			flag = true;
+			foundSpawn = true;
 		}
-		if (flag && TryGetNodeAtCoord(spawnerCoord, out var node))
+		if (foundSpawn && TryGetNodeAtCoord(spawnerCoord, out var node))
 		{
 			// If no free cell is found the search still goes on, using the node left by the
 			// search, which may be occupied or null.
@@ -535,8 +535,8 @@ public class Grid
 			if (result == StepAddResult.Added)
 			{
 				addedStep = actionStep;
-				ActionStep actionStep2 = ActionStep.CreateVisualStep(null, VisualStep.ClearActiveIcon, spawnerCoord, Icon.MAX, CommonGraphic.Default, UIGridIcons.LifeSpan.UntilSpawn, 1f, ActionTrigger.Create(ActionTrigger.TriggerType.AnimComplete, null, default(Vector3Int), 1));
-				action.TryAddNextStep(actionStep, actionStep2);
+				ActionStep clearIconStep = ActionStep.CreateVisualStep(null, VisualStep.ClearActiveIcon, spawnerCoord, Icon.MAX, CommonGraphic.Default, UIGridIcons.LifeSpan.UntilSpawn, 1f, ActionTrigger.Create(ActionTrigger.TriggerType.AnimComplete, null, default(Vector3Int), 1));
+				action.TryAddNextStep(actionStep, clearIconStep);
 			}
 			return result;
 		}
@@ -547,7 +547,7 @@ public class Grid
 	public bool TryCreateActionStep(PoolableActorType type, Vector3Int spawnerCoord, out ActionStep addedStep, bool requiresSpawner = true, bool forceClearCoord = false, bool forceAddStep = false, bool animateIn = true)
 	{
 		addedStep = null;
-		bool flag = false;
+		bool foundSpawn = false;
 		ActorSpawner actorSpawner = null;
 		if (requiresSpawner)
 		{
@@ -556,16 +556,16 @@ public class Grid
 				if (VectorX.ToVector3Int(spawner.transform.position) == spawnerCoord)
 				{
 					actorSpawner = spawner;
-					flag = true;
+					foundSpawn = true;
 					break;
 				}
 			}
 		}
 		else
 		{
-			flag = true;
+			foundSpawn = true;
 		}
-		if (flag && TryGetNodeAtCoord(spawnerCoord, out var node))
+		if (foundSpawn && TryGetNodeAtCoord(spawnerCoord, out var node))
 		{
 			if (!TryFindValidSpawnCoord(spawnerCoord, out node, State.Active, spawnerCoordCanBeValid: true, 3, null, forceClearCoord))
 			{
@@ -603,10 +603,10 @@ public class Grid
 			{
 				ActionData action = ActionData.Create(null, spawnCoord, spawnCoord);
 				ActionStep lastStep = null;
-				foreach (Actor item in actors)
+				foreach (Actor actor in actors)
 				{
-					Util.ConditionalDebugLog("FORCE REMOVING ACTOR " + item.name + " FOR SPAWN!");
-					ActionStep actionStep = ActionStep.CreateActor(item, ActorStep.RemoveFromGrid);
+					Util.ConditionalDebugLog("FORCE REMOVING ACTOR " + actor.name + " FOR SPAWN!");
+					ActionStep actionStep = ActionStep.CreateActor(actor, ActorStep.RemoveFromGrid);
 					if (action.TryAddNextStep(lastStep, actionStep) != StepAddResult.StoppedPreAdd)
 					{
 						lastStep = actionStep;
@@ -615,16 +615,16 @@ public class Grid
 				GM.Inst.InjectAction(action);
 				return true;
 			}
-			bool flag = false;
-			int num = 0;
-			int num2 = 0;
-			while (!flag && num < maxIterations)
+			bool foundSpawn = false;
+			int iteration = 0;
+			int ring = 0;
+			while (!foundSpawn && iteration < maxIterations)
 			{
-				num2++;
+				ring++;
 				surroundingCoords.Clear();
-				// The radius grows as num2 * 1.45, so 1.45, 2.9, 4.35 with the default of 3
+				// The radius grows as ring * 1.45, so 1.45, 2.9, 4.35 with the default of 3
 				// iterations. The first ring just covers the 8 surrounding cells.
-				surroundingCoords = GetNodesInRange(spawnCoord, surroundingCoords, int.MaxValue, num2 * 1.45f, state, OccupySpace.None, V3IStep.VoluntaryMovement, RangeMode.Free, 1, null, includeCoord: false);
+				surroundingCoords = GetNodesInRange(spawnCoord, surroundingCoords, int.MaxValue, ring * 1.45f, state, OccupySpace.None, V3IStep.VoluntaryMovement, RangeMode.Free, 1, null, includeCoord: false);
 				foreach (Vector3Int key in surroundingCoords.Keys)
 				{
 					if (TryGetNodeAtCoord(key, out spawnNode))
@@ -636,14 +636,14 @@ public class Grid
 						}
 						if (invalidCoords == null || !invalidCoords.Contains(key))
 						{
-							flag = true;
+							foundSpawn = true;
 							return true;
 						}
 					}
 				}
-				num++;
+				iteration++;
 			}
-			if (!flag)
+			if (!foundSpawn)
 			{
 				return false;
 			}
@@ -653,9 +653,9 @@ public class Grid
 
 	public bool TryAddPooledActorToGrid(PooledActorData actorData, State state, out PoolableActorPrefab spawnedPrefab, Team overrideTeam = Team.None)
 	{
-		if (nodes.TryGetValue(actorData.coord, out var value))
+		if (nodes.TryGetValue(actorData.coord, out var node))
 		{
-			return TryAddPooledActorToGrid(value, actorData, state, out spawnedPrefab, overrideTeam);
+			return TryAddPooledActorToGrid(node, actorData, state, out spawnedPrefab, overrideTeam);
 		}
 		spawnedPrefab = null;
 		return false;
@@ -686,21 +686,21 @@ public class Grid
 				pooledActor.actor.OnActorAddedToGrid(state);
 				// AI setup, override team and two-player team assignment are exclusive branches.
 				// An AI-behaviour actor spawned into Active keeps its own team.
-				if (pooledActor.actor.TryGetAttribute<AtAIBehaviour>(out var attribute, State.Active) && state == State.Active)
+				if (pooledActor.actor.TryGetAttribute<AtAIBehaviour>(out var aiBehaviour, State.Active) && state == State.Active)
 				{
-					GM.Inst.AIM.OnAISpawn(pooledActor.actor, attribute.Behaviour);
+					GM.Inst.AIM.OnAISpawn(pooledActor.actor, aiBehaviour.Behaviour);
 				}
 				else if (overrideTeam != 0)
 				{
-					if (pooledActor.actor.TryGetAttribute<AtTeam>(out var attribute2, State.Active) && attribute2.team != overrideTeam)
+					if (pooledActor.actor.TryGetAttribute<AtTeam>(out var teamAttribute, State.Active) && teamAttribute.team != overrideTeam)
 					{
-						attribute2.team = overrideTeam;
+						teamAttribute.team = overrideTeam;
 						pooledActor.actor.RefreshTeam();
 					}
 				}
-				else if (LM.Inst.Mission != null && LM.Inst.Mission.SupportingTwoPlayers && state == State.Active && pooledActor.actor.TryGetAttribute<AtTeam>(out var attribute3, State.Active) && Util.IsFriend(attribute3.team, Team.Player) && LM.Inst.Mission.TryGetPlayerTeamForActor(pooledActor.pooledActorType, out var team))
+				else if (LM.Inst.Mission != null && LM.Inst.Mission.SupportingTwoPlayers && state == State.Active && pooledActor.actor.TryGetAttribute<AtTeam>(out var playerTeamAttribute, State.Active) && Util.IsFriend(playerTeamAttribute.team, Team.Player) && LM.Inst.Mission.TryGetPlayerTeamForActor(pooledActor.pooledActorType, out var team))
 				{
-					attribute3.team = team;
+					playerTeamAttribute.team = team;
 					pooledActor.actor.RefreshTeam();
 				}
 				pooledActor.spawnTag = actorData.tag;
@@ -708,15 +708,15 @@ public class Grid
 				{
 					pooledActor.actor?.Avatar.LookAt(actorData.lookAtOnSpawn, 0f);
 				}
-				if (actorData.startHP > 0 && pooledActor.actor.TryGetAttribute<AtHP>(out var attribute4, State.Active))
+				if (actorData.startHP > 0 && pooledActor.actor.TryGetAttribute<AtHP>(out var hpAttribute, State.Active))
 				{
-					attribute4.SetHP(actorData.startHP);
+					hpAttribute.SetHP(actorData.startHP);
 					// Calc is synced again after HP is set, so both states agree on the starting
 					// HP.
 					pooledActor.actor.CalcState.ResetToState(pooledActor.actor.ActiveState);
 					if (pooledActor.actor.TryGetOverheadUI<UIActorOverheadPanel>(out var ui))
 					{
-						ui.UpdateUI(ui.Expanded, attribute4.HP, pooledActor.actor.ActiveState.coord);
+						ui.UpdateUI(ui.Expanded, hpAttribute.HP, pooledActor.actor.ActiveState.coord);
 					}
 				}
 				spawnedPrefab = pooledActor;
@@ -746,9 +746,9 @@ public class Grid
 
 	public bool TryGetPooledActorFromGrid(Vector3Int coord, PoolableActorType actorType, State state, out PoolableActorPrefab actorPrefab)
 	{
-		if (nodes.TryGetValue(coord, out var value))
+		if (nodes.TryGetValue(coord, out var node))
 		{
-			return TryGetPooledActorFromGrid(value, actorType, state, out actorPrefab);
+			return TryGetPooledActorFromGrid(node, actorType, state, out actorPrefab);
 		}
 		actorPrefab = null;
 		return false;
@@ -791,9 +791,9 @@ public class Grid
 			RemovePooledActorFromGrid(state, prefab);
 		}
 		actor.gameObject.SetActive(value: false);
-		foreach (Actor item in actors[State.Active])
+		foreach (Actor activeActor in actors[State.Active])
 		{
-			if (item == null)
+			if (activeActor == null)
 			{
 				Debug.LogError("FOUND NULL ACTOR");
 			}
@@ -805,25 +805,25 @@ public class Grid
 		surroundingNodes.Clear();
 		surroundingNodes = GetNodesInRange(targetCoord, surroundingNodes, int.MaxValue, literalDistance, contextState, OccupySpace.None, moveContext);
 		coord = Util.MAX_V3I;
-		float num = float.MaxValue;
+		float nearestDistance = float.MaxValue;
 		foreach (KeyValuePair<Vector3Int, CoordTargetInfo> surroundingNode in surroundingNodes)
 		{
-			float num2 = Vector3Int.Distance(startCoord, surroundingNode.Key);
-			bool flag = IsCoordBlocking(surroundingNode.Key, occupySpace, contextState, moveContext);
-			bool flag2 = false;
+			float distance = Vector3Int.Distance(startCoord, surroundingNode.Key);
+			bool blocked = IsCoordBlocking(surroundingNode.Key, occupySpace, contextState, moveContext);
+			bool hasOpenNeighbour = false;
 			if (TryGetNodeAtCoord(surroundingNode.Key, out var node))
 			{
 				foreach (Node neighbour in node.Neighbours)
 				{
-					flag2 |= !IsCoordBlocking(neighbour.Coord, occupySpace, contextState, moveContext);
+					hasOpenNeighbour |= !IsCoordBlocking(neighbour.Coord, occupySpace, contextState, moveContext);
 				}
 			}
 			// Picks the closest cell that is not blocked and has at least one open neighbour, so
 			// it can be reached. Returns false through the MAX_V3I sentinel.
-			if (num2 < num && !flag && flag2)
+			if (distance < nearestDistance && !blocked && hasOpenNeighbour)
 			{
 				coord = surroundingNode.Key;
-				num = num2;
+				nearestDistance = distance;
 			}
 		}
 		return coord != Util.MAX_V3I;
@@ -834,14 +834,14 @@ public class Grid
 		surroundingNodes.Clear();
 		surroundingNodes = GetNodesInRange(targetCoord, surroundingNodes, int.MaxValue, literalDistance, State.Active, OccupySpace.None, moveContext);
 		coord = Util.MAX_V3I;
-		int num = int.MaxValue;
+		int lowestWeight = int.MaxValue;
 		foreach (KeyValuePair<Vector3Int, CoordTargetInfo> surroundingNode in surroundingNodes)
 		{
 			// Picks by path weight in the accessible area rather than by straight distance.
-			if (!IsCoordBlocking(surroundingNode.Key, occupySpace) && accessableArea.TryGetValue(surroundingNode.Key, out var value) && value.weight < num)
+			if (!IsCoordBlocking(surroundingNode.Key, occupySpace) && accessableArea.TryGetValue(surroundingNode.Key, out var areaInfo) && areaInfo.weight < lowestWeight)
 			{
 				coord = surroundingNode.Key;
-				num = value.weight;
+				lowestWeight = areaInfo.weight;
 			}
 		}
 		return coord != Util.MAX_V3I;
@@ -853,29 +853,29 @@ public class Grid
 		accessibleArea = accessibleArea ?? actor.CalcState.accessibleArea;
 		// maxRange defaults to how far the actor's AP allows. The search walks back from the far
 		// end one step at a time and returns NULL_V3I if nothing is valid.
-		if (maxRange <= 0 && actor.TryGetAttribute<AtAP>(out var attribute, contextState) && actor.TryGetAttribute<AtMoveRange>(out var attribute2, contextState))
+		if (maxRange <= 0 && actor.TryGetAttribute<AtAP>(out var apAttribute, contextState) && actor.TryGetAttribute<AtMoveRange>(out var moveRangeAttribute, contextState))
 		{
-			maxRange = attribute2.GetRangeForAp(attribute.ap);
+			maxRange = moveRangeAttribute.GetRangeForAp(apAttribute.ap);
 		}
 		if (maxRange > 0)
 		{
-			Vector3Int vector3Int = Vector3Int.RoundToInt((Vector3)sourceCoord + direction * maxRange);
-			bool flag = false;
-			while (!flag && maxRange > 0)
+			Vector3Int coord = Vector3Int.RoundToInt((Vector3)sourceCoord + direction * maxRange);
+			bool found = false;
+			while (!found && maxRange > 0)
 			{
-				if (accessibleArea.ContainsKey(vector3Int) && !IsCoordBlocking(vector3Int, actor.CalcState.occupyingSpace, contextState, moveContext, actor, actor))
+				if (accessibleArea.ContainsKey(coord) && !IsCoordBlocking(coord, actor.CalcState.occupyingSpace, contextState, moveContext, actor, actor))
 				{
-					flag = true;
+					found = true;
 				}
-				if (!flag)
+				if (!found)
 				{
-					vector3Int = Vector3Int.RoundToInt((Vector3)vector3Int - direction);
+					coord = Vector3Int.RoundToInt((Vector3)coord - direction);
 					maxRange--;
 				}
 			}
 			if (maxRange > 0)
 			{
-				result = vector3Int;
+				result = coord;
 			}
 		}
 		return result;
@@ -884,28 +884,28 @@ public class Grid
 	public Vector3Int GetClosestValidCoordInDirection(Vector3Int sourceCoord, Vector3 direction, int minRange, Actor actor, V3IStep moveContext, State contextState)
 	{
 		Vector3Int result = Util.NULL_V3I;
-		if (actor.TryGetAttribute<AtAP>(out var attribute, contextState) && actor.TryGetAttribute<AtMoveRange>(out var attribute2, contextState))
+		if (actor.TryGetAttribute<AtAP>(out var apAttribute, contextState) && actor.TryGetAttribute<AtMoveRange>(out var moveRangeAttribute, contextState))
 		{
-			int rangeForAp = attribute2.GetRangeForAp(attribute.ap);
-			int num = minRange;
-			Vector3Int vector3Int = Vector3Int.RoundToInt((Vector3)actor.CalcState.coord + direction * num);
-			bool flag = false;
+			int rangeForAp = moveRangeAttribute.GetRangeForAp(apAttribute.ap);
+			int range = minRange;
+			Vector3Int coord = Vector3Int.RoundToInt((Vector3)actor.CalcState.coord + direction * range);
+			bool found = false;
 			// Walks outward from minRange until a valid cell is found or AP range runs out.
-			while (!flag && rangeForAp >= num)
+			while (!found && rangeForAp >= range)
 			{
-				if (actor.CalcState.accessibleArea.ContainsKey(vector3Int) && !IsCoordBlocking(vector3Int, actor.CalcState.occupyingSpace, contextState, moveContext, actor, actor))
+				if (actor.CalcState.accessibleArea.ContainsKey(coord) && !IsCoordBlocking(coord, actor.CalcState.occupyingSpace, contextState, moveContext, actor, actor))
 				{
-					flag = true;
+					found = true;
 				}
-				if (!flag)
+				if (!found)
 				{
-					vector3Int = Vector3Int.RoundToInt((Vector3)vector3Int + direction);
-					num++;
+					coord = Vector3Int.RoundToInt((Vector3)coord + direction);
+					range++;
 				}
 			}
-			if (num <= rangeForAp)
+			if (range <= rangeForAp)
 			{
-				result = vector3Int;
+				result = coord;
 			}
 		}
 		return result;
@@ -913,20 +913,20 @@ public class Grid
 
 	public bool ValidatePath(List<Vector3Int> path, OccupySpace occupyingSpace = OccupySpace.None, State stateContext = State.Active, V3IStep moveContext = V3IStep.VoluntaryMovement, Actor ignoreActor = null, bool trim = false)
 	{
-		int num = -1;
+		int blockedIndex = -1;
 		for (int i = 0; i < path.Count; i++)
 		{
 			if (IsCoordBlocking(path[i], occupyingSpace, stateContext, moveContext, ignoreActor))
 			{
-				num = i;
+				blockedIndex = i;
 				break;
 			}
 		}
-		if (num >= 0 && trim)
+		if (blockedIndex >= 0 && trim)
 		{
-			path.RemoveRange(num, path.Count - num);
+			path.RemoveRange(blockedIndex, path.Count - blockedIndex);
 		}
-		return num == -1;
+		return blockedIndex == -1;
 	}
 
 	public bool CalculatePath(Vector3Int start, Vector3Int end, List<Vector3Int> path, int manhattanDistance = int.MaxValue, float literalDistance = float.MaxValue, OccupySpace occupyingSpace = OccupySpace.None, State stateContext = State.Active, V3IStep moveContext = V3IStep.VoluntaryMovement, Actor ignoreActor = null, Actor pathActor = null)
@@ -957,16 +957,16 @@ public class Grid
 		// only when at least one step beyond start was added.
 		dir = Util.ToNormalDirection(dir);
 		path.Clear();
-		Vector3Int vector3Int = start;
-		path.Add(vector3Int);
+		Vector3Int coord = start;
+		path.Add(coord);
 		for (int i = 0; i < manhattanDistance; i++)
 		{
-			vector3Int += dir;
-			if (!GM.Inst.Grid.TryGetNodeAtCoord(vector3Int, out var _) || GM.Inst.Grid.IsCoordBlocking(vector3Int, occupyingSpace, State.Calc, moveContext, ignoreActor))
+			coord += dir;
+			if (!GM.Inst.Grid.TryGetNodeAtCoord(coord, out var _) || GM.Inst.Grid.IsCoordBlocking(coord, occupyingSpace, State.Calc, moveContext, ignoreActor))
 			{
 				break;
 			}
-			path.Add(vector3Int);
+			path.Add(coord);
 		}
 		return path.Count > 1;
 	}
@@ -987,7 +987,7 @@ public class Grid
 		}
 		// With zero or negative range, or a start that is not a node, the dictionary comes back
 		// unchanged except for the optional centre entry.
-		if (manhattanDistance <= 0 || literalDistance <= 0f || !nodes.TryGetValue(coord, out var value))
+		if (manhattanDistance <= 0 || literalDistance <= 0f || !nodes.TryGetValue(coord, out var currentNode))
 		{
 			return nodesInRange;
 		}
@@ -999,7 +999,7 @@ public class Grid
 		case RangeMode.Free:
 			processDatas.Add(new ProcessRangeData
 			{
-				node = value,
+				node = currentNode,
 				currWeight = forceWeight,
 				dir = Dir.MAX
 			});
@@ -1010,7 +1010,7 @@ public class Grid
 			{
 				processDatas.Add(new ProcessRangeData
 				{
-					node = value,
+					node = currentNode,
 					currWeight = forceWeight,
 					dir = (Dir)j
 				});
@@ -1020,7 +1020,7 @@ public class Grid
 		case RangeMode.Melee:
 			processDatas.Add(new ProcessRangeData
 			{
-				node = value,
+				node = currentNode,
 				currWeight = forceWeight,
 				dir = Dir.MAX
 			});
@@ -1032,11 +1032,11 @@ public class Grid
 		case RangeMode.Self:
 			processDatas.Add(new ProcessRangeData
 			{
-				node = value,
+				node = currentNode,
 				currWeight = forceWeight,
 				dir = Dir.MAX
 			});
-			result.Add(value.Coord, default(CoordTargetInfo));
+			result.Add(currentNode.Coord, default(CoordTargetInfo));
 			// Self adds only the centre cell. A radius of 0.5 rejects every neighbour, since each
 			// is at least 1 away.
 			literalDistance = 0.5f;
@@ -1044,7 +1044,7 @@ public class Grid
 		case RangeMode.Square:
 			processDatas.Add(new ProcessRangeData
 			{
-				node = value,
+				node = currentNode,
 				currWeight = forceWeight,
 				dir = Dir.MAX
 			});
@@ -1058,94 +1058,94 @@ public class Grid
 			Debug.LogError("RangeMode " + rangeMode + " not supported");
 			break;
 		}
-		Vector3 vector = value.Coord;
-		int num = forceWeight;
-		int num2 = manhattanDistance;
-		float num3 = literalDistance * literalDistance;
+		Vector3 centre = currentNode.Coord;
+		int weight = forceWeight;
+		int maxWeight = manhattanDistance;
+		float sqrLiteralDistance = literalDistance * literalDistance;
 		// A start cell left as perimeter by an earlier call is reset to plain, so reusing the same
 		// dictionary does not leave a stale edge flag at the centre.
-		if (result.TryGetValue(value.Coord, out var value2) && value2.isPerimeter)
+		if (result.TryGetValue(currentNode.Coord, out var centreInfo) && centreInfo.isPerimeter)
 		{
-			result[value.Coord] = new CoordTargetInfo(value2.weight);
+			result[currentNode.Coord] = new CoordTargetInfo(centreInfo.weight);
 		}
 		// processDatas is a FIFO queue (taken from index 0), so the search runs breadth first and
 		// weights grow by one per step.
 		while (processDatas.Count > 0)
 		{
 			added.Clear();
-			value = processDatas[0].node;
-			num = processDatas[0].currWeight;
+			currentNode = processDatas[0].node;
+			weight = processDatas[0].currWeight;
 			Dir dir = processDatas[0].dir;
 			processDatas.RemoveAt(0);
-			foreach (Node neighbour in value.Neighbours)
+			foreach (Node neighbour in currentNode.Neighbours)
 			{
-				Vector3Int coord2 = neighbour.Coord;
+				Vector3Int neighbourCoord = neighbour.Coord;
 				// In Cardinal mode each queued entry carries its direction, so expansion only
 				// follows straight lines out from the centre.
-				if (dir != Dir.MAX && !(coord2 == Util.Plus(value.Coord, dir)))
+				if (dir != Dir.MAX && !(neighbourCoord == Util.Plus(currentNode.Coord, dir)))
 				{
 					continue;
 				}
-				bool flag = false;
-				CoordTargetInfo item = default(CoordTargetInfo);
+				bool blocked = false;
+				CoordTargetInfo info = default(CoordTargetInfo);
 				// A neighbour past the straight-line limit counts as blocked without calling
 				// IsCoordBlocking, so the more expensive check runs only for cells inside the
 				// radius.
-				flag = ((!((vector - (Vector3)coord2).sqrMagnitude > num3)) ? IsCoordBlocking(coord2, occupyingSpace, stateContext, moveContext, ignoreActor) : true);
-				if (!flag)
+				blocked = ((!((centre - (Vector3)neighbourCoord).sqrMagnitude > sqrLiteralDistance)) ? IsCoordBlocking(neighbourCoord, occupyingSpace, stateContext, moveContext, ignoreActor) : true);
+				if (!blocked)
 				{
-					if (result.TryGetValue(coord2, out var value3))
+					if (result.TryGetValue(neighbourCoord, out var existingInfo))
 					{
 						// A cell already reached at an equal or lower weight is skipped, so each
 						// cell keeps its cheapest weight and is queued again only when a cheaper
 						// route appears.
-						if (value3.weight <= num)
+						if (existingInfo.weight <= weight)
 						{
 							continue;
 						}
-						item.weight = num;
+						info.weight = weight;
 						// Cells reached at the step limit are stored as perimeter and not expanded
 						// further. With manhattanDistance 3 and forceWeight 1, cells at weight 3
 						// form the edge.
-						if (num < num2)
+						if (weight < maxWeight)
 						{
-							result[coord2] = item;
+							result[neighbourCoord] = info;
 							processDatas.Add(new ProcessRangeData
 							{
 								node = neighbour,
-								currWeight = num + 1,
+								currWeight = weight + 1,
 								dir = dir
 							});
 						}
 						else
 						{
-							item.isPerimeter = true;
-							result[coord2] = item;
+							info.isPerimeter = true;
+							result[neighbourCoord] = info;
 						}
 					}
 					else
 					{
-						item.weight = num;
-						if (num < num2)
+						info.weight = weight;
+						if (weight < maxWeight)
 						{
-							result.Add(coord2, item);
+							result.Add(neighbourCoord, info);
 							processDatas.Add(new ProcessRangeData
 							{
 								node = neighbour,
-								currWeight = num + 1,
+								currWeight = weight + 1,
 								dir = dir
 							});
 						}
 						else
 						{
-							item.isPerimeter = true;
-							result.Add(coord2, item);
+							info.isPerimeter = true;
+							result.Add(neighbourCoord, info);
 						}
 					}
 				}
-				else if (result.TryGetValue(value.Coord, out var value4))
+				else if (result.TryGetValue(currentNode.Coord, out var currentInfo))
 				{
-					result[value.Coord] = new CoordTargetInfo(value4.weight, isPerimeter: true);
+					result[currentNode.Coord] = new CoordTargetInfo(currentInfo.weight, isPerimeter: true);
 				}
 			}
 		}
@@ -1159,31 +1159,31 @@ public class Grid
 			return true;
 		}
 		List<Actor> actorsAtCoord = GetActorsAtCoord(stateContext, coord);
-		bool flag = false;
-		foreach (Actor item in actorsAtCoord)
+		bool blocking = false;
+		foreach (Actor actor in actorsAtCoord)
 		{
 			// The ignored actor is skipped here. pathActor is only passed to the blocking checks.
-			if (!(item != ignoreActor))
+			if (!(actor != ignoreActor))
 			{
 				continue;
 			}
 			// An actor blocks when its occupied space overlaps the space asked about, as a
 			// bitmask. OccupySpace.None never overlaps, so only abilities or the GM check can
 			// block then.
-			if ((item.GetState(stateContext).occupyingSpace & occupyingSpace) != 0)
+			if ((actor.GetState(stateContext).occupyingSpace & occupyingSpace) != 0)
 			{
-				flag = true;
+				blocking = true;
 			}
-			if (GM.Inst.TryGetActorAbilityData(item, stateContext, out var data))
+			if (GM.Inst.TryGetActorAbilityData(actor, stateContext, out var data))
 			{
-				flag |= Util.IsBlockingCoord(data.nonGlobalAbilities[stateContext], coord, pathActor, moveContext);
+				blocking |= Util.IsBlockingCoord(data.nonGlobalAbilities[stateContext], coord, pathActor, moveContext);
 			}
-			if (flag)
+			if (blocking)
 			{
 				break;
 			}
 		}
-		return flag;
+		return blocking;
 	}
 
 	public bool RaycastOverGrid(Vector3Int startCoord, Vector3Int endCoord, out Vector3Int hitCoord, OccupySpace occupyingSpace, State state, Team sourceTeam = Team.None, Actor ignoreActor = null)
@@ -1198,52 +1198,52 @@ public class Grid
 			prevStateContext = state;
 		}
 		// Caps the march at 500 steps in case rounding never lands exactly on endCoord.
-		int num = 500;
-		Vector3 vector = startCoord;
-		Vector3 vector2 = (Vector3)endCoord - (Vector3)startCoord;
-		vector2.Normalize();
+		int stepsLeft = 500;
+		Vector3 point = startCoord;
+		Vector3 step = (Vector3)endCoord - (Vector3)startCoord;
+		step.Normalize();
 		// A step length of 0.71, about half a diagonal, makes the sampled points fall in every
 		// cell the line crosses, including at diagonal corners.
-		vector2 *= 0.71f;
-		Vector3Int vector3Int = startCoord;
-		Vector3Int vector3Int2 = startCoord;
+		step *= 0.71f;
+		Vector3Int cell = startCoord;
+		Vector3Int sideCell = startCoord;
 		do
 		{
-			int num2 = 0;
-			vector += vector2;
-			vector3Int = VectorX.ToVector3Int(vector);
+			int blockedSides = 0;
+			point += step;
+			cell = VectorX.ToVector3Int(point);
 			// The shooter's cell and the target's cell never block their own line of fire.
-			if (!Util.V3ICOMPARER.Equals(vector3Int, endCoord) && !Util.V3ICOMPARER.Equals(vector3Int, startCoord))
+			if (!Util.V3ICOMPARER.Equals(cell, endCoord) && !Util.V3ICOMPARER.Equals(cell, startCoord))
 			{
-				if (nodes.TryGetValue(vector3Int, out var value) && CanNodeBlockFire(value, state, sourceTeam))
+				if (nodes.TryGetValue(cell, out var node) && CanNodeBlockFire(node, state, sourceTeam))
 				{
-					hitCoord = vector3Int;
+					hitCoord = cell;
 					return true;
 				}
-				vector3Int2 = vector3Int;
+				sideCell = cell;
 				// Two cells beside the current one, toward the target on x and on z, both blocking
 				// means the line passes through a corner sealed on both sides, which counts as a
 				// hit.
-				vector3Int2.x += ((endCoord.x > startCoord.x) ? 1 : (-1));
-				if (nodes.TryGetValue(vector3Int2, out value) && CanNodeBlockFire(value, state, sourceTeam))
+				sideCell.x += ((endCoord.x > startCoord.x) ? 1 : (-1));
+				if (nodes.TryGetValue(sideCell, out node) && CanNodeBlockFire(node, state, sourceTeam))
 				{
-					num2++;
+					blockedSides++;
 				}
-				vector3Int2 = vector3Int;
-				vector3Int2.z += ((endCoord.z > startCoord.z) ? 1 : (-1));
-				if (nodes.TryGetValue(vector3Int2, out value) && CanNodeBlockFire(value, state, sourceTeam))
+				sideCell = cell;
+				sideCell.z += ((endCoord.z > startCoord.z) ? 1 : (-1));
+				if (nodes.TryGetValue(sideCell, out node) && CanNodeBlockFire(node, state, sourceTeam))
 				{
-					num2++;
+					blockedSides++;
 				}
-				if (num2 == 2)
+				if (blockedSides == 2)
 				{
-					hitCoord = vector3Int;
+					hitCoord = cell;
 					return true;
 				}
 			}
-			num--;
+			stepsLeft--;
 		}
-		while (!Util.V3ICOMPARER.Equals(vector3Int, endCoord) && num > 0);
+		while (!Util.V3ICOMPARER.Equals(cell, endCoord) && stepsLeft > 0);
 		hitCoord = endCoord;
 		return false;
 	}
@@ -1252,19 +1252,19 @@ public class Grid
 	{
 		// The result is cached per node. An empty node never blocks fire, so Node.CanBlockFire is
 		// only asked about cells that hold actors.
-		if (!canNodeBlockFire.TryGetValue(node, out var value))
+		if (!canNodeBlockFire.TryGetValue(node, out var canBlock))
 		{
 			if (node.GetActors(stateContext).Count > 0)
 			{
-				value = node.CanBlockFire(stateContext, sourceTeam);
+				canBlock = node.CanBlockFire(stateContext, sourceTeam);
 			}
 			else
 			{
-				value = false;
+				canBlock = false;
 			}
-			canNodeBlockFire.Add(node, value);
+			canNodeBlockFire.Add(node, canBlock);
 		}
-		return value;
+		return canBlock;
 	}
 
 	public Dictionary<Vector3Int, CoordTargetInfo> RaycastBlockersInRange(Vector3Int startCoord, Dictionary<Vector3Int, CoordTargetInfo> range, OccupySpace occupyingSpace, Team sourceTeam, State stateContext = State.Active)
@@ -1283,16 +1283,16 @@ public class Grid
 		}
 		if (TryGetNodeAtCoord(startCoord, out var node))
 		{
-			bool flag = false;
+			bool anyCardinalBlocked = false;
 			for (int j = 0; j < 4; j++)
 			{
 				nCoord[j] = Util.Plus(startCoord, (Dir)j);
-				if (TryGetNodeAtCoord(nCoord[j], out var node2))
+				if (TryGetNodeAtCoord(nCoord[j], out var neighbourNode))
 				{
-					cardinalBlocked[j] = CanNodeBlockFire(node2, stateContext, sourceTeam);
+					cardinalBlocked[j] = CanNodeBlockFire(neighbourNode, stateContext, sourceTeam);
 					if (cardinalBlocked[j])
 					{
-						flag = true;
+						anyCardinalBlocked = true;
 					}
 				}
 			}
@@ -1311,24 +1311,24 @@ public class Grid
 					continue;
 				}
 				Vector3Int coord = Util.Plus(nCoord[k], antiClockwise);
-				if (TryGetNodeAtCoord(coord, out var node3))
+				if (TryGetNodeAtCoord(coord, out var diagonalNode))
 				{
-					diagBlocked[k] = CanNodeBlockFire(node3, stateContext, sourceTeam);
+					diagBlocked[k] = CanNodeBlockFire(diagonalNode, stateContext, sourceTeam);
 				}
 			}
 			coordsToRemove.Clear();
-			foreach (KeyValuePair<Vector3Int, CoordTargetInfo> item in range)
+			foreach (KeyValuePair<Vector3Int, CoordTargetInfo> rangeEntry in range)
 			{
-				Vector3Int key = item.Key;
-				if (RaycastOverGrid(startCoord, key, out var _, occupyingSpace, stateContext, sourceTeam))
+				Vector3Int targetCoord = rangeEntry.Key;
+				if (RaycastOverGrid(startCoord, targetCoord, out var _, occupyingSpace, stateContext, sourceTeam))
 				{
-					coordsToRemove.Add(key);
+					coordsToRemove.Add(targetCoord);
 				}
 			}
 			// When the start cell has blocked sides, a target hidden from the centre is kept if an
 			// open cardinal neighbour next to a blocked side can see it. This lets a unit fire
 			// around a corner.
-			if (flag)
+			if (anyCardinalBlocked)
 			{
 				for (int l = 0; l < 4; l++)
 				{
@@ -1340,60 +1340,60 @@ public class Grid
 					{
 						continue;
 					}
-					foreach (KeyValuePair<Vector3Int, CoordTargetInfo> item2 in range)
+					foreach (KeyValuePair<Vector3Int, CoordTargetInfo> rangeEntry in range)
 					{
-						if (item2.Key != nCoord[l] && coordsToRemove.Contains(item2.Key) && !RaycastOverGrid(nCoord[l], item2.Key, out var _, occupyingSpace, stateContext, sourceTeam))
+						if (rangeEntry.Key != nCoord[l] && coordsToRemove.Contains(rangeEntry.Key) && !RaycastOverGrid(nCoord[l], rangeEntry.Key, out var _, occupyingSpace, stateContext, sourceTeam))
 						{
-							coordsToRemove.Remove(item2.Key);
+							coordsToRemove.Remove(rangeEntry.Key);
 						}
 					}
 				}
 			}
-			foreach (KeyValuePair<Vector3Int, CoordTargetInfo> item3 in range)
+			foreach (KeyValuePair<Vector3Int, CoordTargetInfo> rangeEntry in range)
 			{
-				Vector3Int key2 = item3.Key;
-				if (coordsToRemove.Contains(key2))
+				Vector3Int targetCoord = rangeEntry.Key;
+				if (coordsToRemove.Contains(targetCoord))
 				{
 					continue;
 				}
 				// Each blocked diagonal removes the whole quadrant behind it, measured from the
 				// cardinal neighbours' x and z. Index 0 pairs with the nCoord[3] x bound and the
 				// nCoord[0] z bound.
-				bool flag2 = diagBlocked[0] && key2.x <= nCoord[3].x && key2.z >= nCoord[0].z;
-				bool flag3 = diagBlocked[1] && key2.x >= nCoord[1].x && key2.z >= nCoord[0].z;
-				bool flag4 = diagBlocked[2] && key2.x >= nCoord[1].x && key2.z <= nCoord[2].z;
-				if (flag2 || flag3 || flag4 || (diagBlocked[3] && key2.x <= nCoord[3].x && key2.z <= nCoord[2].z))
+				bool inQuadrant0 = diagBlocked[0] && targetCoord.x <= nCoord[3].x && targetCoord.z >= nCoord[0].z;
+				bool inQuadrant1 = diagBlocked[1] && targetCoord.x >= nCoord[1].x && targetCoord.z >= nCoord[0].z;
+				bool inQuadrant2 = diagBlocked[2] && targetCoord.x >= nCoord[1].x && targetCoord.z <= nCoord[2].z;
+				if (inQuadrant0 || inQuadrant1 || inQuadrant2 || (diagBlocked[3] && targetCoord.x <= nCoord[3].x && targetCoord.z <= nCoord[2].z))
 				{
-					coordsToRemove.Add(key2);
+					coordsToRemove.Add(targetCoord);
 					continue;
 				}
-				bool flag5 = false;
-				List<Actor> actorsAtCoord = GetActorsAtCoord(stateContext, key2);
-				foreach (Actor item4 in actorsAtCoord)
+				bool hasTargetable = false;
+				List<Actor> actorsAtCoord = GetActorsAtCoord(stateContext, targetCoord);
+				foreach (Actor actor in actorsAtCoord)
 				{
-					if (item4.IsTargetable(stateContext))
+					if (actor.IsTargetable(stateContext))
 					{
-						flag5 = true;
+						hasTargetable = true;
 					}
-					if (item4.CanTakeCover(stateContext) && CheckForNeighbouringCover(startCoord, key2, stateContext, item4.Team))
+					if (actor.CanTakeCover(stateContext) && CheckForNeighbouringCover(startCoord, targetCoord, stateContext, actor.Team))
 					{
-						coordsToRemove.Add(key2);
+						coordsToRemove.Add(targetCoord);
 					}
 				}
 				// A cell that holds actors is removed when none of them can be targeted. Empty
 				// cells stay in the range.
-				if (!flag5 && actorsAtCoord.Count > 0)
+				if (!hasTargetable && actorsAtCoord.Count > 0)
 				{
-					coordsToRemove.Add(key2);
+					coordsToRemove.Add(targetCoord);
 				}
 			}
 			// Removals are collected first and applied after the loops, because range cannot be
 			// changed while it is being enumerated.
-			foreach (Vector3Int item5 in coordsToRemove)
+			foreach (Vector3Int removeCoord in coordsToRemove)
 			{
-				if (range.ContainsKey(item5))
+				if (range.ContainsKey(removeCoord))
 				{
-					range.Remove(item5);
+					range.Remove(removeCoord);
 				}
 			}
 		}
@@ -1407,15 +1407,15 @@ public class Grid
 			return false;
 		}
 		List<Actor> actorsAtCoord = GetActorsAtCoord(stateContext, targetPos);
-		foreach (Actor item in actorsAtCoord)
+		foreach (Actor actor in actorsAtCoord)
 		{
 			// Any ability on the target's actors can grant cover before the facing-side node check
 			// runs.
-			if (GM.Inst.TryGetActorAbilityData(item, stateContext, out var data))
+			if (GM.Inst.TryGetActorAbilityData(actor, stateContext, out var data))
 			{
-				foreach (Ability item2 in data.allAbilities[stateContext])
+				foreach (Ability ability in data.allAbilities[stateContext])
 				{
-					if (item2.OnCheckCoordForCover(startPos, targetPos, stateContext, teamInCover))
+					if (ability.OnCheckCoordForCover(startPos, targetPos, stateContext, teamInCover))
 					{
 						return true;
 					}
@@ -1425,30 +1425,30 @@ public class Grid
 		// The angle from Up to the shooter picks the one side of the target facing the shot, in
 		// 90-degree bands. Angles exactly on ±45 or ±135 match no band, so no node cover is found
 		// there.
-		float num = Vector3.SignedAngle((Vector3)Util.ToVector3Int(Dir.Up), (Vector3)(startPos - targetPos), Vector3.up);
-		if (num > -45f && num < 45f)
+		float angle = Vector3.SignedAngle((Vector3)Util.ToVector3Int(Dir.Up), (Vector3)(startPos - targetPos), Vector3.up);
+		if (angle > -45f && angle < 45f)
 		{
 			// Node cover is always read from the Active state, whatever stateContext is.
-			if (TryGetNodeAtCoord(Util.Plus(targetPos, Dir.Up), out var node) && node.CanProvideCover(State.Active, teamInCover))
+			if (TryGetNodeAtCoord(Util.Plus(targetPos, Dir.Up), out var upNode) && upNode.CanProvideCover(State.Active, teamInCover))
 			{
 				return true;
 			}
 		}
-		else if (num > 45f && num < 135f)
+		else if (angle > 45f && angle < 135f)
 		{
-			if (TryGetNodeAtCoord(Util.Plus(targetPos, Dir.Right), out var node2) && node2.CanProvideCover(State.Active, teamInCover))
+			if (TryGetNodeAtCoord(Util.Plus(targetPos, Dir.Right), out var rightNode) && rightNode.CanProvideCover(State.Active, teamInCover))
 			{
 				return true;
 			}
 		}
-		else if (num > 135f || num < -135f)
+		else if (angle > 135f || angle < -135f)
 		{
-			if (TryGetNodeAtCoord(Util.Plus(targetPos, Dir.Down), out var node3) && node3.CanProvideCover(State.Active, teamInCover))
+			if (TryGetNodeAtCoord(Util.Plus(targetPos, Dir.Down), out var downNode) && downNode.CanProvideCover(State.Active, teamInCover))
 			{
 				return true;
 			}
 		}
-		else if (num > -135f && num < -45f && TryGetNodeAtCoord(Util.Plus(targetPos, Dir.Left), out var node4) && node4.CanProvideCover(State.Active, teamInCover))
+		else if (angle > -135f && angle < -45f && TryGetNodeAtCoord(Util.Plus(targetPos, Dir.Left), out var leftNode) && leftNode.CanProvideCover(State.Active, teamInCover))
 		{
 			return true;
 		}
@@ -1473,9 +1473,9 @@ public class Grid
 			{
 				continue;
 			}
-			foreach (Actor item in actors)
+			foreach (Actor actor in actors)
 			{
-				if (Util.IsFriend(item.Team, actorTeam))
+				if (Util.IsFriend(actor.Team, actorTeam))
 				{
 					return true;
 				}
@@ -1486,21 +1486,21 @@ public class Grid
 
 	public Node GetNearestNode(Vector3 targetPos)
 	{
-		Vector3Int vector3Int = Syvebex.Common.VectorX.ToVector3Int(targetPos);
-		if (TryGetNodeAtCoord(vector3Int, out var node))
+		Vector3Int coord = Syvebex.Common.VectorX.ToVector3Int(targetPos);
+		if (TryGetNodeAtCoord(coord, out var node))
 		{
 			return node;
 		}
-		float num = float.MaxValue;
+		float nearestSqrDistance = float.MaxValue;
 		Node result = null;
 		// The fallback scans every node in linear time. It returns null only on an empty grid.
-		foreach (KeyValuePair<Vector3Int, Node> node2 in nodes)
+		foreach (KeyValuePair<Vector3Int, Node> entry in nodes)
 		{
-			float sqrMagnitude = (targetPos - (Vector3)node2.Key).sqrMagnitude;
-			if (sqrMagnitude < num)
+			float sqrMagnitude = (targetPos - (Vector3)entry.Key).sqrMagnitude;
+			if (sqrMagnitude < nearestSqrDistance)
 			{
-				num = sqrMagnitude;
-				result = node2.Value;
+				nearestSqrDistance = sqrMagnitude;
+				result = entry.Value;
 			}
 		}
 		return result;
