@@ -80,7 +80,7 @@ public class Grid
 		teamActors.Clear();
 		foreach (Actor actor in actors[state])
 		{
-			if ((actor.Team & team) != 0 || (team == 0 && actor.Team == 0))
+			if ((actor.Team & team) != Team.None || (team == Team.None && actor.Team == Team.None))
 			{
 				teamActors.Add(actor);
 			}
@@ -92,7 +92,7 @@ public class Grid
 	public void OnLMAwake()
 	{
 		actors = new StateWrapper<HashSet<Actor>>();
-		for (int i = 0; i < 2; i++)
+		for (int i = 0; i < (int)State.Null; i++)
 		{
 			actors[i] = new HashSet<Actor>();
 		}
@@ -129,7 +129,7 @@ public class Grid
 		nodeArray = new Node[0];
 		Navigation.InitNavData(nodeArray);
 		nodeArray = null;
-		for (int j = 0; j < 2; j++)
+		for (int j = 0; j < (int)State.Null; j++)
 		{
 			actors[(State)j].Clear();
 		}
@@ -151,7 +151,7 @@ public class Grid
 			}
 			stubs.Add(artStub);
 		}
-		for (int j = 0; j < 2; j++)
+		for (int j = 0; j < (int)State.Null; j++)
 		{
 			actors[(State)j].Clear();
 		}
@@ -166,7 +166,7 @@ public class Grid
 		Navigation.InitNavData(nodeArray);
 		foreach (Node node in nodeArray)
 		{
-			for (int l = 0; l < 4; l++)
+			for (int l = 0; l < (int)Dir.MAX; l++)
 			{
 				Node other = null;
 				if (nodes.TryGetValue(Util.Plus(node.Coord, (Dir)l), out other))
@@ -424,7 +424,7 @@ public class Grid
 			PoolableActorPrefab actorPrefab = null;
 			foreach (Actor actor in GM.Inst.Grid.GetActors(State.Active))
 			{
-				if (actor.TryGetPoolableActorPrefab(out actorPrefab) && actorPrefab.pooledActorType == actorType && (tag == 0 || tag == actorPrefab.spawnTag))
+				if (actor.TryGetPoolableActorPrefab(out actorPrefab) && actorPrefab.pooledActorType == actorType && (tag == SpawnTag.Untagged || tag == actorPrefab.spawnTag))
 				{
 					outActor = actor;
 				}
@@ -439,7 +439,7 @@ public class Grid
 		PoolableActorPrefab actorPrefab = null;
 		foreach (Actor actor in GM.Inst.Grid.GetActors(State.Active))
 		{
-			if (actor.TryGetPoolableActorPrefab(out actorPrefab) && CommonBase<CommonActor>.Inst.TryGetBaseType(actorPrefab.pooledActorType, out var baseType) && baseType == baseActorType && (tag == 0 || tag == actorPrefab.spawnTag))
+			if (actor.TryGetPoolableActorPrefab(out actorPrefab) && CommonBase<CommonActor>.Inst.TryGetBaseType(actorPrefab.pooledActorType, out var baseType) && baseType == baseActorType && (tag == SpawnTag.Untagged || tag == actorPrefab.spawnTag))
 			{
 				outActor = actor;
 			}
@@ -690,7 +690,7 @@ public class Grid
 				{
 					GM.Inst.AIM.OnAISpawn(pooledActor.actor, aiBehaviour.Behaviour);
 				}
-				else if (overrideTeam != 0)
+				else if (overrideTeam != Team.None)
 				{
 					if (pooledActor.actor.TryGetAttribute<AtTeam>(out var teamAttribute, State.Active) && teamAttribute.team != overrideTeam)
 					{
@@ -1006,7 +1006,7 @@ public class Grid
 			break;
 		case RangeMode.Cardinal:
 		{
-			for (int j = 0; j < 4; j++)
+			for (int j = 0; j < (int)Dir.MAX; j++)
 			{
 				processDatas.Add(new ProcessRangeData
 				{
@@ -1170,7 +1170,7 @@ public class Grid
 			// An actor blocks when its occupied space overlaps the space asked about, as a
 			// bitmask. OccupySpace.None never overlaps, so only abilities or the GM check can
 			// block then.
-			if ((actor.GetState(stateContext).occupyingSpace & occupyingSpace) != 0)
+			if ((actor.GetState(stateContext).occupyingSpace & occupyingSpace) != OccupySpace.None)
 			{
 				blocking = true;
 			}
@@ -1284,7 +1284,7 @@ public class Grid
 		if (TryGetNodeAtCoord(startCoord, out var node))
 		{
 			bool anyCardinalBlocked = false;
-			for (int j = 0; j < 4; j++)
+			for (int j = 0; j < (int)Dir.MAX; j++)
 			{
 				nCoord[j] = Util.Plus(startCoord, (Dir)j);
 				if (TryGetNodeAtCoord(nCoord[j], out var neighbourNode))
@@ -1298,7 +1298,7 @@ public class Grid
 			}
 			// A diagonal is blocked when both cardinal cells on either side of it block. When only
 			// one of them blocks, the diagonal cell itself decides.
-			for (int k = 0; k < 4; k++)
+			for (int k = 0; k < (int)Dir.MAX; k++)
 			{
 				Dir antiClockwise = Util.GetAntiClockwise((Dir)k);
 				if (cardinalBlocked[(int)antiClockwise] && cardinalBlocked[k])
@@ -1330,7 +1330,7 @@ public class Grid
 			// around a corner.
 			if (anyCardinalBlocked)
 			{
-				for (int l = 0; l < 4; l++)
+				for (int l = 0; l < (int)Dir.MAX; l++)
 				{
 					if (cardinalBlocked[l])
 					{
