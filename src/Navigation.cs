@@ -120,8 +120,7 @@ public static class Navigation
         // any search runs.
         foreach (Actor actor in GM.Inst.Grid.GetActorsAtCoord(stateContext, coordEnd))
         {
-            OccupySpace occupySpace = OccupySpace.Ground | OccupySpace.Air;
-            if (!(actor == ignoreActor) && (actor.ActiveState.occupyingSpace & occupySpace) != OccupySpace.None)
+            if (!(actor == ignoreActor) && (actor.ActiveState.occupyingSpace & (OccupySpace.Ground | OccupySpace.Air)) != OccupySpace.None)
             {
                 return false;
             }
@@ -156,8 +155,7 @@ public static class Navigation
         {
             foreach (Actor actor in grid.GetActorsAtCoord(stateContext, coordEnd))
             {
-                OccupySpace occupySpace = OccupySpace.Ground | OccupySpace.Air;
-                if (!(actor == ignoreActor) && (actor.ActiveState.occupyingSpace & occupySpace) != OccupySpace.None)
+                if (!(actor == ignoreActor) && (actor.ActiveState.occupyingSpace & (OccupySpace.Ground | OccupySpace.Air)) != OccupySpace.None)
                 {
                     return false;
                 }
@@ -291,8 +289,7 @@ public static class Navigation
             {
                 foreach (Dir dir in Util.ALL_DIRS)
                 {
-                    Vector3Int item = Util.Plus(vector3Int, dir);
-                    if (!Navigation.area.Contains(item))
+                    if (!Navigation.area.Contains(Util.Plus(vector3Int, dir)))
                     {
                         Navigation.perimeterNodes.Add(vector3Int);
                         break;
@@ -301,8 +298,7 @@ public static class Navigation
             }
             for (Int32 i = 0; i < Navigation.perimeterNodes.Count; i++)
             {
-                CoordTargetInfo value2 = new CoordTargetInfo(legalArea[Navigation.perimeterNodes[i]].weight, true);
-                legalArea[Navigation.perimeterNodes[i]] = value2;
+                legalArea[Navigation.perimeterNodes[i]] = new CoordTargetInfo(legalArea[Navigation.perimeterNodes[i]].weight, true);
             }
         }
         if (legalArea == null && maxIterations <= 0)
@@ -335,8 +331,7 @@ public static class Navigation
                 maxIterations = 10;
                 while (maxIterations > 0 && (returnPath[i] - returnPath[i + 1]).sqrMagnitude > 1)
                 {
-                    Vector3Int vector3Int2 = returnPath[i + 1] - returnPath[i];
-                    returnPath.Insert(i + 1, returnPath[i] + Util.ToNormalDirection(vector3Int2));
+                    returnPath.Insert(i + 1, returnPath[i] + Util.ToNormalDirection(returnPath[i + 1] - returnPath[i]));
                     i++;
                     maxIterations--;
                 }
@@ -363,8 +358,7 @@ public static class Navigation
         // Starting at Int32.MaxValue lets the first complete route win any tie on unit counts.
         returnPathData.dirChanges = Int32.MaxValue;
         currentPathData.Reset();
-        OccupySpace occupySpace = OccupySpace.Ground | OccupySpace.Air;
-        if (GM.Inst.Grid.IsCoordBlocking(coordEnd, occupySpace, stateContext, V3IStep.VoluntaryMovement))
+        if (GM.Inst.Grid.IsCoordBlocking(coordEnd, OccupySpace.Ground | OccupySpace.Air, stateContext, V3IStep.VoluntaryMovement))
         {
             return false;
         }
