@@ -90,14 +90,14 @@ public static class Navigation
             Debug.LogError("Tried to calculate a Path with null open list data");
             return false;
         }
-        Node node;
-        if (!GM.Inst.Grid.TryGetNodeAtCoord(coordStart, out node))
+        Node startNode;
+        if (!GM.Inst.Grid.TryGetNodeAtCoord(coordStart, out startNode))
         {
             Debug.LogError("Tried to calculate a Path with a non-existant Start Node");
             return false;
         }
-        Node node2;
-        if (!GM.Inst.Grid.TryGetNodeAtCoord(coordEnd, out node2))
+        Node endNode;
+        if (!GM.Inst.Grid.TryGetNodeAtCoord(coordEnd, out endNode))
         {
             Debug.LogError("Tried to calculate a Path with a non-existant End Node");
             return false;
@@ -168,19 +168,19 @@ public static class Navigation
             // FindBestPathUnitsRecursive treats as the origin of a route.
             legalArea.Add(coordStart, default(CoordTargetInfo));
         }
-        Navigation.PathNode pathNode = null;
-        Node node;
-        if (grid.TryGetNodeAtCoord(coordStart, out node))
+        Navigation.PathNode goalNode = null;
+        Node startNode;
+        if (grid.TryGetNodeAtCoord(coordStart, out startNode))
         {
-            Navigation.open.Add(Navigation.GetPathNode(node, null));
+            Navigation.open.Add(Navigation.GetPathNode(startNode, null));
         }
         ActorAbilityData actorAbilityData = null;
-        Boolean flag2 = pathActor != null && GM.Inst.TryGetActorAbilityData(pathActor, stateContext, out actorAbilityData);
-        if (flag2)
+        Boolean hasPathActorAbilities = pathActor != null && GM.Inst.TryGetActorAbilityData(pathActor, stateContext, out actorAbilityData);
+        if (hasPathActorAbilities)
         {
             Navigation.pathActorAbilities = actorAbilityData.allAbilities[stateContext];
         }
-        Boolean flag3 = false;
+        Boolean foundPath = false;
         // Caps the number of cells taken off the open list. A flood over a large area can hit this
         // cap and leave legalArea incomplete without an error, because the error below is only
         // logged for single routes.
@@ -190,17 +190,17 @@ public static class Navigation
             maxIterations--;
             Navigation.PathNode currentNode = null;
             Int32 index = -1;
-            Int32 num = Int32.MaxValue;
+            Int32 lowestCost = Int32.MaxValue;
             // Linear scan for the lowest cost. On equal costs the earliest-added node wins, so
             // neighbour order decides between routes of equal length.
             for (Int32 i = 0; i < Navigation.open.Count; i++)
             {
-                Navigation.PathNode pathNode2 = Navigation.open[i];
-                if (pathNode2.cost < num)
+                Navigation.PathNode openNode = Navigation.open[i];
+                if (openNode.cost < lowestCost)
                 {
-                    num = pathNode2.cost;
+                    lowestCost = openNode.cost;
                     index = i;
-                    currentNode = pathNode2;
+                    currentNode = openNode;
                 }
             }
             if (currentNode == null)
@@ -216,61 +216,61 @@ public static class Navigation
             // reached.
             if (legalArea == null && currentNode.coord.x == coordEnd.x && currentNode.coord.z == coordEnd.z)
             {
-                pathNode = currentNode;
-                flag3 = true;
+                goalNode = currentNode;
+                foundPath = true;
                 break;
             }
-            foreach (Node node2 in currentNode.node.Neighbours)
+            foreach (Node neighbourNode in currentNode.node.Neighbours)
             {
-                if (!Navigation.onOpenList.Contains(node2.Coord))
+                if (!Navigation.onOpenList.Contains(neighbourNode.Coord))
                 {
-                    Navigation.PathNode pathNode3 = null;
-                    Boolean flag4 = false;
-                    if (!grid.IsCoordBlocking(node2.Coord, occupyingSpace, stateContext, moveContext, ignoreActor, pathActor) && (!avoidDamage || (avoidDamage && !GM.Inst.IsDamageOnCoord(node2.Coord, pathActor))))
+                    Navigation.PathNode neighbourPathNode = null;
+                    Boolean canEnter = false;
+                    if (!grid.IsCoordBlocking(neighbourNode.Coord, occupyingSpace, stateContext, moveContext, ignoreActor, pathActor) && (!avoidDamage || (avoidDamage && !GM.Inst.IsDamageOnCoord(neighbourNode.Coord, pathActor))))
                     {
-                        flag4 = true;
+                        canEnter = true;
                     }
-                    else if (flag2 && Navigation.pathActorAbilities != null)
+                    else if (hasPathActorAbilities && Navigation.pathActorAbilities != null)
                     {
                         foreach (Ability ability in Navigation.pathActorAbilities)
                         {
-                            if (ability.OverridePath(node2.Coord, currentNode, Navigation.open, out pathNode3, occupyingSpace, stateContext, moveContext, ignoreActor))
+                            if (ability.OverridePath(neighbourNode.Coord, currentNode, Navigation.open, out neighbourPathNode, occupyingSpace, stateContext, moveContext, ignoreActor))
                             {
-                                flag4 = true;
+                                canEnter = true;
                                 break;
                             }
                         }
                     }
-                    if (flag4)
+                    if (canEnter)
                     {
-                        pathNode3 = ((pathNode3 == null) ? Navigation.GetPathNode(node2, currentNode) : pathNode3);
-                        if (node2 == null)
+                        neighbourPathNode = ((neighbourPathNode == null) ? Navigation.GetPathNode(neighbourNode, currentNode) : neighbourPathNode);
+                        if (neighbourNode == null)
                         {
                             Util.ConditionalDebugLog("Null neighbour");
                         }
-                        else if (pathNode3.node == null)
+                        else if (neighbourPathNode.node == null)
                         {
                             Util.ConditionalDebugLog("Node.node is null");
                         }
-                        Navigation.open.Add(pathNode3);
-                        Navigation.onOpenList.Add(pathNode3.coord);
+                        Navigation.open.Add(neighbourPathNode);
+                        Navigation.onOpenList.Add(neighbourPathNode.coord);
                         // Cost accumulates along the parent chain. With the default step cost of
                         // 1, the start is 0, its neighbour is 1 and the next ring is 2.
-                        pathNode3.cost = pathNode3.stepCost + pathNode3.parent.cost;
+                        neighbourPathNode.cost = neighbourPathNode.stepCost + neighbourPathNode.parent.cost;
                         if (legalArea != null)
                         {
-                            if (legalArea.ContainsKey(pathNode3.coord))
+                            if (legalArea.ContainsKey(neighbourPathNode.coord))
                             {
-                                CoordTargetInfo value = legalArea[pathNode3.coord];
-                                if (pathNode3.cost < value.weight)
+                                CoordTargetInfo existingInfo = legalArea[neighbourPathNode.coord];
+                                if (neighbourPathNode.cost < existingInfo.weight)
                                 {
-                                    value.weight = pathNode3.cost;
+                                    existingInfo.weight = neighbourPathNode.cost;
                                 }
-                                legalArea[pathNode3.coord] = value;
+                                legalArea[neighbourPathNode.coord] = existingInfo;
                             }
-                            else if (pathNode3.cost <= manhattenDistance)
+                            else if (neighbourPathNode.cost <= manhattenDistance)
                             {
-                                legalArea.Add(pathNode3.coord, new CoordTargetInfo(pathNode3.cost, false));
+                                legalArea.Add(neighbourPathNode.coord, new CoordTargetInfo(neighbourPathNode.cost, false));
                             }
                         }
                     }
@@ -285,13 +285,13 @@ public static class Navigation
             // A cell is on the perimeter if any cell one step away in Util.ALL_DIRS is outside the
             // area. Flags are set in a second pass, because the dictionary cannot be written while
             // its keys are being enumerated.
-            foreach (Vector3Int vector3Int in Navigation.area)
+            foreach (Vector3Int areaCoord in Navigation.area)
             {
                 foreach (Dir dir in Util.ALL_DIRS)
                 {
-                    if (!Navigation.area.Contains(Util.Plus(vector3Int, dir)))
+                    if (!Navigation.area.Contains(Util.Plus(areaCoord, dir)))
                     {
-                        Navigation.perimeterNodes.Add(vector3Int);
+                        Navigation.perimeterNodes.Add(areaCoord);
                         break;
                     }
                 }
@@ -305,9 +305,9 @@ public static class Navigation
         {
             Debug.LogError("Got stuck trying to find a path between " + coordStart.ToString() + " -> " + coordEnd.ToString());
         }
-        if (flag3)
+        if (foundPath)
         {
-            Navigation.PathNode currentNode = pathNode;
+            Navigation.PathNode currentNode = goalNode;
             maxIterations = 10000;
             // The chain is walked from goal back to start, so each coord is put at the front. The
             // start itself, which has no parent, is added after the loop.
@@ -368,45 +368,45 @@ public static class Navigation
         returnPathData = Navigation.FindBestPathUnitsRecursive(currentPathData, priorityTeam, secondaryTeam, legalArea, stateContext, occupyingSpace, ref returnPathData);
         // Reassignments are collected first and applied afterwards. Writing list elements while
         // enumerating the neighbours list would invalidate the enumerator.
-        Dictionary<Vector3Int, Vector3Int> dictionary = new Dictionary<Vector3Int, Vector3Int>(Util.V3ICOMPARER);
+        Dictionary<Vector3Int, Vector3Int> pathCoordChanges = new Dictionary<Vector3Int, Vector3Int>(Util.V3ICOMPARER);
         foreach (Navigation.PassUnitData.NeighbourData neighbourData in returnPathData.neighbours)
         {
-            Node node;
-            if (GM.Inst.Grid.TryGetNodeAtCoord(neighbourData.neighbourCoord, out node) && node.GetActors(State.Active).Count != 0)
+            Node unitNode;
+            if (GM.Inst.Grid.TryGetNodeAtCoord(neighbourData.neighbourCoord, out unitNode) && unitNode.GetActors(State.Active).Count != 0)
             {
-                Vector3Int vector3Int = Vector3Int.zero;
+                Vector3Int offsetToPath = Vector3Int.zero;
                 // Sums the offsets from the unit to every path cell within one step, diagonals
                 // included (squared length up to 2). The sum points toward the side of the path
                 // the unit mostly touches.
-                foreach (Vector3Int vector3Int2 in returnPathData.path)
+                foreach (Vector3Int pathCoord in returnPathData.path)
                 {
-                    if ((vector3Int2 - node.Coord).sqrMagnitude <= 2)
+                    if ((pathCoord - unitNode.Coord).sqrMagnitude <= 2)
                     {
-                        vector3Int += (vector3Int2 - node.Coord);
+                        offsetToPath += (pathCoord - unitNode.Coord);
                     }
                 }
                 // When the summed offset lies within 30 degrees of a cardinal direction it is
                 // snapped to that direction. Otherwise it is normalised per axis.
-                vector3Int = ((Vector3.Angle(Util.ToVector3(Util.ToDir(vector3Int)), vector3Int) >= 30f) ? Util.ToNormalDirection(vector3Int) : Util.ToVector3Int(Util.ToDir(vector3Int)));
-                if (!(vector3Int == Vector3Int.zero))
+                offsetToPath = ((Vector3.Angle(Util.ToVector3(Util.ToDir(offsetToPath)), offsetToPath) >= 30f) ? Util.ToNormalDirection(offsetToPath) : Util.ToVector3Int(Util.ToDir(offsetToPath)));
+                if (!(offsetToPath == Vector3Int.zero))
                 {
-                    Vector3Int vector3Int3 = neighbourData.neighbourCoord + vector3Int;
-                    if (returnPathData.path.Contains(vector3Int3) && neighbourData.pathCoord != vector3Int3)
+                    Vector3Int targetPathCoord = neighbourData.neighbourCoord + offsetToPath;
+                    if (returnPathData.path.Contains(targetPathCoord) && neighbourData.pathCoord != targetPathCoord)
                     {
-                        dictionary.Add(neighbourData.neighbourCoord, vector3Int3);
+                        pathCoordChanges.Add(neighbourData.neighbourCoord, targetPathCoord);
                     }
                 }
             }
         }
-        foreach (KeyValuePair<Vector3Int, Vector3Int> keyValuePair in dictionary)
+        foreach (KeyValuePair<Vector3Int, Vector3Int> pathCoordChange in pathCoordChanges)
         {
             for (Int32 i = 0; i < returnPathData.neighbours.Count; i++)
             {
-                Navigation.PassUnitData.NeighbourData value = returnPathData.neighbours[i];
-                if (value.neighbourCoord == keyValuePair.Key)
+                Navigation.PassUnitData.NeighbourData neighbour = returnPathData.neighbours[i];
+                if (neighbour.neighbourCoord == pathCoordChange.Key)
                 {
-                    value.pathCoord = keyValuePair.Value;
-                    returnPathData.neighbours[i] = value;
+                    neighbour.pathCoord = pathCoordChange.Value;
+                    returnPathData.neighbours[i] = neighbour;
                     break;
                 }
             }
@@ -421,29 +421,29 @@ public static class Navigation
     /// </summary>
     private static Navigation.PassUnitData FindBestPathUnitsRecursive(Navigation.PassUnitData currentPath, Team priorityTeam, Team secondaryTeam, Dictionary<Vector3Int, CoordTargetInfo> legalArea, State stateContext, OccupySpace occupyingSpace, ref Navigation.PassUnitData bestPath)
     {
-        Node node;
-        if (legalArea.ContainsKey(currentPath.path[0]) && GM.Inst.Grid.TryGetNodeAtCoord(currentPath.path[0], out node) && !GM.Inst.Grid.IsCoordBlocking(node.Coord, occupyingSpace, stateContext, V3IStep.VoluntaryMovement, null, null))
+        Node headNode;
+        if (legalArea.ContainsKey(currentPath.path[0]) && GM.Inst.Grid.TryGetNodeAtCoord(currentPath.path[0], out headNode) && !GM.Inst.Grid.IsCoordBlocking(headNode.Coord, occupyingSpace, stateContext, V3IStep.VoluntaryMovement, null, null))
         {
-            foreach (Node node2 in node.Neighbours)
+            foreach (Node nextNode in headNode.Neighbours)
             {
                 // Requiring a strictly lower weight keeps every route heading toward the start, so
                 // the recursion always ends.
-                if (legalArea.ContainsKey(node2.Coord) && legalArea[node2.Coord].weight < legalArea[node.Coord].weight)
+                if (legalArea.ContainsKey(nextNode.Coord) && legalArea[nextNode.Coord].weight < legalArea[headNode.Coord].weight)
                 {
-                    currentPath.path.Insert(0, node2.Coord);
-                    Vector3Int vector3Int = currentPath.path[0];
-                    Boolean flag = false;
-                    Dir arg;
-                    Util.IsInCardinalDirection(vector3Int, currentPath.path[1], out arg);
+                    currentPath.path.Insert(0, nextNode.Coord);
+                    Vector3Int newCoord = currentPath.path[0];
+                    Boolean addedTurn = false;
+                    Dir newDir;
+                    Util.IsInCardinalDirection(newCoord, currentPath.path[1], out newDir);
                     if (currentPath.path.Count > 2)
                     {
-                        Dir dir;
-                        Util.IsInCardinalDirection(currentPath.path[1], currentPath.path[2], out dir);
+                        Dir nextDir;
+                        Util.IsInCardinalDirection(currentPath.path[1], currentPath.path[2], out nextDir);
                         // A turn is counted when the new segment's direction differs from the next
-                        // one. The flag lets exactly this increment be undone later.
-                        if (arg != dir)
+                        // one. addedTurn lets exactly this increment be undone later.
+                        if (newDir != nextDir)
                         {
-                            flag = true;
+                            addedTurn = true;
                             currentPath.dirChanges++;
                         }
                     }
@@ -453,82 +453,82 @@ public static class Navigation
                     // route is longer than two cells, it also records the cell ahead of the
                     // previous cell and the diagonals on either side of it. Each checked cell maps
                     // to the path cell it is attributed to.
-                    Navigation.checkDirs.Add(Util.GetClockwise(arg));
-                    Navigation.checkDirs.Add(Util.GetAntiClockwise(arg));
-                    foreach (Dir dir2 in Navigation.checkDirs)
+                    Navigation.checkDirs.Add(Util.GetClockwise(newDir));
+                    Navigation.checkDirs.Add(Util.GetAntiClockwise(newDir));
+                    foreach (Dir sideDir in Navigation.checkDirs)
                     {
-                        Navigation.toCheckCoords.Add(Util.Plus(vector3Int, dir2), vector3Int);
-                        Navigation.toCheckCoords.Add(Util.Plus(currentPath.path[1], dir2), currentPath.path[1]);
+                        Navigation.toCheckCoords.Add(Util.Plus(newCoord, sideDir), newCoord);
+                        Navigation.toCheckCoords.Add(Util.Plus(currentPath.path[1], sideDir), currentPath.path[1]);
                         if (currentPath.path.Count > 2)
                         {
-                            Navigation.toCheckCoords.Add(Util.Plus(Util.Plus(currentPath.path[1], arg), dir2), currentPath.path[1]);
+                            Navigation.toCheckCoords.Add(Util.Plus(Util.Plus(currentPath.path[1], newDir), sideDir), currentPath.path[1]);
                         }
                     }
                     if (currentPath.path.Count > 2)
                     {
-                        Navigation.toCheckCoords.Add(Util.Plus(currentPath.path[1], arg), currentPath.path[1]);
+                        Navigation.toCheckCoords.Add(Util.Plus(currentPath.path[1], newDir), currentPath.path[1]);
                     }
-                    // These are undo logs. In dictionary a NULL_V3I value means the neighbour was
-                    // newly added and must be removed; any other value is the pathCoord to
-                    // restore. In dictionary2 and dictionary3, true means the unit was added at
+                    // These are undo logs. In neighbourUndo a NULL_V3I value means the neighbour
+                    // was newly added and must be removed; any other value is the pathCoord to
+                    // restore. In priorityUndo and secondaryUndo, true means the unit was added at
                     // this step and false means it was removed.
-                    Dictionary<Vector3Int, Vector3Int> dictionary = new Dictionary<Vector3Int, Vector3Int>(Util.V3ICOMPARER);
-                    Dictionary<Vector3Int, Boolean> dictionary2 = new Dictionary<Vector3Int, Boolean>(Util.V3ICOMPARER);
-                    Dictionary<Vector3Int, Boolean> dictionary3 = new Dictionary<Vector3Int, Boolean>(Util.V3ICOMPARER);
+                    Dictionary<Vector3Int, Vector3Int> neighbourUndo = new Dictionary<Vector3Int, Vector3Int>(Util.V3ICOMPARER);
+                    Dictionary<Vector3Int, Boolean> priorityUndo = new Dictionary<Vector3Int, Boolean>(Util.V3ICOMPARER);
+                    Dictionary<Vector3Int, Boolean> secondaryUndo = new Dictionary<Vector3Int, Boolean>(Util.V3ICOMPARER);
                     for (Int32 i = 0; i < currentPath.neighbours.Count; i++)
                     {
                         // A cell that was a neighbour stops being one once the route runs through
                         // it. Its old pathCoord is saved so it can be restored.
-                        if (currentPath.neighbours[i].neighbourCoord == vector3Int)
+                        if (currentPath.neighbours[i].neighbourCoord == newCoord)
                         {
-                            dictionary.Add(vector3Int, currentPath.neighbours[i].pathCoord);
+                            neighbourUndo.Add(newCoord, currentPath.neighbours[i].pathCoord);
                             currentPath.neighbours.RemoveAt(i);
                             break;
                         }
                     }
-                    if (currentPath.priorityUnits.Contains(vector3Int))
+                    if (currentPath.priorityUnits.Contains(newCoord))
                     {
-                        dictionary2.Add(vector3Int, false);
-                        currentPath.priorityUnits.Remove(vector3Int);
+                        priorityUndo.Add(newCoord, false);
+                        currentPath.priorityUnits.Remove(newCoord);
                     }
-                    if (currentPath.secondaryUnits.Contains(vector3Int))
+                    if (currentPath.secondaryUnits.Contains(newCoord))
                     {
-                        dictionary3.Add(vector3Int, false);
-                        currentPath.secondaryUnits.Remove(vector3Int);
+                        secondaryUndo.Add(newCoord, false);
+                        currentPath.secondaryUnits.Remove(newCoord);
                     }
-                    foreach (KeyValuePair<Vector3Int, Vector3Int> keyValuePair in Navigation.toCheckCoords)
+                    foreach (KeyValuePair<Vector3Int, Vector3Int> checkEntry in Navigation.toCheckCoords)
                     {
-                        Node node3;
-                        if (!currentPath.path.Contains(keyValuePair.Key) && GM.Inst.Grid.TryGetNodeAtCoord(keyValuePair.Key, out node3))
+                        Node checkNode;
+                        if (!currentPath.path.Contains(checkEntry.Key) && GM.Inst.Grid.TryGetNodeAtCoord(checkEntry.Key, out checkNode))
                         {
-                            Int32 num = -1;
+                            Int32 neighbourIndex = -1;
                             for (Int32 j = 0; j < currentPath.neighbours.Count; j++)
                             {
-                                if (currentPath.neighbours[j].neighbourCoord == keyValuePair.Key)
+                                if (currentPath.neighbours[j].neighbourCoord == checkEntry.Key)
                                 {
-                                    num = j;
+                                    neighbourIndex = j;
                                     break;
                                 }
                             }
-                            if (num < 0)
+                            if (neighbourIndex < 0)
                             {
-                                Navigation.PassUnitData.NeighbourData item = default(Navigation.PassUnitData.NeighbourData);
-                                item.neighbourCoord = keyValuePair.Key;
-                                item.pathCoord = keyValuePair.Value;
-                                currentPath.neighbours.Add(item);
-                                dictionary.Add(keyValuePair.Key, Util.NULL_V3I);
+                                Navigation.PassUnitData.NeighbourData addedNeighbour = default(Navigation.PassUnitData.NeighbourData);
+                                addedNeighbour.neighbourCoord = checkEntry.Key;
+                                addedNeighbour.pathCoord = checkEntry.Value;
+                                currentPath.neighbours.Add(addedNeighbour);
+                                neighbourUndo.Add(checkEntry.Key, Util.NULL_V3I);
                             }
                             else
                             {
-                                Navigation.PassUnitData.NeighbourData value = currentPath.neighbours[num];
-                                if (!dictionary.ContainsKey(keyValuePair.Key))
+                                Navigation.PassUnitData.NeighbourData existingNeighbour = currentPath.neighbours[neighbourIndex];
+                                if (!neighbourUndo.ContainsKey(checkEntry.Key))
                                 {
-                                    dictionary.Add(keyValuePair.Key, currentPath.neighbours[num].pathCoord);
+                                    neighbourUndo.Add(checkEntry.Key, currentPath.neighbours[neighbourIndex].pathCoord);
                                 }
-                                value.pathCoord = keyValuePair.Value;
-                                currentPath.neighbours[num] = value;
+                                existingNeighbour.pathCoord = checkEntry.Value;
+                                currentPath.neighbours[neighbourIndex] = existingNeighbour;
                             }
-                            foreach (Actor other in GM.Inst.Grid.GetActorsAtCoord(stateContext, keyValuePair.Key))
+                            foreach (Actor other in GM.Inst.Grid.GetActorsAtCoord(stateContext, checkEntry.Key))
                             {
                                 // Only the first actor with a team on a cell decides it. Priority
                                 // membership is checked before secondary, so a cell never counts
@@ -537,10 +537,10 @@ public static class Navigation
                                 {
                                     if ((other.Team & priorityTeam) != Team.None)
                                     {
-                                        if (!currentPath.priorityUnits.Contains(keyValuePair.Key))
+                                        if (!currentPath.priorityUnits.Contains(checkEntry.Key))
                                         {
-                                            dictionary2.Add(keyValuePair.Key, true);
-                                            currentPath.priorityUnits.Add(keyValuePair.Key);
+                                            priorityUndo.Add(checkEntry.Key, true);
+                                            currentPath.priorityUnits.Add(checkEntry.Key);
                                         }
                                         break;
                                     }
@@ -548,10 +548,10 @@ public static class Navigation
                                     {
                                         break;
                                     }
-                                    if (!currentPath.secondaryUnits.Contains(keyValuePair.Key))
+                                    if (!currentPath.secondaryUnits.Contains(checkEntry.Key))
                                     {
-                                        dictionary3.Add(keyValuePair.Key, true);
-                                        currentPath.secondaryUnits.Add(keyValuePair.Key);
+                                        secondaryUndo.Add(checkEntry.Key, true);
+                                        currentPath.secondaryUnits.Add(checkEntry.Key);
                                     }
                                     break;
                                 }
@@ -561,29 +561,29 @@ public static class Navigation
                     // Weight 0 marks the origin, so the route is complete and is compared against
                     // the best found so far. Lists are copied element by element because bestPath
                     // must not share lists with the working path.
-                    if (legalArea[node2.Coord].weight == 0)
+                    if (legalArea[nextNode.Coord].weight == 0)
                     {
                         if (currentPath.priorityUnits.Count > bestPath.priorityUnits.Count || (currentPath.priorityUnits.Count == bestPath.priorityUnits.Count && (currentPath.secondaryUnits.Count > bestPath.secondaryUnits.Count || (currentPath.secondaryUnits.Count == bestPath.secondaryUnits.Count && currentPath.dirChanges < bestPath.dirChanges))))
                         {
                             bestPath.path.Clear();
-                            foreach (Vector3Int item2 in currentPath.path)
+                            foreach (Vector3Int pathCoord in currentPath.path)
                             {
-                                bestPath.path.Add(item2);
+                                bestPath.path.Add(pathCoord);
                             }
                             bestPath.neighbours.Clear();
-                            foreach (Navigation.PassUnitData.NeighbourData item3 in currentPath.neighbours)
+                            foreach (Navigation.PassUnitData.NeighbourData neighbour in currentPath.neighbours)
                             {
-                                bestPath.neighbours.Add(item3);
+                                bestPath.neighbours.Add(neighbour);
                             }
                             bestPath.priorityUnits.Clear();
-                            foreach (Vector3Int item4 in currentPath.priorityUnits)
+                            foreach (Vector3Int unitCoord in currentPath.priorityUnits)
                             {
-                                bestPath.priorityUnits.Add(item4);
+                                bestPath.priorityUnits.Add(unitCoord);
                             }
                             bestPath.secondaryUnits.Clear();
-                            foreach (Vector3Int item5 in currentPath.secondaryUnits)
+                            foreach (Vector3Int unitCoord in currentPath.secondaryUnits)
                             {
-                                bestPath.secondaryUnits.Add(item5);
+                                bestPath.secondaryUnits.Add(unitCoord);
                             }
                             bestPath.dirChanges = currentPath.dirChanges;
                         }
@@ -595,39 +595,39 @@ public static class Navigation
                     // Undo in reverse of the changes above, so the next sibling neighbour starts
                     // from the same state this one did.
                     currentPath.path.RemoveAt(0);
-                    if (flag)
+                    if (addedTurn)
                     {
                         currentPath.dirChanges--;
                     }
-                    foreach (KeyValuePair<Vector3Int, Boolean> keyValuePair2 in dictionary2)
+                    foreach (KeyValuePair<Vector3Int, Boolean> priorityChange in priorityUndo)
                     {
-                        if (keyValuePair2.Value)
+                        if (priorityChange.Value)
                         {
-                            currentPath.priorityUnits.Remove(keyValuePair2.Key);
+                            currentPath.priorityUnits.Remove(priorityChange.Key);
                         }
                         else
                         {
-                            currentPath.priorityUnits.Add(keyValuePair2.Key);
+                            currentPath.priorityUnits.Add(priorityChange.Key);
                         }
                     }
-                    foreach (KeyValuePair<Vector3Int, Boolean> keyValuePair3 in dictionary3)
+                    foreach (KeyValuePair<Vector3Int, Boolean> secondaryChange in secondaryUndo)
                     {
-                        if (keyValuePair3.Value)
+                        if (secondaryChange.Value)
                         {
-                            currentPath.secondaryUnits.Remove(keyValuePair3.Key);
+                            currentPath.secondaryUnits.Remove(secondaryChange.Key);
                         }
                         else
                         {
-                            currentPath.secondaryUnits.Add(keyValuePair3.Key);
+                            currentPath.secondaryUnits.Add(secondaryChange.Key);
                         }
                     }
-                    foreach (KeyValuePair<Vector3Int, Vector3Int> keyValuePair4 in dictionary)
+                    foreach (KeyValuePair<Vector3Int, Vector3Int> neighbourChange in neighbourUndo)
                     {
-                        if (keyValuePair4.Value == Util.NULL_V3I)
+                        if (neighbourChange.Value == Util.NULL_V3I)
                         {
                             for (Int32 k = 0; k < currentPath.neighbours.Count; k++)
                             {
-                                if (currentPath.neighbours[k].neighbourCoord == keyValuePair4.Key)
+                                if (currentPath.neighbours[k].neighbourCoord == neighbourChange.Key)
                                 {
                                     currentPath.neighbours.RemoveAt(k);
                                     break;
@@ -639,7 +639,7 @@ public static class Navigation
                             Int32 index = -1;
                             for (Int32 l = 0; l < currentPath.neighbours.Count; l++)
                             {
-                                if (currentPath.neighbours[l].neighbourCoord == keyValuePair4.Key)
+                                if (currentPath.neighbours[l].neighbourCoord == neighbourChange.Key)
                                 {
                                     index = l;
                                     break;
@@ -648,15 +648,15 @@ public static class Navigation
                             if (index >= 0)
                             {
                                 Navigation.PassUnitData.NeighbourData neighbourData = currentPath.neighbours[index];
-                                neighbourData.pathCoord = keyValuePair4.Value;
+                                neighbourData.pathCoord = neighbourChange.Value;
                                 currentPath.neighbours[index] = neighbourData;
                             }
                             else
                             {
-                                Navigation.PassUnitData.NeighbourData item6;
-                                item6.neighbourCoord = keyValuePair4.Key;
-                                item6.pathCoord = keyValuePair4.Value;
-                                currentPath.neighbours.Add(item6);
+                                Navigation.PassUnitData.NeighbourData restoredNeighbour;
+                                restoredNeighbour.neighbourCoord = neighbourChange.Key;
+                                restoredNeighbour.pathCoord = neighbourChange.Value;
+                                currentPath.neighbours.Add(restoredNeighbour);
                             }
                         }
                     }
