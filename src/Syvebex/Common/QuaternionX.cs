@@ -36,12 +36,12 @@ namespace Syvebex.Common {
         /// A zero quaternion makes the reciprocal infinite, so every component becomes NaN.
         /// </summary>
         public static Quaternion Normalize(Quaternion q0) {
-            float num = q0.x * q0.x + q0.y * q0.y + q0.z * q0.z + q0.w * q0.w;
-            float num2 = 1f / Mathf.Sqrt(num);
-            q0.x *= num2;
-            q0.y *= num2;
-            q0.z *= num2;
-            q0.w *= num2;
+            float sqrMagnitude = q0.x * q0.x + q0.y * q0.y + q0.z * q0.z + q0.w * q0.w;
+            float inverseLength = 1f / Mathf.Sqrt(sqrMagnitude);
+            q0.x *= inverseLength;
+            q0.y *= inverseLength;
+            q0.z *= inverseLength;
+            q0.w *= inverseLength;
             return q0;
         }
 
@@ -79,31 +79,31 @@ namespace Syvebex.Common {
         }
 
         /// <summary>
-        /// Assumes a unit quaternion. Example: 90° about Y, (0, 0.7071, 0, 0.7071), gives num5 =
-        /// num11 = 1, so right = (0, 0, -1).
+        /// Assumes a unit quaternion. Example: 90° about Y, (0, 0.7071, 0, 0.7071), gives yy =
+        /// wy = 1, so right = (0, 0, -1).
         /// </summary>
         public static void GetAxes(this Quaternion rot, out Vector3 right, out Vector3 up, out Vector3 fowrard) {
-            float num = rot.x * 2f;
-            float num2 = rot.y * 2f;
-            float num3 = rot.z * 2f;
-            float num4 = rot.x * num;
-            float num5 = rot.y * num2;
-            float num6 = rot.z * num3;
-            float num7 = rot.x * num2;
-            float num8 = rot.x * num3;
-            float num9 = rot.y * num3;
-            float num10 = rot.w * num;
-            float num11 = rot.w * num2;
-            float num12 = rot.w * num3;
-            right.x = 1f - (num5 + num6);
-            right.y = num7 + num12;
-            right.z = num8 - num11;
-            up.x = num7 - num12;
-            up.y = 1f - (num4 + num6);
-            up.z = num9 + num10;
-            fowrard.x = num8 + num11;
-            fowrard.y = num9 - num10;
-            fowrard.z = 1f - (num4 + num5);
+            float x2 = rot.x * 2f;
+            float y2 = rot.y * 2f;
+            float z2 = rot.z * 2f;
+            float xx = rot.x * x2;
+            float yy = rot.y * y2;
+            float zz = rot.z * z2;
+            float xy = rot.x * y2;
+            float xz = rot.x * z2;
+            float yz = rot.y * z2;
+            float wx = rot.w * x2;
+            float wy = rot.w * y2;
+            float wz = rot.w * z2;
+            right.x = 1f - (yy + zz);
+            right.y = xy + wz;
+            right.z = xz - wy;
+            up.x = xy - wz;
+            up.y = 1f - (xx + zz);
+            up.z = yz + wx;
+            fowrard.x = xz + wy;
+            fowrard.y = yz - wx;
+            fowrard.z = 1f - (xx + yy);
         }
 
         /// <summary>
