@@ -140,13 +140,13 @@ namespace Syvebex.Common {
         }
 
         public static int MemberCount<T>(this T[] arr) where T : class {
-            int num = 0;
+            int memberCount = 0;
             if (arr != null) {
                 for (int i = 0, iend = arr.Length; i < iend; i++) {
-                    if (arr[i] != null) num++;
+                    if (arr[i] != null) memberCount++;
                 }
             }
-            return num;
+            return memberCount;
         }
 
     }
