@@ -81,8 +81,8 @@ public class ProtectGoal : Goal
     public static bool IsActorHoldingFlag(Actor actor, Team flagTeam)
     {
         if (GM.Inst.TryGetActorAbilityData(actor, State.Active, out ActorAbilityData data)
-            && Util.HasAbilityInList(data.allAbilities[State.Active], out AbHoldingFlag hasCube)
-            && Util.Is(hasCube.FlagTeam, flagTeam))
+            && Util.HasAbilityInList(data.allAbilities[State.Active], out AbHoldingFlag holdingFlag)
+            && Util.Is(holdingFlag.FlagTeam, flagTeam))
         {
             return true;
         }
