@@ -33,11 +33,11 @@ public class UIContextSensitiveInputPanel : UIPanel
 
 	public void UpdateUI(Selector.SelectionResult selection, Vector3Int coord)
 	{
-		bool flag = false;
+		bool showPanel = false;
 		this.lastSelectedCoord = coord;
 		TeamData teamData;
-		// With AI enabled, nothing is prompted unless the current team has the Player flag; flag
-		// stays false so the panel hides.
+		// With AI enabled, nothing is prompted unless the current team has the Player flag;
+		// showPanel stays false so the panel hides.
 		if (GM.Inst.AIEnabled && ((!GM.Inst.TryGetCurrentTeam(out teamData)) || (teamData.team & Team.Player) == Team.None))
 		{
 			this.apCounter.Show(false, true, 0f);
@@ -47,7 +47,7 @@ public class UIContextSensitiveInputPanel : UIPanel
 			if (selection.ability != null)
 			{
 				this.contextText.DisplayString.ChangeKey(selection.ability.displayName.LocalisationKey);
-				flag = (selection.action != null && (selection.action.GetUsesAttackAction(null) || selection.action.GetUsesUltimateAction(null)));
+				showPanel = (selection.action != null && (selection.action.GetUsesAttackAction(null) || selection.action.GetUsesUltimateAction(null)));
 			}
 			else if (selection.action != null)
 			{
@@ -58,13 +58,13 @@ public class UIContextSensitiveInputPanel : UIPanel
 					if ((actionStep.v3iStep & V3IStep.VoluntaryMovement) != V3IStep.None)
 					{
 						this.contextText.DisplayString.ChangeKey(this.movementKey);
-						flag = true;
+						showPanel = true;
 						break;
 					}
 					if (actionStep.actorValue != null && actionStep.actorStep == ActorStep.SetAsCurrentActor)
 					{
 						this.contextText.DisplayString.ChangeKey(actionStep.actorValue.displayName.LocalisationKey);
-						flag = true;
+						showPanel = true;
 						break;
 					}
 				}
@@ -72,14 +72,14 @@ public class UIContextSensitiveInputPanel : UIPanel
 			Actor actor;
 			if (selection.action != null && GM.Inst.TryGetCurrentActor(out actor))
 			{
-				int num = selection.action.GetAPMod(actor, false);
+				int apMod = selection.action.GetAPMod(actor, false);
 				AtAP atAP;
 				// A negative mod is a cost; for example a mod of -2 fills two pips out of two.
-				if (num < 0 && actor.TryGetAttribute<AtAP>(out atAP, State.Active))
+				if (apMod < 0 && actor.TryGetAttribute<AtAP>(out atAP, State.Active))
 				{
-					int num2 = -num;
+					int apCost = -apMod;
 					this.apCounter.Show(true, true, 0f);
-					this.apCounter.SetMaxValue(num2, num2);
+					this.apCounter.SetMaxValue(apCost, apCost);
 				}
 				else
 				{
@@ -87,7 +87,7 @@ public class UIContextSensitiveInputPanel : UIPanel
 				}
 			}
 		}
-		this.Show(flag, true, 0f);
+		this.Show(showPanel, true, 0f);
 	}
 
 	protected override void LateUpdate()
