@@ -277,18 +277,18 @@ public class UIStartMenuPanel : UIPanel
 		{
 			this.waitForAnyInputRoutine.Stop(true);
 		}
-		List<UIStartMenuPanel.ButtonType> list = new List<UIStartMenuPanel.ButtonType>();
+		List<UIStartMenuPanel.ButtonType> buttonTypes = new List<UIStartMenuPanel.ButtonType>();
 		// Before a slot is chosen, only slot and quit actions are offered, and Load appears only
 		// if a slot has ever been assigned.
 		if (!SLM.Inst.HasUserSelectedSaveSlotThisSession)
 		{
 			if (SLM.Inst.HaveAnySaveSlotsBeenAssignedByUser)
 			{
-				list.Add(UIStartMenuPanel.ButtonType.Load);
+				buttonTypes.Add(UIStartMenuPanel.ButtonType.Load);
 			}
-			list.Add(UIStartMenuPanel.ButtonType.New);
-			list.Add(UIStartMenuPanel.ButtonType.DLC);
-			list.Add(UIStartMenuPanel.ButtonType.Exit);
+			buttonTypes.Add(UIStartMenuPanel.ButtonType.New);
+			buttonTypes.Add(UIStartMenuPanel.ButtonType.DLC);
+			buttonTypes.Add(UIStartMenuPanel.ButtonType.Exit);
 		}
 		else
 		{
@@ -297,20 +297,20 @@ public class UIStartMenuPanel : UIPanel
 			// index of -1 means no mission has been completed.
 			if (saveDataGame.IsValidCheckpoint() || saveDataGame.GetHighestCompletedMissionIndex() > -1)
 			{
-				list.Add(UIStartMenuPanel.ButtonType.Continue);
+				buttonTypes.Add(UIStartMenuPanel.ButtonType.Continue);
 			}
-			list.Add(UIStartMenuPanel.ButtonType.Mission);
-			list.Add(UIStartMenuPanel.ButtonType.Arcade);
+			buttonTypes.Add(UIStartMenuPanel.ButtonType.Mission);
+			buttonTypes.Add(UIStartMenuPanel.ButtonType.Arcade);
 			// The ability shop opens once the highest completed mission index is 2 or more, that
 			// is, after three missions.
 			if (saveDataGame.GetHighestCompletedMissionIndex() >= 2)
 			{
-				list.Add(UIStartMenuPanel.ButtonType.AbilityShop);
+				buttonTypes.Add(UIStartMenuPanel.ButtonType.AbilityShop);
 			}
-			list.Add(UIStartMenuPanel.ButtonType.Options);
-			list.Add(UIStartMenuPanel.ButtonType.Back);
+			buttonTypes.Add(UIStartMenuPanel.ButtonType.Options);
+			buttonTypes.Add(UIStartMenuPanel.ButtonType.Back);
 		}
-		this.DisplayButtons(list.ToArray());
+		this.DisplayButtons(buttonTypes.ToArray());
 		this.loggedInUser.gameObject.SetActive(false);
 	}
 
@@ -424,15 +424,15 @@ public class UIStartMenuPanel : UIPanel
 		{
 			// The first button in the list gets the top sprite set and font, and all the others
 			// get the default set.
-			bool flag = i == 0;
+			bool isTopButton = i == 0;
 			UIButton uibutton;
 			if (this.buttonsDict.TryGetValue(types[i], out uibutton))
 			{
-				uibutton.standardSprite = ((!flag) ? this.defaultSpriteNormal : this.topSpriteNormal);
-				uibutton.hoverSprite = ((!flag) ? this.defaultSpriteHover : this.topSpriteHover);
-				uibutton.clickSprite = ((!flag) ? this.defaultSpritePressed : this.topSpritePressed);
-				uibutton.SetSprite((!flag) ? this.defaultSpriteNormal : this.topSpriteNormal);
-				uibutton.SetTextFontAsset((!flag) ? this.defaultFontAsset : this.topFontAsset);
+				uibutton.standardSprite = ((!isTopButton) ? this.defaultSpriteNormal : this.topSpriteNormal);
+				uibutton.hoverSprite = ((!isTopButton) ? this.defaultSpriteHover : this.topSpriteHover);
+				uibutton.clickSprite = ((!isTopButton) ? this.defaultSpritePressed : this.topSpritePressed);
+				uibutton.SetSprite((!isTopButton) ? this.defaultSpriteNormal : this.topSpriteNormal);
+				uibutton.SetTextFontAsset((!isTopButton) ? this.defaultFontAsset : this.topFontAsset);
 				this.activeButtons.Add(uibutton);
 				uibutton.gameObject.SetActive(true);
 			}
