@@ -48,23 +48,23 @@ public class UIStartMenuPanel : UIPanel
 	/// </summary>
 	private IM.InputListener startScreenInterrupts = new IM.InputListener(InputState.Up, new int[]
 	{
-		9,
-		6,
-		7,
-		8,
-		1,
-		2,
-		3,
-		0,
-		35,
-		23,
-		29,
-		30,
-		31,
-		32,
-		33,
-		34,
-		17
+		RewiredConsts.Action.EndTurn,
+		RewiredConsts.Action.PreviousActor,
+		RewiredConsts.Action.NextActor,
+		RewiredConsts.Action.Pause,
+		RewiredConsts.Action.Undo,
+		RewiredConsts.Action.PreviousAction,
+		RewiredConsts.Action.NextAction,
+		RewiredConsts.Action.SelectWorld,
+		RewiredConsts.Action.SelectExternal,
+		RewiredConsts.Action.Info,
+		RewiredConsts.Action.AbilitySelect1,
+		RewiredConsts.Action.AbilitySelect2,
+		RewiredConsts.Action.AbilitySelect3,
+		RewiredConsts.Action.AbilitySelect4,
+		RewiredConsts.Action.AbilitySelect5,
+		RewiredConsts.Action.AbilitySelect6,
+		RewiredConsts.Action.UISelect
 	});
 
 	private Routine waitForAnyInputRoutine = new Routine(false);
@@ -328,14 +328,14 @@ public class UIStartMenuPanel : UIPanel
 		yield return this.waitForAnyInputRoutine.WaitForSeconds(0.25f);
 		Color halfAlphaWhite = Color.white;
 		halfAlphaWhite.a = 0.25f;
-		if (!IM.Inst.PlayerHasController(0))
+		if (!IM.Inst.PlayerHasController(RewiredConsts.Player.Player_1))
 		{
 			Debug.LogError("Player idx 0 has no controller assigned");
 			IM.Inst.LogConnectedControllers();
 		}
 		Util.ConditionalDebugLog("Listening for input on controllers...", null);
 		IM.Inst.LogPlayerControllerAssignments();
-		while (!IM.Inst.IsAnyInput(InputState.Up, 0) && this.waitForInputBeforeUserJoin)
+		while (!IM.Inst.IsAnyInput(InputState.Up, RewiredConsts.Player.Player_1) && this.waitForInputBeforeUserJoin)
 		{
 			// PingPong over one second fades the prompt between full and quarter alpha.
 			this.pressAnyButtonText.SetTextColor(Color.Lerp(Color.white, halfAlphaWhite, Mathf.PingPong(Time.time, 1f)));
