@@ -52,29 +52,29 @@ public class UIInspectionPanel : UIPanel
 	{
 		this.isMultiplayer = LM.Inst.Mission.SupportingTwoPlayers;
 		// Left at -1 for unhandled teams, which are logged.
-		int num = -1;
+		int textKey = -1;
 		switch (team)
 		{
 		case Team.Player_1:
 			// Multiplayer shows per-player keys 1890 and 1891; otherwise the key follows the
 			// display team, 1396 for Autobot and 1395 for others.
-			num = ((!this.isMultiplayer) ? ((displayTeam != DisplayTeam.Autobot) ? 1395 : 1396) : 1890);
+			textKey = ((!this.isMultiplayer) ? ((displayTeam != DisplayTeam.Autobot) ? 1395 : 1396) : 1890);
 			break;
 		case Team.Player_2:
-			num = ((!this.isMultiplayer) ? ((displayTeam != DisplayTeam.Autobot) ? 1395 : 1396) : 1891);
+			textKey = ((!this.isMultiplayer) ? ((displayTeam != DisplayTeam.Autobot) ? 1395 : 1396) : 1891);
 			break;
 		case Team.Computer_1:
 		case Team.Computer_2:
-			num = ((displayTeam != DisplayTeam.Autobot) ? 1395 : 1396);
+			textKey = ((displayTeam != DisplayTeam.Autobot) ? 1395 : 1396);
 			break;
 		case Team.Cube:
-			num = 1879;
+			textKey = 1879;
 			break;
 		default:
 			Debug.LogError(string.Format("Inspection not set up for team {0}", team));
 			break;
 		}
-		this.text.DisplayString.ChangeKey(num);
+		this.text.DisplayString.ChangeKey(textKey);
 		switch (displayTeam)
 		{
 		case DisplayTeam.Autobot:
