@@ -121,8 +121,8 @@ public class UIVerticalActorCarousel : UIPanel
 		// The actor index wraps at actors.Count, so neighbours follow the actual actor list.
 		actorIdx = this.Wrap(actorIdx, this.actors.Count);
 		iconIdx = this.Wrap(iconIdx, 3);
-		bool flag = SLM.SaveDataGame.IsActorUnlocked(this.actors[actorIdx]);
-		this.icons[iconIdx].sprite = (flag ? this.sprites[actorIdx] : this.padlock);
+		bool isUnlocked = SLM.SaveDataGame.IsActorUnlocked(this.actors[actorIdx]);
+		this.icons[iconIdx].sprite = (isUnlocked ? this.sprites[actorIdx] : this.padlock);
 	}
 
 	/// <summary>
