@@ -169,8 +169,7 @@ public class UIVerticalActorCarousel : UIPanel
 	public int GetNextSelection(bool forward)
 	{
 		// Stepping wraps across the actual actor count, for example from 0 backward to Count-1.
-		int num = this.Wrap(this.selected + ((!forward) ? -1 : 1), this.actors.Count);
-		this.selected = num;
+		this.selected = this.Wrap(this.selected + ((!forward) ? -1 : 1), this.actors.Count);
 		this.SetSelected(this.selected);
 		return this.selected;
 	}
