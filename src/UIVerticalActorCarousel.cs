@@ -15,7 +15,7 @@ public class UIVerticalActorCarousel : UIPanel
 
 	public Image iconTemplate;
 
-	private List<Image> icons = new List<Image>(3);
+	private List<Image> icons = new List<Image>(NUM_ICONS);
 
 	private UIButton upButton;
 
@@ -25,7 +25,7 @@ public class UIVerticalActorCarousel : UIPanel
 
 	private List<Sprite> sprites = new List<Sprite>();
 
-	private List<int> currentVisible = new List<int>(3);
+	private List<int> currentVisible = new List<int>(NUM_ICONS);
 
 	[SerializeField]
 	private Sprite padlock;
@@ -58,7 +58,7 @@ public class UIVerticalActorCarousel : UIPanel
 		{
 			this.AddActor(allAutobots[i]);
 		}
-		for (int j = 0; j < 3; j++)
+		for (int j = 0; j < NUM_ICONS; j++)
 		{
 			this.icons.Add(UnityEngine.Object.Instantiate<Image>(this.iconTemplate, this.iconTemplate.transform.parent));
 		}
@@ -67,7 +67,7 @@ public class UIVerticalActorCarousel : UIPanel
 		// Up uses the first icon, down uses the last, and select uses the middle one.
 		this.downButton = this.icons[this.icons.Count - 1].gameObject.GetComponent<UIButton>();
 		this.downButton.OnLMAwake();
-		this.selectButton = this.icons[1].gameObject.GetComponent<UIButton>();
+		this.selectButton = this.icons[SELECTION_IDX].gameObject.GetComponent<UIButton>();
 		this.selectButton.OnLMAwake();
 		this.upButton.AssignOnClick(delegate()
 		{
@@ -106,13 +106,13 @@ public class UIVerticalActorCarousel : UIPanel
 	{
 		SaveDataGame saveDataGame = SLM.SaveDataGame;
 		// Fills icons 1 and 2 with selected and selected+1, then icon 0 with selected-1.
-		for (int i = 1; i < 3; i++)
+		for (int i = SELECTION_IDX; i < NUM_ICONS; i++)
 		{
-			this.SetUpIcon(this.selected + (i - 1), i);
+			this.SetUpIcon(this.selected + (i - SELECTION_IDX), i);
 		}
 		for (int j = 0; j >= 0; j--)
 		{
-			this.SetUpIcon(this.selected + (j - 1), j);
+			this.SetUpIcon(this.selected + (j - SELECTION_IDX), j);
 		}
 	}
 
@@ -120,7 +120,7 @@ public class UIVerticalActorCarousel : UIPanel
 	{
 		// The actor index wraps at actors.Count, so neighbours follow the actual actor list.
 		actorIdx = this.Wrap(actorIdx, this.actors.Count);
-		iconIdx = this.Wrap(iconIdx, 3);
+		iconIdx = this.Wrap(iconIdx, NUM_ICONS);
 		bool isUnlocked = SLM.SaveDataGame.IsActorUnlocked(this.actors[actorIdx]);
 		this.icons[iconIdx].sprite = (isUnlocked ? this.sprites[actorIdx] : this.padlock);
 	}
