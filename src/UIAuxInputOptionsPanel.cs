@@ -45,13 +45,13 @@ public class UIAuxInputOptionsPanel : UIPanel
 			return;
 		}
 		// The hint needs a friendly, inspectable actor that sits exactly under the cursor.
-		bool flag = !(selectionResult.selectedActor == null) && Util.IsFriend(selectionResult.selectedActor.Team, Team.Transformers) && GM.Inst.CurrentStep != null && GM.Inst.CurrentStep.CanActorBeInspected(selectionResult.selectedActor) && UIM.Inst.Cursor.GetCursorPosition().ToVector3Int() == selectionResult.selectedActor.ActiveState.coord;
+		bool showAbilityInfo = !(selectionResult.selectedActor == null) && Util.IsFriend(selectionResult.selectedActor.Team, Team.Transformers) && GM.Inst.CurrentStep != null && GM.Inst.CurrentStep.CanActorBeInspected(selectionResult.selectedActor) && UIM.Inst.Cursor.GetCursorPosition().ToVector3Int() == selectionResult.selectedActor.ActiveState.coord;
 		if (GM.Inst.IsInspecting)
 		{
 			// While inspecting, the actor already under inspection gets no hint.
-			flag &= (GM.Inst.InspectedActor != selectionResult.selectedActor);
+			showAbilityInfo &= (GM.Inst.InspectedActor != selectionResult.selectedActor);
 		}
-		this.abilityInfoToggle.gameObject.SetActive(flag && IM.CurrentControllerType == this.interactButtonToggle.displayForInput);
+		this.abilityInfoToggle.gameObject.SetActive(showAbilityInfo && IM.CurrentControllerType == this.interactButtonToggle.displayForInput);
 	}
 
 	public void ShowTeamUI(bool isPlayable, bool hideAll)
@@ -77,10 +77,10 @@ public class UIAuxInputOptionsPanel : UIPanel
 	/// </summary>
 	public void RefreshEndUI()
 	{
-		bool active = this.showEnd && this.showPlayable && IM.CurrentControllerType == InputControllerType.KBM;
-		bool active2 = this.showEnd && this.showPlayable && IM.CurrentControllerType == InputControllerType.Joypad;
-		this.uiEndTurnButton.gameObject.SetActive(active);
-		this.endTurnPrompt.gameObject.SetActive(active2);
+		bool showEndTurnButton = this.showEnd && this.showPlayable && IM.CurrentControllerType == InputControllerType.KBM;
+		bool showEndTurnPrompt = this.showEnd && this.showPlayable && IM.CurrentControllerType == InputControllerType.Joypad;
+		this.uiEndTurnButton.gameObject.SetActive(showEndTurnButton);
+		this.endTurnPrompt.gameObject.SetActive(showEndTurnPrompt);
 	}
 
 	[SerializeField]
