@@ -144,9 +144,9 @@ public class UIIconSelectorPanel : UISelectorPanel
         base.OnLMAwake();
     }
 
-    private void PopulateSectionPool(int num)
+    private void PopulateSectionPool(int count)
     {
-        for(int i = 0; i < num; i++)
+        for(int i = 0; i < count; i++)
         {
             sectionPool.Add(sectionTemplate.Clone());
         }
