@@ -541,13 +541,13 @@ public class UIM : MonoBehaviour {
             }
 
             //if down is simulated (i.e. for bug reports) propagate that down "very" naturally
-            if (IM.Inst.IsInput(17, InputState.Down)) {
+            if (IM.Inst.IsInput(RewiredConsts.Action.UISelect, InputState.Down)) {
                 BaseEventData data = new BaseEventData(EventSystem.current);
                 SelectedButton.Select(data);
                 return;
             }
 
-            if (IM.Inst.IsInput(17, InputState.Up)) {
+            if (IM.Inst.IsInput(RewiredConsts.Action.UISelect, InputState.Up)) {
                 BaseEventData data = new BaseEventData(EventSystem.current);
                 SelectedButton.Deselect(data);
                 return;
@@ -560,7 +560,7 @@ public class UIM : MonoBehaviour {
             if (requireRest) {
                 // After one navigation step the stick has to return inside DEADZONE on both axes
                 // before another step is taken, so a held stick moves exactly one button.
-                Vector2 leftStick = IM.Inst.GetAxis2D(19, 21);
+                Vector2 leftStick = IM.Inst.GetAxis2D(RewiredConsts.Action.UISelectAxisX, RewiredConsts.Action.UISelectAxisY);
                 requireRest &= !(leftStick.y < DEADZONE && leftStick.y > -DEADZONE
                                 && leftStick.x < DEADZONE && leftStick.x > -DEADZONE);
                 return;
@@ -568,7 +568,7 @@ public class UIM : MonoBehaviour {
 
             //if not at rest, and it's time to navigate, navigate on a dpad one-shot
             if (!requireRest) {
-                Vector2 leftStick = IM.Inst.GetAxis2D(19, 21);
+                Vector2 leftStick = IM.Inst.GetAxis2D(RewiredConsts.Action.UISelectAxisX, RewiredConsts.Action.UISelectAxisY);
                 var axisEventData = new AxisEventData(EventSystem.current);
 
                 if (leftStick.y > 0.1) {
