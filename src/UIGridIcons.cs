@@ -23,9 +23,8 @@ public class UIGridIcons : MonoBehaviour
 		for(int i = 0; i < (int)LifeSpan.MAX; ++i)
 			iconsByLifeSpan.Add((LifeSpan)i, new GridIcons());
 
-		// Loads sprites for the first 35 Icon values by name, so the count has to track the Icon
-		// enum.
-		for(int i = 0; i < 35; ++i)
+		// Loads a sprite by name for every Icon value below MAX.
+		for(int i = 0; i < (int)Icon.MAX; ++i)
 		{
 			var sprite = Resources.Load<Sprite>("Icons/TEX_" + (Icon)i);
 			if(sprite == null)
