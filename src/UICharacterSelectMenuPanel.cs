@@ -294,10 +294,10 @@ public class UICharacterSelectMenuPanel : UIPanel
 
     SaveDataGame dataGame = SLM.SaveDataGame;
 
-    if ((Object)selectedMission == null)
+    if (selectedMission == null)
       Debug.LogError("SELECTED MISSION IS NULL");
 
-    if ((Object)CommonBase<CommonActor>.Inst == null)
+    if (CommonBase<CommonActor>.Inst == null)
       Debug.LogError("COMMON ACTOR IS NULL");
 
     // Select all actors that can be used in this gamemode
