@@ -41,11 +41,11 @@ public class UIEndTurnPanel : UIPanel
 		this.confirmTurnEndInputs.immediateInputOnly = true;
 		// Layout group rects are cached so the dialog can rebuild them at once after its text
 		// changes.
-		LayoutGroup[] componentsInChildren = base.GetComponentsInChildren<LayoutGroup>();
-		this.layoutGroupRects = new RectTransform[componentsInChildren.Length];
-		for (int j = 0; j < componentsInChildren.Length; j++)
+		LayoutGroup[] layoutGroups = base.GetComponentsInChildren<LayoutGroup>();
+		this.layoutGroupRects = new RectTransform[layoutGroups.Length];
+		for (int j = 0; j < layoutGroups.Length; j++)
 		{
-			this.layoutGroupRects[j] = componentsInChildren[j].GetComponent<RectTransform>();
+			this.layoutGroupRects[j] = layoutGroups[j].GetComponent<RectTransform>();
 		}
 		base.OnLMAwake();
 	}
@@ -122,9 +122,9 @@ public class UIEndTurnPanel : UIPanel
 		{
 			while (!this.confirmTurnEndInputs.IsInput())
 			{
-				UIMenu item;
+				UIMenu topMenu;
 				// Input is ignored while another menu is on top of the UI stack.
-				while (UIM.Inst.TryGetTopOfStack(out item) && item != UIMenu.EndTurn)
+				while (UIM.Inst.TryGetTopOfStack(out topMenu) && topMenu != UIMenu.EndTurn)
 				{
 					yield return null;
 				}
