@@ -136,15 +136,15 @@ public class UIEndTurnPanel : UIPanel
 				}
 				yield return null;
 			}
-			// Keys 17 and 18 confirm and cancel only on keyboard and mouse; other devices use the
-			// on-screen buttons.
+			// UISelect and UIBack confirm and cancel only on keyboard and mouse; other devices use
+			// the on-screen buttons.
 			if (IM.CurrentControllerType == InputControllerType.KBM)
 			{
-				if (this.confirmTurnEndInputs.LastInputID == 17)
+				if (this.confirmTurnEndInputs.LastInputID == RewiredConsts.Action.UISelect)
 				{
 					this.Confirm();
 				}
-				else if (this.confirmTurnEndInputs.LastInputID == 18)
+				else if (this.confirmTurnEndInputs.LastInputID == RewiredConsts.Action.UIBack)
 				{
 					this.Cancel();
 				}
@@ -206,8 +206,8 @@ public class UIEndTurnPanel : UIPanel
 
 	private IM.InputListener confirmTurnEndInputs = new IM.InputListener(InputState.Down, new int[]
 	{
-		18,
-		17
+		RewiredConsts.Action.UIBack,
+		RewiredConsts.Action.UISelect
 	});
 
 	private Routine endTurnDialogRoutine = new Routine(false);
