@@ -233,7 +233,7 @@ public class UIWorldCursor : MonoBehaviour {
 	}
 
 	private void JoypadCursorUpdate() {
-		Vector2 joystickInput = IM.Inst.GetAxis2D(12, 13);
+		Vector2 joystickInput = IM.Inst.GetAxis2D(RewiredConsts.Action.SelectAxisX, RewiredConsts.Action.SelectAxisY);
 		switch(targetMode) {
 			case TargetMode.Free:
 			case TargetMode.ActorsOnly:
@@ -360,7 +360,7 @@ public class UIWorldCursor : MonoBehaviour {
 	}
 
 	private void KBMCursorUpdate() {
-		Vector2 factor = IM.Inst.GetAxis2D(12, 13);
+		Vector2 factor = IM.Inst.GetAxis2D(RewiredConsts.Action.SelectAxisX, RewiredConsts.Action.SelectAxisY);
 		ray = CamM.Inst.ScreenPointToRay(Input.mousePosition);
 
 		// A ray parallel to the plane gives no hit, and the cursor then stays where it was.
