@@ -92,9 +92,9 @@ public class UIHorizontalImageBarPanel : UIPanel
     /// </summary>
     public void ResetUI()
     {
-        foreach (KeyValuePair<Sprite, Image> image in inUseImages)
+        foreach (KeyValuePair<Sprite, Image> inUseImage in inUseImages)
         {
-            spritesToDelete.Add(image.Key);
+            spritesToDelete.Add(inUseImage.Key);
         }
         for (int i = spritesToDelete.Count - 1; i >= 0; i--)
         {
