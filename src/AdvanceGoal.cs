@@ -813,7 +813,7 @@ public class AdvanceGoal : Goal
 	public bool CanAdvanceToAllyCubeHolder(Actor actor, AIGameState gameState)
 	{
 		var step = GM.Inst.CurrentStep as CubeStep;
-		// Returns true on the first holder from another team.
+		// Decided by the first holder on the actor's own side.
 		if (step != null && step.CurrentCubeHolders.Count > 0)
 		{
 			foreach (var a in step.CurrentCubeHolders)
