@@ -51,7 +51,7 @@ public class AIM
 	{
 		get
 		{
-			if (orderedActors.Count == 0 && (Object)chosenActor == (Object)null)
+			if (orderedActors.Count == 0 && chosenActor == null)
 			{
 				return true;
 			}
@@ -59,7 +59,7 @@ public class AIM
 		}
 	}
 
-	public bool ChosenActorTurnComplete => (Object)chosenActor == (Object)null;
+	public bool ChosenActorTurnComplete => chosenActor == null;
 
 	public ActionData AIAction => aiAction;
 
@@ -219,7 +219,7 @@ public class AIM
 			}
 			else
 			{
-				if (chosenActor.TryGetAttribute(out AtAIBehaviour aiBehaviour) && (Object)aiBehaviour.Behaviour != (Object)null)
+				if (chosenActor.TryGetAttribute(out AtAIBehaviour aiBehaviour) && aiBehaviour.Behaviour != null)
 				{
 					ActionData.Create(chosenActor, default(Vector3Int), default(Vector3Int));
 					if (GM.Inst.TryGetActorAbilityData(chosenActor, State.Active, out ActorAbilityData actorAbilityData))
@@ -620,7 +620,7 @@ public class AIM
 					Vector3Int targetCoord = Util.NULL_V3I;
 					bool ruleMet = false;
 					Ability ultimateAbility = attr.Behaviour.GameState.ultimateAbility;
-					if ((Object)ultimateAbility == (Object)null)
+					if (ultimateAbility == null)
 					{
 						continue;
 					}
@@ -708,7 +708,7 @@ public class AIM
 		chosenActor.TryGetAttribute(out AtAP attr, State.Calc);
 		// The chosen ability can be null if nothing fits the AP, and the actor then only moves.
 		Ability ability = CalculateAbilityToUse(chosenActor, attr.ap);
-		if ((Object)ability != (Object)null && ActionGenerator.FindNearestTarget(ability.GetRange(chosenActor.CalcState.coord), opposingTeam, out Vector3Int targetCoord, State.Calc))
+		if (ability != null && ActionGenerator.FindNearestTarget(ability.GetRange(chosenActor.CalcState.coord), opposingTeam, out Vector3Int targetCoord, State.Calc))
 		{
 			aiAction = ActionGenerator.GetAttackAction(chosenActor, targetCoord, ref ability);
 			chosenActor = null;
@@ -770,7 +770,7 @@ public class AIM
 					return true;
 				}
 				Ability ability = CalculateAbilityToUse(chosenActor, atAP.ap - apCostOfRange);
-				if ((Object)ability == (Object)null)
+				if (ability == null)
 				{
 					aiAction = ActionGenerator.GetMovementAction(chosenActor, validCoord, false, true);
 					return true;
