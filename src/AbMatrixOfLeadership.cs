@@ -92,7 +92,7 @@ public class AbMatrixOfLeadership : AbAttack
     // isActive flips only once the add or remove step has actually run, not when it is queued.
     foreach (ActionStep step in action.steps)
     {
-      if ((Object) this.Owner == (Object) step.actorValue)
+      if (this.Owner == step.actorValue)
       {
         int abilityIdentifier = this.AbilityIdentifier;
         int? nullable = step.abilityValue?.AbilityIdentifier;
@@ -125,7 +125,7 @@ public class AbMatrixOfLeadership : AbAttack
 
   public override bool PreActionStep(ActionData action, ActionStep step)
   {
-    if (this.isActive && (Object) step.actorValue == (Object) this.Owner)
+    if (this.isActive && step.actorValue == this.Owner)
     {
       // Debuff instances aimed at the owner are refused outright while the shield is up.
       if (step.abilityStep == AbilityStep.AddAnInstanceToActor && step.abilityValue.IsDebuff)
@@ -140,7 +140,7 @@ public class AbMatrixOfLeadership : AbAttack
   public override bool PostActionStep(ActionData action, ActionStep step)
   {
     // A zeroed HP step means the shield absorbed a hit, so it breaks: end anim, then removal.
-    if (this.isActive && (Object) step.actorValue == (Object) this.Owner && step.intStep == IntStep.ModifyHP && step.GetMod(IntStep.ModifyHP) == 0)
+    if (this.isActive && step.actorValue == this.Owner && step.intStep == IntStep.ModifyHP && step.GetMod(IntStep.ModifyHP) == 0)
     {
       ActionStep actionStep;
       // Walks back to the first step of the chain so the break anim hangs off the start of the
