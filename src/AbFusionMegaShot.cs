@@ -111,7 +111,7 @@ public class AbFusionMegaShot : AbOverlapAttack
           for (int index = actorsAtCoord.Count - 1; index >= 0; --index)
           {
             Actor actor = actorsAtCoord[index];
-            if ((UnityEngine.Object) actor != (UnityEngine.Object) this.Owner && actor.IsTargetable(State.Calc))
+            if (actor != this.Owner && actor.IsTargetable(State.Calc))
             {
               // Buffs chain after the damage step when one was added, otherwise straight after the
               // shot; allies get buffs with no damage.
@@ -147,7 +147,7 @@ public class AbFusionMegaShot : AbOverlapAttack
     {
       foreach (ActionStep step in action.steps)
       {
-        if ((UnityEngine.Object) this.Owner == (UnityEngine.Object) step.actorValue)
+        if (this.Owner == step.actorValue)
         {
           int abilityIdentifier = this.AbilityIdentifier;
           int? nullable = step.abilityValue?.AbilityIdentifier;
@@ -179,7 +179,7 @@ public class AbFusionMegaShot : AbOverlapAttack
       for (int index = actorsAtCoord.Count - 1; index >= 0; --index)
       {
         Actor actor = actorsAtCoord[index];
-        if ((UnityEngine.Object) actor != (UnityEngine.Object) this.Owner && actor.IsTargetable(State.Active) && actor.Team != this.Owner.Team)
+        if (actor != this.Owner && actor.IsTargetable(State.Active) && actor.Team != this.Owner.Team)
           this.nowInAoE.Add(actor);
       }
     }
