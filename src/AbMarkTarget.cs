@@ -44,7 +44,7 @@ public class AbMarkTarget : AbAttack
       {
         foreach (Actor actor in GM.Inst.Grid.GetActorsAtCoord(State.Calc, keyValuePair.Key))
         {
-          if ((UnityEngine.Object) actor != (UnityEngine.Object) this.Owner && actor.IsTargetable(State.Calc))
+          if (actor != this.Owner && actor.IsTargetable(State.Calc))
           {
             ActionStep actionStep = ActionStep.CreateAbility(actor, AbilityStep.AddAnInstanceToActor, this.abilityToApply, (ActionTrigger) null);
             // Buffs chain after the mark only when the mark step was accepted.
