@@ -34,22 +34,22 @@ public class EM
 		this.nameToFogMeshDict = new Dictionary<string, MeshRenderer>();
 		this.activeReactions = new List<EnvironmentReaction>();
 		this.fogMeshes = new List<FogMeshGenerator>(MonoBehaviour.FindObjectsOfType<FogMeshGenerator>());
-		bool flag = false;
+		bool fogBackgroundSet = false;
 		foreach (FogMeshGenerator fogMeshGenerator in this.fogMeshes)
 		{
 			fogMeshGenerator.Setup();
-			MeshRenderer component = fogMeshGenerator.GetComponent<MeshRenderer>();
-			if (component != null)
+			MeshRenderer fogMeshRenderer = fogMeshGenerator.GetComponent<MeshRenderer>();
+			if (fogMeshRenderer != null)
 			{
 				// Dictionary.Add throws on a repeated key, so fog mesh object names must be unique
 				// per level.
-				this.nameToFogMeshDict.Add(fogMeshGenerator.name, component);
+				this.nameToFogMeshDict.Add(fogMeshGenerator.name, fogMeshRenderer);
 				// Only the first fog mesh with a renderer sets the camera background. Which one
 				// comes first depends on FindObjectsOfType order.
-				if (!flag)
+				if (!fogBackgroundSet)
 				{
-					CamM.Inst.SetBackgroundColor(component.sharedMaterial.color);
-					flag = true;
+					CamM.Inst.SetBackgroundColor(fogMeshRenderer.sharedMaterial.color);
+					fogBackgroundSet = true;
 				}
 			}
 		}
@@ -58,28 +58,28 @@ public class EM
 		{
 			levelBoundary.Setup();
 		}
-		EnvironmentReaction[] array = MonoBehaviour.FindObjectsOfType<EnvironmentReaction>();
+		EnvironmentReaction[] foundReactions = MonoBehaviour.FindObjectsOfType<EnvironmentReaction>();
 		this.nodeEnvironmentalEffects.Clear();
-		HashSet<EnvironmentReaction> hashSet = new HashSet<EnvironmentReaction>();
-		foreach (EnvironmentReaction environmentReaction in array)
+		HashSet<EnvironmentReaction> seenReactions = new HashSet<EnvironmentReaction>();
+		foreach (EnvironmentReaction environmentReaction in foundReactions)
 		{
 			// The set ensures each reaction runs OnLevelStart and is mapped only once, even if it
-			// appears twice in the array.
-			if (hashSet.Add(environmentReaction))
+			// appears twice in foundReactions.
+			if (seenReactions.Add(environmentReaction))
 			{
 				environmentReaction.OnLevelStart();
-				Vector3Int vector3Int = environmentReaction.transform.position.ToVector3Int();
-				List<EnvironmentReaction> list;
-				if (this.nodeEnvironmentalEffects.TryGetValue(vector3Int, out list))
+				Vector3Int reactionCoord = environmentReaction.transform.position.ToVector3Int();
+				List<EnvironmentReaction> reactionsAtCoord;
+				if (this.nodeEnvironmentalEffects.TryGetValue(reactionCoord, out reactionsAtCoord))
 				{
-					if (!list.Contains(environmentReaction))
+					if (!reactionsAtCoord.Contains(environmentReaction))
 					{
-						list.Add(environmentReaction);
+						reactionsAtCoord.Add(environmentReaction);
 					}
 				}
 				else
 				{
-					this.nodeEnvironmentalEffects.Add(vector3Int, new List<EnvironmentReaction>
+					this.nodeEnvironmentalEffects.Add(reactionCoord, new List<EnvironmentReaction>
 					{
 						environmentReaction
 					});
@@ -128,12 +128,12 @@ public class EM
 	public void RemoveFromActiveReactions(EnvironmentReaction reactionToRemove, bool removeFromDict = false)
 	{
 		this.activeReactions.Remove(reactionToRemove);
-		List<EnvironmentReaction> list;
+		List<EnvironmentReaction> reactionsAtCoord;
 		// The lookup uses the reaction's current position, so it must still sit in the cell it was
 		// registered under, or the map entry stays.
-		if (removeFromDict && this.nodeEnvironmentalEffects.TryGetValue(reactionToRemove.transform.position.ToVector3Int(), out list))
+		if (removeFromDict && this.nodeEnvironmentalEffects.TryGetValue(reactionToRemove.transform.position.ToVector3Int(), out reactionsAtCoord))
 		{
-			list.Remove(reactionToRemove);
+			reactionsAtCoord.Remove(reactionToRemove);
 		}
 	}
 
@@ -143,15 +143,15 @@ public class EM
 		{
 			// Distance between cell keys and coord uses Vector3, so a range of 1 reaches only the
 			// six face neighbours, and diagonals need about 1.42.
-			float num = Vector3.Distance(keyValuePair.Key, coord);
-			if (num <= range)
+			float distance = Vector3.Distance(keyValuePair.Key, coord);
+			if (distance <= range)
 			{
 				// The falloff is 1 at the centre and 0 at the edge. For range 4 and distance 1 it
 				// is (4 - 1) / 4 = 0.75. With range 0 only the exact cell matches, and it gets a
 				// fixed 0.1 instead of dividing by zero.
 				EM.EArgs eargs = new EM.EArgs
 				{
-					floatArg0 = ((range == 0f) ? 0.1f : ((range - num) / range)),
+					floatArg0 = ((range == 0f) ? 0.1f : ((range - distance) / range)),
 					Vector3Arg0 = coord
 				};
 				foreach (EnvironmentReaction environmentReaction in keyValuePair.Value)
