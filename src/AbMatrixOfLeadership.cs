@@ -36,17 +36,17 @@ public class AbMatrixOfLeadership : AbAttack
   {
     ActionData action = new ActionData(sourceCoord, targetCoord, this.Owner);
     action.LogString = this.LogString();
-    ActionStep actionStep1;
-    // The result is not checked, so actionStep1 is used even if the initial step was not added.
-    this.AddInitialAttackStep(action, out actionStep1, (ActionStep) null, true, true);
-    actionStep1.SetAAnim(AAnim.MatrixOfLeadershipSetup);
+    ActionStep setupStep;
+    // The result is not checked, so setupStep is used even if the initial step was not added.
+    this.AddInitialAttackStep(action, out setupStep, (ActionStep) null, true, true);
+    setupStep.SetAAnim(AAnim.MatrixOfLeadershipSetup);
     Ability.PFXData pfxData;
     FMODSoundAsset soundAsset;
-    actionStep1.animArgs.pfxData0 = this.manualPFXData.TryGetValue(VFXType.Start1, out pfxData) ? pfxData : new Ability.PFXData();
-    actionStep1.animArgs.pfxData1 = this.manualPFXData.TryGetValue(VFXType.Mid, out pfxData) ? pfxData : new Ability.PFXData();
-    actionStep1.animArgs.sfxEventArg0 = this.abilityAAnimSFX.TryGetValue(AnimationEventType.None, out soundAsset) ? soundAsset : default(FMODSoundAsset);
-    AtTeam outVal;
-    if (this.Owner.TryGetAttribute<AtTeam>(out outVal, State.Active))
+    setupStep.animArgs.pfxData0 = this.manualPFXData.TryGetValue(VFXType.Start1, out pfxData) ? pfxData : new Ability.PFXData();
+    setupStep.animArgs.pfxData1 = this.manualPFXData.TryGetValue(VFXType.Mid, out pfxData) ? pfxData : new Ability.PFXData();
+    setupStep.animArgs.sfxEventArg0 = this.abilityAAnimSFX.TryGetValue(AnimationEventType.None, out soundAsset) ? soundAsset : default(FMODSoundAsset);
+    AtTeam ownerTeam;
+    if (this.Owner.TryGetAttribute<AtTeam>(out ownerTeam, State.Active))
     {
       // Aims the setup animation at the first living non-friendly actor found; if none, the aim
       // vector stays at its default.
@@ -54,18 +54,18 @@ public class AbMatrixOfLeadership : AbAttack
       {
         while (enumerator.MoveNext())
         {
-          Actor current = enumerator.Current;
+          Actor otherActor = enumerator.Current;
           AtTeam atTeam;
-          if (current.TryGetAttribute<AtTeam>(out atTeam, State.Active) && !Util.IsFriend(outVal.team, atTeam.team) && current.IsAlive(State.Active))
+          if (otherActor.TryGetAttribute<AtTeam>(out atTeam, State.Active) && !Util.IsFriend(ownerTeam.team, atTeam.team) && otherActor.IsAlive(State.Active))
           {
-            actionStep1.animArgs.vector3Arg0 = (Vector3) current.ActiveState.coord;
+            setupStep.animArgs.vector3Arg0 = (Vector3) otherActor.ActiveState.coord;
             break;
           }
         }
       }
     }
-    ActionStep actionStep2 = ActionStep.CreateAbility(this.Owner, AbilityStep.AddToGlobalList, (Ability) this, (ActionTrigger) null);
-    action.TryAddNextStep(actionStep1, actionStep2);
+    ActionStep addStep = ActionStep.CreateAbility(this.Owner, AbilityStep.AddToGlobalList, (Ability) this, (ActionTrigger) null);
+    action.TryAddNextStep(setupStep, addStep);
     return action;
   }
 
@@ -82,8 +82,8 @@ public class AbMatrixOfLeadership : AbAttack
     if (!this.isActive || !(this.Owner.Team == team))
       return;
     ActionData action = ActionData.Create(this.Owner, new Vector3Int(), new Vector3Int());
-    ActionStep actionStep = ActionStep.CreateAbility(this.Owner, AbilityStep.RemoveFromGlobal, (Ability) this, (ActionTrigger) null);
-    action.TryAddNextStep((ActionStep) null, actionStep);
+    ActionStep removeStep = ActionStep.CreateAbility(this.Owner, AbilityStep.RemoveFromGlobal, (Ability) this, (ActionTrigger) null);
+    action.TryAddNextStep((ActionStep) null, removeStep);
     GM.Inst.InjectAction(action);
   }
 
@@ -95,9 +95,9 @@ public class AbMatrixOfLeadership : AbAttack
       if (this.Owner == step.actorValue)
       {
         int abilityIdentifier = this.AbilityIdentifier;
-        int? nullable = step.abilityValue?.AbilityIdentifier;
-        int valueOrDefault = nullable.GetValueOrDefault();
-        if (abilityIdentifier == valueOrDefault & nullable.HasValue)
+        int? stepAbilityId = step.abilityValue?.AbilityIdentifier;
+        int stepAbilityIdOrDefault = stepAbilityId.GetValueOrDefault();
+        if (abilityIdentifier == stepAbilityIdOrDefault & stepAbilityId.HasValue)
         {
           if (!this.isActive && step.abilityStep == AbilityStep.AddToGlobalList)
           {
@@ -142,10 +142,10 @@ public class AbMatrixOfLeadership : AbAttack
     // A zeroed HP step means the shield absorbed a hit, so it breaks: end anim, then removal.
     if (this.isActive && step.actorValue == this.Owner && step.intStep == IntStep.ModifyHP && step.GetMod(IntStep.ModifyHP) == 0)
     {
-      ActionStep actionStep;
+      ActionStep firstStep;
       // Walks back to the first step of the chain so the break anim hangs off the start of the
       // attack.
-      for (actionStep = step; actionStep.PreviousStep != null; actionStep = actionStep.PreviousStep)
+      for (firstStep = step; firstStep.PreviousStep != null; firstStep = firstStep.PreviousStep)
         ;
       ActionStep nextStep = new ActionStep(this.Owner, ActionTrigger.Create(ActionTrigger.TriggerType.AttackStarted), AAnim.MatrixOfLeadershipEnd, new AAnims.AArgs());
       Ability.PFXData pfxData;
@@ -153,7 +153,7 @@ public class AbMatrixOfLeadership : AbAttack
       nextStep.animArgs.pfxData0 = this.manualPFXData.TryGetValue(VFXType.Hit1, out pfxData) ? pfxData : new Ability.PFXData();
       nextStep.animArgs.pfxData1 = this.manualPFXData.TryGetValue(VFXType.End, out pfxData) ? pfxData : new Ability.PFXData();
       nextStep.animArgs.sfxEventArg0 = this.abilityAAnimSFX.TryGetValue(AnimationEventType.None, out soundAsset) ? soundAsset : default(FMODSoundAsset);
-      if (action.TryAddNextStep(actionStep, nextStep) == StepAddResult.Success)
+      if (action.TryAddNextStep(firstStep, nextStep) == StepAddResult.Success)
       {
         ActionStep removeStep = ActionStep.CreateAbility(this.Owner, AbilityStep.RemoveFromGlobal, (Ability) this, (ActionTrigger) null);
         action.TryAddNextStep(nextStep, removeStep);
