@@ -49,28 +49,28 @@ public class AbFusionMegaShot : AbOverlapAttack
       action.areaOfEffect = this.GetAreaOfEffect(sourceCoord, targetCoord);
     else
       Debug.LogError((object) "Failed to find area of effect for AbFusionMegaShot");
-    ActionStep actionStep1;
-    if (this.AddInitialAttackStep(action, out actionStep1, (ActionStep) null, true, true) == StepAddResult.Success)
+    ActionStep setupStep;
+    if (this.AddInitialAttackStep(action, out setupStep, (ActionStep) null, true, true) == StepAddResult.Success)
     {
-      actionStep1.SetAAnim(AAnim.FusionMegaShotSetup);
-      actionStep1.animArgs.vector3Arg0 = (Vector3) targetCoord;
-      BM.Inst.TryGetBarkForActor(this.Owner, BarkType.Attack, 72, out actionStep1.onAnimStartBarkKey);
+      setupStep.SetAAnim(AAnim.FusionMegaShotSetup);
+      setupStep.animArgs.vector3Arg0 = (Vector3) targetCoord;
+      BM.Inst.TryGetBarkForActor(this.Owner, BarkType.Attack, 72, out setupStep.onAnimStartBarkKey);
       // AddToGlobalList is the marker OnActionEnd looks for to switch into charging.
-      ActionStep actionStep2 = ActionStep.CreateAbility(this.Owner, AbilityStep.AddToGlobalList, (Ability) this, (ActionTrigger) null, AAnim.None, new AAnims.AArgs(), (Ability) null, global::TargetType.All);
-      if (action.TryAddNextStep(actionStep1, actionStep2) == StepAddResult.Success)
+      ActionStep addStep = ActionStep.CreateAbility(this.Owner, AbilityStep.AddToGlobalList, (Ability) this, (ActionTrigger) null, AAnim.None, new AAnims.AArgs(), (Ability) null, global::TargetType.All);
+      if (action.TryAddNextStep(setupStep, addStep) == StepAddResult.Success)
       {
-        ActionStep actionStep3 = ActionStep.CreateActor(this.Owner, ActorStep.BlockMovement, (ActionTrigger) null, AAnim.None, new AAnims.AArgs(), (Ability) null, global::TargetType.All);
-        if (action.TryAddNextStep(actionStep2, actionStep3) == StepAddResult.Success)
+        ActionStep blockMovementStep = ActionStep.CreateActor(this.Owner, ActorStep.BlockMovement, (ActionTrigger) null, AAnim.None, new AAnims.AArgs(), (Ability) null, global::TargetType.All);
+        if (action.TryAddNextStep(addStep, blockMovementStep) == StepAddResult.Success)
         {
-          ActionStep actionStep4 = ActionStep.CreateAbility(this.Owner, AbilityStep.AddAnInstanceToActor, (Ability) this.invulnerable, (ActionTrigger) null, AAnim.None, new AAnims.AArgs(), (Ability) null, global::TargetType.All);
-          if (action.TryAddNextStep(actionStep3, actionStep4) == StepAddResult.Success)
+          ActionStep invulnerableStep = ActionStep.CreateAbility(this.Owner, AbilityStep.AddAnInstanceToActor, (Ability) this.invulnerable, (ActionTrigger) null, AAnim.None, new AAnims.AArgs(), (Ability) null, global::TargetType.All);
+          if (action.TryAddNextStep(blockMovementStep, invulnerableStep) == StepAddResult.Success)
           {
             // Refilled only after every setup step was added, so a failed chain leaves the
             // previous tiles untouched.
             this.aoeList.Clear();
             this.aoeList.AddRange((IEnumerable<Vector3Int>) action.areaOfEffect.Keys);
             ActionStep nextStep = ActionStep.CreateVisualStep(this.Owner, VisualStep.DrawActiveIcon, this.aoeList, global::Icon.AccessibleArea, CommonGraphic.Danger, UIGridIcons.LifeSpan.Infinite, 0.15f, (ActionTrigger) null, AAnim.None, new AAnims.AArgs(), (Ability) null, global::TargetType.All, IconEffect.ScrollStripes);
-            action.TryAddNextStep(actionStep4, nextStep);
+            action.TryAddNextStep(invulnerableStep, nextStep);
           }
         }
       }
@@ -89,24 +89,24 @@ public class AbFusionMegaShot : AbOverlapAttack
       attackAction.areaOfEffect = this.GetAreaOfEffect(sourceCoord, targetCoord);
     else
       Debug.LogError((object) "Failed to find area of effect for AbFusionMegaShot");
-    ActionStep actionStep1 = new ActionStep(this.Owner, ActionTrigger.Create(ActionTrigger.TriggerType.InLine), AAnim.FusionMegaShotAttack, new AAnims.AArgs(), (Ability) this, global::TargetType.Caster);
-    int outVal;
+    ActionStep shotStep = new ActionStep(this.Owner, ActionTrigger.Create(ActionTrigger.TriggerType.InLine), AAnim.FusionMegaShotAttack, new AAnims.AArgs(), (Ability) this, global::TargetType.Caster);
+    int actionCamPercent;
     // Random.Range with ints excludes the max, giving 0 to 100; a 25 percent stat triggers the
     // action cam on 26 of 101 rolls.
-    if (this.TryGetStat(Ability.Stat.ActionCamPercent, out outVal) && (double) UnityEngine.Random.Range(0, 101) <= (double) outVal)
-      actionStep1.animArgs.boolArg0 = true;
-    if (attackAction.TryAddNextStep((ActionStep) null, actionStep1) == StepAddResult.Success)
+    if (this.TryGetStat(Ability.Stat.ActionCamPercent, out actionCamPercent) && (double) UnityEngine.Random.Range(0, 101) <= (double) actionCamPercent)
+      shotStep.animArgs.boolArg0 = true;
+    if (attackAction.TryAddNextStep((ActionStep) null, shotStep) == StepAddResult.Success)
     {
-      BM.Inst.TryGetBarkForActor(this.Owner, BarkType.Attack, 73, out actionStep1.onAnimStartBarkKey);
+      BM.Inst.TryGetBarkForActor(this.Owner, BarkType.Attack, 73, out shotStep.onAnimStartBarkKey);
       ActionStep nextStep = ActionStep.CreateVisualStep(this.Owner, VisualStep.ClearActiveIcon, this.aoeList, global::Icon.AccessibleArea, CommonGraphic.Danger, UIGridIcons.LifeSpan.Infinite, 1f, (ActionTrigger) null, AAnim.None, new AAnims.AArgs(), (Ability) null, global::TargetType.All, IconEffect.None);
-      attackAction.TryAddNextStep(actionStep1, nextStep);
+      attackAction.TryAddNextStep(shotStep, nextStep);
       this.Owner.Avatar.SetAimTarget(targetCoord);
       using (Dictionary<Vector3Int, CoordTargetInfo>.KeyCollection.Enumerator enumerator = attackAction.areaOfEffect.Keys.GetEnumerator())
       {
         while (enumerator.MoveNext())
         {
-          Vector3Int current = enumerator.Current;
-          List<Actor> actorsAtCoord = GM.Inst.Grid.GetActorsAtCoord(State.Calc, current);
+          Vector3Int coord = enumerator.Current;
+          List<Actor> actorsAtCoord = GM.Inst.Grid.GetActorsAtCoord(State.Calc, coord);
           // Walked backwards, from the last actor at the tile down to the first.
           for (int index = actorsAtCoord.Count - 1; index >= 0; --index)
           {
@@ -115,7 +115,7 @@ public class AbFusionMegaShot : AbOverlapAttack
             {
               // Buffs chain after the damage step when one was added, otherwise straight after the
               // shot; allies get buffs with no damage.
-              ActionStep lastBuffStep = actionStep1;
+              ActionStep lastBuffStep = shotStep;
               if (this.Owner.Team != actor.Team)
               {
                 ActionStep step = this.CalculateDamageStep(actor);
@@ -129,12 +129,12 @@ public class AbFusionMegaShot : AbOverlapAttack
       }
       // RemoveFromGlobal triggers OnRemovedFromGlobal, which ends charging and clears the
       // crosshairs and the tile list.
-      ActionStep prevStep = actionStep1;
-      ActionStep nextStep1 = ActionStep.CreateAbility(this.Owner, AbilityStep.RemoveFromGlobal, (Ability) this, (ActionTrigger) null, AAnim.None, new AAnims.AArgs(), (Ability) null, global::TargetType.All);
-      if (attackAction.TryAddNextStep(prevStep, nextStep1) == StepAddResult.Success)
-        prevStep = nextStep1;
-      ActionStep nextStep2 = ActionStep.CreateActor(this.Owner, ActorStep.SpendAttack, (ActionTrigger) null, AAnim.None, new AAnims.AArgs(), (Ability) null, global::TargetType.All);
-      attackAction.TryAddNextStep(prevStep, nextStep2);
+      ActionStep prevStep = shotStep;
+      ActionStep removeStep = ActionStep.CreateAbility(this.Owner, AbilityStep.RemoveFromGlobal, (Ability) this, (ActionTrigger) null, AAnim.None, new AAnims.AArgs(), (Ability) null, global::TargetType.All);
+      if (attackAction.TryAddNextStep(prevStep, removeStep) == StepAddResult.Success)
+        prevStep = removeStep;
+      ActionStep spendAttackStep = ActionStep.CreateActor(this.Owner, ActorStep.SpendAttack, (ActionTrigger) null, AAnim.None, new AAnims.AArgs(), (Ability) null, global::TargetType.All);
+      attackAction.TryAddNextStep(prevStep, spendAttackStep);
     }
     return attackAction;
   }
@@ -150,11 +150,11 @@ public class AbFusionMegaShot : AbOverlapAttack
         if (this.Owner == step.actorValue)
         {
           int abilityIdentifier = this.AbilityIdentifier;
-          int? nullable = step.abilityValue?.AbilityIdentifier;
-          int valueOrDefault = nullable.GetValueOrDefault();
+          int? stepAbilityId = step.abilityValue?.AbilityIdentifier;
+          int stepAbilityIdOrDefault = stepAbilityId.GetValueOrDefault();
           // Both identifiers must match and the step must have an ability; a null ability reads as
           // 0, which HasValue rules out.
-          if (abilityIdentifier == valueOrDefault & nullable.HasValue && step.abilityStep == AbilityStep.AddToGlobalList)
+          if (abilityIdentifier == stepAbilityIdOrDefault & stepAbilityId.HasValue && step.abilityStep == AbilityStep.AddToGlobalList)
           {
             this.isCharging = true;
             this.DrawIcons();
@@ -173,9 +173,9 @@ public class AbFusionMegaShot : AbOverlapAttack
   /// </summary>
   private void DrawIcons()
   {
-    foreach (Vector3Int key in this.aoeList)
+    foreach (Vector3Int coord in this.aoeList)
     {
-      List<Actor> actorsAtCoord = GM.Inst.Grid.GetActorsAtCoord(State.Active, key);
+      List<Actor> actorsAtCoord = GM.Inst.Grid.GetActorsAtCoord(State.Active, coord);
       for (int index = actorsAtCoord.Count - 1; index >= 0; --index)
       {
         Actor actor = actorsAtCoord[index];
@@ -183,9 +183,9 @@ public class AbFusionMegaShot : AbOverlapAttack
           this.nowInAoE.Add(actor);
       }
     }
-    foreach (Actor key in this.nowInAoE)
+    foreach (Actor enemy in this.nowInAoE)
     {
-      if (!this.icons.ContainsKey(key))
+      if (!this.icons.ContainsKey(enemy))
       {
         UIGridIcons.IconAnimData animData = new UIGridIcons.IconAnimData()
         {
@@ -196,8 +196,8 @@ public class AbFusionMegaShot : AbOverlapAttack
           iconAnim = UIGridIcons.IconAnim.FadePulse,
           billboard = UIGridIcons.Billboard.ToCamera
         };
-        UIGridIcons.IconRenderer iconRenderer = UIM.Inst.UIGridIcons.DrawOverheadIcon(key.ActiveState.coord, (Icon) this.crosshairIcon, key.Avatar.transform, 2.1f, 0.5f, 90f, 15, false, new Vector3?(), CommonGraphic.Danger, 1f, 0.15f, UIGridIcons.LifeSpan.Infinite, animData, IconEffect.None);
-        this.icons.Add(key, iconRenderer);
+        UIGridIcons.IconRenderer iconRenderer = UIM.Inst.UIGridIcons.DrawOverheadIcon(enemy.ActiveState.coord, (Icon) this.crosshairIcon, enemy.Avatar.transform, 2.1f, 0.5f, 90f, 15, false, new Vector3?(), CommonGraphic.Danger, 1f, 0.15f, UIGridIcons.LifeSpan.Infinite, animData, IconEffect.None);
+        this.icons.Add(enemy, iconRenderer);
       }
     }
     foreach (Actor previouslyIn in this.previouslyInAoE)
