@@ -96,11 +96,11 @@ public class AIM
 		orderedActors.AddRange(actors);
 		// Iterates the source list while removing from the copy, so the removal never touches the
 		// collection being enumerated.
-		foreach (Actor item in actors)
+		foreach (Actor actor in actors)
 		{
-			if (!item.IsAlive())
+			if (!actor.IsAlive())
 			{
-				orderedActors.Remove(item);
+				orderedActors.Remove(actor);
 			}
 		}
 		SortAITurnList();
@@ -168,9 +168,9 @@ public class AIM
 				Actor next = ultimatePriorityActors[i + 1];
 				if (current.TryGetAttribute(out AtAIBehaviour currentBehaviour) && next.TryGetAttribute(out AtAIBehaviour nextBehaviour))
 				{
-					int ultimatePriority = currentBehaviour.Behaviour.UltimatePriority;
-					int ultimatePriority2 = nextBehaviour.Behaviour.UltimatePriority;
-					if (ultimatePriority > ultimatePriority2)
+					int currentPriority = currentBehaviour.Behaviour.UltimatePriority;
+					int nextPriority = nextBehaviour.Behaviour.UltimatePriority;
+					if (currentPriority > nextPriority)
 					{
 						ultimatePriorityActors[i] = ultimatePriorityActors[i + 1];
 						ultimatePriorityActors[i + 1] = current;
@@ -374,11 +374,11 @@ public class AIM
 			if (step.pooledActorStep == PooledActorStep.AddToGrid && Util.IsFriend(teamData.team, Team.Computer))
 			{
 				List<Actor> actorsAtCoord = GM.Inst.Grid.GetActorsAtCoord(State.Active, step.pooledActorValue.coord);
-				foreach (Actor item in actorsAtCoord)
+				foreach (Actor spawnedActor in actorsAtCoord)
 				{
-					if (item.TryGetAttribute(out AtAIBehaviour _) && !orderedActors.Contains(item))
+					if (spawnedActor.TryGetAttribute(out AtAIBehaviour _) && !orderedActors.Contains(spawnedActor))
 					{
-						orderedActors.Add(item);
+						orderedActors.Add(spawnedActor);
 						listChanged = true;
 					}
 				}
@@ -419,14 +419,14 @@ public class AIM
 		// Returns whether ability can reach targetCoord from sourceCoord, or, with withMovement,
 		// from some tile the chosen actor can walk to with the AP left after paying the ability
 		// cost. rangeType decides which area counts as reach.
-		Dictionary<Vector3Int, CoordTargetInfo> dictionary;
+		Dictionary<Vector3Int, CoordTargetInfo> reach;
 		if (rangeType == RangeType.Default)
 		{
 			// For Default range, any actor on the target tile that carries AbDust makes the target
 			// unreachable.
-			foreach (Actor item in GM.Inst.Grid.GetActorsAtCoord(State.Calc, targetCoord))
+			foreach (Actor actor in GM.Inst.Grid.GetActorsAtCoord(State.Calc, targetCoord))
 			{
-				if (item.TryGetAbilityOfType<AbDust>(out AbDust _))
+				if (actor.TryGetAbilityOfType<AbDust>(out AbDust _))
 				{
 					return false;
 				}
@@ -435,28 +435,28 @@ public class AIM
 		switch (rangeType)
 		{
 		case RangeType.AoE:
-			dictionary = ability.GetAreaOfEffect(sourceCoord, sourceCoord);
+			reach = ability.GetAreaOfEffect(sourceCoord, sourceCoord);
 			break;
 		case RangeType.Overwatch:
-			dictionary = ability.GetOverwatchRange(sourceCoord);
+			reach = ability.GetOverwatchRange(sourceCoord);
 			break;
 		case RangeType.Overlap:
 		{
-			dictionary = ability.GetRange(sourceCoord);
+			reach = ability.GetRange(sourceCoord);
 			// Overlap: if the tile next to the source toward the target is in range, reach is the
 			// area of effect aimed at that tile; otherwise it is plain range.
 			Dir dir = Util.ToDir(targetCoord - sourceCoord);
-			if (dictionary.ContainsKey(Util.Plus(sourceCoord, dir)))
+			if (reach.ContainsKey(Util.Plus(sourceCoord, dir)))
 			{
-				dictionary = ability.GetAreaOfEffect(sourceCoord, Util.Plus(sourceCoord, dir));
+				reach = ability.GetAreaOfEffect(sourceCoord, Util.Plus(sourceCoord, dir));
 			}
 			break;
 		}
 		default:
-			dictionary = ability.GetRange(sourceCoord);
+			reach = ability.GetRange(sourceCoord);
 			break;
 		}
-		if (withMovement && !dictionary.ContainsKey(targetCoord))
+		if (withMovement && !reach.ContainsKey(targetCoord))
 		{
 			// Movement is always measured for the AIM's current chosenActor, whatever sourceCoord
 			// is. It needs a chosen actor.
@@ -471,13 +471,13 @@ public class AIM
 				abilPath.Clear();
 				// If the tile is outside the precomputed accessible area, its weight becomes the
 				// path step count (path length minus the start tile).
-				if (!accessibleArea.TryGetValue(nearestCoord, out CoordTargetInfo value))
+				if (!accessibleArea.TryGetValue(nearestCoord, out CoordTargetInfo nearestInfo))
 				{
 					if (!GM.Inst.Grid.CalculatePath(sourceCoord, nearestCoord, abilPath, int.MaxValue, float.MaxValue, chosenActor.GetMoveSpace(State.Calc), State.Active, V3IStep.VoluntaryMovement, null, chosenActor))
 					{
 						return false;
 					}
-					value.weight = abilPath.Count - 1;
+					nearestInfo.weight = abilPath.Count - 1;
 				}
 				// AP is capped at maxAPUse before the ability cost comes off. Example: 5 AP, cap
 				// 3, cost 2 leaves 1 for movement. Zero or less means no movement at all.
@@ -486,7 +486,7 @@ public class AIM
 				{
 					return false;
 				}
-				int apCost = moveRange.GetApCostOfRange(value.weight);
+				int apCost = moveRange.GetApCostOfRange(nearestInfo.weight);
 				if (apCost > availableAp)
 				{
 					if (abilPath.Count <= 0 && !GM.Inst.Grid.CalculatePath(sourceCoord, nearestCoord, abilPath, int.MaxValue, float.MaxValue, chosenActor.GetMoveSpace(State.Calc), State.Active, V3IStep.VoluntaryMovement, null, chosenActor))
@@ -523,26 +523,26 @@ public class AIM
 						switch (rangeType)
 						{
 						case RangeType.AoE:
-							dictionary = ability.GetAreaOfEffect(abilPath[pathIndex], abilPath[pathIndex]);
+							reach = ability.GetAreaOfEffect(abilPath[pathIndex], abilPath[pathIndex]);
 							break;
 						case RangeType.Overwatch:
-							dictionary = ability.GetOverwatchRange(abilPath[pathIndex]);
+							reach = ability.GetOverwatchRange(abilPath[pathIndex]);
 							break;
 						case RangeType.Overlap:
 						{
-							dictionary = ability.GetRange(abilPath[pathIndex]);
-							Dir dir2 = Util.ToDir(targetCoord - abilPath[pathIndex]);
-							if (dictionary.ContainsKey(Util.Plus(abilPath[pathIndex], dir2)))
+							reach = ability.GetRange(abilPath[pathIndex]);
+							Dir pathDir = Util.ToDir(targetCoord - abilPath[pathIndex]);
+							if (reach.ContainsKey(Util.Plus(abilPath[pathIndex], pathDir)))
 							{
-								dictionary = ability.GetAreaOfEffect(abilPath[pathIndex], Util.Plus(abilPath[pathIndex], dir2));
+								reach = ability.GetAreaOfEffect(abilPath[pathIndex], Util.Plus(abilPath[pathIndex], pathDir));
 							}
 							break;
 						}
 						default:
-							dictionary = ability.GetRange(abilPath[pathIndex]);
+							reach = ability.GetRange(abilPath[pathIndex]);
 							break;
 						}
-						if (dictionary.ContainsKey(targetCoord))
+						if (reach.ContainsKey(targetCoord))
 						{
 							return true;
 						}
@@ -555,7 +555,7 @@ public class AIM
 			}
 			return false;
 		}
-		return dictionary.ContainsKey(targetCoord);
+		return reach.ContainsKey(targetCoord);
 	}
 
 	public static bool CanAbilityKillTarget(Ability ability, Actor target, out bool immunityLost)
@@ -564,7 +564,7 @@ public class AIM
 		// Lethal means damage at least equal to current HP. An unkillable target loses its status
 		// on the first lethal check and is reported as not killable once; later checks can kill
 		// it.
-		if (ability.TryGetStat(Ability.Stat.Damage, out int value) && target.TryGetAttribute(out AtHP attr) && attr.HP - value <= 0)
+		if (ability.TryGetStat(Ability.Stat.Damage, out int damage) && target.TryGetAttribute(out AtHP attr) && attr.HP - damage <= 0)
 		{
 			if (GM.Inst.AIM.unkillableActors.Remove(target))
 			{
@@ -727,15 +727,15 @@ public class AIM
 		Ability result = null;
 		if (GM.Inst.TryGetActorAbilityData(actor, State.Calc, out ActorAbilityData actorAbilityData))
 		{
-			foreach (Ability item in actorAbilityData.attackAbilities[State.Calc])
+			foreach (Ability attackAbility in actorAbilityData.attackAbilities[State.Calc])
 			{
-				if (item.APCost <= maxApCost)
+				if (attackAbility.APCost <= maxApCost)
 				{
-					Dictionary<Vector3Int, CoordTargetInfo> range = item.GetRange(actor.CalcState.coord);
+					Dictionary<Vector3Int, CoordTargetInfo> range = attackAbility.GetRange(actor.CalcState.coord);
 					if (range.Count > bestRangeCount)
 					{
 						bestRangeCount = range.Count;
-						result = item;
+						result = attackAbility;
 					}
 				}
 			}
@@ -780,9 +780,9 @@ public class AIM
 				// reach the target. The false return keeps the actor so it can attack next pass.
 				for (int i = 0; i < apPath.Count; i++)
 				{
-					foreach (KeyValuePair<Vector3Int, CoordTargetInfo> item in ability.GetRange(apPath[i]))
+					foreach (KeyValuePair<Vector3Int, CoordTargetInfo> entry in ability.GetRange(apPath[i]))
 					{
-						if (item.Key == targetCoord)
+						if (entry.Key == targetCoord)
 						{
 							stopIndex = i;
 							break;
