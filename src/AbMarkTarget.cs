@@ -46,10 +46,10 @@ public class AbMarkTarget : AbAttack
         {
           if (actor != this.Owner && actor.IsTargetable(State.Calc))
           {
-            ActionStep actionStep = ActionStep.CreateAbility(actor, AbilityStep.AddAnInstanceToActor, this.abilityToApply, (ActionTrigger) null);
+            ActionStep markStep = ActionStep.CreateAbility(actor, AbilityStep.AddAnInstanceToActor, this.abilityToApply, (ActionTrigger) null);
             // Buffs chain after the mark only when the mark step was accepted.
-            if (action.TryAddNextStep(initialStep, actionStep) == StepAddResult.Success)
-              this.ApplyBuffs(action, actionStep, actor, (ActionTrigger) null);
+            if (action.TryAddNextStep(initialStep, markStep) == StepAddResult.Success)
+              this.ApplyBuffs(action, markStep, actor, (ActionTrigger) null);
           }
         }
       }
@@ -62,8 +62,8 @@ public class AbMarkTarget : AbAttack
   /// </summary>
   public override bool CanTargetActor(Actor target, State state, int apLimit = 3)
   {
-    ActorAbilityData result;
-    return GM.Inst.TryGetActorAbilityData(target, state, out result) && !Util.HasAbilityInList(result.allAbilities[state], this.abilityToApply.AbilityIdentifier);
+    ActorAbilityData targetAbilityData;
+    return GM.Inst.TryGetActorAbilityData(target, state, out targetAbilityData) && !Util.HasAbilityInList(targetAbilityData.allAbilities[state], this.abilityToApply.AbilityIdentifier);
   }
 
   protected override void OnSetupCustomDescription(DisplayString displayString)
