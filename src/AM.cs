@@ -30,9 +30,9 @@ public class AM : MonoBehaviour
 	/// </summary>
 	public void UnlockQueuedAchievements()
 	{
-		foreach (string text in this.queuedUnlocks)
+		foreach (string queuedCode in this.queuedUnlocks)
 		{
-			this.ImmediateAchievementUnlock(text);
+			this.ImmediateAchievementUnlock(queuedCode);
 		}
 
 		this.queuedUnlocks.Clear();
@@ -68,15 +68,15 @@ public class AM : MonoBehaviour
 		FieldInfo[] fields = typeof(AchievementInformation).GetFields(BindingFlags.Static|BindingFlags.Public);
 		for (int i = 0; i < fields.Length; i++)
 		{
-			string c = fields[i].GetRawConstantValue() as string;
+			string code = fields[i].GetRawConstantValue() as string;
 
 			if (lockAch)
 			{
-				this.DEBUG_LockAchievement(c);
+				this.DEBUG_LockAchievement(code);
 			}
 			else
 			{
-				this.ImmediateAchievementUnlock(c);
+				this.ImmediateAchievementUnlock(code);
 			}
 		}
 
@@ -171,11 +171,11 @@ public class AM : MonoBehaviour
 					// check the "Impact Victim" actor's team
 					// if the victim is another Decepticon, we have got ourselves an Achievement!
 					// the victim must not be the leaping actor itself
-					AtTeam actorTeamAtt2;
+					AtTeam hitActorTeamAtt;
 					// PreviousStep == step ties the damage to this particular leap, and the victim
 					// must differ from the leaping actor, so a Decepticon hurting only itself does
 					// not count.
-					if (_step != null && _step.PreviousStep == step && _step.damageSource == DamageSource.Impact && _step.intStep == IntStep.ModifyHP && _step.intValue < 0 && _step.actorValue.TryGetAttribute(out actorTeamAtt2) && actorTeamAtt2.displayTeam == DisplayTeam.Decepticon && _step.actorValue != step.actorValue)
+					if (_step != null && _step.PreviousStep == step && _step.damageSource == DamageSource.Impact && _step.intStep == IntStep.ModifyHP && _step.intValue < 0 && _step.actorValue.TryGetAttribute(out hitActorTeamAtt) && hitActorTeamAtt.displayTeam == DisplayTeam.Decepticon && _step.actorValue != step.actorValue)
 					{
 						this.ImmediateAchievementUnlock("EnemyIntoEnemy");
 						break; // no need to look for any more impact damages from *this* leap
