@@ -153,16 +153,16 @@ public class AbEnergonDeposit : Ability
         // movement in OnActionEnd.
         if (currAOERangeList.Count == 0 && TryGetStat(Stat.AoERadius, out aoeRange))
         {
-            var list = GetAreaOfEffect(Owner.ActiveState.coord, aoeRange);
+            var area = GetAreaOfEffect(Owner.ActiveState.coord, aoeRange);
             if (!linkedDeposit || linkedDeposit.currAOERangeList.Count == 0)
             {
-                currAOERangeList.AddRange(list.Keys);
+                currAOERangeList.AddRange(area.Keys);
             }
             else
             {
                 // Leaves out tiles the linked side already covers, so an actor on an overlapping
                 // tile is not buffed twice.
-                foreach(var key in list.Keys)
+                foreach(var key in area.Keys)
                 {
                     if (!linkedDeposit.currAOERangeList.Contains(key))
                     {
@@ -397,11 +397,11 @@ public class AbEnergonDeposit : Ability
                 // AddToGrid are buffed here in a separate injected action.
                 if (step.pooledActorStep == PooledActorStep.AddToGrid && currAOERangeList.Contains(step.pooledActorValue.coord))
                 {
-                    var list = GM.Inst.Grid.GetActorsAtCoord(State.Active, step.pooledActorValue.coord);
+                    var actorsAtCoord = GM.Inst.Grid.GetActorsAtCoord(State.Active, step.pooledActorValue.coord);
                     ActionData newAction = ActionData.Create(null);
 
                     ActionStep lastStep = null;
-                    foreach (var actor in list)
+                    foreach (var actor in actorsAtCoord)
                     {
                         if (actor != Owner && !currentActorsInRange.Contains(actor) 
                             && actor.TryGetAttribute(out AtTeam actorAT, State.Active) && Util.IsFriend(actorAT.team, targetTeam))
@@ -437,10 +437,10 @@ public class AbEnergonDeposit : Ability
                     //Regenerates area of effect if we have moved
                     else if (Util.Is(step.v3iStep, V3IStep.InvoluntaryMovement))
                     {
-                        var list = GetAreaOfEffect(Owner.ActiveState.coord, aoeRange);
+                        var area = GetAreaOfEffect(Owner.ActiveState.coord, aoeRange);
 
                         currAOERangeList.Clear();
-                        currAOERangeList.AddRange(list.Keys);
+                        currAOERangeList.AddRange(area.Keys);
                         PlayAOEParticle();
                     }
                     else if(step.intStep == IntStep.ModifyHP && Owner.IsAlive(State.Calc))
@@ -671,12 +671,12 @@ public class AbEnergonDeposit : Ability
         if (Owner.TryGetAbilityOfType(out captureAbil, State.Active) 
             && TryGetStat(Stat.AoERadius, out aoeRange) && TryGetStat(Stat.EpGain, out epMod))
         {
-            var list = GetAreaOfEffect(Owner.ActiveState.coord, aoeRange);
+            var area = GetAreaOfEffect(Owner.ActiveState.coord, aoeRange);
             //Check to see if new targets have entered the scene
             List<Actor> actorsInRange = new List<Actor>();
             ActionData newAction = ActionData.Create(null);
             ActionStep lastStep = null;
-            if (GM.Inst.Grid.GetActorsInRange(list, State.Active, actorsInRange))
+            if (GM.Inst.Grid.GetActorsInRange(area, State.Active, actorsInRange))
             {
 
                 foreach (var actor in actorsInRange)
