@@ -916,19 +916,19 @@ public class SaveDataGame : SLM.ISaveData
     public void UnlockOrCompleteArcadeMission(GameMode gameMode, Biome biome, Difficulty difficulty, bool complete = false)
     {
         ArcadeMissionInfo missionInfo = new ArcadeMissionInfo(gameMode, biome);
-        var list = complete ? completedArcadeMissions : unlockedArcadeMissions;
+        var arcadeMissions = complete ? completedArcadeMissions : unlockedArcadeMissions;
 
         Difficulty highestUnlockedDifficulty = difficulty;
 
         bool found = false;
-        for (int i = 0; i < list.Count; ++i)
+        for (int i = 0; i < arcadeMissions.Count; ++i)
         {            
-            var unlock = list[i];
+            var unlock = arcadeMissions[i];
             if (unlock.missionInfo.Equals(missionInfo))
             {
                 highestUnlockedDifficulty = difficulty > unlock.difficulty ? difficulty : unlock.difficulty;
                 unlock.difficulty = highestUnlockedDifficulty;
-                list[i] = unlock;
+                arcadeMissions[i] = unlock;
                 found = true;
                 break;
             }
@@ -941,7 +941,7 @@ public class SaveDataGame : SLM.ISaveData
                 missionInfo = new ArcadeMissionInfo(gameMode, biome),
                 difficulty = difficulty,
             };
-            list.Add(unlock);
+            arcadeMissions.Add(unlock);
         }
 
         if (complete)
