@@ -447,10 +447,10 @@ public class BM : MonoBehaviour
                                     step.onApplyBarkKey = key;
                                 }
                             }
-                            else if (cachedHp.HP == 1 && TryGetBarkForActor(neighbourActor, BarkType.Defend, (int)DefendBarkType.Cover_Hit1HP_Exp, out int key2))
+                            else if (cachedHp.HP == 1 && TryGetBarkForActor(neighbourActor, BarkType.Defend, (int)DefendBarkType.Cover_Hit1HP_Exp, out int explosiveBarkKey))
                             {
                                 // Explosive cover, but only if one health more
-                                step.onApplyBarkKey = key2;
+                                step.onApplyBarkKey = explosiveBarkKey;
                             }
                         }
                     }
@@ -711,9 +711,9 @@ public class BM : MonoBehaviour
                             break;
                     }
 
-                    if (TryGetBarkForActor(activeActor, BarkType.Attack, (int)attackBarkType, out int key2))
+                    if (TryGetBarkForActor(activeActor, BarkType.Attack, (int)attackBarkType, out int killBarkKey))
                     {
-                        CommonBase<CommonVO>.Inst.TryPlayBark(key2, activeActor);
+                        CommonBase<CommonVO>.Inst.TryPlayBark(killBarkKey, activeActor);
                         killedActors.Add(step.actorValue);
                     }
                 }
