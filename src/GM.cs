@@ -1396,7 +1396,7 @@ public class GM : MonoBehaviour
                                                 AutoTutorial.TryShowTutorial(AutoTutorials.Tutorial.OneAttack);
                                             }
 
-                                            if (selectionResult.ability != null && selectionResult.ability.IsUltimate() && actor != null && TryGetTeamData(actor.Team, out var teamData2) && teamData2.TryGetEp(out int epRemaining) && epRemaining < 50)
+                                            if (selectionResult.ability != null && selectionResult.ability.IsUltimate() && actor != null && TryGetTeamData(actor.Team, out var actorTeamData) && actorTeamData.TryGetEp(out int epRemaining) && epRemaining < 50)
                                             {
                                                 AutoTutorial.TryShowTutorial(AutoTutorials.Tutorial.UltimatesRequireEnergon);
                                             }
