@@ -108,11 +108,11 @@ public class Node : MonoBehaviour, System.IEquatable<Node>, IEqualityComparer<No
         // Guards against the list having been set to null, which Cleanup does.
         if (activeActors != null)
         {
-            foreach (Actor a in activeActors)
+            foreach (Actor actor in activeActors)
             {
-                if (a != null)
+                if (actor != null)
                 {
-                    a.OnLevelEnd();
+                    actor.OnLevelEnd();
                 }
             }
         }
@@ -186,10 +186,10 @@ public class Node : MonoBehaviour, System.IEquatable<Node>, IEqualityComparer<No
     {
         List<Actor> actorsAtCoord = actors[state];
 
-        foreach (Actor a in actorsAtCoord)
+        foreach (Actor actor in actorsAtCoord)
         {
             ActorAbilityData actorAbilityData;
-            if (GM.Inst.TryGetActorAbilityData(a, state, out actorAbilityData))
+            if (GM.Inst.TryGetActorAbilityData(actor, state, out actorAbilityData))
             {
                 foreach (Ability ability in actorAbilityData.allAbilities[state])
                 {
@@ -206,10 +206,10 @@ public class Node : MonoBehaviour, System.IEquatable<Node>, IEqualityComparer<No
     {
         List<Actor> actorsAtCoord = actors[state];
 
-        foreach (Actor a in actorsAtCoord)
+        foreach (Actor actor in actorsAtCoord)
         {
             ActorAbilityData actorAbilityData;
-            if (GM.Inst.TryGetActorAbilityData(a, state, out actorAbilityData))
+            if (GM.Inst.TryGetActorAbilityData(actor, state, out actorAbilityData))
             {
                 foreach (Ability ability in actorAbilityData.allAbilities[state])
                 {
@@ -226,14 +226,14 @@ public class Node : MonoBehaviour, System.IEquatable<Node>, IEqualityComparer<No
     {
         List<Actor> actorsAtCoord = actors[state];
 
-        foreach (Actor a in actorsAtCoord)
+        foreach (Actor actor in actorsAtCoord)
         {
             // Skips only the given actor; a null ignoreActor skips nothing.
-            if (ignoreActor && a == ignoreActor)
+            if (ignoreActor && actor == ignoreActor)
                 continue;
 
             ActorAbilityData actorAbilityData;
-            if (GM.Inst.TryGetActorAbilityData(a, state, out actorAbilityData))
+            if (GM.Inst.TryGetActorAbilityData(actor, state, out actorAbilityData))
             {
                 foreach (Ability ability in actorAbilityData.allAbilities[state])
                 {
