@@ -324,9 +324,9 @@ public abstract class Ability : ScriptableObject
         // Enum-typed stats are stored as raw ints, so the generic form boxes the int and unboxes
         // it as T. This only succeeds when T is int; an enum or other struct type throws an
         // invalid cast here.
-        if (TryGetStat(stat, out var d))
+        if (TryGetStat(stat, out var rawValue))
         {
-            data = (T) (object) d;
+            data = (T) (object) rawValue;
             return true;
         }
         data = default;
@@ -555,7 +555,7 @@ public abstract class Ability : ScriptableObject
             
             //find out if there's an enemy actor around the final edge of our navigateable range, 
             //     and if that's the case, we want to expand our range by one step so the player can ram into the enemy for a few extra squares
-            List<(Vector3Int coord, CoordTargetInfo newTarget)> list = new List<(Vector3Int coord, CoordTargetInfo newTarget)>();
+            List<(Vector3Int coord, CoordTargetInfo newTarget)> rammingTargets = new List<(Vector3Int coord, CoordTargetInfo newTarget)>();
             foreach (var entry in ultimateNavRange)
             {
                 if(!GM.Inst.Grid.TryGetNodeAtCoord(entry.Key, out var startNode)) continue;
@@ -578,7 +578,7 @@ public abstract class Ability : ScriptableObject
                                 // The same neighbour can be added once for each qualifying
                                 // occupant and once for each reachable node next to it. The merge
                                 // below keeps the lowest weight among them.
-                                list.Add((node.Coord, new CoordTargetInfo(entry.Value.weight + 1, false)));
+                                rammingTargets.Add((node.Coord, new CoordTargetInfo(entry.Value.weight + 1, false)));
                             }
                         }
                     }
@@ -586,7 +586,7 @@ public abstract class Ability : ScriptableObject
             }
 
             //include target cells which our path to the destination won't travel through normally
-            foreach (var (coord, newTarget) in list)
+            foreach (var (coord, newTarget) in rammingTargets)
             {
                 if (ultimateNavRange.TryGetValue(coord, out var currentTarget))
                 {
