@@ -158,9 +158,9 @@ public class SLM : MonoBehaviour, IUnityObjectSerializer
                 // and resolution are copied to all slots.
                 var containers = saveDataSettingsSlots;
 
-                foreach (var item in containers)
+                foreach (var slotContainer in containers)
                 {
-                    container = item;
+                    container = slotContainer;
                     if (container != null)
                     {
                         container.Save();
@@ -348,11 +348,11 @@ public class SLM : MonoBehaviour, IUnityObjectSerializer
 
     public bool TryGetLanguage(out int language)
     {
-        ISaveDataContainer[] ss = saveDataSettingsSlots;
+        ISaveDataContainer[] settingsSlots = saveDataSettingsSlots;
         language = -1;
-        for (int i=0;i<ss.Length;i++) {
-            if (ss[i] != null) {
-                SaveDataSettings container = ss[i].SaveObject as SaveDataSettings;
+        for (int i=0;i<settingsSlots.Length;i++) {
+            if (settingsSlots[i] != null) {
+                SaveDataSettings container = settingsSlots[i].SaveObject as SaveDataSettings;
                 // Returns the first slot holding a language the user picked; -1 means none.
                 if (container != null && container.userSetLanguage && container.language != -1) {
                     language = container.language;
@@ -368,10 +368,10 @@ public class SLM : MonoBehaviour, IUnityObjectSerializer
     /// </summary>
     public void SetLanguage(int language)
     {
-        ISaveDataContainer[] ss = saveDataSettingsSlots;
-        for (int i=0;i<ss.Length;i++) {
-            if (ss[i] != null) {
-                SaveDataSettings container = ss[i].SaveObject as SaveDataSettings;
+        ISaveDataContainer[] settingsSlots = saveDataSettingsSlots;
+        for (int i=0;i<settingsSlots.Length;i++) {
+            if (settingsSlots[i] != null) {
+                SaveDataSettings container = settingsSlots[i].SaveObject as SaveDataSettings;
                 if (container != null) {
                     container.language = language;
                     container.userSetLanguage = true;
@@ -382,10 +382,10 @@ public class SLM : MonoBehaviour, IUnityObjectSerializer
 
     public void SetResolutionIndex(int index)
     {
-        ISaveDataContainer[] ss = saveDataSettingsSlots;
-        for (int i=0;i<ss.Length;i++) {
-            if (ss[i] != null) {
-                SaveDataSettings container = ss[i].SaveObject as SaveDataSettings;
+        ISaveDataContainer[] settingsSlots = saveDataSettingsSlots;
+        for (int i=0;i<settingsSlots.Length;i++) {
+            if (settingsSlots[i] != null) {
+                SaveDataSettings container = settingsSlots[i].SaveObject as SaveDataSettings;
                 if (container != null) {
                     container.resolutionSettingIndex = index;
                 }
@@ -395,10 +395,10 @@ public class SLM : MonoBehaviour, IUnityObjectSerializer
 
     public bool LanguageIsUserSet()
     {
-        ISaveDataContainer[] ss = saveDataSettingsSlots;
-        for (int i=0;i<ss.Length;i++) {
-            if (ss[i] != null) {
-                SaveDataSettings container = ss[i].SaveObject as SaveDataSettings;
+        ISaveDataContainer[] settingsSlots = saveDataSettingsSlots;
+        for (int i=0;i<settingsSlots.Length;i++) {
+            if (settingsSlots[i] != null) {
+                SaveDataSettings container = settingsSlots[i].SaveObject as SaveDataSettings;
                 if (container != null && container.userSetLanguage) {
                     return true;
                 }
@@ -431,11 +431,11 @@ public class SLM : MonoBehaviour, IUnityObjectSerializer
 
     public int GetEarnedSparkPoints(MissionData mission)
     {
-        SaveDataGame con = SaveDataGame;
+        SaveDataGame gameSave = SaveDataGame;
 
         int campaignIDX = CommonBase<CommonProgressionData>.Inst.GetMissionIndex(mission);
 
-        Difficulty highestCompletedDifficulty = con.GetHighestCompletedDifficulty(campaignIDX);
+        Difficulty highestCompletedDifficulty = gameSave.GetHighestCompletedDifficulty(campaignIDX);
         Difficulty currentDifficulty = GM.Inst.currentDifficulty;
 
         int alreadyEarned = mission.GetSparkPointsForDifficulty(highestCompletedDifficulty);
@@ -518,8 +518,8 @@ public class SLM : MonoBehaviour, IUnityObjectSerializer
         // Stops at the mission count, so an index past the end unlocks every mission without going
         // out of range.
         for (int i=0;i<=idx && i < comProg.MissionCount;i++) {
-            MissionData m = comProg.GetMissionDataAtIndex(i);
-            saveData.UnlockAllForCampaignMission(m);
+            MissionData mission = comProg.GetMissionDataAtIndex(i);
+            saveData.UnlockAllForCampaignMission(mission);
         }
     }
 
@@ -529,8 +529,8 @@ public class SLM : MonoBehaviour, IUnityObjectSerializer
         SaveDataGame saveData = SaveDataGame;
 
         //Unlock all actors
-        foreach (PoolableActorType p in comProg.allAutobots) {
-            saveData.UnlockActor(p);
+        foreach (PoolableActorType actorType in comProg.allAutobots) {
+            saveData.UnlockActor(actorType);
         }
 
         saveData.SetShopTutorialCompleted();
@@ -861,9 +861,9 @@ public class SLM : MonoBehaviour, IUnityObjectSerializer
     {
         // The new instance takes the prefab's name, so its name does not change when it is
         // created.
-        GameObject obj = GameObject.Instantiate(prefab);
-        obj.name = prefab.name;
-        return Serializer.DeserializePrefabInstanceDefault(reader, prefab, true, obj);
+        GameObject instance = GameObject.Instantiate(prefab);
+        instance.name = prefab.name;
+        return Serializer.DeserializePrefabInstanceDefault(reader, prefab, true, instance);
     }
     void IUnityObjectSerializer.SerializeGameObject(BinaryWriter writer, GameObject gameObject)
     {
