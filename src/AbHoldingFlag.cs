@@ -20,9 +20,9 @@ public class AbHoldingFlag : Ability
     /// </summary>
     public override void CopyAbility(Ability abil)
     {
-        AbHoldingFlag flag = (AbHoldingFlag)abil;
+        AbHoldingFlag source = (AbHoldingFlag)abil;
 
-        flagType = flag.flagType;
+        flagType = source.flagType;
     }
 
     public override void OnActionEnd(ActionData action)
