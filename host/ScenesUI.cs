@@ -14,7 +14,7 @@ public static partial class Scenes
     }
 
     // The panel class of each menu built so far; the others are plain panels that hold the menu's
-    // place on the stack until their jobs' issues build them.
+    // place on the stack.
     private static readonly Dictionary<UIMenu, Type> MenuTypes = new Dictionary<UIMenu, Type>
     {
         { UIMenu.Background, typeof(UIPanel) },
