@@ -450,10 +450,7 @@ public class UIResultsScreenPanel : UIPanel {
         if (skipAnimation || (UIM.Inst.TryGetPreviousMenu(out UIMenu previousMenu) && previousMenu == UIMenu.PauseMenu)) {
             sparkPointsText.DisplayString.Value0 = sparkPointTarget.ToString();
             if (!isCampaign) {
-                int finalTotal = 0;
-                for (int i = 0; i < (int)MissionReward.MAX; i++) {
-                    finalTotal += GM.Inst.GetMissionPoints((MissionReward)i);
-                }
+                int finalTotal = GM.Inst.GetMissionPoints();
                 pointsTotal.DisplayString.Value0 = finalTotal.ToString();
                 starInfo.SetStars(CommonBase<CommonMission>.Inst.GetStars(finalTotal, LM.Inst.Mission.gameMode, GM.Inst.currentDifficulty));
             }
