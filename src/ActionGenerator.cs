@@ -207,14 +207,6 @@ public static class ActionGenerator {
 
         previousStepResult = TryAddMovePathToAction(actor, path, calculatedAction, previousStep, ref moveStep);
 
-        if (spendsActorMovement && moveStep.v3iValue != null) {
-            AtMoveRange ap;
-            if (actor.ActiveState.TryGetAttribute(out ap)) {
-                // A move stopped short is charged only for the coords actually moved.
-                moveStep.intValue = -ap.GetApCostOfRange(moveStep.v3iValue.Count - 1);
-            }
-        }
-
         if (flyingPath) {
             ActionStep flyingDisableStep = ActionStep.CreateActor(
                                    actor,
