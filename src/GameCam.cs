@@ -26,6 +26,8 @@ public class GameCam : CameraBehaviour
     public bool IsPanningCamera => panRoutine.IsRunning;
     private Routine panRoutine = new Routine(); // required until we do not poll during editor mode update
     private Routine rotationRoutine = new Routine(); // required until we do not poll during editor mode update
+    // The flags RotAnim saved, put back by SetCameraRotation when it stops a running rotation.
+    private bool rotAnimAllowLerpMov, rotAnimAllowUserRot;
     public WaitWhile WhilePanningCamera { get; private set; }
 
     private float zoom = DEFAULT_ZOOM;
@@ -125,7 +127,12 @@ public class GameCam : CameraBehaviour
     public void SetCameraRotation(float angleY, float time = 0f)
     {
         TargetAngularVelocity = 0f;
-        if (rotationRoutine.IsRunning) rotationRoutine.Stop();
+        if (rotationRoutine.IsRunning)
+        {
+            rotationRoutine.Stop();
+            AllowCameraLerpedMovement = rotAnimAllowLerpMov;
+            AllowUserCameraRotation = rotAnimAllowUserRot;
+        }
         if (time == 0f)
             transform.eulerAngles = new Vector3(0f, angleY, 0f);
         else
@@ -340,9 +347,9 @@ public class GameCam : CameraBehaviour
     /// </summary>
     private IEnumerator RotAnim(float angle, float time)
     {
-        var _allowLerpMov = AllowCameraLerpedMovement;
+        rotAnimAllowLerpMov = AllowCameraLerpedMovement;
         AllowCameraLerpedMovement = false;
-        var _allowUserRot = AllowUserCameraRotation;
+        rotAnimAllowUserRot = AllowUserCameraRotation;
         AllowUserCameraRotation = false;
         
         var targetRot = Quaternion.Euler(0f, angle, 0f);
@@ -355,8 +362,8 @@ public class GameCam : CameraBehaviour
             yield return null;
         }
         transform.rotation        = targetRot;
-        AllowCameraLerpedMovement = _allowLerpMov;
-        AllowUserCameraRotation = _allowUserRot;
+        AllowCameraLerpedMovement = rotAnimAllowLerpMov;
+        AllowUserCameraRotation = rotAnimAllowUserRot;
     }
 
     private Vector3 GetAITargetLookAtPosWS()

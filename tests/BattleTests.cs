@@ -272,6 +272,19 @@ public class BattleTests
         Assert.True(yaw < 0.01f || yaw > 359.99f, "reset rotation: " + yaw);
         // Reset zooms to the default (0.75 of the way from the near point, 3 up and 3 back, to the far one, 9 up and 9 back).
         Assert.InRange(distance(), 7.5f * MathF.Sqrt(2) - 0.05f, 7.5f * MathF.Sqrt(2) + 0.05f);
+
+        // A timed turn (a mission's camera rotation step) cut short by another gives the camera
+        // back to the player once the second ends.
+        Type gameCamType = game.TypeOf("Game", "GameCam");
+        object[] found = { game.Enum("CamM+CamMode", "Game"), null };
+        game.TypeOf("Game", "CamM").GetMethod("TryGetCamera").MakeGenericMethod(gameCamType).Invoke(null, found);
+        dynamic gameCam = found[1];
+        gameCam.SetCameraRotation(45f, 1f);
+        game.Run("wait 10");
+        gameCam.SetCameraRotation(90f, 1f);
+        game.Run("wait 90");
+        Assert.InRange((float)rig.eulerAngles.y, 89.9f, 90.1f);
+        Assert.True((bool)gameCam.AllowCameraLerpedMovement && (bool)gameCam.AllowUserCameraRotation);
         Assert.Equal("", game.Errors());
     }
 
