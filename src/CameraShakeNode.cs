@@ -17,13 +17,12 @@ public class CameraShakeNode : CutsceneNode
 
     protected override IEnumerator RunNode()
     {
+        breakout = false;
         if (indefinite)
         {
             AddCallbacks();
         }
 
-        // The delay counts down before breakout is cleared, so a stop that arrives during the
-        // delay is lost.
         float delayTimer = delay;
         while (delayTimer > 0)
         {
@@ -31,7 +30,6 @@ public class CameraShakeNode : CutsceneNode
             yield return null;
         }
 
-        breakout = false;
         float t = 0f;
         CamM.Inst.SetShakeTrauma(shakeStrength);
 

@@ -45,6 +45,17 @@ public class StoryTests
 
         // Megatron's line with his portrait: no one has moved yet.
         string screen = game.WaitFor(Line1);
+        // The endless camera shake waits 2 s to start, and its stop node comes within them.
+        dynamic cm = game.Static("CM", "Inst");
+        dynamic shake = null;
+        foreach (dynamic node in cm.CurrentCutscene.CutsceneNodes)
+        {
+            if (node.GetType().Name == "CameraShakeNode")
+            {
+                shake = node;
+            }
+        }
+        shake.delay = 2f;
         Assert.Contains("[panel] Megatron1Portrait", screen);
         Assert.DoesNotContain("[HUD]", screen);
         Assert.Contains("P_Bumblebee(Clone) (Scout) team Player_1 cell (1,0,1) HP 6/6", screen);
@@ -63,13 +74,13 @@ public class StoryTests
         screen = game.WaitFor("[Credits]", 1500);
         Assert.Contains("P_Bumblebee(Clone) (Scout) team Player_1 cell (1,0,3) HP 4/6", screen);
         Assert.DoesNotContain("P_Grimlock(Clone)", screen);
+        Assert.False((bool)shake.IsRunning);
 
         // Play resumes at the next steps: the HUD is back, the player's turn, the move tutorial.
         screen = game.WaitFor("step: WaitForMove (WaitForMovementStep)", 1500);
         Assert.Contains("menu stack (bottom to top): HUD", screen);
         Assert.Contains("turn: team Player_1 (player)", screen);
         Assert.DoesNotContain("[panel] Speaker", screen);
-        dynamic cm = game.Static("CM", "Inst");
         Assert.False((bool)cm.IsPlaying);
         Assert.Equal((int)cm.CurrentCutscene.CutsceneNodes.Count, (int)cm.CurrentIdx);
         Assert.Equal("", game.Errors());
