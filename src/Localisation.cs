@@ -136,9 +136,8 @@ public class DisplayString {
         value0 = copyKey.Value0;
         value1 = copyKey.Value1;
         value2 = copyKey.Value2;
-        // Shares the dictionary rather than copying it, so later SetFormatValues on either string
-        // changes both.
-        formattedValues = copyKey.formattedValues;
+        // Copied, so later SetFormatValues or a clear on either string leaves the other alone.
+        formattedValues = new Dictionary<string, string>(copyKey.formattedValues);
         OnLocalisedValueChangedCallback();
     }
 
@@ -177,6 +176,11 @@ public class DisplayString {
 
     public void UnregisterLocalisedValueChangedCallback(Action callback) {
         onLocalisedValueChanged -= callback;
+        // Unhooks from language changes once the last callback is gone, so the string can be
+        // collected.
+        if(onLocalisedValueChanged == null && LCM.Inst != null) {
+            LCM.Inst.DeregisterLanguageChangedCallback(OnLocalisedValueChangedCallback);
+        }
     }
 
     void OnLocalisedValueChangedCallback() {

@@ -241,6 +241,30 @@ public class MenuTests
     }
 
     [Fact]
+    public void ACopiedTextKeepsItsOwnValuesAndAnUnwatchedTextIsLetGo()
+    {
+        // The menus' texts copy a key and its values from another text, then fill in their own.
+        using var game = new GameSession();
+        game.ToStartMenu();
+        System.Type text = game.TypeOf("Game", "DisplayString");
+        dynamic version = System.Activator.CreateInstance(text, 10000);
+        version.SetFormatValues("{0}", "1");
+        version.SetFormatValues("{1}", "2");
+        dynamic copy = System.Activator.CreateInstance(text);
+        copy.CopyLocFrom(version);
+        copy.SetFormatValues("{1}", "5");
+        Assert.Equal("Version 1.2", version.ToString());
+        Assert.Equal("Version 1.5", copy.ToString());
+
+        // Once its last watcher leaves, the language manager holds the text no more.
+        System.Action watcher = () => { };
+        copy.RegisterLocalisedValueChangedCallback(watcher);
+        copy.UnregisterLocalisedValueChangedCallback(watcher);
+        object languageWatchers = game.TypeOf("Game", "LCM").GetField("onLanguageChanged", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(game.Static("LCM", "Inst"));
+        Assert.DoesNotContain(((System.Delegate)languageWatchers).GetInvocationList(), callback => ReferenceEquals(callback.Target, (object)copy));
+    }
+
+    [Fact]
     public void ArcadePlayersJoinWithOneControllerOrTwo()
     {
         using var game = new GameSession();
