@@ -169,8 +169,9 @@ public static class Selector {
                                         }
                                     }
                                 }
-                                result.threatRange = threatened;
                             }
+                            // Without the AP attribute or an AP cost the range stays empty.
+                            result.threatRange = threatened;
                         } else {
                             int aoeRadius;
                             // A zero-range ability with a positive AoE radius is centred on the
