@@ -170,11 +170,11 @@ public abstract class Goal : ScriptableObject
                 CheckForTargetOverride(behaviour, action);
             }
 
-            // validFunc and updateGoalState are called without null checks, so every action needs
-            // both bound.
-            if (action.validFunc(behaviour.Owner, behaviour.GameState))
+            // An action without a bound validFunc is never valid, and a missing updateGoalState
+            // changes no state.
+            if (action.validFunc != null && action.validFunc(behaviour.Owner, behaviour.GameState))
             {
-                action.updateGoalState(behaviour.Owner, behaviour.GameState);
+                action.updateGoalState?.Invoke(behaviour.Owner, behaviour.GameState);
                 goalQueue.AddToQueue(action);
                 if (goalAchieved)
                 {
@@ -204,10 +204,10 @@ public abstract class Goal : ScriptableObject
                     CheckForTargetOverride(behaviour, action);
                 }
 
-                if (action.validFunc(behaviour.Owner, behaviour.GameState))
+                if (action.validFunc != null && action.validFunc(behaviour.Owner, behaviour.GameState))
                 {
                     //Apply State that the actions were supposed to have
-                    action.updateGoalState(behaviour.Owner, behaviour.GameState);
+                    action.updateGoalState?.Invoke(behaviour.Owner, behaviour.GameState);
 
                     //Check if goal is acheived
                     if (goalAchieved)
@@ -248,7 +248,7 @@ public abstract class Goal : ScriptableObject
         // Replaying each state change in order rebuilds the goal state the branch reached.
         foreach (var act in queue.GoalActions)
         {
-            act.updateGoalState(behaviour.Owner, behaviour.GameState);
+            act.updateGoalState?.Invoke(behaviour.Owner, behaviour.GameState);
         }
     }
 
