@@ -199,15 +199,15 @@ public class CaptureTheFlagStep : MissionStep
 
     public override void OnTurnStart(Team team)
     {
+        // Update Team Data
+        GM.Inst.TryGetTeamData(team, out tutorial_CurrentTeamData);
+
         // Check for pending player tutorial
         if (team.Is(Team.Player) && tutorial_ShowNextPlayerTurnStart != AutoTutorials.Tutorial.MAX)
         {
             TryShowTutorialIfTeamHasActionsRemaining(tutorial_ShowNextPlayerTurnStart, true);
             tutorial_ShowNextPlayerTurnStart = AutoTutorials.Tutorial.MAX;
         }
-
-        // Update Team Data
-        GM.Inst.TryGetTeamData(team, out tutorial_CurrentTeamData);
 
         closeBarkActors.Clear();
     }

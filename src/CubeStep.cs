@@ -272,6 +272,9 @@ public class CubeStep : MissionStep
 
     public override void OnTurnStart(Team team)
     {
+        // Cached for the tutorial checks, which need the team whose turn is running.
+        GM.Inst.TryGetTeamData(team, out tutorial_CurrentTeamData);
+
         if (Util.Is(team, Team.Player))
         {
             // A deferred hint takes priority; the grab hint only shows when nobody holds a cube.
@@ -285,9 +288,6 @@ public class CubeStep : MissionStep
                 TryShowTutorialIfTeamHasActionsRemaining(AutoTutorials.Tutorial.Cube_Grab);
             }
         }
-
-        // Cached for the tutorial checks, which need the team whose turn is running.
-        GM.Inst.TryGetTeamData(team, out tutorial_CurrentTeamData);
     }
 
     /// <summary>

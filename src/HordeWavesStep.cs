@@ -273,6 +273,9 @@ public class HordeWavesStep : MissionStep
 
     public override void OnTurnStart(Team team)
     {
+        // Cached for TryShowTutorialIfTeamHasActionsRemaining; it stays null if the lookup fails.
+        GM.Inst.TryGetTeamData(team, out tutorial_CurrentTeamData);
+
         if (Util.Is(team, Team.Player) && tutorial_ShowNextPlayerTurnStart != AutoTutorials.Tutorial.MAX)
         {
             TryShowTutorialIfTeamHasActionsRemaining(tutorial_ShowNextPlayerTurnStart, tutorial_ShowNextPlayerTurnStart != AutoTutorials.Tutorial.Horde_Commander);
@@ -289,9 +292,6 @@ public class HordeWavesStep : MissionStep
         {
             tutorial_AttackAIThisTurn = false;
         }
-
-        // Cached for TryShowTutorialIfTeamHasActionsRemaining; it stays null if the lookup fails.
-        GM.Inst.TryGetTeamData(team, out tutorial_CurrentTeamData);
     }
 
     public override void OnTurnEnd(Team turnTeam)
