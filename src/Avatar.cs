@@ -493,14 +493,14 @@ public class Avatar : MonoBehaviour {
 
     public void ToggleLayer(bool start, int layer = 0) {
         if(start) {
-            // Only starts the layer if it is not already idle, and only stops it if it is, with a
-            // 0.1 s blend.
-            if(!IsLayerPlayingIdle(layer)) {
-                CurrentController.PlayLayer(layer, 1f, 0.1f);
+            // Only starts the layer if it is idle, and only stops it if it is not, with a 0.1 s
+            // blend.
+            if(IsLayerPlayingIdle(layer)) {
+                CurrentController?.PlayLayer(layer, 1f, 0.1f);
             }
         }
         else {
-            if(IsLayerPlayingIdle(layer)) {
+            if(!IsLayerPlayingIdle(layer)) {
                 CurrentController.StopLayer(layer, 0.1f);
             }
         }
