@@ -55,5 +55,10 @@ public partial class IM : MonoBehaviour
         inputChanged += callback;
     }
 
+    public void UnregisterForInputChanged(Action callback)
+    {
+        inputChanged -= callback;
+    }
+
     #endregion
 }

@@ -31,6 +31,14 @@ public class UIButtonPrompt : MonoBehaviour
         UpdatePromptDisplay();
     }
 
+    private void OnDestroy()
+    {
+        if (IM.Inst != null)
+        {
+            IM.Inst.UnregisterForInputChanged(UpdatePromptDisplay);
+        }
+    }
+
     public void UpdatePromptDisplay()
     {
         var sprite = IM.Inst.GetPromptSprite(action);

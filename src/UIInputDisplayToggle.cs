@@ -14,6 +14,14 @@ public class UIInputDisplayToggle : MonoBehaviour
         OnInputChanged();
     }
 
+    private void OnDestroy()
+    {
+        if (IM.Inst != null)
+        {
+            IM.Inst.UnregisterForInputChanged(OnInputChanged);
+        }
+    }
+
     public void OnInputChanged()
     {
         var show = IM.CurrentControllerType == displayForInput;

@@ -42,6 +42,14 @@ public class UILocalisedImage : MonoBehaviour
         UpdateImage();
     }
 
+    private void OnDestroy()
+    {
+        if (LCM.Inst != null)
+        {
+            LCM.Inst.DeregisterLanguageChangedCallback(UpdateImage);
+        }
+    }
+
     /************
      * Update
     ************/
