@@ -35,7 +35,7 @@ public class CutsceneDialogueBox : MonoBehaviour
 
     /// <summary>
     /// The returned WaitWhile lasts while the typing and continue routine runs. The name panel is
-    /// shown only for position A.
+    /// shown only for position Left.
     /// </summary>
     public WaitWhile DisplayDialogue(CutscenePosition pos, int nameKey, int dialogueKey)
     {

@@ -19,7 +19,7 @@ public struct DifficultyActor
     {
         actor = a;
         difficulties = new List<Difficulty>();
-        // The default constructor includes every difficulty below MaxPlayable, starting at 0.
+        // The default constructor includes every difficulty below MAX, starting at 0.
         for (int i = 0; i < (int)Difficulty.MAX; ++i)
         {
             difficulties.Add((Difficulty)i);
