@@ -247,7 +247,7 @@ public class MenuTests
         using var game = new GameSession();
         game.ToStartMenu();
         System.Type text = game.TypeOf("Game", "DisplayString");
-        dynamic version = System.Activator.CreateInstance(text, 10000);
+        dynamic version = System.Activator.CreateInstance(text, Data.Keys.Version);
         version.SetFormatValues("{0}", "1");
         version.SetFormatValues("{1}", "2");
         dynamic copy = System.Activator.CreateInstance(text);
